@@ -1,0 +1,15 @@
+namespace ELM.Model.Devices
+{
+	/// <summary>
+	/// States of device monitoring.
+	/// </summary>
+	public enum MonitoringStatus
+	{
+		Disabled,
+		OutsideWindow,
+		ContentActive,
+		ManualHold,
+		Idle,
+		Monitoring
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace ELM.Model.EventHandling {
+    /// <summary>
+    /// Just prints to stdout
+    /// </summary>
+    public class NullApplicationEventLog : ApplicationEventLog {
+        /// <summary>
+        /// Writes ToString's line, timestamp in invariant culture first, to standard output.
+        /// </summary>
+        public void log(ApplicationEventDesc desc) {
+            Console.Out.WriteLine(desc.ToString());
+        }
+
+    } // NullApplicationEventLog
+
+}

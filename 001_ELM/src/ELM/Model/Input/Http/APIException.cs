@@ -1,0 +1,14 @@
+using System;
+
+namespace ELM.Model.Input.Http {
+    /// <summary>
+    /// Status carries the HTTP status code alongside the message.
+    /// </summary>
+    public sealed class APIException : Exception {
+        public APIException(int status, string msg) : base(msg) {
+            Status = status;
+        }
+
+        public int Status { get; }
+    }
+}

@@ -1,0 +1,55 @@
+namespace ELM.Model.Media.Anim
+{
+    using System;
+
+    public class RectangleAnimation : Animation
+    {
+        public AnimationMediaSource.EAnimation Type
+        {
+            get
+            {
+                return AnimationMediaSource.EAnimation.rectangle;
+            }
+        }
+
+        public string PrettyName
+        {
+            get
+            {
+                return "Rectangle";
+            }
+        }
+
+        public void initConfiguration(Configuration config)
+        {
+            config.Colors.IsEnabled = true;
+            config.Colors.NeedToUpdateThumbnail = true;
+            config.Colors.MinCount = 1;
+            config.Colors.MaxCount = 1;
+            config.Colors.DisplayName = new View.LocalizedString("Common:Color");
+            config.Colors.Values = new Configuration.AnimationColor[]
+            {
+                new Configuration.AnimationColor(System.Windows.Media.Colors.White)
+            };
+            config.ApplyFirstColorToThumbnail = true;
+        }
+
+        public void render(double pos, int t, AnimationMediaSource.Settings s)
+        {
+            s.graphics.Clear(System.Drawing.Color.Black);
+            // This maps pos 0..1 onto a smooth 0..1..0 pulse that starts at 0: at pos 0 it gives
+            // sin(-π/2) = -1, so 0; at pos 0.5 it gives 1.
+            pos = (Math.Sin((pos - 0.25) * 2 * Math.PI) + 1) / 2;
+            int num = s.width / 2;
+            int num2 = s.height / 2;
+            // Half-extents are scaled from the centre, so the rectangle grows symmetrically.
+            // Ceiling keeps a 1-pixel rectangle for any pos above zero.
+            int num3 = (int)Math.Ceiling((double)(s.width / 2) * pos);
+            int num4 = (int)Math.Ceiling((double)(s.height / 2) * pos);
+
+            s.brush.Color = s.configuration.Colors.ValueAt(0).GDIColor;
+
+            s.graphics.FillRectangle(s.brush, num - num3, num2 - num4, num3 * 2, num4 * 2);
+        }
+    }
+}

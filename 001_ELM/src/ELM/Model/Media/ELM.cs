@@ -1,0 +1,965 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using System.Xml;
+
+namespace ELM.Model.Media
+{
+    /// <summary>
+    /// Member names are lower-case and matched as written wherever they are turned into or read
+    /// from text.
+    /// </summary>
+    public enum MediaSourceSubType
+    {
+        capture, streamMJPEG, streamJPEG, file, gif, screenCapture, colorAnalyser
+    }
+
+    /// <summary>
+    /// Raised with the source whose thumbnail changed, so one handler can serve many sources.
+    /// </summary>
+    public delegate void MediaSourceThumbnailChangeHandler(MediaSource source);
+
+    public enum MediaSourceType
+    {
+        image, video, live, text, animation, spout, ndi, glsl, dmxMap
+    }
+
+    /// <summary>
+    /// An interface for processing of signals before usage
+    /// </summary>
+    public interface ParameterEvaluator : IDisposable
+    {
+        string Type { get; }
+        bool IsEnabled { get; set; }
+
+        ELM.Model.Binding.IBindableTarget Target { get; }
+        void evaluate();
+        /// <summary>
+        /// Saving of the processor state into xml
+        /// </summary>
+        /// <param name="node"></param>
+        void save(XmlNode node);
+
+        /// <summary>
+        /// Load the processor state from the xml node
+        /// </summary>
+        /// <param name="node"></param>
+        void load(XmlNode node);
+    }
+
+    /// <summary>
+    /// All three out values must be assigned on every path of any method bound to this delegate.
+    /// </summary>
+    public delegate void SampleProjection(System.Windows.Media.Media3D.Point3D voxel, out double stageX, out double stageY, out double depth);
+}
+
+namespace ELM.Model.Media.Anim
+{
+    public interface Animation
+    {
+        AnimationMediaSource.EAnimation Type { get; }
+        string PrettyName { get; }
+        void initConfiguration(Configuration config);
+        /// <summary>
+        /// Declares an int t next to a double pos; the code shown gives no units for either.
+        /// </summary>
+        void render(double pos, int t, AnimationMediaSource.Settings s);
+    }
+}
+
+namespace ELM.Model.Media.DirectShow
+{
+    internal static class DsInterop
+    {
+        /// <summary>
+        /// Returns a COM HRESULT rather than throwing. By COM convention the reserved argument is
+        /// 0.
+        /// </summary>
+        [DllImport("ole32.dll", EntryPoint = "CreateBindCtx")]
+        public static extern int CreateBindCtx(int reserved, out System.Runtime.InteropServices.ComTypes.IBindCtx bindContext);
+
+        /// <summary>
+        /// CharSet.Unicode sends the display name as UTF-16, as the wide COM entry point expects.
+        /// charsEaten reports how much of the name was parsed.
+        /// </summary>
+        [DllImport("ole32.dll", EntryPoint = "MkParseDisplayName", CharSet = CharSet.Unicode)]
+        public static extern int MkParseDisplayName(System.Runtime.InteropServices.ComTypes.IBindCtx bindContext, string displayName,
+            out int charsEaten, out System.Runtime.InteropServices.ComTypes.IMoniker moniker);
+    }
+
+    /// <summary>
+    /// Values are written out explicitly and start at 1, so the numbers stay fixed if members are
+    /// reordered. Do not renumber them.
+    /// </summary>
+    public enum PhysicalConnectorType
+    {
+        Video_Tuner = 1,
+        Video_Composite = 2,
+        Video_SVideo = 3,
+        Video_RGB = 4,
+        Video_YRYBY = 5,
+        Video_SerialDigital = 6,
+        Video_ParallelDigital = 7,
+        Video_SCSI = 8,
+        Video_AUX = 9,
+        Video_1394 = 10,
+        Video_USB = 11,
+        Video_VideoDecoder = 12,
+        Video_VideoEncoder = 13,
+        Video_SCART = 14,
+        Video_Black = 15
+    }
+}
+
+namespace ELM.Model.Media.GLSL
+{
+    internal enum EffectDialect
+    {
+        Gl,
+        D3D
+    }
+
+    /// <summary>
+    /// All is 3, the OR of LodFetch (1) and IntrinsicRenames (2). Give any new fix the next free
+    /// bit and add it to All, or All will stop covering every fix.
+    /// </summary>
+    [Flags]
+    internal enum EffectFixes
+    {
+        None = 0,
+        LodFetch = 1,
+        IntrinsicRenames = 2,
+        All = 3
+    }
+}
+
+namespace ELM.Model.Media.GLSL.Isf
+{
+    public interface IIsfParameter
+    {
+        string Name { get; }
+        string Type { get; }
+        void Apply(SharpGL.OpenGL gl, int location);
+        CommunityToolkit.Mvvm.ComponentModel.ObservableObject AsNumberProperty();
+    }
+
+    /// <summary>
+    /// Type names are compared as exact strings, including case, for example "point2D".
+    /// </summary>
+    public static class IsfInputType
+    {
+        public const string Float = "float";
+        public const string Long = "long";
+        public const string Color = "color";
+        public const string Point2D = "point2D";
+        public const string Bool = "bool";
+        public const string Event = "event";
+    }
+}
+
+namespace ELM.Model.Media.Library
+{
+    public interface IShaderCatalogSource
+    {
+        IReadOnlyList<ShaderCatalogInfo> shaders();
+    }
+
+    /// <summary>How an entry activates.</summary>
+    public enum MediaEntryKind
+    {
+        FileDialog,
+        Launcher,
+        BasicAnimation,
+        Shader
+    }
+
+    /// <summary>Menu group.</summary>
+    public enum MediaGroup
+    {
+        Files,
+        LiveInput,
+        Generated,
+        BasicEffects,
+        Effects3D,
+        AudioReactive,
+        Generators,
+        EyeCandy,
+        MyShaders
+    }
+}
+
+namespace ELM.Model.Media.Vlc
+{
+    /// <summary>
+    /// The pixel face of a playing video.
+    /// </summary>
+    public interface IVideoFrameSource : System.IDisposable
+    {
+        /// <summary>The source's natural pixel size.</summary>
+        System.Drawing.Size Dimensions { get; }
+        /// <summary>The decoded frame.</summary>
+        BitmapData Output { get; }
+        /// <summary>True when the source carries an audio track.</summary>
+        bool HasAudio { get; }
+
+        event System.EventHandler DimensionsChanged;
+        event System.EventHandler Opened;
+        event System.EventHandler Ended;
+        event System.EventHandler<string> ErrorRaised;
+
+        bool IsPlaying { get; }
+
+        void Open();
+        void Play();
+        void Pause();
+        void Stop();
+
+        /// <summary>Media length in ms.</summary>
+        int DurationMs { get; }
+        /// <summary>Playback position in ms.</summary>
+        int PositionMs { get; set; }
+        /// <summary>Playback speed.</summary>
+        double PlayRate { get; set; }
+    }
+}
+
+namespace ELM.Model.Output
+{
+    using ELM.Model.Output.Transport;
+
+    internal interface ILicenceOutputTarget
+    {
+        int NbUniversesInUse();
+
+        /// <summary>
+        /// Blackout and the cap act on universes. clearLicenceCapMarks undoes the marks the cap
+        /// leaves.
+        /// </summary>
+        void blackoutAllUniverses();
+
+        void capUniverseOutput(int maxUniverses);
+
+        void clearLicenceCapMarks();
+    }
+
+    /// <summary>
+    /// Writes already-evaluated 8-bit pixels into output buffers.
+    /// </summary>
+    public interface LEDWriter
+    {
+        void write(UniverseBuffer[] buffers, ReadOnlySpan<DMXAddress> addresses, ReadOnlySpan<ELM.Model.Constants.RGB> pixels);
+        bool SupportColorMult { get; }
+        void write(UniverseBuffer[] buffers, ReadOnlySpan<DMXAddress> addresses, ReadOnlySpan<ELM.Model.Constants.RGB> pixels,
+                   float redMult, float greenMult, float blueMult);
+    }
+
+    public interface OutputServer
+    {
+        int FirstUniverseDisplayOffset { get; }
+        int FirstOutputUniverseOffset { get; }
+        /// <summary>Default IP for new SACN destinations.</summary>
+        string DefaultOutputIP { get; }
+        /// <summary>
+        /// Status describes the output subsystem. retryOnErrors asks it to try again after
+        /// failures.
+        /// </summary>
+        SubsystemStatus Status { get; }
+        void retryOnErrors();
+
+        /// <summary>
+        /// route is passed by ref so it can be filled in place. The bool result tells whether a
+        /// route was found.
+        /// </summary>
+        internal bool tryGetRoute(OutputManager.UniverseOutputConfig config, ref OutputRoute route);
+        /// <summary>
+        /// The returned int is the number of bytes written into packet. Pass it as length to
+        /// sendPacket, so only that prefix of the buffer is sent.
+        /// </summary>
+        internal int buildPacket(OutputManager.UniverseOutputConfig config, UniverseBuffer buffer, byte[] packet);
+        internal void sendPacket(OutputManager.UniverseOutputConfig config, byte[] packet, int length);
+        internal ISyncSource SyncSource { get; }
+    }
+}
+namespace ELM.Model.Output.Transport
+{
+    internal struct OutputRoute
+    {
+        public string CardKey;
+        public string CardLabel;
+        public IDatagramSender Sender;
+        public System.Net.SocketAddress Destination;
+        public System.Net.SocketAddress[] Fanout;
+    }
+
+    internal interface IDatagramSender
+    {
+        /// <summary>
+        /// length bounds how much of datagram is sent, so a reused buffer larger than the packet is
+        /// allowed.
+        /// </summary>
+        void Send(byte[] datagram, int length, System.Net.SocketAddress destination);
+    }
+
+    internal interface IPacketSource
+    {
+        /// <summary>
+        /// Returns the count of bytes written into destination. The same count goes back through
+        /// OnWritten.
+        /// </summary>
+        int Write(object tag, byte[] destination);
+        void OnWritten(object tag, byte[] destination, int written);
+        void OnError(object tag, System.Exception error);
+    }
+
+    internal interface ISyncSource
+    {
+        void Sync(string card);
+    }
+}
+
+namespace ELM.Model.PixelDesigner
+{
+    /// <summary>
+    /// None is the zero value, so an uninitialised or default field reads as "no failure".
+    /// </summary>
+    public enum PixelDesignerFetchError
+    {
+        /// <summary>No failure was registered.</summary>
+        None,
+        Unreachable,
+        Refused,
+        DesignNotFound,
+        NotExportable,
+        TooManyRequests,
+        ServerError,
+        TooLarge
+    }
+}
+
+namespace ELM.Model.RemoteAccess
+{
+    public enum PortalAddressKind { PhysicalAdapter, VirtualAdapter, MachineName, Loopback }
+
+    /// <summary>
+    /// Topic names are plain strings. Anything matching on them treats a changed value as a
+    /// different topic.
+    /// </summary>
+    public static class ServiceEventTopics
+    {
+        public const string DevicesChanged = "devices-changed";
+        public const string GatewaysChanged = "gateways-changed";
+        public const string Alert = "alert";
+        public const string MonitoringStatus = "monitoring-status";
+        public const string QueueChanged = "queue-changed";
+    }
+
+    public enum TlsCertificateMode
+    {
+        AutoSelfSigned,
+        PfxFile,
+        PemFile,
+        StoreThumbprint
+    }
+}
+
+namespace ELM.Model.RemoteAccess.Audit
+{
+    /// <summary>
+    /// The action vocabulary for the service audit trail.
+    /// </summary>
+    public static class ServiceAuditActions
+    {
+        // Authentication.
+        public const string LoginSuccess = "auth.login";
+        public const string LoginFailure = "auth.login-failed";
+        public const string LoginThrottled = "auth.throttled";
+        public const string Logout = "auth.logout";
+        public const string SessionRevoked = "auth.session-revoked";
+
+        // RDM.
+        public const string RdmIdentify = "rdm.identify";
+        public const string RdmIdentifyStopAll = "rdm.identify-stop-all";
+        public const string RdmSetAddress = "rdm.set-address";
+
+        public const string ForceDiscovery = "rdm.force-discovery";
+
+        public const string ForceDiscoveryRefused = "rdm.force-discovery-refused";
+
+        public const string QuietRefresh = "rdm.quiet-refresh";
+
+        public const string QuietRefreshThrottled = "rdm.quiet-refresh-throttled";
+
+        // Sentry.
+        public const string RuleCreate = "sentry.rule-create";
+        public const string RuleUpdate = "sentry.rule-update";
+        public const string RuleDelete = "sentry.rule-delete";
+        public const string AlertAcknowledge = "sentry.alert-ack";
+
+        // Device manager.
+        public const string DeviceConfigApply = "dm.config-apply";
+        public const string DeviceBulkApply = "dm.bulk-apply";
+        public const string DeviceRename = "dm.rename";
+        public const string DeviceIdentify = "dm.identify";
+    }
+}
+
+namespace ELM.Model.RemoteAccess.Identity
+{
+    /// <summary>
+    /// Viewer is the zero value, so default(ServiceRole) is Viewer.
+    /// </summary>
+    public enum ServiceRole { Viewer, Operator }
+
+    public interface IServiceSecretProtector
+    {
+        byte[] Protect(byte[] plain);
+        byte[] Unprotect(byte[] protectedBytes);
+    }
+
+    public enum AuthResult { Success, UnknownUser, WrongPassword, Disabled }
+}
+
+namespace ELM.Model.RemoteAccess.Storage
+{
+    public interface ITimestampedRecord
+    {
+        System.DateTime TimestampUtc { get; set; }
+    }
+}
+
+namespace ELM.Model.Rendering
+{
+    public enum RenderBackendKind
+    {
+        Cpu,
+        Gpu
+    }
+
+    internal interface IRenderBackend : IDisposable
+    {
+        RenderBackendKind Kind { get; }
+        void Start();
+        /// <summary>
+        /// globalGain defaults to 1f. The default is taken from this interface declaration at each
+        /// call site that omits it.
+        /// </summary>
+        void render(IReadOnlyList<Stage> stages, StageMerger merger, ELM.Model.Diagnostics.EnginePhaseStats stats, float globalGain = 1f);
+
+        void Write(StageMerger merger, ELM.Model.Output.OutputManager output, float globalGain);
+    }
+
+    internal interface IStageWorkRunner
+    {
+        int Workers { get; }
+        void Run(StageWorkBatch batch);
+    }
+}
+
+namespace ELM.Model.Sentry
+{
+    public enum SentryRuleKind { SensorThreshold, DeviceOffline }
+    public enum ThresholdComparison { Above, Below }
+
+    public enum SentryThresholdUnits { Raw, Displayed }
+
+    public enum SentrySubject { Fixture, Gateway }
+
+    /// <summary>
+    /// Physical dimension of a sensor channel.
+    /// </summary>
+    public enum SensorDimension
+    {
+        Temperature,
+        Voltage,
+        Current,
+        Power,
+        Frequency,
+        Resistance,
+        Illuminance,
+        Time,
+        Angle,
+        Mass,
+        Length,
+        Other,
+        Unitless
+    }
+
+    public enum SentrySensorClass
+    {
+        Any,
+        Temperature,
+        Voltage,
+        Current
+    }
+
+    public enum SentrySeverity { Info, Warning, Error }
+
+    public enum SentryScopeKind { AllDevices, Gateway, Universe, Device, Group, ProjectControllers }
+
+    public enum SentryOfflineDetection { Missing, Staleness, MissingOrStale }
+}
+namespace ELM.Model.Sentry.Notifications
+{
+    public interface INotificationChannel
+    {
+        string Name { get; }
+        SentryChannelKind Kind { get; }
+        bool IsConfigured { get; }
+        /// <summary>
+        /// The bool result reports whether the channel sent the alert. A cancelled token ends the
+        /// task instead of returning false.
+        /// </summary>
+        System.Threading.Tasks.Task<bool> SendAsync(SentryAlert alert, System.Threading.CancellationToken ct);
+    }
+
+    public enum SentryChannelKind { InApp, Email, Sms }
+}
+
+namespace ELM.Model.Sentry.Secrets
+{
+    public interface ISentrySecretStore
+    {
+        SentryNotificationSecrets Read();
+
+        /// <summary>
+        /// Reports success as a bool rather than by throwing.
+        /// </summary>
+        bool Write(SentryNotificationSecrets secrets);
+    }
+}
+
+namespace ELM.Model.Transactions
+{
+    /// <summary>
+    /// Lifecycle state of one device transaction.
+    /// </summary>
+    public enum TransactionStatus
+    {
+        Pending,
+        Running,
+        Retrying,
+        Succeeded,
+        Failed,
+        Cancelled
+    }
+}
+namespace ELM.Model.Voxel
+{
+    /// <summary>
+    /// Lower-case axis names; any text form of an axis uses these exact spellings.
+    /// </summary>
+    public enum EVoxelAxis
+    {
+        x,
+        y,
+        z
+    }
+    public enum EVoxelPixelShape { square, round, soft, dome }
+    public enum EVoxelEmission { all, front, back }
+    public enum EVoxelTestPattern
+    {
+        Off,
+        Solid,
+        SweepX,
+        SweepY,
+        SweepZ,
+        Position,
+        Universe,
+        Chase,
+        Locate
+    }
+
+    /// <summary>
+    /// MissingColumn is the zero value, so a default rule reads as MissingColumn.
+    /// </summary>
+    public enum EVoxelCsvRule
+    {
+        /// <summary>A required column is absent from the header row.</summary>
+        MissingColumn,
+        /// <summary>A structurally broken line.</summary>
+        MalformedRow,
+        /// <summary>A cell that will not parse as the number its column requires.</summary>
+        BadNumber,
+        /// <summary>A protocol name outside the fixed vocabulary.</summary>
+        UnknownProtocol,
+        /// <summary>A pixel-type name outside the fixed vocabulary.</summary>
+        UnknownPixelType,
+        /// <summary>A wire-depth number outside the fixed vocabulary.</summary>
+        UnknownBitDepth,
+        UniverseOutOfRange,
+        AddressOutOfRange,
+        PatchOverrunsUniverse,
+        OverlappingAddresses,
+        DuplicateStripOrder,
+        NoRows,
+        TooManyLeds,
+        RetiredPixelType,
+        PatchGap,
+        MixedProtocolsOnRun,
+        CollidesWithStage,
+        CoincidentPositions,
+        OrderGap,
+        RigIsFlat,
+        UnknownColumn,
+        ManyLeds,
+        ManySlices
+    }
+
+    public enum EVoxelCsvScaleMode
+    {
+        FitLargestSide,
+        Multiplier
+    }
+
+    /// <summary>
+    /// Error is the zero value, so a default severity reads as Error.
+    /// </summary>
+    public enum EVoxelCsvSeverity
+    {
+        Error,
+        Warning
+    }
+}
+namespace ELM.ViewModel.DeviceManager
+{
+    /// <summary>Which view fills the per-project pane.</summary>
+    public enum ProjectPaneMode
+    {
+        Details,
+        Link,
+        Review,
+        Manual
+    }
+
+    public enum ManualCheckKind
+    {
+        Ok,
+        Bad,
+        Unknown
+    }
+
+    public enum AddressingMode
+    {
+        LeaveAlone,
+        Static,
+        Dhcp
+    }
+}
+namespace ELM.ViewModel.Devices
+{
+    public enum DeviceGrouping
+    {
+        None,
+        Gateway,
+        Manufacturer,
+        Model,
+        Port
+    }
+
+    public enum QueueStatusFilter
+    {
+        All,
+        Pending,
+        Running,
+        Succeeded,
+        Failed,
+        Cancelled
+    }
+}
+namespace ELM.ViewModel.Shortcuts
+{
+    /// <summary>
+    /// A binding trigger that performs the actual action in its own classes
+    /// </summary>
+    public interface IActionTrigger
+    {
+        ActionIdentifier Action { get; }
+        /// <summary>
+        /// Name and Action identify the trigger. EvaluationOrder sets where this trigger runs
+        /// relative to others.
+        /// </summary>
+        string Name { get; }
+        double Activation { get; set; }
+        bool IsAlwaysActive { get; }
+        int EvaluationOrder { get; }
+    }
+    /// <summary>
+    /// A binding trigger that calls execute() on an other class (shortcut) which decides on what to do
+    /// </summary>
+    public interface IFeatureShortcut
+    {
+        ELM.View.LocalizedString Name { get; }
+        /// <summary>Stable key for UI selection and persisted shortcut config.</summary>
+        string Id { get; }
+        /// <summary>
+        /// When true, the shortcut targets the current group instead of one fixed object.
+        /// </summary>
+        bool ApplyToCurrentGroup { get; }
+        IReadOnlyList<IFeatureShortcutAction> Actions { get; }
+    }
+    /// <summary>
+    /// An action performed by a shortcut
+    /// </summary>
+    public interface IFeatureShortcutAction
+    {
+        ELM.View.LocalizedString Name { get; }
+        /// <summary>
+        /// Stable key for UI selection and persisted shortcut config.
+        /// </summary>
+        string Id { get; }
+        IFeatureShortcut Feature { get; set; }
+        /// <summary>
+        /// Activation and the always-active flag come from the trigger, and this action decides
+        /// what to do with them.
+        /// </summary>
+        void execute(double activation, bool isAlwaysActive);
+        double LastActivation { get; }
+    }
+}
+namespace ELM.View
+{
+    /// <summary>
+    /// Lower-case member names, so any text form of the mode uses these exact spellings.
+    /// </summary>
+    public enum ERunAtStartupMode
+    {
+        normal,
+        minimized,
+        live,
+    }
+
+    /// <summary>
+    /// Interface for the Mainview as used by the viewmodels which shouldn't reference MainView directly
+    /// </summary>
+    public interface IMainView
+    {
+        /// <summary>
+        /// Property to expose whether the view is in stage view mode
+        /// </summary>
+        bool IsInStageMode { get; set; }
+
+        /// <summary>
+        /// Property to expose whether the view is in live preview mode
+        /// </summary>
+        bool IsInLiveMode { get; set; }
+
+        /// <summary>
+        /// Property to expose whether the view is in configuration mode
+        /// </summary>
+        bool IsInSettingsMode { get; set; }
+
+        bool RunAtStartup { get; set; }
+
+        ERunAtStartupMode RunAtStartupMode { get; set; }
+
+        bool HasBeenModified { get; set; }
+
+        /// <summary>
+        /// open the preview for big screens with the corresponding view model
+        /// </summary>
+        /// <param name="viewModel"></param>
+        void OpenBigLivePreview(ELM.ViewModel.Stage.StageViewModel viewModel);
+
+        void SetBigLivePreviewVisible(string stageID, bool visible);
+
+        bool importLicense();
+
+        event EventHandler BeforeShowingConfirmMessage;
+        event EventHandler AfterShowingConfirmMessage;
+
+        void beforeShowingMessage();
+        void afterShowingMessage();
+
+        /// <summary>
+        /// Asynchronous; true means the user confirmed.
+        /// </summary>
+        Task<bool> showConfirmMessage(string localizerId, string title, string question, string okText);
+
+        /// <summary>
+        /// The nullable result has three states: true for OK, false for no, null for cancel.
+        /// </summary>
+        Task<bool?> showConfirmMessageWithCancel(string localizerId, string title, string question,
+            string okText, string noText);
+
+        bool DisplayArtnetHexadecimal { get; set; }
+
+        double MediaLiveThumbnailSize { get; set; }
+
+        event EventHandler LiveShowControlsInPreviewChanged;
+
+        bool LiveShowControlsInPreview { get; set; }
+
+        event EventHandler LivePreviewSquareSizeChanged;
+
+        double LivePreviewSquareSize { get; set; }
+
+        ELM.Model.Console Console { get; }
+
+        Localizer Localizer { get; }
+
+        ELM.ViewModel.Stage.StagesViewModel StagesViewModel { get; }
+
+        ELM.ViewModel.Config.RemoteControlConfigViewModel RemoteControlConfigViewModel { get; }
+
+        /// <summary>
+        /// UI Timer ticked each UIThreadFPS frames per second
+        /// </summary>
+        event EventHandler UITimerFired;
+
+        event EventHandler<ELM.ViewModel.Stage.StageViewModel> CurStageChanged;
+        ELM.ViewModel.Stage.StageViewModel CurStage { get; set; }
+
+        /// <summary>
+        /// View event handler helper, used by Stageviewmodel to register to mouse events through their user controls in the main visual tree for dragging etc
+        /// </summary>
+        ELM.Model.EventHandling.ApplicationEventHandler EventHandler { get; }
+
+        Window MainWindow { get; }
+
+        Window PerformerWindow { get; }
+
+        void showPerformer();
+
+        void saveAs();
+        void save();
+        void load();
+        void load(string path);
+        void newProject();
+        Task<bool> newProjectAsync();
+        void openDeviceManagerProject();
+        void quit(bool force);
+
+        void checkForUpdate();
+        void openWebLink(string url);
+        void openBuyLicense();
+        void showLicenseWindow();
+        List<String> RecentProjects { get; }
+        bool AutoCheckForUpdate { get; set; }
+        string Title { get; set; }
+        ELM.Model.Licence.LicenceManager LicenceManager { get; }
+    }
+
+    public interface KeyboardHandler
+    {
+        bool onKeyDown(KeyEventArgs e);
+    }
+}
+namespace ELM.View.Config
+{
+    public enum ServiceUserWindowMode { AddUser, SetPassword, EditServices }
+}
+namespace ELM.View.Devices
+{
+    public interface IInventoryTestWindow
+    {
+        void ApplyTestState(string filter, string group);
+    }
+}
+
+namespace ELM.View.Sentry
+{
+    public interface ISentryTestWindow
+    {
+        void ApplyTestState(string filter, string group);
+    }
+}
+
+namespace ELM.View.Stage
+{
+    public enum PixelDesignerImportTarget { Ask, NewShow }
+}
+
+namespace NAudio.Wave.Asio2
+{
+    public delegate void AsioFillBufferCallback(nint[] inputChannels, nint[] outputChannels);
+
+    /// <summary>
+    /// Each member is one bit so states can be combined. kTcSpeedValid is 1 &lt;&lt; 8 = 256, which
+    /// leaves bits 5 to 7 unused.
+    /// </summary>
+    [Flags]
+    internal enum AsioTimeCodeFlags
+    {
+        kTcValid = 1,
+        kTcRunning = 1 << 1,
+        kTcReverse = 1 << 2,
+        kTcOnspeed = 1 << 3,
+        kTcStill = 1 << 4,
+        kTcSpeedValid = 1 << 8
+    }
+
+    /// <summary>
+    /// Single-bit flags. The two "Changed" bits sit above the four "Valid" bits and can be set
+    /// together with them.
+    /// </summary>
+    [Flags]
+    internal enum AsioTimeInfoFlags
+    {
+        kSystemTimeValid = 1,
+        kSamplePositionValid = 1 << 1,
+        kSampleRateValid = 1 << 2,
+        kSpeedValid = 1 << 3,
+
+        kSampleRateChanged = 1 << 4,
+        kClockSourceChanged = 1 << 5
+
+    }
+
+    /// <summary>
+    /// Field order and Pack must match the native layout, because the struct is marshalled
+    /// sequentially; Pack = 4 puts doubles and 64-bit fields on 4-byte boundaries instead of their
+    /// natural 8.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    internal struct AsioTime// reserve + align to 32 bytes
+    {
+        public int reserved1;
+        public int reserved2;
+        public int reserved3;
+        public int reserved4;
+        public AsioTimeInfo timeInfo;
+        public AsioTimeCode timeCode;
+    }
+
+    /// <summary>
+    /// The field order below is the wire order the native side reads, so fields must not be
+    /// reordered, inserted or removed.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    internal struct AsioTimeInfo
+    {
+        public double speed;
+        public Asio.Asio64Bit systemTime;
+        public Asio.Asio64Bit samplePosition;
+        public double sampleRate;
+        public AsioTimeInfoFlags flags;
+
+        /// <summary>
+        /// ByValTStr marshals this as an inline fixed block of 12 characters, not a pointer, so
+        /// SizeConst is part of the struct's size and cannot change without moving every later
+        /// byte.
+        /// </summary>
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 12)]
+        public string reserved;
+
+    }
+    /// <summary>
+    /// Also laid out for interop; keep the field order and Pack unchanged.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    internal struct AsioTimeCode
+    {
+        public double speed;
+        public Asio.Asio64Bit timeCodeSamples;
+        public AsioTimeCodeFlags flags;
+        /// <summary>
+        /// Same inline rule as the reserved block in AsioTimeInfo: 64 characters held in place, so
+        /// this field's size depends on SizeConst.
+        /// </summary>
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string future;
+    }
+}

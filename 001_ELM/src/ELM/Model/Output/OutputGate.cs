@@ -1,0 +1,76 @@
+using ELM.Licensing.Integrity;
+using ELM.Model.Output.Demo;
+using ELM.Model.Output.Ownership;
+
+namespace ELM.Model.Output
+{
+	 
+    /// <summary>
+    /// Picks the licence behaviour applied to output. Apply returns true when output was capped.
+    /// </summary>
+    internal abstract class OutputGate
+    {
+		public abstract bool Apply(ILicenceOutputTarget target);
+
+      
+        [EnforcementAnchor]
+        public static OutputGate Create(bool outputGranted, bool isDemo, bool timeExpired,
+            long maxUniverses, bool anyExternalSourceEnabled)
+        {
+            // The order sets precedence: no grant beats demo, and demo beats any universe cap.
+            if (!outputGranted) return LockedGate.Instance;
+            if (isDemo) return new DemoGate(timeExpired);
+            return new CappedGate(maxUniverses);
+        }
+    }
+     
+    internal sealed class LockedGate : OutputGate
+    {
+        public static readonly LockedGate Instance = new LockedGate();
+        private LockedGate() { }
+
+		[EnforcementAnchor]
+        public override bool Apply(ILicenceOutputTarget target)
+{
+            // Any universe in use is capped to zero. With none in use, marks are cleared and false
+            // is returned.
+            bool capped = target.NbUniversesInUse() > 0;  
+            if (capped) target.capUniverseOutput(0); else target.clearLicenceCapMarks();
+            return capped;
+        }
+    }
+     
+    internal sealed class DemoGate : OutputGate
+{
+        private readonly bool m_blackoutNow;
+		public DemoGate(bool blackoutNow) { m_blackoutNow = blackoutNow; }
+
+		[EnforcementAnchor]
+        public override bool Apply(ILicenceOutputTarget target)
+{
+            // Demo never caps. It blacks out everything once time has expired and always clears
+            // cap marks.
+            if (m_blackoutNow) target.blackoutAllUniverses();   
+            target.clearLicenceCapMarks();
+            return false;
+        }
+    }
+ 
+    internal sealed class CappedGate : OutputGate
+{
+        private readonly long m_cap;
+		public CappedGate(long cap) { m_cap = cap; }
+
+		[EnforcementAnchor]
+        public override bool Apply(ILicenceOutputTarget target)
+{
+            // A count equal to the cap is not capped, only a count above it.
+            bool capped = target.NbUniversesInUse() > m_cap;
+            // Clamps the long cap into int range. For example, a cap of 5,000,000,000 becomes
+            // int.MaxValue.
+            if (capped) target.capUniverseOutput((int)System.Math.Min(m_cap, int.MaxValue));
+            else target.clearLicenceCapMarks();
+            return capped;
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using System.Windows;
+
+using Forms = System.Windows.Forms;
+
+using ELM.Model;
+
+namespace ELM.View
+{
+    public partial class CheckForUpdateWindow : Window
+    {
+        private AppUpdater m_updater;
+        private Forms.DialogResult m_result = Forms.DialogResult.No;
+        private bool m_updateAvailable;
+        /// <summary>
+        /// Volatile because the flag is read across the updater callback and the UI thread.
+        /// </summary>
+        private volatile bool m_ended;
+        private Forms.Timer m_autoCloseTimer = new Forms.Timer();
+        private IMainView m_view;
+
+        public CheckForUpdateWindow(AppUpdater updater, IMainView view)
+        {
+            InitializeComponent();
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            Owner = Application.Current.MainWindow;
+            m_updater = updater;
+            m_view = view;
+            autoCheckForUpdateBox.IsChecked = view.AutoCheckForUpdate;
+            updateBtn.Click += updateBtn_Click;
+            cancelBtn.Click += cancelBtn_Click;
+            historyLink.Click += historyLink_Click;
+            updateBtn.Visibility = Visibility.Hidden;
+            // Non-update outcomes close on their own after 15 seconds.
+            m_autoCloseTimer.Interval = 15000;
+            m_autoCloseTimer.Tick += m_autoCloseTimer_Tick;
+        }
+
+        private void historyLink_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                WhatsNewHistoryWindow.Show(m_view, this);
+            }
+            catch (System.Exception ex)
+            {
+                Model.Diagnostics.Log.Error("Error showing version history.", ex);
+            }
+        }
+
+        public Forms.DialogResult show()
+        {
+            m_updater.CheckForUpdateResult += m_updater_CheckForUpdateResult;
+            m_updater.checkForUpdateAsync();
+            ShowDialog();
+            return m_result;
+        }
+
+        public Forms.DialogResult showWhenUpdateIsAvailable()
+        {
+            // Used when an update is already known, so no check is started.
+            onCheckForUpdateResult(true, null);
+            ShowDialog();
+            return m_result;
+        }
+
+        private void m_updater_CheckForUpdateResult(bool isUpdateAvailable, Exception? error)
+        {
+            // Unsubscribes so a later check result cannot reach this closed window.
+            m_updater.CheckForUpdateResult -= m_updater_CheckForUpdateResult;
+            // The updater may report on another thread; controls are updated on the dispatcher.
+            Dispatcher.BeginInvoke((Forms.MethodInvoker)delegate
+            {
+                onCheckForUpdateResult(isUpdateAvailable, error);
+            });
+        }
+
+        private void m_autoCloseTimer_Tick(object? sender, EventArgs e)
+        {
+            m_autoCloseTimer.Stop();
+            Close();
+        }
+
+        private void onCheckForUpdateResult(bool isUpdateAvailable, Exception? error)
+        {
+            // Handles only the first outcome; a cancel earlier also ends it.
+            if (m_ended) return;
+            m_ended = true;
+            progressBar.Visibility = Visibility.Hidden;
+            if (error == null)
+            {
+                if (isUpdateAvailable)
+                {
+                    m_updateAvailable = true;
+                    textBox.Content = Localizer.T("UpdateWindow.NewUpdateAvailable", "A new update is available for this app. Would you like to update?");
+                    historyBox.Visibility = Visibility.Visible;
+                    updateBtn.Visibility = Visibility.Visible;
+
+                    // Dismissing an offered update defers it, as OnClosing records.
+                    cancelBtn.Content = Localizer.T("UpdateWindow.Remind2Days", "Remind me in 2 days or later");
+                }
+                else
+                {
+                    textBox.Content = Localizer.T("UpdateWindow.NoUpdateAvailable", "There is no update right now.");
+                    cancelBtn.Content = Localizer.T("Generic.OK", "OK");
+                    m_autoCloseTimer.Start();
+                }
+            }
+            else
+            {
+                textBox.Content = Localizer.T("UpdateWindow.CheckFailed", "Failed to check update");
+                m_view.EventHandler.onError(
+                    Localizer.errorTitle("UpdateWindow.CheckFailed", "Failed to check update"),
+                    error);
+                cancelBtn.Content = Localizer.T("Generic.OK", "OK");
+                m_autoCloseTimer.Start();
+            }
+        }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            m_view.AutoCheckForUpdate = autoCheckForUpdateBox.IsChecked!.Value;
+
+            // Any close without choosing Update records the offered version as deferred.
+            if (m_updateAvailable && m_result != Forms.DialogResult.OK
+                && !string.IsNullOrEmpty(m_updater.AvailableVersion))
+            {
+                m_updater.DeferredVersion = m_updater.AvailableVersion;
+            }
+            // Closing is refused while the check is still running, unless Cancel was pressed.
+            e.Cancel = !m_ended;
+            base.OnClosing(e);
+        }
+
+        private void cancelBtn_Click(object sender, RoutedEventArgs e)
+        {
+            m_ended = true;
+            m_result = Forms.DialogResult.Cancel;
+            Close();
+        }
+
+        private void updateBtn_Click(object sender, RoutedEventArgs e)
+        {
+            // m_ended is already set, since the button is shown only after a result.
+            m_result = Forms.DialogResult.OK;
+            Close();
+        }
+    }
+}

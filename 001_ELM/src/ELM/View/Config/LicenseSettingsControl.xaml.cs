@@ -1,0 +1,27 @@
+using ELM.Model.Licence;
+using ELM.ViewModel.MVVM;
+using System.Windows.Controls;
+using View.Views;
+
+namespace ELM.View.Config
+{
+    /// <summary>
+    /// Interaction logic for LicenseSettingsControl.xaml
+    /// </summary>
+    public partial class LicenseSettingsControl : UserControl
+    {
+        public LicenseSettingsControl()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Must be called after construction; until then the control has no DataContext and its
+        /// bindings show nothing.
+        /// </summary>
+        public void init(LicenceManager manager, IMainView view)
+        {
+            DataContext = new ELM.ViewModel.Config.LicenseSettingsViewModel(manager, view);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using ELM.Model.Devices;
+using ELM.Model.Devices.DeviceManager;
+using ELM.Model.StripFixture;
+using ELM.View;
+
+namespace ELM.ViewModel.DeviceManager
+{
+  public partial class ProjectControllersViewModel
+  {
+  }
+}

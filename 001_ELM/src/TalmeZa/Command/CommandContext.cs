@@ -1,0 +1,11 @@
+namespace TalmeZa.Command
+{
+	/// <summary>
+	/// Something that can put back a state it saved.
+	/// </summary>
+	public interface CommandContext
+	{
+		void restore();
+	}
+
+}

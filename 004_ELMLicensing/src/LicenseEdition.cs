@@ -1,0 +1,10 @@
+namespace ELM.Licensing;
+
+/// <summary>
+/// Server is also a feature key in ElmxFeatures.
+/// </summary>
+public enum LicenseEdition
+{
+    Desktop = 0,
+    Server = 1,
+}
