@@ -1,0 +1,2 @@
+// Namespaces the files assume without naming them.
+global using System.Globalization;
