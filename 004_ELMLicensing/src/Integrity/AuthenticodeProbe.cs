@@ -31,7 +31,7 @@ internal sealed class AuthenticodeProbe
 
     public AuthenticodeProbe()
         : this(
-            () => SafeLocation(Assembly.GetEntryAssembly() ?? typeof(AuthenticodeProbe).Assembly),
+            () => SafeLocation(System.Reflection.Assembly.GetEntryAssembly() ?? typeof(AuthenticodeProbe).Assembly),
             DefaultIsSigned)
     {
     }
@@ -101,7 +101,7 @@ internal sealed class AuthenticodeProbe
         }
     }
 
-    private static string? SafeLocation(Assembly assembly)
+    private static string? SafeLocation(System.Reflection.Assembly assembly)
     {
         try
         {

@@ -10,4 +10,5 @@ public enum LicenseState
     NeedsRenewal = 2,
     NotActivated = 3,
     Invalid = 4,
+    Expired = 5,
 }
