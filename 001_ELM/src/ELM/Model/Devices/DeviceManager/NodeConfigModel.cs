@@ -1,4 +1,3 @@
-using ArtNet.Models;
 
 namespace ELM.Model.Devices.DeviceManager;
 
