@@ -447,7 +447,7 @@ namespace ELM.Model.ACN
 
         // Resolves the socket and destination for a card: its own NIC socket when the card names an
         // open NIC, otherwise the main streamer socket.
-        bool OutputServer.TryGetUnicastRoute(OutputManager.UniverseOutputConfig c, ref OutputRoute route)
+        bool OutputServer.tryGetRoute(OutputManager.UniverseOutputConfig c, ref OutputRoute route)
         {
             StreamingAcnSocket streamer = m_streamerSocket;
             NetworkAdapter na = m_networkAdapter;
@@ -498,7 +498,7 @@ namespace ELM.Model.ACN
 
         // Builds a DMX data packet into the frame from the cached 125-byte header and the universe data.
         // Returns the packet length.
-        int OutputServer.TryBuildPacket(OutputManager.UniverseOutputConfig c, UniverseBuffer uf, byte[] frame)
+        int OutputServer.buildPacket(OutputManager.UniverseOutputConfig c, UniverseBuffer uf, byte[] frame)
         {
             int o = c.Universe;
             int offset = m_outputUniverseOffset;
@@ -522,7 +522,7 @@ namespace ELM.Model.ACN
         }
 
         // Stamps the per-universe sequence byte and counts the sent packet.
-        void OutputServer.SendPreassembled(OutputManager.UniverseOutputConfig c, byte[] frame, int n)
+        void OutputServer.sendPacket(OutputManager.UniverseOutputConfig c, byte[] frame, int n)
         {
             // 0x6F (111) is the sequence byte inside the 125-byte header. It is stamped on every
             // send, so cached headers stay shared across universes.
@@ -540,7 +540,7 @@ namespace ELM.Model.ACN
 
         // Sends one sync packet for the given card on its own NIC socket (or the main socket for the
         // primary card) to the sync universe multicast address.
-        void ISyncSource.Send(string cardIp)
+        void ISyncSource.Sync(string cardIp)
         {
             int su = SynchronizationUniverse;
             if (su == 0) return;
@@ -682,7 +682,7 @@ namespace ELM.Model.ACN
         }
 
         /// <summary>
-        /// Runs on the UI timer. It turns the output flag that SendPreassembled set during the
+        /// Runs on the UI timer. It turns the output flag that sendPacket set during the
         /// interval into IsOutputActive, then clears it for the next interval.
         /// </summary>
         private void m_updateTimer_Tick(object sender, EventArgs e)

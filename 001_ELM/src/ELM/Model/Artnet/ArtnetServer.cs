@@ -14,7 +14,6 @@ using Common;
 using ELM.Model.Diagnostics;
 using ELM.Model.Output;
 using ELM.Model.Output.Transport;
-using ELM.Utility;
 
 namespace ELM.Model.Artnet
 {
@@ -584,7 +583,7 @@ namespace ELM.Model.Artnet
     /// own is sent through that card's send channel and broadcast address; otherwise the server's
     /// own socket and broadcast address are used. The same OutputRoute instance is filled in place.
     /// </summary>
-    bool OutputServer.TryResolveRoute(OutputManager.UniverseOutputConfig u, ref OutputRoute route)
+    bool OutputServer.tryGetRoute(OutputManager.UniverseOutputConfig u, ref OutputRoute route)
     {
       IDatagramSender sender = m_primarySender;
       IPAddress broadcast = m_artnetBroadcastIp;
@@ -662,7 +661,7 @@ namespace ELM.Model.Artnet
       return true;
     }
 
-    int OutputServer.FillPacket(OutputManager.UniverseOutputConfig u, UniverseBuffer buffer, byte[] packet)
+    int OutputServer.buildPacket(OutputManager.UniverseOutputConfig u, UniverseBuffer buffer, byte[] packet)
     {
       byte[] newBuffer = buffer.Buffer;
       // The channel count is always stamped as 512, whatever the buffer holds. For example, 512 is
@@ -672,7 +671,7 @@ namespace ELM.Model.Artnet
       return newBuffer.Length;
     }
 
-    void OutputServer.SendPacket(OutputManager.UniverseOutputConfig u, byte[] packet, int length)
+    void OutputServer.sendPacket(OutputManager.UniverseOutputConfig u, byte[] packet, int length)
     {
       m_isOutputting = true;
 
@@ -705,7 +704,7 @@ namespace ELM.Model.Artnet
       // debug logging is on.
       if (ELM.Model.Diagnostics.Log.MinLevel <= ELM.Model.Diagnostics.LogLevel.Debug && (sent % 1000) == 0)
       {
-        Log.Debug("SendPacket src=" + u.Universe.ToString() + " seq=" + seq);
+        Log.Debug("sendPacket src=" + u.Universe.ToString() + " seq=" + seq);
       }
     }
 
@@ -713,7 +712,7 @@ namespace ELM.Model.Artnet
     ISyncSource OutputServer.SyncSource { get { return this; } }
 
     /// <summary>Sends Art-Sync through the socket matching the supplied card.</summary>
-    void ISyncSource.Route(string cardString)
+    void ISyncSource.Sync(string cardString)
     {
       // Sync on the server's own card uses m_primarySender, which is null while the socket is
       // closed. In that case nothing is sent.

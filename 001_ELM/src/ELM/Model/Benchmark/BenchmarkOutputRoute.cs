@@ -6,7 +6,7 @@ using ELM.Model.Output.Transport;
 
 namespace ELM.Model.Benchmark
 {
-    /// <summary>The seam the offline transport benchmark injects. Only RouteFor — which card, sender and
+    /// <summary>The seam the offline transport benchmark injects. Only tryGetRoute — which card, sender and
     /// destination a universe goes to — is replaced; every other member delegates to the wrapped
     /// OutputServer, so the shared per-universe state is not forked.</summary>
     internal sealed class BenchmarkOutputRoute : OutputServer
@@ -25,7 +25,7 @@ namespace ELM.Model.Benchmark
         public BenchmarkOutputRoute(OutputServer inner, params Card[] cards)
         {
             m_inner = inner ?? throw new ArgumentNullException(nameof(inner));
-            // RouteFor always indexes m_cards, so at least one card is required.
+            // tryGetRoute always indexes m_cards, so at least one card is required.
             if (cards == null || cards.Length == 0)
                 throw new ArgumentException("BenchmarkOutputRoute needs at least one card.", nameof(cards));
             m_cards = cards;
@@ -57,7 +57,7 @@ namespace ELM.Model.Benchmark
             for (; i < map.Length; i++)
                 map[i] = m_cards.Length - 1;
 
-            // A new array is published rather than mutated in place, so RouteFor on another thread
+            // A new array is published rather than mutated in place, so tryGetRoute on another thread
             // sees either the old map or the new one, never a partial one.
             Volatile.Write(ref m_cardOfUniverse, map);
         }
@@ -70,7 +70,7 @@ namespace ELM.Model.Benchmark
         public void retryOnErrors() { /* a benchmark has no transports to retry */ }
 
         /// <summary>Routes each universe to the card SetSplit assigned it; universes outside the map go to the last card.</summary>
-        bool OutputServer.RouteFor(OutputManager.UniverseOutputConfig config, ref OutputRoute route)
+        bool OutputServer.tryGetRoute(OutputManager.UniverseOutputConfig config, ref OutputRoute route)
         {
             int[] map = Volatile.Read(ref m_cardOfUniverse);
             int u = config.Universe;
@@ -86,11 +86,11 @@ namespace ELM.Model.Benchmark
             return true;
         }
 
-        int OutputServer.BuildDatagram(OutputManager.UniverseOutputConfig config, UniverseBuffer slot, byte[] buffer)
-            => m_inner.BuildDatagram(config, slot, buffer);
+        int OutputServer.buildPacket(OutputManager.UniverseOutputConfig config, UniverseBuffer slot, byte[] buffer)
+            => m_inner.buildPacket(config, slot, buffer);
 
-        void OutputServer.ReportSendResult(OutputManager.UniverseOutputConfig config, byte[] buffer, int bytes)
-            => m_inner.ReportSendResult(config, buffer, bytes);
+        void OutputServer.sendPacket(OutputManager.UniverseOutputConfig config, byte[] buffer, int bytes)
+            => m_inner.sendPacket(config, buffer, bytes);
 
         ISyncSource OutputServer.SyncSource => null;   // no sync source in the benchmark
 

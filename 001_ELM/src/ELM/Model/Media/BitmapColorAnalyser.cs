@@ -6,7 +6,7 @@ using System.Windows;
 
 using ELM.Model.Output;
 
-using static ELM.Model.Media.Constants;
+using static ELM.Model.Constants;
 
 /// <summary>
 /// Finds the dominant hue of the whole frame and of a 3x3 grid of regions, keeping each result

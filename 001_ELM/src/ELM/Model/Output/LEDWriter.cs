@@ -1,5 +1,5 @@
 using System;
-using ELM.Model.Constants;
+using static ELM.Model.Constants;
 
 namespace ELM.Model.Output
 {
@@ -44,12 +44,12 @@ namespace ELM.Model.Output
             uint width = depth == StripFixture.EBitDepth.Bit16 && StripFixture.has16BitVariant(type) ? 16u : 8u;
             switch (type)
             {
-            case StripFixture.ELEDType.RGB:          return layout(LedConversion.Direct, width, R, G, B);
-            case StripFixture.ELEDType.RBG:          return layout(LedConversion.Direct, width, R, B, G);
-            case StripFixture.ELEDType.BGR:          return layout(LedConversion.Direct, width, B, G, R);
-            case StripFixture.ELEDType.BRG:          return layout(LedConversion.Direct, width, B, R, G);
-            case StripFixture.ELEDType.GRB:          return layout(LedConversion.Direct, width, G, R, B);
-            case StripFixture.ELEDType.GBR:          return layout(LedConversion.Direct, width, G, B, R);
+            case StripFixture.ELEDType.RGB:          return layout(LedConversion.Rgb, width, R, G, B);
+            case StripFixture.ELEDType.RBG:          return layout(LedConversion.Rgb, width, R, B, G);
+            case StripFixture.ELEDType.BGR:          return layout(LedConversion.Rgb, width, B, G, R);
+            case StripFixture.ELEDType.BRG:          return layout(LedConversion.Rgb, width, B, R, G);
+            case StripFixture.ELEDType.GRB:          return layout(LedConversion.Rgb, width, G, R, B);
+            case StripFixture.ELEDType.GBR:          return layout(LedConversion.Rgb, width, G, B, R);
             case StripFixture.ELEDType.RGBW:         return layout(LedConversion.Rgbw, width, R, G, B, W);
             case StripFixture.ELEDType.RGBWmax:      return layout(LedConversion.RgbwMax, width, R, G, B, W);
             case StripFixture.ELEDType.RBGW:         return layout(LedConversion.Rgbw, width, R, B, G, W);
@@ -59,18 +59,18 @@ namespace ELM.Model.Output
             case StripFixture.ELEDType.RGBA:         return layout(LedConversion.Rgba, width, R, G, B, A);
             case StripFixture.ELEDType.RGBWA:        return layout(LedConversion.Rgbwa, width, R, G, B, W, A);
             case StripFixture.ELEDType.RGBAW:        return layout(LedConversion.Rgbwa, width, R, G, B, A, W);
-            case StripFixture.ELEDType.White:        return layout(LedConversion.White, width, W);
+            case StripFixture.ELEDType.White:        return layout(LedConversion.Luma, width, W);
             // Single-colour white types reuse one RGB component as their only channel.
-            case StripFixture.ELEDType.WhiteCool:    return layout(LedConversion.Direct, width, B);
-            case StripFixture.ELEDType.WhiteNeutral: return layout(LedConversion.Direct, width, G);
-            case StripFixture.ELEDType.WhiteWarm:    return layout(LedConversion.Direct, width, R);
-            case StripFixture.ELEDType.WWA:          return layout(LedConversion.Direct, width, B, G, R);
-            case StripFixture.ELEDType.WAW:          return layout(LedConversion.Direct, width, B, R, G);
-            case StripFixture.ELEDType.AWW:          return layout(LedConversion.Direct, width, R, G, B);
+            case StripFixture.ELEDType.WhiteCool:    return layout(LedConversion.Rgb, width, B);
+            case StripFixture.ELEDType.WhiteNeutral: return layout(LedConversion.Rgb, width, G);
+            case StripFixture.ELEDType.WhiteWarm:    return layout(LedConversion.Rgb, width, R);
+            case StripFixture.ELEDType.WWA:          return layout(LedConversion.Rgb, width, B, G, R);
+            case StripFixture.ELEDType.WAW:          return layout(LedConversion.Rgb, width, B, R, G);
+            case StripFixture.ELEDType.AWW:          return layout(LedConversion.Rgb, width, R, G, B);
             // The multi-white types take their channels straight from R, then G, then B.
-            case StripFixture.ELEDType.WhiteSingle:  return layout(LedConversion.MultiWhite, width, R);
-            case StripFixture.ELEDType.WhiteDual:    return layout(LedConversion.MultiWhite, width, R, G);
-            case StripFixture.ELEDType.WhiteTriple:  return layout(LedConversion.MultiWhite, width, R, G, B);
+            case StripFixture.ELEDType.WhiteSingle:  return layout(LedConversion.WhiteMix, width, R);
+            case StripFixture.ELEDType.WhiteDual:    return layout(LedConversion.WhiteMix, width, R, G);
+            case StripFixture.ELEDType.WhiteTriple:  return layout(LedConversion.WhiteMix, width, R, G, B);
             default:
                 throw new ArgumentOutOfRangeException(nameof(type), type, "Unsupported LED type.");
             }

@@ -1,6 +1,4 @@
 using ELM.Licensing.Integrity;
-using ELM.Model.Output.Demo;
-using ELM.Model.Output.Ownership;
 
 namespace ELM.Model.Output
 {

@@ -1,4 +1,4 @@
-using ELM.Model.Constants;
+using static ELM.Model.Constants;
 
 namespace ELM.Model.Output
 {

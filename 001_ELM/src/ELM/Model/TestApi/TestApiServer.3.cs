@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Text; using System.Net; using ELM.Model.Devices; using ELM.ViewModel; using ELM.ViewModel.Live; using ELM.ViewModel.Stage; using Constants; using Newtonsoft.Json.Linq; using System.Windows; using System.Windows.Media; using System.Windows.Controls; using System.Windows.Media.Imaging; using System.Diagnostics; using System.ComponentModel;
+using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Text; using System.Net; using ELM.Model.Devices; using ELM.ViewModel; using ELM.ViewModel.Live; using ELM.ViewModel.Stage; using static ELM.Model.Constants; using Newtonsoft.Json.Linq; using System.Windows; using System.Windows.Media; using System.Windows.Controls; using System.Windows.Media.Imaging; using System.Diagnostics; using System.ComponentModel;
 namespace ELM.Model.TestApi
 {
     public partial class TestApiServer

@@ -1,5 +1,5 @@
 using static ELM.Model.Console;
-using ELM.Model.Constants;
+using static ELM.Model.Constants;
 using ELM.Model.Output;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model;
-using ELM.Model.Constants;
+using static ELM.Model.Constants;
 using ELM.Service;
 using ELM.View;
 using ELM.ViewModel;

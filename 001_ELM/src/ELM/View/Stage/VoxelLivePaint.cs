@@ -1,5 +1,5 @@
 using ELM.Model;
-using ELM.Model.Constants;
+using static ELM.Model.Constants;
 using ELM.Model.Threading;
 using ELM.Model.Voxel;
 using HelixToolkit.Wpf;

@@ -1,5 +1,5 @@
 using System;
-using ELM.Model.Constants;
+using static ELM.Model.Constants;
 using ELM.Model.Sequences.StagesGroupPerformer;
 using ELM.View;
 

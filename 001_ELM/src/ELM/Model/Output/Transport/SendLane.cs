@@ -136,7 +136,7 @@ internal sealed class SendLane : IDisposable
             try
             {
                 // Once per datagram, not per fan-out address.
-                frame.Sources[i].Prepare(frame.Tags[i], buffer, length);
+                frame.Sources[i].OnWritten(frame.Tags[i], buffer, length);
 
                 System.Net.SocketAddress[] fanout = frame.Fanouts[i];
 
@@ -161,7 +161,7 @@ internal sealed class SendLane : IDisposable
                 m_owner.CountFailure();
                 try
                 {
-                    frame.Sources[i].OnSendFailure(frame.Tags[i], e);
+                    frame.Sources[i].OnError(frame.Tags[i], e);
                 } catch (Exception sourceException) {
                     Log.Error("Packet source failure handler threw.", sourceException);
                 }

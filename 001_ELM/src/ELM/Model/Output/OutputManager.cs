@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using TalmeZa.Model.Artnet;
-using TalmeZa.Model.ACN;
+using ELM.Model.Artnet;
+using ELM.Model.ACN;
 
-namespace TalmeZa.Model.Output
+namespace ELM.Model.Output
 {
   /// <summary>
   /// Holds 512 universe buffers and 512 address configs each for Art-Net, sACN and KiNet. The

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 
-namespace TalmeZa.Model.Output
+namespace ELM.Model.Output
 {
     /// <summary>
     /// A buffer holding output universe raw data that will be sent out and the channels that are in use from this buffer.

@@ -4,9 +4,8 @@ using System.Dynamic;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Media.Imaging;
-using TalmeZa.Model;
 
-namespace TalmeZa.Model
+namespace ELM.Model
 {
     public class Constants
     {
@@ -24,6 +23,11 @@ namespace TalmeZa.Model
         public const int NB_SOURCE_COLORS = 5;
         public const string SYSTEMINFO_NA = "N/A";
         public const int WAIT_THREAD_TIMEOUT = 5000;
+
+        /// <summary>
+        /// Channels in one DMX universe; every universe buffer holds this many after its header.
+        /// </summary>
+        public const int NB_CHANNELS_PER_UNIVERSE = 512;
 
         public const int OSC_UNIVERSE_ID = 33;
         public const int MIDI_FIRST_UNIVERSE_ID = 66;
@@ -103,6 +107,31 @@ namespace TalmeZa.Model
         public struct RGB
         {
             public byte R, G, B;
+
+            public RGB(byte r, byte g, byte b)
+            {
+                R = r;
+                G = g;
+                B = b;
+            }
+
+            /// <summary>
+            /// Copies that leave this colour as it is, so products can be chained in one
+            /// expression.
+            /// </summary>
+            public RGB multRet(double factor)
+            {
+                RGB result = this;
+                result.mult(factor, factor, factor);
+                return result;
+            }
+
+            public RGB multRet(RGB other)
+            {
+                RGB result = this;
+                result.mult(other);
+                return result;
+            }
 
             /// <summary>
             /// Factors above 1 overflow in the byte cast instead of clamping, so callers pass 0..1.

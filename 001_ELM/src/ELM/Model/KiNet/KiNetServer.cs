@@ -1,4 +1,4 @@
-using TalmeZa.Model.Output;
+using ELM.Model.Output;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,7 @@ using System.Net.Sockets;
 using TimeChamberEngine;
 using System.Xml;
 
-namespace TalmeZa.Model.KiNet
+namespace ELM.Model.KiNet
 {
     /// <summary>
     /// Sends pixel data and sync packets over KiNet by UDP on port 6038 from the chosen adapter,
