@@ -2094,4 +2094,49 @@ namespace ELM.Model
             UiResponsivenessProbe.Snapshot Snapshot, long TakenAtTicks);
         internal UiWindow UiResponsiveness => Volatile.Read(ref m_uiWindow);
     }
+
+    /// <summary>
+    /// Sends info, warning and error events to the listeners subscribed to Event. With no
+    /// subscribers nothing happens.
+    /// </summary>
+    class ConsoleEventHandler : ApplicationEventHandler
+    {
+        public void onInfo(string title, string details)
+        {
+            onEvent(new ApplicationEventDesc(ApplicationEventDesc.EventLevel.Info, title, details));
+        }
+
+        public void onImportantInfo(string title, string details)
+        {
+            onEvent(new ApplicationEventDesc(ApplicationEventDesc.EventLevel.ImportantInfo, title, details));
+        }
+
+        public void onWarning(string title, Exception details)
+        {
+            onEvent(new ApplicationEventDesc(ApplicationEventDesc.EventLevel.Warning, title, details));
+        }
+
+        public void onWarning(string title, string details)
+        {
+            onEvent(new ApplicationEventDesc(ApplicationEventDesc.EventLevel.Warning, title, details));
+        }
+
+        public void onError(string title, string details)
+        {
+            onEvent(new ApplicationEventDesc(ApplicationEventDesc.EventLevel.Error, title, details));
+        }
+
+        public void onError(string title, Exception details)
+        {
+            onEvent(new ApplicationEventDesc(ApplicationEventDesc.EventLevel.Error, title, details));
+        }
+
+        private void onEvent(ApplicationEventDesc desc)
+        {
+            if (Event != null)
+                Event(desc);
+        }
+
+        public event ApplicationEventListener Event;
+    }
 }

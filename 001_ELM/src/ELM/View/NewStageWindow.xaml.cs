@@ -6,7 +6,7 @@ using ELM.ViewModel.Stage;
 using MahApps.Metro.Controls;
 using System.Windows;
 using System.Windows.Controls;
-using ELM.Model.Stage;
+using static ELM.Model.Stage;
 
 namespace ELM.View
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Xml;
 using ELM.Model;
-using ELM.View.Stage.NewStripDialog;
 
 namespace ELM.Command.Stage
 {
@@ -13,7 +12,7 @@ namespace ELM.Command.Stage
     /// optionally repatched inside a snapshot pair, then reverse, split and join run as
     /// sub-commands on top, so undo unwinds them in reverse order.
     /// </summary>
-    public class EditFixturesCommand : Stage.FixtureCommand, Command
+    public class EditFixturesCommand : FixtureCommand, Command
     {
         private ELM.Model.Stage m_stage;
         private List<ELM.Model.StripFixture> m_fixtures;

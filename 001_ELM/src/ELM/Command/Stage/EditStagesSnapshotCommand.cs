@@ -5,12 +5,6 @@ using System.Linq;
 
 namespace ELM.Command.Stage
 {
-    public interface IStagesSnapshotCommand
-    {
-        int FirstStepId { get; }
-        bool IsStepInCommand(int stepId);
-    }
-
     /// <summary>
     /// Sets one attribute to one value across several steps and keeps each step's old value for
     /// undo.

@@ -1,4 +1,3 @@
-using ELM.Localization.Awe;
 using ELM.Model;
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
 using ELM.Model;
-using ELM.Model.DMXPatcher;
+using static ELM.Model.DMXPatcher;
 using ELM.View;
 using ELM.View.Stage;
 using ELM.ViewModel.Stage;

@@ -409,4 +409,91 @@ namespace ELM.Model.PixelDesigner
 		[System.Text.Json.Serialization.JsonPropertyName("points")]
 		public List<double[]> Points { get; set; }
 	}
+	/// <summary>
+	/// The design's share reference and name, as the design header carries them.
+	/// </summary>
+	public sealed class PixelDesignerDesignInfo
+	{
+		[System.Text.Json.Serialization.JsonPropertyName("ref")]
+		public string Ref { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("name")]
+		public string Name { get; set; }
+	}
+	/// <summary>
+	/// One controller the design declares; strings name it by id.
+	/// </summary>
+	public sealed class PixelDesignerController
+	{
+		[System.Text.Json.Serialization.JsonPropertyName("id")]
+		public string Id { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("name")]
+		public string Name { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("model")]
+		public string Model { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("sku")]
+		public string Sku { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("ip")]
+		public string Ip { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("inputProtocol")]
+		public string InputProtocol { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("ports")]
+		public int? Ports { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("universesPerPort")]
+		public int? UniversesPerPort { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("outputs")]
+		public List<PixelDesignerControllerOutput> Outputs { get; set; }
+	}
+	/// <summary>
+	/// One string of pixels with its patch and its geometry.
+	/// </summary>
+	public sealed class PixelDesignerString
+	{
+		[System.Text.Json.Serialization.JsonPropertyName("id")]
+		public string Id { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("name")]
+		public string Name { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("group")]
+		public string Group { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("controller")]
+		public string Controller { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("output")]
+		public int? Output { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("product")]
+		public string Product { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("channelOrder")]
+		public string ChannelOrder { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("bitDepth")]
+		public int? BitDepth { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("protocol")]
+		public string Protocol { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("universe")]
+		public int? Universe { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("address")]
+		public int? Address { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("pixelsPerUniverse")]
+		public int? PixelsPerUniverse { get; set; }
+
+		[System.Text.Json.Serialization.JsonPropertyName("geometry")]
+		public PixelDesignerGeometry Geometry { get; set; }
+	}
 }

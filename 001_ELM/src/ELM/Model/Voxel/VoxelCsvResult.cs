@@ -1,6 +1,6 @@
 using System.Windows.Media.Media3D;
 
-using StripFixture;
+using static ELM.Model.StripFixture;
 
 namespace ELM.Model.Voxel;
 

@@ -1,5 +1,5 @@
 using ELM.Model;
-using ELM.Model.Stage;
+using static ELM.Model.Stage;
 using ELM.ViewModel.Stage;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ELM.Model.Stage;
+using static ELM.Model.Stage;
 using ELM.Model.Voxel;
 using ELM.ViewModel;
 using ELM.ViewModel.Stage;

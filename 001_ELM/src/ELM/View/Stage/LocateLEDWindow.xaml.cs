@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ELM.Controllers;
 using ELM.Model;
-using ELM.Model.Stage;
+using static ELM.Model.Stage;
 using ELM.View.Utils;
 using ELM.ViewModel.Stage;
 using MahApps.Metro.Controls;

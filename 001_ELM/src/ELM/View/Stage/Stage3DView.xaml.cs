@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using ELM.Model;
-using ELM.Model.Stage;
+using static ELM.Model.Stage;
 using ELM.Model.ThreeD;
 using ELM.Model.Voxel;
 using ELM.ViewModel.Stage;

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Command;
 using ELM.Command.Stage;
 using ELM.Model.Sequences;
-using ELM.Model.Stage;
+using static ELM.Model.Stage;
 using ELM.Model.Threading;
 using ELM.View;
 using ELM.ViewModel.Scheduler;
