@@ -157,7 +157,7 @@ public class StripFixture
             }
         }
         XmlHelpers.setAttribute(node, "universeType", m_dmxUniverseType.ToString());
-        XmlHelpers.setAttribute(node, XmlHelpers.DMX_START_UNIVERSE_TAG, m_dmxStartUniverse);
+        XmlHelpers.setAttribute(node, nameof(m_dmxStartUniverse), m_dmxStartUniverse);
         XmlHelpers.setAttribute(node, nameof(m_dmxStartAddress), m_dmxStartAddress);
         XmlHelpers.setAttribute(node, nameof(m_dmxBreakUniverseAfter), m_dmxBreakUniverseAfter);
         // Optional attributes are written only when they differ from the defaults that load
@@ -297,7 +297,7 @@ public class StripFixture
             // "KiNetV2".
             if (m_dmxUniverseType == EDMXUniverseType.KiNet) m_dmxUniverseType = EDMXUniverseType.KiNetV2;
             m_dmxStartUniverse =
-                XmlHelpers.getMandatoryAttributeAsInt(node, XmlHelpers.DMX_START_UNIVERSE_TAG);
+                XmlHelpers.getMandatoryAttributeAsInt(node, nameof(m_dmxStartUniverse));
             m_dmxStartAddress =
                 XmlHelpers.getMandatoryAttributeAsInt(node, nameof(m_dmxStartAddress));
             m_dmxBreakUniverseAfter =

@@ -673,4 +673,23 @@ namespace ELM.Model
         /// </summary>
         private object m_loadingLock = new object();
     }
+
+    /// <summary>
+    /// Attribute and node names of a composite in the project file, as the older version wrote
+    /// them (createFromNode reads "isComposite"), and the default texts of its messages.
+    /// </summary>
+    internal static class constants
+    {
+        public const string CompositeIdTag = "isComposite";
+        public const string CompositeTag = "composite";
+        public const string GroupTag = "group";
+        public const string Group2Tag = "group2";
+        public const string RotationTag = "rotation";
+        public const string LineTag = "fixture";
+        public const string StartUniverseTag = "initialStartUniverse";
+        public const string StartAddressTag = "initialStartAddress";
+        public const string ImpossibleChangeToRecordedTL = "It is not possible to change LED type because some strips in the composite use a different LED type!";
+        public const string ChannelsAndBitsTL = "It is not possible to change LED type because the bit depth must match the channels in DMX.";
+        public const string StartUniverseNegativeTL = "Start universe is negative.";
+    }
 }

@@ -493,7 +493,7 @@ namespace ELM.Command.Stage
                                             a.First().DMXUniverseType.Value,
                                             a.First().IsPoint ? a.Select(m => new Point(m.X.Value, m.Y.Value))
                                             .ToList() : ImportDxfCommand.removeUnneededControlPoints(a.Select(m => new Point(m.X.Value, m.Y.Value)).ToList()),
-                                            a.First().IsPoint ? StripGeometry.EStripType.ControlPoints : StripGeometry.EStripType.ColinearControlPoints,
+                                            a.First().IsPoint ? StripGeometry.EStripType.points : StripGeometry.EStripType.line,
                                             false)
                 {
                     // Group1/Group2 are swapped on purpose when mapped to the fixture's

@@ -43,7 +43,7 @@ namespace ELM.Model.PixelDesigner
         } }
         /// <summary>Builds a strip fixture from the stage points.</summary>
         public StripFixture CreateFixture() => new StripFixture(DmxConfig, Source.Protocol, [.. StagePoints],
-            Source.IsPolyline ? StripGeometry.EStripType.Polyline : StripGeometry.EStripType.ShiftsChords, false)
+            Source.IsPolyline ? StripGeometry.EStripType.line : StripGeometry.EStripType.points, false)
             { Group2 = TreeGroup, Group = TreeName };
         /// <summary>Builds one voxel LED fixture per pixel, each with its own DMX address.</summary>
         public List<VoxelFixture> CreateVoxelFixtures(EVoxelAxis axis, int runIndex)

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using Common.Network;
 using ELM.Model.Voxel;
-using StripFixture;
+using static ELM.Model.StripFixture;
 
 namespace ELM.Model.PixelDesigner;
 

@@ -495,13 +495,13 @@ namespace ELM.Model.PixelDesigner
                         output: s.Output,
                         ledType: ledType,
                         bitDepth: bitDepth,
-                        universeType: universeType,
-                        universe: s.Universe.Value,
+                        protocol: universeType,
+                        nativeUniverse: s.Universe.Value,
                         address: s.Address.Value,
                         pixelsPerUniverse: s.PixelsPerUniverse.GetValueOrDefault(),
-                        is3D: is3DInLine,
+                        isPolyline: is3DInLine,
                         pixelCount: pixelCount,
-                        points: points));
+                        pointsMm: points));
                 }
 
                 // Once the report cap is reached, further Adds are dropped, so looping on would
@@ -665,7 +665,7 @@ namespace ELM.Model.PixelDesigner
                         pixelCount: o.PixelCount.Value,
                         startUniverse: o.StartUniverse.Value,
                         universeCount: o.UniverseCount.Value,
-                        ledType: ledType,
+                        channelOrder: ledType,
                         bitDepth: o.BitDepth == 16 ? StripFixture.EBitDepth.Bit16 :
                             (o.BitDepth == 8 ? StripFixture.EBitDepth.Bit8 : (StripFixture.EBitDepth?)null));
                 }).ToList();
@@ -680,7 +680,7 @@ namespace ELM.Model.PixelDesigner
                 inputProtocol: inputProtocol,
                 ports: controller.Ports,
                 universesPerPort: controller.UniversesPerPort,
-                outputs: outputs);
+                declaredOutputs: outputs);
         }
 
         private static List<Point3D> ReadPoints(List<double[]> raw, int schemaVersion, string where, ErrorList errors)

@@ -203,7 +203,7 @@ namespace ELM.Model.Voxel
 			int width = columns.Values.Max() + 1;
 			if (rec.Fields.Length < width)
 			{
-				diags.add(EVoxelCsvRule.ShortRow, EVoxelCsvSeverity.Error, "", Strings.R.Quote_RowOfEfieldsNDonTFillThe6ColumnsTheHeaderNamed, Strings.R.Quote_EmptyThatCellsDefaultSpace, Strings.R.Quote_RowPrefix + rec.Line + Strings.R.Quote_OpsColonSpaceRow + rec.Fields.Length + Strings.R.Quote_OfAreHeaderCells + width + Strings.R.Quote_OfATheseAreCE, countsRow: true);
+				diags.add(EVoxelCsvRule.MalformedRow, EVoxelCsvSeverity.Error, "", Strings.R.Quote_RowOfEfieldsNDonTFillThe6ColumnsTheHeaderNamed, Strings.R.Quote_EmptyThatCellsDefaultSpace, Strings.R.Quote_RowPrefix + rec.Line + Strings.R.Quote_OpsColonSpaceRow + rec.Fields.Length + Strings.R.Quote_OfAreHeaderCells + width + Strings.R.Quote_OfATheseAreCE, countsRow: true);
 				return null;
 			}
 
@@ -262,7 +262,7 @@ namespace ELM.Model.Voxel
 			StripFixture.EBitDepth bits;
 			if (!tryBitDepth(bitsToken, out bits))
 			{
-				diags.add(EVoxelCsvRule.BadBitDepth, EVoxelCsvSeverity.Error, bitsToken,
+				diags.add(EVoxelCsvRule.UnknownBitDepth, EVoxelCsvSeverity.Error, bitsToken,
 					Strings.R.Quote_Quote + bitsToken + Strings.R.Quote_BitDepth,
 					Strings.R.Quote_Use8Or16,
 					Strings.R.Quote_RowPrefix + rec.Line + Strings.R.Quote_OpsColonSpaceUnrecognizedBitDepth + bitsToken + Strings.R.Quote_ACommaNotAMeasureAsDotsPosition, countsRow: true);
@@ -316,7 +316,7 @@ namespace ELM.Model.Voxel
 			}
 			if (address < 1 || address > 512)
 			{
-				diags.add(EVoxelCsvRule.BadAddress, EVoxelCsvSeverity.Error, "",
+				diags.add(EVoxelCsvRule.AddressOutOfRange, EVoxelCsvSeverity.Error, "",
 					Strings.R.Quote_DmxAddressXIsNotInARange1_MustBeBetween1And512 + 512, Strings.R.Quote_TheListHasAGapInNumberingOrTheAddressIsWrong,
 					Strings.R.Quote_RowPrefix + rec.Line + Strings.R.Quote_OpsColonSpaceDmxAddressXNnot + address, countsRow: true);
 				return null;
@@ -326,7 +326,7 @@ namespace ELM.Model.Voxel
 			// is rejected. The last usable address is 512 - Channels + 1.
 			if (address - 1 + led.Channels > 512)
 			{
-				diags.add(EVoxelCsvRule.AddressOverflow, EVoxelCsvSeverity.Error, ledType.ToString(),
+				diags.add(EVoxelCsvRule.PatchOverrunsUniverse, EVoxelCsvSeverity.Error, ledType.ToString(),
 					Strings.R.Quote_ChannelsRunPastTheUniverse,
 					ledType + Strings.R.Quote_LedTypeBitsSeparator + bitsLabel(bits) + Strings.R.Quote_DataIsX + led.Channels + Strings.R.Quote_ChannelsSpace + Strings.R.Quote_LastUsableAddressIs + (512 - led.Channels + 1) + Strings.R.Quote_HowItsWrittenOnTheNodeOnTheController,
 					Strings.R.Quote_RowPrefix + rec.Line + Strings.R.Quote_OpsColonSpaceRow + displayName(protocol) + Strings.R.Quote_UniverseX + universe + Strings.R.Quote_AddressX + address + Strings.R.Quote_OpsColonSpaceRow + Strings.R.Quote_ExtendsPastChannelY + ledType + Strings.R.Quote_Needs + led.Channels + Strings.R.Quote_ChannelsClose, countsRow: true);
@@ -497,7 +497,7 @@ namespace ELM.Model.Voxel
 
 				if (otherLine != 0)
 				{
-					diags.add(EVoxelCsvRule.DmxOverlap, EVoxelCsvSeverity.Error,
+					diags.add(EVoxelCsvRule.OverlappingAddresses, EVoxelCsvSeverity.Error,
 						led.Protocol + Strings.R.Quote_U + led.DisplayUniverse,
 						Strings.R.Quote_DmxChannelsOverlapOn + displayName(led.Protocol) + Strings.R.Quote_UniverseX2 + led.DisplayUniverse,
 						Strings.R.Quote_EitherMoveOneOfThemOrChangeItsAddressWhicheverYou + conflict + Strings.R.Quote_OverlapFixTail,
@@ -582,7 +582,7 @@ namespace ELM.Model.Voxel
 					// here; they are reported by validateDuplicateStripOrder.
 					if (inOrder[i].Order > inOrder[i - 1].Order + 1)
 					{
-						diags.add(EVoxelCsvRule.OrderGaps, EVoxelCsvSeverity.Warning, "",
+						diags.add(EVoxelCsvRule.OrderGap, EVoxelCsvSeverity.Warning, "",
 							Strings.R.Quote_PatchOrderSkipsANumber,
 							Strings.R.Quote_GiveTheLedsOnItCleanSequentialNumbersFromSo,
 							Strings.R.Quote_OrderGapStrip + strip.Key + Strings.R.Quote_OrderGapJumpsFrom + inOrder[i - 1].Order + Strings.R.Quote_OrderGapTo + inOrder[i].Order, countsRow: true);
@@ -603,7 +603,7 @@ namespace ELM.Model.Voxel
 				List<StripFixture.EDMXUniverseType> protocols = strip.Select(a => a.Protocol).Distinct().ToList();
 				if (protocols.Count > 1)
 				{
-					diags.add(EVoxelCsvRule.MixedProtocol, EVoxelCsvSeverity.Warning, "",
+					diags.add(EVoxelCsvRule.MixedProtocolsOnRun, EVoxelCsvSeverity.Warning, "",
 						Strings.R.Quote_OneStripMixesTwoProtocols,
 						Strings.R.Quote_GiveThem2CUnlessTheyReallyAreOneContinuousRunIn,
 						Strings.R.Quote_MixedStrip + strip.Key + Strings.R.Quote_MixedUses + string.Join(Strings.R.Quote_SpaceavsKSpace, protocols.Select(displayName)), countsRow: true);
@@ -633,7 +633,7 @@ namespace ELM.Model.Voxel
 					// 10..22 (13 of them) are reported, while a run starting at 22 is not.
 					if (First > reachedTo + PATCH_GAP_THRESHOLD)
 					{
-						diags.add(EVoxelCsvRule.PatchGaps, EVoxelCsvSeverity.Warning, "",
+						diags.add(EVoxelCsvRule.PatchGap, EVoxelCsvSeverity.Warning, "",
 							Strings.R.Quote_PatchHasALargeGap,
 							Strings.R.Quote_ChannelsXYXLeaveHoleBetweenTheRunsBeforeAnSoTheDesignerMos,
 							displayName(universe.Key.Item1) + Strings.R.Quote_UniverseS + universe.Key.Item3 + Strings.R.Quote_PatchGapColon + Strings.R.Quote_PatchGapChannels + reachedTo + Strings.R.Quote_PatchGapDash + (First - 1) + Strings.R.Quote_PatchGapUnused, countsRow: true);
@@ -684,7 +684,7 @@ namespace ELM.Model.Voxel
 
 				string stage = options.StageNameForUniverse?.Invoke(used.Protocol, used.Internal);
 
-				diags.add(EVoxelCsvRule.UniverseCollision, EVoxelCsvSeverity.Warning, "",
+				diags.add(EVoxelCsvRule.CollidesWithStage, EVoxelCsvSeverity.Warning, "",
 					displayName(used.Protocol) + Strings.R.Quote_CollisionUniverse + used.Display + Strings.R.Quote_UniverseIsAlreadyInUse,
 					string.IsNullOrEmpty(stage)
 						? Strings.R.Quote_UniverseXIsAlreadyPatchedByThisRig

@@ -375,6 +375,18 @@ public sealed class VoxelPixelLook
 	/// name — renaming a member is a project-format break.
 	/// </summary>
 	internal const string NODE_NAME = "pixelLook";
+	/// <summary>Attribute names of the look's node.</summary>
+	private static class Names
+	{
+		public const string PRESET = "preset";
+		public const string SIZE_MUL = "sizeMul";
+		public const string SHAPE = "shape";
+		public const string GLOW = "glow";
+		public const string EMISSION = "emission";
+		public const string EMITTER_DIAMETER = "emitterDiameter";
+		public const string BEAM_ANGLE = "beamAngle";
+		public const string BACK_SPILL = "backSpill";
+	}
 	public void save(System.Xml.XmlNode voxelStageNode)
 	{
 		var node = XmlHelpers.createChild(voxelStageNode, NODE_NAME);

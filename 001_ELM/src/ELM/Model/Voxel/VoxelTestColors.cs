@@ -1,4 +1,4 @@
-using Constants;
+using static ELM.Model.Constants;
 using System;
 using System.Windows.Media.Media3D;
 

@@ -1,4 +1,4 @@
-using Constants;
+using static ELM.Model.Constants;
 using System;
 using System.Collections.Generic;
 using System.Windows;
