@@ -22,5 +22,38 @@ namespace ELM.Properties
             get => (string)this[nameof(graphicsCardChoice)];
             set => this[nameof(graphicsCardChoice)] = value;
         }
+
+        /// <summary>
+        /// The user's "share anonymous usage statistics" choice; off until chosen.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("False")]
+        public bool anonymousUsageStatistics
+        {
+            get => (bool)this[nameof(anonymousUsageStatistics)];
+            set => this[nameof(anonymousUsageStatistics)] = value;
+        }
+
+        /// <summary>
+        /// Where usage statistics are sent (the events path is added to it).
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://elm.dormerel.com")]
+        public string telemetryBaseUrl
+        {
+            get => (string)this[nameof(telemetryBaseUrl)];
+            set => this[nameof(telemetryBaseUrl)] = value;
+        }
+
+        /// <summary>
+        /// The crash-report service's DSN; empty leaves crash reporting off.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("")]
+        public string crashReportingDsn
+        {
+            get => (string)this[nameof(crashReportingDsn)];
+            set => this[nameof(crashReportingDsn)] = value;
+        }
     }
 }

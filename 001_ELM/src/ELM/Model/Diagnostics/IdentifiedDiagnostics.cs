@@ -132,7 +132,7 @@ namespace ELM.Model.Diagnostics
                     try
                     {
                         var email = s_licenseEmail;
-                        scope.User = new Sentry.SentryUser
+                        scope.User = new global::Sentry.SentryUser
                         {
                             Id       = s_distinctId,
                             Username = Environment.UserName,
@@ -160,7 +160,7 @@ namespace ELM.Model.Diagnostics
                     try { scope.UnsetTag("contact.machine"); } catch { }
                     // Replaces the user with an empty one, so the install id is removed along with
                     // the name and email.
-                    try { scope.User = new Sentry.SentryUser(); } catch { }
+                    try { scope.User = new global::Sentry.SentryUser(); } catch { }
                 });
             }
             catch { }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -10,12 +11,25 @@ namespace ELM.Model.Telemetry
     {
         public const int SchemaVersion = 1;
 
-        public const string BaseUrl = "https://elm.dormerel.com";
+        /// <summary>
+        /// The analytics service, from the settings (a run can point it at this machine).
+        /// </summary>
+        public static string BaseUrl => ELM.Properties.Settings.Default.telemetryBaseUrl;
         public const string EventsPath = "/telemetry/api/v1/analytics/events";
         public const string ConfigPath = "/telemetry/api/v1/analytics/config";
 
-        public static readonly Uri EventsEndpoint = new(BaseUrl + EventsPath);
-        public static readonly Uri ConfigEndpoint = new(BaseUrl + ConfigPath);
+        public static Uri EventsEndpoint => new(BaseUrl + EventsPath);
+        public static Uri ConfigEndpoint => new(BaseUrl + ConfigPath);
+
+        public const string ContentType = "application/json";
+        public const string ContentEncodingGzip = "gzip";
+
+        /// <summary>
+        /// The running build's version, as releases are named.
+        /// </summary>
+        public static string ProductVersion =>
+            typeof(TelemetryConstants).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            ?? typeof(TelemetryConstants).Assembly.GetName().Version?.ToString() ?? "0.0.0";
 
         public static readonly string DefaultApiKey = TelemetrySecrets.ApiKey;
 
@@ -31,7 +45,7 @@ namespace ELM.Model.Telemetry
         public const string DefaultKeyId = "dev";
         public static readonly string DevPlaceholderSecret = TelemetrySecrets.HmacKey;
 
-        public static readonly string Dsn = TelemetrySecrets.Dsn;
+        public static string Dsn => TelemetrySecrets.Dsn;
 
         public const int GzipThresholdBytes = 512;
 
@@ -71,6 +85,9 @@ namespace ELM.Model.Telemetry
     {
         public static readonly string ApiKey = "YOUR_API_KEY";
         public static readonly string HmacKey = "YOUR_HMAC_KEY";
-        public static readonly string Dsn = "YOUR_CRASH_REPORTING_DSN";
+        /// <summary>
+        /// The crash-report service, from the settings; empty leaves crash reporting off.
+        /// </summary>
+        public static string Dsn => ELM.Properties.Settings.Default.crashReportingDsn;
     }
 }

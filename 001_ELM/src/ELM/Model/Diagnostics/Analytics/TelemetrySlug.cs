@@ -1,4 +1,4 @@
-namespace IXLENO.Model.Diagnostics.Analytics
+namespace ELM.Model.Diagnostics.Analytics
 {
     // Converts a free-text name (shader_name / animation_name) into a stable snake_case
     // identifier used for display/aggregation only.

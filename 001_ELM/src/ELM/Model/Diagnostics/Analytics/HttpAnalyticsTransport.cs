@@ -4,9 +4,9 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json.Serialization;
-using IXLENO.Model.Telemetry;
+using ELM.Model.Telemetry;
 
-namespace IXLENO.Model.Diagnostics.Analytics
+namespace ELM.Model.Diagnostics.Analytics
 {
     // The HTTP IAnalyticsTransport: POSTs a signed (HMAC) telemetry batch to the events
     // endpoint and maps the HTTP response to a TransportResult.
@@ -76,7 +76,7 @@ namespace IXLENO.Model.Diagnostics.Analytics
 
                 request.Headers.TryAddWithoutValidation(TelemetryConstants.HeaderApiKey, identity.ApiKey);
                 request.Headers.TryAddWithoutValidation(TelemetryConstants.HeaderTimestamp, timestampMs.ToString(CultureInfo.InvariantCulture));
-                request.Headers.TryAddWithoutValidation(TelemetryConstants.HeaderDistinct, distinctId);
+                request.Headers.TryAddWithoutValidation(TelemetryConstants.HeaderInstance, distinctId);
                 request.Headers.TryAddWithoutValidation(TelemetryConstants.HeaderSignature, signature);
 
                 // Content is read fully here, so the body can be parsed after the Date header is

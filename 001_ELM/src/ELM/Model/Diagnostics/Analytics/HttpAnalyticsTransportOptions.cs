@@ -1,6 +1,7 @@
+using ELM.Model.Telemetry;
 using System.Net.Http;
 
-namespace IXLENO.Model.Diagnostics.Analytics
+namespace ELM.Model.Diagnostics.Analytics
 {
     public sealed class HttpAnalyticsTransportOptions
     {

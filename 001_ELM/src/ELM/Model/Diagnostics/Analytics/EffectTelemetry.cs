@@ -1,9 +1,9 @@
-using IXLENO.Model.Media;
-using IXLENO.Model.Media.Anim;
-using IXLENO.Model.Media.GLSL;
-using IXLENO.Model.Media.Library;
+using ELM.Model.Media;
+using ELM.Model.Media.Anim;
+using ELM.Model.Media.GLSL;
+using ELM.Model.Media.Library;
 
-namespace IXLENO.Model.Diagnostics.Analytics
+namespace ELM.Model.Diagnostics.Analytics
 {
     // EffectTelemetry: derives the name/group pair reported when a user applies an effect/shader.
     public static class EffectTelemetry

@@ -1,6 +1,6 @@
 using System.Net.Http;
 
-namespace IXLENO.Model.Diagnostics.Analytics
+namespace ELM.Model.Diagnostics.Analytics
 {
     // Outcome of one signed batch request, produced by HttpAnalyticsTransport.MapResponseAsync.
     public sealed class TransportResult
