@@ -1,5 +1,5 @@
 using ELM.Model.OS2L;
-using ELM.Model.OS2L.OS2LManager;
+using static ELM.Model.OS2L.OS2LManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
 using NAudio.Midi;
-using static ELM.Model.MidiManager;
+using static ELM.Model.Midi.MidiManager;
 
 namespace ELM.Model.Midi
 {

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Xml;
-using ELM.Model.Stages;
 
 namespace ELM.Model.Sequences
 {

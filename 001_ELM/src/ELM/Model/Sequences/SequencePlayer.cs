@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
-using ELM.Model.Stages;
-using ELM.Model.States;
-using MasterTempo;
+using static ELM.Model.Sequences.MasterTempo;
 
 namespace ELM.Model.Sequences
 {

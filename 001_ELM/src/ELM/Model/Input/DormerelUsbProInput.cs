@@ -3,9 +3,8 @@ using System.Linq;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Interop;
 
-namespace TalmeZa.Model.Input
+namespace ELM.Model.Input
 {
     /// <summary>
     /// Reads a 512-channel DMX universe from an Dormerel USB Pro on a background thread and writes it
