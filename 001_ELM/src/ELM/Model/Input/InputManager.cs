@@ -325,7 +325,7 @@ namespace ELM.Model.Input
             {
                 foreach (var fixture in m_dmxSelectedStages)
                 {
-                    fixture.setIsRemotelyControlled(false);
+                    fixture.setIsRemotelyControlled(false, Stage.REMOTE_PRIORITY_DMX);
                 }
                 m_dmxSelectedStages = value;
                 // A non-empty list switches off "all stages" directly, without a second change
@@ -1040,7 +1040,7 @@ namespace ELM.Model.Input
                         address = 0;
                         universe++;
                     }
-                    fixture.setIsRemotelyControlled(evaluateDMX(fixture, fixtureRank, universe, address, isReceiving));
+                    fixture.setIsRemotelyControlled(evaluateDMX(fixture, fixtureRank, universe, address, isReceiving), Stage.REMOTE_PRIORITY_DMX);
                     address += DMXChannelsPerStage;
                     fixtureRank++;
                 }
@@ -1055,14 +1055,14 @@ namespace ELM.Model.Input
                     }
                     var (enableStages, stateChange) = PerformerDMXRemote.evaluate(performer.Performer, m_inputBuffer, universe, address, IsReceivingDMX, DMXValueMode);
                     var  wasEnabled = performer.Performer.IsRemotelyControlled;
-                    performer.Performer.setIsRemotelyControlled(enableStages);
+                    performer.Performer.setIsRemotelyControlled(enableStages, Stage.REMOTE_PRIORITY_DMX);
                     // To prevent blackouts, only disable the remote conrol of all the stages if the state explicitly tells 
                     // us to disable it.
                     if (stateChange || (!enableStages && wasEnabled))
                     {
                         foreach (var stage in performer.Stages)
                         {
-                            stage.setIsRemotelyControlled(enableStages);
+                            stage.setIsRemotelyControlled(enableStages, Stage.REMOTE_PRIORITY_DMX);
                         }
                     }
                     address += PerformerChannelsCount;

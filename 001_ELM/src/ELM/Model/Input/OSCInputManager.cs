@@ -414,7 +414,7 @@ public class OSCInputManager
 		}
 		// Stages held by a source of higher priority than OSC input are filtered out, so a
 		// wildcard can match fewer stages than the names suggest.
-		selectedStages = selectedStages.FindAll(m => m.RemotelyControlledPriority <= (int)Stage.ERemotelyControlledPriority.OSCInputSubsystem);
+		selectedStages = selectedStages.FindAll(m => m.RemotelyControlledPriority <= Stage.REMOTE_PRIORITY_OSC);
 		if (selectedStages.Count == 0)
 			logMessageWithError(msg, "Input stage name " + stageName + " does not exist");
 
@@ -563,7 +563,7 @@ public class OSCInputManager
 				case "remotelycontrolled": // notation for capturing and releasing control of the stage
 					// Any non-zero value claims control at OSC priority and zero releases it.
 					bool active = firstNumber != 0;
-					stages.ForEach(a => a.setIsRemotelyControlled(active, (int)Stage.ERemotelyControlledPriority.OSCInputSubsystem));
+					stages.ForEach(a => a.setIsRemotelyControlled(active, Stage.REMOTE_PRIORITY_OSC));
 					break;
 				case "audiomix":
 					bool isAudioMixed = firstNumber != 0;
@@ -577,7 +577,7 @@ public class OSCInputManager
 		// Assigning a zone media, setting a zone speed or retriggering media also claims the stage
 		// for OSC input, unlike the other parameters.
 		if (isInput)
-			stages.ForEach(a => { a.setIsRemotelyControlled(true, (int)Stage.ERemotelyControlledPriority.OSCInputSubsystem); });
+			stages.ForEach(a => { a.setIsRemotelyControlled(true, Stage.REMOTE_PRIORITY_OSC); });
 	}
 
 	private void processGroupsPacket(OSCMessage msg, IReadOnlyList<StagesGroup> groups, string[] slices)
@@ -615,10 +615,10 @@ public class OSCInputManager
 							performer.IsActive = firstNumber != 0;
 
 							if (!wasActive && performer.IsActive)
-								performer.setIsRemotelyControlled(true, (int)Stage.ERemotelyControlledPriority.OSCInputSubsystem);
+								performer.setIsRemotelyControlled(true, Stage.REMOTE_PRIORITY_OSC);
 
 							if (!performer.IsActive && wasActive)
-								performer.setIsRemotelyControlled(false, (int)Stage.ERemotelyControlledPriority.OSCInputSubsystem);
+								performer.setIsRemotelyControlled(false, Stage.REMOTE_PRIORITY_OSC);
 						}
 						break;
 					case "fadetime":

@@ -67,13 +67,13 @@ namespace ELM.Model.Input
 
 			// Seek to sequence
 			var seqNb = (int)inputBuffer.value(universe, address++);
-			if (valueMode == InputManager.EDMXValueMode.Absolute)
+			if (valueMode == InputManager.EDMXValueMode.raw)
 				seqNb = inputBuffer.value(universe, address - 1);
 			else
 				seqNb = (int)Math.Round(inputBuffer.value(universe, address - 1) * (100.0 / 255));
 
 			var stepNb = (int)inputBuffer.value(universe, address++);
-			if (valueMode == InputManager.EDMXValueMode.Absolute)
+			if (valueMode == InputManager.EDMXValueMode.raw)
 				stepNb = inputBuffer.value(universe, address - 1);
 			else
 				stepNb = (int)Math.Round(inputBuffer.value(universe, address - 1) * (100.0 / 255));
@@ -167,9 +167,9 @@ namespace ELM.Model.Input
 
 		private static double speedFromDMX(byte dmx, InputManager.EDMXValueMode a)
 		{
-			// Absolute mode reaches 10 at DMX 250 (255 gives 10.2). The other mode gives about 9.8
+			// Raw mode reaches 10 at DMX 250 (255 gives 10.2). The other mode gives about 9.8
 			// at 255.
-			var factor = a == InputManager.EDMXValueMode.Absolute ? dmx / 250.0 : dmx / 260.0;
+			var factor = a == InputManager.EDMXValueMode.raw ? dmx / 250.0 : dmx / 260.0;
 			var speed = factor * 10.0;
 			return speed;
 		}

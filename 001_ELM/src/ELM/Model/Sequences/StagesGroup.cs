@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using static ELM.Console;
+using static ELM.Model.Console;
 
 namespace ELM.Model.Sequences
 {

@@ -1,5 +1,5 @@
 using System;
-using ELM.Model.Media.Anim.Configuration;
+using static ELM.Model.Media.Anim.Configuration;
 using ELM.View;
 
 namespace ELM.Model.Binding.Targets

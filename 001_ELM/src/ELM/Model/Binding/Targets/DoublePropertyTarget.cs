@@ -1,4 +1,4 @@
-using ELM.Model.Media.Anim.Configuration;
+using static ELM.Model.Media.Anim.Configuration;
 using ELM.View;
 
 namespace ELM.Model.Binding.Targets
