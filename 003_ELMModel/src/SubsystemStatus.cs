@@ -69,9 +69,12 @@ namespace ELM.Model
                 Time = DateTime.Now;
             }
 
-            /// <summary>The exception's message becomes the details, so the tiles can show it.</summary>
-            public Event(EventClass eventClass, string title, Exception exception)
-                : this(eventClass, title, exception?.Message)
+            /// <summary>
+            /// The exception's message becomes the details unless others are given. The optional
+            /// parameter also lets a null third argument pick the string constructor.
+            /// </summary>
+            public Event(EventClass eventClass, string title, Exception exception, string details = null)
+                : this(eventClass, title, details ?? exception?.Message)
             {
                 Exception = exception;
             }
