@@ -117,6 +117,22 @@ namespace Acn.Sockets
             }
         }
 
+        /// <summary>
+        /// Ends the stream: stops raising packets and shuts the socket down. An unconnected UDP socket may refuse
+        /// the shutdown itself (not connected); that is no error for a stream that is closing.
+        /// </summary>
+        public new void Shutdown(SocketShutdown how)
+        {
+            m_closed = true;
+            try
+            {
+                base.Shutdown(how);
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.NotConnected)
+            {
+            }
+        }
+
         protected override void Dispose(bool disposing)
         {
             m_closed = true;
