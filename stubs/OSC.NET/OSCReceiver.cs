@@ -1,5 +1,6 @@
 // Stands in for OSC.NET's UDP receiver: decodes incoming OSC datagrams and can echo them back as feedback.
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace OSC.NET
@@ -17,6 +18,7 @@ namespace OSC.NET
         private UdpClient m_client;
         private Thread m_thread;
         private volatile bool m_closed;
+        private HashSet<IPAddress> m_ownAddresses;
 
         public OSCReceiver(IPEndPoint localEndPoint)
         {
@@ -33,6 +35,7 @@ namespace OSC.NET
         {
             if (m_client != null) return;
             m_client = new UdpClient(m_localEndPoint);
+            m_ownAddresses = ownAddresses();
             m_thread = new Thread(receiveLoop) { IsBackground = true, Name = "OSC receive" };
             m_thread.Start();
         }
@@ -42,6 +45,19 @@ namespace OSC.NET
             m_closed = true;
             m_client?.Close();
             m_client = null;
+        }
+
+        private static HashSet<IPAddress> ownAddresses()
+        {
+            var set = new HashSet<IPAddress> { IPAddress.Loopback, IPAddress.IPv6Loopback };
+            try
+            {
+                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+                    foreach (UnicastIPAddressInformation a in ni.GetIPProperties().UnicastAddresses)
+                        set.Add(a.Address);
+            }
+            catch (NetworkInformationException) { }
+            return set;
         }
 
         private void receiveLoop()
@@ -61,6 +77,9 @@ namespace OSC.NET
                     if (m_closed) return;
                     continue;
                 }
+
+                // Feedback this receiver sent to its own port comes back from its own socket: it is no input.
+                if (remote.Port == m_localEndPoint.Port && m_ownAddresses.Contains(remote.Address)) continue;
 
                 OSCPacket packet;
                 try
