@@ -29,7 +29,6 @@ using ELM.Model.Project;
 using ELM.View;
 using ELM.Model.DMX;
 using ELM.Model.Licence;
-using Common.Network;
 using ELM.Model.Remapping;
 using ELM.Model.EventHandling;
 using ELM.Model.Player;

@@ -18,7 +18,6 @@ using System.Xml;
 using ELM.Model;
 using ELM.Model.Media;
 
-using ffi = Common.FunctionalFunctions;
 
 namespace ELM.View;
 

@@ -11,7 +11,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 
 using ELM.View;
-using ELM.WPF;
 
 using static ELM.Model.Media.Constants;
 

@@ -1,7 +1,6 @@
 using ELM.Model.Licence;
 using ELM.ViewModel.MVVM;
 using System.Windows.Controls;
-using View.Views;
 
 namespace ELM.View.Config
 {

@@ -1,5 +1,3 @@
-using CITP;
-using Common;
 using ELM.Model.Diagnostics;
 using ELM.Model.Media;
 using ELM.Model;

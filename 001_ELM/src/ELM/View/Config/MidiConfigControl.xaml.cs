@@ -1,4 +1,3 @@
-using Common;
 using ELM.Model.Media.DMX;
 using ELM.Model;
 using ELM.Model.ArtNet;

@@ -1,5 +1,4 @@
 using ELM.Model;
-using Common;
 using System;
 using System.Collections.Generic;
 using System.Windows;

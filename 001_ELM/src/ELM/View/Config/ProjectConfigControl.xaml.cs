@@ -1,5 +1,4 @@
 using Acn;
-using Common;
 using CommunityToolkit.Mvvm.Messaging;
 using ELM.Model;
 using ELM.Model.ThreeD;

@@ -1,4 +1,3 @@
-using Common.Input;
 using ELM.Model;
 using static ELM.Model.Constants;
 using ELM.Model.Output;

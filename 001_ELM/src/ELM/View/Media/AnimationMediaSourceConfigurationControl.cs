@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model.Media;
 using ELM.Model.Media.Anim;
 using ELM.Model.Media.GLSL.Isf;
-using ELM.Util;
-using ELM.View.Common;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
-using Common;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model.Media;
 using ELM.Model.Media.Anim;

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ELM.Model.IO;
 using ELM.View.Utils;
 using MahApps.Metro.Controls;
 using netDxf.Tables;

@@ -8,9 +8,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model;
 using ELM.ViewModel.Stage;
-using FileProcessing;
 using static ELM.Model.Constants;
-using static FileProcessing.Constants;
 using Application = System.Windows.Application;
 
 namespace ELM.View.Stage

@@ -27,7 +27,6 @@ using System.Xml.Linq;
 using System.Threading.Tasks;
 using ELM.View.Stage.ExportUniverseDialog;
 using System.Windows.Threading;
-using CITPLJ;
 using HelixToolkit.Wpf;
 using System.Runtime.CompilerServices;
 using ELM.ViewModel.Media;
