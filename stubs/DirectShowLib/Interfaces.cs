@@ -135,7 +135,7 @@ namespace DirectShowLib
 
         int Route(int OutputPinIndex, int InputPinIndex);
 
-        int get_CrossbarPinInfo(bool IsInputPin, int PinIndex, out int PinIndexRelated, out PhysicalConnectorType PhysicalType);
+        int get_CrossbarPinInfo(bool isInputPin, int pinIndex, out int pinIndexRelated, out PhysicalConnectorType physicalType);
     }
 
     public interface ICreateDevEnum

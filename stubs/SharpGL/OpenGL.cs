@@ -160,6 +160,10 @@ namespace SharpGL
         {
         }
 
+        public void Uniform1(int location, double v0)
+        {
+        }
+
         public void Uniform2(int location, float v0, float v1)
         {
         }
