@@ -4,21 +4,21 @@ namespace ELM.Model.Output
 {
 	 
     /// <summary>
-    /// Picks the licence behaviour applied to output. Apply returns true when output was capped.
+    /// Picks the licence behaviour applied to output. IsUniverseCapReached returns true when output was capped.
     /// </summary>
     internal abstract class OutputGate
     {
-		public abstract bool Apply(ILicenceOutputTarget target);
+		public abstract bool IsUniverseCapReached(ILicenceOutputTarget target);
 
       
         [EnforcementAnchor]
-        public static OutputGate Create(bool outputGranted, bool isDemo, bool timeExpired,
-            long maxUniverses, bool anyExternalSourceEnabled)
+        public static OutputGate Create(bool isFunctional, bool isDemo, bool isDemoBlackout,
+            long maxDmxUniverses, bool serverEdition)
         {
             // The order sets precedence: no grant beats demo, and demo beats any universe cap.
-            if (!outputGranted) return LockedGate.Instance;
-            if (isDemo) return new DemoGate(timeExpired);
-            return new CappedGate(maxUniverses);
+            if (!isFunctional) return LockedGate.Instance;
+            if (isDemo) return new DemoGate(isDemoBlackout);
+            return new CappedGate(maxDmxUniverses);
         }
     }
      
@@ -28,7 +28,7 @@ namespace ELM.Model.Output
         private LockedGate() { }
 
 		[EnforcementAnchor]
-        public override bool Apply(ILicenceOutputTarget target)
+        public override bool IsUniverseCapReached(ILicenceOutputTarget target)
 {
             // Any universe in use is capped to zero. With none in use, marks are cleared and false
             // is returned.
@@ -44,7 +44,7 @@ namespace ELM.Model.Output
 		public DemoGate(bool blackoutNow) { m_blackoutNow = blackoutNow; }
 
 		[EnforcementAnchor]
-        public override bool Apply(ILicenceOutputTarget target)
+        public override bool IsUniverseCapReached(ILicenceOutputTarget target)
 {
             // Demo never caps. It blacks out everything once time has expired and always clears
             // cap marks.
@@ -60,7 +60,7 @@ namespace ELM.Model.Output
 		public CappedGate(long cap) { m_cap = cap; }
 
 		[EnforcementAnchor]
-        public override bool Apply(ILicenceOutputTarget target)
+        public override bool IsUniverseCapReached(ILicenceOutputTarget target)
 {
             // A count equal to the cap is not capped, only a count above it.
             bool capped = target.NbUniversesInUse() > m_cap;
