@@ -1,7 +1,5 @@
 using ELM.Model.Diagnostics;
 using ELM.Model.Diagnostics.Analytics;
-using ELM.Model.Diagnostics.Analytics.Nodes;
-using ELM.Model.Diagnostics.Analytics.Services;
 using ELM.Model.Timing;
 using ELM.View;
 using static global::awe;

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Forms;
 using System.Xml;
-using Common;
 using ELM.Model.Diagnostics;
 using ELM.Model.Output;
 using ELM.Model.Output.Transport;

@@ -1,11 +1,11 @@
 using ELM.Model.Output;
+using ELM.Model.Output.Transport;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Net.Sockets;
-using TimeChamberEngine;
 using System.Xml;
 
 namespace ELM.Model.KiNet
@@ -14,10 +14,9 @@ namespace ELM.Model.KiNet
     /// Sends pixel data and sync packets over KiNet by UDP on port 6038 from the chosen adapter,
     /// and tracks once a second which universes were sent to.
     /// </summary>
-    public class KiNetServer : OutputServer
+    public class KiNetServer : OutputServer, ISyncSource
     {
-        private string m_preferredNetworkAdapterMAC = "";
-        private string m_preferredNetworkAdapterIP = "";
+        private readonly ServerNetworkBinding m_netBinding = new ServerNetworkBinding("KiNet");
         private NetworkAdapter m_networkAdapter;
         /// <summary>
         /// Size of the stats array; a universe index outside 0..511 fails in sendOutputAsync and
@@ -31,6 +30,11 @@ namespace ELM.Model.KiNet
         /// </summary>
         private System.Windows.Forms.Timer m_updateTimer;
         private UdpClient m_socket;
+        /// <summary>
+        /// Sends the transport's datagrams through m_socket; null while the socket is closed.
+        /// </summary>
+        private IDatagramSender m_sender;
+        private readonly SocketAddressCache m_addressCache = new SocketAddressCache();
         private object m_lockObject = new object();
         private SubsystemStatus m_status = new SubsystemStatus();
         private UniverseStats[] m_outputUniversesStats;
@@ -69,19 +73,21 @@ namespace ELM.Model.KiNet
             m_updateTimer.Tick += new EventHandler(this.m_updateTimer_Tick);
         }
 
-        public string PreferredNetworkAdapterMAC { get { return m_preferredNetworkAdapterMAC; } }
-        public string PreferredNetworkAdapterIP { get { return m_preferredNetworkAdapterIP; } }
+        public string PreferredNetworkAdapterMAC { get { return m_netBinding.PreferredMAC; } }
+        public string PreferredNetworkAdapterIP { get { return m_netBinding.PreferredIP; } }
+        public ServerNetworkBinding NetBinding { get { return m_netBinding; } }
+        public int NbUniversesPerGroup { get; set; }
 
         public void savePreferences(XmlNode node)
         {
-            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter.mac);
-            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter.ip);
+            m_netBinding.save(node, CurNetworkAdapter);
+            XmlHelpers.setChildValue(node, "nbUniversesPerGroup", NbUniversesPerGroup);
         }
 
         public void loadPreferences(XmlNode node)
         {
-            m_preferredNetworkAdapterMAC = XmlHelpers.getOptionalChildAsString(node, "networkAdapter", "");
-            m_preferredNetworkAdapterIP = XmlHelpers.getOptionalChildAsString(node, "networkAdapterIP", "");
+            m_netBinding.load(node);
+            NbUniversesPerGroup = XmlHelpers.getOptionalChildAsInt(node, "nbUniversesPerGroup", NbUniversesPerGroup);
         }
 
         /**
@@ -143,7 +149,7 @@ namespace ELM.Model.KiNet
         {
             try
             {
-                CurNetworkAdapter = NetworkAdapter.findSuitableFromList(adapters, m_preferredNetworkAdapterMAC, m_preferredNetworkAdapterIP);
+                CurNetworkAdapter = m_netBinding.select(adapters);
             }
             catch (Exception e)
             {
@@ -171,6 +177,7 @@ namespace ELM.Model.KiNet
                 }
                 // Errors are cleared here, so a later initSocket failure is the only error shown.
                 Status.clearError();
+                m_sender = null;
                 m_socket = null;
             }
         }
@@ -222,7 +229,7 @@ namespace ELM.Model.KiNet
             get { return m_status; }
         }
 
-        public byte[] generateOutputHeader()
+        public virtual byte[] generateOutputHeader()
         {
             byte[] header = new byte[PORTOUT_HEADER_SIZE];
             fillPortOutHeader(header);
@@ -282,7 +289,80 @@ namespace ELM.Model.KiNet
         /// </summary>
         private void setBufferPort(byte[] buffer, byte port)
         {
-            buffer[HEADER_SIZE + 4] = port;
+            buffer[PortOffset] = port;
+        }
+
+        /// <summary>
+        /// Where the packet carries the node's output port; a KiNet version with another header
+        /// puts it elsewhere.
+        /// </summary>
+        protected virtual int PortOffset
+        {
+            get { return HEADER_SIZE + 4; }
+        }
+
+        /// <summary>
+        /// Whether this KiNet version has a sync packet to send after a frame.
+        /// </summary>
+        protected virtual bool SendsSync
+        {
+            get { return true; }
+        }
+
+        public void retryOnErrors()
+        {
+            if (Status.HasErrors)
+                restartNetwork();
+        }
+
+        /// <summary>
+        /// Every universe leaves by the server's own card, to its computed address or, without
+        /// one, to broadcast.
+        /// </summary>
+        bool OutputServer.tryGetRoute(OutputManager.UniverseOutputConfig config, ref OutputRoute route)
+        {
+            IDatagramSender sender = m_sender;
+            if (sender == null)
+                return false;
+            IPAddress ipAddress = config.ComputedIPAddress;
+            if (ipAddress == IPAddress.None)
+                ipAddress = m_broadcastIp;
+            route.Sender = sender;
+            route.CardKey = m_networkAdapter?.mac ?? "";
+            route.CardLabel = m_networkAdapter?.ip ?? "";
+            route.Fanout = null;
+            route.Destination = m_addressCache.Get(ipAddress, PORT);
+            return true;
+        }
+
+        /// <summary>
+        /// The packet is the universe buffer as it stands (header and the whole universe), with the
+        /// node's port stamped into the copy.
+        /// </summary>
+        int OutputServer.buildPacket(OutputManager.UniverseOutputConfig config, UniverseBuffer buffer, byte[] packet)
+        {
+            byte[] data = buffer.Buffer;
+            System.Buffer.BlockCopy(data, 0, packet, 0, data.Length);
+            setBufferPort(packet, config.Port);
+            return data.Length;
+        }
+
+        void OutputServer.sendPacket(OutputManager.UniverseOutputConfig config, byte[] packet, int length)
+        {
+            Interlocked.Increment(ref m_outputUniversesStats[config.Universe].counter);
+        }
+
+        ISyncSource OutputServer.SyncSource
+        {
+            get { return SendsSync ? this : null; }
+        }
+
+        void ISyncSource.Sync(string card)
+        {
+            IDatagramSender sender = m_sender;
+            if (sender == null)
+                return;
+            sender.Send(m_syncPacket, m_syncPacket.Length, m_addressCache.Get(m_broadcastIp, PORT));
         }
 
         public void sendOutputAsync(OutputManager.UniverseOutputConfig universeConfig, byte[] data, int nbChannelsToSend)
@@ -398,6 +478,7 @@ namespace ELM.Model.KiNet
                     m_socket.Client.SendTimeout = 100;
                     m_socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     m_socket.Client.Bind(LocalIpEndPoint);
+                    m_sender = new SocketDatagramSender(m_socket.Client);
                     Status.clearError();
                 }
                 catch (SocketException e)
@@ -430,6 +511,7 @@ namespace ELM.Model.KiNet
                         m_socket.Close();
                         m_socket = null;
                     }
+                    m_sender = null;
                     return false;
                 }
             }
