@@ -17,6 +17,28 @@ namespace ELM.Model
 {
     public partial class Stage
     {
+        /// <summary>
+        /// Both media zones start transparent and the testing rect covers the whole stage; each
+        /// stage gets a fresh ID.
+        /// </summary>
+        public Stage(int width, int height)
+        {
+            m_width = width;
+            m_height = height;
+            m_mediaZone1 = new MediaZone(width, height);
+            m_mediaZone1.Opacity = 0;
+            m_mediaZone2 = new MediaZone(width, height);
+            m_mediaZone2.Opacity = 0;
+            m_mediaCrossfader = new MediaCrossfader(m_mediaZone1, m_mediaZone2);
+            m_colorCrossfader = new ColorCrossfader();
+            m_opacityCrossfader = new NumericCrossfader();
+            m_speedCrossfader = new NumericCrossfader();
+            m_testingRect = new Rect(0, 0, width, height);
+            m_id = Guid.NewGuid().ToString();
+            initMixEffects();
+            m_mediaCrossfader.Effect = m_crossfadeMixEffect;
+        }
+
         public string ID { get => m_id; private set => m_id = value; }
 
         /// <summary>
