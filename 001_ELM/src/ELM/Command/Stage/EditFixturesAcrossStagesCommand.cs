@@ -1,7 +1,7 @@
 namespace ELM.Command.Stage
 {
     using ELM.Model;
-    using ELM.View.Stage.EditStripsDialog;
+    using static ELM.View.Stage.EditStripsDialog;
     using ELM.ViewModel.Stage;
     using System;
     using System.Collections.Generic;

@@ -5,8 +5,6 @@ using System.Windows.Media;
 using System.Windows;
 using System.Xml;
 
-using ELM.ViewModel.Patching;
-using ELM.ControllerBase;
 using ELM.ViewModel;
 
 namespace ELM.Model.ThreeD
