@@ -55,5 +55,27 @@ namespace ELM.Properties
             get => (string)this[nameof(crashReportingDsn)];
             set => this[nameof(crashReportingDsn)] = value;
         }
+
+        /// <summary>
+        /// Where the update packages are published, one folder per channel below it (a URL or a local folder).
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://cdn.dormerel.com/elm/releases")]
+        public string updateReleasesUrl
+        {
+            get => (string)this[nameof(updateReleasesUrl)];
+            set => this[nameof(updateReleasesUrl)] = value;
+        }
+
+        /// <summary>
+        /// The version-history feed (elm-versions.json).
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://cdn.dormerel.com/elm/elm-versions.json")]
+        public string updateFeedUrl
+        {
+            get => (string)this[nameof(updateFeedUrl)];
+            set => this[nameof(updateFeedUrl)] = value;
+        }
     }
 }

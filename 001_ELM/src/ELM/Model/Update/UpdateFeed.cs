@@ -76,7 +76,7 @@ public static class UpdateFeed
     /// </summary>
     public static async Task<VersionHistoryResponse> FetchAsync(CancellationToken ct = default)
     {
-        const string FEED_URL = UpdatePaths.FeedUrl;
+        string FEED_URL = UpdatePaths.FeedUrl;
 
         using HttpResponseMessage response = await s_http.GetAsync(FEED_URL, ct).ConfigureAwait(false);
 

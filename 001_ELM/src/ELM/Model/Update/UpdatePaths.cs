@@ -11,15 +11,15 @@ public static class UpdatePaths
 {
     /// <summary>
     /// Base for Velopack feed channels — one directory per Velopack channel
-    /// lies under it.
+    /// lies under it. From the settings: a URL or a local folder.
     /// </summary>
-    public const string ReleasesUrl = "https://cdn.dormerel.com/elm/releases";
+    public static string ReleasesUrl => ELM.Properties.Settings.Default.updateReleasesUrl;
 
     /// <summary>
     /// The version-history feed (<c>elm-versions.json</c>) that the running
-    /// build consults; every channel reads it.
+    /// build consults; every channel reads it. From the settings.
     /// </summary>
-    public const string FeedUrl = "https://cdn.dormerel.com/elm/elm-versions.json";
+    public static string FeedUrl => ELM.Properties.Settings.Default.updateFeedUrl;
 
     /// <summary>
     /// Velopack stable distribution channel.
