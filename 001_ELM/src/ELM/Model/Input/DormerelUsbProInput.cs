@@ -57,10 +57,9 @@ namespace ELM.Model.Input
             {
                 if (m_receiveThread != null)
                 {
-                    // The flag ends the loop cleanly; the abort also wakes the thread from Sleep
-                    // or a blocking receive.
+                    // The flag ends the loop; Thread.Abort throws on .NET, so the join waits for
+                    // the thread to see it after its current Sleep or receive.
                     m_end = true;
-                    m_receiveThread.Abort();
                     // Waits at most 5 seconds, then drops the thread reference anyway.
                     m_receiveThread.Join(5000);
 
