@@ -27,6 +27,24 @@ namespace ELM.Tests.Inputs
         }
 
         [Fact]
+        public void MidiClockDrivesTheMasterTempo()
+        {
+            var midi = new MidiManager();
+            using var tempo = new MasterTempo();
+            tempo.setManager(midi, new OS2LManager());
+            midi.setBPM(100, 0, null);
+
+            tempo.Source = MasterTempo.ETempoSource.MidiClock;
+            Assert.Equal(100.0, tempo.BPM);
+
+            // Once running, a clock beat carries the clock's new tempo over.
+            tempo.Tap();
+            midi.setBPM(140, 0, null);
+            midi.setBeatPosition(0, 0, isBeat: true);
+            Assert.Equal(140.0, tempo.BPM);
+        }
+
+        [Fact]
         public void OS2LBeatSetsTheTempoAndAButtonArrivesAsAMessage()
         {
             var os2l = new OS2LManager { Port = freePort() };
