@@ -22,6 +22,12 @@ namespace ELM.Model
         /// </summary>
         public const int NB_SOURCE_COLORS = 5;
         public const string SYSTEMINFO_NA = "N/A";
+
+        /// <summary>
+        /// The address an adapter reports while IPv4 is disabled on it; such entries are no usable
+        /// card.
+        /// </summary>
+        public const string IPv4DisabledValue = "0.0.0.0";
         public const int WAIT_THREAD_TIMEOUT = 5000;
 
         /// <summary>
@@ -266,6 +272,17 @@ namespace ELM.Model
             {
                 return Hue == v.Hue && Saturation == v.Saturation && Luminance == v.Luminance;
             }
+        }
+
+        /// <summary>
+        /// Brings an angle into (-180, 180]: 190 gives -170 and -180 gives 180.
+        /// </summary>
+        public static double angleDegreesWrap(double angle)
+        {
+            angle %= 360;
+            if (angle <= -180) angle += 360;
+            else if (angle > 180) angle -= 360;
+            return angle;
         }
 
         public static double restrainValue(double value, double min, double max)

@@ -45,7 +45,7 @@ namespace ELM.Model.ACN
         private const int NicOpenRetryMs = 5000;
         private int m_nicOpenAttempts;
         private readonly SocketAddressCache m_addressCache = new SocketAddressCache();
-        private readonly SequenceCounters m_sequences = new SequenceCounters();
+        private readonly SequenceCounters m_sequences = new SequenceCounters(ACN_OUT_UNIVERSES, false);
         private readonly ConcurrentDictionary<string, CardSync> m_cardSync = new ConcurrentDictionary<string, CardSync>();
         private readonly ServerNetworkBinding m_netBinding;
         #endregion
@@ -71,9 +71,32 @@ namespace ELM.Model.ACN
         private List<object> m_registeredInputConsumers = new List<object>();
         private byte m_priority;
 
+        public ACNServer(DMXUniversesBuffer dmxInBuffer)
+        {
+            m_dmxDataBuffer = dmxInBuffer;
+            m_status = new SubsystemStatus();
+            m_inputStatus = new SubsystemStatus();
+            m_streamerLock = new object();
+            // Generated once per server, so packets this server sends can be recognised when they
+            // loop back as input.
+            m_sessionGuid = Guid.NewGuid();
+            m_netBinding = new ServerNetworkBinding("sACN");
+            // The E1.31 default priority.
+            m_priority = 100;
+
+            m_inputUniversesInfo = new List<UniverseInfo>(ACN_IN_UNIVERSES);
+            for (int i = 0; i < ACN_IN_UNIVERSES; ++i)
+                m_inputUniversesInfo.Add(new UniverseInfo());
+
+            // A Windows Forms timer, so Tick runs on the UI thread, once a second.
+            m_updateTimer = new System.Windows.Forms.Timer();
+            m_updateTimer.Interval = 1000;
+            m_updateTimer.Tick += new EventHandler(m_updateTimer_Tick);
+        }
+
         public int FirstUniverseDisplayOffset => 1;
         public int FirstOutputUniverseOffset => m_outputUniverseOffset;
-        public string DefaultOutputIP => Network.BroadcastIP;
+        public string DefaultOutputIP => IPAddress.Broadcast.ToString();
         public int NbUniversesPerGroup { get; set; }
 
         public void savePreferences(XmlNode node)
@@ -530,7 +553,7 @@ namespace ELM.Model.ACN
             m_isOutputting = true;
             long total = System.Threading.Interlocked.Increment(ref m_packetsSentSinceTick);
             // Logs only every 1000th packet so debug logging does not slow the send path.
-            if (Log.MinLevel <= Log.Level.Debug && (total % 1000 == 0))
+            if (Log.MinLevel <= LogLevel.Debug && (total % 1000 == 0))
                 Log.Debug($"SegueSendRender in WOPACK {c.Universe + 1 + m_outputUniverseOffset}");
         }
 

@@ -1208,6 +1208,22 @@ namespace ELM.Model.Artnet
 
     #endregion
 
+    public ArtnetServer()
+    {
+      ARTNET_TAG_BYTES = Encoding.ASCII.GetBytes(ARTNET_TAG);
+      createArtSyncPacket();
+      m_port = DEFAULT_ARTNET_PORT;
+      m_artnetBroadcastIp = IPAddress.Parse(DEFAULT_ARTNET_IP);
+      m_status = new SubsystemStatus();
+      m_inputStatus = new SubsystemStatus();
+      m_lockObject = new object();
+      m_registeredInputConsumers = new List<object>();
+
+      m_updateTimer = new System.Windows.Forms.Timer();
+      m_updateTimer.Interval = 1000;
+      m_updateTimer.Tick += m_updateTimer_Tick;
+    }
+
     bool m_end = false;   // Indicates whether parent application wants to shut down
     System.Windows.Forms.Timer m_updateTimer;  // Timer for inactivity timeout and error monitoring
 
@@ -1240,7 +1256,7 @@ namespace ELM.Model.Artnet
     bool m_isReceiveEnabled = false;    // Indicates whether input server core engine is started or not
 
     // Per-universe 8-bit output sequence counters.
-    private readonly SequenceCounters m_outputSequences = new SequenceCounters();
+    private readonly SequenceCounters m_outputSequences = new SequenceCounters(DMX.DMX_NB_UNIVERSES, true);
 
     object m_lockObject;// To lock concurrent calls to input packet processing (generally during restarting while input packets are being processed)
 
@@ -2208,6 +2224,6 @@ namespace ELM.Model.Artnet
     }
 
     // One owned send channel per selectable NIC.
-    private readonly ELM.Model.Output.NicSendChannels m_nicSend = new ELM.Model.Output.NicSendChannels();
+    private readonly ELM.Model.Output.NicSendChannels m_nicSend = new ELM.Model.Output.NicSendChannels("Art-Net", 93388800);
   }
 }

@@ -21,7 +21,7 @@ namespace ELM.Model.Output
         /// Channel data starts right after the header, so every channel offset is shifted by the
         /// header length.
         /// </summary>
-        private readonly int DataOffset;
+        public readonly int DataOffset;
 
         /// <summary>
         /// Snapshot of the last sent buffer; isDirty compares against it and cleanDirty refreshes
@@ -115,6 +115,12 @@ namespace ELM.Model.Output
             Buffer[o + 5] = (byte)(v3 & 0xFF);
             Buffer[o + 6] = (byte)((v4 >> 8) & 0xFF);
             Buffer[o + 7] = (byte)(v4 & 0xFF);
+        }
+
+        public void setShorts(ushort offset, ushort v1, ushort v2, ushort v3, ushort v4, ushort v5)
+        {
+            setShorts(offset, v1, v2, v3, v4);
+            setShort((ushort)(offset + 8), v5);
         }
 
         #endregion
