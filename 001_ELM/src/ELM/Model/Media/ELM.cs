@@ -427,7 +427,7 @@ namespace ELM.Model.Rendering
         /// globalGain defaults to 1f. The default is taken from this interface declaration at each
         /// call site that omits it.
         /// </summary>
-        void render(IReadOnlyList<Stage> stages, StageMerger merger, ELM.Model.Diagnostics.EnginePhaseStats stats, float globalGain = 1f);
+        void Evaluate(IReadOnlyList<Stage> stages, StageMerger merger, ELM.Model.Diagnostics.EnginePhaseStats stats, float globalGain = 1f);
 
         void Write(StageMerger merger, ELM.Model.Output.OutputManager output, float globalGain);
     }

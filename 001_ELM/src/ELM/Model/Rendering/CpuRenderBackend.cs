@@ -116,7 +116,7 @@ namespace ELM.Model.Rendering
         /// Saturation is not used here; merging happens after every stage of the sample has
         /// finished.
         /// </summary>
-        public void j(IReadOnlyList<Stage> stages, StageMerger merger, EnginePhaseStats? stats, float outputSaturation = 1)
+        public void Evaluate(IReadOnlyList<Stage> stages, StageMerger merger, EnginePhaseStats? stats, float outputSaturation = 1)
         {
             BeginSample(stages);
             EndSample();
