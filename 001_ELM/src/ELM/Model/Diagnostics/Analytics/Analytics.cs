@@ -11,6 +11,14 @@ namespace ELM.Model.Diagnostics.Analytics
 
         private const string LogCat = "TELEMETRY";
 
+        // Event names and values tracked by the alert rules and notification settings.
+        public const string AlertRuleCreated = "AlertRuleCreated";
+        public const string AlertRuleDeleted = "AlertRuleDeleted";
+        public const string GatewayWizardRuleCreated = "GatewayWizardRuleCreated";
+        public const string NotificationChannelEnabled = "NotificationChannelEnabled";
+        public const string ChannelEmail = "email";
+        public const string ChannelSms = "sms";
+
         private static Engine? s_engine;
 
         public static Action<string, IReadOnlyDictionary<string, object?>?>? BreadcrumbSink;
