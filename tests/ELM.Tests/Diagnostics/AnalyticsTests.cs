@@ -70,15 +70,17 @@ namespace ELM.Tests.Diagnostics
         }
 
         [Fact]
-        public async Task EventsTrackedOfflineAreKeptAndSentOnceWhenTheEndpointAnswers()
+        public async Task EventsTrackedOfflineAreKeptAcrossARestartAndSentOnceWhenTheEndpointAnswers()
         {
             Analytics.Init(options(true));
             Analytics.Track("Offline A");
             Analytics.Track("Offline B");
             await Analytics.FlushAsync();
+            await Analytics.StopAsync();
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(m_dir, "queue"), "*.json"));
 
             startEndpoint();
+            Analytics.Init(options(true));
             await Analytics.FlushAsync();
             await Analytics.FlushAsync();
             await Analytics.StopAsync();
