@@ -60,7 +60,8 @@ namespace HelixToolkit.Wpf
             }
         }
 
-        public MeshGeometry3D ToMesh(bool freeze)
+        /// <summary>A closed mesh is finished: it comes back frozen and takes no more changes.</summary>
+        public MeshGeometry3D ToMesh(bool closed)
         {
             var mesh = new MeshGeometry3D { Positions = m_positions, TriangleIndices = m_indices };
             if (m_normals != null)
@@ -71,7 +72,7 @@ namespace HelixToolkit.Wpf
             {
                 mesh.TextureCoordinates = m_textureCoordinates;
             }
-            if (freeze)
+            if (closed)
             {
                 mesh.Freeze();
             }
