@@ -1,5 +1,4 @@
 using NAudio.Midi;
-using static ELM.Model.Midi.MidiManager;
 
 namespace ELM.Model.Midi
 {

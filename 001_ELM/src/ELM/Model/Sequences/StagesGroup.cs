@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using static ELM.Model.Console;
 
 namespace ELM.Model.Sequences
 {
