@@ -2,7 +2,8 @@ namespace ELM.Model.Input
 {
     /// <summary>
     /// The attribute names InputManager saves its settings under, and its error texts. Names that
-    /// the older single-mode settings used keep their old spelling so old files still load.
+    /// the older single-mode settings used keep their old spelling, so old files still load and the
+    /// universe offset written for older versions is the one they read.
     /// </summary>
     internal static class strings
     {
@@ -11,7 +12,7 @@ namespace ELM.Model.Input
         public const string IDS_DMXValueMode = "dmxValueMode";
         public const string IDS_DMXControlMode = "controlMode";
         public const string IDS_DMXInputUniverseCount = "dmxUniverse";
-        public const string IDS_DMXInputUniverseOffset = "dmxInputUniverseOffset";
+        public const string IDS_DMXInputUniverseOffset = "dmxUniverse";
         public const string IDS_MediaUniverseOffset = "mediaUniverseOffset";
         public const string IDS_DMXIsUsingAllStages = "dmxIsUsingAllStages";
         public const string IDS_DMXSelectedStages = "dmxSelectedStages";
