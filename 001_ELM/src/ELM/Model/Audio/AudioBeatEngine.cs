@@ -86,7 +86,7 @@ public sealed class AudioBeatEngine : IDisposable
 
 		_activeSampleRate = defaultSampleRate;
 		_requestedSampleRate = defaultSampleRate;
-		_csdEngine = new ComplexSpectralDiff(SpectrumSize, (uint)defaultSampleRate, (uint)HopSize);
+		_csdEngine = new ComplexSpectralDiff(SpectrumSize, (uint)defaultSampleRate, HopSize);
 
 		// Power-spectrum normalization: 4 / (sum of the window)^2.
 		double windowSum = 0;
@@ -344,7 +344,7 @@ public sealed class AudioBeatEngine : IDisposable
 	/// </summary>
 	private void RebuildChain(int sampleRate)
 	{
-		_csdEngine = new ComplexSpectralDiff(SpectrumSize, (uint)sampleRate, (uint)HopSize);
+		_csdEngine = new ComplexSpectralDiff(SpectrumSize, (uint)sampleRate, HopSize);
 		// Speed is copied from the stored setting so a rebuild keeps the last user choice.
 		BeatDetector newDetector = new((uint)sampleRate, FftSize, HopSize) { Speed = DetectionSpeed };
 		_detector = newDetector;

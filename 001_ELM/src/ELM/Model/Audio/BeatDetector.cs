@@ -667,11 +667,102 @@ public sealed partial class BeatDetector : IBeatDetectorOutput
 
         if (BeatTrace.Enabled)
             BeatTrace.Write(
-                $"tempo mode={(fast ? "fast" : "full")} founded={win} "
-                + $"acfBpm={_frameRate * 60 / myPeriod:F1} acf={bestScore:F3} "
-                + $"beatBpm={_frameRate * 60 / _beatPeriodFrames:F1} conf={_rawConfidence:F3} "
-                + $"cand={(_candidateTempo > 0 ? _frameRate * 60 / _candidateTempo : 0):F1} x{_candidateCount}"
-                + probeNote);
+                $"tempo mode={(fast ? "fast" : "full")} founded={win} acfBpm={_frameRate * 60 / myPeriod:F1} acf={bestScore:F3} beatBpm={_frameRate * 60 / _beatPeriodFrames:F1} conf={_rawConfidence:F3} cand={(_candidateTempo > 0 ? _frameRate * 60 / _candidateTempo : 0):F1} x{_candidateCount}{probeNote}");
+    }
+
+    /// <summary>
+    /// Scores every beat lag over the last <paramref name="win"/> frames: each band's onset flux
+    /// is autocorrelated, the lag's first harmonics are averaged (comb) so a true beat outscores
+    /// its fractions, and the Rayleigh prior favours lags near 120 BPM. Returns the best period in
+    /// frames, folded into 80–160 BPM; founded counts the bands that showed a beat.
+    /// </summary>
+    private double ScoreTempo(int win, bool updateBandScores, out int founded, out double bestScore)
+    {
+        win = (int)Math.Min(Math.Min(win, HistorySize), _frameCount);
+        founded = 0;
+        bestScore = 0;
+        if (win <= _minLag * 2)
+            return _beatPeriodFrames;
+
+        int start = (_historyPos - win + 1 + HistorySize) % HistorySize;
+        Span<double> signal = stackalloc double[win];
+        Span<double> combined = stackalloc double[_maxLag + 2];
+        combined.Clear();
+
+        bool hasRhythmData = false;
+        for (int b = 0; b < BandCount; b++)
+            if (_smoothRhythmScores[b] > 1e-3) { hasRhythmData = true; break; }
+
+        double weightSum = 0;
+        for (int b = 0; b < BandCount; b++)
+        {
+            // Flux counts only where an onset was detected, about its mean over the window.
+            double mean = 0;
+            for (int i = 0; i < win; i++)
+            {
+                int idx = (start + i) % HistorySize;
+                signal[i] = _onsetHistory[b, idx] ? _fluxHistory[b, idx] : 0;
+                mean += signal[i];
+            }
+            mean /= win;
+            double energy = 0;
+            for (int i = 0; i < win; i++)
+            {
+                signal[i] -= mean;
+                energy += signal[i] * signal[i];
+            }
+            if (energy < 1e-12)
+            {
+                if (updateBandScores) _bandPeriodicityScores[b] = 0;
+                continue;
+            }
+
+            double weight = hasRhythmData ? Math.Max(0.1, _smoothRhythmScores[b]) : 1.0;
+            double bandBest = 0;
+            for (int lag = _minLag; lag <= _maxLag; lag++)
+            {
+                double comb = 0;
+                int harmonics = 0;
+                for (int k = 1; k <= CombHarmonics && k * lag < win; k++)
+                {
+                    int l = k * lag;
+                    double acf = 0;
+                    for (int i = l; i < win; i++)
+                        acf += signal[i] * signal[i - l];
+                    // Normalised by the overlap, so longer lags are not penalised for fewer terms.
+                    comb += acf / energy * win / (win - l);
+                    harmonics++;
+                }
+                if (harmonics == 0) break;
+                double score = Math.Max(0, comb / harmonics) * _rayleighWeight[lag];
+                combined[lag] += weight * score;
+                if (score > bandBest) bandBest = score;
+            }
+            if (bandBest >= CandidateMinAcfScore) founded++;
+            if (updateBandScores) _bandPeriodicityScores[b] = bandBest;
+            weightSum += weight;
+        }
+        if (weightSum <= 0)
+            return _beatPeriodFrames;
+
+        int bestLag = _minLag;
+        for (int lag = _minLag; lag <= _maxLag; lag++)
+        {
+            combined[lag] /= weightSum;
+            if (combined[lag] > combined[bestLag]) bestLag = lag;
+        }
+        bestScore = combined[bestLag];
+
+        // A parabola through the peak and its neighbours gives the fractional period.
+        double period = bestLag;
+        if (bestLag > _minLag && bestLag < _maxLag)
+        {
+            double a = combined[bestLag - 1], c = combined[bestLag + 1], m = combined[bestLag];
+            double denom = a - 2 * m + c;
+            if (Math.Abs(denom) > 1e-15)
+                period += Math.Clamp(0.5 * (a - c) / denom, -0.5, 0.5);
+        }
+        return FoldTempo(_frameRate * 60.0 / period, period).ResolvedBpm;
     }
 
     private bool ProbeForTempoChange(double probePeriod, double probeScore, ref string probeNote)

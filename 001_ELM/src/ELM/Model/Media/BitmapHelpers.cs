@@ -11,9 +11,8 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 
 using ELM.View;
-using ELM.WPF;
 
-using static ELM.Model.Media.Constants;
+using static ELM.Model.Constants;
 
 public class BitmapHelpers
 {

@@ -1,4 +1,3 @@
-using Common;
 
 namespace ELM.Model.Media {
 	/// <summary>

@@ -41,7 +41,7 @@ namespace ELM.Model.Media
 
 		private BitmapData m_output;
 
-		private WPF.Imaging.BitmapSource m_thumbnail;
+		private WPF::Imaging.BitmapSource m_thumbnail;
 
 		private FrameRateLimiter m_frameLimiter;
 
@@ -197,7 +197,7 @@ namespace ELM.Model.Media
 
 		public bool IsErrorRecoverable => false;
 
-		public WPF.Imaging.BitmapSource Thumbnail => m_thumbnail;
+		public WPF::Imaging.BitmapSource Thumbnail => m_thumbnail;
 
 		public Size Dimensions => new Size(0, 0);
 

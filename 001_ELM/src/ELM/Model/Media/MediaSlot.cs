@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using VWClasses;
 using ELM.View;
 using ELM.Model.Media.Anim;
 using ELM.Model.Diagnostics;

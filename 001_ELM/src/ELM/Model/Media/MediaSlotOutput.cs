@@ -1,5 +1,4 @@
 using System;
-using VWClasses;
 
 
 namespace ELM.Model.Media

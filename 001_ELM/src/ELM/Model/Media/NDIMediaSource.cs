@@ -12,11 +12,8 @@ using System.Diagnostics;
 using System.Collections.Concurrent;
 using Media = System.Windows.Media;
 using Point = System.Windows.Point;
-using ELM.Util;
-using Common;
 using System.Xml;
 using System.Drawing;
-using Common.Util;
 
 namespace ELM.Model.Media
 {

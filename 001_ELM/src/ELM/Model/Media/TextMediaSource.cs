@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Xml;
 using ELM.Model.Media.Anim;
 using ELM.View;
-using ELM.View.Media;
 
 namespace ELM.Model.Media
 {

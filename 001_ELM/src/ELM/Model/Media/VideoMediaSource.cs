@@ -13,10 +13,8 @@ using System.Windows.Controls;
 using System.Media;
 using System.Xml;
 using System.Runtime;
-using ELM.Model.Media.Scene;
 using ELM.Model.Media.Vlc;
 using ELM.View;
-using ELM.View.Preview;
 
 namespace ELM.Model.Media
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using ELM.Model.Diagnostics;
-using ELM.Model.Settings;
 using ELM.View;
 namespace ELM.Model.Media;
 

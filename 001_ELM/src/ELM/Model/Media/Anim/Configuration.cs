@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model.Media.GLSL.Isf;
-using ELM.Model.Music.Beat;
 using ELM.Model.Threading;
 using ELM.View;
 

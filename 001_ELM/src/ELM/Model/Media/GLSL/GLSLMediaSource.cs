@@ -14,7 +14,6 @@ using ELM.Model.Media.Anim;
 using ELM.Model.Media.GLSL.Isf;
 using ELM.Model.Sequences;
 using ELM.View;
-using ELMDesktop;
 using System.Diagnostics;
 
 namespace ELM.Model.Media.GLSL

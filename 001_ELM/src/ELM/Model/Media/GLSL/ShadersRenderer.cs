@@ -1,5 +1,4 @@
 using ELM.Model.Diagnostics;
-using ELM.Model.IO;
 using ELM.Model.Media.Anim;
 using ELM.Model.Media.GLSL;
 using ELM.Model.Media.GLSL.Isf;

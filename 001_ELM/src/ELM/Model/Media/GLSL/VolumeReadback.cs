@@ -1,4 +1,3 @@
-using ELM.Model.IO;
 
 namespace ELM.Model.Media.GLSL;
 

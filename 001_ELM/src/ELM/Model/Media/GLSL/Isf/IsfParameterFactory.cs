@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using ELM.Model.Diagnostics;
-using ELM.Model.Media.Anim.Configuration;
+using static ELM.Model.Media.Anim.Configuration;
 using ELM.View;
 
 namespace ELM.Model.Media.GLSL.Isf;

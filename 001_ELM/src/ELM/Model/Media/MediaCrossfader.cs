@@ -2,10 +2,9 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using IXLENO.Model.Media.Composing;
-using IXLENO.View;
+using ELM.View;
 
-namespace IXLENO.Model.Media {
+namespace ELM.Model.Media {
 	public class MediaCrossfader {
 
 		/** The two zones to crossfade. */
