@@ -12,7 +12,7 @@ using System.Windows.Media.Imaging;
 
 using ELM.View;
 
-using static ELM.Model.Media.Constants;
+using static ELM.Model.Constants;
 
 public class BitmapHelpers
 {
