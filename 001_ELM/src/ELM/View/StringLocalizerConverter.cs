@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Windows.Data;
+
 namespace ELM.View
 {
     /// <summary>

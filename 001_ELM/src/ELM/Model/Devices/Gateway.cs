@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ELM.Model.NetworkAdapters;
 
 namespace ELM.Model.Devices
 {

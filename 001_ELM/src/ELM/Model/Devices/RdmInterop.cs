@@ -128,3 +128,38 @@ public sealed class ElmSensorDefinitionResponse : RdmResponsePacket
         data.WriteNetwork(Description ?? "");
     }
 }
+
+/// <summary>
+/// GET SENSOR_VALUE response: sensor number(1), present value(2), lowest(2), highest(2) and
+/// recorded value(2), as ANSI E1.20 lays them out.
+/// </summary>
+public sealed class ElmSensorValueResponse : RdmResponsePacket
+{
+    public byte SensorNumber { get; set; }
+    public short PresentValue { get; set; }
+    public short MinValue { get; set; }
+    public short MaxValue { get; set; }
+    public short RecordedValue { get; set; }
+
+    public ElmSensorValueResponse() : base(RdmCommands.GetResponse, RdmParameters.SensorValue)
+    {
+    }
+
+    protected override void ReadData(RdmBinaryReader data)
+    {
+        SensorNumber = data.ReadByte();
+        PresentValue = data.ReadNetwork16();
+        MinValue = data.ReadNetwork16();
+        MaxValue = data.ReadNetwork16();
+        RecordedValue = data.ReadNetwork16();
+    }
+
+    protected override void WriteData(RdmBinaryWriter data)
+    {
+        data.WriteNetwork(SensorNumber);
+        data.WriteNetwork(PresentValue);
+        data.WriteNetwork(MinValue);
+        data.WriteNetwork(MaxValue);
+        data.WriteNetwork(RecordedValue);
+    }
+}

@@ -35,7 +35,7 @@ namespace ELM.Model.Sentry
         /// </summary>
         partial void OnThresholdChanged(double value)
         {
-            OnPropertyChanged("PLACEHOLDER_PROPERTY_NAME");
+            OnPropertyChanged(nameof(ThresholdEditable));
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
-using Common.Loggers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -4,25 +4,11 @@ namespace ELM.Model.Devices.DeviceManager;
 // The settable configuration model for network nodes: a value-type snapshot per
 // port, cloned and compared to decide which writes a change needs.
 
-/// <summary>Storm DmxMode, by the numbers the wire reports: 0 Input, 1 Output.</summary>
-public enum StormDmxMode
-{
-    Input = 0,
-    Output = 1,
-}
-
 public enum StormInputProtocol
 {
     None = 0,
     Artnet = 1,
     Sacn = 2,
-}
-
-public enum StormDmxSpeed
-{
-    High = 0,
-    Medium = 1,
-    Slow = 2,
 }
 
 /// <summary>Storm merge codes: 0 none / 1 LTP / 2 HTP.</summary>

@@ -54,14 +54,6 @@ public static class IpMath
     public static bool IsValidIpv4 ( string? ip ) => TryToUInt ( ip ?? "", out _ );
 }
 
-public enum SelectionOrder
-{
-    TableOrder,
-    ByIp,
-    ByName,
-    ByMac,
-}
-
 /// <summary>
 /// A declarative selection — serialisable, so a macro/recipe can name a
 /// selection without capturing a live closure.
@@ -135,7 +127,7 @@ public static class SelectionResolver
                 if ( Matches ( spec, d ) ) list.Add ( d );
             }
 
-        return spec.Order == SelectionOrder.TableOrder ? list : Reorder ( list, spec.Order );
+        return spec.Order == SelectionOrder.ByPosition ? list : Reorder ( list, spec.Order );
     }
 
     private static SelectedDevice Build ( Gateway gw, int pos, string? label, string? zone, string mac ) =>

@@ -3,12 +3,6 @@ namespace ELM.Model.Devices.DeviceManager
 	/// <summary>
 	/// Settings choices for a Storm device.
 	/// </summary>
-	public enum StormBroadcastType
-	{
-		Unicast,
-		Broadcast
-	}
-
 	public enum StormBulkPolicy
 	{
 		Constant,
@@ -40,19 +34,5 @@ namespace ELM.Model.Devices.DeviceManager
 		Bool,
 		Ip,
 		String
-	}
-
-	public enum StormInputProtocol
-	{
-		ArtNet,
-		Sacn,
-		Esp
-	}
-
-	public enum StormMergeMode
-	{
-		Disabled,
-		Htp,
-		Ltp
 	}
 }
