@@ -8,6 +8,13 @@ namespace ELM.Model.Devices.DeviceManager
     public static class StormConfigCodec
     {
         public const int PortCount = 10;
+        /// <summary>The unit serves its configuration over plain HTTP on its own address.</summary>
+        public const string HttpBase = "http://";
+        public const string GetSettingsPath = "/getsettings";
+        public const string SetSettingsPath = "/setsettings";
+        /// <summary>The command name is appended to this path.</summary>
+        public const string ControlPath = "/control?cmd=";
+        public const string RebootCommand = "reboot";
 
         // Parses a newline-separated "Key=Value" body. CRLF is normalised to LF
         // before splitting.
