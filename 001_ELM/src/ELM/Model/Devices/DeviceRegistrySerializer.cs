@@ -489,7 +489,7 @@ namespace ELM.Model.Devices
 
                 list.Add(new SensorReading(
                     sensorNumber, name, value, lowest, highest, unit, ts,
-                    rangeMin, rangeMax, normalMin, normalMax, prefix, supported: true));
+                    rangeMin, rangeMax, normalMin, normalMax, prefix, hasValue: true));
             }
 
             return list;

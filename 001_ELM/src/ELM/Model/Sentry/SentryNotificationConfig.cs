@@ -16,6 +16,16 @@ namespace ELM.Model.Sentry
         public string SmsRecipients { get; set; } = "";
 
         /// <summary>
+        /// Where the e-mail service is reached; empty means the service's own address.
+        /// </summary>
+        public string EmailServiceUrl { get; set; } = "";
+
+        /// <summary>
+        /// Root of the SMS service's account URLs; empty means the service's own address.
+        /// </summary>
+        public string SmsServiceUrl { get; set; } = "";
+
+        /// <summary>
         /// True only when both channels are off and both recipient strings are null or empty.
         /// </summary>
         public bool IsEmpty
@@ -54,6 +64,8 @@ namespace ELM.Model.Sentry
                 EmailRecipients = EmailRecipients,
                 SmsEnabled = SmsEnabled,
                 SmsRecipients = SmsRecipients,
+                EmailServiceUrl = EmailServiceUrl,
+                SmsServiceUrl = SmsServiceUrl,
             };
         }
     }

@@ -46,7 +46,11 @@ namespace ELM.Model.Devices.DeviceManager
 		Warning,
 		Blocked,
 		Unsupported,
-		OverCapacity
+		OverCapacity,
+		NoChange,
+		Match,
+		Drifted,
+		NeedsAttention
 	}
 
 	public enum SelectionOrder

@@ -248,12 +248,12 @@ namespace ELM.Model.Devices.DeviceManager
                 // finding.
                 int worst = dp.Changes.Count > 0 ? dp.Changes.Max(a => (int)a.Severity) : 0;
                 bool anyChanges = dp.Changes.Any(a => a.IsChange);
-                // Verdict priority is Block, then Warn, then any real change, otherwise NoAction.
+                // Verdict priority is Block, then Warn, then any real change, otherwise NoChange.
                 dp.Verdict = worst >= (int)Severity.Block
                     ? RowVerdict.Blocked
                     : worst >= (int)Severity.Warn ? RowVerdict.Warning
                     : anyChanges ? RowVerdict.Ready
-                    : RowVerdict.NoAction;
+                    : RowVerdict.NoChange;
             }
 
             // Devices is the full list, not just the checked rows, so unsupported rows stay in the

@@ -26,15 +26,19 @@ public sealed class SendGridChannel : INotificationChannel
     private readonly HttpClient m_http;
     private readonly ISentrySecretStore m_secrets;
     private readonly Func<IReadOnlyList<string>>? m_recipients;
+    private readonly Func<string>? m_serviceUrl;
 
     public SendGridChannel(
         HttpClient http,
         ISentrySecretStore secrets,
-        Func<IReadOnlyList<string>>? recipients = null)
+        Func<IReadOnlyList<string>>? recipients = null,
+        Func<string>? serviceUrl = null)
     {
         m_http = http ?? throw new ArgumentNullException(nameof(http));
         m_secrets = secrets ?? throw new ArgumentNullException(nameof(secrets));
         m_recipients = recipients;
+        // The notification settings may point the channel elsewhere, such as a stand-in.
+        m_serviceUrl = serviceUrl;
     }
 
     public string Name => "SendGrid (Email)";
@@ -116,7 +120,7 @@ public sealed class SendGridChannel : INotificationChannel
 
                 // A fresh request per recipient is required because an HttpRequestMessage cannot
                 // be sent twice.
-                using var req = new HttpRequestMessage(HttpMethod.Post, Endpoint);
+                using var req = new HttpRequestMessage(HttpMethod.Post, ServiceUrl());
                 req.Content = JsonContent.Create(payload);
                 // TryAddWithoutValidation keeps the header from being parsed, so an unusual key
                 // value does not throw here.
@@ -163,6 +167,12 @@ public sealed class SendGridChannel : INotificationChannel
         // with an empty body.
         try { return await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false); }
         catch { return ""; }
+    }
+
+    private string ServiceUrl()
+    {
+        string url = m_serviceUrl?.Invoke();
+        return string.IsNullOrEmpty(url) ? Endpoint : url;
     }
 
     private static string Truncate(string s)

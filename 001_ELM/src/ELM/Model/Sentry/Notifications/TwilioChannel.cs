@@ -24,15 +24,19 @@ public sealed class TwilioChannel : INotificationChannel
     private readonly HttpClient m_http;
     private readonly ISentrySecretStore m_secrets;
     private readonly Func<IReadOnlyList<string>>? m_recipients;
+    private readonly Func<string>? m_serviceUrl;
 
     public TwilioChannel(
         HttpClient http,
         ISentrySecretStore secrets,
-        Func<IReadOnlyList<string>>? recipients = null)
+        Func<IReadOnlyList<string>>? recipients = null,
+        Func<string>? serviceUrl = null)
     {
         m_http = http ?? throw new ArgumentNullException(nameof(http));
         m_secrets = secrets ?? throw new ArgumentNullException(nameof(secrets));
         m_recipients = recipients;
+        // The notification settings may point the channel elsewhere, such as a stand-in.
+        m_serviceUrl = serviceUrl;
     }
 
     public string Name => "Twilio (SMS)";
@@ -89,7 +93,7 @@ public sealed class TwilioChannel : INotificationChannel
                 return false;
 
             // The SID is escaped because it becomes a path segment of the Messages URL.
-            string url = ApiRoot + Uri.EscapeDataString(secrets.TwilioAccountSid) + "/Messages.json";
+            string url = ServiceUrl() + Uri.EscapeDataString(secrets.TwilioAccountSid) + "/Messages.json";
             // Basic auth is Base64 of "sid:token" in UTF-8, built once and reused for every
             // recipient.
             string basicAuth = Convert.ToBase64String(
@@ -155,6 +159,12 @@ public sealed class TwilioChannel : INotificationChannel
         // Reading the error body must not throw, so a read failure logs an empty body.
         try { return await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false); }
         catch { return ""; }
+    }
+
+    private string ServiceUrl()
+    {
+        string url = m_serviceUrl?.Invoke();
+        return string.IsNullOrEmpty(url) ? ApiRoot : url;
     }
 
     private static string Truncate(string s)
