@@ -71,14 +71,15 @@ namespace OSC.NET
                     case 's': case 'S': message.Append(readString(data, ref offset, end)); break;
                     case 'b': message.Append(readBlob(data, ref offset, end)); break;
                     case 'h': message.Append(readInt64(data, ref offset, end)); break;
-                    case 't': message.Append(readInt64(data, ref offset, end)); break;
+                    // Time tags, colours, MIDI messages and Infinitum are arguments but no numbers.
+                    case 't': message.Values.Add(readInt64(data, ref offset, end)); break;
                     case 'd': message.Append(BitConverter.Int64BitsToDouble(readInt64(data, ref offset, end))); break;
                     case 'c': message.Append((char)readInt32(data, ref offset, end)); break;
-                    case 'r': case 'm': message.Append(readInt32(data, ref offset, end)); break;
+                    case 'r': case 'm': message.Values.Add(readInt32(data, ref offset, end)); break;
                     case 'T': message.Append(true); break;
                     case 'F': message.Append(false); break;
                     case 'N': message.Append(null); break;
-                    case 'I': message.Append(double.PositiveInfinity); break;
+                    case 'I': message.Values.Add(double.PositiveInfinity); break;
                     // Array brackets carry no data; their contents follow as plain arguments.
                     case '[': case ']': break;
                     default: throw new FormatException("Unknown OSC type tag '" + tags[i] + "'.");
