@@ -15,7 +15,7 @@ namespace ELM.Model
     /// optional lookups will return the default value when the child is not found
     /// exceptions will be thrown when mandatory xml child or attribute are missing, or when the values are invalid
     /// </summary>
-    public class XmlHelpers
+    public static class XmlHelpers
     {
         /// <summary>
         /// loads xml text and returns the root node
@@ -32,7 +32,7 @@ namespace ELM.Model
         }
 
         // creates an xml child and adds it to the parent
-        public static XmlNode createChild(XmlNode parent, string childName)
+        public static XmlNode createChild(this XmlNode parent, string childName)
         {
             XmlNode child;
             // An element's OwnerDocument is set, but an XmlDocument's own OwnerDocument is null,
@@ -130,7 +130,7 @@ namespace ELM.Model
             setAttribute(child, value);
         }
 
-        public static void setAttribute(XmlNode node, Color value)
+        public static void setAttribute(this XmlNode node, Color value)
         {
             setAttribute(node, "red", value.R);
             setAttribute(node, "green", value.G);
@@ -243,7 +243,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to read the red, green and blue attributes of a node as a Color. Throws an exception when missing.
         /// </summary>
-        public static Color getMandatoryAttributeAsColor(XmlNode node)
+        public static Color getMandatoryAttributeAsColor(this XmlNode node)
         {
             int red = getMandatoryAttributeAsInt(node, "red");
             int green = getMandatoryAttributeAsInt(node, "green");
@@ -286,7 +286,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup an xml child element and treat it as a rect.
         /// </summary>
-        public static Rect getMandatoryAttributeAsRect(XmlNode parent)
+        public static Rect getMandatoryAttributeAsRect(this XmlNode parent)
         {
             // Despite the summary, this reads x, y, width and height as attributes of the node
             // passed in, not of a child. A negative width or height makes the Rect constructor
@@ -382,7 +382,7 @@ namespace ELM.Model
         /// <summary>
         /// gets an XmlNode with case insensitive comparison
         /// </summary>
-        public static XmlNode getMandatoryChild(XmlNode node, string childName)
+        public static XmlNode getMandatoryChild(this XmlNode node, string childName)
         {
             XmlNode child = getChildCaseInsensitive(node, childName);
             if (child == null)
@@ -395,7 +395,7 @@ namespace ELM.Model
         /// <summary>
         /// gets an optional XmlNode with case insensitive comparison
         /// </summary>
-        public static XmlNode getOptionalChild(XmlNode node, string childName)
+        public static XmlNode getOptionalChild(this XmlNode node, string childName)
         {
             return getChildCaseInsensitive(node, childName);
         }
@@ -428,7 +428,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a double. Returns the defaultValue when missing.
         /// </summary>
-        public static double getOptionalAttributeAsDouble(XmlNode node, string attributeName, double defaultValue)
+        public static double getOptionalAttributeAsDouble(this XmlNode node, string attributeName, double defaultValue)
         {
             // An unparsable value is treated the same as a missing attribute and yields
             // defaultValue.
@@ -438,7 +438,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a double. Returns null when missing.
         /// </summary>
-        public static Nullable<double> getOptionalAttributeAsDouble(XmlNode node, string attributeName)
+        public static Nullable<double> getOptionalAttributeAsDouble(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -459,7 +459,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a float. Returns the defaultValue when missing.
         /// </summary>
-        public static float getOptionalAttributeAsFloat(XmlNode node, string attributeName, float defaultValue)
+        public static float getOptionalAttributeAsFloat(this XmlNode node, string attributeName, float defaultValue)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -482,7 +482,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as an integer. Returns the defaultValue when missing.
         /// </summary>
-        public static int getOptionalAttributeAsInt(XmlNode node, string attributeName, int defaultValue)
+        public static int getOptionalAttributeAsInt(this XmlNode node, string attributeName, int defaultValue)
         {
             return getOptionalAttributeAsInt(node, attributeName) ?? defaultValue;
         }
@@ -490,7 +490,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as an int. Returns null when missing.
         /// </summary>
-        public static Nullable<int> getOptionalAttributeAsInt(XmlNode node, string attributeName)
+        public static Nullable<int> getOptionalAttributeAsInt(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -511,7 +511,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as enum T. Returns the defaultValue when missing.
         /// </summary>
-        public static T getOptionalAttributeAsEnum<T>(XmlNode node, string attributeName, T defaultValue) where T : struct
+        public static T getOptionalAttributeAsEnum<T>(this XmlNode node, string attributeName, T defaultValue) where T : struct
         {
             return getOptionalAttributeAsEnum<T>(node, attributeName) ?? defaultValue;
         }
@@ -519,7 +519,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as enum T. Returns null when missing.
         /// </summary>
-        public static Nullable<T> getOptionalAttributeAsEnum<T>(XmlNode node, string attributeName) where T : struct
+        public static Nullable<T> getOptionalAttributeAsEnum<T>(this XmlNode node, string attributeName) where T : struct
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -542,7 +542,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a string. Returns the defaultValue when missing.
         /// </summary>
-        public static string getOptionalAttributeAsString(XmlNode node, string attributeName, string defaultValue)
+        public static string getOptionalAttributeAsString(this XmlNode node, string attributeName, string defaultValue)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -565,7 +565,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a boolean. Returns the defaultValue when missing.
         /// </summary>
-        public static bool getOptionalAttributeAsBool(XmlNode node, string attributeName, bool defaultValue)
+        public static bool getOptionalAttributeAsBool(this XmlNode node, string attributeName, bool defaultValue)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -586,7 +586,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as enum T. Throws an exception when missing.
         /// </summary>
-        public static T getMandatoryAttributeAsEnum<T>(XmlNode node, string attributeName, T defaultValueIfNotValidEnum) where T : struct
+        public static T getMandatoryAttributeAsEnum<T>(this XmlNode node, string attributeName, T defaultValueIfNotValidEnum) where T : struct
         {
             string str = getMandatoryAttributeAsString(node, attributeName);
 
@@ -605,7 +605,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a string. Throws an exception when missing.
         /// </summary>
-        public static string getMandatoryAttributeAsString(XmlNode node, string attributeName)
+        public static string getMandatoryAttributeAsString(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -626,7 +626,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as an integer. Throws an exception when missing.
         /// </summary>
-        public static int getMandatoryAttributeAsInt(XmlNode node, string attributeName)
+        public static int getMandatoryAttributeAsInt(this XmlNode node, string attributeName)
 
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
@@ -650,7 +650,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a bool. Throws an exception when missing.
         /// </summary>
-        public static bool getMandatoryAttributeAsBool(XmlNode node, string attributeName)
+        public static bool getMandatoryAttributeAsBool(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -671,7 +671,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a double. Throws an exception when missing.
         /// </summary>
-        public static double getMandatoryAttributeAsDouble(XmlNode node, string attributeName)
+        public static double getMandatoryAttributeAsDouble(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -692,7 +692,7 @@ namespace ELM.Model
         /// <summary>
         /// helper to lookup a xml attribute and treat it as a float. Throws an exception when missing.
         /// </summary>
-        public static float getMandatoryAttributeAsFloat(XmlNode node, string attributeName)
+        public static float getMandatoryAttributeAsFloat(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -744,7 +744,7 @@ namespace ELM.Model
             }
         }
 
-        public static void setAttribute(XmlNode node, string attributeName, string value)
+        public static void setAttribute(this XmlNode node, string attributeName, string value)
         {
             bool newAttr = false;
             
@@ -767,27 +767,27 @@ namespace ELM.Model
             }
         }
 
-        public static void setAttribute(XmlNode node, string attributeName, int value)
+        public static void setAttribute(this XmlNode node, string attributeName, int value)
         {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static void setAttribute(XmlNode node, string attributeName, bool value)
+        public static void setAttribute(this XmlNode node, string attributeName, bool value)
         {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static void setAttribute(XmlNode node, string attributeName, double value)
+        public static void setAttribute(this XmlNode node, string attributeName, double value)
         {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static void setAttribute(XmlNode node, string attributeName, float value)
+        public static void setAttribute(this XmlNode node, string attributeName, float value)
         {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static void setAttribute(XmlNode node, string attributeName, long value)
+        public static void setAttribute(this XmlNode node, string attributeName, long value)
         {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
