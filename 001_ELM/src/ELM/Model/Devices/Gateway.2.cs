@@ -6,7 +6,8 @@ namespace ELM.Model.Devices
 	{
 		Unknown,
 		Online,
-		Unreachable
+		Unreachable,
+		Missing
 	}
 
 	public enum GatewayHealth

@@ -57,26 +57,26 @@ namespace ELM.Model.Devices
         // Attempt-unique: repeats must never share a transaction number.
         private int m_txn;
 
-        public RdmQueryTransaction(RdmUid uid,
+        public RdmQueryTransaction(RdmUid target,
                                    string gatewayKey,
                                    int universe,
                                    RdmRequestBroker broker,
-                                   IPEndPoint gateway,
-                                   Func<RdmRequestPacket> makeRequest,
+                                   IPEndPoint endpoint,
+                                   Func<RdmRequestPacket> buildPacket,
                                    string label,
-                                   string coalesceSub,
+                                   string subId,
                                    TimeSpan timeout,
                                    Func<byte>? nextTransactionNumber = null)
         {
-            m_uid = uid;
+            m_uid = target;
             // An empty key is kept rather than rejected; such transactions all share one queue.
             m_gatewayKey = gatewayKey ?? "";
             m_universe = universe;
             m_broker = broker ?? throw new ArgumentNullException(nameof(broker));
-            m_gateway = gateway ?? throw new ArgumentNullException(nameof(gateway));
-            m_makeRequest = makeRequest ?? throw new ArgumentNullException(nameof(makeRequest));
+            m_gateway = endpoint ?? throw new ArgumentNullException(nameof(endpoint));
+            m_makeRequest = buildPacket ?? throw new ArgumentNullException(nameof(buildPacket));
             m_label = label ?? "query";
-            m_coalesceSub = coalesceSub ?? "";
+            m_coalesceSub = subId ?? "";
             m_timeout = timeout;
             // A shared generator can be passed in so transaction numbers stay distinct across
             // transactions on one gateway.

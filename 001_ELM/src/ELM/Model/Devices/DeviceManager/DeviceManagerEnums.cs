@@ -33,7 +33,8 @@ namespace ELM.Model.Devices.DeviceManager
 		NeedsSetup,
 		Mismatch,
 		Ready,
-		Offline
+		Offline,
+		Done
 	}
 
 	/// <summary>
