@@ -151,7 +151,7 @@ namespace ELM.Model.Sentry
                     {
                         if (rule.ScopeKind == SentryScopeKind.Gateway && !string.Equals(rule.GatewayKey, gw.Key, StringComparison.Ordinal)) continue;
                         if (rule.ScopeKind == SentryScopeKind.ProjectControllers && (controllerMacs == null || !controllerMacs.Contains(gw.MacAddress))) continue;
-                        if (IsOffline(rule, gw.Presence != GatewayPresence.Online, gw.LastSeenUtc, nowUtc))
+                        if (IsOffline(rule, gw.Presence == GatewayPresence.Unreachable || gw.Presence == GatewayPresence.Missing, gw.LastSeenUtc, nowUtc))
                             breaches[rule.Id + "|" + gw.Key] = (rule, MakeAlert(rule, "", gw.Key, gw.DisplayLabel + " is offline", "", 0, nowUtc));
                     }
                     continue;
@@ -163,7 +163,7 @@ namespace ELM.Model.Sentry
                     if (rule.ScopeKind == SentryScopeKind.ProjectControllers && !OnControllerGateway(device, controllerMacs)) continue;
                     if (rule.Kind == SentryRuleKind.DeviceOffline)
                     {
-                        if (IsOffline(rule, device.Presence != DevicePresence.Online, device.LastSeenUtc, nowUtc))
+                        if (IsOffline(rule, device.Presence == DevicePresence.Missing || device.Presence == DevicePresence.Offline, device.LastSeenUtc, nowUtc))
                             breaches[rule.Id + "|" + device.UidText] = (rule, MakeAlert(rule, device.UidText, device.GatewayKey, device.DisplayLabel + " is offline", "", 0, nowUtc));
                         continue;
                     }
@@ -251,6 +251,9 @@ namespace ELM.Model.Sentry
             return controllerMacs != null && m_registry.TryGetGateway(device.GatewayKey, out Gateway gw) && controllerMacs.Contains(gw.MacAddress);
         }
 
+        /// <summary>
+        /// A device not yet polled (presence unknown) counts as neither missing nor stale.
+        /// </summary>
         private static bool IsOffline(SentryRule rule, bool notOnline, DateTime lastSeenUtc, DateTime nowUtc)
         {
             bool stale = lastSeenUtc != default && (nowUtc - lastSeenUtc).TotalSeconds > rule.StalenessTimeoutSeconds;
