@@ -896,10 +896,27 @@ namespace ELM.Model.Output
     /// </summary>
     public bool ContentSuspendOverride { get; set; }
 
+    private UniverseBuffer m_locatingUniverse;
     /// <summary>
-    /// The universe the locate window lights up fully, or null.
+    /// The universe the locate window lights up fully, or null. A universe no longer located is
+    /// cleared, so channels without fixtures do not stay lit.
     /// </summary>
-    public UniverseBuffer LocatingUniverse { get; set; }
+    public UniverseBuffer LocatingUniverse
+    {
+      get
+      {
+        return m_locatingUniverse;
+      }
+      set
+      {
+        UniverseBuffer previous = m_locatingUniverse;
+        m_locatingUniverse = value;
+        if (previous != null && previous != value)
+        {
+          previous.setAllChannelsToZero();
+        }
+      }
+    }
 
     /// <summary>
     /// The render backend whose workers the stages use; the console and the benchmark hand it
