@@ -384,6 +384,57 @@ namespace ELM.Model
             }
         }
 
+        /// <summary>
+        /// Like restrainSize, then also keeps width times height at or under maxPixels, still with
+        /// the aspect ratio and each side at least 1.
+        /// </summary>
+        public static void restrainSizeAndPixels(ref int width, ref int height, int maxSize, int maxPixels)
+        {
+            restrainSize(ref width, ref height, maxSize);
+            if ((long)width * height > maxPixels)
+            {
+                double factor = Math.Sqrt((double)maxPixels / ((long)width * height));
+                width = (int)Math.Max(1, width * factor);
+                height = (int)Math.Max(1, height * factor);
+            }
+        }
+
+        public static void swap<T>(ref T a, ref T b)
+        {
+            T tmp = a;
+            a = b;
+            b = tmp;
+        }
+
+        public static double distanceBetweenTwoPoints(double x1, double y1, double x2, double y2)
+        {
+            return Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1));
+        }
+
+        /// <summary>
+        /// Direction from the first point to the second in degrees, counter-clockwise from the x
+        /// axis: (0,0) to (0,1) gives 90.
+        /// </summary>
+        public static double angleBetweenTwoPoints(double x1, double y1, double x2, double y2)
+        {
+            return Math.Atan2(y2 - y1, x2 - x1) * 180.0 / Math.PI;
+        }
+
+        /// <summary>
+        /// "1, 2,,3" gives 1, 2, 3: blanks are skipped, numbers are read invariantly.
+        /// </summary>
+        public static System.Collections.Generic.List<int> parseComaSeparatedIntegers(string text)
+        {
+            var values = new System.Collections.Generic.List<int>();
+            foreach (string part in (text ?? "").Split(','))
+            {
+                string trimmed = part.Trim();
+                if (trimmed.Length > 0)
+                    values.Add(int.Parse(trimmed, CultureInfo.InvariantCulture));
+            }
+            return values;
+        }
+
         public static string doubleToString(double n)
         {
             return n.ToString(CultureInfo.InvariantCulture);
