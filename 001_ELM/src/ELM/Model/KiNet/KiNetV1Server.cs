@@ -7,8 +7,8 @@ namespace ELM.Model.KiNet
     public class KiNetV1Server : KiNetServer
     {
         /// <summary>
-        /// The 21 bytes before the 512 channels: magic, version 1, DMXOUT, sequence, port, padding,
-        /// flags, timer and universe.
+        /// The 21 bytes before the 512 channels: magic, version 1, DMXOUT, sequence, port, flags,
+        /// timer, universe and start code.
         /// </summary>
         private const int DMXOUT_HEADER_SIZE = 21;
         private const int DMXOUT_PORT_OFFSET = 12;
@@ -25,12 +25,13 @@ namespace ELM.Model.KiNet
             header[5] = 0x00;
             header[6] = 0x01;
             header[7] = 0x01;
-            // Sequence (8..11), port, padding and flags stay 0. The timer field is all ones.
+            // Sequence (8..11), port, flags and timer stay 0. The universe is the wildcard, so the
+            // supply takes the packet whatever universe it is set to.
             header[16] = 0xFF;
             header[17] = 0xFF;
             header[18] = 0xFF;
             header[19] = 0xFF;
-            // Universe byte (20) stays 0: a version 1 supply takes the whole packet.
+            // The start code (20) stays 0.
             return header;
         }
 
