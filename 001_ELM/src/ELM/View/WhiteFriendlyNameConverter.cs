@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 
 namespace ELM.View
 {

@@ -6,7 +6,7 @@ using MahApps.Metro.Controls;
 using ELM.ViewModel.Config;
 using ELM.Model.Output;
 using ELM.Model.Artnet;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.View.Cameras;
 using ELM.Language;
 using System.CodeDom.Compiler;

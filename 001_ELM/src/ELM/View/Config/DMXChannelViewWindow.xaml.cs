@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model;
 using ELM.Model.Output;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.ViewModel.Config;
 using MahApps.Metro.Controls;
 using System;

@@ -8,7 +8,7 @@ using ELM.Model;
 using ELM.Model.Diagnostics;
 using ELM.Model.KiNet;
 using ELM.Model.Output;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.ViewModel.Config;
 
 using awe = jlw;

@@ -10,7 +10,7 @@ using System.Windows.Threading;
 using ELM.Model.Office;
 using ELM.ViewModel.Config;
 using ELM.Model;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.Model.Output;
 using ELM.Model.NIC;
 using ELM.Model.Diagnostics;

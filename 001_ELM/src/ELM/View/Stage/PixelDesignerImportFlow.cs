@@ -16,7 +16,7 @@ using ELM.Model.EventHandling;
 using ELM.Model.Licence;
 using ELM.Model.Output;
 using ELM.Model.PixelDesigner;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.Model.Voxel;
 using ELM.View;
 using ELM.ViewModel.Stage;

@@ -15,7 +15,7 @@ using ELM.Model.Benchmark;
 using ELM.Model.Output;
 using ELM.Model;
 using ELM.Model.Threading;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.View;
 using System.Globalization;
 using System.Net;

@@ -1,7 +1,7 @@
 using ELM.Model.Devices;
 using ELM.Model.Devices.DeviceManager;
 using CommunityToolkit.Mvvm.Input;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.Model.Transactions;
 using ELM.View;
 using System;

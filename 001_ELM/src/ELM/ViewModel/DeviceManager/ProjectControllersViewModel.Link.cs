@@ -1,6 +1,6 @@
 using ELM.Model.Devices;
 using ELM.Model.Devices.DeviceManager;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.View;
 
 namespace ELM.ViewModel.DeviceManager

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Media.Media3D;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.Model.Voxel;
 using ELM.View;
 

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model.Diagnostics.Analytics;
-using ELM.Model.StripFixture;
+using static ELM.Model.StripFixture;
 using ELM.Model.Voxel;
 using ELM.View;
 using System;
