@@ -96,9 +96,9 @@ namespace ELM.Model.Audio {
 			m_devices.Add(new Device(EKind.Loopback,
 				awe.jlw(629738)));
 			try {
-				int count = NAudio.Wave.WaveIn.DeviceCount;
+				int count = NAudio.Wave.WaveInEvent.DeviceCount;
 				for (int i = 0; i < count; i++) {
-					var caps = NAudio.Wave.WaveIn.GetCapabilities(i);
+					var caps = NAudio.Wave.WaveInEvent.GetCapabilities(i);
 					string name = !string.IsNullOrWhiteSpace(caps.ProductName)
 						? caps.ProductName
 						: awe.jlw(629717) + (i + 1).ToString(System.Globalization.CultureInfo.CurrentCulture);

@@ -33,7 +33,7 @@ namespace ELM.Model.Media
                 m_name = name;
                 // Any path without the capture prefix is treated as an IP camera; connectVlcStream
                 // later refines it to IPCAMERA_JPEG by stream type.
-                m_subType = path.Contains(CAPTURE_PREFIX, StringComparison.Ordinal) ? MediaSourceSubType.CAPTURE : MediaSourceSubType.IPCAMERA;
+                m_subType = path.Contains(CAPTURE_PREFIX, StringComparison.Ordinal) ? MediaSourceSubType.capture : MediaSourceSubType.streamMJPEG;
 
                 m_bitmapTransformSource = new BitmapTransformSource(config, false);
 
@@ -188,7 +188,7 @@ namespace ELM.Model.Media
                 if (m_configDoc != null)
                 {
                     string extraPrefix = IPCAMERA_PREFIX;
-                    if (m_subType == MediaSourceSubType.CAPTURE)
+                    if (m_subType == MediaSourceSubType.capture)
                     {
                         extraPrefix = CAPTURE_PREFIX;
                     }
@@ -372,7 +372,7 @@ namespace ELM.Model.Media
 
         private void connect()
         {
-            if (m_subType == MediaSourceSubType.CAPTURE)
+            if (m_subType == MediaSourceSubType.capture)
             {
                 connectCaptureDevice(getMainConfigNode(m_configDoc));
             }
@@ -536,7 +536,7 @@ namespace ELM.Model.Media
             // The type is written as an int by PathForIPCamera and read back as a double before
             // the enum cast.
             IPCameraStreamType type = (IPCameraStreamType) XmlHelpers.getMandatoryAttributeAsDouble(node, "type");
-            m_subType = type == IPCameraStreamType.jpeg ? MediaSourceSubType.IPCAMERA_JPEG : MediaSourceSubType.IPCAMERA;
+            m_subType = type == IPCameraStreamType.jpeg ? MediaSourceSubType.streamJPEG : MediaSourceSubType.streamMJPEG;
 
             long generation;
             lock (m_streamLock) { generation = m_gate.beginConnect(Environment.TickCount64); m_isFirstFrame = true; m_isErrorRecoverable = true; }

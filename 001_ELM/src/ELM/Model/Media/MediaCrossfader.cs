@@ -549,7 +549,7 @@ namespace ELM.Model.Media {
 			}
 
 			public override EComplexity Complexity => FadeMode == EFadeMode.cross ? EComplexity.crossfade : EComplexity.simple;
-			public override string Id => FadeMode.ToString().capitalize() + "";
+			public override string Id => Constants.capitalize(FadeMode.ToString()) + "";
  		}
 
 		public class SlideEffect : TransitionEffectBase {
@@ -633,7 +633,7 @@ namespace ELM.Model.Media {
 			public EDirection Direction { get; set; }
 
 			public override string Id 
-				=> "Slide" + Direction.ToString().capitalize() +
+				=> "Slide" + Constants.capitalize(Direction.ToString()) +
 				   (StaticReveal ? "Reveal" : "") +
 				   (Rotate ? "Rotate" : "") +
 				   (Fade ? "Fade" : "");
@@ -815,7 +815,7 @@ namespace ELM.Model.Media {
 
 			public EDirection Direction { get; set; }
 
-			public override string Id => "Rotate" + Direction.ToString().capitalize();
+			public override string Id => "Rotate" + Constants.capitalize(Direction.ToString());
 		}
 
 		public class RotateShortEffect : TransitionEffectBase {
@@ -839,7 +839,7 @@ namespace ELM.Model.Media {
 
 			public EDirection Direction { get; set; }
 
-			public override string Id => "RotateShort" + Direction.ToString().capitalize() + "Rotate";
+			public override string Id => "RotateShort" + Constants.capitalize(Direction.ToString()) + "Rotate";
 		}
 
 		public class FlipEffect : TransitionEffectBase {
@@ -882,7 +882,7 @@ namespace ELM.Model.Media {
 			public override EComplexity Complexity => Rotate ? EComplexity.complex : EComplexity.moderate;
 			public EDirection Direction { get; set; }
 
-			public override string Id => "Flip" + Direction.ToString().capitalize() + (Rotate ? "Rotate" : "");
+			public override string Id => "Flip" + Constants.capitalize(Direction.ToString()) + (Rotate ? "Rotate" : "");
 		}
 #endregion
 	}

@@ -19,5 +19,5 @@ namespace ELM.Model.Media
     /// <summary>
     /// All three out values must be assigned on every path of any method bound to this delegate.
     /// </summary>
-    public delegate void SampleProjection(System.Windows.Media.Media3D.Point3D voxel, out double stageX, out double stageY, out double depth);
+    public delegate void SampleProjection(in System.Windows.Media.Media3D.Point3D voxel, out double stageX, out double stageY, out double depth);
 }

@@ -36,7 +36,7 @@ namespace LE2.Model.Sound
 				capture.DeviceNumber = m_deviceNumber;
 
 				var mic_capabilities
-					= WaveIn.GetCapabilities( m_deviceNumber );
+					= WaveInEvent.GetCapabilities( m_deviceNumber );
 
 				var (selectedSampleRate, selectedNbChannels) =
 					getCompatibleSampleRate( mic_capabilities );
@@ -194,7 +194,7 @@ namespace LE2.Model.Sound
 			try
 			{
 				WaveInCapabilities mic_capabilities
-					= WaveIn.GetCapabilities( m_deviceNumber );
+					= WaveInEvent.GetCapabilities( m_deviceNumber );
 				// Retries only if the same device index still names the same product, so a
 				// different device that takes over the index is not opened.
 				if ( m_name == mic_capabilities.ProductName )
