@@ -20,7 +20,7 @@ namespace ELM.Model.Media.Anim
             config.NbItems.NeedToUpdateThumbnail = true;
             config.Size1 = new Configuration.DoubleProperty() { DisplayName = new LocalizedString(Constants.AnimationBouncySizeLabel, Constants.AnimationBouncySizeTooltip), Min = 0.01, Max = 0.8, DefaultValue = 0.1 };
             config.Shape.IsEnabled = true;
-            config.Shape.Values = LocalizedEnumExt.ToLocalized(Configuration.EShape.circle, Configuration.EShape.square, Configuration.EShape.triangle, Configuration.EShape.diamond);
+            config.Shape.Values = LocalizedEnumExt.ToLocalized(new[] { Configuration.EShape.circle, Configuration.EShape.square, Configuration.EShape.triangle, Configuration.EShape.diamond });
             config.Shape.Value = Configuration.EShape.square;
             config.Shape.NeedToUpdateThumbnail = true;
             config.Colors.IsEnabled = true;

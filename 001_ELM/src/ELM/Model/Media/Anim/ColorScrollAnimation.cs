@@ -21,7 +21,7 @@ namespace ELM.Model.Media.Anim
             config.NbItems.NeedToUpdateThumbnail = true;
             config.Direction.IsEnabled = true;
             config.Direction.NeedToUpdateThumbnail = true;
-            config.Direction.Values = LocalizedEnumExt.ToLocalized(Configuration.EDirection.right, Configuration.EDirection.left, Configuration.EDirection.up, Configuration.EDirection.down);
+            config.Direction.Values = LocalizedEnumExt.ToLocalized(new[] { Configuration.EDirection.right, Configuration.EDirection.left, Configuration.EDirection.up, Configuration.EDirection.down });
             config.Direction.Value = Configuration.EDirection.right;
             config.Speed.IsEnabled = false;
             config.Colors.IsEnabled = true;

@@ -19,23 +19,23 @@ namespace ELM.Model.Media.Anim
         /// <summary>
         /// Disabled properties return the given neutral and ignore whatever value is stored.
         /// </summary>
-        public static double effective(Configuration.DoubleProperty p, double neutral) => p.IsEnabled ? p.Value : neutral;
-        public static int effective(Configuration.IntProperty p, int neutral) => p.IsEnabled ? p.Value : neutral;
-        public static bool effective(Configuration.NumberProperty<bool> p, bool neutral) => p.IsEnabled ? p.Value : neutral;
+        public static double effective(this Configuration.DoubleProperty p, double neutral) => p.IsEnabled ? p.Value : neutral;
+        public static int effective(this Configuration.IntProperty p, int neutral) => p.IsEnabled ? p.Value : neutral;
+        public static bool effective(this Configuration.NumberProperty<bool> p, bool neutral) => p.IsEnabled ? p.Value : neutral;
         /// <summary>
         /// Uses RawValue, not Value, for enum choices.
         /// </summary>
-        public static T effective<T>(Configuration.ChoiceProperty<T> p, T neutral) where T : struct => p.IsEnabled ? p.RawValue : neutral;
+        public static T effective<T>(this Configuration.ChoiceProperty<T> p, T neutral) where T : struct => p.IsEnabled ? p.RawValue : neutral;
 
         /// <summary>Size-style parameters fall back to their default value when disabled.</summary>
-        public static double effectiveOrDefault(Configuration.DoubleProperty p) => p.IsEnabled ? p.Value : p.DefaultValue;
+        public static double effectiveOrDefault(this Configuration.DoubleProperty p) => p.IsEnabled ? p.Value : p.DefaultValue;
         /// <summary>
         /// Like the double version: a disabled count falls back to its default.
         /// </summary>
-        public static int effectiveOrDefault(Configuration.IntProperty p) => p.IsEnabled ? p.Value : p.DefaultValue;
+        public static int effectiveOrDefault(this Configuration.IntProperty p) => p.IsEnabled ? p.Value : p.DefaultValue;
 
         /// <summary>The first color when the colors are enabled and not empty, white otherwise.</summary>
-        public static System.Drawing.Color effectiveFilterColor(Configuration.ListProperty<Configuration.AnimationColor> colors)
+        public static System.Drawing.Color effectiveFilterColor(this Configuration.ListProperty<Configuration.AnimationColor> colors)
             => colors.IsEnabled && colors.Count > 0 ? colors.ValueAt(0).GDIColor : System.Drawing.Color.White;
     }
 }
