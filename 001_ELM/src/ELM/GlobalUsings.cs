@@ -1,2 +1,3 @@
 // Namespaces the files assume without naming them.
 global using System.Globalization;
+global using System.Windows.Data;

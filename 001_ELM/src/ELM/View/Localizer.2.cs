@@ -24,6 +24,14 @@ namespace ELM.View
             get { return m_instance; }
         }
 
+        /// <summary>
+        /// The key stands for its own default text.
+        /// </summary>
+        public static string T(string id)
+        {
+            return T(id, id);
+        }
+
         public static string T(string id, string defaultValue)
         {
             return Instance.localize(id, defaultValue);
