@@ -1,3 +1,4 @@
+using ELM.Model;
 using NAudio.Wave;
 using System;
 using System.Collections.Generic;
@@ -5,61 +6,61 @@ using System.Collections.Generic;
 namespace LE2.Model.Sound
 {
 	/// <summary>
-	/// Captures one input channel of an ASIO driver; one instance serves whichever driver is
-	/// chosen, so its channel names can be read before capture starts.
+	/// Captures one input channel of an ASIO driver through NAudio and delivers each driver buffer
+	/// as a block of float samples, tagged with that channel.
 	/// </summary>
 	public class ASIORecorder
 		: Recorder
 	{
-		public string[] Drivers { get { return AsioOut.GetDriverNames(); } }
-
-		/// <summary>
-		/// The driver opened by refresh() and start().
-		/// </summary>
-		public string? Driver { get; set; }
-
-		/// <summary>
-		/// Input channel names of the driver, as read by the last refresh().
-		/// </summary>
-		public List<string> Channels { get { return m_channels; } }
-
 		public override string Name { get { return Driver ?? ""; } }
 
 		public override event Recorder.SamplesAvailableHandler? SamplesAvailable;
 		public override event Recorder.FormatChangedHandler? FormatChanged;
 
 		public override int SampleRate { get { return m_sampleRate; } }
-		public override int SamplesPerEvent { get { return m_samplesPerEvent; } }
+		public override int SamplesPerEvent { get { return m_bufferLength; } }
 
 		/// <summary>
-		/// Reads the driver's input channel names; a driver that cannot be opened leaves the list
-		/// empty and its error in Status.
+		/// The installed ASIO drivers.
+		/// </summary>
+		public string[] Drivers { get { return AsioOut.GetDriverNames(); } }
+
+		/// <summary>
+		/// The driver that refresh and start open.
+		/// </summary>
+		public string? Driver { get; set; }
+
+		/// <summary>
+		/// Input channel names of Driver as the last refresh read them.
+		/// </summary>
+		public List<string> Channels { get { return m_channels; } }
+
+		/// <summary>
+		/// Opens Driver to read its input channel names; a driver that cannot be opened leaves
+		/// no channels and an error in Status.
 		/// </summary>
 		public void refresh()
 		{
-			m_channels = new List<string>();
-			if ( string.IsNullOrEmpty( Driver ) || m_asio != null )
-			{
-				return;
-			}
+			var channels = new List<string>();
 			try
 			{
 				using ( var asio = new AsioOut( Driver ) )
 				{
 					for ( int i = 0; i < asio.DriverInputChannelCount; ++i )
 					{
-						m_channels.Add( asio.AsioInputChannelName( i ) );
+						channels.Add( asio.AsioInputChannelName( i ) );
 					}
 				}
 				Status.clearError();
 			}
 			catch ( Exception ex )
 			{
-				Status.Error = new ELM.Model.SubsystemStatus.Event(
-					ELM.Model.SubsystemStatus.EventClass.DEVICE_INACTIVE_ERROR,
+				Status.Error = new SubsystemStatus.Event(
+					SubsystemStatus.EventClass.DEVICE_INACTIVE_ERROR,
 					"ASIO driver could not be opened: " + Driver,
 					ex );
 			}
+			m_channels = channels;
 		}
 
 		public override string getChannelName( int channel )
@@ -72,45 +73,42 @@ namespace LE2.Model.Sound
 			try
 			{
 				var asio = new AsioOut( Driver );
-				asio.InputChannelOffset = channel;
-				// The first rate the driver takes, in the order the other recorders prefer.
-				int rate = Array.Find( s_sampleRates, asio.IsSampleRateSupported );
-				if ( rate == 0 )
+				int sampleRate = Array.Find( s_sampleRatesByPreference, asio.IsSampleRateSupported );
+				if ( sampleRate == 0 )
 				{
 					asio.Dispose();
-					throw new Exception( "Sample rate not supported by sound device." );
+					throw new Exception( "Sample rate not supported by ASIO driver." );
 				}
-				asio.InitRecordAndPlayback( null, 1, rate );
-				m_sampleRate = rate;
-				m_samplesPerEvent = asio.FramesPerBuffer;
-				m_samples = new float[m_samplesPerEvent];
+				asio.InputChannelOffset = channel;
+				// Record only: no playback source, one input channel.
+				asio.InitRecordAndPlayback( null, 1, sampleRate );
+
 				m_channel = channel;
-				asio.AudioAvailable += m_asio_AudioAvailable;
+				m_sampleRate = sampleRate;
+				m_bufferLength = asio.FramesPerBuffer;
+				m_samples = new float[m_bufferLength];
 				m_asio = asio;
-				asio.Play();
+				m_asio.AudioAvailable += m_asio_AudioAvailable;
+				m_asio.DriverResetRequest += m_asio_DriverResetRequest;
+				m_asio.Play();
 				Status.clearError();
-				FormatChanged?.Invoke();
 			}
 			catch ( Exception ex )
 			{
-				Status.setErrorAndThrow( new ELM.Model.SubsystemStatus.Event(
-					ELM.Model.SubsystemStatus.EventClass.DEVICE_INACTIVE_ERROR,
-					"ASIO recording failed; driver : " + Driver,
+				Status.setErrorAndThrow( new SubsystemStatus.Event(
+					SubsystemStatus.EventClass.DEVICE_INACTIVE_ERROR,
+					"ASIO recording failed.",
 					ex ) );
 			}
 		}
 
 		public override void stop( int channel )
 		{
-			var asio = m_asio;
-			if ( asio != null )
+			if ( m_asio != null )
 			{
-				asio.AudioAvailable -= m_asio_AudioAvailable;
-				try
-				{
-					asio.Stop();
-					asio.Dispose();
-				}
+				m_asio.AudioAvailable -= m_asio_AudioAvailable;
+				m_asio.DriverResetRequest -= m_asio_DriverResetRequest;
+				try { m_asio.Stop(); m_asio.Dispose(); }
 				catch { }
 				m_asio = null;
 			}
@@ -119,7 +117,7 @@ namespace LE2.Model.Sound
 
 		private void m_asio_AudioAvailable( object? sender, AsioAudioAvailableEventArgs e )
 		{
-			// One channel is recorded, so the interleaved samples are that channel's samples.
+			// One recorded channel, so the interleaved samples are that channel's samples.
 			if ( m_samples == null || m_samples.Length < e.SamplesPerBuffer )
 			{
 				m_samples = new float[e.SamplesPerBuffer];
@@ -128,13 +126,22 @@ namespace LE2.Model.Sound
 			SamplesAvailable?.Invoke( m_channel, nbSamples, m_samples );
 		}
 
-		private static readonly int[] s_sampleRates = [48000, 44100, 22050, 11025];
+		/// <summary>
+		/// The driver asks to be reset when its buffer size or sample rate changes; listeners
+		/// reconnect to pick up the new format.
+		/// </summary>
+		private void m_asio_DriverResetRequest( object? sender, EventArgs e )
+		{
+			FormatChanged?.Invoke();
+		}
 
-		private List<string> m_channels = new List<string>();
+		private static readonly int[] s_sampleRatesByPreference = [48000, 44100];
+
 		private AsioOut? m_asio;
-		private float[]? m_samples;
-		private int m_sampleRate;
-		private int m_samplesPerEvent;
+		private List<string> m_channels = new List<string>();
 		private int m_channel;
+		private int m_sampleRate;
+		private int m_bufferLength;
+		private float[]? m_samples;
 	}
 }
