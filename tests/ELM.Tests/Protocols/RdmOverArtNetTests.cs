@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Acn.ArtNet.Packets;
 using Acn.Rdm;
 using Acn.Rdm.Packets.Management;
 using ELM.Model.Devices;
@@ -73,6 +76,43 @@ namespace ELM.Tests.Protocols
                 broker.SendAndAwaitAsync(s_uid, RdmParameters.SensorValue, new byte[1], s_gateway, TimeSpan.FromSeconds(5), CancellationToken.None));
             // The estimate is in tenths of a second.
             Assert.Equal(TimeSpan.FromMilliseconds(2500), ex.RetryAfter);
+        }
+
+        [Fact]
+        public async Task ShortForeignAndBadChecksumRepliesAreIgnoredAndAGoodOneAnswers()
+        {
+            var ingest = new RdmIngest(new DeviceRegistry());
+            var broker = new RdmRequestBroker((bytes, ep) => { });
+            ingest.Broker = broker;
+            Task<RdmResponse> pending = broker.SendAndAwaitAsync(s_uid, RdmParameters.DeviceLabel, new byte[1], s_gateway, TimeSpan.FromSeconds(10), CancellationToken.None);
+            byte[] good = labelReply("Spot 1");
+            byte[] badChecksum = (byte[])good.Clone();
+            badChecksum[^1] ^= 0xFF;
+
+            ingest.OnRdmReceived(new byte[5], s_gateway);
+            ingest.OnRdmReceived(Encoding.ASCII.GetBytes("no Art-Net packet, just some text"), s_gateway);
+            ingest.OnRdmReceived(good[..30], s_gateway);   // cut inside the RDM header
+            ingest.OnRdmReceived(badChecksum, s_gateway);
+            Assert.False(pending.IsCompleted);
+
+            ingest.OnRdmReceived(good, s_gateway);
+            RdmResponse response = await pending;
+            Assert.Equal("Spot 1", Assert.IsType<Acn.Rdm.Packets.Product.DeviceLabel.GetReply>(response.Packet).Label);
+        }
+
+        /// <summary>A device's DEVICE_LABEL answer as a gateway relays it: ArtRdm, RDM message, checksum.</summary>
+        private static byte[] labelReply(string label)
+        {
+            var reply = new Acn.Rdm.Packets.Product.DeviceLabel.GetReply { Label = label };
+            reply.Header.SourceId = RdmInterop.ToAcnUid(s_uid);
+            reply.Header.DestinationId = RdmInterop.ControllerUid;
+            var message = new MemoryStream();
+            RdmPacket.WritePacket(reply, new RdmBinaryWriter(message));
+            int sum = 0xCC + 0x01;
+            foreach (byte b in message.ToArray()) sum += b;
+            message.WriteByte((byte)(sum >> 8));
+            message.WriteByte((byte)sum);
+            return new ArtRdmPacket { RdmData = message.ToArray() }.ToArray();
         }
     }
 }
