@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
 using ELM.Model;
-using ELM.Model.DMX;
 
 namespace ELM.View
 {

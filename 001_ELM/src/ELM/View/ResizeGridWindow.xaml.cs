@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace ELM.View
 {
     public partial class ResizeGridWindow

@@ -2,6 +2,10 @@
 // optionally shows the server, preview and demo overlays. The window
 // owns its fade animation; callers trigger it via FadeOutAndClose.
 
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using ELM.Model.Diagnostics;
 
 namespace ELM.View

@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using ELM.Model;
 
 namespace ELM.View
