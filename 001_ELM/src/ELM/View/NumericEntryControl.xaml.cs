@@ -7,23 +7,23 @@ using System.Linq;
 
 namespace ELM.View
 {
-	public partial class NumericBoxControl : TextBox
+	public partial class NumericEntryControl : TextBox
 	{
-		public delegate void ValueChangedHandler(NumericBoxControl control);
+		public delegate void ValueChangedHandler(NumericEntryControl control);
 
 		public event ValueChangedHandler ValueChanged;
 
-		public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register(nameof(MaxValue), typeof(decimal), typeof(NumericBoxControl), new PropertyMetadata(decimal.MaxValue, onMaxValueChanged));
+		public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register(nameof(MaxValue), typeof(decimal), typeof(NumericEntryControl), new PropertyMetadata(decimal.MaxValue, onMaxValueChanged));
 
-		public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register(nameof(MinValue), typeof(decimal), typeof(NumericBoxControl), new PropertyMetadata(decimal.MinValue, onMinValueChanged));
+		public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register(nameof(MinValue), typeof(decimal), typeof(NumericEntryControl), new PropertyMetadata(decimal.MinValue, onMinValueChanged));
 
-		public static readonly DependencyProperty DecimapPlacesProperty = DependencyProperty.Register(nameof(DecimalPlaces), typeof(int), typeof(NumericBoxControl), new PropertyMetadata(2, onDecimalPlacesChanged));
+		public static readonly DependencyProperty DecimapPlacesProperty = DependencyProperty.Register(nameof(DecimalPlaces), typeof(int), typeof(NumericEntryControl), new PropertyMetadata(2, onDecimalPlacesChanged));
 
-		public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(nameof(Value), typeof(decimal), typeof(NumericBoxControl), new FrameworkPropertyMetadata(decimal.Zero, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onValueChanged, coerceValue));
+		public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(nameof(Value), typeof(decimal), typeof(NumericEntryControl), new FrameworkPropertyMetadata(decimal.Zero, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onValueChanged, coerceValue));
 
-		public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register(nameof(Increment), typeof(decimal), typeof(NumericBoxControl), new PropertyMetadata(decimal.One));
+		public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register(nameof(Increment), typeof(decimal), typeof(NumericEntryControl), new PropertyMetadata(decimal.One));
 
-		public static readonly DependencyProperty LargeIncrementProperty = DependencyProperty.Register(nameof(LargeIncrement), typeof(decimal), typeof(NumericBoxControl), new PropertyMetadata(new decimal(5)));
+		public static readonly DependencyProperty LargeIncrementProperty = DependencyProperty.Register(nameof(LargeIncrement), typeof(decimal), typeof(NumericEntryControl), new PropertyMetadata(new decimal(5)));
 
 		private string _formatString;
 
@@ -165,7 +165,7 @@ namespace ELM.View
 			a.Handled = true;
 		}
 
-		private void NumericBoxControl_MouseWheel(object sender, MouseWheelEventArgs a)
+		private void NumericEntryControl_MouseWheel(object sender, MouseWheelEventArgs a)
 		{
 			if (_textbox.IsFocused)
 			{
@@ -187,7 +187,7 @@ namespace ELM.View
 		/// </summary>
 		private static object coerceValue(DependencyObject d, object value)
 		{
-			NumericBoxControl obj = d as NumericBoxControl;
+			NumericEntryControl obj = d as NumericEntryControl;
 			if (obj != null)
 			{
 				return obj.coerceValue((decimal)value);
@@ -197,7 +197,7 @@ namespace ELM.View
 
 		private static void onValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			(d as NumericBoxControl).onValueChanged((decimal)e.NewValue);
+			(d as NumericEntryControl).onValueChanged((decimal)e.NewValue);
 		}
 
 		private void onValueChanged(decimal newValue)
@@ -307,7 +307,7 @@ namespace ELM.View
 
 		private static void onMaxValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			NumericBoxControl e2 = d as NumericBoxControl;
+			NumericEntryControl e2 = d as NumericEntryControl;
 			decimal num = (decimal)e.NewValue;
 			// The bound Value is pushed inside the new limit only when the control is enabled and
 			// AdjustValueOnMinMaxChanged is set. Otherwise it may stay outside the range until it
@@ -320,7 +320,7 @@ namespace ELM.View
 
 		private static void onMinValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			NumericBoxControl e2 = d as NumericBoxControl;
+			NumericEntryControl e2 = d as NumericEntryControl;
 			decimal num = (decimal)e.NewValue;
 			if (e2.Value < num && e2.IsEnabled && e2.AdjustValueOnMinMaxChanged)
 			{
@@ -330,7 +330,7 @@ namespace ELM.View
 
 		private static void onDecimalPlacesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			NumericBoxControl numericBoxControl = d as NumericBoxControl;
+			NumericEntryControl numericBoxControl = d as NumericEntryControl;
 			int num = (int)e.NewValue;
 			if (num < 0)
 			{
