@@ -4,12 +4,15 @@ using System.Windows;
 using Forms = System.Windows.Forms;
 
 using ELM.Model;
+using ELM.Model.Update;
 
 namespace ELM.View
 {
     public partial class CheckForUpdateWindow : Window
     {
-        private AppUpdater m_updater;
+        private VelopackUpdateClient m_updater;
+        /// <summary>The version the last check offered; null while none is known.</summary>
+        private string? m_availableVersion;
         private Forms.DialogResult m_result = Forms.DialogResult.No;
         private bool m_updateAvailable;
         /// <summary>
@@ -19,7 +22,7 @@ namespace ELM.View
         private Forms.Timer m_autoCloseTimer = new Forms.Timer();
         private IMainView m_view;
 
-        public CheckForUpdateWindow(AppUpdater updater, IMainView view)
+        public CheckForUpdateWindow(VelopackUpdateClient updater, IMainView view)
         {
             InitializeComponent();
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -50,8 +53,7 @@ namespace ELM.View
 
         public Forms.DialogResult show()
         {
-            m_updater.CheckForUpdateResult += m_updater_CheckForUpdateResult;
-            m_updater.checkForUpdateAsync();
+            checkForUpdate();
             ShowDialog();
             return m_result;
         }
@@ -64,10 +66,26 @@ namespace ELM.View
             return m_result;
         }
 
+        /// <summary>
+        /// The version the user put off with "Remind me later"; the window's creator keeps it.
+        /// </summary>
+        public string? DeferredVersion { get; private set; }
+
+        private async void checkForUpdate()
+        {
+            try
+            {
+                m_availableVersion = await m_updater.CheckForUpdateAsync();
+                m_updater_CheckForUpdateResult(m_availableVersion != null, null);
+            }
+            catch (Exception ex)
+            {
+                m_updater_CheckForUpdateResult(false, ex);
+            }
+        }
+
         private void m_updater_CheckForUpdateResult(bool isUpdateAvailable, Exception? error)
         {
-            // Unsubscribes so a later check result cannot reach this closed window.
-            m_updater.CheckForUpdateResult -= m_updater_CheckForUpdateResult;
             // The updater may report on another thread; controls are updated on the dispatcher.
             Dispatcher.BeginInvoke((Forms.MethodInvoker)delegate
             {
@@ -123,9 +141,9 @@ namespace ELM.View
 
             // Any close without choosing Update records the offered version as deferred.
             if (m_updateAvailable && m_result != Forms.DialogResult.OK
-                && !string.IsNullOrEmpty(m_updater.AvailableVersion))
+                && !string.IsNullOrEmpty(m_availableVersion))
             {
-                m_updater.DeferredVersion = m_updater.AvailableVersion;
+                DeferredVersion = m_availableVersion;
             }
             // Closing is refused while the check is still running, unless Cancel was pressed.
             e.Cancel = !m_ended;
@@ -139,10 +157,23 @@ namespace ELM.View
             Close();
         }
 
-        private void updateBtn_Click(object sender, RoutedEventArgs e)
+        private async void updateBtn_Click(object sender, RoutedEventArgs e)
         {
             // m_ended is already set, since the button is shown only after a result.
             m_result = Forms.DialogResult.OK;
+            updateBtn.IsEnabled = false;
+            progressBar.IsIndeterminate = false;
+            progressBar.Visibility = Visibility.Visible;
+            try
+            {
+                // The staged package is applied by a restart; a download that stages nothing just closes.
+                if (await m_updater.DownloadAsync(p => Dispatcher.BeginInvoke((Action)(() => progressBar.Value = p))))
+                    m_updater.ApplyAndRestart();
+            }
+            catch (Exception ex)
+            {
+                m_view.EventHandler.onError(Localizer.errorTitle("UpdateWindow.DownloadFailed", "Failed to download update"), ex);
+            }
             Close();
         }
     }

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Globalization;
 using System.Windows.Navigation;
-using ELM.Model.Preferences;
 
 namespace ELM.View.Config
 {

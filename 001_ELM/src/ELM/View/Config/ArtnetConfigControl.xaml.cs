@@ -7,8 +7,6 @@ using ELM.ViewModel.Config;
 using ELM.Model.Output;
 using ELM.Model.Artnet;
 using static ELM.Model.StripFixture;
-using ELM.View.Cameras;
-using ELM.Language;
 using System.CodeDom.Compiler;
 
 namespace ELM.View.Config

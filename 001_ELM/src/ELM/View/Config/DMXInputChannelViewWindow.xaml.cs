@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Threading;
 
-using awe = jlw;
 
 using static ELM.View.ViewConstants;
 using ELM.Model.Input;

@@ -2,7 +2,6 @@ using ELM.ViewModel.Config;
 using System.Windows;
 using System.Windows.Controls;
 
-using awe = jlw;
 
 namespace ELM.View.Config {
 

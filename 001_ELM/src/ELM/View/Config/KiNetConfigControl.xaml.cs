@@ -11,7 +11,6 @@ using ELM.Model.Output;
 using static ELM.Model.StripFixture;
 using ELM.ViewModel.Config;
 
-using awe = jlw;
 
 using Timer = System.Windows.Forms.Timer;
 

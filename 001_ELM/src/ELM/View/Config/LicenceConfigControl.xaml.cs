@@ -1,4 +1,3 @@
-using ELM.Model.Abstraction;
 using ELM.Model.Diagnostics;
 using ELM.Model.Licence;
 using ELM.Model.Media;
@@ -39,7 +38,7 @@ namespace ELM.View.Config
             populate();
         }
 
-        private void m_manager_LicenceChange(Licence licence)
+        private void m_manager_LicenceChange(Model.Licence.Licence licence)
         {
             // The change may be raised off the UI thread, so repopulation goes through the
             // dispatcher.
@@ -145,7 +144,7 @@ namespace ELM.View.Config
                 string str = "";
 
                 // For an Unlimited type with no licences, the text stays empty.
-                if (m_manager.Licence.Type != Licence.LicenceType.Unlimited)
+                if (m_manager.Licence.Type != Model.Licence.Licence.LicenceType.Unlimited)
                 {
                     str = Localizer.T(texts.user_interface_licence_you_are_currently_licensed_to_for_1w4, "You are currently licensed to ");
 

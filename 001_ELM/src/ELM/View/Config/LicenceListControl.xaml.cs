@@ -1,5 +1,4 @@
 using ELM.Model;
-using ELM.Model.Abstraction;
 using ELM.Model.Licence;
 using System.Collections.Generic;
 using System.Windows;

@@ -1,5 +1,4 @@
 using ELM.Model.Licence;
-using ELM.ViewModel.MVVM;
 using System.Windows.Controls;
 
 namespace ELM.View.Config

@@ -1,7 +1,6 @@
 using ELM.Model.Diagnostics;
 using ELM.Model.Media;
 using ELM.Model;
-using ELM.Model.ArtNet;
 using MahApps.Metro.Controls;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using ELM.Model.Media.DMX;
 using ELM.Model;
-using ELM.Model.ArtNet;
 using ELM.Model.Media;
 using ELM.Model.Midi;
 using ELM.Model.Sequences;

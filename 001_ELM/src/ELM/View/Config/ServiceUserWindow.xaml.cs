@@ -10,16 +10,6 @@ using MahApps.Metro.Controls;
 namespace ELM.View.Config
 {
     /// <summary>
-    /// What the user-management window is being used for.
-    /// </summary>
-    public enum ServiceUserWindowMode
-    {
-        AddUser,
-        SetPassword,
-        EditServices
-    }
-
-    /// <summary>
     /// Dialog for provisioning/updating a remote-service user. The caller
     /// reads the result off the public properties once ShowDialog returns
     /// <see langword="true"/>.

@@ -78,7 +78,7 @@ namespace ELM.View.Config
             }
         }
 
-        private void licence_InUseChange(Licence licence)
+        private void licence_InUseChange(Model.Licence.Licence licence)
         {
             update();
         }

@@ -240,21 +240,21 @@ public partial class LicenseSettingsViewModel : ObservableObject
             Refresh();
             switch (VoucherActivationNotice.ForStatus(result.Status))
             {
-                case VoucherNoticeKind.Success:
+                case VoucherNoticeKind.Activated:
                     // The code is cleared only on success, so the user can correct a rejected code
                     // instead of typing it again. The email is kept in every case.
                     VoucherCode = "";
                     m_view.EventHandler.onInfo(Localizer.T("licence.voucher.redeemed", "Voucher redeemed"), StatusText);
                     break;
-                case VoucherNoticeKind.AlreadyActivated:
+                case VoucherNoticeKind.DeviceLimit:
                     m_view.EventHandler.onWarning(Localizer.T("licence.voucher.notWorking", "Voucher not working"),
                         Localizer.T("licence.voucher.alreadyActivated", "This voucher has already been activated."));
                     break;
-                case VoucherNoticeKind.NotWorking:
+                case VoucherNoticeKind.Invalid:
                     m_view.EventHandler.onWarning(Localizer.T("licence.voucher.notWorking", "Voucher not working"),
                         Localizer.T("licence.voucher.noLongerWorking", "This voucher no longer works."));
                     break;
-                case VoucherNoticeKind.ServerNotConfigured:
+                case VoucherNoticeKind.Retryable:
                     m_view.EventHandler.onWarning(Localizer.T("licence.activate.serverNotConfigured", "Activation server not configured"),
                         Localizer.T("licence.voucher.notSetUp", "Voucher activation is not set up."));
                     break;

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ELM.Model.Devices.DeviceManager;
-using ELM.ViewModel.Devices.DeviceConfigForms;
 
 namespace ELM.ViewModel.DeviceManager
 {

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ELM.Lang;
 using ELM.Model.Devices;
 using ELM.Model.Export;
 using ELM.View;
