@@ -229,6 +229,7 @@ namespace ELM
                 Loaded += Window1_Loaded;
 
                 stagesBtn.Click += stagesBtn_Click;
+                voxelBtn.Click += voxelBtn_Click;
                 settingsBtn.Click += settingsBtn_Click;
                 liveBtn.Click += liveBtn_Click;
                 sentryBtn.Click += sentryBtn_Click;
@@ -253,6 +254,13 @@ namespace ELM
                 DataContext = viewModel;
                 viewModel.Console.EventHandler.Event += EventHandler_Event;
                 viewModel.Console.LegacyStage3DContentLoaded += Console_LegacyStage3DContentLoaded;
+
+                // Test mode drives the window through the in-process test API; App stops it on exit.
+                if (App.IsTestMode)
+                {
+                    App.TestApiServer = new ELM.Model.TestApi.TestApiServer(viewModel, Dispatcher, App.TestApiPort);
+                    App.TestApiServer.Start();
+                }
 
                 RemoteControlConfigViewModel = new RemoteControlConfigViewModel(m_viewModel.Console.InputManager, m_viewModel.Console, this);
 
@@ -628,6 +636,11 @@ namespace ELM
             ViewModel.IsInStageMode = true;
         }
 
+        private void voxelBtn_Click(object sender, RoutedEventArgs a)
+        {
+            ViewModel.IsInVoxelMode = true;
+        }
+
         private void mediaBtn_Click(object sender, RoutedEventArgs a)
         {
             ViewModel.IsInMediaMode = true;
@@ -868,7 +881,7 @@ namespace ELM
 
                 // True only when at least one licence was imported and the resulting type is not
                 // lm; 0 imports always gives false.
-                return nimp > 0 && ViewModel.LicenceManager.Licence.Type != LicenceType.lm;
+                return nimp > 0 && ViewModel.LicenceManager.Licence.Type != Licence.LicenceType.Evaluation;
             }
             catch (Exception ex)
             {

@@ -14,6 +14,11 @@ namespace ELM
     /// </summary>
     public static class Program
     {
+        /// <summary>
+        /// The hidden-string accessor under the name the media files call it by.
+        /// </summary>
+        internal static string T(int key) => awe.jlw(key);
+
         [STAThread]
         public static void Main(string[] args)
         {

@@ -1,33 +1,45 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.IO;
 using System.Threading;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Threading;
-using TalmeZa.Model;
-using TalmeZa.ViewModel.Stage;
+using ELM.Model;
+using ELM.Model.Update;
+using ELM.Model.Voxel;
+using ELM.ViewModel.DeviceManager;
+using ELM.ViewModel.Sentry;
+using ELM.ViewModel.Sequences;
+using ELM.ViewModel.Stage;
 using System.Xml;
 using System.Windows;
 using System.Windows.Forms;
-using TalmeZa.Properties;
+using ELM.Properties;
 using System.Threading.Tasks;
-using TalmeZa.View.Live;
-using TalmeZa.Model.Licence;
-using TalmeZa.View.Licence;
+using ELM.View;
+using ELM.View.Live;
+using ELM.View.Licence;
+using ELM.Model.Licence;
+using ELM.Licensing;
 
-namespace TalmeZa.ViewModel {
+namespace ELM.ViewModel {
     public class MainViewModel : ViewModelBase {
 
         private bool m_displayArtnetHexadecimal = false;
 
         private bool m_isInStageMode;
+        private bool m_isInStage3DMode;
+        private bool m_isInVoxelMode;
         private bool m_isInMediaMode = false;
         private bool m_isInSettingsMode;
-        private bool m_isInScheduleMode;
         private bool m_isInLiveMode;
+        private bool m_isInPerformMode;
+        private bool m_isInSentryMode;
+        private bool m_isInDeviceManagerMode;
 
         private bool m_runAtStartup;
+        private ERunAtStartupMode m_runAtStartupMode = ERunAtStartupMode.normal;
 
         private List<BigLivePreviewWindow> m_bigLivePreviews = new List<BigLivePreviewWindow>();
 
@@ -47,9 +59,21 @@ namespace TalmeZa.ViewModel {
 
         private StagesViewModel m_stagesViewModel;
 
-        private AppUpdater m_updater;
+        private VelopackUpdateClient m_updater;
 
         private bool m_checkForUpdate;
+
+        private bool m_isUpdateAvailable;
+        private string m_availableUpdateVersion;
+        private bool m_showDemoBanner;
+        private bool m_needsServerLicence;
+        private bool m_isSentryLicensed = true;
+        private bool m_isDeviceManagerLicensed = true;
+
+        private SequenceManagerViewModel m_sequenceManagerViewModel;
+        private SequencesRecorderViewModel m_sequencesRecorderViewModel;
+        private SentryWorkspaceViewModel m_sentryWorkspace;
+        private DeviceManagerWorkspaceViewModel m_deviceManagerWorkspace;
 
         System.Windows.Forms.Timer m_coolDownTimer = new System.Windows.Forms.Timer();
 
@@ -58,6 +82,7 @@ namespace TalmeZa.ViewModel {
         public MainViewModel(View.IMainView mainView)
         {
             m_mainView = mainView;
+            window = mainView.MainWindow;
 
             m_isInStageMode = true;
 
@@ -118,15 +143,26 @@ namespace TalmeZa.ViewModel {
             }
         }
 
-        public BigLivePreviewWindow OpenBigLivePreview(StageViewModel viewModel)
+        public BigLivePreviewWindow OpenBigLivePreview(StageViewModel viewModel, string view)
         {
-            BigLivePreviewWindow window = new BigLivePreviewWindow(viewModel);
+            BigLivePreviewWindow window = new BigLivePreviewWindow(viewModel, view);
             // The Closed handler keeps m_bigLivePreviews limited to open windows, which is what
             // saveView writes into the project.
             window.Closed += bigLivePreview_Closed;
             m_bigLivePreviews.Add(window);
             window.Show();
             return window;
+        }
+
+        /// <summary>
+        /// Shows or hides the open big previews of one stage without closing them.
+        /// </summary>
+        public void SetBigLivePreviewVisible(string stageID, bool visible)
+        {
+            foreach (BigLivePreviewWindow window in m_bigLivePreviews.Where(p => p.ViewModel.Model.ID == stageID))
+            {
+                window.SetIsVisibleTemporarily(visible);
+            }
         }
 
         public bool DisplayArtnetHexadecimal
@@ -151,7 +187,29 @@ namespace TalmeZa.ViewModel {
                 // false, which does not recurse because it passes false.
                 if (value) { exitAllModes(); }
                 m_isInStageMode = value;
-                RaisePropertyChanged("IsInStageMode");
+                RaisePropertyChanged(nameof(IsInStageMode));
+            }
+        }
+
+        public bool IsInStage3DMode
+        {
+            get { return m_isInStage3DMode; }
+            set
+            {
+                if (value) { exitAllModes(); }
+                m_isInStage3DMode = value;
+                RaisePropertyChanged(nameof(IsInStage3DMode));
+            }
+        }
+
+        public bool IsInVoxelMode
+        {
+            get { return m_isInVoxelMode; }
+            set
+            {
+                if (value) { exitAllModes(); }
+                m_isInVoxelMode = value;
+                RaisePropertyChanged(nameof(IsInVoxelMode));
             }
         }
 
@@ -162,7 +220,7 @@ namespace TalmeZa.ViewModel {
             {
                 if (value) { exitAllModes(); }
                 m_isInMediaMode = value;
-                RaisePropertyChanged("IsInMediaMode");
+                RaisePropertyChanged(nameof(IsInMediaMode));
             }
         }
 
@@ -173,18 +231,7 @@ namespace TalmeZa.ViewModel {
             {
                 if (value) { exitAllModes(); }
                 m_isInSettingsMode = value;
-                RaisePropertyChanged("IsInSettingsMode");
-            }
-        }
-
-        public bool IsInScheduleMode
-        {
-            get { return m_isInScheduleMode; }
-            set
-            {
-                if (value) { exitAllModes(); }
-                m_isInScheduleMode = value;
-                RaisePropertyChanged("IsInScheduleMode");
+                RaisePropertyChanged(nameof(IsInSettingsMode));
             }
         }
 
@@ -195,7 +242,40 @@ namespace TalmeZa.ViewModel {
             {
                 if (value) { exitAllModes(); }
                 m_isInLiveMode = value;
-                RaisePropertyChanged("IsInLiveMode");
+                RaisePropertyChanged(nameof(IsInLiveMode));
+            }
+        }
+
+        public bool IsInPerformMode
+        {
+            get { return m_isInPerformMode; }
+            set
+            {
+                if (value) { exitAllModes(); }
+                m_isInPerformMode = value;
+                RaisePropertyChanged(nameof(IsInPerformMode));
+            }
+        }
+
+        public bool IsInSentryMode
+        {
+            get { return m_isInSentryMode; }
+            set
+            {
+                if (value) { exitAllModes(); }
+                m_isInSentryMode = value;
+                RaisePropertyChanged(nameof(IsInSentryMode));
+            }
+        }
+
+        public bool IsInDeviceManagerMode
+        {
+            get { return m_isInDeviceManagerMode; }
+            set
+            {
+                if (value) { exitAllModes(); }
+                m_isInDeviceManagerMode = value;
+                RaisePropertyChanged(nameof(IsInDeviceManagerMode));
             }
         }
 
@@ -219,23 +299,47 @@ namespace TalmeZa.ViewModel {
             }
         }
 
-        public async void newProject()
+        /// <summary>
+        /// Asks to save a modified project, then opens the given one.
+        /// </summary>
+        public async void loadAndAskToSave(string path)
         {
             try
             {
                 if (await askToSave() == false) { return; }
+                load(path);
+            }
+            catch (Exception ex)
+            {
+                m_console.EventHandler.onError("Open error", ex);
+            }
+        }
 
-                resetView();
+        public void newProject()
+        {
+            _ = newProjectAsync();
+        }
+
+        /// <summary>
+        /// False when the user cancelled at the save question or the new project failed.
+        /// </summary>
+        public async Task<bool> newProjectAsync()
+        {
+            try
+            {
+                if (await askToSave() == false) { return false; }
 
                 m_console.newProject();
                 StagesViewModel.HasBeenModified = false;
                 setProjectPath("");
 
                 IsInStageMode = true;
+                return true;
             }
             catch (Exception ex)
             {
                 m_console.EventHandler.onError("New project error", ex);
+                return false;
             }
         }
 
@@ -243,7 +347,7 @@ namespace TalmeZa.ViewModel {
         {
             if (StagesViewModel.HasBeenModified)
             {
-                bool? proceed = await m_mainView.showConfirmMessageWithCancel("Project Modified", "Your project has been modified. Save before continuing?", "Save", "Don't");
+                bool? proceed = await m_mainView.showConfirmMessageWithCancel("", "Project Modified", "Your project has been modified. Save before continuing?", "Save", "Don't");
                 // A null answer is the cancel button; "Don't" gives false and continues without
                 // saving.
                 if (proceed.HasValue == false) { return false; }
@@ -287,7 +391,11 @@ namespace TalmeZa.ViewModel {
 
         public Model.Console Console { get { return m_console; } }
 
-        public void onMainWindowLoaded(string projectToLoad)
+        /// <summary>
+        /// Loads the startup project once the window is up; onReady runs after that load (or at
+        /// once when there is none).
+        /// </summary>
+        public void onMainWindowLoaded(string projectToLoad, bool gotoLiveViewAfterProjectLoad, Action onReady)
         {
             if (m_checkForUpdate)
             {
@@ -322,18 +430,27 @@ namespace TalmeZa.ViewModel {
                         {
                             load(projectToLoad);
                             StagesViewModel.HasBeenModified = false;
+                            if (gotoLiveViewAfterProjectLoad)
+                            {
+                                IsInLiveMode = true;
+                            }
                         }
                         catch (Exception ex)
                         {
                             Console.EventHandler.onError("Error loading project.", ex);
                         }
+                        onReady?.Invoke();
                     }));
+            }
+            else
+            {
+                onReady?.Invoke();
             }
         }
 
         void initLicence()
         {
-            if (LicenceManager.Licence.Type == Model.Licence.Licence.LicenceType.DEMO)
+            if (LicenceManager.CurrentStatus.IsDemo)
             {
                 CoolDownWindow win = new CoolDownWindow(m_mainView, false);
                 win.ShowDialog();
@@ -372,7 +489,7 @@ namespace TalmeZa.ViewModel {
                         {
                             // The executable path is quoted so Windows launches it correctly when
                             // the path contains spaces.
-                            key.SetValue(entryName, "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\"");
+                            key.SetValue(entryName, "\"" + Environment.ProcessPath + "\"" + runAtStartupArgument());
                         }
                         else
                         {
@@ -390,29 +507,56 @@ namespace TalmeZa.ViewModel {
             }
         }
 
+        public ERunAtStartupMode RunAtStartupMode
+        {
+            get { return m_runAtStartupMode; }
+            set
+            {
+                if (m_runAtStartupMode == value) { return; }
+                m_runAtStartupMode = value;
+                // The Run entry carries the mode's option, so it is written again while it is on.
+                if (m_runAtStartup)
+                {
+                    m_runAtStartup = false;
+                    RunAtStartup = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The command-line option MainWindow reads for the chosen start mode.
+        /// </summary>
+        string runAtStartupArgument()
+        {
+            switch (m_runAtStartupMode)
+            {
+                case ERunAtStartupMode.minimized:
+                    return " " + C51.d42();
+                case ERunAtStartupMode.live:
+                    return " " + C51.d40();
+                default:
+                    return "";
+            }
+        }
+
         public void checkForUpdate()
         {
             checkForUpdate(false);
         }
 
+        /// <summary>
+        /// Asks the update channel for a newer release; a found one lights the update dot on the
+        /// Settings button until it is acknowledged.
+        /// </summary>
         async void checkForUpdate(bool silent)
         {
             try
             {
-                if (silent)
+                string version = await m_updater.CheckForUpdateAsync();
+                if (version != null)
                 {
-                    // The handler unsubscribes itself on the first result, so each silent check
-                    // attaches exactly one handler.
-                    m_updater.CheckForUpdateResult += m_updater_CheckForUpdateResult;
-                    m_updater.checkForUpdateAsync();
-                }
-                else
-                {
-                    View.CheckForUpdateWindow updateWindow = new View.CheckForUpdateWindow(m_updater, m_mainView);
-                    if (updateWindow.show() == DialogResult.OK)
-                    {
-                        bool updateDone = await installUpdate();
-                    }
+                    AvailableUpdateVersion = version;
+                    IsUpdateAvailable = true;
                 }
             }
             catch (Exception ex)
@@ -425,69 +569,236 @@ namespace TalmeZa.ViewModel {
             }
         }
 
-        void m_updater_CheckForUpdateResult(bool isUpdateAvailable, Exception error)
-        {
-            m_updater.CheckForUpdateResult -= m_updater_CheckForUpdateResult;
+        /// <summary>
+        /// True when this copy runs from a Velopack installation (updates and link registration
+        /// apply only then).
+        /// </summary>
+        public bool IsVelopackInstall => m_updater != null && m_updater.IsInstalled;
 
-            //
-            // Make sure to go back on user thread. 
-            m_mainView.MainWindow.Dispatcher.BeginInvoke(new MethodInvoker(
-                delegate
-                {
-                    onCheckForUpdateResult(isUpdateAvailable, error);
-                })
-                );
-        }
-
-        async void onCheckForUpdateResult(bool isUpdateAvailable, Exception error)
+        public bool IsUpdateAvailable
         {
-            if (isUpdateAvailable)
+            get { return m_isUpdateAvailable; }
+            set
             {
-                View.CheckForUpdateWindow updateWindow = new View.CheckForUpdateWindow(m_updater, m_mainView);
-                if (updateWindow.showWhenUpdateIsAvailable() == DialogResult.OK)
-                {
-                    bool updateDone = await installUpdate();
-                    // When the update succeeded the app is already quitting, so focus is not given
-                    // back to the main window.
-                    if (updateDone) { return; }
-                }
-                m_mainView.MainWindow.Focus();
+                m_isUpdateAvailable = value;
+                RaisePropertyChanged(nameof(IsUpdateAvailable));
             }
         }
 
-        async Task<bool> installUpdate()
+        public string AvailableUpdateVersion
         {
-            try
+            get { return m_availableUpdateVersion; }
+            set
             {
-                // The app may close to install, so unsaved work is offered for saving first and a
-                // cancel aborts the update.
-                if (await askToSave() == false) { return false; }
-
-                //
-                // Download update
-                WorkProgress progress = new WorkProgress();
-                View.WorkProgressForm prog = new View.WorkProgressForm(progress);
-                m_updater.downloadUpdate(progress);
-                // The download runs while this modal dialog is shown; NeedToCloseApp is read only
-                // after it closes.
-                prog.ShowDialog();
-
-                //
-                // If update was downloaded, we're gonna close
-                if (m_updater.NeedToCloseApp)
-                {
-                    m_mainView.quit(true);
-                    return true;
-                }
+                m_availableUpdateVersion = value;
+                RaisePropertyChanged(nameof(AvailableUpdateVersion));
             }
-            catch (Exception ex)
-            {
-                Console.EventHandler.onWarning("Error installing update.", ex);
-            }
-            return false;
+        }
+
+        /// <summary>
+        /// The user has seen the pending update; the dot goes out.
+        /// </summary>
+        public void AcknowledgeUpdate()
+        {
+            IsUpdateAvailable = false;
         }
 
         public StagesViewModel StagesViewModel { get { return m_stagesViewModel; } }
+
+        public SequenceManagerViewModel SequenceManagerViewModel { get { return m_sequenceManagerViewModel; } }
+
+        public SequencesRecorderViewModel SequencesRecorderViewModel { get { return m_sequencesRecorderViewModel; } }
+
+        public SentryWorkspaceViewModel SentryWorkspace { get { return m_sentryWorkspace; } }
+
+        public DeviceManagerWorkspaceViewModel DeviceManagerWorkspace { get { return m_deviceManagerWorkspace; } }
+
+        /// <summary>
+        /// The window this view model drives.
+        /// </summary>
+        public Window window { get; }
+
+        public double MasterOpacity
+        {
+            get { return m_console.MasterOpacity; }
+            set { m_console.MasterOpacity = value; }
+        }
+
+        public double MasterSpeed
+        {
+            get { return m_console.MasterSpeed; }
+            set { m_console.MasterSpeed = value; }
+        }
+
+        /// <summary>
+        /// Most recent first; only projects that were opened or saved and still exist.
+        /// </summary>
+        public List<string> RecentProjects { get { return m_recentProjects; } }
+
+        /// <summary>
+        /// Puts a project at the head of the recent list, once.
+        /// </summary>
+        internal static void addRecentProject(List<string> recentProjects, string path)
+        {
+            if (string.IsNullOrEmpty(path)) { return; }
+            recentProjects.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
+            recentProjects.Insert(0, path);
+        }
+
+        /// <summary>
+        /// A project whose file is marked read-only is never offered for saving on exit.
+        /// </summary>
+        public bool IsProjectReadOnly { get { return isReadOnlyFile(m_projectPath); } }
+
+        internal static bool isReadOnlyFile(string path)
+        {
+            return !string.IsNullOrEmpty(path) && File.Exists(path)
+                && (File.GetAttributes(path) & FileAttributes.ReadOnly) != 0;
+        }
+
+        public bool ShowDemoBanner
+        {
+            get { return m_showDemoBanner; }
+            set
+            {
+                m_showDemoBanner = value;
+                RaisePropertyChanged(nameof(ShowDemoBanner));
+            }
+        }
+
+        public event EventHandler<bool> NeedsServerLicenceChanged;
+
+        /// <summary>
+        /// True while a server edition runs without a valid server licence: the window is locked.
+        /// </summary>
+        public bool NeedsServerLicence
+        {
+            get { return m_needsServerLicence; }
+            private set
+            {
+                if (m_needsServerLicence == value) { return; }
+                m_needsServerLicence = value;
+                RaisePropertyChanged(nameof(NeedsServerLicence));
+                NeedsServerLicenceChanged?.Invoke(this, value);
+            }
+        }
+
+        public bool IsSentryLicensed
+        {
+            get { return m_isSentryLicensed; }
+            private set
+            {
+                m_isSentryLicensed = value;
+                RaisePropertyChanged(nameof(IsSentryLicensed));
+            }
+        }
+
+        public bool IsDeviceManagerLicensed
+        {
+            get { return m_isDeviceManagerLicensed; }
+            private set
+            {
+                m_isDeviceManagerLicensed = value;
+                RaisePropertyChanged(nameof(IsDeviceManagerLicensed));
+            }
+        }
+
+        #region Voxel stages
+
+        /// <summary>
+        /// One view model per voxel stage, for the voxel workspace tabs.
+        /// </summary>
+        public ObservableCollection<VoxelStageViewModel> VoxelStages { get; } = new ObservableCollection<VoxelStageViewModel>();
+
+        /// <summary>
+        /// One live entry per voxel stage, on its authoring stage, shown after the flat stages in
+        /// Live mode.
+        /// </summary>
+        public ObservableCollection<StageViewModel> VoxelLiveStages { get; } = new ObservableCollection<StageViewModel>();
+
+        /// <summary>
+        /// Adds a built voxel stage to the project; its view models follow through the console's
+        /// VoxelStageAdded event.
+        /// </summary>
+        public void registerVoxelStage(VoxelStage stage)
+        {
+            m_console.addVoxelStage(stage);
+            m_mainView.HasBeenModified = true;
+        }
+
+        public void deleteVoxelStage(VoxelStage stage)
+        {
+            m_console.deleteVoxelStage(stage);
+            m_mainView.HasBeenModified = true;
+        }
+
+        /// <summary>
+        /// An empty voxel stage, registered.
+        /// </summary>
+        public VoxelStage createVoxelStage()
+        {
+            VoxelStage stage = new VoxelStage(m_console.EvaluateLock);
+            registerVoxelStage(stage);
+            return stage;
+        }
+
+        /// <summary>
+        /// Builds a voxel stage from an imported CSV and registers it; null when the file gave no
+        /// LED.
+        /// </summary>
+        public VoxelStage importVoxelStageFromCsv(VoxelCsvResult result, string name, EVoxelAxis axis, int sliceCount, bool isSliceCountPinned)
+        {
+            if (result == null || result.Leds.Count == 0) { return null; }
+            VoxelStage stage = new VoxelStage(m_console.EvaluateLock) { Name = name, Axis = axis };
+            stage.addFixtures(VoxelFixtureBuilder.buildFromCsv(result.Leds, axis));
+            stage.SliceCount = sliceCount;
+            stage.SliceCountPinned = isSliceCountPinned;
+            registerVoxelStage(stage);
+            return stage;
+        }
+
+        /// <summary>
+        /// The (protocol, universe) pairs the project's stages already patch, so a voxel CSV
+        /// import can warn about collisions.
+        /// </summary>
+        public HashSet<(StripFixture.EDMXUniverseType protocol, int universe)> universesInUse()
+        {
+            var res = new HashSet<(StripFixture.EDMXUniverseType protocol, int universe)>();
+            foreach (Model.Stage stage in m_console.Stages)
+            {
+                lock (stage.FixturesLock)
+                {
+                    foreach (StripFixture fixture in stage.Fixtures)
+                    {
+                        for (int u = fixture.DMXStartUniverse; u <= fixture.DMXLastUniverse; u++)
+                        {
+                            res.Add((fixture.DMXUniverseType, u));
+                        }
+                    }
+                }
+            }
+            return res;
+        }
+
+        private void addVoxelStageViewModels(VoxelStage stage)
+        {
+            VoxelStages.Add(new VoxelStageViewModel(stage, m_console));
+            VoxelLiveStages.Add(new StageViewModel(stage.AuthoringStage, m_mainView));
+        }
+
+        private void removeVoxelStageViewModels(VoxelStage stage)
+        {
+            foreach (VoxelStageViewModel vm in VoxelStages.Where(a => a.Model == stage).ToList())
+            {
+                VoxelStages.Remove(vm);
+            }
+            foreach (StageViewModel vm in VoxelLiveStages.Where(a => a.Model == stage.AuthoringStage).ToList())
+            {
+                VoxelLiveStages.Remove(vm);
+            }
+        }
+
+        #endregion
 
         #region Init
 
@@ -504,18 +815,21 @@ namespace TalmeZa.ViewModel {
                 Settings settings = Settings.Default;
                 #pragma warning restore 168
 
-                m_console = new TalmeZa.Model.Console();
+                m_console = new Model.Console();
 
                 //
                 // Licences
-                m_updater = new AppUpdater(m_console.SystemInfo, m_console.EventHandler);
+                m_updater = new VelopackUpdateClient();
                 m_licenceManager = new LicenceManager(m_console.SystemInfo);
                 m_licenceManager.load();
                 // Starts or stops the cooldown timer according to the licence loaded from disk,
                 // before the change event is hooked.
                 updateLicence();
-                m_licenceManager.LicenceChange += licenceManager_LicenceChange;
+                m_licenceManager.LicenseStatusChanged += licenceManager_LicenseStatusChanged;
                 m_console.LicenceManager = m_licenceManager;
+                // The licence's caps bound what Sentry monitors and the device manager manages.
+                m_console.SentryDeviceLimit = () => (int)Math.Min(int.MaxValue, m_licenceManager.CurrentStatus.MaxSentryDevices);
+                m_console.DeviceManagerNodeLimit = () => (int)Math.Min(int.MaxValue, m_licenceManager.CurrentStatus.MaxDeviceManagerNodes);
 
                 //
                 // Settings
@@ -526,6 +840,19 @@ namespace TalmeZa.ViewModel {
                 // DisplayArtnetHexadecimal must not be set before this point.
                 m_stagesViewModel = new StagesViewModel(m_console, m_mainView);
                 m_stagesViewModel.Model.StageDeleted += Model_StageDeleted;
+
+                m_sequenceManagerViewModel = new SequenceManagerViewModel(m_console.SequenceManager, m_stagesViewModel, m_mainView);
+                m_sequencesRecorderViewModel = new SequencesRecorderViewModel(m_sequenceManagerViewModel, m_mainView);
+                m_sentryWorkspace = new SentryWorkspaceViewModel(m_console.DeviceRegistry, m_console.RuleStore,
+                    m_console.SentryEngine, m_console.SentrySecretStore, m_console.RdmPollService,
+                    m_console.RdmPollConfig, control: m_console.RdmControlService,
+                    onError: (title, detail) => m_console.EventHandler.onError(title, detail),
+                    onInfo: (title, detail) => m_console.EventHandler.onInfo(title, detail));
+                m_deviceManagerWorkspace = new DeviceManagerWorkspaceViewModel(m_console);
+
+                // Voxel stages loaded with a project get their view models and live entries too.
+                m_console.VoxelStageAdded += (a, stage) => runOnUi(() => addVoxelStageViewModels(stage));
+                m_console.VoxelStageDeleted += (a, stage) => runOnUi(() => removeVoxelStageViewModels(stage));
             }
             catch (Exception e)
             {
@@ -536,7 +863,7 @@ namespace TalmeZa.ViewModel {
         void Model_StageDeleted(Model.Stage Stage)
         {
             // Make sur this runs in main thread
-            m_mainView.MainWindow.Dispatcher.BeginInvoke(new MethodInvoker(
+            m_mainView.MainWindow.Dispatcher.BeginInvoke(new Action(
                 delegate
                 {
                     //
@@ -574,23 +901,29 @@ namespace TalmeZa.ViewModel {
             updateLicence();
         }
 
-        void licenceManager_LicenceChange(Model.Licence.Licence licence)
+        void licenceManager_LicenseStatusChanged(object sender, LicenseStatus status)
         {
             string title = "Demo Licence";
             string txt = "You're running using the demo licence. Need to cooldown each 30 minutes.";
-            if (licence.Type != Model.Licence.Licence.LicenceType.DEMO)
+            if (!status.IsDemo)
             {
                 title = "New Licence. Thank you so much!";
-                txt = licence.ToString();
+                txt = status.ToString();
             }
 
-            m_mainView.EventHandler.onInfo(title, txt);
-            updateLicence();
+            // The status may change on a licensing thread; the view and timer live on the UI thread.
+            runOnUi(() =>
+            {
+                m_mainView.EventHandler.onInfo(title, txt);
+                ShowDemoBanner = status.IsDemo;
+                updateLicence();
+            });
         }
 
         void updateLicence()
         {
-            if (m_licenceManager.Licence.Type == Model.Licence.Licence.LicenceType.DEMO)
+            LicenseStatus status = m_licenceManager.CurrentStatus;
+            if (status.IsDemo)
             {
                 m_coolDownTimer.Start();
             }
@@ -598,6 +931,14 @@ namespace TalmeZa.ViewModel {
             {
                 m_coolDownTimer.Stop();
             }
+            NeedsServerLicence = status.NeedsServerLicence;
+            IsSentryLicensed = status.Sentry;
+            IsDeviceManagerLicensed = status.DeviceManager;
+        }
+
+        void runOnUi(Action action)
+        {
+            m_mainView.MainWindow.Dispatcher.BeginInvoke(action);
         }
 
         /// <summary>
@@ -610,7 +951,7 @@ namespace TalmeZa.ViewModel {
 
             //
             // Overtime is difficult to track while the sw is stopped.
-            if (DateTime.Now < settings.savedDate.Date && m_licenceManager.Licence != null && !m_licenceManager.Licence.IsPermanent && m_licenceManager.Licence.Type != Model.Licence.Licence.LicenceType.DEMO)
+            if (DateTime.Now < settings.savedDate.Date && m_licenceManager.Licence != null && !m_licenceManager.Licence.IsPermanent && !m_licenceManager.CurrentStatus.IsDemo)
             {
                 throw new LicenceSystemException("System time has gone back in time! This is tricky for the licensing since it is based on the date. Date should be at least " + settings.savedDate.ToLongDateString() + ", " + settings.savedDate.ToLongTimeString() + ".");
             }
@@ -636,6 +977,7 @@ namespace TalmeZa.ViewModel {
                 }
 
                 settings.runAtStartup = m_runAtStartup;
+                settings.runAtStartupMode = m_runAtStartupMode.ToString();
                 settings.displayArtnetHexadecimal = m_displayArtnetHexadecimal;
 
                 settings.Save();
@@ -791,13 +1133,8 @@ namespace TalmeZa.ViewModel {
 
                 m_checkForUpdate = settings.checkForUpdate;
 
-                // MinDate only moves forward, so the licence checks never accept a date before the
-                // last saved date.
-                if (m_console.SystemInfo.MinDate < settings.savedDate)
-                {
-                    m_console.SystemInfo.MinDate = settings.savedDate;
-                }
                 m_runAtStartup = settings.runAtStartup;
+                Enum.TryParse(settings.runAtStartupMode, out m_runAtStartupMode);
 
                 // The last project path is only restored when run-at-startup is on; otherwise the
                 // app starts with a new project.
@@ -855,10 +1192,9 @@ namespace TalmeZa.ViewModel {
 
             //
             // Close current project
-            setProjectPath(path);
             // Project path is set before the load thread starts so media referenced by the project
             // resolve against the project's folder.
-            resetView();
+            setProjectPath(path);
 
             WorkProgress progress = new WorkProgress();
             progress.Title = "Loading " + System.IO.Path.GetFileNameWithoutExtension(path);
@@ -873,6 +1209,7 @@ namespace TalmeZa.ViewModel {
             // Re-applied after the load thread, which may have cleared m_projectPath, so the title
             // and dialog folders match the result.
             setProjectPath(m_projectPath);
+            addRecentProject(m_recentProjects, m_projectPath);
             m_stagesViewModel.HasBeenModified = false;
 
             // The modal progress dialog returns once the load thread calls end(); view restoration
@@ -884,13 +1221,6 @@ namespace TalmeZa.ViewModel {
                 View.WarningsWindow warnings = new View.WarningsWindow("Project loaded successfully but there are some warnings. Don't freak out. Some items may be missing from your project.", progress.Warnings);
                 warnings.ShowDialog();
             }
-        }
-
-        void resetView()
-        {
-            //
-            // There's still a (very low) risk to get the z index lost if we delete a fixture from the tabbed window.
-            View.AttachedProperties.DragInsideCanvasBehavior.Reset();
         }
 
         private string showOpenDialog(string title)
@@ -948,6 +1278,7 @@ namespace TalmeZa.ViewModel {
 
                 doc.Save(path);
                 setProjectPath(path);
+                addRecentProject(m_recentProjects, path);
                 m_stagesViewModel.HasBeenModified = false;
 
                 m_console.EventHandler.onInfo("Project saved.", "");
@@ -983,6 +1314,7 @@ namespace TalmeZa.ViewModel {
             {
                 XmlNode preview = XmlHelpers.createChild(previews, "preview");
                 XmlHelpers.setAttribute(preview, "stageID", window.ViewModel.Model.ID);
+                XmlHelpers.setAttribute(preview, "view", window.ViewTag);
                 XmlHelpers.setAttribute(preview, "fullscreen", window.WindowState == WindowState.Maximized);
                 XmlHelpers.setAttribute(preview, "x", window.Left);
                 XmlHelpers.setAttribute(preview, "y", window.Top);
@@ -1006,6 +1338,7 @@ namespace TalmeZa.ViewModel {
                     if (node2.Name == "preview")
                     {
                         string stageID = XmlHelpers.getMandatoryAttributeAsString(node2, "stageID");
+                        string viewTag = XmlHelpers.getOptionalAttributeAsString(node2, "view", "");
                         bool fullscreen = XmlHelpers.getMandatoryAttributeAsBool(node2, "fullscreen");
                         double x = XmlHelpers.getMandatoryAttributeAsDouble(node2, "x");
                         double y = XmlHelpers.getMandatoryAttributeAsDouble(node2, "y");
@@ -1016,7 +1349,7 @@ namespace TalmeZa.ViewModel {
                         // Previews of stages no longer in the project are skipped without error.
                         if (viewModel != null)
                         {
-                            BigLivePreviewWindow window = OpenBigLivePreview(viewModel);
+                            BigLivePreviewWindow window = OpenBigLivePreview(viewModel, viewTag);
                             window.Left = x;
                             window.Top = y;
                             window.Width = width;
@@ -1040,17 +1373,7 @@ namespace TalmeZa.ViewModel {
             bool ok = false;
             try
             {
-                XmlDocument doc = new XmlDocument();
-                doc.Load(path);
-                XmlNode consoleNode = getConsoleNode(doc);
-
-                int fileVersion = XmlHelpers.getOptionalAttributeAsInt(consoleNode, "version", 1);
-                // Files whose version is above the one this build writes are refused rather than
-                // read partially.
-                if (fileVersion > 1)
-                {
-                    throw new Exception("A newer app version is needed to open this file. Please update ELM.");
-                }
+                loadProjectXml(path, out XmlNode consoleNode);
 
                 loadModel(consoleNode, progress);
 
@@ -1098,7 +1421,27 @@ namespace TalmeZa.ViewModel {
             return XmlHelpers.getMandatoryChild(consoleNode, "model");
         }
 
-        private XmlNode getConsoleNode(XmlDocument doc)
+        /// <summary>
+        /// Reads a project file and hands back its console node; the stage import reads other
+        /// projects through this too, so a file too new for this build is refused for both.
+        /// </summary>
+        public static XmlDocument loadProjectXml(string path, out XmlNode consoleNode)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            consoleNode = getConsoleNode(doc);
+
+            int fileVersion = XmlHelpers.getOptionalAttributeAsInt(consoleNode, "version", 1);
+            // Files whose version is above the one this build writes are refused rather than
+            // read partially.
+            if (fileVersion > SUPPORTED_FILE_VERSION)
+            {
+                throw new Exception("A newer app version is needed to open this file. Please update ELM.");
+            }
+            return doc;
+        }
+
+        private static XmlNode getConsoleNode(XmlDocument doc)
         {
             return XmlHelpers.getMandatoryChild(doc, "console");
         }
@@ -1140,10 +1483,14 @@ namespace TalmeZa.ViewModel {
         private void exitAllModes()
         {
             IsInStageMode = false;
+            IsInStage3DMode = false;
+            IsInVoxelMode = false;
             IsInMediaMode = false;
             IsInSettingsMode = false;
-            IsInScheduleMode = false;
             IsInLiveMode = false;
+            IsInPerformMode = false;
+            IsInSentryMode = false;
+            IsInDeviceManagerMode = false;
         }
 
         private void bigLivePreview_Closed(object sender, EventArgs e)
