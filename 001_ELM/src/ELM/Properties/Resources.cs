@@ -21,5 +21,12 @@ namespace ELM.Properties
         public const string SerializeScheduleItemIsLooping = "isLooping";
         public const string SerializeScheduleBlackoutOnEnd = "blackoutOnEnd";
         public const string ExceptionMessageSequenceRefLoad = "Error loading the schedule of sequence ";
+        public const string SensorHistoryPumpThread = "Sensor history sampler";
+        public const string ServerSensorHistorySampleFailedLog = "Sensor history could not sample the device registry";
+        public const string ServerSensorHistoryRetentionFailedLog = "Sensor history retention could not delete old days";
+        public const string ServerSensorHistoryWriteFailedLog = "Sensor history could not write a sample";
+        public const string ServerSensorHistoryQueryFailedLog = "Sensor history could not be read";
+        public const string ServerSensorHistoryBudgetFailedLog = "Sensor history could not keep to its disk budget";
+        public const string ServerSensorHistoryBudgetDeletedLogFormat = "Sensor history over its {0} MB disk budget: {1} day files deleted";
     }
 }

@@ -20,7 +20,7 @@ public sealed class RemoteAccessConfig
     public bool IsEnabled { get; set; }
     public int Port { get; set; } = DefaultPort;
 
-    public TlsCertificateMode TlsMode { get; set; } = TlsCertificateMode.SelfSigned;
+    public TlsCertificateMode TlsMode { get; set; } = TlsCertificateMode.AutoSelfSigned;
     public string CertPath { get; set; } = "";
     public string CertKeyPath { get; set; } = "";
     public string CertThumbprint { get; set; } = "";

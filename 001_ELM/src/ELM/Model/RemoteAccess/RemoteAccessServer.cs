@@ -442,7 +442,7 @@ namespace ELM.Model.RemoteAccess
             // reports only the account key's delay.
             if (m_sessions.IsThrottled(accountKey, out delay) || m_sessions.IsThrottled(addressKey, out delay))
             {
-                m_audit.Write(userName, "", "", ServiceAuditOutcome.LockedOut, "", null,
+                m_audit.Write(userName, "", "", ServiceAuditActions.LoginThrottled, "", null,
                     "login attempted during lockout", clientAddress);
                 ctx.Response.Headers["Retry-After"] =
                     ((int)Math.Ceiling(delay.TotalSeconds)).ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -459,7 +459,7 @@ namespace ELM.Model.RemoteAccess
                 // leaves room for several users sharing one address.
                 m_sessions.RecordFailure(accountKey, 4);
                 m_sessions.RecordFailure(addressKey, 20);
-                m_audit.Write(userName, user?.Id ?? "", "", ServiceAuditOutcome.LoginFailure, "", result.ToString(),
+                m_audit.Write(userName, user?.Id ?? "", "", ServiceAuditActions.LoginFailure, "", result.ToString(),
                     "credentials rejected", clientAddress);
                 return Results.Json(new { error = "invalid credentials" }, statusCode: 401);
             }
@@ -477,7 +477,7 @@ namespace ELM.Model.RemoteAccess
 
             ServiceSession session = m_sessions.Create(user, clientAddress);
             IssueCookie(ctx, session);
-            m_audit.Write(user.Name, user.Id, user.Role.ToString(), ServiceAuditOutcome.LoginSuccess, "", null,
+            m_audit.Write(user.Name, user.Id, user.Role.ToString(), ServiceAuditActions.LoginSuccess, "", null,
                 "paired", clientAddress);
             return Results.Ok(new { userName = user.Name, role = user.Role.ToString(), services = EffectiveServices(user) });
         }
@@ -494,7 +494,7 @@ namespace ELM.Model.RemoteAccess
             if (principal != null)
             {
                 m_audit.Write(principal.UserName, principal.UserId, principal.Role.ToString(),
-                    ServiceAuditOutcome.Logout, "", null, "", principal.RemoteAddress);
+                    ServiceAuditActions.Logout, "", null, "", principal.RemoteAddress);
             }
             return Results.Ok(new { ok = true });
         }

@@ -81,7 +81,7 @@ namespace ELM.Model.RemoteAccess.History
     public sealed class AlertHistoryStore : DailyJsonlStore<AlertRecord>
     {
         public AlertHistoryStore(string directory = null)
-            : base(directory ?? RemoteAccessPaths.AlertDirectory, "RA-Alerts-*.jsonl")
+            : base(directory ?? RemoteAccessPaths.AlertDirectory, "RA-Alerts")
         {
         }
 

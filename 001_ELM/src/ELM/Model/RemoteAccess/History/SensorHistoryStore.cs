@@ -6,7 +6,7 @@ using System.IO;
 using System.Threading;
 using ELM.Model.Devices;
 using ELM.Model.Diagnostics;
-using Global.Properties;
+using ELM.Properties;
 
 namespace ELM.Model.RemoteAccess.History
 {
