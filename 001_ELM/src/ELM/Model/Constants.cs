@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Dynamic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows.Media.Imaging;
 
 namespace ELM.Model
@@ -10,6 +11,67 @@ namespace ELM.Model
     public class Constants
     {
         public const string PROJECT_FILE_EXT = ".elm";
+
+        public const string APP_NAME = "ELM";
+        public const string PRODUCT_LABEL = "ELM";
+        /// <summary>Folder under LocalApplicationData that holds the program's own files.</summary>
+        public const string APP_FOLDER = "ELM";
+        /// <summary>Appended to the window title; this build names no edition.</summary>
+        public const string EDITION_LABEL = "";
+        public const bool IS_PREVIEW = false;
+        public const bool IS_SERVER = false;
+        public const string WHATS_NEW_MARKER_FILE = "whats-new";
+        /// <summary>The lock file Velopack keeps in its packages folder.</summary>
+        public const string VELOPACK_LOCK = ".velopack_lock";
+        public const string comma = ",";
+
+        public const string ANIMATION_NODE_NAME = "Animation";
+        public const string ANIMATION_TYPE_ATTR_NAME = "type";
+        public const string REMOTE_NODE_NAME = "Remote";
+
+        /// <summary>File names of the shaders the default media slots load.</summary>
+        public const string SHADERS_ABERRATION = "Aberration.glsl";
+        public const string SHADERS_GRID = "Grid.glsl";
+        public const string SHADERS_BIG_X = "Big X.glsl";
+        public const string SHADERS_PIX_CROSS = "Pix Cross.glsl";
+        public const string SHADERS_RED_CROSS = "Red Cross.glsl";
+        public const string SHADERS_RED_GRID = "Red Grid.glsl";
+        public const string SHADERS_WHITE_LINES = "White Lines.glsl";
+        public const string SHADERS_WHEEL = "Wheel.glsl";
+
+        public const string AnimationCircleTitle = "Circle";
+        public const string AnimationHollowCircleTitle = "Hollow circle";
+        public const string AnimationHollowRectangleTitle = "Hollow rectangle";
+        public const string AnimationFlash2Title = "Flash 2";
+        public const string AnimationFlash4Title = "Flash 4";
+        public const string AnimationFireworksTitle = "Fireworks";
+        public const string AnimationColorStepsTitle = "Color steps";
+        public const string AnimationColorScrollTitle = "Color scroll";
+        public const string AnimationBouncingSquaresTitle = "Bouncing squares";
+        public const string AnimationColorForegroundTitle = "Foreground color";
+        public const string AnimationColorForegroundTooltip = "Foreground color";
+        public const string AnimationColorFlashTitle = "Flash color";
+        public const string AnimationColorFlashTooltip = "Flash color";
+        public const string AnimationHollowBorderWidthLabel = "Border width";
+        public const string AnimationHollowBorderWidthTooltip = "Border width";
+        public const string AnimationFlashFrequencyLabel = "Frequency";
+        public const string AnimationFlashFrequencyTooltip = "Frequency";
+        public const string AnimationFireworksParticlesLabel = "Particles";
+        public const string AnimationFireworksParticlesTooltip = "Particles";
+        public const string AnimationCommonSizeLabel = "Size";
+        public const string AnimationCommonSizeTooltip = "Size";
+        public const string AnimationColorStepsSplitLabel = "Split";
+        public const string AnimationColorStepsSplitTooltip = "Split";
+        public const string AnimationColorStepsSpeedLabel = "Speed";
+        public const string AnimationColorStepsSpeedTooltip = "Speed";
+        public const string AnimationColorScrollSpeedLabel = "Speed";
+        public const string AnimationColorScrollSpeedTooltip = "Speed";
+        public const string AnimationColorScrollNumberLabel = "Number";
+        public const string AnimationColorScrollNumberTooltip = "Number";
+        public const string AnimationBouncySizeLabel = "Size";
+        public const string AnimationBouncySizeTooltip = "Size";
+        public const string AnimationBouncyItemCountLabel = "Item count";
+        public const string AnimationBouncyItemCountTooltip = "Item count";
 
         public const string OPEN_VIDEO_FILTER = "Videos (*.mov, *.wmv, *.mpg, *.mp4, *.avi, *.mkv, *.webm, *.ogv, *.ogg, *.mp2, *.mpeg)|*.mov;*.wmv;*.mp4;*.avi; *.mkv; *.webm; *.ogv; *.ogg; *.mp2; *.mpeg";
         public const string OPEN_IMAGE_FILTER = "Images (*.bmp, *.jpg, *.png, *.gif, *.tiff)|*.bmp;*.jpg;*.jpeg; *.jpe; *.jif; *.jfif; *.jfi;*.png;*.gif;*.tiff;*.tif";
@@ -296,7 +358,7 @@ namespace ELM.Model
         /// Joins the messages of the exception and all inner exceptions with the separator, for
         /// example "outer&gt;inner". A null exception gives an empty string.
         /// </summary>
-        public static string formatException(Exception e, string exceptionSeparator)
+        public static string formatException(Exception e, string exceptionSeparator = "\r\n")
         {
             string s = "";
             while (e != null)
@@ -308,7 +370,7 @@ namespace ELM.Model
             return s;
         }
 
-        public static string formatStackTrace(Exception e, string exceptionSeparator)
+        public static string formatStackTrace(Exception e, string exceptionSeparator = "\r\n")
         {
             string s = "";
             while (e != null)
@@ -448,6 +510,56 @@ namespace ELM.Model
             var src = new BitmapImage(uri);
             src.Freeze();
             return src;
+        }
+
+        /// <summary>
+        /// A zoom step of 1 doubles the scale, so zoom 0 is scale 1 and -1 halves it.
+        /// </summary>
+        public static double zoomToScale(double zoom)
+        {
+            return Math.Pow(2, zoom);
+        }
+
+        /// <summary>
+        /// Lets a worker thread run while CanWork is set and stops its loop once end is called.
+        /// </summary>
+        public class WorkerSignal
+        {
+            private readonly object m_lock = new object();
+            private bool m_canWork;
+            private bool m_ended;
+
+            public bool CanWork
+            {
+                get { lock (m_lock) return m_canWork; }
+                set
+                {
+                    lock (m_lock)
+                    {
+                        m_canWork = value;
+                        Monitor.PulseAll(m_lock);
+                    }
+                }
+            }
+
+            /// <summary>Blocks until work may go on; false once the signal has ended.</summary>
+            public bool wait()
+            {
+                lock (m_lock)
+                {
+                    while (!m_canWork && !m_ended) Monitor.Wait(m_lock);
+                    return !m_ended;
+                }
+            }
+
+            public void end()
+            {
+                lock (m_lock)
+                {
+                    m_ended = true;
+                    Monitor.PulseAll(m_lock);
+                }
+            }
         }
 
         public static string capitalize(string word)
