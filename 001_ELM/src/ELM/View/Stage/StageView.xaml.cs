@@ -149,6 +149,18 @@ namespace ELM.View.Stage
             invalidateTransformCenter();
         }
 
+        /// <summary>
+        /// The main window hands on keys pressed while the focus is outside this view, so the
+        /// selected strips still move; inside, the view's own handlers already see them.
+        /// </summary>
+        public void onKeyDown(KeyEventArgs e)
+        {
+            if (!IsKeyboardFocusWithin)
+            {
+                HandleStripsMove_KeyDown(this, e);
+            }
+        }
+
         void HandleStripsMove_KeyDown(object sender, KeyEventArgs a) 
         {
             if (!getSelectedStrips().Any()) return;

@@ -1,9 +1,8 @@
 using ELM.Command.Stage;
 using ELM.Model;
-using ELM.Model.StageMerger;
-using ELM.View.Stage.ItemPage;
+using static ELM.Model.StageMerger;
 using ELM.View.Utils;
-using ELM.View.ViewConstants;
+using static ELM.View.ViewConstants;
 using ELM.ViewModel.Stage;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;

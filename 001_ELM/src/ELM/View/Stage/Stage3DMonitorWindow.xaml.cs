@@ -1,6 +1,6 @@
-using IXLENO.Model;
-using IXLENO.Model.ThreeD;
-using IXLENO.ViewModel.Stage;
+using ELM.Model;
+using ELM.Model.ThreeD;
+using ELM.ViewModel.Stage;
 using HelixToolkit.Wpf;
 using MahApps.Metro.Controls;
 using ShaderEffectRGBFilter;
@@ -17,10 +17,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using static IXLENO.Model.Constants;
+using static ELM.Model.Constants;
 using Color = System.Windows.Media.Color;
 
-namespace IXLENO.View.Stage
+namespace ELM.View.Stage
 {
     public partial class Stage3DMonitorWindow : MetroWindow
     {
