@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace ELM.View
 {
     /// <summary>
