@@ -30,6 +30,24 @@ public class CITPServer:
     private Stopwatch                       m_stopWatch    = new Stopwatch();
     private Console                         m_console;
     private Thread  m_serverThread;
+    /// <summary>
+    /// The console hands the server its media slots, inputs and stages. The UUID is made from the machine
+    /// name, so lighting consoles see the same host after a restart.
+    /// </summary>
+    public CITPServer(Console console)
+    {
+        m_console               = console;
+        m_layers                = [];
+        m_stages                = [];
+        Status                  = new SubsystemStatus();
+        var assembly            = typeof(CITPServer).Assembly.GetName();
+        Uuid                    = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(assembly.Name + "/" + Environment.MachineName)));
+        PeerName                = Environment.MachineName;
+        ProductName             = assembly.Name;
+        ProductVersionMajor     = assembly.Version?.Major ?? 0;
+        ProductVersionMinor     = assembly.Version?.Minor ?? 0;
+        ProductVersionBugfix    = Math.Max(0, assembly.Version?.Build ?? 0);
+    }
     public void savePreferences (XmlNode node) => m_netBinding.save(node, CurNetworkAdapter);
     public void loadPreferences (XmlNode node) => m_netBinding.load(node);
     #region IsEnabled

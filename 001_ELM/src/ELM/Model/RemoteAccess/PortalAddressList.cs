@@ -95,7 +95,7 @@ namespace ELM.Model.RemoteAccess
                 foreach (AdapterAddress a in adapters)
                 {
                     if (!IsOfferable(a)) { continue; }
-                    ranked.Add((IsVirtual(a) ? PortalAddressKind.Virtual : PortalAddressKind.Network,
+                    ranked.Add((IsVirtual(a) ? PortalAddressKind.VirtualAdapter : PortalAddressKind.PhysicalAdapter,
                                 FormatUrl(a.Address.ToString(), port), a.AdapterName));
                 }
             }

@@ -5,6 +5,8 @@ namespace ELM.Model.RemoteAccess;
 
 public static class RemoteAccessPaths
 {
+    public const string UserStoreFileName = "ServiceUsers.json";
+
     /// <summary>
     /// Every path below is rebuilt on each read from the data directory.
     /// </summary>

@@ -43,7 +43,7 @@ namespace ELM.Model.TestApi
 				return;
 			}
 
-			WindowShotResult result = InvokeOnUi(() => KnownWindowTargets.ScreenshotWindowType(factory, m_viewModel));
+			WindowShotResult result = createWindowShot(factory, context);
 			if (result.Error != null)
 			{
 				WriteJson(context, 500, new { error = "Screenshot failed", type = typeName, detail = result.Error });

@@ -1,12 +1,5 @@
 using ELM.Model.Diagnostics;
-using ELM.Model.DmxOutput;
 using ELM.Model.EventHandling;
-using ELM.Model.OutputEngine.OutputHandling;
-using ELM.Model.OutputEngine.Player;
-using ELM.Model.Performance.Benchmark;
-using ELM.Model.Performance.Monitoring.Phases;
-using ELM.UI.View.Dialogs;
-using ELM.View.VVVV.Nodes.Primitive.Bitmap.Image;
 using ELM.ViewModel;
 using ELM.ViewModel.Stage;
 using Newtonsoft.Json;
@@ -801,6 +794,73 @@ namespace ELM.Model.TestApi
                 stage = stage,
                 eventsSinceStart = capturedEvents
             });
+        }
+
+        private void InvokeOnUi(Action action)
+        {
+            m_uiDispatcher.Invoke(action);
+        }
+
+        private T InvokeOnUi<T>(Func<T> read)
+        {
+            return m_uiDispatcher.Invoke(read);
+        }
+
+        /// <summary>The answer as JSON; HandleRequest closes the stream.</summary>
+        private static void WriteJson(HttpListenerContext context, int status, object payload)
+        {
+            WriteBytes(context, status, "application/json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(payload)));
+        }
+
+        private static void WriteBytes(HttpListenerContext context, int status, string contentType, byte[] body)
+        {
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+        }
+
+        /// <summary>Answers once the UI thread has worked through everything queued before it.</summary>
+        private void HandleWaitIdle(HttpListenerContext context)
+        {
+            m_uiDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
+            WriteJson(context, 200, new { ok = true });
+        }
+
+        private void HandleSimUpdateAvailable(HttpListenerContext context)
+        {
+            var q = context.Request.QueryString;
+            WriteJson(context, 200, setAvailableUpdate(q["available"] != "0", q["version"]));
+        }
+
+        private void HandleSimSentryStatus(HttpListenerContext context)
+        {
+            var q = context.Request.QueryString;
+            WriteJson(context, 200, setSentrySeverity(q["notify"] == "1", q["severity"], q["message"]));
+        }
+
+        private void HandleDeviceManagerDrive(HttpListenerContext context)
+        {
+            var q = context.Request.QueryString;
+            WriteJson(context, 200, setupInventoryDemo(q["import"], OptionalInt(q["tab"]), OptionalInt(q["select"])));
+        }
+
+        private void HandleDeviceManagerProject(HttpListenerContext context)
+        {
+            var q = context.Request.QueryString;
+            JArray links = string.IsNullOrEmpty(q["links"]) ? null : JArray.Parse(q["links"]);
+            WriteJson(context, 200, setupProjectDemo(q["design"], links, OptionalInt(q["select"]), q["pane"]));
+        }
+
+        private void HandleDevicesSeed(HttpListenerContext context)
+        {
+            var q = context.Request.QueryString;
+            WriteJson(context, 200, seedDevicesDemo(OptionalInt(q["gateways"]) ?? 1, OptionalInt(q["perGateway"]) ?? 1));
+        }
+
+        private static int? OptionalInt(string text)
+        {
+            return int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value) ? value : null;
         }
     }
 }
