@@ -25,15 +25,10 @@ using ELM.View.Stage;
 using ELM.Model;
 using ELM.ViewModel.Config;
 using ELM.ViewModel.Sequences;
-using ELM.Model.Project;
 using ELM.View;
-using ELM.Model.DMX;
 using ELM.Model.Licence;
-using ELM.Model.Remapping;
 using ELM.Model.EventHandling;
-using ELM.Model.Player;
 using ELM.Model.SingleInstance;
-using ELM.ViewModel.Config.Input;
 using NAudio.Wave;
 using System.Threading;
 using ELM.ViewModel.Media;
@@ -41,8 +36,6 @@ using ELM.View.Media;
 using ELM.ViewModel.Live;
 using ELM.View.Live;
 using ELM.Model.Media;
-using ELM.ViewModel.Sequences.Timeline;
-using ELM.Model.DMX.Devices;
 using ELM.View.Config;
 using System.Reflection;
 using ELM.Model.Diagnostics;
@@ -229,6 +222,7 @@ namespace ELM
                 Loaded += Window1_Loaded;
 
                 stagesBtn.Click += stagesBtn_Click;
+                voxelBtn.Click += voxelBtn_Click;
                 settingsBtn.Click += settingsBtn_Click;
                 liveBtn.Click += liveBtn_Click;
                 sentryBtn.Click += sentryBtn_Click;
@@ -253,6 +247,13 @@ namespace ELM
                 DataContext = viewModel;
                 viewModel.Console.EventHandler.Event += EventHandler_Event;
                 viewModel.Console.LegacyStage3DContentLoaded += Console_LegacyStage3DContentLoaded;
+
+                // Test mode drives the window through the in-process test API; App stops it on exit.
+                if (App.IsTestMode)
+                {
+                    App.TestApiServer = new ELM.Model.TestApi.TestApiServer(viewModel, Dispatcher, App.TestApiPort);
+                    App.TestApiServer.Start();
+                }
 
                 RemoteControlConfigViewModel = new RemoteControlConfigViewModel(m_viewModel.Console.InputManager, m_viewModel.Console, this);
 
@@ -628,6 +629,11 @@ namespace ELM
             ViewModel.IsInStageMode = true;
         }
 
+        private void voxelBtn_Click(object sender, RoutedEventArgs a)
+        {
+            ViewModel.IsInVoxelMode = true;
+        }
+
         private void mediaBtn_Click(object sender, RoutedEventArgs a)
         {
             ViewModel.IsInMediaMode = true;
@@ -868,7 +874,7 @@ namespace ELM
 
                 // True only when at least one licence was imported and the resulting type is not
                 // lm; 0 imports always gives false.
-                return nimp > 0 && ViewModel.LicenceManager.Licence.Type != LicenceType.lm;
+                return nimp > 0 && ViewModel.LicenceManager.Licence.Type != Licence.LicenceType.Evaluation;
             }
             catch (Exception ex)
             {
