@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using static ELM.Model.Artnet.ArtnetServer;
-using static ELM.Model.Output.ArtnetOutput;
 
 namespace ELM.View.Config {
     public partial class ArtnetNodesControl : UserControl {

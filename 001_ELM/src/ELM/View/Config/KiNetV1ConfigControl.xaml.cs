@@ -7,12 +7,10 @@ using System.Windows.Documents;
 
 using System.Windows.Threading;
 
-using ELM.Model.Office;
 using ELM.ViewModel.Config;
 using ELM.Model;
 using static ELM.Model.StripFixture;
 using ELM.Model.Output;
-using ELM.Model.NIC;
 using ELM.Model.Diagnostics;
 using ELM.Model.KiNet;
 using ELM.View;

@@ -1,4 +1,3 @@
-using ELM.Model.Media.DMX;
 using ELM.Model;
 using ELM.Model.Media;
 using ELM.Model.Midi;

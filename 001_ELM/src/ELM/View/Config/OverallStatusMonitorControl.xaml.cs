@@ -15,14 +15,14 @@ namespace ELM.View.Config
     public partial class OverallStatusMonitorControl : System.Windows.Controls.UserControl
     {
         private List<StatusMonitorViewModel> m_monitors;
-        private Timer m_refreshTimer;
+        private System.Windows.Forms.Timer m_refreshTimer;
             
             
         public OverallStatusMonitorControl()
         {
             InitializeComponent();
 
-            m_refreshTimer = new Timer();
+            m_refreshTimer = new System.Windows.Forms.Timer();
             m_refreshTimer.Interval = 1000;
             m_refreshTimer.Tick += m_refreshTimer_Tick;
 

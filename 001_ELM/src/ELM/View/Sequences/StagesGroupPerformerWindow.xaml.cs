@@ -1,6 +1,4 @@
 using ELM.Model.Sequences;
-using ELM.Model.Shortcuts;
-using ELM.Resources;
 using ELM.View.Shortcuts;
 using ELM.ViewModel.Sequences;
 using ELM.ViewModel.Shortcuts;

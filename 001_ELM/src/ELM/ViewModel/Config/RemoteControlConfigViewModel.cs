@@ -9,7 +9,6 @@ using System.Windows;
 using ELM.Model;
 using ELM.Model.Input;
 using ELM.Model.Media;
-using ELM.Model.Media.Anim.Configuration;
 using ELM.Model.Threading;
 using ELM.View;
 using ELM.View.Config;
