@@ -395,7 +395,7 @@ public sealed class GatewayHeartbeat : IDisposable
 
         try
         {
-            server.refreshServerNodes(clearHistory: false);
+            server.refreshServerNodes(verboseLog: false);
         }
         catch (Exception ex)
         {

@@ -347,10 +347,10 @@ namespace ELM.Model.Devices.DeviceManager
 				? gateway.Ip : null;
 			IReadOnlyList<int> expected = controller.ExpectedUniverses;
 			IReadOnlyList<int> reported = gateway.PortAddresses ?? Array.Empty<int>();
-			// Universes are compared only for the NoE131 protocol and only when both lists are
+			// Universes are compared only for the Art-Net protocol and only when both lists are
 			// non-empty. In every other case the state comes from the done mark and the address
 			// match alone.
-			if (controller.Protocol != StripFixture.EDMXUniverseType.NoE131 || expected.Count <= 0 || reported.Count <= 0)
+			if (controller.Protocol != StripFixture.EDMXUniverseType.ArtNet || expected.Count <= 0 || reported.Count <= 0)
 				return new ProjectControllerStatus(controller.MarkedDone && mismatch == null
 					? ProjectControllerState.Ready
 					: ProjectControllerState.Done, gateway, null, false, mismatch);

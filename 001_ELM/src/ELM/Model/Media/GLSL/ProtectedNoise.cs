@@ -1,3 +1,4 @@
+using ELM.Licensing.Assembly;
 using ELM.Licensing.Integrity;
 using ELM.Licensing.Verification;
 using System;
