@@ -1369,6 +1369,121 @@ public sealed partial class StageMerger
         m_groupsWorkers = workers;
     }
 
+    /// <summary>
+    /// Joins the strips that write into a common universe buffer into one group, so a
+    /// buffer is only ever written by one stripe, then cuts the groups, in strip order, into
+    /// items of at least WriteMinItemWork addresses, up to WriteItemsPerWorker per worker.
+    /// </summary>
+    private void buildWriteGroups(int workers)
+    {
+        int count = m_strips.OrderCount;
+        int colorVersion = StripFixture.ColorMultVersion;
+        ensureLength(ref m_ufParent, count);
+        ensureLength(ref m_groupOf, count);
+        ensureLength(ref m_positionWork, count);
+        for (int i = 0; i < count; i++)
+            m_ufParent[i] = i;
+
+        m_bufferNode.Clear();
+        for (int i = 0; i < count; i++)
+        {
+            MappedString strip = m_strips.OrderAt(i, out int slot);
+            if (strip == null)
+                continue;
+            ref StripWriteCache.Entry entry = ref m_writeCache.entryFor(slot, strip, colorVersion);
+            if (entry.Buffers == null)
+                continue;
+            foreach (DMXAddress address in m_writeCache.addresses(in entry))
+            {
+                UniverseBuffer buffer = entry.Buffers[address.Universe];
+                if (m_bufferNode.TryGetValue(buffer, out int node))
+                    union(i, node);
+                else
+                    m_bufferNode.Add(buffer, i);
+            }
+        }
+
+        // Number the groups by their root (the lowest position) and sum each group's work.
+        ensureLength(ref m_groupWork, count);
+        ensureLength(ref m_groupStart, count + 1);
+        m_groupCount = 0;
+        long totalWork = 0;
+        for (int i = 0; i < count; i++)
+        {
+            int root = find(i);
+            int group = root == i ? m_groupCount++ : m_groupOf[root];
+            m_groupOf[i] = group;
+            if (root == i)
+                m_groupWork[group] = 0;
+            MappedString strip = m_strips.OrderAt(i, out int slot);
+            int work = strip == null ? 0 : m_writeCache.entryFor(slot, strip, colorVersion).AddressCount;
+            m_groupWork[group] += work;
+            totalWork += work;
+        }
+
+        // Positions sorted by group: m_groupStart[g] is where group g's positions begin.
+        System.Array.Clear(m_groupStart, 0, m_groupCount + 1);
+        for (int i = 0; i < count; i++)
+            m_groupStart[m_groupOf[i] + 1]++;
+        for (int g = 0; g < m_groupCount; g++)
+            m_groupStart[g + 1] += m_groupStart[g];
+        ensureLength(ref m_itemGroupStart, m_groupCount + 1);
+        System.Array.Copy(m_groupStart, m_itemGroupStart, m_groupCount);
+        for (int i = 0; i < count; i++)
+            m_positionWork[m_itemGroupStart[m_groupOf[i]]++] = i;
+
+        // Cut the groups into items of about equal work.
+        long maxItems = System.Math.Max(1, System.Math.Min((long)workers * WriteItemsPerWorker, totalWork / System.Math.Max(1, WriteMinItemWork)));
+        long perItem = System.Math.Max(1, (totalWork + maxItems - 1) / maxItems);
+        m_itemCount = 0;
+        long itemWork = 0;
+        for (int g = 0; g < m_groupCount; g++)
+        {
+            if (itemWork == 0)
+                m_itemGroupStart[m_itemCount++] = g;
+            itemWork += m_groupWork[g];
+            if (itemWork >= perItem)
+                itemWork = 0;
+        }
+        m_itemGroupStart[m_itemCount] = m_groupCount;
+    }
+
+    /// <summary>
+    /// Writes one item's groups: each strip is captured for the monitor and written, as the
+    /// inline path does. A failed capture is recorded for evaluateParallel.
+    /// </summary>
+    private void writeItem(int item)
+    {
+        int colorVersion = StripFixture.ColorMultVersion;
+        MergedFrame monitor = m_writeMonitor;
+        int from = m_groupStart[m_itemGroupStart[item]];
+        int to = m_groupStart[m_itemGroupStart[item + 1]];
+        for (int p = from; p < to; p++)
+        {
+            MappedString strip = m_strips.OrderAt(m_positionWork[p], out int slot);
+            if (strip == null)
+                continue;
+
+            ref StripWriteCache.Entry entry = ref m_writeCache.entryFor(slot, strip, colorVersion);
+            if (monitor != null && Volatile.Read(ref m_captureFailed) == 0)
+            {
+                try
+                {
+                    monitor.captureStrip(slot, entry.PixelOffset, strip);
+                }
+                catch (Exception ex)
+                {
+                    if (Interlocked.Exchange(ref m_captureFailed, 1) == 0)
+                        m_captureError = ex;
+                }
+            }
+
+            strip.multiplyColorMultBySource(
+                entry.SourceRed, entry.SourceGreen, entry.SourceBlue, m_writeMaster);
+            write(in entry, strip);
+        }
+    }
+
     private static void ensureLength<T>(ref T[] array, int length)
     {
         if (array.Length < length)

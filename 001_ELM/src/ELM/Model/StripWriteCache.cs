@@ -102,6 +102,28 @@ namespace ELM.Model
         }
 
         /// <summary>
+        /// The slot's entry, described again when the slot now holds another strip and its source
+        /// colour read again when the colour version moved on.
+        /// </summary>
+        public ref Entry entryFor(int slot, MappedString strip, int colorVersion)
+        {
+            if (slot >= m_entries.Length)
+                grow(slot);
+            ref Entry e = ref m_entries[slot];
+            if (m_stripIds[slot] != strip.Id)
+            {
+                describe(ref e, strip);
+                m_stripIds[slot] = strip.Id;
+                readSource(ref e, slot, strip, colorVersion);
+            }
+            else if (m_colorVersions[slot] != colorVersion)
+            {
+                readSource(ref e, slot, strip, colorVersion);
+            }
+            return ref e;
+        }
+
+        /// <summary>
         /// At least doubles, and always covers the requested slot: slot 3000 in a 1024 table gives
         /// 3001 entries.
         /// </summary>

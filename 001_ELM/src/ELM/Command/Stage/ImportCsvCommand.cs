@@ -223,7 +223,7 @@ namespace ELM.Command.Stage
                     {
                         // A row that fails to parse is skipped with a warning, and the rest of the
                         // file is still read.
-                        progress.logWarning("Row " + csv.Context.RawRow + " of " + path + " ignored. " + Constants.formatException(ex, "Details:"));
+                        progress.logWarning("Row " + csv.Context.Parser.RawRow + " of " + path + " ignored. " + Constants.formatException(ex, "Details:"));
                     }
                 }
             }
@@ -235,7 +235,7 @@ namespace ELM.Command.Stage
         {
             CsvRow row = new CsvRow();
 
-            foreach (var header in csv.Context.HeaderRecord)
+            foreach (var header in csv.Context.Reader.HeaderRecord)
             {
                 try
                 {
@@ -280,7 +280,7 @@ namespace ELM.Command.Stage
                 {
                     // A bad value leaves only that field empty, so it inherits from the previous
                     // row during grouping.
-                    progress.logWarning("Text value " + ex.Text + " (of column " + header + ") of row " + csv.Context.RawRow + " of " + path + " ignored.");
+                    progress.logWarning("Text value " + ex.Text + " (of column " + header + ") of row " + csv.Context.Parser.RawRow + " of " + path + " ignored.");
                 }
             }
 

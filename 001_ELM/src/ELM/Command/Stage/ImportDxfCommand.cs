@@ -300,7 +300,7 @@ namespace ELM.Command.Stage
 			{
 				Name = ViewConstants.findUniqueItemNameIfDuplicated(stageName, m_view.StagesViewModel.Stages.Select(ch => ch.Name), out var _)
 			};
-			stage.addFixtures(stripes, updateType: false);
+			stage.addFixtures(stripes, userInitiated: false);
 			// Notes use the same min and flip as the strips but the stage size at this point. A
 			// later resize is left to Stage.resize to apply to the notes.
 			createNotes(entities, minX, minY, flipX, axis, stage);
@@ -409,7 +409,7 @@ namespace ELM.Command.Stage
 				StripFixture.EDMXUniverseType.none,
 				controlPoints.Select(a => new System.Windows.Point(computeFinalX(a.X, minX, width, flipX), computeFinalY(a.Y, minY, height))).ToList(),
 				StripGeometry.EStripType.line,
-				isEntryStrip: entryStrip)
+				loop: entryStrip)
 			{
 				Group2 = entity.Group,
 				Group = entity.SubGroup,
