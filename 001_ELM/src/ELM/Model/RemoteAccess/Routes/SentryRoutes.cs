@@ -100,7 +100,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148986)));
 				}
 				Device device;
-				return (ctx.Registry != null && ctx.Registry.TryGetDevice(value, out device) && device != null) ? Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DeviceDto>(ServiceReadModel.ToDto(device, currentValues: true)) : Microsoft.AspNetCore.Http.Results.NotFound<bj<string>>(new bj<string>(awe.jlw(148946)));
+				return (ctx.Registry != null && ctx.Registry.TryGetDevice(value, out device) && device != null) ? Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DeviceDto>(ServiceReadModel.ToDto(device, includeSensors: true)) : Microsoft.AspNetCore.Http.Results.NotFound<bj<string>>(new bj<string>(awe.jlw(148946)));
 			});
 			group.MapGet(awe.jlw(143669), (Delegate)(object)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.GatewayDto>>(ServiceReadModel.QueryGateways(ctx.Registry))));
 			group.MapGet(awe.jlw(143623), (Delegate)(object)(Func<string, IResult>)((string key) => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.DeviceDto>>(ServiceReadModel.QueryDevicesForGateway(ctx.Registry, key))));
