@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using ELM.Model;
-using ELM.Model.StageMerger;
+using static ELM.Model.StageMerger;
 using ELM.ViewModel.Stage;
 using MahApps.Metro.Controls;
 using System.Windows;

@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model;
 using static ELM.Model.Constants;
-using ELM.Service;
 using ELM.View;
 using ELM.ViewModel;
-using ELM.ViewModel.Constants;
 using ELM.ViewModel.Stage;
 using Microsoft.Win32;
 using System;

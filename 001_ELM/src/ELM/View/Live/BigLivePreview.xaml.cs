@@ -1,5 +1,4 @@
 using ELM.Model;
-using ELM.ShaderLibrary;
 using ELM.ViewModel;
 using ELM.ViewModel.Stage;
 using System;
@@ -296,7 +295,7 @@ namespace ELM.View.Live
             base.OnClosing(e);
         }
 
-        void Model_NameChanged(Stage stage)
+        void Model_NameChanged(Model.Stage stage)
         {
             Title = stage.Name + " " + Localizer.T("Monitor_SimpleTitleAdd", "");
         }

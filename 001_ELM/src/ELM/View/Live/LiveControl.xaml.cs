@@ -3,7 +3,6 @@ using ELM.Model;
 using ELM.Model.Threading;
 using ELM.View.Media;
 using ELM.ViewModel.Live;
-using ELM.ViewModel.Output;
 using MahApps.Metro.Controls;
 using Microsoft.Win32;
 using System;

@@ -2,8 +2,6 @@ using System.Windows;
 using MahApps.Metro.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model.Media;
-using ELM.Model.Dmx;
-using ELM.Controller;
 
 namespace ELM.View.Media
 {

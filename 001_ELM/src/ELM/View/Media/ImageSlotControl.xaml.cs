@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO;
-using ELM.Controller;
 using ELM.Model;
 using ELM.Model.Media;
 

@@ -11,7 +11,7 @@ using System.Windows.Media.Animation;
 using ELM.Model.Media;
 using ELM.ViewModel.Sequences;
 using WPF.JoshSmith.ServiceProviders.UI;
-using static ViewConstants;
+using static ELM.View.ViewConstants;
 using static ELM.View.Utils.ViewUtils;
 
 namespace ELM.View.Sequences

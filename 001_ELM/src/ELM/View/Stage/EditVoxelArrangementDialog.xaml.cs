@@ -1,4 +1,4 @@
-using ELM.Model.DMXPatcher;
+using static ELM.Model.DMXPatcher;
 using ELM.Model.EventHandling;
 using ELM.Model.Voxel;
 using ELM.ViewModel.Stage;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ELM.Controllers;
 using ELM.Model;
 using static ELM.Model.Stage;
 using ELM.View.Utils;

@@ -1,4 +1,4 @@
-using ELM.Model.ThreeD.Stage3D;
+using static ELM.Model.ThreeD.Stage3D;
 using ELM.ViewModel.Stage;
 using HelixToolkit.Wpf;
 using System;

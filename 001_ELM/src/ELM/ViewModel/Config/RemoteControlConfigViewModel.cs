@@ -64,7 +64,7 @@ namespace ELM.ViewModel.Config
         }
 
 
-        private void M_manager_DMXRemotelyControlledStagesChanged(object sender, IReadOnlyList<Stage> stages)
+        private void M_manager_DMXRemotelyControlledStagesChanged(object sender, IReadOnlyList<Model.Stage> stages)
         {
             UiDispatch.CheckBeginInvokeOnUI(() =>
             {

@@ -5,7 +5,7 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ELM.Model;
 using ELM.Model.Media;
-using ELM.Model.StageMerger;
+using static ELM.Model.StageMerger;
 
 using Point = System.Windows.Point;
 
@@ -16,7 +16,7 @@ namespace ELM.ViewModel.Live
     public sealed class EffectLayerViewModel : ObservableObject
     {
         private readonly EffectLayer m_layer;
-        private readonly Stage m_baseStage;
+        private readonly Model.Stage m_baseStage;
         private readonly bool m_readOnly;
         private readonly MediaSlot m_readOnlySlot;
         // The layer this pool entry mirrors.
@@ -29,7 +29,7 @@ namespace ELM.ViewModel.Live
         /// </summary>
         public EffectLayerViewModel(EffectLayer layer) => m_layer = layer;
 
-        public EffectLayerViewModel(Stage baseStage) => m_baseStage = baseStage;
+        public EffectLayerViewModel(Model.Stage baseStage) => m_baseStage = baseStage;
 
         /// <summary>
         /// Read-only mirror of a composited layer. The slot may be null, and in that case the name

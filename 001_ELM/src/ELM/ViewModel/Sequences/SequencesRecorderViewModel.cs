@@ -309,7 +309,7 @@ namespace ELM.ViewModel.Sequences
         }
 
 
-        private void Model_StagesChanged(object sender, IReadOnlyList<Stage> a)
+        private void Model_StagesChanged(object sender, IReadOnlyList<Model.Stage> a)
         {
             // Model events can arrive off the UI thread, so view updates are marshalled to it.
             UiDispatch.CheckBeginInvokeOnUI(() =>

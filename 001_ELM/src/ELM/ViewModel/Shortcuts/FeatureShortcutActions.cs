@@ -1,6 +1,6 @@
 using System;
 using static ELM.Model.Constants;
-using ELM.Model.Sequences.StagesGroupPerformer;
+using static ELM.Model.Sequences.StagesGroupPerformer;
 using ELM.View;
 
 namespace ELM.ViewModel.Shortcuts
