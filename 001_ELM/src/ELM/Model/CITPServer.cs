@@ -19,7 +19,7 @@ public class CITPServer:
 {
     private bool                            m_isEnabled   = false;
     private NetworkAdapter                  m_networkAdapter;
-    private readonly ServerNetworkBinding   m_netBinding  = new (NetworkService.ECitpSubsystem.MEDIASERVER);
+    private readonly ServerNetworkBinding   m_netBinding  = new ("CITP");
     private volatile bool                   m_end         = false;
     private IEnumerable<ILayer>             m_layers;
     private IReadOnlyList<Stage>            m_stages;
@@ -344,7 +344,7 @@ public class CITPServer:
         var count = stages.Count;
         var layers = new List<Layer>(count);
         var videoSources = new List<CitpVideoSourceInformation>(count);
-        int physicalLayerStep = m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.Basic?1:2;
+        int physicalLayerStep = m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.basic?1:2;
         for (int i = 0; i < count; ++i)
         {
             Stage stage         = stages[i];
@@ -358,7 +358,7 @@ public class CITPServer:
                     SourceIdentifier  = (ushort)i,
                     Flags = MsexVideoSourcesFlags.None, // not supported
                 });
-            if (m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.Basic)
+            if (m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.basic)
             {
                 layers.Add(new LayerBasicMode(this, m_console, stages[i], i));
             }
@@ -623,7 +623,7 @@ public class CITPServer:
     public static byte[] getPixels(Bitmap source)
     {
         // lock bitmap
-        BitmapData bmpData = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, source.PixelFormat );
+        System.Drawing.Imaging.BitmapData bmpData = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, source.PixelFormat );
         // copy to r,g,b arrays
         byte[]      bmpBytes = new byte[Math.Abs(bmpData.Stride) * bmpData.Height];
         Marshal.Copy(bmpData.Scan0, bmpBytes, 0, bmpBytes.Length);
@@ -847,7 +847,7 @@ public class CITPServer:
         {
             get 
             {
-                int step = m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.Basic? 8 : 15;
+                int step = m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.basic? 8 : 15;
                 int channel = m_console.InputManager.DMXAddress + step * m_stageIndex + 1;
                 if (m_console.InputManager.DMXInputMode == InputManager.EInputMode.ArtNet)
                 {

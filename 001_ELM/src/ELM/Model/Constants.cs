@@ -212,6 +212,32 @@ namespace ELM.Model
                 B = (byte)(B * b + .5);
             }
 
+            public void mult(double factor)
+            {
+                mult(factor, factor, factor);
+            }
+
+            /// <summary>
+            /// Sum of three weighted component colours, clamped per channel, as the previews
+            /// build one LED's colour from its channels.
+            /// </summary>
+            public void setAdd(RGB a, RGB b, RGB c)
+            {
+                R = clamp(a.R + b.R + c.R);
+                G = clamp(a.G + b.G + c.G);
+                B = clamp(a.B + b.B + c.B);
+            }
+
+            /// <summary>
+            /// Inverts the colour, so a highlighted LED stands out from any test colour.
+            /// </summary>
+            public void highlight()
+            {
+                R = (byte)(255 - R);
+                G = (byte)(255 - G);
+                B = (byte)(255 - B);
+            }
+
             public void mult(RGB other)
             {
                 // Channel product normalised to 255, for example 200 * (128 / 255) + .5 gives 100.

@@ -106,6 +106,14 @@ namespace ELM.View
             return Instance.localize("Done_Title", "Done") + ": "+ Instance.localize(id, defaultValue);
         }
 
+        /// <summary>
+        /// A name shown within its group, read as "<group>: <name>" like doneTitle.
+        /// </summary>
+        public static string TransName(string groupId, string nameId)
+        {
+            return Instance.localize(groupId, groupId) + ": " + Instance.localize(nameId, nameId);
+        }
+
         public static string errorTitle(string id, string defaultValue)
         {
             return Instance.localize("Error_Title", "Error") + " "+ Instance.localize(id, defaultValue);

@@ -290,7 +290,7 @@ namespace ELM.Model.Audio
             PreferredColors = new List<Color>([Colors.White, Colors.Red, Colors.Orange, Colors.Yellow, Color.FromRgb(0, 255, 0), Color.FromRgb(0, 128, 255), Color.FromRgb(255, 0, 128)]);
 
             // Get the transition effects suitable for the audio change
-            m_transitionEffects = m_stage.MixEffects.FindAll(a => a.Complexity >= MediaCrossfader.ComplexityEnum.Medium && a is not MediaCrossfader.CrossfadeEffect).ToList();
+            m_transitionEffects = m_stage.MixEffects.FindAll(a => a.Complexity >= MediaCrossfader.EComplexity.moderate && a is not MediaCrossfader.CrossfadeEffect).ToList();
             m_whiteFadeTransitionEffect = m_stage.MixEffects.First(a => (a as MediaCrossfader.CrossfadeEffect)?.FadeMode == MediaCrossfader.CrossfadeEffect.EFadeMode.white);
             m_zoomTransitionEffect = new MediaCrossfader.ZoomInEffect() { Fade = false, Rotate = false };
 

@@ -9,7 +9,7 @@ namespace ELM.Model.EventHandling {
         /// Writes ToString's line, timestamp in invariant culture first, to standard output.
         /// </summary>
         public void log(ApplicationEventDesc desc) {
-            Console.Out.WriteLine(desc.ToString());
+            System.Console.Out.WriteLine(desc.ToString());
         }
 
     } // NullApplicationEventLog
