@@ -587,14 +587,14 @@ namespace ELM.Model.Media
 
         public String browseForMediaFile(String title)
         {
-            return ViewConstants.browseForFile(title, "", ViewConstants.IMPORT_FILTER);
+            return ViewConstants.browseForFile(title, "", Constants.OPEN_FILE_FILTERS);
         }
 
         public void selectMultipleMediaFiles(int fromSlotId, ELM.View.IMainView view)
         {
             try
             {
-                string[]? paths = ViewConstants.browseForFiles("", ViewConstants.IMPORT_FILTER);
+                string[]? paths = ViewConstants.browseForFiles("", Constants.OPEN_FILE_FILTERS);
 
                 if (paths == null)
                     return;

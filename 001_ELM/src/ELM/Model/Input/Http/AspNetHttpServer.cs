@@ -54,6 +54,13 @@ namespace ELM.Model.Input.Http
 		private int m_port;
 		private const string MjpegBoundary = "Ba4oTvQMY8ew04N8dcnM";
 
+		public AspNetHttpServer(IMainView view, MediaManager mediaManager, int port)
+		{
+			m_view = view;
+			m_mediaManager = mediaManager;
+			m_port = port;
+		}
+
 		public string Prefix { get; }
 		public int Port => m_port;
 		public bool IsRunning { get { lock (m_lock) return m_app != null; } }
