@@ -1054,12 +1054,12 @@ namespace ELM.ViewModel {
 
         private void setDirectoryAccesToEveryone(string directory)
         {
-            System.Security.AccessControl.DirectorySecurity sec = Directory.GetAccessControl(directory);
+            System.Security.AccessControl.DirectorySecurity sec = new DirectoryInfo(directory).GetAccessControl();
             // Using this instead of the "Everyone" string means we work on non-English systems.
             sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(getEveryoneIdentity(),
                 System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit,
                 System.Security.AccessControl.PropagationFlags.InheritOnly, System.Security.AccessControl.AccessControlType.Allow));
-            Directory.SetAccessControl(directory, sec);
+            new DirectoryInfo(directory).SetAccessControl(sec);
         }
 
         private string getEveryoneIdentity()

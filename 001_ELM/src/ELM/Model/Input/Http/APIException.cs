@@ -5,7 +5,7 @@ namespace ELM.Model.Input.Http {
     /// Status carries the HTTP status code alongside the message.
     /// </summary>
     public sealed class APIException : Exception {
-        public APIException(int status, string msg) : base(msg) {
+        public APIException(int status, string message) : base(message) {
             Status = status;
         }
 
