@@ -242,14 +242,16 @@ namespace ELM.Model
         {
             oneColor,
             rainbow,
-            grayGradient
+            grayGradient,
+            none
         }
 
         public enum ETestingRectMode
         {
             manual,
             slideX,
-            slideY
+            slideY,
+            none
         }
 
         /// <summary>

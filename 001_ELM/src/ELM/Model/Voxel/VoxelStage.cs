@@ -47,6 +47,9 @@ public sealed class VoxelStage : IDisposable
 
 	public event Action PixelLookChanged;
 
+	/// <summary>The page's test generator; the stage view model follows its changes.</summary>
+	public VoxelTestMode TestMode { get; } = new VoxelTestMode();
+
 	/// <summary>Shared with the authoring stage, so a selection of either matches by ID.</summary>
 	public string ID { get; private set; }
 

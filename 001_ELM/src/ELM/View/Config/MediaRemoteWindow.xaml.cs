@@ -112,8 +112,8 @@ namespace ELM.View.Config
     {
       UiDispatch.CheckBeginInvokeOnUI(() =>
       {
-        // The window is only used in DMX input mode and closes once the mode returns to Normal.
-        if (mode == ELM.Model.Input.InputManager.EInputMode.Normal) Close();
+        // The window is only used in DMX input mode and closes once the mode returns to none.
+        if (mode == ELM.Model.Input.InputManager.EInputMode.none) Close();
       });
     }
 

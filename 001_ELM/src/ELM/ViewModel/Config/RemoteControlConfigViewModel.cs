@@ -741,7 +741,7 @@ namespace ELM.ViewModel.Config
                 var channels = new List<DMXChannelViewModel>();
                 // The controlled stages are copied before iterating. Rows are laid out in that
                 // order starting from the configured universe and address.
-                var listOfStages = new List<Stage>(m_manager.DMXRemotelyControlledStages);
+                var listOfStages = new List<Model.Stage>(m_manager.DMXRemotelyControlledStages);
                 var universe = Universe;
                 var address = Address;
 

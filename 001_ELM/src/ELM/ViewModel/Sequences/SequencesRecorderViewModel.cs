@@ -143,7 +143,7 @@ namespace ELM.ViewModel.Sequences
                 if (m_isFilterIncludeAllStages)
                 {
                     // An empty filter means every stage in the group is recorded.
-                    Group.StagesFilter = Array.Empty<Stage>();
+                    Group.StagesFilter = Array.Empty<Model.Stage>();
                 }
                 updateVisibleStages();
                 OnPropertyChanged(nameof(IsFilterIncludeAllStages));

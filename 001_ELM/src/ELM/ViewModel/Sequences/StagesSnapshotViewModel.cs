@@ -314,23 +314,23 @@ namespace ELM.ViewModel.Sequences
                 foreach (var id in Model.computeUsedMediaIdsAndColors(m_group.Stages))
                 {
                     ImageSource thumbnail = null;
-                    if (id.mediaId != null)
+                    if (id.MediaId != null)
                     {
-                        int mediaId = (int)id.mediaId;
+                        int mediaId = (int)id.MediaId;
                         thumbnail = ViewConstants.imageForMediaSlot(m_group.MediaManager.getSlot((int)mediaId));
                     }
 
                     Color colorFilter = Colors.Transparent;
-                    if (id.colorFilter != null)
+                    if (id.ColorFilter != null)
                     {
-                        colorFilter = (Color)id.colorFilter;
+                        colorFilter = (Color)id.ColorFilter;
                     }
 
                     // Without an opacity, the overview gets 0, so OpacitySize is 0 px.
                     double opacity = 0;
-                    if (id.opacity != null)
+                    if (id.Opacity != null)
                     {
-                        opacity = (double)id.opacity;
+                        opacity = (double)id.Opacity;
                         // Zero opacity is drawn as a fully black overlay (opacity 1, giving 15 px)
                         // so a blacked-out stage is still visible in the overview.
                         if (opacity == 0)

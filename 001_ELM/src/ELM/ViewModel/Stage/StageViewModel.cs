@@ -30,6 +30,7 @@ using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
 using Matrix = System.Windows.Media.Matrix;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
+using BitmapData = System.Drawing.Imaging.BitmapData;
 using Point = System.Windows.Point;
 
 namespace ELM.ViewModel.Stage
@@ -806,7 +807,7 @@ namespace ELM.ViewModel.Stage
 
             using (Bitmap source = BitmapHelpers.convertToBitmap(wbm))
             {
-                if (tm != null && (tm.isXInverted || tm.isYInverted))
+                if (tm.isXInverted || tm.isYInverted)
                 {
                     source.RotateFlip(tm.isXInverted && tm.isYInverted ? RotateFlipType.Rotate180FlipNone
                         : tm.isXInverted ? RotateFlipType.RotateNoneFlipX : RotateFlipType.RotateNoneFlipY);

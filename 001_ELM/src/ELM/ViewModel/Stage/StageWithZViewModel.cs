@@ -41,7 +41,7 @@ public class StageWithZViewModel : ObservableObject
     {
         // Relays the model's Z change so bindings to Z refresh; setting Z only writes to the
         // model.
-        this.OnPropertyChanged(this.Reg(x => x.Z));
+        this.OnPropertyChanged(nameof(Z));
     }
 
 }

@@ -185,7 +185,7 @@ namespace ELM.ViewModel.Stage {
 						if(progress.IsCancelled) {
 							return;
 						}
-						progress.SubTitle = stage.Name + Localizer.GetString("ELM-Deleting stage");
+						progress.SubTitle = stage.Name + Localizer.T("ELM-Deleting stage");
 						// Percent is taken before the stage is deleted. For example, 4 stages
 						// report 0, 25, 50 and 75.
 						progress.Percent = (int) ((double) stageIndex / stagesToDelete.Count * 100);

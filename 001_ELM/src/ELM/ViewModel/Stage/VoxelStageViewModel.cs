@@ -144,7 +144,7 @@ public sealed class VoxelStageViewModel : ObservableObject
     public IReadOnlyList<VoxelProjectionOption<string>> LookOptions { get; } =
         VoxelPixelLook.Presets.Select(a => new VoxelProjectionOption<string>(a.Key, a.Label)).Append(new
             VoxelProjectionOption<string>(
-            VoxelPixelLook.PresetCustom,
+            VoxelPixelLook.CUSTOM_PRESET,
             "Custom")).ToList();
 
     public IReadOnlyList<VoxelProjectionOption<EVoxelPixelShape>> ShapeOptions { get; } =
