@@ -52,7 +52,7 @@ namespace ELM.Model.Media
         private long m_seenZoneTransformCount = -1;
         private long m_seenSourceTransformCount = -1;
         private BitmapTransform m_seenSourceTransform;
-        private MediaInfo m_positionsMediaInfo;
+        private (int width, int height, int stride, bool isYInverted) m_positionsLayout = (-1, -1, -1, false);
 
         public MediaZone(int width, int height)
         {
@@ -141,8 +141,7 @@ namespace ELM.Model.Media
             get
             {
                 MediaInfo front = this.m_mediaInfo;
-                MediaInfo positions = this.m_positionsMediaInfo;
-                return front.pixels != null && !front.waitingForFirstImage && !sameLayout(front, positions);
+                return front.pixels != null && !front.waitingForFirstImage && !positionsFit(front);
             }
         }
 
@@ -179,9 +178,18 @@ namespace ELM.Model.Media
             }
         }
 
-        private static bool sameLayout(MediaInfo a, MediaInfo b)
+        private static (int, int, int, bool) layoutOf(MediaInfo m)
         {
-            return b != null && a.width == b.width && a.height == b.height && a.stride == b.stride && a.isYInverted == b.isYInverted;
+            return (m.width, m.height, m.stride, m.isYInverted);
+        }
+
+        /// <summary>
+        /// The layout is copied when positions are computed, because the buffer objects
+        /// themselves are swapped and rewritten.
+        /// </summary>
+        private bool positionsFit(MediaInfo m)
+        {
+            return layoutOf(m) == this.m_positionsLayout;
         }
 
         /// <summary>
@@ -292,7 +300,7 @@ namespace ELM.Model.Media
                 transformedPoints[i] = q;
                 bitmapPositions[i] = bitmapPosition(mediaInfo, q);
             }
-            this.m_positionsMediaInfo = mediaInfo;
+            this.m_positionsLayout = layoutOf(mediaInfo);
         }
 
         private int bitmapPosition(MediaInfo mediaInfo, IntPoint q)
@@ -386,7 +394,7 @@ namespace ELM.Model.Media
                     // Aligning the counters stops the old front buffer from being swapped in again
                     // until it is rewritten.
                     this.m_backMediaInfo.frameCounter = this.m_mediaInfo.frameCounter;
-                    layoutChanged = !sameLayout(this.m_mediaInfo, temp) || temp.pixels != this.m_mediaInfo.pixels;
+                    layoutChanged = layoutOf(this.m_mediaInfo) != layoutOf(temp);
                 }
             }
             if (layoutChanged)
@@ -500,7 +508,7 @@ namespace ELM.Model.Media
             // Reads the front buffer without taking the swap lock. A swap can happen between calls
             // but not within a buffer, because only the reference is read.
             MediaInfo mediaInfo = this.m_mediaInfo;
-            if (mediaInfo.pixels == null || mediaInfo.waitingForFirstImage || !sameLayout(mediaInfo, this.m_positionsMediaInfo))
+            if (mediaInfo.pixels == null || mediaInfo.waitingForFirstImage || !positionsFit(mediaInfo))
             {
                 return;
             }
@@ -530,7 +538,7 @@ namespace ELM.Model.Media
         public void getPixelsAtBlend(int[] bitmapPositions, Constants.RGB[] colors, double opacity1, double opacity2)
         {
             MediaInfo mediaInfo = this.m_mediaInfo;
-            if (mediaInfo.pixels == null || mediaInfo.waitingForFirstImage || !sameLayout(mediaInfo, this.m_positionsMediaInfo))
+            if (mediaInfo.pixels == null || mediaInfo.waitingForFirstImage || !positionsFit(mediaInfo))
             {
                 return;
             }
