@@ -81,7 +81,7 @@ namespace ELM.View.Config
                 minorVersionStr = "" + m_info.AppVersion.Build;
             }
 
-            string appVersion = Constants.APP_NAME + " v" + m_info.AppVersion.MajorRevision.ToString(CultureInfo.InvariantCulture) + "." + m_info.AppVersion.MinorRevision.ToString(CultureInfo.InvariantCulture) + "." + minorVersionStr;
+            string appVersion = Model.Constants.APP_NAME + " v" + m_info.AppVersion.MajorRevision.ToString(CultureInfo.InvariantCulture) + "." + m_info.AppVersion.MinorRevision.ToString(CultureInfo.InvariantCulture) + "." + minorVersionStr;
 
             if (ELM.Model.SystemInfo.Is64BitsApp)
             {

@@ -32,19 +32,19 @@ namespace ELM.View.Config {
             List<KeyValuePair<string, int>> selections = selectedNodes.Select(j => j.Model.SubscribedUniverses.Select(k => new KeyValuePair<string, int>(j.IP, k))).SelectMany(l => l).OrderBy(m => m.Value).ToList();
 
             if (selections.Count == 0) {
-                m_mainView.EventHandler.onInfo(Localizer.T(Localizer.eKey.select_at_least_a_node_a_universe), Localizer.T(Localizer.eKey.assign_node_universe_empty));
+                m_mainView.EventHandler.onInfo(Localizer.T("ArtnetNodes.SelectAtLeastANode", "Select at least a node with a universe"), Localizer.T("ArtnetNodes.AssignNodeUniverseEmpty", "The selected nodes have no universe to assign"));
                 return;
             }
 
             // Fetched once so that the equality checks below compare against the same string.
-            string unicastIp = Localizer.T(Localizer.eKey._unicast_001);
+            string unicastIp = Localizer.T("ArtnetNodes.Unicast", "Unicast");
             foreach (var pair in selections) {
                 string ip = pair.Key;
                 int universe = pair.Value;
                 // A universe subscribed by two or more nodes, or coming from the broadcast
                 // destination, gets the unicast label instead of one node's IP. For example, if
                 // universe 5 is on two nodes, both of its pairs set unicast.
-                if (selections.Count(t => t.Value == universe) > 1 || ip == ArtnetDestination.Broadcast) {
+                if (selections.Count(t => t.Value == universe) > 1 || ip == System.Net.IPAddress.Broadcast.ToString()) {
                     ip = unicastIp;
                 }
                 // Universes past the end of the config array are skipped without a message.
@@ -61,7 +61,7 @@ namespace ELM.View.Config {
             }
             // Set even when no entry actually changed.
             m_mainView.HasBeenModified = true;
-            m_mainView.EventHandler.onInfo(Localizer.T(Localizer.eKey.selection_assigned_to_node), "");
+            m_mainView.EventHandler.onInfo(Localizer.T("ArtnetNodes.SelectionAssigned", "Selection assigned to the node"), "");
         }
 
 
@@ -95,7 +95,7 @@ namespace ELM.View.Config {
                 ViewModel.refreshNodes();
             }
             catch (Exception ex) {
-                m_mainView.EventHandler.onError(Localizer.errorTitle(Localizer.eKey.refreshing_node_list), ex);
+                m_mainView.EventHandler.onError(Localizer.errorTitle("ArtnetNodes.RefreshingNodeList", "Refreshing the node list"), ex);
             }
         }
 

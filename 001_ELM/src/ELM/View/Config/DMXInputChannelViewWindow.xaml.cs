@@ -50,7 +50,7 @@ namespace ELM.View.Config {
         private class UniverseChannelsViewModel : ObservableObject {
 
             public UniverseChannelsViewModel() {
-                Channels = new UniverseChannelViewModel[NB_DMX_CHANNELS_PER_UNIVERSE];
+                Channels = new UniverseChannelViewModel[Model.Constants.NB_CHANNELS_PER_UNIVERSE];
 
                 for (int c = 0; c < Channels.Length; c++) {
                     // Labels are 1-based, so index 0 is shown as channel 1.

@@ -64,7 +64,7 @@ namespace ELM.View.Config
             box.Inlines.Clear();
             box.Inlines.Add(preText + "Please ");
             
-            Hyperlink link = new Hyperlink(){NavigateUri = new Uri(AbstractModel.ELM_URL_DIR + "/" + texts.user_interface_licence_buy_link_0F4)};
+            Hyperlink link = new Hyperlink(){NavigateUri = new Uri(Model.ExternalUrls.BaseUrl + "/" + texts.user_interface_licence_buy_link_0F4)};
 
             // A click calls openBuyLicense rather than relying on NavigateUri; a Hyperlink inside
             // a TextBlock does not navigate by itself.

@@ -130,7 +130,7 @@ namespace ELM.View.Config
         {
             var vm = ViewModel;
             if (vm == null) return;
-            var path = ViewConstants.browseForFile("Select HTTPS Certificate (.pfx)", "PFX certificates (*.pfx)|*.pfx");
+            var path = ViewConstants.browseForFile("Select HTTPS Certificate (.pfx)", ".pfx", "PFX certificates (*.pfx)|*.pfx");
             if (string.IsNullOrEmpty(path)) return;
             vm.CertPath = path;
         }

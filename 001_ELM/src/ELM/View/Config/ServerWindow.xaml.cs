@@ -115,7 +115,7 @@ namespace ELM.View.Config
                 Model.IntPoint plane = Model.Voxel.VoxelSlicer.planeSize(m_voxel.Bounds, m_voxel.Axis);
                 // The axes are clamped to at least 1 so an empty plane cannot divide by zero. For
                 // example, a 40x10 plane gives aspect 4, and a 256-wide tile then gets h=64.
-                double aspect = (double)Math.Max(1, plane.X) / Math.Max(1, plane.Y);
+                double aspect = (double)Math.Max(1, (int)plane.X) / Math.Max(1, (int)plane.Y);
                 // The width follows the shared thumbnail width but is never below 32. The height
                 // is never below 18, and the aspect is floored at 0.1 so a very tall plane cannot
                 // make the height explode.
@@ -149,8 +149,8 @@ namespace ELM.View.Config
                             if (stage?.MappedStrips == null || stage.MappedStrips.Count == 0) continue;
                             if (!Model.StageOutputRenderer.render(stage, frameLease.Frame, m_console,
                                                                   stage.MappedStrips, m_scratch, w, h, stride,
-                                                                  renderRgbOrder: 3, renderStripWidth: 1,
-                                                                  renderClear: true)) continue;
+                                                                  bytesPerPixel: 3, border: 1,
+                                                                  showMerge: true)) continue;
                             any = true;
                             // A per-byte MAX over the Bgr24 buffer takes each colour channel
                             // separately. For example, slice A (10,200,0) and slice B (90,50,0)
@@ -463,7 +463,7 @@ namespace ELM.View.Config
                     else
                         r += " | Address " + Remote.Address.ToString();
                     r += " | Start by " + Remote.DMXControlMode.ToString();
-                    if (Remote.DMXValueMode != Model.EDMXValueMode.Decimal)
+                    if (Remote.DMXValueMode != Model.Input.InputManager.EDMXValueMode.raw)
                         r += " (" + Remote.DMXValueMode.ToString() + ")";
                     else
                         r += " (Decimal)";
@@ -735,7 +735,7 @@ namespace ELM.View.Config
             // The sentry line is added only when a sentry engine exists.
             if (sentry != null)
                 result.Add(new StatusMonitorViewModel(new LocalizedString("Sentry_ServerLine_Title"), sentry.Status, delegate { return sentry.IsEntitled(); }, delegate { return sentry.IsRunning; }, new LocalizedString("Sentry_ServerLine_Healthy"), new LocalizedString()));
-            result.Add(new StatusMonitorViewModel(new LocalizedString("LicenceType"), m_mainView.LicenceManager.Status, delegate { return true; }, delegate { return m_mainView.LicenceManager.Licence.Type != Licence.ELicenceType.Invalid; }, new LocalizedString("Sentry_ServerLine_Healthy"), new LocalizedString("LicenceActivation")));
+            result.Add(new StatusMonitorViewModel(new LocalizedString("LicenceType"), m_mainView.LicenceManager.Status, delegate { return true; }, delegate { return m_mainView.LicenceManager.CurrentStatus.IsLicensed; }, new LocalizedString("Sentry_ServerLine_Healthy"), new LocalizedString("LicenceActivation")));
             
             return result;
         }

@@ -37,7 +37,7 @@ public partial class LicenseSettingsViewModel : ObservableObject
 
     [ObservableProperty] private string _headline = "";
     [ObservableProperty] private string _detail = "";
-    [ObservableProperty] private string _statusTone = nameof(LicenseNarrativeTone.Neutral);
+    [ObservableProperty] private string _statusTone = nameof(LicenseTone.Demo);
     [ObservableProperty] private bool _showRenew;
     [ObservableProperty] private bool _hasExpiry;
     [ObservableProperty] private string _expiryText = "";
@@ -143,11 +143,11 @@ public partial class LicenseSettingsViewModel : ObservableObject
         // Capacity is shown only for granted gates and only when an entitlement document exists;
         // every other case gets an empty string.
         if (!granted || document is null) return "";
-        if (key == FeatureCatalog.RemoteSentry)
+        if (key == ElmxLicense.FeatureKeyProductSentry)
         {
             return FormatCapacity(document.EffectiveSentryDevices, "licence.capability.capacitySentries", "{0} Sentries");
         }
-        return key == FeatureCatalog.DeviceManager
+        return key == ElmxLicense.FeatureKeyProductDeviceManager
             ? FormatCapacity(document.EffectiveDeviceManagerNodes, "licence.capability.capacityGlidenodes", "{0} nodes")
             : "";
     }
@@ -168,7 +168,7 @@ public partial class LicenseSettingsViewModel : ObservableObject
     private string? describeVoucherProblem()
     {
         var codeProblem = VoucherCodeFormat.Check(VoucherCode, out var text, out var at);
-        if (codeProblem != VoucherFormatResult.Valid) return describeCodeProblem(codeProblem, text, at);
+        if (codeProblem != VoucherFormatResult.Ok) return describeCodeProblem(codeProblem, text, at);
 
         return VoucherCodeFormat.LooksLikeEmail(VoucherEmail) ? null
             : Localizer.T("licence.voucher.invalidEmail", "Enter the email address the voucher was issued to.");
@@ -179,20 +179,20 @@ public partial class LicenseSettingsViewModel : ObservableObject
     {
         return result switch
         {
-            VoucherFormatResult.Valid => null,
+            VoucherFormatResult.Ok => null,
             VoucherFormatResult.Empty => Localizer.T("licence.voucher.codeEmpty", "Enter a voucher code."),
             VoucherFormatResult.WrongLength => Localizer.T(
                 "licence.voucher.codeLength",
                 "A voucher code has {0} characters and starts with {1}; this one has {2}.",
-                VoucherCodeFormat.PlotPrefix.Length + 20,
-                VoucherCodeFormat.PlotPrefix,
+                VoucherCodeFormat.Prefix.Length + 20,
+                VoucherCodeFormat.Prefix,
                 VoucherCodeFormat.SignificantLength(text)),
-            VoucherFormatResult.WrongPrefix => Localizer.T(
+            VoucherFormatResult.ForeignPrefix => Localizer.T(
                 "licence.voucher.codePrefix", "This code is for {0}.", VoucherCodeFormat.ProductForPrefix(text[..4])),
-            VoucherFormatResult.WrongProductPrefix => Localizer.T(
+            VoucherFormatResult.UnknownPrefix => Localizer.T(
                 "licence.voucher.codeProductPrefix", "Voucher codes start with {0}; this one starts with {1}.",
-                VoucherCodeFormat.PlotPrefix, text[..4]),
-            VoucherFormatResult.UnexpectedSeparator => Localizer.T(
+                VoucherCodeFormat.Prefix, text[..4]),
+            VoucherFormatResult.InvalidCharacter when (at - VoucherCodeFormat.Prefix.Length) % (VoucherCodeFormat.GroupLength + 1) == 0 => Localizer.T(
                 "licence.voucher.codeSeparator", "Unexpected separator '{0}' in group {1}.", text[at], Groups(at)),
             _ => Localizer.T("licence.voucher.codeCharacter", "Unexpected character '{0}' in group {1}.", text[at], Groups(at)),
         };
@@ -202,7 +202,7 @@ public partial class LicenseSettingsViewModel : ObservableObject
     /// Maps a character index in the code to a 1-based group of five characters after the prefix.
     /// With a four-character prefix, index 4 gives group 1 and index 9 gives group 2.
     /// </summary>
-    private static int Groups(int at) => (at - VoucherCodeFormat.PlotPrefix.Length) / 5 + 1;
+    private static int Groups(int at) => (at - VoucherCodeFormat.Prefix.Length) / 5 + 1;
 
     /// <summary>
     /// This decides whether the button is enabled: it only checks that the fields are filled in.
@@ -363,7 +363,6 @@ public partial class LicenseSettingsViewModel : ObservableObject
                         Localizer.T("licence.deactivate.done.detail", "The licence has been released from this computer."));
                     break;
                 case DeactivateStatus.NotActivated:
-                case DeactivateStatus.NotWorking:
                     var buyAgain = await m_view.showConfirmMessage(
                         "Licence not working",
                         "This licence could not be deactivated. Buy a new licence?",

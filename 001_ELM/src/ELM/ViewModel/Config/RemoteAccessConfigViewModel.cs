@@ -89,19 +89,19 @@ namespace ELM.ViewModel.Config
                 {
                     PortalAddressKind.MachineName => string.Format(
                         System.Globalization.CultureInfo.CurrentCulture,
-                        Localizer.T(4339 - 276, 86351),
+                        Localizer.T(awe.jlw(4339 - 276), awe.jlw(86351)),
                         address.Url,
-                        Localizer.T(86361, 80056)),
+                        Localizer.T(awe.jlw(86361), awe.jlw(80056))),
                     PortalAddressKind.Loopback => string.Format(
                         System.Globalization.CultureInfo.CurrentCulture,
-                        Localizer.T(4339 - 276, 86351),
+                        Localizer.T(awe.jlw(4339 - 276), awe.jlw(86351)),
                         address.Url,
-                        Localizer.T(86385, 82086)),
+                        Localizer.T(awe.jlw(86385), awe.jlw(82086))),
                     _ => string.IsNullOrEmpty(address.AdapterName)
                         ? address.Url
                         : string.Format(
                             System.Globalization.CultureInfo.CurrentCulture,
-                            Localizer.T(4339 - 276, 86351),
+                            Localizer.T(awe.jlw(4339 - 276), awe.jlw(86351)),
                             address.Url,
                             address.AdapterName),
                 };
@@ -140,10 +140,10 @@ namespace ELM.ViewModel.Config
 
         public IReadOnlyList<TlsModeOption> TlsModes { get; } = new TlsModeOption[]
         {
-            new TlsModeOption(TlsCertificateMode.AutoSelfSigned, Localizer.T(25349 + 23159, 75829)),
-            new TlsModeOption(TlsCertificateMode.PfxFile, Localizer.T(74283 + 2511, 77438)),
-            new TlsModeOption(TlsCertificateMode.PemFile, Localizer.T(72039 + 5443, 77403)),
-            new TlsModeOption(TlsCertificateMode.StoreThumbprint, Localizer.T(72039 + 5571, 77582)),
+            new TlsModeOption(TlsCertificateMode.AutoSelfSigned, Localizer.T(awe.jlw(25349 + 23159), awe.jlw(75829))),
+            new TlsModeOption(TlsCertificateMode.PfxFile, Localizer.T(awe.jlw(74283 + 2511), awe.jlw(77438))),
+            new TlsModeOption(TlsCertificateMode.PemFile, Localizer.T(awe.jlw(72039 + 5443), awe.jlw(77403))),
+            new TlsModeOption(TlsCertificateMode.StoreThumbprint, Localizer.T(awe.jlw(72039 + 5571), awe.jlw(77582))),
         };
 
         public IReadOnlyList<ServiceRole> Roles { get; } = new[]
@@ -355,8 +355,8 @@ namespace ELM.ViewModel.Config
             if (server is null || !server.IsRunning)
             {
                 StatusText = IsEnabled
-                    ? Localizer.T(4455 + 25022, 70966)
-                    : Localizer.T(4371 + 28128, 76703);
+                    ? Localizer.T(awe.jlw(4455 + 25022), awe.jlw(70966))
+                    : Localizer.T(awe.jlw(4371 + 28128), awe.jlw(76703));
                 Addresses.Clear();
                 SelectedAddress = "";
                 UrlText = "";
@@ -364,7 +364,7 @@ namespace ELM.ViewModel.Config
                 return;
             }
 
-            StatusText = Localizer.T(25428 - 11261, 71116);
+            StatusText = Localizer.T(awe.jlw(25428 - 11261), awe.jlw(71116));
 
             // The port comes from the server's bound port, not from the Port setting, so the
             // listed URLs match what is actually listening.
@@ -429,7 +429,7 @@ namespace ELM.ViewModel.Config
             if (m_console.ServiceUsers.Add(
                     NewUserName, password, NewUserRole, services, out string? error) is null)
             {
-                NewUserError = error ?? Localizer.T(73258 + 1736, 70670);
+                NewUserError = error ?? Localizer.T(awe.jlw(73258 + 1736), awe.jlw(70670));
                 return false;
             }
 
@@ -455,7 +455,7 @@ namespace ELM.ViewModel.Config
 
             if (!m_console.ServiceUsers.SetPassword(userId, password, out string? error))
             {
-                NewUserError = error ?? Localizer.T(37588 + 33322, 70906);
+                NewUserError = error ?? Localizer.T(awe.jlw(37588 + 33322), awe.jlw(70906));
                 return false;
             }
 

@@ -1363,6 +1363,8 @@ namespace ELM.ViewModel.Config
 
             OutputManager.UniverseOutputConfig m_model;
             string m_defaultIP;
+            int m_universeOffset;
+            int m_displayOffset;
         }
         #endregion
 

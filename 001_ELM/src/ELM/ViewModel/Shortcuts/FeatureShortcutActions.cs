@@ -102,7 +102,7 @@ namespace ELM.ViewModel.Shortcuts
         /// Maps the 0..1 activation linearly onto Minimum..Maximum, e.g. 0.5 on a 0..200 range
         /// gives 100.
         /// </summary>
-        public AbsoluteFeatureShortcutAction() : base(new LocalizedString("#Shortcut_Absolute"), "absolute", (a, b, c) => c.Value = Normalizer.scale(a, 0, 1, c.Minimum, c.Maximum))
+        public AbsoluteFeatureShortcutAction() : base(new LocalizedString("#Shortcut_Absolute"), "absolute", (a, b, c) => c.Value = scale(a, 0, 1, c.Minimum, c.Maximum))
         {
         }
     }
@@ -125,6 +125,17 @@ namespace ELM.ViewModel.Shortcuts
     public class FixedPresetFeatureShortcutAction : FeatureShortcutAction<double>
     {
         public FixedPresetFeatureShortcutAction(double value) : base(new LocalizedString(value.ToString()), "", (a, b, c) =>
+        {
+            if (a > 0 | b)
+                c.Value = value;
+        })
+        {
+        }
+
+        /// <summary>
+        /// A named preset under its own id, the one the shortcut map keys on (e.g. "10" for the tenth sequence).
+        /// </summary>
+        public FixedPresetFeatureShortcutAction(string name, string id, double value) : base(new LocalizedString(name), id, (a, b, c) =>
         {
             if (a > 0 | b)
                 c.Value = value;
