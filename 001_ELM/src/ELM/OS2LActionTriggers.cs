@@ -11,6 +11,21 @@ namespace ELM
 
     namespace ViewModel.Shortcuts
     {
+        /// <summary>
+        /// The element and attribute names the OS2L action triggers are saved under.
+        /// </summary>
+        internal static class Loc
+        {
+            public const string xActionTrigger = "ActionTrigger";
+            public const string xMessageInfo = "MessageInfo";
+            public const string featureId = "featureId";
+            public const string actionId = "actionId";
+            public const string type = "type";
+            public const string name = "name";
+            public const string page = "page";
+            public const string id = "id";
+        }
+
         public class OS2LActionTriggers
         {
             public IReadOnlyList<OS2LActionTrigger> Triggers { get; private set; } = Array.Empty<OS2LActionTrigger>();

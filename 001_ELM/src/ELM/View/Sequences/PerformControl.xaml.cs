@@ -242,7 +242,7 @@ namespace ELM.View.Sequences
         private async void DeleteBtn_Click(object sender, RoutedEventArgs e)
         {
             if (this.groups.SelectedItems.Count == 0) return;
-            if (!await m_view.showConfirmMessage("Delete Sequence?", "Do you really want to delete the selected sequence?", Localizer.ToSave, Localizer.Discard)) return;
+            if (!await m_view.showConfirmMessage("Delete Sequence?", "Do you really want to delete the selected sequence?", Localizer.T("ToSave"), Localizer.T("Discard"))) return;
             try
             {
                 // The selection is copied first, because deleting groups changes SelectedItems

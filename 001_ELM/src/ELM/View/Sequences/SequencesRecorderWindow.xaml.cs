@@ -108,6 +108,16 @@ namespace ELM.View.Sequences
             this.Loaded += SequencesRecorderWindow_Loaded;
         }
 
+        /// <summary>
+        /// The item of the list row the event came from, or null for a click outside any row.
+        /// </summary>
+        static T getDataGridItemUnderMouse<T>(RoutedEventArgs a) where T : class
+        {
+            var source = a.OriginalSource as DependencyObject;
+            var row = source is ListBoxItem or DataGridRow ? source : GetParent(source, d => d is ListBoxItem or DataGridRow);
+            return (row as FrameworkElement)?.DataContext as T;
+        }
+
         void StepList_MouseDoubleClick(object sender, MouseButtonEventArgs a)
         {
             var viewModel = getDataGridItemUnderMouse<StagesSnapshotViewModel>(a);
@@ -682,7 +692,7 @@ namespace ELM.View.Sequences
             }
             catch (Exception x)
             {
-                ViewModel.MainView.EventHandler.onError(Localizer.errorTitle("Failed to select filter!"), x);
+                ViewModel.MainView.EventHandler.onError(Localizer.errorTitle("Failed to select filter!", "Failed to select filter!"), x);
             }
         }
 

@@ -407,7 +407,7 @@ namespace ELM.View.Sequences
             ColorPickerWindow wnd = new ColorPickerWindow() { Color = Performer.ColorPresets[index].Value};
             wnd.Accepted += (col) =>
             {
-                Performer.Model.setColorPreset(index, Constants.ELMColor.Create(col));
+                Performer.Model.setColorPreset(index, col);
             };
             wnd.Show();
         }

@@ -195,10 +195,10 @@ namespace ELM.ViewModel.Sequences
         /// </summary>
         void updateThumbnails()
         {
-            // Only media with an id and a time greater than zero count, and steps that share a
+            // Only media with an id shown at an opacity above zero count, and steps that share a
             // media id add only one thumbnail.
             var usedSnapshots = Steps.SelectMany((a) => a.Model.computeUsedMediaIdsAndColors(m_group.Model.Stages))
-                                     .Where((used) => used.MediaId != null && used.MediaTimeS != null && used.MediaTimeS > 0)
+                                     .Where((used) => used.MediaId != null && used.Opacity != null && used.Opacity > 0)
                                      .GroupBy((used) => used.MediaId)
                                      .Take(4);
 
