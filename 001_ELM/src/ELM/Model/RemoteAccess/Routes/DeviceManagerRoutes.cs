@@ -4,6 +4,7 @@ using ELM.Model.Devices;
 using ELM.Model.Devices.DeviceManager;
 using ELM.Model.Devices.Projection;
 using ELM.Model.Transactions;
+using ELM.View;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -74,13 +75,13 @@ namespace ELM.Model.RemoteAccess.Routes
             group.MapGet("/api/dm/gateways/{key}/schema", (string key) =>
             {
                 var gw = FindGateway(ctx, key);
-                if (gw == null) return Results.NotFound(new { error = Loc.Tr("dmNotFound") ?? "" });
+                if (gw == null) return Results.NotFound(new { error = Localizer.T("dmNotFound") ?? "" });
                 var resolution = SafeResolve(gw);
                 var cfg = resolution?.Profile?.Config;
                 // A profile that exists but is not config-ready is treated like a missing one and
                 // answered with 409, carrying the level and reason so the client can show why.
                 if (cfg == null || !resolution!.ConfigReady)
-                    return Results.Json(new { error = Loc.Tr("dmNoProfile") ?? "", level = resolution?.Level.ToString() ?? "Unknown", reasonKey = resolution?.ReasonKey },
+                    return Results.Json(new { error = Localizer.T("dmNoProfile") ?? "", level = resolution?.Level.ToString() ?? "Unknown", reasonKey = resolution?.ReasonKey },
                         statusCode: StatusCodes.Status409Conflict);
                 return Results.Ok(new { profile = resolution.Profile!.ProfileId, name = resolution.Profile.DisplayName, portCount = cfg.PortCount, fields = DescribeFields(cfg) });
             });
@@ -89,13 +90,13 @@ namespace ELM.Model.RemoteAccess.Routes
             group.MapGet("/api/dm/gateways/{key}/config", async (string key, CancellationToken ct) =>
             {
                 var gw = FindGateway(ctx, key);
-                if (gw == null) return Results.NotFound(new { error = Loc.Tr("dmMemberMissing") ?? "" });
+                if (gw == null) return Results.NotFound(new { error = Localizer.T("dmMemberMissing") ?? "" });
                 var driver = ctx.Manager?.Driver;
-                if (driver == null) return Results.Problem(Loc.Tr("dmNoDriver") ?? "");
+                if (driver == null) return Results.Problem(Localizer.T("dmNoDriver") ?? "");
                 var resolution = SafeResolve(gw);
                 var cfg = resolution?.Profile?.Config;
                 if (cfg == null || !resolution!.ConfigReady)
-                    return Results.Json(new { error = Loc.Tr("dmConfigSchemaUnknown") ?? "" }, statusCode: StatusCodes.Status409Conflict);
+                    return Results.Json(new { error = Localizer.T("dmConfigSchemaUnknown") ?? "" }, statusCode: StatusCodes.Status409Conflict);
                 try
                 {
                     var raw = await driver.ReadConfigAsync(gw.Ip, ct).ConfigureAwait(false);
@@ -104,11 +105,11 @@ namespace ELM.Model.RemoteAccess.Routes
                 }
                 catch (OperationCanceledException)
                 {
-                    return Results.Json(new { error = Loc.Tr("dmLiveReadTimeout") ?? "" }, statusCode: StatusCodes.Status504GatewayTimeout);
+                    return Results.Json(new { error = Localizer.T("dmLiveReadTimeout") ?? "" }, statusCode: StatusCodes.Status504GatewayTimeout);
                 }
                 catch (Exception ex)
                 {
-                    return Results.Json(new { error = (Loc.Tr("dmLiveReadFailed") ?? "") + ex.Message }, statusCode: StatusCodes.Status502BadGateway);
+                    return Results.Json(new { error = (Localizer.T("dmLiveReadFailed") ?? "") + ex.Message }, statusCode: StatusCodes.Status502BadGateway);
                 }
             });
 
@@ -141,18 +142,18 @@ namespace ELM.Model.RemoteAccess.Routes
                 if (!RemoteAccessServer.RequireOperator(http, out var authDenied)) return authDenied;
                 var principal = RemoteAccessServer.GetPrincipal(http);
                 var gw = FindGateway(ctx, key);
-                if (gw == null) return Results.NotFound(new { error = Loc.Tr("dmMemberMissing") ?? "" });
+                if (gw == null) return Results.NotFound(new { error = Localizer.T("dmMemberMissing") ?? "" });
                 // A request carrying only Ports and no Fields is rejected here as having no
                 // changes.
                 if (body?.Fields == null || body.Fields.Count == 0)
-                    return Results.BadRequest(new { error = Loc.Tr("dmNoChanges") ?? "" });
+                    return Results.BadRequest(new { error = Localizer.T("dmNoChanges") ?? "" });
                 if (ctx.Manager == null)
-                    return Results.Problem(Loc.Tr("dmManagerUnavailable") ?? "");
+                    return Results.Problem(Localizer.T("dmManagerUnavailable") ?? "");
                 // Capability gate: only confirmed‑supported profiles get config.
                 var resolution = SafeResolve(gw);
                 var cfg = resolution?.Profile?.Config;
                 if (cfg == null || !resolution!.ConfigReady)
-                    return Results.Json(new { error = Loc.Tr("dmConfigProfileUnknown") ?? "" }, statusCode: StatusCodes.Status409Conflict);
+                    return Results.Json(new { error = Localizer.T("dmConfigProfileUnknown") ?? "" }, statusCode: StatusCodes.Status409Conflict);
 
                 // Live current state used as the diff baseline.
                 DeviceConfigState current;
@@ -165,7 +166,7 @@ namespace ELM.Model.RemoteAccess.Routes
                 }
                 catch (Exception rex)
                 {
-                    return Results.Json(new { error = (Loc.Tr("dmLiveReadFailed") ?? "") + rex.Message }, statusCode: StatusCodes.Status502BadGateway);
+                    return Results.Json(new { error = (Localizer.T("dmLiveReadFailed") ?? "") + rex.Message }, statusCode: StatusCodes.Status502BadGateway);
                 }
 
                 // The request is applied to a copy so the untouched live read stays the diff
@@ -192,7 +193,7 @@ namespace ELM.Model.RemoteAccess.Routes
                     ctx.Audit?.Write(principal, "dm.config.apply", key, "confirmation-pending", "409");
                     return Results.Json(new
                     {
-                        error = Loc.Tr("SERVER_DIRECTIVE_CONFIRM_BODY"),
+                        error = Localizer.T("SERVER_DIRECTIVE_CONFIRM_BODY"),
                         requiresConfirmation = true,
                         confirmRequired = true,
                         changeCount = changes.Count
@@ -204,7 +205,7 @@ namespace ELM.Model.RemoteAccess.Routes
                 // A null transaction means the manager refused the write for this gateway,
                 // reported as 403 rather than a server error.
                 if (tx == null)
-                    return Results.Json(new { error = Loc.Tr("dmProfileWriteUnsupported") ?? "" }, statusCode: StatusCodes.Status403Forbidden);
+                    return Results.Json(new { error = Localizer.T("dmProfileWriteUnsupported") ?? "" }, statusCode: StatusCodes.Status403Forbidden);
 
                 // The audit entry records at most twelve changes plus a count of the rest, so a
                 // large write keeps the audit line bounded.
@@ -219,9 +220,9 @@ namespace ELM.Model.RemoteAccess.Routes
                 if (!RemoteAccessServer.RequireOperator(http, out var authDenied)) return authDenied;
                 var principal = RemoteAccessServer.GetPrincipal(http);
                 var gw = FindGateway(ctx, key);
-                if (gw == null) return Results.NotFound(new { error = Loc.Tr("dmMemberMissing") ?? "" });
+                if (gw == null) return Results.NotFound(new { error = Localizer.T("dmMemberMissing") ?? "" });
                 if (ctx.Manager?.Driver == null)
-                    return Results.Problem(Loc.Tr("dmNoDriver") ?? "");
+                    return Results.Problem(Localizer.T("dmNoDriver") ?? "");
                 try
                 {
                     // Success and failure of the command are both audited; the exception text is
@@ -245,7 +246,7 @@ namespace ELM.Model.RemoteAccess.Routes
                 if (!RemoteAccessServer.RequireOperator(http, out var authDenied)) return authDenied;
                 var principal = RemoteAccessServer.GetPrincipal(http);
                 var gw = FindGateway(ctx, key);
-                if (gw == null) return Results.NotFound(new { error = Loc.Tr("dmMemberMissing") ?? "" });
+                if (gw == null) return Results.NotFound(new { error = Localizer.T("dmMemberMissing") ?? "" });
                 // A missing or whitespace-only name becomes empty and is still stored and audited.
                 string name = (body?.Name ?? "").Trim();
                 // The assignment label is keyed by MAC, so a gateway without one gets only its
@@ -270,7 +271,7 @@ namespace ELM.Model.RemoteAccess.Routes
                 // Only keys already present in the parsed live state are accepted, so a request
                 // can change existing managed values but never add new ones.
                 if (!state.Device.ContainsKey(kv.Key))
-                { error = (Loc.Tr("dmUnknownField") ?? "") + kv.Key + (Loc.Tr("dmFieldNotManaged") ?? ""); return false; }
+                { error = (Localizer.T("dmUnknownField") ?? "") + kv.Key + (Localizer.T("dmFieldNotManaged") ?? ""); return false; }
                 // A null value is stored as empty text, so it reaches the diff as an empty string
                 // rather than a null.
                 state.Device[kv.Key] = kv.Value ?? "";
@@ -285,11 +286,11 @@ namespace ELM.Model.RemoteAccess.Routes
                     // device; with three ports read, "0" to "2" pass and "3", "-1" or "a" are
                     // rejected.
                     if (!int.TryParse(kv.Key, NumberStyles.Integer, CultureInfo.InvariantCulture, out var idx) || idx < 0 || idx >= state.Ports.Count)
-                    { error = (Loc.Tr("dmUnknownPort") ?? "") + kv.Key + (Loc.Tr("dmPortNotKnown") ?? ""); return false; }
+                    { error = (Localizer.T("dmUnknownPort") ?? "") + kv.Key + (Localizer.T("dmPortNotKnown") ?? ""); return false; }
                     foreach (var f in kv.Value)
                     {
                         if (!state.Ports[idx].ContainsKey(f.Key))
-                        { error = (Loc.Tr("dmUnknownField") ?? "") + f.Key + (Loc.Tr("dmFieldNotManaged") ?? ""); return false; }
+                        { error = (Localizer.T("dmUnknownField") ?? "") + f.Key + (Localizer.T("dmFieldNotManaged") ?? ""); return false; }
                         state.Ports[idx][f.Key] = f.Value ?? "";
                     }
                 }
