@@ -143,12 +143,12 @@ namespace ELM
 
         public void openDeviceManagerProject()
         {
-            // The flag is read back because the setter may not take effect; the WorkPlan tab is
+            // The flag is read back because the setter may not take effect; the Project tab is
             // chosen only once the mode was actually entered.
             ViewModel.IsInDeviceManagerMode = true;
             if (ViewModel.IsInDeviceManagerMode)
             {
-                ViewModel.DeviceManagerWorkspace.SelectedTab = DeviceManagerViewModel.e_DeviceManagerSelectedTab.WorkPlan;
+                ViewModel.DeviceManagerWorkspace.SelectedTab = ELM.ViewModel.DeviceManager.DeviceManagerWorkspaceViewModel.ProjectTab;
             }
         }
 
