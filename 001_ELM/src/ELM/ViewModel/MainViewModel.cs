@@ -1256,7 +1256,7 @@ namespace ELM.ViewModel {
             return save(m_saveFileDlg.FileName);
         }
 
-        private bool save(string path)
+        internal bool save(string path)
         {
             try
             {
@@ -1449,6 +1449,8 @@ namespace ELM.ViewModel {
         void setProjectPath(string path)
         {
             m_projectPath = path;
+            // The HTTP API, the test API and the shortcuts export read the project path here.
+            m_console.SystemInfo.ProjectPath = path;
             // An empty path means a new project; the dialogs keep their current folders.
             if (path != "")
             {

@@ -354,7 +354,7 @@ namespace ELM.Model.TestApi
 
 			// Only the pause flag is set on the UI thread; the step counter and play time are then
 			// read on the worker.
-			InvokeOnUi(() => { console.Player.IsPaused = pause; });
+			InvokeOnUi(() => { console.Paused = pause; });
 
 			WriteJson(context, 200, new
 			{
@@ -593,7 +593,7 @@ namespace ELM.Model.TestApi
 			}
 
 			// Read on the UI thread, like every other Console access here.
-			byte[]? frame = InvokeOnUi(() => m_viewModel.Console?.CurrentDmxOf(universeIdx, type));
+			byte[]? frame = readOutputBuffer(type, universeIdx);
 			// Null covers both "no Console loaded" and "no such universe" for the chosen protocol;
 			// both answer 404.
 			if (frame == null)
@@ -711,87 +711,8 @@ namespace ELM.Model.TestApi
 			// The budget covers the whole ladder, not a single stage.
 			maxDurationMs = Math.Max(10000, Math.Min(240000, maxDurationMs));
 
-			// The benchmark drives the view-model directly, not the Settings/Simulator page.
-			bool viaPage = false;
-
-			CapabilitySimulatorViewModel vm;
-			Task<ShowScaleBenchmark.ShowScaleResult?> task;
-			try
-			{
-				// Hop to the UI thread up front to resolve the singleton VM.
-				vm = InvokeOnUi(() => CapabilitySimulatorViewModel.GetSingleton());
-
-				string? cardsRaw = context.Request.QueryString["cards"];
-				if (!string.IsNullOrEmpty(cardsRaw))
-				{
-					// Cards is clamped to 1..SLIDERS_MAX; a non-integer value throws here and is
-					// reported as a start failure.
-					InvokeOnUi(() => vm.CountOfVisibleCards = Math.Max(1, Math.Min((int)CapabilitySimulatorViewModel.SLIDERS_MAX, int.Parse(cardsRaw, CultureInfo.InvariantCulture))));
-				}
-
-				task = InvokeOnUi(() => vm.RunSboBenchmark(fps, maxDurationMs, viaPage));
-			}
-			catch (Exception ex)
-			{
-				WriteJson(context, 500, new { error = "Benchmark could not be started", detail = ex.Message });
-				return;
-			}
-
-			ShowScaleBenchmark.ShowScaleResult? result;
-			try
-			{
-#pragma warning disable VSTHRD002 // Blocking wait outside a UI-synchronised method - this is the HTTP worker.
-				// Blocking here is on the HTTP worker thread, not the UI thread, so the
-				// benchmark's UI continuations can still run.
-				result = task.GetAwaiter().GetResult();
-#pragma warning restore VSTHRD002
-			}
-			catch (Exception ex)
-			{
-				WriteJson(context, 500, new { error = "Benchmark execution failed", detail = ex.Message, stack = ex.StackTrace });
-				return;
-			}
-
-			// A null result means another benchmark already held the run, so this request did
-			// nothing.
-			if (result == null)
-			{
-				WriteJson(context, 409, new { error = "A benchmark is already running" });
-				return;
-			}
-
-			var ladder = ShowScale.Levels.Select((level, i) => new
-			{
-				level = level.Id,
-				name = level.Name,
-				index = i,
-				rig = ShowScale.RigAt(i)
-			}).ToList();
-
-			// Build the page state on the UI thread - it reads live VM values.
-			var page = InvokeOnUi(() => new
-			{
-				viaPage,
-				showing = vm.ShowingState.State.ToString(),
-				cardsVisible = vm.CountOfVisibleCards,
-				mode = ELM.Model.RenderingPreferences.GetAsyncCellsOnButtons()
-					? ELM.Model.Benchmark.ShowScaleBenchmark.BenchmarkMode.Cells.ToString()
-					: ELM.Model.Benchmark.ShowScaleBenchmark.BenchmarkMode.Colour.ToString(),
-				mainPngRun = ELM.Model.EReleaseInfo.IsMainPng(),
-				mainPngBefore = vm.MainPngBeforeRun,
-				motionPngRun = ELM.Model.EReleaseInfo.IsMotionEffects(),
-				motionPngBefore = vm.MotionPngBeforeRun,
-				glyphs = vm.GlyphEntries.Select(entry => new[] { entry[0], entry[1], entry[2] }).ToList()
-			});
-
-			WriteJson(context, 200, new
-			{
-				fps,
-				viaPage,
-				result,
-				ladder,
-				page
-			});
+			// The page's view model, or a headless one, runs the ladder (runBenchmark, beside setBenchmarkFps).
+			WriteJson(context, 200, runBenchmark(fps, context.Request.QueryString["cards"], maxDurationMs));
 		}
 		private void HandleGpuBenchmark(HttpListenerContext context)
 		{

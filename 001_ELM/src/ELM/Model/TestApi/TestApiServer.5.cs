@@ -723,7 +723,7 @@ namespace ELM.Model.TestApi
         /// </summary>
         private byte[] set_locale(HttpListenerContext ctx)
         {
-            Localizer localizer = m_settings.GlobalSettings.Localizer;
+            Localizer localizer = Localizer.Instance;
             string locale = ctx.Request.QueryString["to"];
             string applied = Invoke(() =>
             {
@@ -808,5 +808,44 @@ namespace ELM.Model.TestApi
             return r != null ? Json(r) : bytes("{\"error\":\"no such stage\"}");
         }
         #endregion
+
+        /// <summary>An int query value, or the fallback when it is missing or no number.</summary>
+        private static int intQ(HttpListenerContext ctx, string name, int fallback = 0)
+        {
+            return int.TryParse(ctx.Request.QueryString[name], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value) ? value : fallback;
+        }
+
+        /// <summary>A double query value, or the fallback when it is missing or no number.</summary>
+        private static double dblQ(HttpListenerContext ctx, string name, double fallback = 0)
+        {
+            return double.TryParse(ctx.Request.QueryString[name], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value) ? value : fallback;
+        }
+
+        /// <summary>The UTF-8 body of a JSON text these endpoints answer with.</summary>
+        private static byte[] bytes(string json)
+        {
+            return System.Text.Encoding.UTF8.GetBytes(json);
+        }
+
+        private static byte[] Json(object payload)
+        {
+            return bytes(Newtonsoft.Json.JsonConvert.SerializeObject(payload));
+        }
+
+        /// <summary>The text as a quoted JSON string.</summary>
+        private static string JsonStr(string text)
+        {
+            return Newtonsoft.Json.JsonConvert.ToString(text);
+        }
+
+        private void Invoke(Action action)
+        {
+            InvokeOnUi(action);
+        }
+
+        private T Invoke<T>(Func<T> read)
+        {
+            return InvokeOnUi(read);
+        }
     }
 }

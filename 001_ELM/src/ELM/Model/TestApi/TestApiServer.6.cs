@@ -403,12 +403,12 @@ namespace ELM.Model.TestApi
                 }
                 if (notify)
                 {
-                    // "error" and "both" map to Error and "clear" and "ok" map to Ok. Any other
+                    // "error" and "both" map to Error and "clear" and "ok" map to Info. Any other
                     // value, including null, maps to Warning.
                     ELM.Model.Sentry.SentrySeverity level = severity == "error" || severity == "both"
                         ? ELM.Model.Sentry.SentrySeverity.Error
                         : (severity == "clear" || severity == "ok"
-                            ? ELM.Model.Sentry.SentrySeverity.Ok
+                            ? ELM.Model.Sentry.SentrySeverity.Info
                             : ELM.Model.Sentry.SentrySeverity.Warning);
                     try
                     {

@@ -542,9 +542,9 @@ namespace ELM.Model.TestApi
 
             var result = InvokeOnUi(() =>
             {
-                ELM.ViewModel.Dialog.NetworkViewModel.SaveHttpInterfaceEnabled(true);
-                var srv = m_viewModel.Console.RemoteController.Server;
-                bool running = srv != null && srv.IsRunning;
+                m_viewModel.Console.InputManager.IsHTTPInputEnabled = true;
+                var srv = m_viewModel.Console.InputManager.HttpInputManager;
+                bool running = srv != null && srv.Status.Error == null;
                 int effectivePort = port > 0 ? port : (srv?.Port ?? 0);
                 return new { ok = true, port = effectivePort, enabled = running, url = "http://127.0.0.1:" + effectivePort + "/" };
             });
@@ -644,7 +644,7 @@ namespace ELM.Model.TestApi
             bool ok;
             try
             {
-                ok = InvokeOnUi(() => m_viewModel.Console.SaveProject(path, false));
+                ok = InvokeOnUi(() => m_viewModel.save(path));
             }
             catch (Exception e)
             {
@@ -708,7 +708,7 @@ namespace ELM.Model.TestApi
             }
 
             List<string> capturedEvents = new List<string>();
-            ApplicationEventListener sink = (sender, args) => {
+            ApplicationEventListener sink = (args) => {
                 string s = args != null ? args.ToString() : "null";
                 lock (capturedEvents)
                 {
@@ -722,7 +722,7 @@ namespace ELM.Model.TestApi
             {
                 m_uiDispatcher.BeginInvoke(() => {
                     try {
-                        m_viewModel.Console.LoadProject(path, false, false);
+                        m_viewModel.load(path);
                     } catch (Exception e) {
                         ELM.Model.Diagnostics.Log.Info("ERR " + e.GetType().Name + ": " + e.Message);
                     }
@@ -759,10 +759,10 @@ namespace ELM.Model.TestApi
             drained.Wait(3000);
             try { m_viewModel.Console.EventHandler.Event -= sink; } catch { /* ignore */ }
 
-            object stage = InvokeOnUi(() => SnapshotStage());
+            object stage = InvokeOnUi(() => SnapshotState());
             int stageCount = InvokeOnUi(() => m_viewModel.StagesViewModel?.Stages?.Count ?? 0);
-            int stagesStarted = InvokeOnUi(() => m_viewModel.Console?.Player?.StagesStartedSinceLastLoad ?? 0);
-            string projectPath = InvokeOnUi(() => m_viewModel.Console?.Player?.ProjectPath ?? string.Empty);
+            int stagesStarted = InvokeOnUi(() => m_viewModel.Console?.Stages?.Count ?? 0);
+            string projectPath = InvokeOnUi(() => m_viewModel.Console?.SystemInfo?.ProjectPath ?? string.Empty);
             bool pathMatches = (stageCount > 0 || stagesStarted > 0) && PathsEqual(projectPath, path);
 
             if (!loadFinished)
@@ -856,6 +856,15 @@ namespace ELM.Model.TestApi
         {
             var q = context.Request.QueryString;
             WriteJson(context, 200, seedDevicesDemo(OptionalInt(q["gateways"]) ?? 1, OptionalInt(q["perGateway"]) ?? 1));
+        }
+
+        /// <summary>The view models the main view model holds, by property, with their types.</summary>
+        private void HandleVmTree(HttpListenerContext context)
+        {
+            object tree = InvokeOnUi(() => m_viewModel.GetType().GetProperties()
+                .Where(p => p.GetIndexParameters().Length == 0 && typeof(System.ComponentModel.INotifyPropertyChanged).IsAssignableFrom(p.PropertyType))
+                .ToDictionary(p => p.Name, p => p.GetValue(m_viewModel)?.GetType().Name));
+            WriteJson(context, 200, tree);
         }
 
         private static int? OptionalInt(string text)

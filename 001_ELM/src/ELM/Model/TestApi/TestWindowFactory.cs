@@ -137,7 +137,7 @@ namespace ELM.Model.TestApi
                                 // leaves slices and fixtures out of step.
                                 var fixtures = VoxelFixtureBuilder.buildFromStrips(
                                     VoxelArrangements.cubeStrips(8, 8, 8, 100, 100, 100, EVoxelAxis.z),
-                                    EVoxelAxis.z, new VoxelDmxConfig(), percentageMode: true, colorMode: false);
+                                    EVoxelAxis.z, new VoxelDmxConfig(), serpentine: true, newUniversePerStrip: false);
                                 // Bounds must match the 100, 100, 100 extent passed to cubeStrips
                                 // so the fixtures lie inside the stage.
                                 var stage = new VoxelStage(new object()) { Name = "Voxel C Monitor", Axis = EVoxelAxis.z, SliceCount = 8, Bounds = new System.Windows.Media.Media3D.Rect3D(0, 0, 0, 100, 100, 100) };
@@ -153,7 +153,7 @@ namespace ELM.Model.TestApi
                                 // SliceCount 4 matches the first count.
                                 var fixtures = VoxelFixtureBuilder.buildFromStrips(
                                     VoxelArrangements.cubeStrips(4, 4, 4, 100, 100, 100, EVoxelAxis.z),
-                                    EVoxelAxis.z, new VoxelDmxConfig(), percentageMode: true, colorMode: false);
+                                    EVoxelAxis.z, new VoxelDmxConfig(), serpentine: true, newUniversePerStrip: false);
                                 var stage = new VoxelStage(new object()) { Name = "Edit Arrangement Test", Axis = EVoxelAxis.z, SliceCount = 4, Bounds = new System.Windows.Media.Media3D.Rect3D(0, 0, 0, 100, 100, 100) };
                                 stage.addFixtures(fixtures);
                                 return new EditVoxelArrangementDialog(stage);
@@ -164,9 +164,7 @@ namespace ELM.Model.TestApi
                             Build = a =>
                             {
                                 var reg = a.Console?.DeviceRegistry ?? throw new InvalidOperationException("DeviceInventoryWindow requires Console.Devices — the test API harness must launch with a configured Console.");
-                                // Wall clock is off so times shown in the inventory do not change
-                                // between renders.
-                                var vm = new ELM.ViewModel.Devices.DeviceInventoryViewModel(reg, useWallClock: false);
+                                var vm = new ELM.ViewModel.Devices.DeviceInventoryViewModel(reg);
                                 // The view model is disposed only if the window constructor
                                 // throws; once the window exists it owns the view model.
                                 try
