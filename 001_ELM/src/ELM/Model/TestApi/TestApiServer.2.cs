@@ -72,7 +72,7 @@ namespace ELM.Model.TestApi
             {
                 try
                 {
-                    manager.LoadMedia(slotId, new MediaLoadSettings(path));
+                    manager.getSlot(slotId).setSourceFromPath(path, "");
                 }
                 catch (Exception e)
                 {
@@ -92,15 +92,10 @@ namespace ELM.Model.TestApi
             {
                 finalState = InvokeOnUi(() => new
                 {
-                    decoderLoaded = manager.Source != null,
-                    previewExists = manager.PreviewPlayer != null,
-                    sourceFrame = manager.Source?.Frame ?? -1,
-                    previewFrame = manager.PreviewPlayer?.Frame ?? -1,
-                    playerFrame = manager.MediaPlayer?.Frame ?? -1,
-                    hasMedia = manager.HasMedia,
-                    previewPath = manager.Source?.FilePath ?? "",
-                    mediaPlayerHasMedia = manager.MediaPlayer?.HasMedia == true,
-                    mediaPlayerPath = manager.MediaPlayer?.Source?.FilePath ?? ""
+                    decoderLoaded = manager.getSlot(slotId).Source != null,
+                    sourceFrame = manager.getSlot(slotId).Source?.PositionMs ?? -1,
+                    hasMedia = manager.getSlot(slotId).Source != null,
+                    previewPath = manager.getSlot(slotId).Source?.FilePath ?? ""
                 });
                 if (finalState != null)
                 {
@@ -127,22 +122,12 @@ namespace ELM.Model.TestApi
             {
                 try
                 {
-                    var p = new VideoPanelItem();
-                    p.initCapture(0);
-                    p!.updateProviders_();
-                    p!.updateVideoDevice();
-                    if (p!.LeftTop.DataContext is DecklinkViewModel p2)
+                    foreach (var d in ELM.Model.Media.Vlc.DshowDeviceEnumerator.Enumerate())
                     {
-                        foreach (var d in p2.VideoDevices)
+                        devices.Add(new
                         {
-                            string name = d.Name ?? "";
-                            devices.Add(new
-                            {
-                                model = name,
-                                width = d.Width,
-                                height = d.Height,
-                            });
-                        }
+                            model = d.FriendlyName ?? "",
+                        });
                     }
                 }
                 catch (Exception e)
@@ -201,30 +186,19 @@ namespace ELM.Model.TestApi
             {
                 try
                 {
-                    manager.LoadBuiltInShader(slotId, name);
-                    var layer = manager.GetLayer(slotId);
-                    var err = manager.LastShaderLoadError;
+                    MediaSlot slot = manager.getSlot(slotId);
+                    slot.setSourceFromPath(ELM.Model.Media.GLSL.GLSLMediaSource.create(name), "");
+                    var err = slot.Status.Error;
                     result = new
                     {
                         ok = true,
                         slotId,
                         name,
-                        isShader = manager.IsShader(slotId),
+                        isShader = slot.Source?.Type == MediaSourceType.glsl,
                         shaderError = err == null ? null : new
                         {
-                            message = err.Message,
-                            line = err.Line,
-                            description = err.Description,
-                            shaderLabel = err.ShaderLabel
-                        },
-                        layer = layer == null ? null : new
-                        {
-                            enabled = layer.Enabled,
-                            blend = layer.Blend,
-                            opacity = layer.Opacity,
-                            zone = layer.Zone,
-                            playbackSpeed = layer.PlaybackSpeed,
-                            timeMode = layer.TimeMode.ToString()
+                            message = err.Title,
+                            description = err.Details
                         }
                     };
                 }
@@ -269,22 +243,19 @@ namespace ELM.Model.TestApi
             }
             object payload = InvokeOnUi<object>(() =>
             {
-                VoxelStage stage = m_viewModel.VoxelLiveStages != null && m_viewModel.VoxelLiveStages.Count > 0
-                    ? m_viewModel.VoxelLiveStages[^1]
-                    : m_viewModel.createVoxelStage();
+                VoxelCsvResult result = VoxelCsvImport.parse(File.ReadLines(path));
+                VoxelStage stage = m_viewModel.importVoxelStageFromCsv(result, Path.GetFileNameWithoutExtension(path), EVoxelAxis.z,
+                    VoxelCsvImport.effectiveSliceCount(result.Leds, EVoxelAxis.z, null), false);
                 if (stage == null)
                 {
                     return new { ok = false, error = "no voxel stage" };
                 }
-                bool ok = stage.importCsv(path);
                 return new
                 {
-                    ok,
+                    ok = true,
                     name = stage.Name,
-                    file = stage.VoxelCsvFile ?? "",
-                    nbVoxels = stage.NbVoxels,
-                    maxZLayer = stage.MaxZLayer,
-                    tcpMode = stage.TcpMode.ToString(),
+                    file = path,
+                    nbVoxels = result.Leds.Count,
                 };
             });
             WriteJson(ctx, 200, payload);
@@ -296,56 +267,26 @@ namespace ELM.Model.TestApi
             int slotId = body["slotId"]?.Value<int>() ?? -1;
             object payload = InvokeOnUi<object>(() =>
             {
-                VoxelStage stage = m_viewModel.VoxelLiveStages != null && m_viewModel.VoxelLiveStages.Count > 0
-                    ? m_viewModel.VoxelLiveStages[^1]
-                    : null;
+                VoxelStage stage = m_viewModel.VoxelStages.Count > 0 ? m_viewModel.VoxelStages[^1].Model : null;
                 if (stage == null)
                 {
                     return new { ok = false, error = "no voxel stage; call MAKE FIRST" };
-                }
-                Stage volStage = new Stage();
-                VoxelVolume v = stage.assignStageVolume(voxelIndex, volStage);
-                if (v == null)
-                {
-                    return new { ok = false, error = $"voxel index {voxelIndex} out of range" };
                 }
                 MediaManager manager = m_viewModel.Console?.MediaManager;
                 if (manager == null)
                 {
                     return new { ok = false, error = "media manager not available" };
                 }
-                MediaLoadSettings settings = v.loadSettings(volStage);
-                if (slotId >= 0)
+                if (slotId < 0 || slotId >= manager.NbSlots)
                 {
-                    if (slotId >= manager.NbSlots)
-                    {
-                        return new { ok = false, error = "slotId out of range", slotId, nbSlots = manager.NbSlots };
-                    }
-                    manager.LoadMedia(slotId, settings);
-                    if (manager.GetLayer(slotId) is EffectLayer layer)
-                    {
-                        stage.configureLayerSettings(layer, v, volStage);
-                    }
+                    return new { ok = false, error = "slotId out of range", slotId, nbSlots = manager.NbSlots };
                 }
-                else
-                {
-                    if (manager.Content is Grid pv && pv.Uid == "preview" && manager.PreviewPlayer != null)
-                    {
-                        manager.LoadPreviewMedia(settings);
-                    }
-                    else
-                    {
-                        manager.LoadMedia(settings);
-                    }
-                }
+                stage.setVolumeMedia(manager.getSlot(slotId));
                 return new
                 {
                     ok = true,
-                    voxel = v.Index + 1,
+                    voxel = voxelIndex + 1,
                     slotId,
-                    file = v.VolumeFile ?? "",
-                    xyz_mm = new[] { v.X, v.Y, v.Z },
-                    size_mm = new[] { v.SizeX, v.SizeY, v.SizeZ },
                 };
             });
             WriteJson(ctx, 200, payload);
@@ -354,61 +295,32 @@ namespace ELM.Model.TestApi
         {
             int voxelIndex = 0;
             int.TryParse(ctx.Request.QueryString["voxelIndex"], out voxelIndex);
-            MainWindow win = null;
-            string error = null;
-            InvokeOnUi(() =>
-            {
-                win = m_viewModel.window as MainWindow;
-                if (win == null)
-                {
-                    error = "no MainWindow";
-                    return;
-                }
-                VoxelStage stage = null;
-                if (m_viewModel.VoxelLiveStages != null && m_viewModel.VoxelLiveStages.Count > 0)
-                {
-                    int i = Math.Clamp(voxelIndex, 0, m_viewModel.VoxelLiveStages.Count - 1);
-                    stage = m_viewModel.VoxelLiveStages[i];
-                }
-                if (stage == null || stage.voxelFile == null || stage.voxelFile.size() == 0)
-                {
-                    error = "no voxel stage/data; call MAKE + IMPORT + SET_VOLUME first";
-                    return;
-                }
-                int v = Math.Max(0, Math.Min(stage.voxelFile.size() - 1, voxelIndex));
-                VoxelVolume vol = stage.voxelFile.volume(v);
-                Stage display = new Stage(stage.displayWidth, stage.displayHeight);
-                stage.assignStageVolume(v, display);
-                if (display.Player == null)
-                {
-                    error = "voxel display player missing";
-                    return;
-                }
-                stage.fillVoxelDisplayPlayer(display, vol);
-                for (int i = 0; i < 6; i++)
-                {
-                    win.onVoxelDisplayToStageRef(display);
-                    Log.Info($"Preview the output...{i}");
-                }
-            });
-            if (error != null)
-            {
-                WriteJson(ctx, 500, new { error });
-                return;
-            }
-            Thread.Sleep(3000);
             byte[] png = InvokeOnUi<byte[]>(() =>
             {
-                MainWindow w = m_viewModel.window as MainWindow;
-                if (w == null)
+                if (m_viewModel.VoxelStages.Count == 0)
                 {
                     return null;
                 }
-                return w.captureOutputViewPng();
+                var vm = m_viewModel.VoxelStages[Math.Clamp(voxelIndex, 0, m_viewModel.VoxelStages.Count - 1)];
+                var win = new ELM.View.Stage.VoxelMonitorWindow(vm, m_viewModel.Console)
+                {
+                    WindowStartupLocation = WindowStartupLocation.Manual, Left = -10000, Top = -10000,
+                    ShowActivated = false, ShowInTaskbar = false, Width = 760, Height = 580
+                };
+                try
+                {
+                    win.Show();
+                    win.UpdateLayout();
+                    return RenderToPng(win);
+                }
+                finally
+                {
+                    win.Close();
+                }
             });
             if (png == null)
             {
-                WriteJson(ctx, 500, new { error = "capture output view failed" });
+                WriteJson(ctx, 500, new { error = "no voxel stage/data; call MAKE + IMPORT + SET_VOLUME first" });
                 return;
             }
             WriteBytes(ctx, 200, "image/png", png);
@@ -420,73 +332,20 @@ namespace ELM.Model.TestApi
             bool allowSupersample = ctx.Request.QueryString["supersample"] != "0";
             object payload = InvokeOnUi<object>(() =>
             {
-                MainWindow win = m_viewModel.window as MainWindow;
-                if (win == null)
+                if (m_viewModel.VoxelStages.Count == 0)
                 {
-                    return new { error = "no MainWindow" };
+                    return new { error = "no voxel stage" };
                 }
-                return win.rasterPlanInternal(voxelIndex, allowSupersample);
+                return m_viewModel.VoxelStages[Math.Clamp(voxelIndex, 0, m_viewModel.VoxelStages.Count - 1)].Model.rasterPlan(allowSupersample);
             });
             WriteJson(ctx, 200, payload);
         }
         private void HandleVoxelDemoShot(HttpListenerContext ctx)
         {
-            string shaderName = ctx.Request.QueryString["shader"];
-            if (string.IsNullOrWhiteSpace(shaderName))
-            {
-                shaderName = "crossblender_top2bottom";
-            }
-            string testPattern = ctx.Request.QueryString["test"];
-            bool useTest = !string.IsNullOrWhiteSpace(testPattern);
-            MainWindow win = null;
-            string created = null;
-            string error = null;
-            InvokeOnUi(() =>
-            {
-                win = m_viewModel.window as MainWindow;
-                if (win == null)
-                {
-                    error = "no MainWindow";
-                    return;
-                }
-                created = useTest
-                    ? win.recreateDemoVoxelStageWithTestPattern(testPattern)
-                    : win.recreateDemoVoxelStage(shaderName);
-            });
-            if (error != null)
-            {
-                WriteJson(ctx, 500, new { error });
-                return;
-            }
-            Thread.Sleep(3000);
-            string flipTo = ctx.Request.QueryString["flip"];
-            if (!string.IsNullOrWhiteSpace(flipTo))
-            {
-                InvokeOnUi(() =>
-                {
-                    if (win != null)
-                    {
-                        win.flipVoxelPreview(flipTo, true);
-                    }
-                });
-                Thread.Sleep(2500);
-            }
-            bool keep = string.Equals(ctx.Request.QueryString["keep"], "1", StringComparison.OrdinalIgnoreCase);
-            byte[] png = InvokeOnUi<byte[]>(() =>
-            {
-                MainWindow w = m_viewModel.window as MainWindow;
-                if (w == null)
-                {
-                    return null;
-                }
-                return w.captureVoxelDemoPng();
-            });
-            if (png == null)
-            {
-                WriteJson(ctx, 500, new { error = "capture demo voxel failed" });
-                return;
-            }
-            WriteBytes(ctx, 200, "image/png", png);
+            byte[] shot = voxelProbe(ctx);
+            // voxelProbe answers the PNG, or a JSON error.
+            bool isPng = shot.Length > 0 && shot[0] == 0x89;
+            WriteBytes(ctx, isPng ? 200 : 500, isPng ? "image/png" : "application/json", shot);
         }
         private static EVoxelAxis ParseVoxelAxis(string s)
         {
@@ -557,16 +416,10 @@ namespace ELM.Model.TestApi
                 }
                 bool ok = InvokeOnUi(() =>
                 {
-                    MainWindow win = m_viewModel.window as MainWindow;
-                    if (win == null)
-                    {
-                        return false;
-                    }
-                    if (!win.SelectStage(stageIndex))
-                    {
-                        return false;
-                    }
-                    return win.SelectMediaZone(zone);
+                    Stage s = m_viewModel.StagesViewModel.Stages[stageIndex].Model;
+                    MediaZone z = zone == 1 ? s.MediaZone1 : s.MediaZone2;
+                    z.Media = m_viewModel.Console.MediaManager.getSlot(slotId);
+                    return z.Media?.Source != null;
                 });
                 WriteJson(ctx, 200, new { ok = true, assigned = ok });
             }
@@ -589,7 +442,7 @@ namespace ELM.Model.TestApi
                 {
                     return false;
                 }
-                m.filterColor = new LedColor(r, g, b);
+                m.ColorFilter = Color.FromRgb(r, g, b);
                 return true;
             });
             if (!ok)
@@ -621,8 +474,8 @@ namespace ELM.Model.TestApi
             int stageIndex = body["stageIndex"]?.Value<int>() ?? -1;
             object payload = InvokeOnUi<object>(() =>
             {
-                EffectLayer layer = m_viewModel.addEffectLayer(stageIndex);
-                return layer == null ? null : new { layer = layer.ID };
+                EffectLayer layer = StageModelAt(stageIndex)?.addLayer();
+                return layer == null ? null : new { layer = layer.Id };
             });
             if (payload == null)
             {
@@ -647,34 +500,22 @@ namespace ELM.Model.TestApi
                 {
                     return "stageIndex out of range";
                 }
-                EffectLayer layer = sm.findLayerByIndex(layerIndex);
-                if (layer == null || layer.SlotId != slotId)
+                EffectLayer layer = layerIndex >= 0 && layerIndex < sm.ExtraLayers.Count ? sm.ExtraLayers[layerIndex] : null;
+                if (layer == null || layer.Media?.Id != slotId)
                 {
                     return $"layer (stage={stageIndex}, index={layerIndex}, slot={slotId}) not found";
                 }
                 if (!string.IsNullOrWhiteSpace(blend))
                 {
-                    layer.Blend = blend.Trim().ToLowerInvariant() == "add" ? EBlendType.add : EBlendType.mix;
-                    if (layer.stage != null && layer.stage.Player != null && layer.stage.Player.Composer != null)
-                    {
-                        layer.stage.Player.Composer.routeIo = true;
-                    }
+                    layer.BlendMode = blend.Trim().ToLowerInvariant() == "add" ? StageMerger.EMergeMode.add : StageMerger.EMergeMode.overwrite;
                 }
                 if (opacity.HasValue)
                 {
                     layer.Opacity = Math.Max(0, Math.Min(100, opacity.Value));
-                    if (layer.stage != null && layer.stage.Player != null && layer.stage.Player.Composer != null)
-                    {
-                        layer.stage.Player.Composer.routeIo = true;
-                    }
                 }
                 if (!string.IsNullOrWhiteSpace(region))
                 {
                     SetLayerRegion(layer, region);
-                    if (layer.stage != null && layer.stage.Player != null && layer.stage.Player.Composer != null)
-                    {
-                        layer.stage.Player.Composer.routeIo = true;
-                    }
                 }
                 return null;
             });
@@ -733,8 +574,12 @@ namespace ELM.Model.TestApi
             string name = (string)body["name"];
             object payload = InvokeOnUi<object>(() =>
             {
-                Stage s = m_viewModel.addOutputStage(new OutputStageType(EOutputStageType.CONTROLLER, w, h, name));
-                return s == null ? null : new { index = m_viewModel.StagesViewModel.Stages.Count - 1 };
+                if (m_viewModel.StagesViewModel == null)
+                {
+                    return null;
+                }
+                m_viewModel.StagesViewModel.addStage(new Stage(w, h) { Name = string.IsNullOrEmpty(name) ? "TestStage" : name });
+                return new { index = m_viewModel.StagesViewModel.Stages.Count - 1 };
             });
             if (payload == null)
             {
@@ -755,8 +600,34 @@ namespace ELM.Model.TestApi
             string protocol = (string)body["protocol"];
             object payload = InvokeOnUi<object>(() =>
             {
-                TCPDevice d = m_viewModel.addTCPDevice(stageIndex, nbStrips, nbLeds, startUniverse, shape, ledType, protocol);
-                return d == null ? null : new { device = d.Name };
+                // The strips go in through the new-strip dialog's view model, as voxelLive_strip_new adds them.
+                var svms = m_viewModel.StagesViewModel?.Stages;
+                if (svms == null || stageIndex < 0 || stageIndex >= svms.Count)
+                {
+                    return null;
+                }
+                var d = new ELM.View.Stage.NewStripDialog.ViewModel { MainView = svms[stageIndex].MainView };
+                d.init();
+                d.NbStrips = nbStrips;
+                d.NbLeds = nbLeds;
+                if (Enum.TryParse<ELM.Command.Stage.AddFixturesCommand.EShape>(shape, true, out var sh))
+                {
+                    d.StripType = sh;
+                }
+                if (Enum.TryParse<StripFixture.ELEDType>(ledType, true, out var lt))
+                {
+                    d.LEDType = lt;
+                }
+                if (Enum.TryParse<StripFixture.EDMXUniverseType>(protocol, true, out var pr))
+                {
+                    d.DMXUniverseType = pr;
+                }
+                if (startUniverse != null)
+                {
+                    d.DMXStartUniverse = startUniverse.Value;
+                }
+                var added = svms[stageIndex].addFixtures(d).ToList();
+                return added.Count == 0 ? null : new { strips = added.Count };
             });
             if (payload == null)
             {

@@ -615,5 +615,462 @@ namespace ELM.Model.TestApi
             var entries=TestWindowFactory.Entries.Select(entry=>new fn<string,string,bool,bool>(entry.Name,entry.Tier,entry.GoldenEligible,entry.TolerateErrors)).ToList();
             WriteJson(context,200,new fo<List<string>,List<fn<string,string,bool,bool>>>(keys,entries));
         }
+        // The reply bodies the handlers above answer with, named by what each carries.
+        private sealed record bi<T1>(T1 ok);
+        private sealed record cu<T1, T2>(T1 ok, T2 error);
+        private sealed record da<T1, T2>(T1 error, T2 message);
+        private sealed record ef<T1, T2>(T1 error, T2 stageIndex);
+        private sealed record el<T1, T2, T3>(T1 ok, T2 name, T3 value);
+        private sealed record en<T1, T2, T3, T4, T5, T6, T7, T8>(T1 key, T2 ip, T3 label, T4 presence, T5 online, T6 respondsToPing, T7 presenceText, T8 lastSeenUtc);
+        private sealed record eo<T1, T2, T3>(T1 ok, T2 count, T3 gateways);
+        private sealed record et<T1, T2>(T1 error, T2 stageIndex);
+        private sealed record ey<T1, T2>(T1 ok, T2 keep);
+        private sealed record ez<T1, T2>(T1 ok, T2 mode);
+        private sealed record fb<T1, T2>(T1 error, T2 automationId);
+        private sealed record fd<T1, T2, T3>(T1 error, T2 stageIndex, T3 count);
+        private sealed record fe<T1, T2, T3>(T1 error, T2 stageIndex, T3 file);
+        private sealed record ff<T1, T2, T3>(T1 error, T2 mode, T3 modes);
+        private sealed record fg<T1>(T1 mode);
+        private sealed record fh<T1, T2, T3>(T1 error, T2 locale, T3 locales);
+        private sealed record fi<T1, T2>(T1 locale, T2 locales);
+        private sealed record fj<T1, T2, T3, T4>(T1 error, T2 automationId, T3 index, T4 nested);
+        private sealed record fk<T1, T2, T3>(T1 automationId, T2 index, T3 nested);
+        private sealed record fl<T1, T2>(T1 error, T2 index);
+        private sealed record fm<T1>(T1 index);
+        private sealed record fn<T1, T2, T3, T4>(T1 name, T2 tier, T3 goldenEligible, T4 tolerateErrors);
+        private sealed record fo<T1, T2>(T1 keys, T2 windows);
+
+        // The request state the handlers above hand to the UI thread, with the work done there;
+        // the work is that of the /test/* endpoints beside them (TestApiServer.5.cs).
+
+        /// <summary>Drops every strip of the stage; null when there is no such stage.</summary>
+        private sealed class aex
+        {
+            public TestApiServer gil;
+            public int stageIndex;
+
+            public object gim()
+            {
+                var svms = gil.m_viewModel.StagesViewModel?.Stages;
+                if (svms == null || stageIndex < 0 || stageIndex >= svms.Count)
+                    return null;
+                var all = svms[stageIndex].Model.Fixtures.ToList();
+                svms[stageIndex].deleteFixtures(all);
+                return new { ok = all.Count > 0, removed = all.Count };
+            }
+        }
+
+        /// <summary>Sets one remote-controllable parameter of a slot's media; the error text or null.</summary>
+        private sealed class aey
+        {
+            public TestApiServer gin;
+            public int slotId;
+            public string name;
+            public double value;
+
+            public string gio()
+            {
+                var mm = gin.m_viewModel.Console?.MediaManager;
+                if (mm == null)
+                    return "no MediaManager";
+                if (slotId < 0 || slotId >= mm.NbSlots)
+                    return "bad slot";
+                var target = mm.getSlot(slotId).Source?.RemotelyControllable?.findTarget(name);
+                if (target == null)
+                    return $"no target named '{name}' in slot {slotId}";
+                target.SetRaw(value);
+                return null;
+            }
+        }
+
+        /// <summary>Sets the grouping of the device inventory.</summary>
+        private sealed class aez
+        {
+            public TestApiServer gip;
+            public string mode;
+
+            public object giq()
+            {
+                var inventory = gip.m_viewModel.SentryWorkspace?.Inventory;
+                if (inventory == null)
+                    return new { ok = false, error = "no device inventory" };
+                if (!Enum.TryParse<ELM.ViewModel.Devices.DeviceGrouping>(mode, true, out var grouping))
+                    return new { ok = false, error = "unknown grouping: " + mode };
+                inventory.Grouping = grouping;
+                return new { ok = true, grouping = grouping.ToString(), gateways = inventory.GatewayNodes?.Count ?? -1 };
+            }
+        }
+
+        /// <summary>The stage's extra layers and its Media 1 slot; null when there is no such stage.</summary>
+        private sealed class afa
+        {
+            public TestApiServer gir;
+            public int stageIndex;
+
+            public object gis()
+            {
+                Stage s = gir.StageModelAt(stageIndex);
+                if (s == null)
+                    return null;
+                var layers = s.ExtraLayers.Select((l, i) => new
+                {
+                    index = i,
+                    media = l.Zone.MediaId,
+                    blend = l.BlendMode.ToString(),
+                    opacity = l.Opacity,
+                    enabled = l.IsEnabled,
+                    region = new { x = l.RegionX, y = l.RegionY, w = l.RegionW, h = l.RegionH }
+                }).ToList();
+                return new { ok = true, media1 = s.MediaZone1?.MediaId ?? -1, layers };
+            }
+        }
+
+        /// <summary>The stage's LEDs as PNG.</summary>
+        private sealed class afb
+        {
+            public TestApiServer git;
+            public int stageIndex;
+
+            public byte[] giu()
+            {
+                return RenderStageLeds(git.StageModelAt(stageIndex));
+            }
+        }
+
+        /// <summary>Builds the stage's composite source and evaluates it once; null when there is no such stage.</summary>
+        private sealed class afc
+        {
+            public TestApiServer giv;
+            public int stageIndex;
+
+            public object giw()
+            {
+                Stage s = giv.StageModelAt(stageIndex);
+                if (s == null)
+                    return null;
+                var console = giv.m_viewModel.Console;
+                ELM.Model.Media.MediaSlot built;
+                lock (console.EvaluateLock)
+                {
+                    built = s.flattenLayersToComposite(console.MediaManager, null);
+                }
+                if (built == null)
+                    return new { ok = false, why = "nothing to compose" };
+                s.evaluateMediaNeeded(0L, 1.0);
+                return new { ok = true, slot = built.Id, compositing = s.HasExtraLayers };
+            }
+        }
+
+        /// <summary>Flattens the stage's media and extra layers into one composite source on the next empty slot.</summary>
+        private sealed class afd
+        {
+            public TestApiServer gix;
+            public int stageIndex;
+
+            public object giy()
+            {
+                Stage s = gix.StageModelAt(stageIndex);
+                if (s == null)
+                    return null;
+                var layers = new List<(int slot, StageMerger.EMergeMode blend, double opacity, double x, double y, double w, double h)>();
+                int baseId = (s.MostActiveZone ?? s.MediaZone1)?.Media?.Id ?? -1;
+                foreach (EffectLayer l in s.ExtraLayers)
+                {
+                    if (l.Media != null)
+                        layers.Add((l.Media.Id, l.BlendMode, l.Opacity, l.RegionX, l.RegionY, l.RegionW, l.RegionH));
+                }
+                if (baseId < 0 && layers.Count == 0)
+                    return new { ok = false, why = "nothing to flatten" };
+                var target = gix.m_viewModel.Console.MediaManager.getNextEmptySlot(0);
+                if (target == null)
+                    return new { ok = false, why = "no empty slot" };
+                target.setSourceFromPath(ELM.Model.Media.CompositeMediaSource.pathForLayers(baseId, layers, ""), "Composite", null,
+                    ELM.Model.Media.MediaSlot.ESourceChangeReason.updated, null);
+                return new { ok = true, slot = target.Id, sources = layers.Count + (baseId >= 0 ? 1 : 0) };
+            }
+        }
+
+        /// <summary>Selects the live preview layer (-1 = the Media 1 base); the error text or null.</summary>
+        private sealed class afe
+        {
+            public TestApiServer giz;
+            public int stageIndex;
+            public int layerIndex;
+
+            public string gja()
+            {
+                LiveViewModel vm = giz.LiveViewModelAt(stageIndex);
+                if (vm == null)
+                    return "no stage vm";
+                vm.selectThisViewModelForMedia();
+                if (layerIndex < 0)
+                {
+                    vm.ActiveLayer = vm.Layers.FirstOrDefault(l => l.IsBase);
+                    return null;
+                }
+                if (layerIndex >= vm.Layers.Count)
+                    return $"layer {layerIndex} out of range ({vm.Layers.Count} layers)";
+                vm.ActiveLayer = vm.Layers[layerIndex];
+                return null;
+            }
+        }
+
+        /// <summary>Puts the slot on the stage's Media 1; the error text or null.</summary>
+        private sealed class aff
+        {
+            public TestApiServer gjb;
+            public int stageIndex;
+            public int slotId;
+
+            public string gjc()
+            {
+                LiveViewModel vm = gjb.LiveViewModelAt(stageIndex);
+                if (vm == null)
+                    return "no stage vm";
+                vm.selectMedia1(gjb.m_viewModel.Console.MediaManager.getSlot(slotId));
+                return null;
+            }
+        }
+
+        /// <summary>The live selection of the stage; null when it has no live view model.</summary>
+        private sealed class afg
+        {
+            public TestApiServer gjd;
+            public int stageIndex;
+
+            public object gje()
+            {
+                LiveViewModel vm = gjd.LiveViewModelAt(stageIndex);
+                if (vm == null)
+                    return null;
+                int actIdx = vm.ActiveLayer == null ? -2 : vm.Layers.IndexOf(vm.ActiveLayer);
+                var baseBtns = vm.MediaBank1.Where(b => b.IsSelected).Select(b => b.Model.Id).ToList();
+                return new
+                {
+                    ok = true,
+                    activeIndex = actIdx,
+                    activeIsBase = vm.ActiveLayer?.IsBase == true,
+                    activeSlot = vm.ActiveLayer == null ? -1
+                                 : vm.ActiveLayer.IsBase ? vm.Stage.Model.MediaZone1.Media?.Id ?? -1
+                                 : vm.ActiveLayer.Model?.Media?.Id ?? -1,
+                    media1BankSelected = baseBtns.Count,
+                    media1BankSlots = baseBtns
+                };
+            }
+        }
+
+        /// <summary>Hides every stage but the one kept; the error text or null.</summary>
+        private sealed class afh
+        {
+            public TestApiServer gjf;
+            public int keep;
+
+            public string gjg()
+            {
+                var svms = gjf.m_viewModel.StagesViewModel?.Stages;
+                if (svms == null || svms.Count == 0)
+                    return "no stages";
+                for (int i = 0; i < svms.Count; i++)
+                    svms[i].IsHidden = i != keep;
+                return null;
+            }
+        }
+
+        /// <summary>Sets the live preview mode (layer, output, anything else media); the error text or null.</summary>
+        private sealed class afi
+        {
+            public TestApiServer gjh;
+            public int stageIndex;
+            public string mode;
+
+            public string gji()
+            {
+                LiveViewModel vm = gjh.LiveViewModelAt(stageIndex);
+                if (vm == null)
+                    return "no stage vm";
+                switch (mode)
+                {
+                    case "layer": vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer); break;
+                    case "output": vm.setPreviewMode(LiveViewModel.EPreviewMode.Output); break;
+                    default: vm.setPreviewMode(LiveViewModel.EPreviewMode.Media); break;
+                }
+                return null;
+            }
+        }
+
+        /// <summary>The active layer's bitmap as PNG after 5 preview ticks.</summary>
+        private sealed class afj
+        {
+            public TestApiServer gjj;
+            public int stageIndex;
+
+            public byte[] gjk()
+            {
+                LiveViewModel vm = gjj.LiveViewModelAt(stageIndex);
+                if (vm == null)
+                    return null;
+                vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer);
+                for (int k = 0; k < 5; k++)
+                    vm.tickLayerPreview();
+                return EncodePng(vm.ActiveLayerBitmap);
+            }
+        }
+
+        /// <summary>The stage's final output as PNG after 6 preview ticks.</summary>
+        private sealed class afk
+        {
+            public TestApiServer gjl;
+            public int stageIndex;
+
+            public byte[] gjm()
+            {
+                LiveViewModel vm = gjl.LiveViewModelAt(stageIndex);
+                if (vm == null)
+                    return null;
+                vm.setPreviewMode(LiveViewModel.EPreviewMode.Output);
+                for (int k = 0; k < 6; k++)
+                    vm.tickOutputPreview();
+                return EncodePng(vm.OutputWireBitmap);
+            }
+        }
+
+        /// <summary>The element's rect in window coordinates and its visibility; null when not found.</summary>
+        private sealed class afl
+        {
+            public string automationId;
+
+            public object gjn()
+            {
+                Window w = Application.Current.MainWindow;
+                if (w == null || !(FindByAutomationId(w, automationId) is FrameworkElement f))
+                    return null;
+                Visual content = w.Content as Visual ?? w;
+                Rect rect;
+                try { rect = f.TransformToAncestor(content).TransformBounds(new Rect(0, 0, f.ActualWidth, f.ActualHeight)); }
+                catch { rect = new Rect(0, 0, f.ActualWidth, f.ActualHeight); }
+                return new { ok = true, x = rect.X, y = rect.Y, w = rect.Width, h = rect.Height, visible = f.IsVisible };
+            }
+        }
+
+        /// <summary>The element rendered as PNG; null when not found.</summary>
+        private sealed class afm
+        {
+            public string automationId;
+
+            public byte[] gjo()
+            {
+                Visual target = FindByAutomationId(Application.Current.MainWindow, automationId);
+                return target == null ? null : RenderToPng(target);
+            }
+        }
+
+        /// <summary>The stage's monitor window rendered as PNG, closed after when asked.</summary>
+        private sealed class afn
+        {
+            public TestApiServer gjp;
+            public int stageIndex;
+            public bool close;
+
+            public byte[] gjq()
+            {
+                var svms = gjp.m_viewModel.StagesViewModel?.Stages;
+                if (svms == null || stageIndex < 0 || stageIndex >= svms.Count)
+                    return null;
+                StageViewModel vm = svms[stageIndex];
+                if (vm.MonitorWindow == null)
+                    vm.openMonitor();
+                var w = vm.MonitorWindow;
+                if (w == null)
+                    return null;
+                w.UpdateLayout();
+                byte[] png = RenderToPng(w.Content as Visual ?? w);
+                if (close)
+                    w.Close();
+                return png;
+            }
+        }
+
+        /// <summary>Switches the main window's mode; false for a mode it does not have.</summary>
+        private sealed class afo
+        {
+            public TestApiServer gjr;
+            public string mode;
+
+            public bool gjs()
+            {
+                var vm = gjr.m_viewModel;
+                switch (mode)
+                {
+                    case "stage": vm.IsInStageMode = true; return true;
+                    case "stage3d": vm.IsInStage3DMode = true; return true;
+                    case "voxel": vm.IsInVoxelMode = true; return true;
+                    case "media": vm.IsInMediaMode = true; return true;
+                    case "perform": vm.IsInPerformMode = true; return true;
+                    case "live": vm.IsInLiveMode = true; return true;
+                    case "sentry": vm.IsInSentryMode = true; return true;
+                    case "devices": vm.IsInDeviceManagerMode = true; return true;
+                    case "settings": vm.IsInSettingsMode = true; return true;
+                    default: return false;
+                }
+            }
+        }
+
+        /// <summary>Sets the locale live; the locale then in force.</summary>
+        private sealed class afp
+        {
+            public string locale;
+            public View.Localizer localizer;
+
+            public string gjt()
+            {
+                localizer.Locale = locale;
+                return localizer.Locale;
+            }
+        }
+
+        /// <summary>Selects a tab (and a tab of the TabControl inside it); the error text or null.</summary>
+        private sealed class afq
+        {
+            public TestApiServer gju;
+            public string automationId;
+            public int index;
+            public bool hasNested;
+            public int nestedIndex;
+
+            public string gjv()
+            {
+                if (!(FindByAutomationId(Application.Current.MainWindow, automationId) is TabControl tabs))
+                    return "no TabControl " + automationId;
+                if (index >= tabs.Items.Count)
+                    return $"tab {index} out of range ({tabs.Items.Count} tabs)";
+                tabs.SelectedIndex = index;
+                if (!hasNested)
+                    return null;
+                tabs.UpdateLayout();
+                TabControl inner = FindNestedTabControl(tabs, index);
+                if (inner == null)
+                    return "no nested TabControl in tab " + index;
+                if (nestedIndex >= inner.Items.Count)
+                    return $"nested tab {nestedIndex} out of range ({inner.Items.Count} tabs)";
+                inner.SelectedIndex = nestedIndex;
+                return null;
+            }
+        }
+
+        /// <summary>Makes the stage the main window's current one; the error text or null.</summary>
+        private sealed class afr
+        {
+            public TestApiServer gjw;
+            public int index;
+
+            public string gjx()
+            {
+                var svms = gjw.m_viewModel.StagesViewModel?.Stages;
+                if (svms == null || index < 0 || index >= svms.Count)
+                    return "no such stage";
+                svms[index].MainView.CurStage = svms[index];
+                return null;
+            }
+        }
     }
 }

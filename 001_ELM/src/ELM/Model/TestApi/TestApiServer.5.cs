@@ -67,10 +67,10 @@ namespace ELM.Model.TestApi
                             error = "Voxel GLSL not found: " + shaderName;
                             return;
                         }
-                        // ?mode=extrude switches the stage to extruding its volume media.
+                        // ?mode=extrude switches the stage to the one extruded slice depth its settings offer (2 mm).
                         if (string.Equals(ctx.Request.QueryString["mode"], "extrude", StringComparison.OrdinalIgnoreCase))
                         {
-                            created.ExtrudeMode = ExtrudeMode.Direct;
+                            created.ExtrudeMode = 2;
                         }
 
                         string streamText = ctx.Request.QueryString["stream"];
