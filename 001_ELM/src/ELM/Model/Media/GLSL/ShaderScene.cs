@@ -545,4 +545,66 @@ namespace ELM.Model.Media.GLSL
         /// <summary>One parsed ISF input declaration (source order).</summary>
         struct IsfDecl { public string Name, Type; }
     }
+
+    /// <summary>
+    /// Turns a shader file's text into the fragment source a scene compiles, and reads from it what
+    /// the scene needs (volume, 3D, base hue, ISF inputs), so the scene parses the text once.
+    /// </summary>
+    internal static class EffectSource
+    {
+        /// <summary>The compiled text and what the scene reads from the shader.</summary>
+        internal sealed class Assembled
+        {
+            public string Text;
+            public bool IsVolume;
+            public bool IsThreeD;
+            public float BaseHueRad;
+            public List<Tuple<string, string>> Inputs = new List<Tuple<string, string>>();
+        }
+
+        /// <summary>Each fix's renames for a dialect, applied in order (the sources are written for GL).</summary>
+        static readonly (EffectDialect Dialect, EffectFixes Fix, string From, string To)[] s_renames =
+        {
+            (EffectDialect.Gl, EffectFixes.LodFetch, "texture2DLod(", "textureLod("),
+            (EffectDialect.Gl, EffectFixes.IntrinsicRenames, "texture2D(", "texture("),
+        };
+
+        /// <summary>
+        /// The ISF header becomes uniform declarations ahead of the body; a source without a header
+        /// compiles as it is. The colour-mode tail applies the scene's colour mode and filter.
+        /// </summary>
+        internal static Assembled Assemble(string source, EffectDialect dialect, string fileName, EffectFixes fixes, bool colorModeTail)
+        {
+            source ??= string.Empty;
+            var result = new Assembled
+            {
+                IsVolume = ShaderScene.UsesVolume(source),
+                IsThreeD = ELM.Model.Media.GLSL.Isf.IsfShaderParser.Is3D(source),
+                BaseHueRad = (float)(ShaderScene.ParseBaseHueRad(source) ?? 0.0),
+            };
+            var text = new System.Text.StringBuilder();
+            if (ELM.Model.Media.GLSL.Isf.IsfShaderParser.TryGetHeader(source, out ELM.Model.Media.GLSL.Isf.IsfParameters isf))
+            {
+                foreach (var input in isf.INPUTS)
+                {
+                    string glsl = ELM.Model.Media.GLSL.Isf.IsfShaderParser.GlslType(input.TYPE);
+                    if (glsl != null) result.Inputs.Add(Tuple.Create(input.NAME, glsl));
+                }
+                text.Append(ELM.Model.Media.GLSL.Isf.IsfShaderParser.BuildUniformDecls(isf));
+            }
+            else if (source.Contains(ELM.Model.Media.GLSL.Isf.IsfConstants.SsfgIsfHeaderOpen, StringComparison.Ordinal))
+            {
+                Log.Warn(fileName + ": the ISF header is not read; the shader compiles without its inputs.");
+            }
+            var body = new System.Text.StringBuilder(ELM.Model.Media.GLSL.Isf.IsfShaderParser.StripHeader(source));
+            foreach (var r in s_renames)
+            {
+                if (r.Dialect == dialect && (fixes & r.Fix) != 0) body.Replace(r.From, r.To);
+            }
+            text.Append(body);
+            if (colorModeTail) text.Append(ShaderScene.BuildColorModeTail(false));
+            result.Text = text.ToString();
+            return result;
+        }
+    }
 }

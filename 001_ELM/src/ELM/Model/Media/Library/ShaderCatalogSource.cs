@@ -26,27 +26,19 @@ namespace ELM.Model.Media.Library {
         IReadOnlyList<ShaderCatalogInfo> shaders();
     }
 
-    /// <summary>The real source: the process-wide <see cref="GLSLMediaSource"/> singleton.</summary>
+    /// <summary>The real source: the built-in shaders and the shader folder, as <see cref="GLSLMediaSource"/> lists them.</summary>
     public sealed class BuiltInShaderCatalogSource : IShaderCatalogSource {
         public IReadOnlyList<ShaderCatalogInfo> shaders() {
-            var source = GLSLMediaSource.sharedInstance();
-            // doSearch is called before reading the slots; each call to shaders() repeats this
-            // work.
-            source.doSearch();
-
-            var list = new List<ShaderCatalogInfo>(GLSLMediaSource.MaxNumberOfItems);
-            // Every slot up to MaxNumberOfItems is read, and empty slots are skipped, so the
-            // result may be shorter than that number.
-            for (var a = 0; a < GLSLMediaSource.MaxNumberOfItems; ++a) {
-                var shader = source.getShader(a);
-                if (shader == null) continue;
+            // The built-in shaders and the files of the shader folder, read again on each call.
+            var list = new List<ShaderCatalogInfo>();
+            foreach (var name in GLSLMediaSource.enumerateBuiltInShaders()) {
                 list.Add(new ShaderCatalogInfo {
-                    FileName = shader.FileName,
-                    Categories = shader.Categories ?? Array.Empty<string>(),
-                    Credit = shader.Credit ?? "",
-                    Description = shader.Description ?? "",
-                    IsCustom = shader.isCustom(),
-                    IsVolumetric = shader.isVolumetric(),
+                    FileName = name,
+                    Categories = GLSLMediaSource.categoriesForShader(name) ?? Array.Empty<string>(),
+                    Credit = GLSLMediaSource.creditForShader(name) ?? "",
+                    Description = GLSLMediaSource.descriptionForShader(name) ?? "",
+                    IsCustom = !BuiltInShaders.Contains(name),
+                    IsVolumetric = GLSLMediaSource.shaderIsVolume(name),
                 });
             }
             return list;
