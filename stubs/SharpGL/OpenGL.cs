@@ -41,6 +41,9 @@ namespace SharpGL
         public const uint GL_TEXTURE3 = 0x84C3;
         public const uint GL_DEPTH_BUFFER_BIT = 0x00000100;
         public const uint GL_COLOR_BUFFER_BIT = 0x00004000;
+        public const uint GL_VENDOR = 0x1F00;
+        public const uint GL_RENDERER = 0x1F01;
+        public const uint GL_VERSION = 0x1F02;
 
         /// <summary>Whether a render context provider made a context current for this object.</summary>
         public bool HasContext => false;
