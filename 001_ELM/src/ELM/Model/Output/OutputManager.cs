@@ -11,7 +11,7 @@ using ELM.Model.Rendering;
 namespace ELM.Model.Output
 {
   /// <summary>
-  /// Holds 512 universe buffers and 512 address configs each for Art-Net, sACN, KiNet v1 and KiNet
+  /// Holds 512 (or the count given) universe buffers and address configs each for Art-Net, sACN, KiNet v1 and KiNet
   /// v2. The config and buffer at the same index belong to the same universe.
   /// </summary>
   public class OutputManager : ILicenceOutputTarget, IPacketSource
@@ -236,10 +236,10 @@ namespace ELM.Model.Output
       }
     }
 
-    private UniverseOutputConfig[] m_artnetOutputConfig = new UniverseOutputConfig[512];
-    private UniverseOutputConfig[] m_sAcnOutputConfig = new UniverseOutputConfig[512];
-    private UniverseOutputConfig[] m_kinetOutputConfig = new UniverseOutputConfig[512];
-    private UniverseOutputConfig[] m_kinetV1OutputConfig = new UniverseOutputConfig[512];
+    private UniverseOutputConfig[] m_artnetOutputConfig;
+    private UniverseOutputConfig[] m_sAcnOutputConfig;
+    private UniverseOutputConfig[] m_kinetOutputConfig;
+    private UniverseOutputConfig[] m_kinetV1OutputConfig;
 
     private Dictionary<StripFixture.ELEDType, LEDWriter>  m_ledWriters = new Dictionary<StripFixture.ELEDType,LEDWriter>();
     private Dictionary<StripFixture.ELEDType, LEDWriter>  m_ledWriters16 = new Dictionary<StripFixture.ELEDType,LEDWriter>();
@@ -267,17 +267,22 @@ namespace ELM.Model.Output
 
     private OutputTransport m_transport = new OutputTransport();
 
-    public OutputManager(NetworkAdapterManager networkManager)
+    /// <param name="universes">Universes per protocol; the benchmarks ask for more than the 512 of a project.</param>
+    public OutputManager(NetworkAdapterManager networkManager, int universes = 512)
     {
       m_networkManager = networkManager;
+      m_artnetOutputConfig = new UniverseOutputConfig[universes];
+      m_sAcnOutputConfig = new UniverseOutputConfig[universes];
+      m_kinetOutputConfig = new UniverseOutputConfig[universes];
+      m_kinetV1OutputConfig = new UniverseOutputConfig[universes];
 
       // The input buffer is shared by the Art-Net manager and the sACN server that read from it.
       m_dmxInputUniversesBuffer = new DMXUniversesBuffer(16);
 
-      m_artnetBuffers = new UniverseBuffer[512];
-      m_sAcnBuffers = new UniverseBuffer[512];
-      m_kinetBuffers = new UniverseBuffer[512];
-      m_kinetV1Buffers = new UniverseBuffer[512];
+      m_artnetBuffers = new UniverseBuffer[universes];
+      m_sAcnBuffers = new UniverseBuffer[universes];
+      m_kinetBuffers = new UniverseBuffer[universes];
+      m_kinetV1Buffers = new UniverseBuffer[universes];
 
       m_artnetManager = new ArtnetManager(m_dmxInputUniversesBuffer);
       m_artnetManager.Status.Parent = Status;
@@ -293,7 +298,7 @@ namespace ELM.Model.Output
 
       // Every universe of every protocol starts out inheriting, and its status feeds its server's
       // status. Any IP or inheritance change recomputes the whole chain for that protocol.
-      for (int i = 0; i < 512; i++)
+      for (int i = 0; i < universes; i++)
       {
         byte[] artnetHeader = m_artnetManager.OutputServer.generateOutputHeader();
         m_artnetManager.OutputServer.setOutputHeaderUniverse(artnetHeader, i + m_artnetManager.OutputServer.FirstOutputUniverseOffset);
