@@ -25,6 +25,12 @@ namespace ELM.Model.Benchmark
         public const string LIMIT_OUTPUT = "output";
         public const string LIMIT_STAGE = "stage";
 
+        /// <summary>Names the merge sweep points group under when they carry no blend mode.</summary>
+        public static class CompositingModes
+        {
+            public const string STRIP = "strip";
+        }
+
         public class Options
         {
             public int[] TargetFps = new int[] { 30, 44, 60 };

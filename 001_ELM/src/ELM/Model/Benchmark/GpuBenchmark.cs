@@ -568,7 +568,7 @@ namespace ELM.Model.Benchmark
                 {
                     // The attribute indices 0 and 1 must match the SetData indices used in
                     // CreateFullViewportQuad.
-                    program.Create(gl, ShaderScene.BASIC_VERTEX_SHADER, BLEND_FRAGMENT_SHADER,
+                    program.Create(gl, BuiltInShaders.VertexShader, BLEND_FRAGMENT_SHADER,
                         new Dictionary<uint, string> { { 0, "inPosition" }, { 1, "inCoord" } });
                     program.AssertValid(gl);
                 }

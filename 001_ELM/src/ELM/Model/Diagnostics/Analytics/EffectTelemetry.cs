@@ -11,6 +11,9 @@ namespace ELM.Model.Diagnostics.Analytics
         // Name reported for a shader that is not one of the built-in ones.
         public const string Custom = "custom";
 
+        // The file-name marker of an audio-reactive shader, as the media catalog reads it.
+        private const string AudioHelperHint = "audio-helper";
+
         /// <summary>
         /// Derives the shader_name + group pair from any media source that can carry an effect:
         /// a GLSL shader (built-in or user) or an animation. Any other source yields no name.
@@ -46,7 +49,7 @@ namespace ELM.Model.Diagnostics.Analytics
         }
 
         // A user shader -> "custom" + My Shaders; a built-in shader -> its slugged base name
-        // (NDI hint removed) + the group the catalog classifier assigns to it.
+        // (audio-helper marker removed) + the group the catalog classifier assigns to it.
         public static (string? name, string? group) ForShader(
             string fileName,
             bool builtIn,
@@ -56,16 +59,15 @@ namespace ELM.Model.Diagnostics.Analytics
             if (!builtIn)
                 return (Custom, GroupToken(MediaGroup.MyShaders));
 
-            // The NDI hint is detected before it is stripped from the base name, so the classifier
+            // The marker is detected before it is stripped from the base name, so the classifier
             // still sees it even though the slug no longer carries it.
-            bool isNdi = fileName.Contains(ShaderLoader.NdiShaderFilenameHint, StringComparison.OrdinalIgnoreCase);
+            bool isAudio = fileName.Contains(AudioHelperHint, StringComparison.OrdinalIgnoreCase);
             string baseName = System.IO.Path.GetFileNameWithoutExtension(fileName)
-                .Replace(ShaderLoader.NdiShaderFilenameHint, "", StringComparison.OrdinalIgnoreCase);
-            // builtInShader is passed as false on purpose of the classifier call as written; the
-            // group comes from volume/NDI/categories. A null categories list becomes empty rather
-            // than failing.
+                .Replace(AudioHelperHint, "", StringComparison.OrdinalIgnoreCase);
+            // A built-in shader is not custom; the group comes from volume/audio/categories. A
+            // null categories list becomes empty rather than failing.
             MediaGroup group = MediaCatalog.classifyShader(
-                builtInShader: false, isVolumeShader: isVolume, isNdiShader: isNdi,
+                isCustom: false, isVolumetric: isVolume, isAudioReactive: isAudio,
                 categories: categories ?? Array.Empty<string>());
             return (TelemetrySlug.From(baseName), GroupToken(group));
         }

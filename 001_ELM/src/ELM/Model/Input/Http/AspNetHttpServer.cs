@@ -340,7 +340,7 @@ namespace ELM.Model.Input.Http
 						StatusData("InputMidi", c.MidiManager.Status, c.MidiManager.IsConnected, "not connected"),
 						StatusData("InputOther", c.InputManager.Status, c.InputManager.IsReceiving, "not connected"),
 						StatusData("InputCitp", mon.Console.CITPServer.Status, mon.Console.CITPServer.IsEnabled, "disabled"),
-						StatusData("Licence", c.LicenceManager.Status, c.LicenceManager.Licence.Type != EFeature.limited, ""),
+						StatusData("Licence", c.LicenceManager.Status, c.LicenceManager.Licence.Type != ELM.Model.Licence.Licence.LicenceType.Evaluation, ""),
 					};
 					return Results.Json(new
 					{
