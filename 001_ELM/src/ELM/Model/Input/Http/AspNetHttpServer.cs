@@ -87,6 +87,8 @@ namespace ELM.Model.Input.Http
 		public bool KeepHttpWhenHttpsEnabled { get; set; } = true;
 
 		public string StaticContentPath { get; set; } = "";
+		/// <summary>Where the web UI is served: the content folder's own name, as the settings page shows it.</summary>
+		private string StaticContentUrl => "/" + Path.GetFileName(Path.TrimEndingDirectorySeparator(StaticContentPath));
 
 		private Console Console => m_view.Console;
 		private MediaManager MediaManager => m_mediaManager;
@@ -291,6 +293,8 @@ namespace ELM.Model.Input.Http
 				});
 				await next(ctx).ConfigureAwait(false);
 			});
+			if (!string.IsNullOrEmpty(StaticContentPath) && Directory.Exists(StaticContentPath))
+				app.UseStaticFiles(new StaticFileOptions { FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(StaticContentPath), RequestPath = StaticContentUrl });
 			MapRoutes(app);
 			return app;
 		}
@@ -312,7 +316,7 @@ namespace ELM.Model.Input.Http
 							var baseUri = new Uri(StaticContentPath.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
 								? StaticContentPath : StaticContentPath + Path.DirectorySeparatorChar);
 							var relativeUri = baseUri.MakeRelativeUri(new Uri(index));
-							return Results.Redirect("/" + Prefix + "/" + relativeUri, permanent: false);
+							return Results.Redirect(StaticContentUrl + "/" + relativeUri, permanent: false);
 						}
 					}
 					throw new APIException(404, "No remote control webpage path is configured");
