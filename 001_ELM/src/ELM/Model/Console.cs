@@ -192,6 +192,7 @@ namespace ELM.Model
             };
 
             m_citpServer = new CITPServer(this);
+            m_citpServer.IsEntitled = () => m_licenceManager?.CurrentStatus?.RemoteControl == true;
             m_dateTimeManager = new DateTimeManager();
             m_dateTimeManager.Status.Parent = Status;
             m_dateTimeManager.AddedMinutesChanged += m_dateTimeManager_AddedMinutesChanged;
