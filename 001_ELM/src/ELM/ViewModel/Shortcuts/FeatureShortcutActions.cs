@@ -124,14 +124,6 @@ namespace ELM.ViewModel.Shortcuts
 
     public class FixedPresetFeatureShortcutAction : FeatureShortcutAction<double>
     {
-        public FixedPresetFeatureShortcutAction(string name, string id, double value) : base(new LocalizedString(name), id, (a, b, c) =>
-        {
-            if (a > 0 | b)
-                c.Value = value;
-        })
-        {
-        }
-
         /// <summary>
         /// A named preset under its own id, the one the shortcut map keys on (e.g. "10" for the tenth sequence).
         /// </summary>
