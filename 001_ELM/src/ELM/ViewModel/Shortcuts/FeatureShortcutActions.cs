@@ -124,6 +124,14 @@ namespace ELM.ViewModel.Shortcuts
 
     public class FixedPresetFeatureShortcutAction : FeatureShortcutAction<double>
     {
+        public FixedPresetFeatureShortcutAction(double value) : base(new LocalizedString(value.ToString()), "", (a, b, c) =>
+        {
+            if (a > 0 | b)
+                c.Value = value;
+        })
+        {
+        }
+
         /// <summary>
         /// A named preset under its own id, the one the shortcut map keys on (e.g. "10" for the tenth sequence).
         /// </summary>
