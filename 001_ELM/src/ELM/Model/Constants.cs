@@ -24,6 +24,18 @@ namespace ELM.Model
         /// <summary>The lock file Velopack keeps in its packages folder.</summary>
         public const string VELOPACK_LOCK = ".velopack_lock";
         public const string comma = ",";
+        /// <summary>Separates a strip's two group names in StripViewModel.GroupTotal.</summary>
+        public const string myVeryOwnSecretTag_01 = ";";
+        /// <summary>Joins a stage name or group names into the name of a stage made from strips.</summary>
+        public const string myVeryOwnSecretTag_02 = "_";
+        /// <summary>The image file types an open-file filter offers after its label.</summary>
+        public const string myVeryOwnSecretTag_03 = "|*.png;*.jpg;*.jpeg;*.bmp;*.gif";
+        /// <summary>Merge tags that let repeated flips and offsets of the same strips undo as one step.</summary>
+        public const string myVeryOwnSecretTag_04 = "flipVertical";
+        public const string myVeryOwnSecretTag_05 = "flipHorizontal";
+        public const string myVeryOwnSecretTag_06 = "offsetStrips";
+        public const string myVeryOwnSecretTag_07 = "Art-Net partial frames turned on";
+        public const string myVeryOwnSecretTag_08 = "A stage view shows one stage only";
 
         public const string ANIMATION_NODE_NAME = "Animation";
         public const string ANIMATION_TYPE_ATTR_NAME = "type";
