@@ -21,13 +21,51 @@ using ELM.Model.Media;
 
 namespace ELM.View;
 
-partial class ViewConstants
+static partial class ViewConstants
 {
    public const string STAGE_NO_NAME = "No Name";
    public const string RESOURCE_APP_TITLE = "applicationTitle";
    public const double MIN_SCALE = 0.001;
    public const double MAX_SCALE = 6;
    public const int MAX_STRIPS_TO_EDIT_CONTROL_POINTS_SAFELY = 50;
+   public const string STATUS_COMMA = ", ";
+   public const string SUGGEST_TITLE_CAPTURE_LAYERS = "Capture layers";
+   public const string SUGGEST_MSG_CAPTURED_LAYERS_PREFIX = "Layers captured for: ";
+   public const string SUGGEST_MSG_CAPTURED_LAYERS_SUFFIX = ".";
+   public const string SUGGEST_LIST_SEP = ", ";
+   public const string LangShortMonthDayYear = "MMM d, yyyy";
+   private const string ATTR_WINDOW_MAXIMIZED = "maximized";
+   private const string ATTR_WINDOW_POS_X = "x";
+   private const string ATTR_WINDOW_POS_Y = "y";
+   private const string ATTR_WINDOW_WIDTH = "width";
+   private const string ATTR_WINDOW_HEIGHT = "height";
+   private const string STRING_BEFORE_PLURALIZATION = " ";
+   private const string MODEL_ADD_MEDIA_FILES_COMMAND_NAME = "MODEL_ADD_MEDIA_FILES_COMMAND_NAME";
+   private const string LONG_DESCRIPTION = "Add media files";
+   /// <summary>
+   /// The track part that a slider's template names.
+   /// </summary>
+   private const string PART_Track = "PART_Track";
+
+   public static readonly RoutedUICommand SelectAll = new("Select all", nameof(SelectAll), typeof(ViewConstants));
+   public static readonly RoutedUICommand DeselectAll = new("Deselect all", nameof(DeselectAll), typeof(ViewConstants));
+   public static readonly RoutedUICommand InvertSelection = new("Invert selection", nameof(InvertSelection), typeof(ViewConstants));
+
+   /// <summary>
+   /// Keys of the default media images in the program's resource dictionaries.
+   /// </summary>
+   private static class ResourceKey
+   {
+      public const string d_image_Image = nameof(d_image_Image);
+      public const string d_image_VideoFile = nameof(d_image_VideoFile);
+      public const string d_image_DMXMap = nameof(d_image_DMXMap);
+      public const string d_image_MedaSlot_Animation = nameof(d_image_MedaSlot_Animation);
+      public const string d_image_Webcam = nameof(d_image_Webcam);
+      public const string d_image_screen = nameof(d_image_screen);
+      public const string d_image_colorAnalyser = nameof(d_image_colorAnalyser);
+      public const string d_image_MJPEG = nameof(d_image_MJPEG);
+      public const string d_image_JPEG = nameof(d_image_JPEG);
+   }
 
    public static Microsoft.Win32.OpenFileDialog OpenFileDlg { get; } = new();
    public static Microsoft.Win32.SaveFileDialog SaveFileDlg { get; } = new();
@@ -206,7 +244,7 @@ partial class ViewConstants
    /// the caller's thread. An exception from the action is caught there and thrown again here after
    /// the dialog closes. Returns false when cancelled, even if the action failed.
    /// </summary>
-   public static bool executeNowOrInThread(bool canShowForm, Action<WorkProgress> action, WorkProgress? progress = null)
+   public static bool executeNowOrInThread(this bool canShowForm, Action<WorkProgress> action, WorkProgress? progress = null)
    {
       if (progress == null) { progress = new WorkProgress(); }
       Exception? error = null;
@@ -335,13 +373,13 @@ partial class ViewConstants
       return fileName;
    }
 
-   public static string findUniqueItemNameIfDuplicated(string name, IEnumerable<string> names, out int index)
+   public static string findUniqueItemNameIfDuplicated(this string name, IEnumerable<string> names, out int index)
    {
       index = 0;
       return !names.Contains(name) ? name : findUniqueItemName(name, names, out index);
    }
 
-   public static string findUniqueItemName(string name, IEnumerable<string> names, out int index)
+   public static string findUniqueItemName(this string name, IEnumerable<string> names, out int index)
    {
       int def = 1;
       // Same numbering as findUniqueFileName. index is the number that was used: "Strip3" with
@@ -406,7 +444,7 @@ partial class ViewConstants
    public static ImageSource? imageForMediaSlot(MediaSlot? slot)
    {
       if (slot == null) { return null; }
-      var image = slot.Thumbnail;
+      ImageSource? image = slot.Thumbnail;
       if (image == null)
       {
          image = findDefaultImageForMediaSource(slot.Source);
@@ -445,7 +483,7 @@ partial class ViewConstants
          }
          else if (source.Type == MediaSourceType.live)
          {
-            if (source.SubType == MediaSourceSubType.webcam)
+            if (source.SubType == MediaSourceSubType.capture)
             {
                resourceName = ResourceKey.d_image_Webcam;
             }

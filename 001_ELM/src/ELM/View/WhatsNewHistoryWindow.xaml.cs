@@ -77,7 +77,7 @@ namespace ELM.View
       // The status line is hidden only once there is at least one entry to render.
       statusText.Visibility = Visibility.Collapsed;
       foreach (VersionHistoryEntry entry in entries)
-        ReleaseNotesRenderer.Append(notesPanel, entry, showTitle: true);
+        ReleaseNotesRenderer.Append(notesPanel, entry, showVersionHeader: true);
     }
 
 

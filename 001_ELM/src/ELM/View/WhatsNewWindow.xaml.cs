@@ -37,7 +37,7 @@ namespace ELM.View
       summaryText.Visibility = Visibility.Collapsed;
 
       foreach (VersionHistoryEntry each in entries)
-        ReleaseNotesRenderer.Append(notesPanel, each, showTitle: true);
+        ReleaseNotesRenderer.Append(notesPanel, each, showVersionHeader: true);
     }
 
     /// <summary>

@@ -140,10 +140,10 @@ public partial class NewCubeDialog : MetroWindow
                 // Only properties that change the strip layout rebuild the preview.
                 if (a.PropertyName == nameof(NewStripDialog.ViewModel.NbLeds) ||
                     a.PropertyName == nameof(NewStripDialog.ViewModel.NbStrips) ||
-                    a.PropertyName == nameof(NewStripDialog.ViewModel.Direction) ||
-                    a.PropertyName == nameof(NewStripDialog.ViewModel.CreationOrder) ||
-                    a.PropertyName == nameof(NewStripDialog.ViewModel.SnakeConnection) ||
-                    a.PropertyName == nameof(NewStripDialog.ViewModel.IsVerticalOrder))
+                    a.PropertyName == nameof(NewStripDialog.ViewModel.CreationOrderDirection) ||
+                    a.PropertyName == nameof(NewStripDialog.ViewModel.CreationOrderStart) ||
+                    a.PropertyName == nameof(NewStripDialog.ViewModel.CreationOrderSnake) ||
+                    a.PropertyName == nameof(NewStripDialog.ViewModel.CreationOrderIndex))
                 {
                     updateStrips();   
                 }

@@ -75,12 +75,12 @@ namespace ELM.View.Stage
 		{
 			// A preview change rebuilds both the cloud and the wiring; the other property touches
 			// only the wiring.
-			if (a.PropertyName == nameof(NewVoxelStageViewModel.PreviewTrigger))
+			if (a.PropertyName == nameof(NewVoxelStageViewModel.Positions))
 			{
 				refreshCloud();
 				refreshWiring();
 			}
-			else if (a.PropertyName == nameof(NewVoxelStageViewModel.ChannelBlocserzedup))
+			else if (a.PropertyName == nameof(NewVoxelStageViewModel.WiringChanged))
 				refreshWiring();
 		}
 

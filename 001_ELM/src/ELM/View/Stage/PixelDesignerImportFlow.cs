@@ -177,7 +177,7 @@ namespace ELM.View.Stage
 					bool flag2 = !view.StagesViewModel.Stages.Any<StageViewModel>() && !view.Console.VoxelStages.Any<VoxelStage>();
 					// The overwrite warning only applies when appending to a show that already has
 					// something in it. A new show starts empty, so there is nothing to overwrite.
-					if (target == PixelDesignerImportTarget.ExistingShow && !flag2)
+					if (target == PixelDesignerImportTarget.Ask && !flag2)
 					{
 						string text = PixelDesignerImportFlow.universesAlreadyInUse(view, pixelDesignerLayout, num);
 						if (text != null)

@@ -1624,7 +1624,7 @@ namespace ELM.View.Stage
 
                     // Partial Art-Net frames are turned on once per view when a stage goes above
                     // 64 regular strips.
-                    if (dialog.Result.DMXUniverseType == StripFixture.EDMXUniverseType.regular && !turnedOnArtNetOptimize && ViewModel.Strips.Count > 64 && !m_mainView.Console.OutputManager.ArtnetOutputServer.SendPartialFrames) 
+                    if (dialog.Result.DMXUniverseType == StripFixture.EDMXUniverseType.ArtNet && !turnedOnArtNetOptimize && ViewModel.Strips.Count > 64 && !m_mainView.Console.OutputManager.ArtnetOutputServer.SendPartialFrames) 
                     {
                         turnedOnArtNetOptimize = true;
                         m_mainView.Console.OutputManager.ArtnetOutputServer.SendPartialFrames = true;
@@ -2377,7 +2377,9 @@ namespace ELM.View.Stage
 
                 // The grid gets its own collection copy, which is kept in step through the
                 // FixturesAdded and FixturesDeleted events.
-                stripList.ItemsSource = new FastObservableCollection<StripViewModel>(newViewModel.Strips);
+                var strips = new FastObservableCollection<StripViewModel>();
+                strips.ReplaceItems(newViewModel.Strips);
+                stripList.ItemsSource = strips;
                 stripList.Items.IsLiveSorting = true;
                 stripList.Items.IsLiveFiltering = true;
                 stripList.Items.SortDescriptions.Add(new SortDescription("Index", ListSortDirection.Ascending));
@@ -2426,12 +2428,12 @@ namespace ELM.View.Stage
 
         void stageViewModel_FixturesDeleted(IEnumerable<StripViewModel> a) 
         {
-            (stripList.ItemsSource as FastObservableCollection<StripViewModel>).RemoveItems(a, a.Count());
+            (stripList.ItemsSource as FastObservableCollection<StripViewModel>).RemoveItems(a.ToList(), a.Count());
         }
 
         void stageViewModel_FixturesAdded(IEnumerable<StripViewModel> a) 
         {
-            (stripList.ItemsSource as FastObservableCollection<StripViewModel>).AddItems(a, a.Count());
+            (stripList.ItemsSource as FastObservableCollection<StripViewModel>).AddItems(a.ToList(), a.Count());
         }
 
         void stageViewModel_CommandExecuted(StageViewModel a, Command.Command b) 

@@ -571,7 +571,7 @@ namespace ELM.View.Stage
                 // The project file name becomes a prefix for the suggested file name. A project
                 // named Show.elm suggests "Show_". With no project path, there is no prefix.
                 string path = m_view.Console.SystemInfo.ProjectPath != "" ? Path.GetFileNameWithoutExtension(m_view.Console.SystemInfo.ProjectPath) + "_" : "";
-                string? file = ViewConstants.ViewConstants.browseForFileSave(Localizer.T("STR_IGN_EXPORT_LED_STRIPS_MAPPING", "Export LED strips mapping"), "", "LED Mapping (*.csv)|*.csv", path);
+                string? file = ViewConstants.browseForFileSave(Localizer.T("STR_IGN_EXPORT_LED_STRIPS_MAPPING", "Export LED strips mapping"), "", "LED Mapping (*.csv)|*.csv", path);
                 if (file is null)
                     return;
                 ExportStripsCsvCommand csvCmd = new(m_view, file, new[] { stage });

@@ -298,7 +298,7 @@ namespace ELM.View.Stage
             slice.FrontMaterial = new EmissiveMaterial { Brush = slice.Brush, Color = Colors.White };
          // The shared material makes both faces equally bright. Any other emission needs a
          // separate back material so the two faces can carry different gains.
-         if (look.Emission == EVoxelEmission.none)
+         if (look.Emission == EVoxelEmission.all)
             //One material shared by both faces.
             slice.BackMaterial = slice.FrontMaterial;
          else if (slice.BackMaterial == null || ReferenceEquals(slice.BackMaterial, slice.FrontMaterial))
@@ -314,7 +314,7 @@ namespace ELM.View.Stage
          if (m_slices == null || m_slices.Count == 0) return;
          VoxelPixelLook look = m_stage.PixelLook;
          double fg = 1.0, bg = 1.0;
-         if (look.Emission != EVoxelEmission.none)
+         if (look.Emission != EVoxelEmission.all)
          {
             ProjectionCamera cam = m_viewport.Camera;
             if (cam == null) return;
