@@ -567,6 +567,11 @@ namespace ELM.Model
         }
 
         /// <summary>
+        /// The element a project saves each stage under; the stage import reads it.
+        /// </summary>
+        public const string XmlStageNodeName = "stage";
+
+        /// <summary>
         /// Resizes by saving to an in-memory XML document and loading it back. This produces a new
         /// Stage with a new id. No base directory is used, so the background path stays absolute.
         /// </summary>
