@@ -13,7 +13,7 @@ namespace ELM.View
     /// Process-wide singleton that holds the strings of the active locale. Lookup keys are always
     /// stored lowercased, so ids are matched case-insensitively.
     /// </summary>
-    public class Localizer : ObservableObject
+    public partial class Localizer : ObservableObject
     {
         private static readonly Localizer m_instance = new Localizer();
 
