@@ -45,6 +45,15 @@ namespace ELM.View.Utils
         }
 
         /// <summary>
+        /// Brings the selected tab's header into view when there are more headers than fit.
+        /// </summary>
+        public static void scrollToSelectedTabHeader(this TabControl tabControl)
+        {
+            var header = tabControl.ItemContainerGenerator.ContainerFromItem(tabControl.SelectedItem) as FrameworkElement;
+            header?.BringIntoView();
+        }
+
+        /// <summary>
         /// Moves the keyboard focus onto the selected row (the first when none is selected), so the
         /// arrow keys work at once; an empty grid takes the focus itself.
         /// </summary>
