@@ -1,6 +1,7 @@
 using ELM.Model.Media.Anim;
 using ELM.Model.Output;
 using ELM.View;
+using ELM.View.Media;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
