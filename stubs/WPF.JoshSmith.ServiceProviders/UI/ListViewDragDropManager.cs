@@ -18,7 +18,7 @@ namespace WPF.JoshSmith.ServiceProviders.UI
     {
         private const string DRAG_FORMAT = "ListViewDragDropManager.Item";
 
-        private readonly ListBox m_listView;
+        private ListBox m_listView;
         private Point m_mouseDown;
         private int m_downIndex = -1;
         private int m_dragIndex = -1;
@@ -26,15 +26,44 @@ namespace WPF.JoshSmith.ServiceProviders.UI
 
         public ListViewDragDropManager(ListBox listView)
         {
-            m_listView = listView;
-            m_listView.AllowDrop = true;
-            m_listView.PreviewMouseLeftButtonDown += onMouseDown;
-            m_listView.PreviewMouseLeftButtonUp += (s, e) => m_downIndex = -1;
-            m_listView.PreviewMouseMove += onMouseMove;
-            m_listView.DragOver += onDragOver;
-            m_listView.DragLeave += onDragLeave;
-            m_listView.Drop += onDrop;
+            ListBox = listView;
         }
+
+        /// <summary>The list whose items are dragged; null detaches the manager from its list.</summary>
+        public ListBox ListBox
+        {
+            get { return m_listView; }
+            set
+            {
+                if (m_listView != null)
+                {
+                    m_listView.PreviewMouseLeftButtonDown -= onMouseDown;
+                    m_listView.PreviewMouseLeftButtonUp -= onMouseUp;
+                    m_listView.PreviewMouseMove -= onMouseMove;
+                    m_listView.DragOver -= onDragOver;
+                    m_listView.DragLeave -= onDragLeave;
+                    m_listView.Drop -= onDrop;
+                }
+                m_listView = value;
+                m_downIndex = -1;
+                if (m_listView != null)
+                {
+                    m_listView.AllowDrop = true;
+                    m_listView.PreviewMouseLeftButtonDown += onMouseDown;
+                    m_listView.PreviewMouseLeftButtonUp += onMouseUp;
+                    m_listView.PreviewMouseMove += onMouseMove;
+                    m_listView.DragOver += onDragOver;
+                    m_listView.DragLeave += onDragLeave;
+                    m_listView.Drop += onDrop;
+                }
+            }
+        }
+
+        /// <summary>When set, a press on a focusable element inside an item (a text box) starts no drag.</summary>
+        public bool IgnoreFocusableElements { get; set; }
+
+        /// <summary>When set, a press on a button inside an item starts no drag.</summary>
+        public bool IgnoreButtons { get; set; }
 
         public bool ShowDragAdorner { get; set; } = true;
 
@@ -45,7 +74,31 @@ namespace WPF.JoshSmith.ServiceProviders.UI
         private void onMouseDown(object sender, MouseButtonEventArgs e)
         {
             m_mouseDown = e.GetPosition(m_listView);
-            m_downIndex = indexAt(e.OriginalSource as DependencyObject);
+            var source = e.OriginalSource as DependencyObject;
+            m_downIndex = ignored(source) ? -1 : indexAt(source);
+        }
+
+        private void onMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            m_downIndex = -1;
+        }
+
+        /// <summary>Whether the pressed element, up to its list item, is a button or focusable element that keeps its own press.</summary>
+        private bool ignored(DependencyObject element)
+        {
+            for (var cur = element; cur != null && !(cur is ListBoxItem) && cur != m_listView;
+                cur = cur is Visual || cur is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(cur) : LogicalTreeHelper.GetParent(cur))
+            {
+                if (IgnoreButtons && cur is System.Windows.Controls.Primitives.ButtonBase)
+                {
+                    return true;
+                }
+                if (IgnoreFocusableElements && cur is UIElement ui && ui.Focusable)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private void onMouseMove(object sender, MouseEventArgs e)
