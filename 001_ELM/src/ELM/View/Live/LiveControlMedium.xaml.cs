@@ -149,11 +149,11 @@ namespace ELM.View.Live
             string tag = (sender as FrameworkElement)?.Tag as string;
             // Any tag that matches neither of the two resource strings, null included, falls
             // through to Media mode.
-            if (tag == Resources.awe_cvt(48584))
+            if (tag == awe.jlw(48584))
             {
                 vm.setPreviewMode(ELM.ViewModel.Live.LiveViewModel.EPreviewMode.Layer);
             }
-            else if (tag == Resources.awe_cvt(48559))
+            else if (tag == awe.jlw(48559))
             {
                 vm.setPreviewMode(ELM.ViewModel.Live.LiveViewModel.EPreviewMode.Output);
             }
@@ -259,8 +259,8 @@ namespace ELM.View.Live
             // dialog is shown.
             if (vm == null || layer == null || layer.IsBase) return;
             if (MessageBox.Show(Window.GetWindow(this),
-                Localizer.T(Resources.awe_cvt(48900), Resources.awe_cvt(48929)),
-                Localizer.T(Resources.awe_cvt(48966), Resources.awe_cvt(48844)),
+                Localizer.T(awe.jlw(48900), awe.jlw(48929)),
+                Localizer.T(awe.jlw(48966), awe.jlw(48844)),
                 MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 vm.removeLayer(layer);
@@ -272,8 +272,8 @@ namespace ELM.View.Live
             ELM.ViewModel.Live.LiveViewModel vm = ViewModel;
             if (vm == null || !vm.HasLayers) return;
             if (MessageBox.Show(Window.GetWindow(this),
-                Localizer.T(Resources.awe_cvt(48998), Resources.awe_cvt(48971)),
-                Localizer.T(Resources.awe_cvt(48927), Resources.awe_cvt(48947)),
+                Localizer.T(awe.jlw(48998), awe.jlw(48971)),
+                Localizer.T(awe.jlw(48927), awe.jlw(48947)),
                 MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 vm.clearLayers();
@@ -394,29 +394,29 @@ namespace ELM.View.Live
             // base-media selection. Both get move and remove.
             if (!vm.IsBase)
             {
-                MenuItem editEffect = new MenuItem { Header = Localizer.T(Resources.awe_cvt(48839), Resources.awe_cvt(43839)) };
+                MenuItem editEffect = new MenuItem { Header = Localizer.T(awe.jlw(48839), awe.jlw(43839)) };
                 editEffect.Click += delegate (object o, RoutedEventArgs b) { ViewModel.pickMediaForLayer(vm); };
                 menu.Items.Add(editEffect);
-                MenuItem editParams = new MenuItem { Header = Localizer.T(Resources.awe_cvt(48772), Resources.awe_cvt(43766)) };
+                MenuItem editParams = new MenuItem { Header = Localizer.T(awe.jlw(48772), awe.jlw(43766)) };
                 editParams.Click += delegate (object o, RoutedEventArgs b) { ViewModel.editLayerParameters(vm); };
                 menu.Items.Add(editParams);
                 menu.Items.Add(new Separator());
             }
             else
             {
-                MenuItem editBase = new MenuItem { Header = Localizer.T(Resources.awe_cvt(48875), Resources.awe_cvt(48764)) };
+                MenuItem editBase = new MenuItem { Header = Localizer.T(awe.jlw(48875), awe.jlw(48764)) };
                 editBase.Click += delegate (object o, RoutedEventArgs b) { ViewModel.pickBaseMedia(vm); };
                 menu.Items.Add(editBase);
                 menu.Items.Add(new Separator());
             }
-            MenuItem up = new MenuItem { Header = Localizer.T(Resources.awe_cvt(49092), Resources.awe_cvt(49086)) };
+            MenuItem up = new MenuItem { Header = Localizer.T(awe.jlw(49092), awe.jlw(49086)) };
             up.Click += delegate (object o, RoutedEventArgs b) { ViewModel.moveLayerUp(vm); };
             menu.Items.Add(up);
-            MenuItem down = new MenuItem { Header = Localizer.T(Resources.awe_cvt(49037), Resources.awe_cvt(48927)) };
+            MenuItem down = new MenuItem { Header = Localizer.T(awe.jlw(49037), awe.jlw(48927)) };
             down.Click += delegate (object o, RoutedEventArgs b) { ViewModel.moveLayerDown(vm); };
             menu.Items.Add(down);
             menu.Items.Add(new Separator());
-            MenuItem remove = new MenuItem { Header = Localizer.T(Resources.awe_cvt(49065), Resources.awe_cvt(49028)) };
+            MenuItem remove = new MenuItem { Header = Localizer.T(awe.jlw(49065), awe.jlw(49028)) };
             // Remove goes through the same confirmation, which ignores it for the base layer.
             remove.Click += delegate (object o, RoutedEventArgs b) { confirmAndRemoveLayer(vm); };
             menu.Items.Add(remove);

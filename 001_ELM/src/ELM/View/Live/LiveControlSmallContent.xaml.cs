@@ -68,8 +68,7 @@ namespace ELM.View.Live
             m_voxel3D = new VoxelVolumeView(
                 vm.Stage.VoxelView,
                 vm.Stage.VoxelView.Console,
-                interactiveCamera: true,
-                deferFirstFrame: false);
+                interactive: true);
             voxelHost.Children.Add(m_voxel3D);
         }
 

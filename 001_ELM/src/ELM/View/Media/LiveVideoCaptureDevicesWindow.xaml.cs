@@ -1,11 +1,11 @@
-namespace TalmeZa.View.Media {
+namespace ELM.View.Media {
     using System;
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using AForge.Video.DirectShow;
+    using ELM.Model.Media.DirectShow;
     using Size = System.Drawing.Size;
 
     /**

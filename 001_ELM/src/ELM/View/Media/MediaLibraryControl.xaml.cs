@@ -550,9 +550,9 @@ namespace ELM.View.Media
                     return !(slot.Source.SubType == MediaSourceSubType.screenCapture ||
                         slot.Source.SubType == MediaSourceSubType.colorAnalyser);
                 case MediaSourceType.spout:
-                case MediaSourceType.NDI:
-                case MediaSourceType.anim:
-                case MediaSourceType.shader:
+                case MediaSourceType.ndi:
+                case MediaSourceType.animation:
+                case MediaSourceType.glsl:
                     return true;
                 default:
                     return false;
@@ -965,7 +965,7 @@ namespace ELM.View.Media
                 if(!setup.ShowDialog().GetValueOrDefault()) return;
 
                 slot.Source = new ScreenCaptureMediaSource(
-                    ScreenCaptureMediaSource.PathForSettings(setup.DPIIndependentPos, setup.FPS));
+                    ScreenCaptureMediaSource.PathForSettings(setup.DPIIndependentPos, setup.FPS), null);
             }
             catch(Exception ex)
             {
@@ -987,7 +987,7 @@ namespace ELM.View.Media
                 if(!setup.ShowDialog().GetValueOrDefault()) return;
 
                 slot.Source = new ColorAnalyzerMediaSource(
-                    ScreenCaptureMediaSource.PathForSettings(setup.DPIIndependentPos, setup.FPS));
+                    ScreenCaptureMediaSource.PathForSettings(setup.DPIIndependentPos, setup.FPS), null);
             }
             catch(Exception ex)
             {
@@ -1010,8 +1010,8 @@ namespace ELM.View.Media
                         setup.Result.Height,
                         setup.Result.UniverseOffset,
                         setup.Result.Address - 1,
-                        setup.Result.MapType)
-                    );
+                        setup.Result.MapType),
+                    null);
             }
             catch(Exception ex)
             {
@@ -1053,7 +1053,7 @@ namespace ELM.View.Media
                 }
 
                 // Pop up a window that lets the user choose any video source.
-                var selectDlg = new MediaSelectorWindow(m_manager, videoSlots, excludeAnimations: true);
+                var selectDlg = new MediaSelectorWindow(m_manager, videoSlots, allowMultipleSelections: true);
                 selectDlg.Title = Localizer.T(Localizer.D.MediaLibraryControl.BatchTranscodePopup.selectTitle);
                 selectDlg.ShowClearButton = false;
                 if(!selectDlg.ShowDialog().Value) return;
@@ -1187,7 +1187,7 @@ namespace ELM.View.Media
                                 {
                                     srcToReplace.setSourceFromPath(
                                         transcodedPath,
-                                        source: srcToReplace.Source.ConfigurationData,
+                                        name: srcToReplace.Source.Name, config: srcToReplace.Source.ConfigurationData,
                                         reason: MediaSlot.ESourceChangeReason.updated);
                                 }
                             }
@@ -1301,7 +1301,7 @@ namespace ELM.View.Media
                 {
                     slot.setSourceFromPath(
                         destPath,
-                        source: slot.Source.ConfigurationData,
+                        name: slot.Source.Name, config: slot.Source.ConfigurationData,
                         reason: MediaSlot.ESourceChangeReason.updated);
                 }
             }

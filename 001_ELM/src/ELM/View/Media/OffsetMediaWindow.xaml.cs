@@ -1,4 +1,4 @@
-namespace TalmeZa.View.Media {
+namespace ELM.View.Media {
     using System.Windows;
 
     /**

@@ -1,0 +1,39 @@
+using System.Windows;
+using MahApps.Metro.Controls;
+
+namespace ELM.View
+{
+    /// <summary>
+    /// Asks for one line of text (a new name, an address); the caller reads Text after OK.
+    /// </summary>
+    public partial class RenameGridWindow : MetroWindow
+    {
+        public RenameGridWindow()
+        {
+            InitializeComponent();
+            okBtn.Click += okBtn_Click;
+            Loaded += (s, e) =>
+            {
+                textBox.Focus();
+                textBox.SelectAll();
+            };
+        }
+
+        public string Text
+        {
+            get { return textBox.Text; }
+            set { textBox.Text = value; }
+        }
+
+        public void setMaxTextLenght(int length)
+        {
+            textBox.MaxLength = length;
+        }
+
+        private void okBtn_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+            Close();
+        }
+    }
+}
