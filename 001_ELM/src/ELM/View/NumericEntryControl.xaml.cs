@@ -43,6 +43,17 @@ namespace ELM.View
 		private bool m_isEditing;
 		public bool EatEnterKey { get; set; }
 
+		/// <summary>
+		/// Shows and reads the value as hexadecimal, as Art-Net universes are shown when the project displays them so.
+		/// </summary>
+		public bool HexDisplay
+		{
+			get { return m_hexDisplay; }
+			set { m_hexDisplay = value; updateValue(Value); }
+		}
+
+		private bool m_hexDisplay;
+
 		public decimal Value
 
 		{
@@ -251,7 +262,11 @@ namespace ELM.View
 		{
 			decimal result = default(decimal);
 			bool flag = false;
-			if (!decimal.TryParse(_textbox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out result))
+			if (m_hexDisplay && long.TryParse(_textbox.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long hex))
+			{
+				result = hex;
+			}
+			else if (!decimal.TryParse(_textbox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out result))
 			{
 				flag = true;
 				result = _previousValue;
@@ -276,7 +291,7 @@ namespace ELM.View
 		private void updateValue(decimal value)
 		{
 			value = coerceValue(value);
-			string text = string.Format(CultureInfo.InvariantCulture, _formatString, value);
+			string text = m_hexDisplay ? ((long)value).ToString("X", CultureInfo.InvariantCulture) : string.Format(CultureInfo.InvariantCulture, _formatString, value);
 			_textbox.Text = text;
 			// SetCurrentValue keeps any binding on Value in place. Because onValueChanged calls
 			// back into here, the inequality test is what ends that loop once the coerced value is

@@ -33,6 +33,21 @@ namespace ELM.View.Stage
             }
         }
 
+        /// <summary>
+        /// Opens the recent projects, most recent first, under the given button; picking one loads it.
+        /// </summary>
+        public static void showRecentProjectsContextMenu(IMainView mainView, FrameworkElement target)
+        {
+            var menu = new ContextMenu { PlacementTarget = target };
+            foreach (string path in mainView.RecentProjects)
+            {
+                var item = new MenuItem { Header = path };
+                item.Click += (s, e) => mainView.load(path);
+                menu.Items.Add(item);
+            }
+            menu.IsOpen = true;
+        }
+
         public StageViewModel getSelectedViewModel()
         {
             return (m_tabs.SelectedItem as TabItem)?.DataContext as StageViewModel;
