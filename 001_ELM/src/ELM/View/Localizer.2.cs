@@ -19,6 +19,13 @@ namespace ELM.View
 
         public const string DEFAULT_LOCALE = "English";
 
+        /// <summary>
+        /// Keys of the obfuscator's numbered string table, whose data is not in the tree: each holds
+        /// its own name as text and decodes nothing.
+        /// </summary>
+        public const string A0008 = nameof(A0008);
+        public const string A0022 = nameof(A0022);
+
         public static Localizer Instance
         {
             get { return m_instance; }

@@ -28,12 +28,6 @@ static partial class ViewConstants
    public const double MIN_SCALE = 0.001;
    public const double MAX_SCALE = 6;
    public const int MAX_STRIPS_TO_EDIT_CONTROL_POINTS_SAFELY = 50;
-   public const string STATUS_COMMA = ", ";
-   public const string SUGGEST_TITLE_CAPTURE_LAYERS = "Capture layers";
-   public const string SUGGEST_MSG_CAPTURED_LAYERS_PREFIX = "Layers captured for: ";
-   public const string SUGGEST_MSG_CAPTURED_LAYERS_SUFFIX = ".";
-   public const string SUGGEST_LIST_SEP = ", ";
-   public const string LangShortMonthDayYear = "MMM d, yyyy";
    private const string ATTR_WINDOW_MAXIMIZED = "maximized";
    private const string ATTR_WINDOW_POS_X = "x";
    private const string ATTR_WINDOW_POS_Y = "y";

@@ -23,9 +23,7 @@ namespace ELM.View.Stage
 
             // A read-only monitor: all overlays on, but not the main editor. The console may be
             // null when no main window supplied one.
-            m_view = new VoxelVolumeView(viewModel, console,
-                showMarkers: true, showProfile: true,
-                showBeamCutoffPlane: true, isMainEditor: false);
+            m_view = new VoxelVolumeView(viewModel, console, interactive: false, showWiring: true);
             host.Content = m_view;
 
             // The volume view is live and must be stopped when the window goes, or it keeps
@@ -36,7 +34,7 @@ namespace ELM.View.Stage
         public void SetWiringVisible(bool visible) => m_view.SetWiringVisible(visible);
 
         /// <summary>
-        /// Unknown names are ignored and leave the current test state untouched. "None" parses but
+        /// Unknown names are ignored and leave the current test state untouched. "Off" parses but
         /// switches testing off, so any other pattern turns it on.
         /// </summary>
         public void SetTestPattern(string name)
@@ -44,7 +42,7 @@ namespace ELM.View.Stage
             if (System.Enum.TryParse<EVoxelTestPattern>(name, ignoreCase: true, out var p))
             {
                 m_vm.Model.TestMode.Pattern   = p;
-                m_vm.Model.TestMode.IsTesting = p != EVoxelTestPattern.None;
+                m_vm.Model.TestMode.IsTesting = p != EVoxelTestPattern.Off;
             }
         }
     }
