@@ -32,7 +32,7 @@ namespace ELM.View.Stage
         catch (DMXFullException e)
         {
           eventHandler()?.onError(
-            Localizer.errorTitle(Localizer.A0008),
+            Localizer.errorTitle(Localizer.A0008, Localizer.A0008),
             Localizer.T(Localizer.A0022) + "\n" + e.Message);
           // Returning before DialogResult keeps the dialog open, so the user can change the
           // arrangement after the universes were reported full.

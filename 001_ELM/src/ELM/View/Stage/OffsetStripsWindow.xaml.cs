@@ -38,7 +38,7 @@ namespace ELM.View.Stage
                 this.Top = m_lastWindowPosition.Y;
             }
 
-            Owner = App.Current.MainWindow;
+            Owner = Application.Current.MainWindow;
             m_stageWidth = stageWidth;
             m_stageHeight = stageHeight;
 
