@@ -401,6 +401,7 @@ namespace ELM.ViewModel {
             {
                 checkForUpdate(true);
             }
+            showWhatsNew();
 
             try
             {
@@ -536,6 +537,26 @@ namespace ELM.ViewModel {
                     return " " + C51.d40();
                 default:
                     return "";
+            }
+        }
+
+        /// <summary>
+        /// After an update, Program.Main leaves a marker naming the new version; its release notes
+        /// are shown once, when the feed has them.
+        /// </summary>
+        async void showWhatsNew()
+        {
+            try
+            {
+                WhatsNewDecision decision = await new WhatsNewService().CheckAsync();
+                if (decision.Entries.Count > 0)
+                {
+                    new WhatsNewWindow(decision.Entries, m_mainView).Show();
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.EventHandler.onWarning("Unable to show what's new.", ex);
             }
         }
 
