@@ -400,7 +400,7 @@ namespace ELM.View.Config
 		}
 		string browseForProjectFile()
 		{
-			return ViewConstants.browseForFile(Localizer.T("Please select an exported ELM archive", "Veuillez sélectionner un archive ELM exporté"), "ELM archive files|*.elar", "ELM archives");
+			return ViewConstants.browseForFile(Localizer.T("Please select an exported ELM archive", "Veuillez sélectionner un archive ELM exporté"), ".elar", "ELM archive files|*.elar");
 		}
 		void ImportStages_Click(object sender, RoutedEventArgs a)
 		{
@@ -455,7 +455,7 @@ namespace ELM.View.Config
 		}
 		void ImportDXF_Click(object sender, RoutedEventArgs a)
 		{
-			var filePath = ViewConstants.browseForFile(Localizer.T("Select a DXF file", "Veuillez sélectionner un fichier en format DXF"), "DXF files|*.dxf", "DXF files");
+			var filePath = ViewConstants.browseForFile(Localizer.T("Select a DXF file", "Veuillez sélectionner un fichier en format DXF"), ".dxf", "DXF files|*.dxf");
 			if (filePath == null)
 			{
 				return;
@@ -677,7 +677,7 @@ namespace ELM.View.Config
 		{
 			// The suggested file name is the project's name with .html, or "patch.html" when the
 			// project has no path yet.
-			var patchFile = ViewConstants.browseForFileSave(Localizer.T("Export patch", "Exporter le patch"), "HTML report|*.html", "html", m_mainView.Console.SystemInfo.ProjectPath != "" ? System.IO.Path.GetFileNameWithoutExtension(m_mainView.Console.SystemInfo.ProjectPath) + ".html" : "patch.html");
+			var patchFile = ViewConstants.browseForFileSave(Localizer.T("Export patch", "Exporter le patch"), "html", "HTML report|*.html", m_mainView.Console.SystemInfo.ProjectPath != "" ? System.IO.Path.GetFileNameWithoutExtension(m_mainView.Console.SystemInfo.ProjectPath) + ".html" : "patch.html");
 			if (patchFile == null)
 			{
 				return;

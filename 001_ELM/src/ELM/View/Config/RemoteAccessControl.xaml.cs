@@ -152,7 +152,7 @@ namespace ELM.View.Config
         {
             var vm = ViewModel;
             if (vm == null) return;
-            var path = ViewConstants.browseForFileSave("Export CA Certificate", "elm-ca.crt", ".crt", "Certificates (*.crt)|*.crt|All files (*.*)|*.*");
+            var path = ViewConstants.browseForFileSave("Export CA Certificate", ".crt", "Certificates (*.crt)|*.crt|All files (*.*)|*.*", "elm-ca.crt");
             if (string.IsNullOrEmpty(path)) return;
             if (vm.ExportCertificate(path, out var error))
                 m_mainView?.EventHandler?.onInfo("Export Certificate", "CA certificate exported. Install it on each device you connect from.");
