@@ -1277,7 +1277,7 @@ namespace ELM.ViewModel {
             return save(m_saveFileDlg.FileName);
         }
 
-        private bool save(string path)
+        internal bool save(string path)
         {
             try
             {
@@ -1470,6 +1470,8 @@ namespace ELM.ViewModel {
         void setProjectPath(string path)
         {
             m_projectPath = path;
+            // The HTTP API, the test API and the shortcuts export read the project path here.
+            m_console.SystemInfo.ProjectPath = path;
             // An empty path means a new project; the dialogs keep their current folders.
             if (path != "")
             {
