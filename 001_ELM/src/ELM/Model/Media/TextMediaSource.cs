@@ -385,7 +385,7 @@ namespace ELM.Model.Media
 
         public static string configure(string text, string fontFamily)
         {
-            var win = new TextMediaSourceConfigWindow(new Configuration());
+            var win = new View.Media.TextMediaSourceConfigWindow(new Configuration());
             win.Result.Configuration.Text.IsEnabled = true;
             win.Result.Configuration.FontFamily.IsEnabled = true;
             win.Result.Configuration.Text.Value = text;
