@@ -171,7 +171,7 @@ namespace ELM.Model.Media
         public void configure()
         {
             Rectangle r = new Rectangle(m_x, m_y, m_width, m_height);
-            ScreenCaptureConfigWindow dlg = new ScreenCaptureConfigWindow(r);
+            View.Media.ScreenCaptureConfigWindow dlg = new View.Media.ScreenCaptureConfigWindow(r);
             dlg.FPS = m_fps;
 
             if (dlg.ShowDialog().Value == true)
