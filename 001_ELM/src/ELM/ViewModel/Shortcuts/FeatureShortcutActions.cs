@@ -124,7 +124,7 @@ namespace ELM.ViewModel.Shortcuts
 
     public class FixedPresetFeatureShortcutAction : FeatureShortcutAction<double>
     {
-        public FixedPresetFeatureShortcutAction(string name, string id, double value) : base(new LocalizedString(name), id, (a, b, c) =>
+        public FixedPresetFeatureShortcutAction(double value) : base(new LocalizedString(value.ToString()), "", (a, b, c) =>
         {
             if (a > 0 | b)
                 c.Value = value;
