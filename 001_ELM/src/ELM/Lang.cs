@@ -18,5 +18,27 @@ namespace ELM
         public string stepsequence__Playingstep__ => Localizer.T(nameof(stepsequence__Playingstep__));
 
         public string misc__steps => Localizer.T(nameof(misc__steps));
+
+        /// <summary>The texts of the Sentry device detail (DMX address notes, chart export), read the same way.</summary>
+        public static class Strings
+        {
+            public static string DMX_ADDRESS_RANGE_NOTE_1 => Localizer.T(nameof(DMX_ADDRESS_RANGE_NOTE_1));
+
+            public static string DMX_ADDRESS_RANGE_NOTE_2 => Localizer.T(nameof(DMX_ADDRESS_RANGE_NOTE_2));
+
+            public static string DMX_ADDRESS_FOOTPRINT_NOTE_1 => Localizer.T(nameof(DMX_ADDRESS_FOOTPRINT_NOTE_1));
+
+            public static string DMX_ADDRESS_FOOTPRINT_NOTE_2 => Localizer.T(nameof(DMX_ADDRESS_FOOTPRINT_NOTE_2));
+
+            public static string DMX_ADDRESS_FOOTPRINT_NOTE_3 => Localizer.T(nameof(DMX_ADDRESS_FOOTPRINT_NOTE_3));
+
+            public static string DMX_ADDRESS_FOOTPRINT_NOTE_4 => Localizer.T(nameof(DMX_ADDRESS_FOOTPRINT_NOTE_4));
+
+            public static string DMX_ADDRESS_2ND_UNIVERSE_NOTE_1 => Localizer.T(nameof(DMX_ADDRESS_2ND_UNIVERSE_NOTE_1));
+
+            public static string DMX_ADDRESS_2ND_UNIVERSE_NOTE_2 => Localizer.T(nameof(DMX_ADDRESS_2ND_UNIVERSE_NOTE_2));
+
+            public static string DMX_CHART_EXPORT_TITLE => Localizer.T(nameof(DMX_CHART_EXPORT_TITLE));
+        }
     }
 }
