@@ -41,9 +41,7 @@ namespace ELM.View.Devices
             // transactions are already processing when the panel appears.
             queue.Start();
 
-            m_inventoryVm = new DeviceInventoryViewModel(registry, serviceEnabled: true,
-                putOutputsOff: null, discoveryRouter: null, pollRouter: null,
-                zoneNamer: null, triggerService: null, store: null);
+            m_inventoryVm = new DeviceInventoryViewModel(registry, allowSeeding: true);
             m_queueVm = new TransactionQueueViewModel(queue, serviceEnabled: true);
             m_ownsState = true;
 

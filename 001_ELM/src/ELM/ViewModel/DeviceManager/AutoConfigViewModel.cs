@@ -253,7 +253,7 @@ public partial class AutoConfigViewModel : ObservableObject {
     private Recipe BuildRecipe() {
         var recipe = new Recipe {
             NameTemplate = string.IsNullOrWhiteSpace(NameTemplate) ? null : NameTemplate,
-            Ip = Addressing == AddressingMode.None ? null : new IpRecipe {
+            Ip = Addressing == AddressingMode.LeaveAlone ? null : new IpRecipe {
                 Static = Addressing == AddressingMode.Static,
                 BaseIp = IpBase,
                 Stride = IpStride,
@@ -264,7 +264,7 @@ public partial class AutoConfigViewModel : ObservableObject {
         recipe.Universe = new UniverseRecipe {
             BaseUniverse = UniverseBase,
             UniverseCount = UniverseCount,
-            Mode = ContinuousUniverses ? UniverseMode.Continuous : UniverseMode.PerPort
+            Mode = ContinuousUniverses ? UniverseMode.Continuous : UniverseMode.PerDeviceBlock
         };
         // Invariant culture keeps the option values as plain digits, whatever the UI culture is.
         recipe.PortFieldDefaults["protocol"] = Protocol.ToString(CultureInfo.InvariantCulture);

@@ -88,10 +88,10 @@ namespace ELM.ViewModel.DeviceManager
 
         private void LoadFrom(DeviceConfigState state)
         {
-            DhcpEnable = Dev(state, DeviceConfigSchema.FId.dhop) == DeviceConfigSchema.IopValues.DhopEnable;
-            StaticIp = Dev(state, DeviceConfigSchema.FId.dpa);
-            Netmask = Dev(state, DeviceConfigSchema.FId.nma);
-            GatewayIp = Dev(state, DeviceConfigSchema.FId.gwa);
+            DhcpEnable = Dev(state, FieldIds.IpDhcp) == DeviceConfigSchema.IopValues.DhopEnable;
+            StaticIp = Dev(state, FieldIds.IpAddress);
+            Netmask = Dev(state, FieldIds.SubnetMask);
+            GatewayIp = Dev(state, FieldIds.Gateway);
             // Bounding by both counts tolerates a parsed state with more or fewer ports than the
             // schema rows.
             for (int i = 0; i < Ports.Count && i < state.Ports.Count; i++) Ports[i].LoadFrom(state.Ports[i]);
@@ -119,11 +119,11 @@ namespace ELM.ViewModel.DeviceManager
 
             // DHCP is stored as one of two schema values, and any other value read from the device
             // loads as disabled.
-            SetDev(edited, DeviceConfigSchema.FId.dhop,
+            SetDev(edited, FieldIds.IpDhcp,
                 DhcpEnable ? DeviceConfigSchema.IopValues.DhopEnable : DeviceConfigSchema.IopValues.DhopDisable);
-            SetDev(edited, DeviceConfigSchema.FId.dpa, StaticIp ?? "");
-            SetDev(edited, DeviceConfigSchema.FId.nma, Netmask ?? "");
-            SetDev(edited, DeviceConfigSchema.FId.gwa, GatewayIp ?? "");
+            SetDev(edited, FieldIds.IpAddress, StaticIp ?? "");
+            SetDev(edited, FieldIds.SubnetMask, Netmask ?? "");
+            SetDev(edited, FieldIds.Gateway, GatewayIp ?? "");
             for (int i = 0; i < Ports.Count && i < edited.Ports.Count; i++)
                 Ports[i].WriteTo(edited.Ports[i]);
             return edited;

@@ -249,7 +249,7 @@ namespace ELM.ViewModel.DeviceManager
             // A config form is only created for profiles that are both automatic-config level and
             // ready; otherwise any previous form is cleared so it cannot act on the wrong device.
             if (driver != null && profile != null
-                && profile.Level == Model.Devices.DeviceManager.AutomaticConfigLevel.AutomaticConfig
+                && profile.Level == Model.Devices.DeviceManager.DeviceSupportLevel.Supported
                 && profile.ConfigReady)
             {
                 ConfigForm = new DeviceConfigFormViewModel(driver, value) { InstallName = NameFor(value) };

@@ -136,7 +136,7 @@ namespace ELM.ViewModel.DeviceManager
         // Only real changes are listed. Any non-Info severity with a message becomes a problem,
         // and any problem blocks Apply.
         if (change.IsChange) ReviewChanges.Add(new ReviewChangeRow(labelFor(row0.Schema, change), change.CurrentDisplay, change.ProposedDisplay));
-        if (change.Severity != RowSeverity.Info && !string.IsNullOrEmpty(change.Message)) notes.Add(change.Message);
+        if (change.Severity != Severity.Ok && !string.IsNullOrEmpty(change.Message)) notes.Add(change.Message);
       }
       if (row0?.Verdict == RowVerdict.OverCapacity) notes.Add(Localizer.T("ProjectControllersViewModel.ReviewOverCapacity", "over the node limit"));
       // Distinct drops the same message raised by both the planner and the validator.

@@ -276,7 +276,7 @@ namespace ELM.ViewModel.DeviceManager
       // The review is used only for a fully profiled, config-ready match with a schema. Any other
       // unit falls back to manual settings.
       var match = gw != null ? ProfileResolver.Shared.Resolve(gw) : null;
-      if (match != null && match.Level == ProfileLevel.Profiled && match.ConfigReady && match.Profile?.Config != null)
+      if (match != null && match.Level == DeviceSupportLevel.Supported && match.ConfigReady && match.Profile?.Config != null)
       {
         // Fire and forget: StartReviewAsync catches its own read errors and checks staleness
         // itself.

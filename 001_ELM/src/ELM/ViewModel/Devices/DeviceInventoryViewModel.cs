@@ -466,20 +466,20 @@ namespace ELM.ViewModel.Devices
             switch (Grouping)
             {
                 case DeviceGrouping.Gateway:
-                    property = nameof(Device.GatewayLabel);
+                    property = nameof(Device.GatewayKey);
                     break;
                 case DeviceGrouping.Manufacturer:
                     property = nameof(Device.ManufacturerLabel);
                     break;
                 case DeviceGrouping.Model:
-                    property = nameof(Device.ModelLabel);
+                    property = nameof(Device.ModelDisplay);
                     break;
                 case DeviceGrouping.Port:
-                    property = nameof(Device.LineSortKey);
+                    property = nameof(Device.PortText);
                     break;
-                case DeviceGrouping.Flat:
+                case DeviceGrouping.None:
                 default:
-                    // Flat and unknown values both leave the view ungrouped.
+                    // None and unknown values both leave the view ungrouped.
                     property = null;
                     break;
             }

@@ -415,7 +415,7 @@ namespace ELM.ViewModel.Sentry
                 return;
             }
 
-            string path = ViewConstants.browseForFileSave("FILTER_ALERT_HISTORY_EXPORT", "sentry_alerts", "csv");
+            string path = ViewConstants.browseForFileSave("FILTER_ALERT_HISTORY_EXPORT", "sentry_alerts", "csv", "");
             if (string.IsNullOrEmpty(path))
             {
                 return;
@@ -607,7 +607,7 @@ namespace ELM.ViewModel.Sentry
                     }
 
                     // A gateway rule still on the default kind is switched to a kind that applies to gateways.
-                    if (row.Kind == SentryRuleKind.LowBattery)
+                    if (row.Kind == SentryRuleKind.SensorThreshold)
                     {
                         row.Kind = SentryRuleKind.DeviceOffline;
                     }

@@ -48,19 +48,17 @@ namespace ELM.ViewModel.Sentry
             m_registry = registry;
             m_onError = onError;
             m_onInfo = onInfo;
-            m_inventory = new DeviceInventoryViewModel(registry, showProgress: false,
-                kickQuietRefresh: kickQuietRefresh,
-                kickForceDiscover: kickForceDiscover,
-                pollConfigStore: pollConfigStore,
-                discoveryTimeoutMs: discoveryTimeoutMs,
-                discoveryMaxRetries: discoveryMaxRetries,
-                kickStopPoll: kickStopPoll);
+            m_inventory = new DeviceInventoryViewModel(registry, allowSeeding: false,
+                quietRefresh: kickQuietRefresh,
+                forceDiscover: kickForceDiscover,
+                pollConfig: pollConfigStore,
+                stopPoll: kickStopPoll);
             m_sentry = new SentryViewModel(ruleStore, engine, secretStore, registry);
             m_detail = new DeviceDetailViewModel(registry,
-                refreshDevice: refreshDevice,
+                refresh: refreshDevice,
                 pollSensors: pollSensors,
                 identify: identifyByUid,
-                setDmx: setDmxByUid);
+                setDmxAddress: setDmxByUid);
             // RDM Queue lists the live communication-channel queue.
             if (m_poll != null && m_poll.MonitorQueue != null)
                 m_queue = new TransactionQueueViewModel(m_poll.MonitorQueue, false);

@@ -173,6 +173,15 @@ namespace ELM.Model.Devices.DeviceManager
 
  public sealed class DeviceConfigSchema
  {
+  /// <summary>
+  /// The two values of the DHCP field, as PlanBuilder writes them.
+  /// </summary>
+  public static class IopValues
+  {
+   public static readonly string DhopEnable = awe.jlw(8136);
+   public static readonly string DhopDisable = awe.jlw(8287);
+  }
+
   public ConfigField[] Fields { get; set; } = Array.Empty<ConfigField>();
   [JsonProperty("portCount")]
   public int PortCount { get; set; }

@@ -9,6 +9,7 @@ namespace ELM.Model.Devices.DeviceManager
         public static readonly string IpDhcp = awe.jlw(8130);
         public static readonly string IpAddress = awe.jlw(8116);
         public static readonly string SubnetMask = awe.jlw(8213);
+        public static readonly string Gateway = awe.jlw(8219);
         public static readonly string CblUniverseStart = awe.jlw(8144);
         public static readonly string CblUniverseCount = awe.jlw(8230);
         public static readonly string CblProtocol = awe.jlw(555815);
