@@ -1,0 +1,71 @@
+using System.Linq;
+using ELM.Model.Devices;
+using ELM.Model.Devices.DeviceManager;
+using Xunit;
+
+namespace ELM.Tests.Devices
+{
+    /// <summary>
+    /// The Device Manager's recipe path: PlanBuilder and PlanValidator on a profile schema whose
+    /// field ids are the program's own (hidden strings, read through its calls).
+    /// </summary>
+    public class DevicePlanTests
+    {
+        private static readonly string s_nameField = awe.jlw(8197);
+
+        private static DeviceConfigSchema Schema() => new DeviceConfigSchema
+        {
+            Fields = new[]
+            {
+                new ConfigField { Id = FieldIds.IpDhcp },
+                new ConfigField { Id = FieldIds.IpAddress, Type = "ip" },
+                new ConfigField { Id = FieldIds.SubnetMask, Type = "ip" },
+                new ConfigField { Id = s_nameField },
+            },
+        };
+
+        private static SelectedDevice Unit(int position, string label, string ip) => new SelectedDevice
+        {
+            Device = new Gateway("gw-" + position) { Ip = ip },
+            Position = position,
+            Support = DeviceSupportLevel.Supported,
+            Label = label,
+            Mac = "00:11:22:33:44:0" + position,
+        };
+
+        private static ValidatedPlan BuildAndValidate(Recipe recipe, params SelectedDevice[] units)
+        {
+            DeviceConfigSchema schema = Schema();
+            Plan plan = PlanBuilder.Build(recipe, units, units.ToDictionary(u => u.Mac, _ => new DeviceConfigState(schema)));
+            IpMath.TryToUInt("10.0.0.0", out uint net);
+            return PlanValidator.Validate(plan, [], [new IpSubnet(net, 0xFFFFFF00u)]);
+        }
+
+        private static Recipe AutoIp(int stride) => new Recipe
+        {
+            // The name template's label token is the program's own string.
+            NameTemplate = "Truss " + awe.jlw(5854),
+            Ip = new IpRecipe { Static = true, BaseIp = "10.0.0.10", Stride = stride, Netmask = "255.255.255.0" },
+        };
+
+        [Fact]
+        public void AutoIpRecipeGivesEachUnitItsAddressAndName()
+        {
+            ValidatedPlan plan = BuildAndValidate(AutoIp(2), Unit(1, "Left", "10.0.0.201"), Unit(2, "Right", "10.0.0.202"));
+
+            Assert.Equal(new[] { "10.0.0.10", "10.0.0.12" }, plan.Devices.Select(d => d.Proposed.Device[FieldIds.IpAddress]));
+            Assert.Equal(new[] { "Truss Left", "Truss Right" }, plan.Devices.Select(d => d.Proposed.Device[s_nameField]));
+            Assert.True(plan.CanApply);
+        }
+
+        [Fact]
+        public void ValidatorBlocksEveryUnitGivenTheSameAddress()
+        {
+            ValidatedPlan plan = BuildAndValidate(AutoIp(0), Unit(1, "Left", "10.0.0.201"), Unit(2, "Right", "10.0.0.202"));
+
+            Assert.All(plan.Devices, d => Assert.Equal(RowVerdict.Blocked, d.Verdict));
+            Assert.Equal(2, plan.Blocked);
+            Assert.False(plan.CanApply);
+        }
+    }
+}
