@@ -30,15 +30,18 @@ namespace ELM.Tests.Devices
             Position = position,
             Support = DeviceSupportLevel.Supported,
             Label = label,
-            Mac = "00:11:22:33:44:0" + position,
+            Mac = DeviceAssignmentTable.NormalizeMac("00:11:22:33:44:0" + position),
         };
 
         private static ValidatedPlan BuildAndValidate(Recipe recipe, params SelectedDevice[] units)
+            => BuildAndValidate(recipe, [], units);
+
+        private static ValidatedPlan BuildAndValidate(Recipe recipe, Gateway[] onNetwork, params SelectedDevice[] units)
         {
             DeviceConfigSchema schema = Schema();
             Plan plan = PlanBuilder.Build(recipe, units, units.ToDictionary(u => u.Mac, _ => new DeviceConfigState(schema)));
             IpMath.TryToUInt("10.0.0.0", out uint net);
-            return PlanValidator.Validate(plan, [], [new IpSubnet(net, 0xFFFFFF00u)]);
+            return PlanValidator.Validate(plan, onNetwork, [new IpSubnet(net, 0xFFFFFF00u)]);
         }
 
         private static Recipe AutoIp(int stride) => new Recipe
@@ -66,6 +69,20 @@ namespace ELM.Tests.Devices
             Assert.All(plan.Devices, d => Assert.Equal(RowVerdict.Blocked, d.Verdict));
             Assert.Equal(2, plan.Blocked);
             Assert.False(plan.CanApply);
+        }
+
+        [Fact]
+        public void AddressHeldByAnotherGatewayIsBlockedButNotTheUnitsOwnOldOne()
+        {
+            // The planned unit's own entry on the network holds 10.0.0.10 already: the plan replaces it.
+            var own = new Gateway("gw-1") { Ip = "10.0.0.10", MacAddress = "00-11-22-33-44-01" };
+            var other = new Gateway("other") { Ip = "10.0.0.10", MacAddress = "AA:BB:CC:DD:EE:FF" };
+
+            ValidatedPlan replacing = BuildAndValidate(AutoIp(1), [own], Unit(1, "Left", "10.0.0.201"));
+            ValidatedPlan clashing = BuildAndValidate(AutoIp(1), [other], Unit(1, "Left", "10.0.0.201"));
+
+            Assert.Equal(RowVerdict.Ready, replacing.Devices[0].Verdict);
+            Assert.Equal(RowVerdict.Blocked, clashing.Devices[0].Verdict);
         }
     }
 }
