@@ -151,8 +151,7 @@ namespace ELM.ViewModel.Shortcuts
                 var child = XmlHelpers.createChild(node, "KeyboardTrigger");
                 XmlHelpers.setAttribute(child, "FeatureId", trigger.Action.FeatureId);
                 XmlHelpers.setAttribute(child, "ActionId", trigger.Action.Id);
-                // Keys are saved separated by ", " while load splits on '+', so saved lists come
-                // back only through the TryParse filter below.
+                // Keys are saved separated by ", "; load splits on that and on '+'.
                 XmlHelpers.setAttribute(child, "Keys", trigger.Keys.Select(a => a.ToString()).Aggregate((sum, a) => sum + ", " + a));
             }
         }
@@ -164,10 +163,9 @@ namespace ELM.ViewModel.Shortcuts
             {
                 if (child.Name == "KeyboardTrigger")
                 {
-                    // Unparseable names become Key.None and are dropped; Enum.TryParse keeps
-                    // surrounding whitespace, so entries with spaces may be lost too.
+                    // Unparseable names become Key.None and are dropped.
                     var keys = XmlHelpers.getMandatoryAttributeAsString(child, "Keys")
-                        .Split('+').Select(a => Enum.TryParse<Key>(a, out var r) ? r : Key.None).Where(a => a != Key.None)
+                        .Split('+', ',').Select(a => Enum.TryParse<Key>(a, out var r) ? r : Key.None).Where(a => a != Key.None)
                         .ToArray();
                     var feature = XmlHelpers.getMandatoryAttributeAsString(child, "FeatureId");
                     var action = XmlHelpers.getMandatoryAttributeAsString(child, "ActionId");
