@@ -13,11 +13,18 @@ namespace ELM.View
     /// Process-wide singleton that holds the strings of the active locale. Lookup keys are always
     /// stored lowercased, so ids are matched case-insensitively.
     /// </summary>
-    public class Localizer : ObservableObject
+    public partial class Localizer : ObservableObject
     {
         private static readonly Localizer m_instance = new Localizer();
 
         public const string DEFAULT_LOCALE = "English";
+
+        /// <summary>
+        /// Keys of the obfuscator's numbered string table, whose data is not in the tree: each holds
+        /// its own name as text and decodes nothing.
+        /// </summary>
+        public const string A0008 = nameof(A0008);
+        public const string A0022 = nameof(A0022);
 
         public static Localizer Instance
         {
