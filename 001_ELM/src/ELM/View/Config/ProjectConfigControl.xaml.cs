@@ -504,7 +504,7 @@ namespace ELM.View.Config
 				var doc = ViewModel.MainViewModel.loadProjectXml(file, out XmlNode rootNode);
 				foreach (XmlNode node in doc.SelectNodes(XML_STAGES_PATH))
 				{
-					if (node.Name == "stage" && XmlHelpers.getOptionalAttributeAsString(node, Stage3DProjection.XmlStage3DAttributeName, "") == "")
+					if (node.Name == ELM.Model.Stage.XmlStageNodeName && XmlHelpers.getOptionalAttributeAsString(node, Stage3DProjection.XmlStage3DAttributeName, "") == "")
 					{
 						res.Add(new ImportStagesWindow.StageImportViewModel()
 						{
@@ -541,7 +541,7 @@ namespace ELM.View.Config
 						// Cancelling stops after the current stage; stages already added stay in
 						// the console.
 						if (progress.IsCancelled) { break; }
-						if (node.Name == "stage")
+						if (node.Name == ELM.Model.Stage.XmlStageNodeName)
 						{
 							var id = XmlHelpers.getOptionalAttributeAsString(node, "id", "");
 							if (stageIds.Any(a => a == id))
