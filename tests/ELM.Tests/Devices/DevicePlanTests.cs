@@ -84,5 +84,16 @@ namespace ELM.Tests.Devices
             Assert.Equal(RowVerdict.Ready, replacing.Devices[0].Verdict);
             Assert.Equal(RowVerdict.Blocked, clashing.Devices[0].Verdict);
         }
+
+        [Fact]
+        public void RowsPastTheNodeCapAreNotAppliedAfterValidation()
+        {
+            ValidatedPlan plan = BuildAndValidate(AutoIp(1), Unit(1, "A", "10.0.0.201"), Unit(2, "B", "10.0.0.202"), Unit(3, "C", "10.0.0.203"));
+
+            // As the auto-config page gates a validated plan with the licence's node cap.
+            NodeCapacityGate.Apply(plan, 2);
+
+            Assert.Equal(new[] { RowVerdict.Ready, RowVerdict.Ready, RowVerdict.OverCapacity }, plan.Devices.Select(d => d.Verdict));
+        }
     }
 }

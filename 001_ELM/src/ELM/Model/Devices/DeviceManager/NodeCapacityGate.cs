@@ -7,7 +7,8 @@ public static class NodeCapacityGate
   int kept = 0 ;
   foreach (var d in plan.Devices)
   {if (d == null) continue ;
-   if (d.Verdict != RowVerdict.ChangedOk && d.Verdict != RowVerdict.Warning) continue ;
+   // A validated plan marks its changed rows Ready, an unvalidated one ChangedOk; both count.
+   if (d.Verdict != RowVerdict.ChangedOk && d.Verdict != RowVerdict.Ready && d.Verdict != RowVerdict.Warning) continue ;
    // The first maxNodes changed or warning rows, in plan order, are kept; with maxNodes 0 every
    // such row becomes OverCapacity.
    if (kept < maxNodes) { kept++ ; continue ; }
