@@ -63,24 +63,43 @@ namespace ELM.Model.Input.Http
 		public string PublicStaticContentDir => "content";
 
 		private bool m_isBasicAuthEnabled;
+		/// <summary>
+		/// The auth settings also reach the running server, which reads them on every request: the
+		/// project's settings are applied after the server has started.
+		/// </summary>
 		public bool IsBasicAuthEnabled
 		{
 			get => m_isBasicAuthEnabled;
-			set => m_isBasicAuthEnabled = value;
+			set
+			{
+				m_isBasicAuthEnabled = value;
+				if (m_aspNetServer != null)
+					m_aspNetServer.IsBasicAuthEnabled = value;
+			}
 		}
 
 		private string m_basicAuthUserName;
 		public string BasicAuthUserName
 		{
 			get => m_basicAuthUserName;
-			set => m_basicAuthUserName = value;
+			set
+			{
+				m_basicAuthUserName = value;
+				if (m_aspNetServer != null)
+					m_aspNetServer.BasicAuthUserName = value;
+			}
 		}
 
 		private string m_basicAuthPassword;
 		public string BasicAuthPassword
 		{
 			get => m_basicAuthPassword;
-			set => m_basicAuthPassword = value;
+			set
+			{
+				m_basicAuthPassword = value;
+				if (m_aspNetServer != null)
+					m_aspNetServer.BasicAuthPassword = value;
+			}
 		}
 
 		public bool ReleaseRemoteControlAfterInactivity { get; set; }
