@@ -23,6 +23,24 @@ namespace ELM.Tests.Remote
         [Fact]
         public async Task RulesRouteListsTheStoredRules()
         {
+            (HttpStatusCode status, string body) = await GetRules(licensed: true);
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            using var doc = JsonDocument.Parse(body);
+            Assert.Equal("Hot", doc.RootElement[0].GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public async Task SentryIsNotMountedWithoutTheLicenceForIt()
+        {
+            (HttpStatusCode status, _) = await GetRules(licensed: false);
+
+            Assert.Equal(HttpStatusCode.NotFound, status);
+        }
+
+        /// <summary>Signs a granted user in and reads the rule list; <paramref name="licensed"/> is the service's licence check.</summary>
+        private static async Task<(HttpStatusCode, string)> GetRules(bool licensed)
+        {
             string dir = Path.Combine(Path.GetTempPath(), "elm-sentry-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
@@ -39,7 +57,7 @@ namespace ELM.Tests.Remote
             var rules = new RuleStore();
             rules.AddOrUpdateRule(new SentryRule { Name = "Hot", Threshold = 60, Comparison = ThresholdComparison.Above });
             var registry = new RemoteServiceRegistry();
-            registry.Register(new RemoteServiceDescriptor("sentry", "Sentry", "RDM monitoring and alerts", () => true,
+            registry.Register(new RemoteServiceDescriptor("sentry", "Sentry", "RDM monitoring and alerts", () => licensed,
                 group => SentryRoutes.Map(group, new SentryRoutesContext { Rules = rules, Audit = audit }), "sentry"));
             var server = new RemoteAccessServer(config, users, new ServiceSessionManager(), audit, registry);
             server.Start();
@@ -51,10 +69,7 @@ namespace ELM.Tests.Remote
                 Assert.Equal(HttpStatusCode.OK, login.StatusCode);
 
                 var response = await http.GetAsync("/api/sentry/" + awe.jlw(143863));
-
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-                Assert.Equal("Hot", doc.RootElement[0].GetProperty("name").GetString());
+                return (response.StatusCode, await response.Content.ReadAsStringAsync());
             }
             finally
             {
