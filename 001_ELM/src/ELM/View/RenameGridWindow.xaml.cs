@@ -4,7 +4,7 @@ using MahApps.Metro.Controls;
 namespace ELM.View
 {
     /// <summary>
-    /// Asks for one line of text (a new name, an address); the caller reads Text after OK.
+    /// Asks for one line of text (a name, an address); OK closes it with a true result.
     /// </summary>
     public partial class RenameGridWindow : MetroWindow
     {
@@ -12,11 +12,7 @@ namespace ELM.View
         {
             InitializeComponent();
             okBtn.Click += okBtn_Click;
-            Loaded += (s, e) =>
-            {
-                textBox.Focus();
-                textBox.SelectAll();
-            };
+            Loaded += (s, a) => { textBox.Focus(); textBox.SelectAll(); };
         }
 
         public string Text
@@ -30,7 +26,7 @@ namespace ELM.View
             textBox.MaxLength = length;
         }
 
-        private void okBtn_Click(object sender, RoutedEventArgs e)
+        private void okBtn_Click(object sender, RoutedEventArgs a)
         {
             DialogResult = true;
             Close();
