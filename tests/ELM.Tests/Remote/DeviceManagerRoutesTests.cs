@@ -3,58 +3,58 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Text.Json;
 using System.Threading.Tasks;
+using ELM.Model.Devices;
+using ELM.Model.Devices.DeviceManager;
 using ELM.Model.RemoteAccess;
 using ELM.Model.RemoteAccess.Audit;
 using ELM.Model.RemoteAccess.Identity;
 using ELM.Model.RemoteAccess.Routes;
-using ELM.Model.Sentry;
 using Xunit;
 
 namespace ELM.Tests.Remote
 {
     /// <summary>
-    /// The Sentry service mounted on the portal as Console registers it; its rule list answers a signed-in user.
-    /// The route's own path is a hidden string (awe.jlw), read here through the program's own call.
+    /// The Device Manager service mounted on the portal as Console registers it.
     /// </summary>
-    public class SentryRoutesTests
+    public class DeviceManagerRoutesTests
     {
         [Fact]
-        public async Task RulesRouteListsTheStoredRules()
+        public async Task GatewayListAnswersWithTheRegistrysGateways()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "elm-sentry-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "elm-dm-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             File.WriteAllText(Path.Combine(dir, "RemoteAccess.json"),
-                "{\"IsEnabled\":true,\"Port\":" + port + ",\"EnabledServices\":[\"sentry\"]}");
+                "{\"IsEnabled\":true,\"Port\":" + port + ",\"EnabledServices\":[\"devicemanager\"]}");
             var protector = new PlaintextServiceSecretProtector();
             var config = new RemoteAccessConfigStore(Path.Combine(dir, "RemoteAccess.json"), Path.Combine(dir, "cert.secret"), protector);
             var users = new ServiceUserStore(Path.Combine(dir, "users.json"), protector);
-            users.Add("alice", "correct horse 1", ServiceRole.Viewer, new[] { "sentry" }, out _);
+            users.Add("bob", "correct horse 2", ServiceRole.Viewer, new[] { "devicemanager" }, out _);
             var audit = new ServiceAuditLog(Path.Combine(dir, "Audit"));
-            var rules = new RuleStore();
-            rules.AddOrUpdateRule(new SentryRule { Name = "Hot", Threshold = 60, Comparison = ThresholdComparison.Above });
-            var registry = new RemoteServiceRegistry();
-            registry.Register(new RemoteServiceDescriptor("sentry", "Sentry", "RDM monitoring and alerts", () => true,
-                group => SentryRoutes.Map(group, new SentryRoutesContext { Rules = rules, Audit = audit }), "sentry"));
-            var server = new RemoteAccessServer(config, users, new ServiceSessionManager(), audit, registry);
+            var registry = new DeviceRegistry();
+            using var manager = new DeviceManagerService(registry);
+            var services = new RemoteServiceRegistry();
+            services.Register(new RemoteServiceDescriptor("devicemanager", "Device Manager", "Node inventory and assignments", () => true,
+                group => DeviceManagerRoutes.Map(group, new DeviceManagerRoutesContext { Registry = registry, Manager = manager, Audit = audit }),
+                "devicemanager"));
+            var server = new RemoteAccessServer(config, users, new ServiceSessionManager(), audit, services);
             server.Start();
             try
             {
                 var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true };
                 using var http = new HttpClient(handler) { BaseAddress = new Uri("https://127.0.0.1:" + port) };
-                var login = await http.PostAsJsonAsync("/api/login", new { userName = "alice", password = "correct horse 1" });
+                var login = await http.PostAsJsonAsync("/api/login", new { userName = "bob", password = "correct horse 2" });
                 Assert.Equal(HttpStatusCode.OK, login.StatusCode);
 
-                var response = await http.GetAsync("/api/sentry/" + awe.jlw(143863));
+                // The routes are mounted under the service's group, so their own /api/dm prefix follows it.
+                var response = await http.GetAsync("/api/devicemanager/api/dm/gateways");
 
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-                Assert.Equal("Hot", doc.RootElement[0].GetProperty("name").GetString());
+                Assert.Equal("[]", await response.Content.ReadAsStringAsync());
             }
             finally
             {
