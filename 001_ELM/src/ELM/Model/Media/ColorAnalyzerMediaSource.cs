@@ -1,7 +1,6 @@
 using ELM.Model.Media.Anim;
 using ELM.Model.Output;
 using ELM.View;
-using ELM.View.Media;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
