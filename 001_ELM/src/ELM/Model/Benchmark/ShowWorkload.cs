@@ -81,7 +81,8 @@ namespace ELM.Model.Benchmark
         private readonly int[] m_inStage;
         private readonly List<StripFixture> m_pool = new List<StripFixture>();
         private readonly Random m_rng;
-        private readonly OutputManager m_output = new OutputManager(new NetworkAdapterManager());
+        // One universe per strip, up to the largest show the ladder measures.
+        private readonly OutputManager m_output = new OutputManager(new NetworkAdapterManager(), MAX_STRIPS);
         private readonly StageMerger m_merger = new StageMerger();
         private readonly BenchmarkOutputRoute m_route;
         private readonly SubsystemStatus m_status = new SubsystemStatus();
