@@ -6,8 +6,7 @@ using Xunit;
 namespace ELM.Tests.Start
 {
     /// <summary>
-    /// Pending until MainViewModel compiles (it waits on Console, Stage and the stage view models);
-    /// rename to .cs then. Only its static rules run here: they touch no WPF type.
+    /// MainViewModel's static rules: they touch no WPF type, so they run here.
     /// </summary>
     public class MainViewModelTests
     {
