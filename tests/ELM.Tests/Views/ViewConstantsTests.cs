@@ -4,9 +4,7 @@ using Xunit;
 namespace ELM.Tests.Views
 {
     /// <summary>
-    /// Pending until View/ViewConstants.cs comes into the build with the cycle (it names MediaSlot
-    /// and IMainView); rename to .cs then. The naming rules run on strings only and touch no WPF
-    /// type.
+    /// The naming rules run on strings only and touch no WPF type.
     /// </summary>
     public class ViewConstantsTests
     {

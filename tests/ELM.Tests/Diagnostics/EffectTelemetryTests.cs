@@ -4,8 +4,7 @@ using Xunit;
 namespace ELM.Tests.Diagnostics
 {
     /// <summary>
-    /// Pending until EffectTelemetry compiles (it waits on MediaCatalog and the media sources of the cycle);
-    /// rename to .cs then. The shader path touches no WPF type.
+    /// The shader path touches no WPF type.
     /// </summary>
     public class EffectTelemetryTests
     {

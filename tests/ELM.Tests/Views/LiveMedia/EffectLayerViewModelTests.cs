@@ -5,8 +5,7 @@ using static ELM.Model.StageMerger;
 namespace ELM.Tests.Views.LiveMedia
 {
     /// <summary>
-    /// Pending until EffectLayerViewModel compiles (it waits on Stage, StageMerger and the cycle of
-    /// the stage view models); rename to .cs then. LabelFor touches no WPF type.
+    /// LabelFor touches no WPF type.
     /// </summary>
     public class EffectLayerViewModelTests
     {

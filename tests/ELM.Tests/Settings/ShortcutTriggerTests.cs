@@ -7,7 +7,6 @@ using Xunit;
 namespace ELM.Tests.Settings
 {
     /// <summary>
-    /// Pending until ViewModel/Shortcuts compiles (it waits on the main cycle); rename to .cs then.
     /// The shortcut map's MIDI triggers: what is saved loads back and fires on its own message only.
     /// </summary>
     public class ShortcutTriggerTests
