@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -85,10 +86,9 @@ namespace ELM.Tests.Diagnostics
             await Analytics.FlushAsync();
             await Analytics.StopAsync();
 
-            string body = Assert.Single(m_bodies);
-            var events = JsonDocument.Parse(body).RootElement.GetProperty("events");
-            Assert.Equal(2, events.GetArrayLength());
-            Assert.Equal("Offline A", events[0].GetProperty("event").GetString());
+            // The pump may have leased A alone before B was tracked, so the events may come in one batch or two.
+            var sent = m_bodies.SelectMany(b => JsonDocument.Parse(b).RootElement.GetProperty("events").EnumerateArray()).Select(e => e.GetProperty("event").GetString());
+            Assert.Equal(new[] { "Offline A", "Offline B" }, sent);
             Assert.Empty(Directory.GetFiles(Path.Combine(m_dir, "queue"), "*.json"));
         }
 
