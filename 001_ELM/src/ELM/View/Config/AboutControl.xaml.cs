@@ -56,6 +56,14 @@ namespace ELM.View.Config
 
         private void serverWindowBtn_Click(object sender, RoutedEventArgs e)
         {
+            // Closing the server window only minimizes it, so a second click brings it back.
+            if (m_devServerWindow != null)
+            {
+                ViewConstants.makeSureWindowIsFocused(m_devServerWindow);
+                return;
+            }
+            m_devServerWindow = new ServerWindow(m_view, m_view.Console.Player);
+            m_devServerWindow.Show();
         }
 
         /// <summary>
