@@ -547,7 +547,7 @@ namespace ELM.Model.Media
                         // so two different files with the same name both survive.
                         if (System.IO.File.Exists(destPath))
                         {
-                            destPath = ViewConstants.findUniqueFileName(destDir, System.IO.Path.GetFileNameWithoutExtension(slot.CustomThumbnailPath), System.IO.Path.GetExtension(slot.CustomThumbnailPath));
+                            destPath = ViewConstants.findUniqueFileName(destDir, System.IO.Path.GetFileNameWithoutExtension(slot.CustomThumbnailPath), System.IO.Path.GetExtension(slot.CustomThumbnailPath).TrimStart('.'));
                         }
                         System.IO.File.Copy(slot.CustomThumbnailPath, destPath);
                         thumbnailDestPath = destPath;
@@ -556,7 +556,7 @@ namespace ELM.Model.Media
                     string destPath2 = System.IO.Path.Combine(destDir, System.IO.Path.GetFileName(sourcePath));
                     if (System.IO.File.Exists(destPath2))
                     {
-                        destPath2 = ViewConstants.findUniqueFileName(destDir, System.IO.Path.GetFileNameWithoutExtension(sourcePath), System.IO.Path.GetExtension(sourcePath));
+                        destPath2 = ViewConstants.findUniqueFileName(destDir, System.IO.Path.GetFileNameWithoutExtension(sourcePath), System.IO.Path.GetExtension(sourcePath).TrimStart('.'));
                     }
                     System.IO.File.Copy(slot.Source.FilePath, destPath2);
                     // The slot is reloaded only after both copies succeed; if either copy fails,

@@ -981,7 +981,7 @@ namespace ELM.Model.Input.Http
 							string mediaDir = Path.Combine(Path.GetDirectoryName(Console.SystemInfo.ProjectPath)!, "media");
 							filePath = Path.Combine(mediaDir, Path.GetFileNameWithoutExtension(upload.FileName) + Path.GetExtension(upload.FileName));
 							if (File.Exists(filePath))
-								filePath = ViewConstants.findUniqueFileName(mediaDir, Path.GetFileNameWithoutExtension(upload.FileName) + "-", Path.GetExtension(upload.FileName));
+								filePath = ViewConstants.findUniqueFileName(mediaDir, Path.GetFileNameWithoutExtension(upload.FileName) + "-", Path.GetExtension(upload.FileName).TrimStart('.'));
 							if (!Directory.Exists(mediaDir))
 								Directory.CreateDirectory(mediaDir);
 							using var out1 = File.Create(filePath);
