@@ -97,7 +97,7 @@ namespace ELM.View.DeviceManager
         private void ImportFromFile_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is not DeviceManagerWorkspaceViewModel vm) return;
-            var path = ViewConstants.browseForFile("Import device assignments", "CSV or tab-separated file|*.csv;*.tsv;*.txt|All files|*.*", "");
+            var path = ViewConstants.browseForFile("Import device assignments", "", "CSV or tab-separated file|*.csv;*.tsv;*.txt|All files|*.*");
             if (string.IsNullOrEmpty(path)) return;
             try
             {

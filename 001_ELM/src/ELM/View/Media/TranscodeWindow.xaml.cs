@@ -169,7 +169,7 @@ public partial class TranscodeWindow : MetroWindow
         }
         else
         {
-            var file = ViewConstants.browseForFileSave(Localizer.T("MediaTranscode", "Transcode media"), "Video files", ".mp4", DestPath);
+            var file = ViewConstants.browseForFileSave(Localizer.T("MediaTranscode", "Transcode media"), ".mp4", "Video files", DestPath);
             if (file == null)
                 return;
             DestPath = file;

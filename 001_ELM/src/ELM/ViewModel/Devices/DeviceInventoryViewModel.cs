@@ -323,7 +323,7 @@ namespace ELM.ViewModel.Devices
                 }
             }
             string? path = ViewConstants.browseForFileSave("Inventory.SaveTitle",
-                "Inventory.SaveFilter", "csv", "dmx-inventory");
+                "csv", "Inventory.SaveFilter", "dmx-inventory");
             // A cancelled save dialog returns null or empty and ends the export with no file
             // written.
             if (string.IsNullOrEmpty(path))

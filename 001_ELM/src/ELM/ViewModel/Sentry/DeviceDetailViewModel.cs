@@ -269,7 +269,7 @@ public sealed partial class DeviceDetailViewModel : ObservableObject, IDisposabl
         string uid = d != null ? d.Uid.ToString() : "";
         string label = d != null ? (d.Label ?? "") : "";
 
-        string? path = ViewConstants.browseForFileSave(Lang.Strings.DMX_CHART_EXPORT_TITLE, "Export Files (.csv)|*.csv", "csv", "");
+        string? path = ViewConstants.browseForFileSave(Lang.Strings.DMX_CHART_EXPORT_TITLE, "csv", "Export Files (.csv)|*.csv", "");
         if(string.IsNullOrEmpty(path)) {
             return;
         }

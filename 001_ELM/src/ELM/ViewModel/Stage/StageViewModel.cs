@@ -2713,7 +2713,7 @@ namespace ELM.ViewModel.Stage
                     return;
                 }
 
-                fn = ELM.View.ViewConstants.browseForFileSave(Localizer.T("ExportLEDImageTitle", "Export LED Image"), "PNG file (*.png)|*.png", "", MainView.Console.SystemInfo.ProjectPath != "" ? Path.GetFileNameWithoutExtension(MainView.Console.SystemInfo.ProjectPath) + ".png" : "*.png");
+                fn = ELM.View.ViewConstants.browseForFileSave(Localizer.T("ExportLEDImageTitle", "Export LED Image"), "", "PNG file (*.png)|*.png", MainView.Console.SystemInfo.ProjectPath != "" ? Path.GetFileNameWithoutExtension(MainView.Console.SystemInfo.ProjectPath) + ".png" : "*.png");
                 if (fn == null)
                 {
                     return;
