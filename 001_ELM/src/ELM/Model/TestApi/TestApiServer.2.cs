@@ -511,7 +511,7 @@ namespace ELM.Model.TestApi
                 }
                 if (opacity.HasValue)
                 {
-                    layer.Opacity = Math.Max(0, Math.Min(100, opacity.Value));
+                    layer.Opacity = Math.Max(0, Math.Min(1, opacity.Value));
                 }
                 if (!string.IsNullOrWhiteSpace(region))
                 {
