@@ -64,9 +64,8 @@ public class VideoTranscoder
         // Save the thumbnail near the video file with the same name of the video
         // plus .thumb.png as extension
         string jpegPath = generateThumbnailPath(videoPath);
-        // Only two arguments are passed, so the {2} seek placeholder must be resolved before
-        // ffmpeg gets the arguments, or String.Format throws FormatException.
-        commandLine = String.Format(CultureInfo.InvariantCulture, commandLine, videoPath, jpegPath);
+        // {2} is the seek second: 00, the start, which every video has.
+        commandLine = String.Format(CultureInfo.InvariantCulture, commandLine, videoPath, jpegPath, "00");
 
         try
         {
