@@ -16,8 +16,9 @@ namespace ELM.Tests.Media
             string dir = Directory.CreateTempSubdirectory("elm-thumb").FullName;
             string args = Path.Combine(dir, "args.txt");
             string ffmpeg = Path.Combine(dir, "ffmpeg");
-            // A stand-in executable that records its arguments and writes the output file it is given last.
-            File.WriteAllText(ffmpeg, "#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + args + "'\nfor a; do out=$a; done\necho png > \"$out\"\n");
+            // A stand-in executable that records its arguments and writes the output file it is given last;
+            // it lives a moment, as ffmpeg does, since the transcoder sets its priority once it has started.
+            File.WriteAllText(ffmpeg, "#!/bin/sh\nsleep 1\nprintf '%s\\n' \"$@\" > '" + args + "'\nfor a; do out=$a; done\necho png > \"$out\"\n");
             File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             string video = Path.Combine(dir, "clip.mp4");
             File.WriteAllText(video, "");
