@@ -640,8 +640,8 @@ namespace ELM.Model.TestApi
         private sealed record fn<T1, T2, T3, T4>(T1 name, T2 tier, T3 goldenEligible, T4 tolerateErrors);
         private sealed record fo<T1, T2>(T1 keys, T2 windows);
 
-        // The request state the handlers above hand to the UI thread, with the work done there;
-        // the work is that of the /test/* endpoints beside them (TestApiServer.5.cs).
+        // The request state the handlers above hand to the UI thread; where a /test/* endpoint
+        // (TestApiServer.5.cs) does the same work, its method does it.
 
         /// <summary>Drops every strip of the stage; null when there is no such stage.</summary>
         private sealed class aex
@@ -651,12 +651,7 @@ namespace ELM.Model.TestApi
 
             public object gim()
             {
-                var svms = gil.m_viewModel.StagesViewModel?.Stages;
-                if (svms == null || stageIndex < 0 || stageIndex >= svms.Count)
-                    return null;
-                var all = svms[stageIndex].Model.Fixtures.ToList();
-                svms[stageIndex].deleteFixtures(all);
-                return new { ok = all.Count > 0, removed = all.Count };
+                return gil.ClearStrips(stageIndex);
             }
         }
 
@@ -691,13 +686,7 @@ namespace ELM.Model.TestApi
 
             public object giq()
             {
-                var inventory = gip.m_viewModel.SentryWorkspace?.Inventory;
-                if (inventory == null)
-                    return new { ok = false, error = "no device inventory" };
-                if (!Enum.TryParse<ELM.ViewModel.Devices.DeviceGrouping>(mode, true, out var grouping))
-                    return new { ok = false, error = "unknown grouping: " + mode };
-                inventory.Grouping = grouping;
-                return new { ok = true, grouping = grouping.ToString(), gateways = inventory.GatewayNodes?.Count ?? -1 };
+                return gip.SetDevicesGrouping(mode);
             }
         }
 
@@ -709,19 +698,7 @@ namespace ELM.Model.TestApi
 
             public object gis()
             {
-                Stage s = gir.StageModelAt(stageIndex);
-                if (s == null)
-                    return null;
-                var layers = s.ExtraLayers.Select((l, i) => new
-                {
-                    index = i,
-                    media = l.Zone.MediaId,
-                    blend = l.BlendMode.ToString(),
-                    opacity = l.Opacity,
-                    enabled = l.IsEnabled,
-                    region = new { x = l.RegionX, y = l.RegionY, w = l.RegionW, h = l.RegionH }
-                }).ToList();
-                return new { ok = true, media1 = s.MediaZone1?.MediaId ?? -1, layers };
+                return gir.StageLayersOf(stageIndex);
             }
         }
 
@@ -745,19 +722,7 @@ namespace ELM.Model.TestApi
 
             public object giw()
             {
-                Stage s = giv.StageModelAt(stageIndex);
-                if (s == null)
-                    return null;
-                var console = giv.m_viewModel.Console;
-                ELM.Model.Media.MediaSlot built;
-                lock (console.EvaluateLock)
-                {
-                    built = s.flattenLayersToComposite(console.MediaManager, null);
-                }
-                if (built == null)
-                    return new { ok = false, why = "nothing to compose" };
-                s.evaluateMediaNeeded(0L, 1.0);
-                return new { ok = true, slot = built.Id, compositing = s.HasExtraLayers };
+                return giv.CompositeStage(stageIndex);
             }
         }
 
@@ -769,24 +734,7 @@ namespace ELM.Model.TestApi
 
             public object giy()
             {
-                Stage s = gix.StageModelAt(stageIndex);
-                if (s == null)
-                    return null;
-                var layers = new List<(int slot, StageMerger.EMergeMode blend, double opacity, double x, double y, double w, double h)>();
-                int baseId = (s.MostActiveZone ?? s.MediaZone1)?.Media?.Id ?? -1;
-                foreach (EffectLayer l in s.ExtraLayers)
-                {
-                    if (l.Media != null)
-                        layers.Add((l.Media.Id, l.BlendMode, l.Opacity, l.RegionX, l.RegionY, l.RegionW, l.RegionH));
-                }
-                if (baseId < 0 && layers.Count == 0)
-                    return new { ok = false, why = "nothing to flatten" };
-                var target = gix.m_viewModel.Console.MediaManager.getNextEmptySlot(0);
-                if (target == null)
-                    return new { ok = false, why = "no empty slot" };
-                target.setSourceFromPath(ELM.Model.Media.CompositeMediaSource.pathForLayers(baseId, layers, ""), "Composite", null,
-                    ELM.Model.Media.MediaSlot.ESourceChangeReason.updated, null);
-                return new { ok = true, slot = target.Id, sources = layers.Count + (baseId >= 0 ? 1 : 0) };
+                return gix.FlattenStage(stageIndex);
             }
         }
 
@@ -799,19 +747,7 @@ namespace ELM.Model.TestApi
 
             public string gja()
             {
-                LiveViewModel vm = giz.LiveViewModelAt(stageIndex);
-                if (vm == null)
-                    return "no stage vm";
-                vm.selectThisViewModelForMedia();
-                if (layerIndex < 0)
-                {
-                    vm.ActiveLayer = vm.Layers.FirstOrDefault(l => l.IsBase);
-                    return null;
-                }
-                if (layerIndex >= vm.Layers.Count)
-                    return $"layer {layerIndex} out of range ({vm.Layers.Count} layers)";
-                vm.ActiveLayer = vm.Layers[layerIndex];
-                return null;
+                return giz.SelectLiveLayer(stageIndex, layerIndex);
             }
         }
 
@@ -824,11 +760,7 @@ namespace ELM.Model.TestApi
 
             public string gjc()
             {
-                LiveViewModel vm = gjb.LiveViewModelAt(stageIndex);
-                if (vm == null)
-                    return "no stage vm";
-                vm.selectMedia1(gjb.m_viewModel.Console.MediaManager.getSlot(slotId));
-                return null;
+                return gjb.SelectLiveMedia(stageIndex, slotId);
             }
         }
 
@@ -840,22 +772,7 @@ namespace ELM.Model.TestApi
 
             public object gje()
             {
-                LiveViewModel vm = gjd.LiveViewModelAt(stageIndex);
-                if (vm == null)
-                    return null;
-                int actIdx = vm.ActiveLayer == null ? -2 : vm.Layers.IndexOf(vm.ActiveLayer);
-                var baseBtns = vm.MediaBank1.Where(b => b.IsSelected).Select(b => b.Model.Id).ToList();
-                return new
-                {
-                    ok = true,
-                    activeIndex = actIdx,
-                    activeIsBase = vm.ActiveLayer?.IsBase == true,
-                    activeSlot = vm.ActiveLayer == null ? -1
-                                 : vm.ActiveLayer.IsBase ? vm.Stage.Model.MediaZone1.Media?.Id ?? -1
-                                 : vm.ActiveLayer.Model?.Media?.Id ?? -1,
-                    media1BankSelected = baseBtns.Count,
-                    media1BankSlots = baseBtns
-                };
+                return gjd.LiveSelectionOf(stageIndex);
             }
         }
 
@@ -867,12 +784,7 @@ namespace ELM.Model.TestApi
 
             public string gjg()
             {
-                var svms = gjf.m_viewModel.StagesViewModel?.Stages;
-                if (svms == null || svms.Count == 0)
-                    return "no stages";
-                for (int i = 0; i < svms.Count; i++)
-                    svms[i].IsHidden = i != keep;
-                return null;
+                return gjf.SoloStage(keep);
             }
         }
 
@@ -885,16 +797,7 @@ namespace ELM.Model.TestApi
 
             public string gji()
             {
-                LiveViewModel vm = gjh.LiveViewModelAt(stageIndex);
-                if (vm == null)
-                    return "no stage vm";
-                switch (mode)
-                {
-                    case "layer": vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer); break;
-                    case "output": vm.setPreviewMode(LiveViewModel.EPreviewMode.Output); break;
-                    default: vm.setPreviewMode(LiveViewModel.EPreviewMode.Media); break;
-                }
-                return null;
+                return gjh.SetPreviewMode(stageIndex, mode);
             }
         }
 
@@ -906,13 +809,7 @@ namespace ELM.Model.TestApi
 
             public byte[] gjk()
             {
-                LiveViewModel vm = gjj.LiveViewModelAt(stageIndex);
-                if (vm == null)
-                    return null;
-                vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer);
-                for (int k = 0; k < 5; k++)
-                    vm.tickLayerPreview();
-                return EncodePng(vm.ActiveLayerBitmap);
+                return gjj.LayerBitmapPng(stageIndex);
             }
         }
 
@@ -924,13 +821,7 @@ namespace ELM.Model.TestApi
 
             public byte[] gjm()
             {
-                LiveViewModel vm = gjl.LiveViewModelAt(stageIndex);
-                if (vm == null)
-                    return null;
-                vm.setPreviewMode(LiveViewModel.EPreviewMode.Output);
-                for (int k = 0; k < 6; k++)
-                    vm.tickOutputPreview();
-                return EncodePng(vm.OutputWireBitmap);
+                return gjl.OutputBitmapPng(stageIndex);
             }
         }
 
@@ -941,14 +832,7 @@ namespace ELM.Model.TestApi
 
             public object gjn()
             {
-                Window w = Application.Current.MainWindow;
-                if (w == null || !(FindByAutomationId(w, automationId) is FrameworkElement f))
-                    return null;
-                Visual content = w.Content as Visual ?? w;
-                Rect rect;
-                try { rect = f.TransformToAncestor(content).TransformBounds(new Rect(0, 0, f.ActualWidth, f.ActualHeight)); }
-                catch { rect = new Rect(0, 0, f.ActualWidth, f.ActualHeight); }
-                return new { ok = true, x = rect.X, y = rect.Y, w = rect.Width, h = rect.Height, visible = f.IsVisible };
+                return ElementBounds(automationId);
             }
         }
 
@@ -973,20 +857,7 @@ namespace ELM.Model.TestApi
 
             public byte[] gjq()
             {
-                var svms = gjp.m_viewModel.StagesViewModel?.Stages;
-                if (svms == null || stageIndex < 0 || stageIndex >= svms.Count)
-                    return null;
-                StageViewModel vm = svms[stageIndex];
-                if (vm.MonitorWindow == null)
-                    vm.openMonitor();
-                var w = vm.MonitorWindow;
-                if (w == null)
-                    return null;
-                w.UpdateLayout();
-                byte[] png = RenderToPng(w.Content as Visual ?? w);
-                if (close)
-                    w.Close();
-                return png;
+                return gjp.StageMonitorPng(stageIndex, close);
             }
         }
 
@@ -998,20 +869,7 @@ namespace ELM.Model.TestApi
 
             public bool gjs()
             {
-                var vm = gjr.m_viewModel;
-                switch (mode)
-                {
-                    case "stage": vm.IsInStageMode = true; return true;
-                    case "stage3d": vm.IsInStage3DMode = true; return true;
-                    case "voxel": vm.IsInVoxelMode = true; return true;
-                    case "media": vm.IsInMediaMode = true; return true;
-                    case "perform": vm.IsInPerformMode = true; return true;
-                    case "live": vm.IsInLiveMode = true; return true;
-                    case "sentry": vm.IsInSentryMode = true; return true;
-                    case "devices": vm.IsInDeviceManagerMode = true; return true;
-                    case "settings": vm.IsInSettingsMode = true; return true;
-                    default: return false;
-                }
+                return gjr.SwitchMode(mode);
             }
         }
 

@@ -260,20 +260,22 @@ namespace ELM.Model.TestApi
         private byte[] voxelLive_strip_clear(HttpListenerContext ctx)
         {
             int si = intQ(ctx, "stage", 0);
-            object r = null;
-            Invoke(() =>
-            {
-                var svms = m_viewModel.StagesViewModel?.Stages;
-                if (svms == null || si < 0 || si >= svms.Count)
-                {
-                    return;
-                }
-                StageViewModel svm = svms[si];
-                var all = svm.Model.Fixtures.ToList();
-                svm.deleteFixtures(all); // same command the strips panel's [X] executes
-                r = new { ok = all.Count > 0, removed = all.Count };
-            });
+            object r = Invoke(() => ClearStrips(si));
             return r != null ? Json(r) : bytes("{\"error\":\"no such stage\"}");
+        }
+
+        /// <summary>Drops every strip of the stage; null when there is no such stage.</summary>
+        private object ClearStrips(int si)
+        {
+            var svms = m_viewModel.StagesViewModel?.Stages;
+            if (svms == null || si < 0 || si >= svms.Count)
+            {
+                return null;
+            }
+            StageViewModel svm = svms[si];
+            var all = svm.Model.Fixtures.ToList();
+            svm.deleteFixtures(all); // same command the strips panel's [X] executes
+            return new { ok = all.Count > 0, removed = all.Count };
         }
 
         /// <summary>
@@ -349,57 +351,63 @@ namespace ELM.Model.TestApi
         private byte[] devices_grouping(HttpListenerContext ctx)
         {
             string mode = ctx.Request.QueryString["mode"];
-            object r = Invoke(() =>
-            {
-                DeviceInventoryViewModel inventory = m_viewModel.SentryWorkspace?.Inventory;
-                if (inventory == null)
-                {
-                    return (object) new { ok = false, error = "no device inventory" };
-                }
-                if (!Enum.TryParse<DeviceGrouping>(mode, true, out DeviceGrouping grouping))
-                {
-                    return (object) new { ok = false, error = "unknown grouping: " + mode };
-                }
-                inventory.Grouping = grouping;
-                return (object) new
-                        {
-                            ok = true,
-                            grouping = grouping.ToString(),
-                            gateways = inventory.GatewayNodes?.Count ?? -1
-                        };
-            });
+            object r = Invoke(() => SetDevicesGrouping(mode));
             return Json(r);
+        }
+
+        /// <summary>Sets the inventory's grouping; the reply with the grouping in force, or why not.</summary>
+        private object SetDevicesGrouping(string mode)
+        {
+            DeviceInventoryViewModel inventory = m_viewModel.SentryWorkspace?.Inventory;
+            if (inventory == null)
+            {
+                return new { ok = false, error = "no device inventory" };
+            }
+            if (!Enum.TryParse<DeviceGrouping>(mode, true, out DeviceGrouping grouping))
+            {
+                return new { ok = false, error = "unknown grouping: " + mode };
+            }
+            inventory.Grouping = grouping;
+            return new
+                    {
+                        ok = true,
+                        grouping = grouping.ToString(),
+                        gateways = inventory.GatewayNodes?.Count ?? -1
+                    };
         }
 
         /// <summary>Lists the stage's extra layers (media, blend, opacity, enabled, region) and its Media 1 slot.</summary>
         private byte[] stage_layers(HttpListenerContext ctx)
         {
             int si = intQ(ctx, "stage", 0);
-            object r = Invoke(() =>
-            {
-                Stage s = StageModelAt(si);
-                if (s == null)
-                {
-                    return null;
-                }
-                var layers = s.ExtraLayers.Select((l, i) => new
-                                                  {
-                                                      index = i,
-                                                      media = l.Zone.MediaId,
-                                                      blend = l.BlendMode.ToString(),
-                                                      opacity = l.Opacity,
-                                                      enabled = l.IsEnabled,
-                                                      region = new { x = l.RegionX, y = l.RegionY, w = l.RegionW, h = l.RegionH }
-                                                  })
-                                          .ToList();
-                return (object) new
-                        {
-                            ok = true,
-                            media1 = s.MediaZone1?.MediaId ?? -1,
-                            layers
-                        };
-            });
+            object r = Invoke(() => StageLayersOf(si));
             return r != null ? Json(r) : bytes("{\"error\":\"no such stage\"}");
+        }
+
+        /// <summary>The stage's extra layers and its Media 1 slot; null when there is no such stage.</summary>
+        private object StageLayersOf(int si)
+        {
+            Stage s = StageModelAt(si);
+            if (s == null)
+            {
+                return null;
+            }
+            var layers = s.ExtraLayers.Select((l, i) => new
+                                              {
+                                                  index = i,
+                                                  media = l.Zone.MediaId,
+                                                  blend = l.BlendMode.ToString(),
+                                                  opacity = l.Opacity,
+                                                  enabled = l.IsEnabled,
+                                                  region = new { x = l.RegionX, y = l.RegionY, w = l.RegionW, h = l.RegionH }
+                                              })
+                                      .ToList();
+            return new
+                    {
+                        ok = true,
+                        media1 = s.MediaZone1?.MediaId ?? -1,
+                        layers
+                    };
         }
 
         /// <summary>Renders the stage's LEDs to PNG.</summary>
@@ -415,41 +423,44 @@ namespace ELM.Model.TestApi
         private byte[] stage_flatten(HttpListenerContext ctx)
         {
             int si = intQ(ctx, "stage", 0);
-            object r = Invoke(() =>
-            {
-                Stage s = StageModelAt(si);
-                if (s == null)
-                {
-                    return null;
-                }
-                var layers = new List<(int slot, StageMerger.EMergeMode blend, double opacity, double x, double y, double w, double h)>();
-                int baseId = (s.MostActiveZone ?? s.MediaZone1)?.Media?.Id ?? -1;
-                foreach (EffectLayer l in s.ExtraLayers)
-                {
-                    if (l.Media != null)
-                    {
-                        layers.Add((l.Media.Id, l.BlendMode, l.Opacity, l.RegionX, l.RegionY, l.RegionW, l.RegionH));
-                    }
-                }
-                if (baseId < 0 && layers.Count == 0)
-                {
-                    return (object) new { ok = false, why = "nothing to flatten" };
-                }
-                MediaSlot target = m_viewModel.Console.MediaManager.getNextEmptySlot(0);
-                if (target == null)
-                {
-                    return (object) new { ok = false, why = "no empty slot" };
-                }
-                target.setSourceFromPath(CompositeMediaSource.pathForLayers(baseId, layers, ""), "Composite", null,
-                                         MediaSlot.ESourceChangeReason.updated, null);
-                return (object) new
-                        {
-                            ok = true,
-                            slot = target.Id,
-                            sources = layers.Count + (baseId >= 0 ? 1 : 0)
-                        };
-            });
+            object r = Invoke(() => FlattenStage(si));
             return r != null ? Json(r) : bytes("{\"error\":\"no such stage\"}");
+        }
+
+        /// <summary>Flattens the stage into a composite on the next empty slot; null when there is no such stage.</summary>
+        private object FlattenStage(int si)
+        {
+            Stage s = StageModelAt(si);
+            if (s == null)
+            {
+                return null;
+            }
+            var layers = new List<(int slot, StageMerger.EMergeMode blend, double opacity, double x, double y, double w, double h)>();
+            int baseId = (s.MostActiveZone ?? s.MediaZone1)?.Media?.Id ?? -1;
+            foreach (EffectLayer l in s.ExtraLayers)
+            {
+                if (l.Media != null)
+                {
+                    layers.Add((l.Media.Id, l.BlendMode, l.Opacity, l.RegionX, l.RegionY, l.RegionW, l.RegionH));
+                }
+            }
+            if (baseId < 0 && layers.Count == 0)
+            {
+                return new { ok = false, why = "nothing to flatten" };
+            }
+            MediaSlot target = m_viewModel.Console.MediaManager.getNextEmptySlot(0);
+            if (target == null)
+            {
+                return new { ok = false, why = "no empty slot" };
+            }
+            target.setSourceFromPath(CompositeMediaSource.pathForLayers(baseId, layers, ""), "Composite", null,
+                                     MediaSlot.ESourceChangeReason.updated, null);
+            return new
+                    {
+                        ok = true,
+                        slot = target.Id,
+                        sources = layers.Count + (baseId >= 0 ? 1 : 0)
+                    };
         }
 
         /// <summary>POST /test/live/active?stage=N&amp;layer=I (-1 = Media 1 base) selects the preview layer.</summary>
@@ -457,25 +468,28 @@ namespace ELM.Model.TestApi
         {
             int si = intQ(ctx, "stage", 0);
             int li = intQ(ctx, "layer", -1);
-            string err = Invoke(() =>
-            {
-                LiveViewModel vm = LiveViewModelAt(si);
-                if (vm == null)
-                {
-                    return "no stage vm";
-                }
-                vm.selectThisViewModelForMedia();
-                if (li < 0)
-                {
-                    var baseVm = vm.Layers.FirstOrDefault(l => l.IsBase);
-                    vm.ActiveLayer = baseVm;
-                    return null;
-                }
-                if (li >= vm.Layers.Count) { return $"layer {li} out of range ({vm.Layers.Count} layers)"; }
-                vm.ActiveLayer = vm.Layers[li];
-                return null;
-            });
+            string err = Invoke(() => SelectLiveLayer(si, li));
             return err == null ? Json(new { ok = true }) : bytes($"{{\"error\":\"{err}\"}}");
+        }
+
+        /// <summary>Selects the live preview layer (-1 = the Media 1 base); the error text or null.</summary>
+        private string SelectLiveLayer(int si, int li)
+        {
+            LiveViewModel vm = LiveViewModelAt(si);
+            if (vm == null)
+            {
+                return "no stage vm";
+            }
+            vm.selectThisViewModelForMedia();
+            if (li < 0)
+            {
+                var baseVm = vm.Layers.FirstOrDefault(l => l.IsBase);
+                vm.ActiveLayer = baseVm;
+                return null;
+            }
+            if (li >= vm.Layers.Count) { return $"layer {li} out of range ({vm.Layers.Count} layers)"; }
+            vm.ActiveLayer = vm.Layers[li];
+            return null;
         }
 
         /// <summary>POST /test/live/selectMedia?stage=N&amp;slot=S (sets Media 1, repaints, cues Source monitors if armed).</summary>
@@ -483,64 +497,73 @@ namespace ELM.Model.TestApi
         {
             int si = intQ(ctx, "stage", 0);
             int slotId = intQ(ctx, "slot", -1);
-            string err = Invoke(() =>
-            {
-                LiveViewModel vm = LiveViewModelAt(si);
-                if (vm == null)
-                {
-                    return "no stage vm";
-                }
-                vm.selectMedia1(m_viewModel.Console.MediaManager.getSlot(slotId));
-                return null;
-            });
+            string err = Invoke(() => SelectLiveMedia(si, slotId));
             return err == null ? Json(new { ok = true }) : bytes($"{{\"error\":\"{err}\"}}");
+        }
+
+        /// <summary>Puts the slot on the stage's Media 1; the error text or null.</summary>
+        private string SelectLiveMedia(int si, int slotId)
+        {
+            LiveViewModel vm = LiveViewModelAt(si);
+            if (vm == null)
+            {
+                return "no stage vm";
+            }
+            vm.selectMedia1(m_viewModel.Console.MediaManager.getSlot(slotId));
+            return null;
         }
 
         private byte[] live_state(HttpListenerContext ctx)
         {
             int si = intQ(ctx, "stage", 0);
-            object r = Invoke(() =>
-            {
-                LiveViewModel vm = LiveViewModelAt(si);
-                if (vm == null)
-                {
-                    return null;
-                }
-                int actIdx = vm.ActiveLayer == null ? -2 : vm.Layers.IndexOf(vm.ActiveLayer);
-                var baseBtns = vm.MediaBank1.Where(b => b.IsSelected).Select(b => b.Model.Id).ToList();
-                return (object) new
-                {
-                    ok = true,
-                    activeIndex = actIdx,
-                    activeIsBase = vm.ActiveLayer?.IsBase == true,
-                    activeSlot = vm.ActiveLayer == null ? -1
-                                 : vm.ActiveLayer.IsBase ? vm.Stage.Model.MediaZone1.Media?.Id ?? -1
-                                 : vm.ActiveLayer.Model?.Media?.Id ?? -1,
-                    media1BankSelected = baseBtns.Count,
-                    media1BankSlots = baseBtns
-                };
-            });
+            object r = Invoke(() => LiveSelectionOf(si));
             return r != null ? Json(r) : bytes("{\"error\":\"no stage vm\"}");
+        }
+
+        /// <summary>The live selection of the stage; null when it has no live view model.</summary>
+        private object LiveSelectionOf(int si)
+        {
+            LiveViewModel vm = LiveViewModelAt(si);
+            if (vm == null)
+            {
+                return null;
+            }
+            int actIdx = vm.ActiveLayer == null ? -2 : vm.Layers.IndexOf(vm.ActiveLayer);
+            var baseBtns = vm.MediaBank1.Where(b => b.IsSelected).Select(b => b.Model.Id).ToList();
+            return new
+            {
+                ok = true,
+                activeIndex = actIdx,
+                activeIsBase = vm.ActiveLayer?.IsBase == true,
+                activeSlot = vm.ActiveLayer == null ? -1
+                             : vm.ActiveLayer.IsBase ? vm.Stage.Model.MediaZone1.Media?.Id ?? -1
+                             : vm.ActiveLayer.Model?.Media?.Id ?? -1,
+                media1BankSelected = baseBtns.Count,
+                media1BankSlots = baseBtns
+            };
         }
 
         /// <summary>Hides every stage but the one at ?stage=N, so that only its strip field is drawn.</summary>
         private byte[] monitor_stage(HttpListenerContext ctx)
         {
             int keep = intQ(ctx, "stage", 0);
-            string err = Invoke(() =>
-            {
-                var svms = m_viewModel.StagesViewModel?.Stages;
-                if (svms == null || svms.Count == 0)
-                {
-                    return "no stages";
-                }
-                for (int i = 0; i < svms.Count; i++)
-                {
-                    svms[i].IsHidden = i != keep;
-                }
-                return null;
-            });
+            string err = Invoke(() => SoloStage(keep));
             return err == null ? bytes("{\"ok\":true}") : bytes($"{{\"error\":\"{err}\"}}");
+        }
+
+        /// <summary>Hides every stage but the one kept; the error text or null.</summary>
+        private string SoloStage(int keep)
+        {
+            var svms = m_viewModel.StagesViewModel?.Stages;
+            if (svms == null || svms.Count == 0)
+            {
+                return "no stages";
+            }
+            for (int i = 0; i < svms.Count; i++)
+            {
+                svms[i].IsHidden = i != keep;
+            }
+            return null;
         }
 
         /// <summary>Sets the live preview mode of a stage. Query: stage, mode (layer|output, anything else = media).</summary>
@@ -548,22 +571,25 @@ namespace ELM.Model.TestApi
         {
             int si = intQ(ctx, "stage", 0);
             string mode = ctx.Request.QueryString["mode"];
-            string err = Invoke(() =>
-            {
-                LiveViewModel vm = LiveViewModelAt(si);
-                if (vm == null)
-                {
-                    return "no stage vm";
-                }
-                switch (mode)
-                {
-                    case "layer": vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer); break;
-                    case "output": vm.setPreviewMode(LiveViewModel.EPreviewMode.Output); break;
-                    default: vm.setPreviewMode(LiveViewModel.EPreviewMode.Media); break;
-                }
-                return null;
-            });
+            string err = Invoke(() => SetPreviewMode(si, mode));
             return err == null ? Json(new { ok = true }) : bytes($"{{\"error\":\"{err}\"}}");
+        }
+
+        /// <summary>Sets the live preview mode (layer, output, anything else media); the error text or null.</summary>
+        private string SetPreviewMode(int si, string mode)
+        {
+            LiveViewModel vm = LiveViewModelAt(si);
+            if (vm == null)
+            {
+                return "no stage vm";
+            }
+            switch (mode)
+            {
+                case "layer": vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer); break;
+                case "output": vm.setPreviewMode(LiveViewModel.EPreviewMode.Output); break;
+                default: vm.setPreviewMode(LiveViewModel.EPreviewMode.Media); break;
+            }
+            return null;
         }
 
         /// <summary>
@@ -573,76 +599,85 @@ namespace ELM.Model.TestApi
         private byte[] live_layerBitmap(HttpListenerContext ctx)
         {
             int si = intQ(ctx, "stage", 0);
-            return Invoke(() =>
+            return Invoke(() => LayerBitmapPng(si));
+        }
+
+        /// <summary>The active layer's bitmap as PNG after 5 preview ticks; null when the stage has no live view model.</summary>
+        private byte[] LayerBitmapPng(int si)
+        {
+            LiveViewModel vm = LiveViewModelAt(si);
+            if (vm == null)
             {
-                LiveViewModel vm = LiveViewModelAt(si);
-                if (vm == null)
-                {
-                    return null;
-                }
-                vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer);
-                for (int k = 0; k < 5; k++)
-                {
-                    vm.tickLayerPreview();
-                }
-                return EncodePng(vm.ActiveLayerBitmap);
-            });
+                return null;
+            }
+            vm.setPreviewMode(LiveViewModel.EPreviewMode.Layer);
+            for (int k = 0; k < 5; k++)
+            {
+                vm.tickLayerPreview();
+            }
+            return EncodePng(vm.ActiveLayerBitmap);
         }
 
         /// <summary>PNG of the stage's unified final output wire (Output mode), after 6 preview ticks.</summary>
         private byte[] live_outputBitmap(HttpListenerContext ctx)
         {
             int si = intQ(ctx, "stage", 0);
-            return Invoke(() =>
+            return Invoke(() => OutputBitmapPng(si));
+        }
+
+        /// <summary>The stage's final output as PNG after 6 preview ticks; null when the stage has no live view model.</summary>
+        private byte[] OutputBitmapPng(int si)
+        {
+            LiveViewModel vm = LiveViewModelAt(si);
+            if (vm == null)
             {
-                LiveViewModel vm = LiveViewModelAt(si);
-                if (vm == null)
-                {
-                    return null;
-                }
-                vm.setPreviewMode(LiveViewModel.EPreviewMode.Output);
-                for (int k = 0; k < 6; k++)
-                {
-                    vm.tickOutputPreview();
-                }
-                return EncodePng(vm.OutputWireBitmap);
-            });
+                return null;
+            }
+            vm.setPreviewMode(LiveViewModel.EPreviewMode.Output);
+            for (int k = 0; k < 6; k++)
+            {
+                vm.tickOutputPreview();
+            }
+            return EncodePng(vm.OutputWireBitmap);
         }
 
         /// <summary>/test/element → JSON rect (window coordinates) + visibility of the element so named.</summary>
         private byte[] element_json(HttpListenerContext ctx)
         {
             string name = ctx.Request.QueryString["name"];
-            var hit = Invoke<object>(() =>
-            {
-                Window w = Application.Current.MainWindow;
-                if (w == null)
-                {
-                    return null;
-                }
-                FrameworkElement f = FindByAutomationId(w, name) as FrameworkElement;
-                if (f == null)
-                {
-                    return null;
-                }
-                // Clip/transform put the element into a shifted space: an absolute-position "click here" is
-                // derived from THIS, not from DesiredSize. Falls back to the local rect if it cannot transform
-                // (detached subtree).
-                Visual content = w.Content as Visual ?? w;
-                Rect rect;
-                try { rect = f.TransformToAncestor(content).TransformBounds(new Rect(0, 0, f.ActualWidth, f.ActualHeight)); }
-                catch { rect = new Rect(0, 0, f.ActualWidth, f.ActualHeight); }
-                return (object) new
-                        {
-                            ok = true,
-                            x = rect.X,
-                            y = rect.Y,
-                            w = rect.Width,
-                            h = rect.Height,
-                            visible = f.IsVisible
-                        };
-            });
+            var hit = Invoke<object>(() => ElementBounds(name));
             return hit != null ? Json(hit) : bytes("{\"ok\":false}");
+        }
+
+        /// <summary>The element's rect in window coordinates and its visibility; null when not found.</summary>
+        private static object ElementBounds(string name)
+        {
+            Window w = Application.Current.MainWindow;
+            if (w == null)
+            {
+                return null;
+            }
+            FrameworkElement f = FindByAutomationId(w, name) as FrameworkElement;
+            if (f == null)
+            {
+                return null;
+            }
+            // Clip/transform put the element into a shifted space: an absolute-position "click here" is
+            // derived from THIS, not from DesiredSize. Falls back to the local rect if it cannot transform
+            // (detached subtree).
+            Visual content = w.Content as Visual ?? w;
+            Rect rect;
+            try { rect = f.TransformToAncestor(content).TransformBounds(new Rect(0, 0, f.ActualWidth, f.ActualHeight)); }
+            catch { rect = new Rect(0, 0, f.ActualWidth, f.ActualHeight); }
+            return new
+                    {
+                        ok = true,
+                        x = rect.X,
+                        y = rect.Y,
+                        w = rect.Width,
+                        h = rect.Height,
+                        visible = f.IsVisible
+                    };
         }
 
         /// <summary>PNG of the element with x:Name=q (e.g. AutoWindow) rendered off-screen, popups included.</summary>
@@ -661,31 +696,34 @@ namespace ELM.Model.TestApi
         {
             int si = intQ(ctx, "stage", 0);
             bool close = string.Equals(ctx.Request.QueryString["close"], "1", StringComparison.OrdinalIgnoreCase);
-            return Invoke(() =>
+            return Invoke(() => StageMonitorPng(si, close));
+        }
+
+        /// <summary>The stage's monitor window (opened if need be) as PNG, closed after when asked; null when there is none.</summary>
+        private byte[] StageMonitorPng(int si, bool close)
+        {
+            var svms = m_viewModel.StagesViewModel?.Stages;
+            if (svms == null || si < 0 || si >= svms.Count)
             {
-                var svms = m_viewModel.StagesViewModel?.Stages;
-                if (svms == null || si < 0 || si >= svms.Count)
-                {
-                    return null;
-                }
-                StageViewModel vm = svms[si];
-                if (vm.MonitorWindow == null)
-                {
-                    vm.openMonitor();
-                }
-                StageMonitorWindow w = vm.MonitorWindow;
-                if (w == null)
-                {
-                    return null;
-                }
-                w.UpdateLayout();
-                byte[] png = RenderToPng(w.Content as Visual ?? w);
-                if (close)
-                {
-                    w.Close();
-                }
-                return png;
-            });
+                return null;
+            }
+            StageViewModel vm = svms[si];
+            if (vm.MonitorWindow == null)
+            {
+                vm.openMonitor();
+            }
+            StageMonitorWindow w = vm.MonitorWindow;
+            if (w == null)
+            {
+                return null;
+            }
+            w.UpdateLayout();
+            byte[] png = RenderToPng(w.Content as Visual ?? w);
+            if (close)
+            {
+                w.Close();
+            }
+            return png;
         }
 
         /// <summary>
@@ -694,27 +732,29 @@ namespace ELM.Model.TestApi
         /// </summary>
         private byte[] set_mode(HttpListenerContext ctx)
         {
-            var applied = Invoke(() =>
-            {
-                string m = ctx.Request.QueryString["mode"] ?? "settings";
-                bool ok = true;
-                switch (m)
-                {
-                    case "stage": m_viewModel.IsInStageMode = true; break;
-                    case "stage3d": m_viewModel.IsInStage3DMode = true; break;
-                    case "voxel": m_viewModel.IsInVoxelMode = true; break;
-                    case "media": m_viewModel.IsInMediaMode = true; break;
-                    case "perform": m_viewModel.IsInPerformMode = true; break;
-                    case "live": m_viewModel.IsInLiveMode = true; break;
-                    case "sentry": m_viewModel.IsInSentryMode = true; break;
-                    case "devices": m_viewModel.IsInDeviceManagerMode = true; break;
-                    case "settings": m_viewModel.IsInSettingsMode = true; break;
-                    default: ok = false; break;
-                }
-
-                return ok;
-            });
+            var applied = Invoke(() => SwitchMode(ctx.Request.QueryString["mode"] ?? "settings"));
             return bytes(applied ? "{\"ok\":true}" : "{\"ok\":false,\"error\":\"mode: stage|stage3d|voxel|media|perform|live|sentry|devices|settings\"}");
+        }
+
+        /// <summary>Switches the main window's mode; false for a mode it does not have.</summary>
+        private bool SwitchMode(string m)
+        {
+            bool ok = true;
+            switch (m)
+            {
+                case "stage": m_viewModel.IsInStageMode = true; break;
+                case "stage3d": m_viewModel.IsInStage3DMode = true; break;
+                case "voxel": m_viewModel.IsInVoxelMode = true; break;
+                case "media": m_viewModel.IsInMediaMode = true; break;
+                case "perform": m_viewModel.IsInPerformMode = true; break;
+                case "live": m_viewModel.IsInLiveMode = true; break;
+                case "sentry": m_viewModel.IsInSentryMode = true; break;
+                case "devices": m_viewModel.IsInDeviceManagerMode = true; break;
+                case "settings": m_viewModel.IsInSettingsMode = true; break;
+                default: ok = false; break;
+            }
+
+            return ok;
         }
 
         /// <summary>
@@ -777,35 +817,38 @@ namespace ELM.Model.TestApi
         private byte[] stage_composite(HttpListenerContext ctx)
         {
             int si = intQ(ctx, "stage", 0);
-            var r = Invoke(() =>
-            {
-                Stage s = StageModelAt(si);
-                if (s == null)
-                {
-                    return null;
-                }
-                MediaManager mm = m_viewModel.Console.MediaManager;
-                MediaSlot built;
-                lock (m_viewModel.Console.EvaluateLock)
-                {
-                    built = s.flattenLayersToComposite(mm, null);
-                }
-
-                if (built == null)
-                {
-                    return (object) new
-                            {
-                                ok = false, why = "nothing to compose"
-                            };
-                }
-
-                s.evaluateMediaNeeded(0L, 1.0);
-                return (object) new
-                        {
-                            ok = true, slot = built.Id, compositing = s.HasExtraLayers
-                        };
-            });
+            var r = Invoke(() => CompositeStage(si));
             return r != null ? Json(r) : bytes("{\"error\":\"no such stage\"}");
+        }
+
+        /// <summary>Builds the stage's composite source and evaluates it once; null when there is no such stage.</summary>
+        private object CompositeStage(int si)
+        {
+            Stage s = StageModelAt(si);
+            if (s == null)
+            {
+                return null;
+            }
+            MediaManager mm = m_viewModel.Console.MediaManager;
+            MediaSlot built;
+            lock (m_viewModel.Console.EvaluateLock)
+            {
+                built = s.flattenLayersToComposite(mm, null);
+            }
+
+            if (built == null)
+            {
+                return new
+                        {
+                            ok = false, why = "nothing to compose"
+                        };
+            }
+
+            s.evaluateMediaNeeded(0L, 1.0);
+            return new
+                    {
+                        ok = true, slot = built.Id, compositing = s.HasExtraLayers
+                    };
         }
         #endregion
 
