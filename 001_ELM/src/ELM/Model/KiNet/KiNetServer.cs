@@ -243,7 +243,7 @@ namespace ELM.Model.KiNet
             fillHeader(m_syncPacket, OPCODE_SYNC);
         }
 
-        private void fillHeader(byte[] header,ushort opCode)
+        protected void fillHeader(byte[] header,ushort opCode)
         {
             header[0] = 0x04;
             header[1] = 0x01;

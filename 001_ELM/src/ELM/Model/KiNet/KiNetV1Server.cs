@@ -12,21 +12,14 @@ namespace ELM.Model.KiNet
         /// </summary>
         private const int DMXOUT_HEADER_SIZE = 21;
         private const int DMXOUT_PORT_OFFSET = 12;
+        private const ushort OPCODE_DMXOUT = 0x0101;
 
         public override byte[] generateOutputHeader()
         {
             byte[] header = new byte[DMXOUT_HEADER_SIZE];
-            header[0] = 0x04;
-            header[1] = 0x01;
-            header[2] = 0xDC;
-            header[3] = 0x4A;
-            // Version 1 and the DMXOUT type 0x0101, both low byte first like the PortOut header.
-            header[4] = 0x01;
-            header[5] = 0x00;
-            header[6] = 0x01;
-            header[7] = 0x01;
-            // Sequence (8..11), port, flags and timer stay 0. The universe is the wildcard, so the
-            // supply takes the packet whatever universe it is set to.
+            fillHeader(header, OPCODE_DMXOUT);
+            // Sequence, port, flags and timer stay 0. The universe is the wildcard, so the supply takes
+            // the packet whatever universe it is set to.
             header[16] = 0xFF;
             header[17] = 0xFF;
             header[18] = 0xFF;
