@@ -9,14 +9,24 @@ namespace ELM.View.Stage
 {
     /// <summary>
     /// The stage editor area of the main window: one tab per stage of the StagesViewModel it gets as
-    /// data context, each holding a StageView. The main window reaches the selected stage through it.
+    /// data context, each holding a StageView, and a button under them that opens the stage manager.
+    /// The main window reaches the selected stage through it.
     /// </summary>
     public class StagesView : UserControl
     {
         public StagesView()
         {
             m_tabs = new TabControl();
-            Content = m_tabs;
+            var manageBtn = new Button { Content = "Manage Stages" };
+            manageBtn.Click += manageBtn_Click;
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Children = { manageBtn } };
+            Grid.SetRow(buttons, 1);
+            grid.Children.Add(m_tabs);
+            grid.Children.Add(buttons);
+            Content = grid;
             DataContextChanged += StagesView_DataContextChanged;
         }
 
@@ -94,6 +104,24 @@ namespace ELM.View.Stage
             rebuildTabs();
         }
 
+        private void manageBtn_Click(object sender, RoutedEventArgs e)
+        {
+            if (m_viewModel == null || m_mainView == null)
+            {
+                return;
+            }
+            // One manager at a time: a second click focuses the open one.
+            if (m_manager != null)
+            {
+                ViewConstants.makeSureWindowIsFocused(m_manager);
+                return;
+            }
+            // Cleared on Closed, so the next click opens a fresh window.
+            m_manager = new StagesManagerWindow(m_viewModel, m_mainView);
+            m_manager.Closed += (s, a) => m_manager = null;
+            m_manager.Show();
+        }
+
         private void Stages_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             rebuildTabs();
@@ -131,5 +159,6 @@ namespace ELM.View.Stage
         private readonly TabControl m_tabs;
         private StagesViewModel m_viewModel;
         private IMainView m_mainView;
+        private StagesManagerWindow m_manager;
     }
 }
