@@ -138,6 +138,9 @@ namespace ELM.View.Stage
 
             previewBtn.Click += new RoutedEventHandler(previewBtn_Click);
 
+            undoBtn.Click += new RoutedEventHandler(undoBtn_Click);
+            redoBtn.Click += new RoutedEventHandler(redoBtn_Click);
+
             stripFilterBox.FilterChanged += new FilterBox.FilterChangedHandler(stripFilterBox_FilterChanged);
 
             DataContextChanged += StageView_DataContextChanged;
@@ -993,6 +996,16 @@ namespace ELM.View.Stage
         void previewBtn_Click(object sender, RoutedEventArgs a) 
         {
             ViewModel.openMonitor();
+        }
+
+        void undoBtn_Click(object sender, RoutedEventArgs a)
+        {
+            ViewModel.undo();
+        }
+
+        void redoBtn_Click(object sender, RoutedEventArgs a)
+        {
+            ViewModel.redo();
         }
 
         void duplicateStripBtn_Click(object sender, RoutedEventArgs a) 
