@@ -36,7 +36,7 @@ namespace netDxf
             {
                 if (!int.TryParse(lines[i].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int code))
                     return null;
-                pairs.Add((code, lines[i + 1].Trim()));
+                pairs.Add((code, lines[i + 1]));
             }
             if (!pairs.Any(p => p.Code == 0 && p.Value == "SECTION"))
                 return null;
