@@ -394,6 +394,19 @@ namespace ELM
             {
                 UiDispatch.CheckBeginInvokeOnUI(async () =>
                 {
+                    // Still the same window
+                    if (IsActive && ViewModel.Selected != null)
+                    {
+                        // The trigger takes its type, name, page and id from the incoming message
+                        // and is bound to the selected action.
+                        var newTrigger = new OS2LActionTrigger(new OS2LManager.MessageInfo { type = e.type, name = e.name, page = e.page, id = e.id }, ViewModel.Selected.ActionIdentifier);
+                        // Clear if conflicting name
+                        if (await clearIfOtherActionIsUsingTheSameShortcut(m_OS2LActionTriggers.Triggers, newTrigger, false))
+                        {
+                            // Set in view model
+                            ViewModel.Selected.OS2LTrigger = newTrigger;
+                        }
+                    }
                 });
             }
             /// <summary>
@@ -447,9 +460,13 @@ namespace ELM
                     // Clear the trigger
                     if (actionUsingTheSameTrigger != null)
                     {
-                        // Only MIDI and keyboard triggers can be cleared here. Any call with midi
-                        // false clears the keyboard trigger.
-                        if (midi)
+                        // An OS2L trigger clears the OS2L trigger; otherwise midi false clears the
+                        // keyboard trigger.
+                        if (newTrigger is OS2LActionTrigger)
+                        {
+                            actionUsingTheSameTrigger.OS2LTrigger = null;
+                        }
+                        else if (midi)
                         {
                             actionUsingTheSameTrigger.MidiTrigger = null;
                         }
