@@ -76,6 +76,34 @@ namespace ELM.Tests.Inputs
             }
         }
 
+        [Fact]
+        public void OS2LFirstBeatRestartsTheBeatCount()
+        {
+            var os2l = new OS2LManager { Port = freePort() };
+            using var tempo = new MasterTempo();
+            tempo.setManager(new MidiManager(), os2l);
+            tempo.Source = MasterTempo.ETempoSource.OS2L;
+            tempo.Tap();
+            os2l.start();
+            try
+            {
+                using var client = connect(os2l.Port);
+                int beatNumber = -1;
+                Func<bool> beatArrived = () => tempo.Provider.evaluteIsBeat(out beatNumber);
+                client.GetStream().Write(Encoding.ASCII.GetBytes("{\"type\":\"BPM\",\"running\":true,\"beat\":2}{\"type\":\"BPM\",\"running\":true,\"beat\":3}"));
+                Assert.True(waitFor(() => beatArrived() && beatNumber == 1));
+
+                // Beat 1 of a running host starts the sequence again, as a MIDI clock start does.
+                client.GetStream().Write(Encoding.ASCII.GetBytes("{\"type\":\"BPM\",\"running\":true,\"beat\":1}"));
+                Assert.True(waitFor(beatArrived));
+                Assert.Equal(0, beatNumber);
+            }
+            finally
+            {
+                os2l.stop();
+            }
+        }
+
         private static int freePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

@@ -294,6 +294,12 @@ namespace ELM.Model.OS2L
                         m_bpm = bpm.Value;
                         OnBPMChanged?.Invoke(this, m_bpm);
                     }
+                    // The first beat of a running sequence restarts the count, as a MIDI clock
+                    // start does; it is raised before the beat itself, in MIDI's order.
+                    if (state == true && beat == 1)
+                    {
+                        OnBeatStartSequence?.Invoke(this, EventArgs.Empty);
+                    }
                     OnBeat?.Invoke(this, EventArgs.Empty);
                 }
                 else
