@@ -39,6 +39,11 @@ namespace ELM.View.Sequences
             // maximized width.
             MinWidth = Width;
 
+            // The master tempo's own range, set before the DataContext so the bound BPM is never
+            // clamped to the slider's default 0..10 and written back.
+            masterBpmSlider.Minimum = MasterTempo.MinBpm;
+            masterBpmSlider.Maximum = MasterTempo.MaxBpm;
+
             m_groupsPerformer = manager.GroupsPerformer;
             DataContext = m_groupsPerformer;
 
