@@ -1983,7 +1983,7 @@ namespace ELM.Model.Artnet
       data[ARTNET_STATUS1_OFFSET] = 0xF0;
 
       // Short name
-      Encoding.ASCII.GetBytes(LONGNAME).CopyTo(data, 26);
+      Encoding.ASCII.GetBytes(SHORTNAME).CopyTo(data, 26);
 
       // Long name, tagged with the takeover role
       string longNameVal = LONGNAME;
