@@ -112,14 +112,16 @@ namespace ELM.Model
             m_renderBackend = renderBackend;
 
             m_rdmManager = new RdmManager(m_deviceRegistry);
-            // Recipient lists come through lambdas, so edits to NotificationConfig are read when a
-            // channel calls them rather than fixed here.
+            // Recipient lists and service addresses come through lambdas, so edits to
+            // NotificationConfig are read when a channel calls them rather than fixed here.
             var notificationChannels = new List<INotificationChannel> {
                 new InAppNotificationChannel(m_eventHandler),
                 new SendGridChannel(SentryHttp.Client, m_sentrySecrets,
-                    () => SentryNotificationConfig.SplitRecipients(m_ruleStore.NotificationConfig.EmailRecipients)),
+                    () => SentryNotificationConfig.SplitRecipients(m_ruleStore.NotificationConfig.EmailRecipients),
+                    () => m_ruleStore.NotificationConfig.EmailServiceUrl),
                 new TwilioChannel(SentryHttp.Client, m_sentrySecrets,
-                    () => SentryNotificationConfig.SplitRecipients(m_ruleStore.NotificationConfig.SmsRecipients))
+                    () => SentryNotificationConfig.SplitRecipients(m_ruleStore.NotificationConfig.SmsRecipients),
+                    () => m_ruleStore.NotificationConfig.SmsServiceUrl)
             };
             m_sentryEngine = new SentryRuleEngine(m_deviceRegistry, m_ruleStore, notificationChannels, null);
             m_pollService = new RdmPollService(m_deviceRegistry, () => m_rdmManager?.AttachedServer, m_pollConfig, null, null, null, null) {
