@@ -459,16 +459,16 @@ namespace ELM.ViewModel.Sentry
         public void SaveSettings(string newSendGridApiKey, string newTwilioAuthToken)
         {
             // Only the non-secret channel settings go into the rule store. The credentials are
-            // written separately through the secret store.
+            // written separately through the secret store. Settings not edited here, such as the
+            // service addresses, are kept.
             mutateStore(delegate
             {
-                m_store.NotificationConfig = new SentryNotificationConfig
-                {
-                    EmailEnabled = EmailEnabled,
-                    EmailRecipients = EmailRecipients ?? "",
-                    SmsEnabled = SmsEnabled,
-                    SmsRecipients = SmsRecipients ?? "",
-                };
+                SentryNotificationConfig config = m_store.NotificationConfig.Clone();
+                config.EmailEnabled = EmailEnabled;
+                config.EmailRecipients = EmailRecipients ?? "";
+                config.SmsEnabled = SmsEnabled;
+                config.SmsRecipients = SmsRecipients ?? "";
+                m_store.NotificationConfig = config;
             });
 
             // Existing secrets are read so that a blank field means "keep the stored value" rather
