@@ -108,7 +108,7 @@ namespace ELM.Model.Sentry
         }
 
         /// <summary>
-        /// Sends a sample alert through every configured channel.
+        /// Sends a sample alert through every configured channel that is switched on.
         /// </summary>
         public void SendTestAlert(SentrySeverity severity)
         {
@@ -292,11 +292,13 @@ namespace ELM.Model.Sentry
             {
                 Log.Error("Sentry alert listener failed", ex);
             }
+            // E-mail and SMS go out only while their switch in the notification settings is on.
+            SentryNotificationConfig config = m_store.NotificationConfig;
             foreach (INotificationChannel channel in m_channels)
             {
                 bool wanted = channel.Kind == SentryChannelKind.InApp
-                    || (channel.Kind == SentryChannelKind.Email && email)
-                    || (channel.Kind == SentryChannelKind.Sms && sms);
+                    || (channel.Kind == SentryChannelKind.Email && email && config.EmailEnabled)
+                    || (channel.Kind == SentryChannelKind.Sms && sms && config.SmsEnabled);
                 if (!wanted || !channel.IsConfigured) continue;
                 // Sending runs off the evaluation pass, so a slow service does not hold it up.
                 _ = channel.SendAsync(alert, CancellationToken.None);
