@@ -869,7 +869,11 @@ namespace ELM.ViewModel {
                     m_console.RdmPollConfig, control: m_console.RdmControlService,
                     onError: (title, detail) => m_console.EventHandler.onError(title, detail),
                     onInfo: (title, detail) => m_console.EventHandler.onInfo(title, detail));
-                m_deviceManagerWorkspace = new DeviceManagerWorkspaceViewModel(m_console);
+                m_deviceManagerWorkspace = new DeviceManagerWorkspaceViewModel(m_console)
+                {
+                    MarkShowModified = () => m_mainView.HasBeenModified = true,
+                    OpenSentry = () => IsInSentryMode = true
+                };
 
                 // Voxel stages loaded with a project get their view models and live entries too.
                 m_console.VoxelStageAdded += (a, stage) => runOnUi(() => addVoxelStageViewModels(stage));
