@@ -60,6 +60,47 @@ namespace ELM.Tests.Devices
         }
 
         [Fact]
+        public async Task ASwitchedOffChannelSendsNothingWhileTheOtherStillDoes()
+        {
+            using var service = new NotificationServiceStandIn();
+            var store = new RuleStore();
+            store.NotificationConfig = new SentryNotificationConfig
+            {
+                EmailEnabled = false, EmailRecipients = "ops@example.org", EmailServiceUrl = service.BaseUrl + "v3/mail/send",
+                SmsEnabled = true, SmsRecipients = "+15552222", SmsServiceUrl = service.BaseUrl + "Accounts/",
+            };
+            using var http = new HttpClient();
+            var secrets = new MemorySecrets { Value = s_secrets };
+            // The channels read the store's settings as the Console hands them over.
+            using var engine = new SentryRuleEngine(new ELM.Model.Devices.DeviceRegistry(), store, new INotificationChannel[]
+            {
+                new SendGridChannel(http, secrets, () => SentryNotificationConfig.SplitRecipients(store.NotificationConfig.EmailRecipients), () => store.NotificationConfig.EmailServiceUrl),
+                new TwilioChannel(http, secrets, () => SentryNotificationConfig.SplitRecipients(store.NotificationConfig.SmsRecipients), () => store.NotificationConfig.SmsServiceUrl),
+            }, null);
+
+            engine.SendTestAlert(SentrySeverity.Info);
+
+            // Sends run off the caller; the SMS arriving shows the e-mail had its chance too.
+            for (int i = 0; i < 100 && service.Requests.Count == 0; i++) await Task.Delay(50);
+            await Task.Delay(300);
+            Assert.Equal("/Accounts/AC1/Messages.json", Assert.Single(service.Requests).Path);
+        }
+
+        [Fact]
+        public void SavingTheSettingsKeepsTheServiceAddresses()
+        {
+            var store = new RuleStore();
+            store.NotificationConfig = new SentryNotificationConfig { EmailServiceUrl = "http://127.0.0.1:1/v3/mail/send", SmsServiceUrl = "http://127.0.0.1:1/Accounts/" };
+            var vm = new ELM.ViewModel.Sentry.SentryViewModel(store, null, new MemorySecrets { Value = s_secrets });
+
+            vm.EmailRecipients = "ops@example.org";
+            vm.SaveSettings("", "");
+
+            Assert.Equal(("ops@example.org", "http://127.0.0.1:1/v3/mail/send", "http://127.0.0.1:1/Accounts/"),
+                (store.NotificationConfig.EmailRecipients, store.NotificationConfig.EmailServiceUrl, store.NotificationConfig.SmsServiceUrl));
+        }
+
+        [Fact]
         public void RulesAndNotificationSettingsSurviveSaveAndLoad()
         {
             var saved = new RuleStore();
