@@ -808,10 +808,12 @@ namespace ELM.View.Media
                 var w = new MediaPickerWindow();
                 if(!w.ShowDialog().GetValueOrDefault()) return -1;
                 // A launcher entry starts a second dialog for that media type; otherwise the
-                // picker returned effects, which are applied here.
+                // picker returned effects, which are applied here. The catalog's tags are not the
+                // media type codes: they are translated here, and a tile whose source the program
+                // lacks opens nothing.
                 if(w.LauncherEntry != null)
                 {
-                    return w.LauncherEntry.LauncherTag;
+                    return w.LauncherEntry.LauncherTag switch { 0 => 0, 1 => 1, 10 => 7, _ => -1 };
                 }
 
                 applyEffectSelection(fromSlot, w.SelectedEffects, w.Grayscale);

@@ -69,9 +69,9 @@ namespace ELM.Model.Media.Library {
         // =========================================================================
 
         private static IEnumerable<MediaCatalogEntry> buildLaunchers() {
-            // The tag is the launcher's dispatch key and also becomes its Id, so it must stay
-            // stable and must match the cases in MediaSearchSynonyms.forLauncher. Tags 3 and 5 are
-            // not used here.
+            // The tag is the launcher's key (MediaLibraryControl.selectMedia translates it to a media
+            // type code) and also becomes its Id, so it must stay stable and must match the cases in
+            // MediaSearchSynonyms.forLauncher. Tags 3 and 5 are not used here.
             yield return launcher(0, MediaGroup.Files, MediaEntryKind.FileDialog,
                 "Any Media File", Localizer.T("Media_AnyFile", "Any Media File"));
             yield return launcher(1, MediaGroup.LiveInput, MediaEntryKind.Launcher,
