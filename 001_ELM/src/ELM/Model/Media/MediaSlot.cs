@@ -339,9 +339,9 @@ namespace ELM.Model.Media
         private Boolean isPathAnImage(String path)
         {
             var extension = Path.GetExtension(path).ToLowerInvariant().Replace(".","", StringComparison.Ordinal);
-            // Only the part after the last '|' is used, split on ';'. The accepted extensions are
-            // jpeg, jpg, jpe, jif, jfif and jfi. The other entries are ignored.
-            var imageExtensions = "netx.*.jpeg|jpg;jpe;jif;jfif;jfi|netx.*.png|netx.*.gif|netx.*.cr7|netx.*.tiff|netx.*.tif|netx.*.bmp".Split('|').Last().Split(';').Select(f => f.Replace(".", "", StringComparison.Ordinal).ToLowerInvariant());
+            // Only the part after the '|' of the image filter is used. Entries are trimmed, so the
+            // spaces after some semicolons do no harm.
+            var imageExtensions = Constants.OPEN_IMAGE_FILTER.Split('|').Last().Split(';').Select(f => f.Replace("*.", "", StringComparison.Ordinal).Trim().ToLowerInvariant());
             return imageExtensions.ToList().Contains(extension);
         }
 
