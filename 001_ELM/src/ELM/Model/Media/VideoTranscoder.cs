@@ -344,6 +344,10 @@ public class VideoTranscoder
     // The ffmpeg executable to use; when empty, the default one is used
     public string FfmpegExePath { get; set; }
 
+    // transcode's arguments name no container, so ffmpeg takes it from the output's extension;
+    // the transcode window saves .mp4 as well
+    public const string OutputExtension = "mp4";
+
     internal static string ResolveDefaultFfmpegExePath()
     {
         string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");

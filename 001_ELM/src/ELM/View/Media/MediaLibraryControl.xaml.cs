@@ -1138,7 +1138,7 @@ namespace ELM.View.Media
                             // A unique name in the chosen directory keeps distinct sources that
                             // share a base name from overwriting each other's output.
                             string destPath = ViewConstants.findUniqueFileName(destDir,
-                                Path.GetFileNameWithoutExtension(videoPath), Localizer.T(Localizer.D.MediaLibraryControl.BatchTranscodePopup.transcodedSuffix));
+                                Path.GetFileNameWithoutExtension(videoPath) + "_" + Localizer.T(Localizer.D.MediaLibraryControl.BatchTranscodePopup.transcodedSuffix), VideoTranscoder.OutputExtension);
                             transcodedPaths.Add(destPath);
 
                             var transcoder = new VideoTranscoder();
@@ -1226,7 +1226,7 @@ namespace ELM.View.Media
 
             // Get default destination path and find an unused file of this name in output dir.
             var destPath = ViewConstants.findUniqueFileName(Path.GetDirectoryName(slot.Source.FilePath),
-                originalFilename, Localizer.T(Localizer.D.MediaLibraryControl.VideoTranscodeOptionsPopup.transcodedPostfix));
+                originalFilename, VideoTranscoder.OutputExtension);
 
             var dlg = new TranscodeWindow();
 
