@@ -37,6 +37,33 @@ namespace ELM.Tests.Media
         }
 
         [Fact]
+        public void WithoutAPathTheFfmpegInTheProgramsLocalAppDataFolderIsRun()
+        {
+            string dir = Directory.CreateTempSubdirectory("elm-thumb").FullName;
+            string ffmpeg = Path.Combine(dir, "ELM", "bin64", "ELM.ffmpeg.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(ffmpeg));
+            File.WriteAllText(ffmpeg, "#!/bin/sh\nsleep 1\nfor a; do out=$a; done\necho png > \"$out\"\n");
+            File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            string video = Path.Combine(dir, "clip.mp4");
+            File.WriteAllText(video, "");
+            var progress = new WorkProgress();
+            string old = System.Environment.GetEnvironmentVariable("LOCALAPPDATA");
+            System.Environment.SetEnvironmentVariable("LOCALAPPDATA", dir);
+            try
+            {
+                // As the media sources do: no FfmpegExePath is set.
+                new VideoTranscoder().createThumbnail(video, progress);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("LOCALAPPDATA", old);
+            }
+
+            Assert.Empty(progress.Warnings);
+            Assert.True(File.Exists(Path.Combine(dir, "clip.mp4.thumb.png")));
+        }
+
+        [Fact]
         public void MissingFfmpegIsReportedAsAWarning()
         {
             string missing = Path.Combine(Path.GetTempPath(), "elm-no-such-dir", "ffmpeg");

@@ -353,7 +353,7 @@ public class VideoTranscoder
         string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
         if (!string.IsNullOrWhiteSpace(localAppData))
         {
-            return localAppData;
+            return Path.Combine(localAppData, Constants.APP_FOLDER, "bin64", "ELM.ffmpeg.exe");
         }
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin64", "ELM.ffmpeg.exe");
     }
