@@ -25,6 +25,15 @@ namespace ELM.Tests.Media
         }
 
         [Fact]
+        public void LongAndColorInputsAreDeclaredAsTheGlslTypesTheirParametersUpload()
+        {
+            const string shader = "/*{ \"INPUTS\": [ { \"NAME\": \"count\", \"TYPE\": \"long\" }, { \"NAME\": \"tint\", \"TYPE\": \"color\" } ] }*/\nvoid main() {}\n";
+
+            Assert.True(IsfShaderParser.TryGetHeader(shader, out var header));
+            Assert.Equal("uniform int count;\nuniform vec4 tint;\n", IsfShaderParser.BuildUniformDecls(header));
+        }
+
+        [Fact]
         public void MalformedHeaderIsRefused()
         {
             const string shader = "/*{ \"INPUTS\": [ { \"NAME\": \"speed\", \"TYPE\": \"float\" }, }*/\nvoid main() {}\n";

@@ -103,9 +103,9 @@ public static class IsfShaderParser
     public static string GlslType(string isfType) => isfType switch
     {
         IsfConstants.SsfgIsfFloatType => IsfConstants.SsfgIsfFloatType,
-        IsfConstants.SsfgIsfLongType => IsfConstants.SsfgIsfLongType,
+        IsfConstants.SsfgIsfLongType => "int",
         IsfConstants.SsfgIsfPoint2DType => IsfConstants.SsfgIsfVec2,
-        IsfConstants.SsfgIsfColorType => IsfConstants.SsfgIsfVec3,
+        IsfConstants.SsfgIsfColorType => "vec4",
         IsfConstants.SsfgIsfBoolType => IsfConstants.SsfgIsfBoolType,
         IsfConstants.SsfgIsfEventType => IsfConstants.SsfgIsfBoolType,
         _ => null
