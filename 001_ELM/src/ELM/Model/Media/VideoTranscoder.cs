@@ -344,12 +344,16 @@ public class VideoTranscoder
     // The ffmpeg executable to use; when empty, the default one is used
     public string FfmpegExePath { get; set; }
 
+    // transcode's arguments name no container, so ffmpeg takes it from the output's extension;
+    // the transcode window saves .mp4 as well
+    public const string OutputExtension = "mp4";
+
     internal static string ResolveDefaultFfmpegExePath()
     {
         string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
         if (!string.IsNullOrWhiteSpace(localAppData))
         {
-            return localAppData;
+            return Path.Combine(localAppData, Constants.APP_FOLDER, "bin64", "ELM.ffmpeg.exe");
         }
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin64", "ELM.ffmpeg.exe");
     }

@@ -808,10 +808,12 @@ namespace ELM.View.Media
                 var w = new MediaPickerWindow();
                 if(!w.ShowDialog().GetValueOrDefault()) return -1;
                 // A launcher entry starts a second dialog for that media type; otherwise the
-                // picker returned effects, which are applied here.
+                // picker returned effects, which are applied here. The catalog's tags are not the
+                // media type codes: they are translated here, and a tile whose source the program
+                // lacks opens nothing.
                 if(w.LauncherEntry != null)
                 {
-                    return w.LauncherEntry.LauncherTag;
+                    return w.LauncherEntry.LauncherTag switch { 0 => 0, 1 => 1, 10 => 7, _ => -1 };
                 }
 
                 applyEffectSelection(fromSlot, w.SelectedEffects, w.Grayscale);
@@ -1136,7 +1138,7 @@ namespace ELM.View.Media
                             // A unique name in the chosen directory keeps distinct sources that
                             // share a base name from overwriting each other's output.
                             string destPath = ViewConstants.findUniqueFileName(destDir,
-                                Path.GetFileNameWithoutExtension(videoPath), Localizer.T(Localizer.D.MediaLibraryControl.BatchTranscodePopup.transcodedSuffix));
+                                Path.GetFileNameWithoutExtension(videoPath) + "_" + Localizer.T(Localizer.D.MediaLibraryControl.BatchTranscodePopup.transcodedSuffix), VideoTranscoder.OutputExtension);
                             transcodedPaths.Add(destPath);
 
                             var transcoder = new VideoTranscoder();
@@ -1224,7 +1226,7 @@ namespace ELM.View.Media
 
             // Get default destination path and find an unused file of this name in output dir.
             var destPath = ViewConstants.findUniqueFileName(Path.GetDirectoryName(slot.Source.FilePath),
-                originalFilename, Localizer.T(Localizer.D.MediaLibraryControl.VideoTranscodeOptionsPopup.transcodedPostfix));
+                originalFilename, VideoTranscoder.OutputExtension);
 
             var dlg = new TranscodeWindow();
 
