@@ -199,6 +199,16 @@ namespace ELM.Model
                 rewroteResults = true;
             }
 
+            // The section's declaration is renamed too; an element with no declaration of its own
+            // name makes the configuration system refuse the whole file.
+            foreach (XmlElement section in doc.GetElementsByTagName("section"))
+            {
+                if (section.GetAttribute("name") == LegacyElementName)
+                {
+                    section.SetAttribute("name", NewElementName);
+                }
+            }
+
             // The file is written only when something changed, so untouched files keep their
             // timestamps.
             if (rewroteResults)
