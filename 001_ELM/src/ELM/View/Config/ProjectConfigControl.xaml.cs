@@ -26,10 +26,10 @@ namespace ELM.View.Config
 		/// </summary>
 		bool m_isUpdatingSettings;
 		const string XML_STAGES_PATH = "//console/model/stages/stage";
-		const string XML_ARTNET_PATH = "//console/model/output/artnet";
-		const string XML_SACN_PATH = "//console/model/output/sAcn";
-		const string XML_KINETV1_PATH = "//console/model/output/kinetv1";
-		const string XML_KINETV2_PATH = "//console/model/output/kinet";
+		const string XML_ARTNET_PATH = "//console/model/outputmanager/artnet";
+		const string XML_SACN_PATH = "//console/model/outputmanager/sAcn";
+		const string XML_KINETV1_PATH = "//console/model/outputmanager/kinetV1";
+		const string XML_KINETV2_PATH = "//console/model/outputmanager/kinet";
 		const string XML_MEDIA_PATH = "//console/model/media";
 		DeferredAction m_deferredUpdate;
 		IMainView m_mainView;
@@ -642,17 +642,18 @@ namespace ELM.View.Config
 					m_mainView.EventHandler.onInfo(Localizer.errorTitle("Cannot import the config", "Impossible d'importer la configuration"), Localizer.T("There is no {0} configuration in the file", "Il n'y a pas de configuration {0} dans ce fichier", name));
 					return;
 				}
-				// The single output node is wrapped in a fresh "console" root, so
-				// OutputManager.load gets the same layout as a full project and only that
-				// protocol's settings are replaced.
-				var rootXmlNode = XmlHelpers.createChild(new XmlDocument(), "console");
-				rootXmlNode.InnerXml = artnetNode.OuterXml;
+				// The current output configuration is saved and the chosen protocol's node put in
+				// place of its own, so OutputManager.load gets every protocol it needs and only
+				// that protocol's settings are replaced.
+				var rootXmlNode = XmlHelpers.createChild(new XmlDocument(), "outputmanager");
+				m_mainView.Console.OutputManager.save(rootXmlNode);
+				rootXmlNode.ReplaceChild(rootXmlNode.OwnerDocument.ImportNode(artnetNode, true), rootXmlNode[artnetNode.Name]);
 				m_mainView.Console.OutputManager.load(rootXmlNode);
-				m_mainView.EventHandler.onInfo(Localizer.doneTitle("Cannot import the config", "Configuration de sortie importée"), "");
+				m_mainView.EventHandler.onInfo(Localizer.doneTitle("Output configuration imported", "Configuration de sortie importée"), "");
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the config", "Configuration de sortie importée"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the config", "Impossible d'importer la configuration"), e);
 			}
 		}
 		void ImportArtnet_Click(object sender, RoutedEventArgs a)
