@@ -685,12 +685,12 @@ namespace ELM.View.Config
 			}
 			try
 			{
-				var s = @"<!doctype html>
+				var s = string.Format(System.Globalization.CultureInfo.InvariantCulture, @"<!doctype html>
 <html lang=""{0}"">
 <head>
 	<meta charset=""utf-8"">
 	<meta name=""viewport"" content=""width=device-width, initial-scale=1.0"">
-	<title>{2}{1}</title>";
+	<title>{2}{1}</title>", System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, escapeHtmlTags(System.IO.Path.GetFileNameWithoutExtension(m_mainView.Console.SystemInfo.ProjectPath)), "PATCH ");
 				s += patchCssStyle();
 				s += @"
 </head>
@@ -725,17 +725,12 @@ namespace ELM.View.Config
 					@"<div class=""subtitle"">DMX Universe</div>",
 					@"<div class=""subtitle"">DMX Address</div>",
 					@"<div class=""subtitle"">Last universe</div>");
-				var odd = true;
 				foreach (var stage in m_mainView.StagesViewModel.Stages)
 				{
 					// Within each stage, fixtures are listed in DMX start order.
 					foreach (var strip in stage.Strips.OrderBy(a => a.DMXStartOrder))
 					{
-						// Every other data row gets an extra empty leading cell, chosen by the odd
-						// flag.
-						s += string.Format(System.Globalization.CultureInfo.InvariantCulture, row, odd ? @"			<td></td>
-" : "", escapeHtmlTags(stage.Name), addGroupColor(escapeHtmlTags(strip.Group2), strip.TagColor), addGroupColor(escapeHtmlTags(strip.Group), strip.TagColor), strip.NbLeds, strip.LEDType, strip.DMXUniverseType, strip.formatDMXAddress(false, strip.Model.DMXStartUniverse, strip.Model.DMXStartAddress), strip.DMXLastStr);
-						odd = !odd;
+						s += string.Format(System.Globalization.CultureInfo.InvariantCulture, row, "", escapeHtmlTags(stage.Name), addGroupColor(escapeHtmlTags(strip.Group2), strip.TagColor), addGroupColor(escapeHtmlTags(strip.Group), strip.TagColor), strip.NbLeds, strip.LEDType, strip.DMXUniverseType, strip.formatDMXAddress(false, strip.Model.DMXStartUniverse, strip.Model.DMXStartAddress), strip.DMXLastStr);
 					}
 				}
 				s += @"	</table>
@@ -747,7 +742,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Patch exported", "Patch exporté"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot export the patch", "Impossible d'exporter le patch"), e);
 			}
 		}
 		string addGroupColor(string s, System.Windows.Media.Color? color)
