@@ -50,6 +50,7 @@ namespace ELM.View.Config
 			outputRateBox.ValueChanged += outputRateBox_ValueChanged;
 			autoLoadBox.Toggled += AutoLoadBox_IsCheckedChanged;
 			lockStagesBox.Toggled += LockStagesBox_IsCheckedChanged;
+			activeBox.Toggled += ActiveBox_Toggled;
 			// Upper bound of the output rate in frames per second.
 			outputRateBox.MaxValue = 240;
 			IsVisibleChanged += ProjectConfigControl_IsVisibleChanged;
@@ -185,6 +186,7 @@ namespace ELM.View.Config
 				// and would mark the project as modified just because the tab was shown.
 				m_isUpdatingSettings = true;
 				lockStagesBox.IsOn = m_mainView.Console.IsStagesAccessRestricted;
+				activeBox.IsOn = IsDMXOutputActive;
 				updateStats();
 				m_isUpdatingSettings = false;
 				// The stats are refreshed once right away and again about 3 seconds later, which
@@ -249,10 +251,23 @@ namespace ELM.View.Config
 			get { return m_mainView.Console.IsDMXOutputActive; }
 			set { m_mainView.Console.IsDMXOutputActive = value; }
 		}
+		void ActiveBox_Toggled(object sender, RoutedEventArgs a)
+		{
+			if (m_isUpdatingSettings)
+			{
+				return;
+			}
+			IsDMXOutputActive = activeBox.IsOn;
+		}
 		void Console_IsDMXOutputActiveChanged(object sender, bool a)
 		{
+			// The console may change from a remote input off the UI thread; the switch follows it
+			// without writing back.
 			Dispatcher.BeginInvoke(() =>
 			{
+				m_isUpdatingSettings = true;
+				activeBox.IsOn = a;
+				m_isUpdatingSettings = false;
 			});
 		}
 		void player_DesiredFramesPerSecondChanged(int fps)
