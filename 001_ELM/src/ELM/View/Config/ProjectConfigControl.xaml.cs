@@ -465,7 +465,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Models imported successfully", "Modèles importés avec succès"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the models", "Impossible d'importer les modèles"), e);
 			}
 		}
 		void ImportDXF_Click(object sender, RoutedEventArgs a)
@@ -485,7 +485,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Model(s) imported", "Modèle(s) importés"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the DXF file", "Impossible d'importer le fichier DXF"), e);
 			}
 		}
 
@@ -506,7 +506,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("CSV imported", "CSV importé"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the CSV", "Impossible d'importer le fichier CSV"), e);
 			}
 		}
 		List<ImportStagesWindow.StageImportViewModel> enumerateStages(string file)
