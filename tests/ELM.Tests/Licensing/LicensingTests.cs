@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -11,6 +13,7 @@ using ELM.Licensing.Hardware;
 using ELM.Licensing.Server;
 using ELM.Licensing.Tokens;
 using ELM.Licensing.Verification;
+using ELM.Model.Licence;
 using Xunit;
 
 namespace ELM.Tests.Licensing
@@ -82,6 +85,28 @@ namespace ELM.Tests.Licensing
             // A refused token is never stored and changes nothing.
             Assert.False(File.Exists(m_tokenPath));
             Assert.Equal(LicenseState.NotActivated, m_service.Current.State);
+        }
+
+        [Fact]
+        public void ALicenceFileWithAnUnsignedOrForeignTokenIsRefusedAndAnUnreadableOneIsAnError()
+        {
+            // LicenceManager can't be built here (its production key is hidden), so it gets the
+            // service its constructor would build, with this test's key.
+            var manager = (LicenceManager)RuntimeHelpers.GetUninitializedObject(typeof(LicenceManager));
+            typeof(LicenceManager).GetField("m_service", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(manager, m_service);
+            string payload = "{\"lic\":\"L-1\",\"hwid\":\"" + HardwareId + "\",\"iat\":0}";
+            string file = Path.Combine(m_dir, "licence.lic");
+            Directory.CreateDirectory(m_dir);
+
+            File.WriteAllText(file, Token("{\"alg\":\"none\"}", payload, "") + "\r\n");
+            Assert.Equal(0, manager.importFile(file));
+            File.WriteAllText(file, Token("{\"alg\":\"RS256\",\"kid\":\"other\"}", payload, B64(RandomNumberGenerator.GetBytes(256))));
+            Assert.Equal(0, manager.importFile(file));
+
+            Assert.False(File.Exists(m_tokenPath));
+            Assert.Equal(LicenseState.NotActivated, m_service.Current.State);
+            // A file that can't be read is an error for the caller to report, not "no licence imported".
+            Assert.Throws<FileNotFoundException>(() => manager.importFile(Path.Combine(m_dir, "missing.lic")));
         }
 
         [Fact]

@@ -237,9 +237,13 @@ namespace ELM.Model.Licence
         public bool IsDemoBlackoutActive => m_service.Current.IsDemo &&
             m_nag.ShouldShow(DateTimeOffset.UtcNow);
 
+        /// <summary>
+        /// Imports the licence token a file holds, verified as every token is; returns how many
+        /// licences were imported (0 when the token is refused).
+        /// </summary>
         public int importFile(string file)
         {
-            return 0;
+            return ImportToken(System.IO.File.ReadAllText(file).Trim()).IsValid ? 1 : 0;
         }
 
         public bool HasLicenceFile
