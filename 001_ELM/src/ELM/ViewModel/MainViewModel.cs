@@ -566,13 +566,19 @@ namespace ELM.ViewModel {
         }
 
         /// <summary>
-        /// Asks the update channel for a newer release; a found one lights the update dot on the
-        /// Settings button until it is acknowledged.
+        /// The manual check opens the update window, which checks, downloads and applies. The
+        /// silent check asks the update channel for a newer release; a found one lights the update
+        /// dot on the Settings button until it is acknowledged.
         /// </summary>
         async void checkForUpdate(bool silent)
         {
             try
             {
+                if (!silent)
+                {
+                    new View.CheckForUpdateWindow(m_updater, m_mainView).show();
+                    return;
+                }
                 string version = await m_updater.CheckForUpdateAsync();
                 if (version != null)
                 {
