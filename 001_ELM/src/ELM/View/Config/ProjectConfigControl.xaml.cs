@@ -26,10 +26,10 @@ namespace ELM.View.Config
 		/// </summary>
 		bool m_isUpdatingSettings;
 		const string XML_STAGES_PATH = "//console/model/stages/stage";
-		const string XML_ARTNET_PATH = "//console/model/output/artnet";
-		const string XML_SACN_PATH = "//console/model/output/sAcn";
-		const string XML_KINETV1_PATH = "//console/model/output/kinetv1";
-		const string XML_KINETV2_PATH = "//console/model/output/kinet";
+		const string XML_ARTNET_PATH = "//console/model/outputmanager/artnet";
+		const string XML_SACN_PATH = "//console/model/outputmanager/sAcn";
+		const string XML_KINETV1_PATH = "//console/model/outputmanager/kinetV1";
+		const string XML_KINETV2_PATH = "//console/model/outputmanager/kinet";
 		const string XML_MEDIA_PATH = "//console/model/media";
 		DeferredAction m_deferredUpdate;
 		IMainView m_mainView;
@@ -50,6 +50,7 @@ namespace ELM.View.Config
 			outputRateBox.ValueChanged += outputRateBox_ValueChanged;
 			autoLoadBox.Toggled += AutoLoadBox_IsCheckedChanged;
 			lockStagesBox.Toggled += LockStagesBox_IsCheckedChanged;
+			activeBox.Toggled += ActiveBox_Toggled;
 			// Upper bound of the output rate in frames per second.
 			outputRateBox.MaxValue = 240;
 			IsVisibleChanged += ProjectConfigControl_IsVisibleChanged;
@@ -185,6 +186,7 @@ namespace ELM.View.Config
 				// and would mark the project as modified just because the tab was shown.
 				m_isUpdatingSettings = true;
 				lockStagesBox.IsOn = m_mainView.Console.IsStagesAccessRestricted;
+				activeBox.IsOn = IsDMXOutputActive;
 				updateStats();
 				m_isUpdatingSettings = false;
 				// The stats are refreshed once right away and again about 3 seconds later, which
@@ -249,10 +251,23 @@ namespace ELM.View.Config
 			get { return m_mainView.Console.IsDMXOutputActive; }
 			set { m_mainView.Console.IsDMXOutputActive = value; }
 		}
+		void ActiveBox_Toggled(object sender, RoutedEventArgs a)
+		{
+			if (m_isUpdatingSettings)
+			{
+				return;
+			}
+			IsDMXOutputActive = activeBox.IsOn;
+		}
 		void Console_IsDMXOutputActiveChanged(object sender, bool a)
 		{
+			// The console may change from a remote input off the UI thread; the switch follows it
+			// without writing back.
 			Dispatcher.BeginInvoke(() =>
 			{
+				m_isUpdatingSettings = true;
+				activeBox.IsOn = a;
+				m_isUpdatingSettings = false;
 			});
 		}
 		void player_DesiredFramesPerSecondChanged(int fps)
@@ -450,7 +465,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Models imported successfully", "Modèles importés avec succès"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the models", "Impossible d'importer les modèles"), e);
 			}
 		}
 		void ImportDXF_Click(object sender, RoutedEventArgs a)
@@ -470,7 +485,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Model(s) imported", "Modèle(s) importés"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the DXF file", "Impossible d'importer le fichier DXF"), e);
 			}
 		}
 
@@ -491,7 +506,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("CSV imported", "CSV importé"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the CSV", "Impossible d'importer le fichier CSV"), e);
 			}
 		}
 		List<ImportStagesWindow.StageImportViewModel> enumerateStages(string file)
@@ -642,17 +657,18 @@ namespace ELM.View.Config
 					m_mainView.EventHandler.onInfo(Localizer.errorTitle("Cannot import the config", "Impossible d'importer la configuration"), Localizer.T("There is no {0} configuration in the file", "Il n'y a pas de configuration {0} dans ce fichier", name));
 					return;
 				}
-				// The single output node is wrapped in a fresh "console" root, so
-				// OutputManager.load gets the same layout as a full project and only that
-				// protocol's settings are replaced.
-				var rootXmlNode = XmlHelpers.createChild(new XmlDocument(), "console");
-				rootXmlNode.InnerXml = artnetNode.OuterXml;
+				// The current output configuration is saved and the chosen protocol's node put in
+				// place of its own, so OutputManager.load gets every protocol it needs and only
+				// that protocol's settings are replaced.
+				var rootXmlNode = XmlHelpers.createChild(new XmlDocument(), "outputmanager");
+				m_mainView.Console.OutputManager.save(rootXmlNode);
+				rootXmlNode.ReplaceChild(rootXmlNode.OwnerDocument.ImportNode(artnetNode, true), rootXmlNode[artnetNode.Name]);
 				m_mainView.Console.OutputManager.load(rootXmlNode);
-				m_mainView.EventHandler.onInfo(Localizer.doneTitle("Cannot import the config", "Configuration de sortie importée"), "");
+				m_mainView.EventHandler.onInfo(Localizer.doneTitle("Output configuration imported", "Configuration de sortie importée"), "");
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the config", "Configuration de sortie importée"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot import the config", "Impossible d'importer la configuration"), e);
 			}
 		}
 		void ImportArtnet_Click(object sender, RoutedEventArgs a)
@@ -684,12 +700,12 @@ namespace ELM.View.Config
 			}
 			try
 			{
-				var s = @"<!doctype html>
+				var s = string.Format(System.Globalization.CultureInfo.InvariantCulture, @"<!doctype html>
 <html lang=""{0}"">
 <head>
 	<meta charset=""utf-8"">
 	<meta name=""viewport"" content=""width=device-width, initial-scale=1.0"">
-	<title>{2}{1}</title>";
+	<title>{2}{1}</title>", System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, escapeHtmlTags(System.IO.Path.GetFileNameWithoutExtension(m_mainView.Console.SystemInfo.ProjectPath)), "PATCH ");
 				s += patchCssStyle();
 				s += @"
 </head>
@@ -724,17 +740,12 @@ namespace ELM.View.Config
 					@"<div class=""subtitle"">DMX Universe</div>",
 					@"<div class=""subtitle"">DMX Address</div>",
 					@"<div class=""subtitle"">Last universe</div>");
-				var odd = true;
 				foreach (var stage in m_mainView.StagesViewModel.Stages)
 				{
 					// Within each stage, fixtures are listed in DMX start order.
 					foreach (var strip in stage.Strips.OrderBy(a => a.DMXStartOrder))
 					{
-						// Every other data row gets an extra empty leading cell, chosen by the odd
-						// flag.
-						s += string.Format(System.Globalization.CultureInfo.InvariantCulture, row, odd ? @"			<td></td>
-" : "", escapeHtmlTags(stage.Name), addGroupColor(escapeHtmlTags(strip.Group2), strip.TagColor), addGroupColor(escapeHtmlTags(strip.Group), strip.TagColor), strip.NbLeds, strip.LEDType, strip.DMXUniverseType, strip.formatDMXAddress(false, strip.Model.DMXStartUniverse, strip.Model.DMXStartAddress), strip.DMXLastStr);
-						odd = !odd;
+						s += string.Format(System.Globalization.CultureInfo.InvariantCulture, row, "", escapeHtmlTags(stage.Name), addGroupColor(escapeHtmlTags(strip.Group2), strip.TagColor), addGroupColor(escapeHtmlTags(strip.Group), strip.TagColor), strip.NbLeds, strip.LEDType, strip.DMXUniverseType, strip.formatDMXAddress(false, strip.Model.DMXStartUniverse, strip.Model.DMXStartAddress), strip.DMXLastStr);
 					}
 				}
 				s += @"	</table>
@@ -746,7 +757,7 @@ namespace ELM.View.Config
 			}
 			catch (Exception e)
 			{
-				m_mainView.EventHandler.onError(Localizer.errorTitle("Patch exported", "Patch exporté"), e);
+				m_mainView.EventHandler.onError(Localizer.errorTitle("Cannot export the patch", "Impossible d'exporter le patch"), e);
 			}
 		}
 		string addGroupColor(string s, System.Windows.Media.Color? color)
