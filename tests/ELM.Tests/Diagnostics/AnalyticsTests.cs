@@ -17,18 +17,9 @@ namespace ELM.Tests.Diagnostics
     public class AnalyticsTests : IDisposable
     {
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "elm-analytics-" + Guid.NewGuid().ToString("N"));
-        private readonly int m_port = freePort();
+        private readonly int m_port = LoopbackPort.Free();
         private HttpListener m_listener;
         private readonly ConcurrentQueue<string> m_bodies = new ConcurrentQueue<string>();
-
-        private static int freePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         /// <summary>
         /// The stand-in analytics endpoint on this machine: answers every batch with 204.

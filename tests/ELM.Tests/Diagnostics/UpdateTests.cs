@@ -33,10 +33,7 @@ namespace ELM.Tests.Diagnostics
         [Fact]
         public async Task TheCheckAgainstAFeedOnThisMachineSaysUpToDateForTheSameVersionAndOffersANewerOne()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = LoopbackPort.Free();
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();

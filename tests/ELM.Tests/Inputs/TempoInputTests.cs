@@ -47,7 +47,7 @@ namespace ELM.Tests.Inputs
         [Fact]
         public void OS2LBeatSetsTheTempoAndAButtonArrivesAsAMessage()
         {
-            var os2l = new OS2LManager { Port = freePort() };
+            var os2l = new OS2LManager { Port = LoopbackPort.Free() };
             using var tempo = new MasterTempo();
             tempo.setManager(new MidiManager(), os2l);
             tempo.Source = MasterTempo.ETempoSource.OS2L;
@@ -79,7 +79,7 @@ namespace ELM.Tests.Inputs
         [Fact]
         public void OS2LFirstBeatRestartsTheBeatCount()
         {
-            var os2l = new OS2LManager { Port = freePort() };
+            var os2l = new OS2LManager { Port = LoopbackPort.Free() };
             using var tempo = new MasterTempo();
             tempo.setManager(new MidiManager(), os2l);
             tempo.Source = MasterTempo.ETempoSource.OS2L;
@@ -102,15 +102,6 @@ namespace ELM.Tests.Inputs
             {
                 os2l.stop();
             }
-        }
-
-        private static int freePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         private static TcpClient connect(int port)

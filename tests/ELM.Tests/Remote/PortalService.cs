@@ -21,10 +21,7 @@ namespace ELM.Tests.Remote
         {
             string dir = Path.Combine(Path.GetTempPath(), "elm-" + service + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = LoopbackPort.Free();
             File.WriteAllText(Path.Combine(dir, "RemoteAccess.json"),
                 "{\"IsEnabled\":true,\"Port\":" + port + ",\"EnabledServices\":[\"" + service + "\"]}");
             var protector = new PlaintextServiceSecretProtector();

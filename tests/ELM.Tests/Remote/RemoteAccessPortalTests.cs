@@ -25,7 +25,7 @@ namespace ELM.Tests.Remote
 
         public RemoteAccessPortalTests()
         {
-            int port = FreePort();
+            int port = LoopbackPort.Free();
             Directory.CreateDirectory(m_dir);
             File.WriteAllText(Path.Combine(m_dir, "RemoteAccess.json"), "{\"IsEnabled\":true,\"Port\":" + port + "}");
             var protector = new PlaintextServiceSecretProtector();
@@ -77,15 +77,6 @@ namespace ELM.Tests.Remote
             var actions = m_audit.Query(DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(1)).Select(r => r.Action).ToList();
             Assert.Equal(5, actions.Count(a => a == ServiceAuditActions.LoginFailure));
             Assert.Equal(ServiceAuditActions.LoginThrottled, actions.Last());
-        }
-
-        private static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }
