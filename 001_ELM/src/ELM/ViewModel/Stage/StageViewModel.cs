@@ -444,8 +444,8 @@ namespace ELM.ViewModel.Stage
                 bool zoneActive = (m_stage.MediaZone1.WaitingForFirstImage && o1 > 0) || (m_stage.MediaZone2.WaitingForFirstImage && o2 > 0);
                 if (!zoneActive)
                 {
-                    refreshMediaZone(m_stage.MediaZone1, ref m_media1Bitmap, ref m_media1Matrix, ref m_media1FrameCounter, ref o1, "Media1Bitmap");
-                    refreshMediaZone(m_stage.MediaZone2, ref m_media2Bitmap, ref m_media2Matrix, ref m_media2FrameCounter, ref o2, "Media2Bitmap");
+                    refreshMediaZone(m_stage.MediaZone1, ref m_media1Bitmap, ref m_media1Matrix, ref m_media1FrameCounter, ref o1, "Media1");
+                    refreshMediaZone(m_stage.MediaZone2, ref m_media2Bitmap, ref m_media2Matrix, ref m_media2FrameCounter, ref o2, "Media2");
                     Media1Opacity = o1;
                     Media2Opacity = o2;
                 }
@@ -489,6 +489,7 @@ namespace ELM.ViewModel.Stage
             if (oldBitmap != newBitmap)
             {
                 bitmap = newBitmap;
+                OnPropertyChanged(uiName + "Bitmap");
                 OnPropertyChanged(uiName + "AspectRatio");
             }
 
@@ -1581,6 +1582,7 @@ namespace ELM.ViewModel.Stage
             set
             {
                 m_stage.BackgroundRotation = value;
+                OnPropertyChanged("BackgroundRotation");
                 OnPropertyChanged("BackgroundRotationFlip");
             }
         }
@@ -1761,9 +1763,20 @@ namespace ELM.ViewModel.Stage
             get { return m_stage.IsSchedulerControlled && !m_stage.IsInTestingMode && !m_stage.IsAudioMixEnabled; }
         }
 
+        /// <summary>
+        /// Sets the stage opacity the way the live view's intensity does; the stage's
+        /// OpacityChanged raises this property again. Ignored in testing mode, where it reads 0.
+        /// </summary>
         public double MediaOpacity
         {
             get { return !IsInTestingMode ? m_stage.Opacity : 0.0; }
+            set
+            {
+                if (!IsInTestingMode)
+                {
+                    m_liveViewModel.Intensity = value;
+                }
+            }
         }
 
         public double PreviewMediaOpacity
