@@ -925,6 +925,35 @@ namespace ELM.ViewModel.Stage
             get { return Width.ToString() + " x " + Height.ToString(); }
         }
 
+        /// <summary>
+        /// The stage's LED count, as the stage manager's rows show it.
+        /// </summary>
+        public int NbPixels
+        {
+            get { return Model.NbLeds; }
+        }
+
+        public int NbStrips
+        {
+            get { return Strips.Count; }
+        }
+
+        /// <summary>
+        /// Width:Height reduced by their greatest common divisor, e.g. 1920 x 1080 gives "16:9".
+        /// </summary>
+        public string AspectRatio
+        {
+            get
+            {
+                int a = Width, b = Height;
+                while (b != 0)
+                {
+                    (a, b) = (b, a % b);
+                }
+                return a > 0 ? (Width / a) + ":" + (Height / a) : Width + ":" + Height;
+            }
+        }
+
         public bool AreUnmappedLeds
         {
             get { return NbUnmappedLeds > 0; }
@@ -2391,6 +2420,8 @@ namespace ELM.ViewModel.Stage
                 FixturesDeleted?.Invoke(removedVMs);
 
                 OnPropertyChanged("IsInstructionVisible");
+                OnPropertyChanged(nameof(NbStrips));
+                OnPropertyChanged(nameof(NbPixels));
                 if (FixturesCountChanged != null)
                 {
                     FixturesCountChanged(this);
@@ -2411,6 +2442,8 @@ namespace ELM.ViewModel.Stage
                 }
                 FixturesAdded?.Invoke(newVMs);
                 OnPropertyChanged("IsInstructionVisible");
+                OnPropertyChanged(nameof(NbStrips));
+                OnPropertyChanged(nameof(NbPixels));
                 FixturesCountChanged?.Invoke(this);
             });
         }
