@@ -204,6 +204,7 @@ namespace ELM.ViewModel.Stage
         public void updateZoomLevel()
         {
             OnPropertyChanged(nameof(ZoomLevel));
+            OnPropertyChanged(nameof(PathStrokeThickness));
             if (m_isEditable)
             {
                 // A zoom change makes the LED spacing in pixels stale, so the points are marked
@@ -682,6 +683,7 @@ namespace ELM.ViewModel.Stage
                 OnPropertyChanged(nameof(TagColor));
                 OnPropertyChanged(nameof(TagBrush));
                 OnPropertyChanged(nameof(StripBrush));
+                OnPropertyChanged(nameof(HighlightedStripBrush));
             });
         }
 
