@@ -440,7 +440,7 @@ namespace ELM.View.Stage
 			/// Setting null also counts as an update, which lets a tag colour removal reach the
 			/// caller.
 			/// </summary>
-			public Color? TagColor { get { return m_tagColor; } set { m_tagColor = value; OnPropertyChanged(nameof(TagColor)); OnPropertyChanged(nameof(HasTagColor)); TagColorUpdated = true; } }
+			public Color? TagColor { get { return m_tagColor; } set { m_tagColor = value; OnPropertyChanged(nameof(TagColor)); OnPropertyChanged(nameof(HasTagColor)); OnPropertyChanged(nameof(TagBrush)); TagColorUpdated = true; } }
 			public bool HasTagColor { get { return m_tagColor.HasValue; } }
 			/// <summary>
 			/// With no tag colour, the brush is fully transparent.
