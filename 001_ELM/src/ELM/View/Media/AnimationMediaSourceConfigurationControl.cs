@@ -37,7 +37,7 @@ namespace ELM.View.Media
             resetBtn.Click += ResetBtn_Click;
 
             // Ten placeholder rows share one disabled property, so the sliders exist before any
-            // configuration arrives. Rows are later repointed rather than recreated.
+            // configuration arrives. A row is replaced when its property changes.
             m_nullProperty = new DoubleProperty() { IsEnabled = false };
             m_numberProperties = new ObservableCollection<WrapperPropertyViewModel>();
             for (int i = 0; i < 10; i++)
@@ -77,19 +77,30 @@ namespace ELM.View.Media
                     // Rows are added when a configuration has more number properties than rows
                     // exist, but rows are never removed.
                     if (i >= m_numberProperties.Count) m_numberProperties.Add(new WrapperPropertyViewModel() { Property = m_nullProperty });
-                    m_numberProperties[i].Property = prop;
+                    setRowProperty(i, prop);
                     i++;
                 }
                 // Surplus rows fall back to the disabled placeholder instead of being deleted.
-                for (int j = i; j < m_numberProperties.Count; j++) m_numberProperties[j].Property = m_nullProperty;
+                for (int j = i; j < m_numberProperties.Count; j++) setRowProperty(j, m_nullProperty);
                 // Hidden, unlike Collapsed, keeps the button's layout space, so the panel does not
                 // shift between configurations.
                 resetBtn.Visibility = newConfig.CanReset ? Visibility.Visible : Visibility.Hidden;  
             }
             else
             {
-                foreach (var prop in m_numberProperties) prop.Property = m_nullProperty;
+                for (int j = 0; j < m_numberProperties.Count; j++) setRowProperty(j, m_nullProperty);
             }
+        }
+
+        /// <summary>
+        /// A row whose property changes gets a new wrapper, so its slider is built afresh with the
+        /// new property's range. A slider repointed in place would clamp the value to the old
+        /// range and write it into one of the two properties.
+        /// </summary>
+        private void setRowProperty(int index, ObservableObject property)
+        {
+            if (m_numberProperties[index].Property == property) return;
+            m_numberProperties[index] = new WrapperPropertyViewModel() { Property = property };
         }
         public Configuration ViewModel => DataContext as Configuration;
 
