@@ -44,6 +44,11 @@ namespace ELM.View.Live
             contextMenu.IsOpen = true;
         }
 
+        private void BigLivePreviewMenuItem_Click(object sender, RoutedEventArgs a)
+        {
+            ViewModel?.OpenBigLivePreview();
+        }
+
         private void LiveControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs a)
         {
             LiveViewModel oldViewModel = a.OldValue as LiveViewModel;
