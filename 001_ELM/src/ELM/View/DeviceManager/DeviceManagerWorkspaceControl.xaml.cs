@@ -16,8 +16,9 @@ using ELM.ViewModel.DeviceManager;
 namespace ELM.View.DeviceManager
 {
     /// <summary>
-    /// The Device manager workspace: discovered-inventory list, selected-device name
-    /// editing, assignment import, and the transaction queue, all bound to
+    /// The Device manager workspace: tabs for the project's controllers, the discovered
+    /// inventory (naming, assignment import, device settings), auto-configure, the
+    /// transaction queue and the supported devices, all bound to
     /// <see cref="DeviceManagerWorkspaceViewModel"/>.
     /// </summary>
     public partial class DeviceManagerWorkspaceControl : UserControl
