@@ -31,7 +31,7 @@ namespace ELM.View.DeviceManager
             portsGrid.Columns.Add(new DataGridTextColumn
             {
                 Header = "Port",
-                Binding = new System.Windows.Data.Binding("ReportedPort"),
+                Binding = new System.Windows.Data.Binding("PortNumber"),
                 IsReadOnly = true,
                 Width = 44,
             });
@@ -57,10 +57,10 @@ namespace ELM.View.DeviceManager
             // The same options list is shared by every ComboBox the template creates for this
             // column, one per row.
             factory.SetValue(ItemsControl.ItemsSourceProperty, field.WireOptions);
-            // The ComboBox writes the option's Value into the field text and shows its Label, so
+            // The ComboBox writes the option's Value into the field text and shows its Display, so
             // the stored text is the wire value, not the caption.
             factory.SetValue(System.Windows.Controls.Primitives.Selector.SelectedValuePathProperty, "Value");
-            factory.SetValue(ItemsControl.DisplayMemberPathProperty, "Label");
+            factory.SetValue(ItemsControl.DisplayMemberPathProperty, "Display");
             factory.SetValue(Control.BorderThicknessProperty, new System.Windows.Thickness(0));
             factory.SetValue(Control.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
             factory.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedValueProperty, Indexer(field.Id));
@@ -73,11 +73,11 @@ namespace ELM.View.DeviceManager
         }
 
         /// <summary>
-        /// Binds through the row's PortFields indexer by field id, e.g. id "mode" gives
-        /// "PortFields[mode].Text". TwoWay with PropertyChanged pushes every keystroke or selection
+        /// Binds through the row's own string indexer by field id, e.g. id "mode" gives
+        /// "[mode]". TwoWay with PropertyChanged pushes every keystroke or selection
         /// straight to the source instead of waiting for the cell to commit.
         /// </summary>
-        private static System.Windows.Data.Binding Indexer(string id) => new("PortFields[" + id + "].Text")
+        private static System.Windows.Data.Binding Indexer(string id) => new("[" + id + "]")
         {
             Mode = System.Windows.Data.BindingMode.TwoWay,
             UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged,
