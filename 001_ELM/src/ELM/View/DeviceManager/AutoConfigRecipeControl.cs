@@ -8,8 +8,8 @@ namespace ELM.View.DeviceManager
         public AutoConfigRecipeControl()
             : base()
         {
-            // The XAML defines only an empty Grid, so the control shows nothing until content is
-            // added.
+            // The DataContext is the workspace's AutoConfigViewModel, set by the Auto-configure
+            // tab of DeviceManagerWorkspaceControl.
             InitializeComponent();
         }
     }
