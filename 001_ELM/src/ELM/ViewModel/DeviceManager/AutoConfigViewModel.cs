@@ -43,10 +43,12 @@ public partial class AutoConfigViewModel : ObservableObject {
     [ObservableProperty] private string _capacityNote = "";
 
     public AutoConfigViewModel(DeviceManagerWorkspaceViewModel workspace, Console console) {
+        // Values come from AddressingMode (LeaveAlone, Static, Dhcp), which AddressingValue casts
+        // to, so the shown order None, DHCP, Static does not follow the numbers.
         AddressingOptions = new[] {
-            new EnumOption(0, Localizer.T("addressing_none", "None")),
-            new EnumOption(1, Localizer.T("addressing_dhcp", "DHCP")),
-            new EnumOption(2, Localizer.T("addressing_static", "Static"))
+            new EnumOption((int)AddressingMode.LeaveAlone, Localizer.T("addressing_none", "None")),
+            new EnumOption((int)AddressingMode.Dhcp, Localizer.T("addressing_dhcp", "DHCP")),
+            new EnumOption((int)AddressingMode.Static, Localizer.T("addressing_static", "Static"))
         };
         ProtocolOptions = new[] {
             new EnumOption(0, "Art-Net"),
