@@ -25,6 +25,10 @@ public partial class SentryWorkspaceControl : UserControl
         inventoryControl.DataContext = sentryVm.Inventory;
         detailControl.DataContext = sentryVm.Detail;
         sentryControl.DataContext = sentryVm.Sentry;
+        // The inventory's and the detail's context menus run the workspace's quick actions; they
+        // find this view model in their control's Tag.
+        inventoryControl.Tag = sentryVm;
+        detailControl.Tag = sentryVm;
 
         // The queue panel keeps its inherited data context when no queue view model exists.
         if (sentryVm.Queue != null)
