@@ -591,12 +591,14 @@ namespace ELM.ViewModel.Sentry
             RecordedLowest = def.ScaledLowest;
             RecordedHighest = def.ScaledHighest;
 
-            // Only Name, Unit and Legend raise change notifications; band, prefix and
-            // recorded-range changes reach the chart through lane rebuilds and SeriesUpdated
-            // instead.
+            // Name, Unit, Legend and the recorded range raise change notifications (the detail
+            // view lists them per series); band and prefix changes reach the chart through lane
+            // rebuilds and SeriesUpdated instead.
             OnPropertyChanged("Name");
             OnPropertyChanged("Unit");
             OnPropertyChanged("Legend");
+            OnPropertyChanged(nameof(RecordedLowest));
+            OnPropertyChanged(nameof(RecordedHighest));
         }
 
         // Copies out the recorded samples. One snapshot per series per paint pass — the
