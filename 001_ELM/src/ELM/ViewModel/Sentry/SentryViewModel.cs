@@ -247,11 +247,36 @@ namespace ELM.ViewModel.Sentry
 
         partial void OnSelectedRuleChanged(SentryRule value)
         {
-            // Clearing the filter also schedules a debounced refresh. The direct call below
-            // updates immediately so the new rule's pinned device shows at once.
+            // The new rule's device is pinned at once so the picker shows it; the full refresh,
+            // which may drop the previous rule's device, waits for the debounce. This runs before
+            // SelectedRule's change notice, while the device picker is still bound to the previous
+            // rule, and a picker whose selected device leaves the list writes null into that
+            // rule's TargetUid.
             DeviceFilter = "";
-            refreshDeviceMatches();
+            pinSelectedRuleDevice();
+            scheduleDeviceMatchRefresh();
             OnPropertyChanged(nameof(ScopeKindsForSelectedRule));
+        }
+
+        /// <summary>Puts the selected Device-scoped rule's device first in DeviceMatches when it is not listed.</summary>
+        private void pinSelectedRuleDevice()
+        {
+            SentryRule rule = SelectedRule;
+            if (m_disposed || m_registry == null || rule == null || rule.ScopeKind != SentryScopeKind.Device
+                || !tryResolveDevice(rule.TargetUid, out Device scoped))
+            {
+                return;
+            }
+
+            foreach (Device d in DeviceMatches)
+            {
+                if (d.Uid.Equals(scoped.Uid))
+                {
+                    return;
+                }
+            }
+
+            DeviceMatches.Insert(0, scoped);
         }
 
         [RelayCommand]
