@@ -128,6 +128,52 @@ public class Configuration : IDisposable
     public bool NoHeight { get; set; }
     public bool ApplyFirstColorToThumbnail { get; set; }
 
+    /// <summary>
+    /// Everything starts disabled: each animation or source enables what it uses, and save, load
+    /// and IsConfigurable read every property, so none may be null.
+    /// </summary>
+    public Configuration()
+    {
+        // Counts and sizes are replaced by the animations that use them. These stand-ins do not
+        // clamp, so a copy made by saving and loading into a fresh Configuration (the thumbnail
+        // render in AnimationMediaSource) keeps the saved values.
+        NbItems = new IntProperty() { Min = int.MinValue, Max = int.MaxValue, DefaultValue = 0, IsEnabled = false };
+        NbItems2 = new IntProperty() { Min = int.MinValue, Max = int.MaxValue, DefaultValue = 0, IsEnabled = false };
+        NbItems3 = new IntProperty() { Min = int.MinValue, Max = int.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Size1 = new DoubleProperty() { Min = double.MinValue, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Size2 = new DoubleProperty() { Min = double.MinValue, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Size3 = new DoubleProperty() { Min = double.MinValue, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Size4 = new DoubleProperty() { Min = double.MinValue, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Size5 = new DoubleProperty() { Min = double.MinValue, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Size6 = new DoubleProperty() { Min = double.MinValue, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Size7 = new DoubleProperty() { Min = double.MinValue, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        // Degrees for the text's RotateTransform, 0 being no turn.
+        Rotation = new DoubleProperty() { DisplayName = new LocalizedString("Rotation", "Rotation"), Min = -180, Max = 180, DefaultValue = 0, IsEnabled = false };
+        // A play-rate multiplier: 1 is normal speed and 0 holds the frame (VideoMediaSource
+        // scrubs with the time offset then); 10 is the cap OSC and HTTP put on stage speed.
+        Speed = new DoubleProperty() { DisplayName = new LocalizedString("Speed", "Speed"), Min = 0, Max = 10, DefaultValue = 1, IsEnabled = false };
+        // Seconds from the start. The owner sets Max to the media's length, video and GIF sources
+        // only after their saved offset is loaded, so until then it has no upper bound.
+        TimeOffset = new DoubleProperty() { DisplayName = new LocalizedString("Time Offset", "Time Offset"), Min = 0, Max = double.MaxValue, DefaultValue = 0, IsEnabled = false };
+        Toggle1 = new BoolProperty() { DisplayName = new LocalizedString("Toggle 1", "Toggle 1"), IsEnabled = false };
+        Toggle2 = new BoolProperty() { DisplayName = new LocalizedString("Toggle 2", "Toggle 2"), IsEnabled = false };
+        TempoSync = new BoolProperty() { DisplayName = new LocalizedString("Tempo Sync", "Tempo Sync"), IsEnabled = false };
+        // How many of the shader's tempo periods pass per beat, 1 by default; the range reaches
+        // the tap tempo divider's 16 both ways, so migrated legacy dividers are rarely clamped.
+        TempoSyncDivider = new DoubleProperty() { DisplayName = new LocalizedString("Tempo Sync Divider", "Tempo Sync Divider"), Min = 1.0 / 16, Max = 16, DefaultValue = 1, IsEnabled = false };
+        // Choices offer every member until a caller narrows them, and start on the one that
+        // changes nothing.
+        Direction = new ChoiceProperty<EDirection>() { DisplayName = new LocalizedString("Direction", "Direction"), Values = Enum.GetValues<EDirection>().ToLocalized(), Value = EDirection.none, IsEnabled = false };
+        Shape = new ChoiceProperty<EShape>() { DisplayName = new LocalizedString("Shape", "Shape"), Values = Enum.GetValues<EShape>().ToLocalized(), Value = EShape.none, IsEnabled = false };
+        ColorMode = new ChoiceProperty<EColorMode>() { DisplayName = new LocalizedString("Color Mode", "Color Mode"), Values = Enum.GetValues<EColorMode>().ToLocalized(), Value = EColorMode.normal, IsEnabled = false };
+        TileX = new ChoiceProperty<ETileMode>() { DisplayName = new LocalizedString("Tile X", "Tile X"), Values = Enum.GetValues<ETileMode>().ToLocalized(), Value = ETileMode.none, IsEnabled = false };
+        TileY = new ChoiceProperty<ETileMode>() { DisplayName = new LocalizedString("Tile Y", "Tile Y"), Values = Enum.GetValues<ETileMode>().ToLocalized(), Value = ETileMode.none, IsEnabled = false };
+        // Empty: every caller that enables the colours fills them.
+        Colors = new ListProperty<AnimationColor>() { DisplayName = new LocalizedString("Colors", "Colors"), IsEnabled = false };
+        Text = new GenericProperty<string>() { DisplayName = new LocalizedString("Text", "Text"), Value = "", IsEnabled = false };
+        FontFamily = new GenericProperty<string>() { DisplayName = new LocalizedString("Font", "Font"), Value = Fonts[0], IsEnabled = false };
+    }
+
     public abstract class NumberProperty<T> : ObservableObject
     {
         public LocalizedString DisplayName { get; set; }
