@@ -3,7 +3,8 @@ using System.Windows.Controls;
 namespace ELM.View.Config
 {
     /// <summary>
-    /// Diagnostics monitor page. It needs no external model wiring.
+    /// One subsystem's status row: its host sets a StatusMonitorViewModel as DataContext, or the
+    /// project page's list gives one per row.
     /// </summary>
     public partial class StatusMonitorControl : UserControl
     {
