@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using ELM.Model.Artnet;
+using ELM.Model.Devices.DeviceManager;
 using ELM.Model.Threading;
 
 namespace ELM.ViewModel.Config;
@@ -28,6 +29,24 @@ public class ArtnetNodesViewModel : ObservableObject
             m_node = node;
             m_displayHexadecimal = displayHexadecimal;
             m_serverAdapter = serverAdapter;
+        }
+
+        /// <summary>
+        /// The shipped ESTA table, read once for all rows.
+        /// </summary>
+        private static readonly Lazy<IReadOnlyDictionary<ushort, string>> s_estaManufacturers =
+            new(() => DeviceProfileCatalog.LoadEmbedded().EstaManufacturers);
+
+        public string Manufacturer => ManufacturerName(m_node.estaCode, s_estaManufacturers.Value);
+
+        /// <summary>
+        /// Names an ESTA code through the table; a code the table lacks shows in hex, e.g. "0x7FF0".
+        /// </summary>
+        internal static string ManufacturerName(ushort estaCode, IReadOnlyDictionary<ushort, string> manufacturers)
+        {
+            return manufacturers.TryGetValue(estaCode, out string? name) && !string.IsNullOrEmpty(name)
+                ? name
+                : string.Format(CultureInfo.InvariantCulture, "0x{0:X4}", estaCode);
         }
 
         public string Name => string.Format(CultureInfo.CurrentCulture, "Name: \"{0}\", Short: \"{1}\", spec/firmware: \"{2}\"", m_node.longName, m_node.shortName, m_node.report);
@@ -79,6 +98,7 @@ public class ArtnetNodesViewModel : ObservableObject
             OnPropertyChanged(nameof(IP));
             OnPropertyChanged(nameof(IPStr));
             OnPropertyChanged(nameof(IPBrush));
+            OnPropertyChanged(nameof(Manufacturer));
             OnPropertyChanged(nameof(Name));
             OnPropertyChanged(nameof(Subscriptions));
             return true;
