@@ -270,6 +270,7 @@ namespace ELM.ViewModel.Config
                 OnPropertyChanged(nameof(IsSingleNic));
                 OnPropertyChanged(nameof(AdvancedBandHeader));
                 OnPropertyChanged(nameof(HasFallbackWarning));
+                OnPropertyChanged(nameof(AssignableNics));
                 // Groups get a freshly filtered list, since the enabled filter only applies in
                 // Multiple mode.
                 m_groups.ForEach(g => g.AssignableNics = AssignableNics);
@@ -940,7 +941,15 @@ namespace ELM.ViewModel.Config
             public string GroupName { get; set; } = "";
             string m_title = "";
             public List<NicOption> AvailableNics { get; set; } = new List<NicOption>();
-            public List<NicOption> AssignableNics { get; set; } = new List<NicOption>();
+            /// <summary>
+            /// Raises its change, as the page replaces the list whenever the NIC mode or ticks change.
+            /// </summary>
+            public List<NicOption> AssignableNics
+            {
+                get => m_assignableNics;
+                set => SetProperty(ref m_assignableNics, value);
+            }
+            List<NicOption> m_assignableNics = new List<NicOption>();
             UniverseConfigViewModel.EState m_state;
             public Action? AfterAssign;
             public Func<string, string, Task<bool>>? ConfirmAssign;
