@@ -490,9 +490,13 @@ namespace ELM.ViewModel.Scheduler
         /// </summary>
         public bool CanSelectActiveDays => !(m_trigger.StartMonth == m_trigger.EndMonth && m_trigger.StartDayOfMonth == m_trigger.EndDayOfMonth);
         public IEnumerable<string> Months => m_months.Select(a => a.Value);
-        public int StartMonthIndex { get => m_trigger.StartMonth - 1; set => m_trigger.StartMonth = value + 1; }
+        /// <summary>
+        /// A month list that loses its selection (index -1, e.g. while its items are replaced)
+        /// leaves the month unchanged.
+        /// </summary>
+        public int StartMonthIndex { get => m_trigger.StartMonth - 1; set { if (value >= 0) m_trigger.StartMonth = value + 1; } }
         public int StartDay { get => m_trigger.StartDayOfMonth; set => m_trigger.StartDayOfMonth = value; }
-        public int EndMonthIndex { get => m_trigger.EndMonth - 1; set => m_trigger.EndMonth = value + 1; }
+        public int EndMonthIndex { get => m_trigger.EndMonth - 1; set { if (value >= 0) m_trigger.EndMonth = value + 1; } }
         public int EndDay { get => m_trigger.EndDayOfMonth; set => m_trigger.EndDayOfMonth = value; }
         public void resetStartEndDate() => m_trigger.resetDate();
         private void Trigger_IsEnabledChanged(object sender, bool a) => OnPropertyChanged(nameof(IsEnabled));
