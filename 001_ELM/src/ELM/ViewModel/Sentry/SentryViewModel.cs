@@ -261,9 +261,7 @@ namespace ELM.ViewModel.Sentry
         /// <summary>Puts the selected Device-scoped rule's device first in DeviceMatches when it is not listed.</summary>
         private void pinSelectedRuleDevice()
         {
-            SentryRule rule = SelectedRule;
-            if (m_disposed || m_registry == null || rule == null || rule.ScopeKind != SentryScopeKind.Device
-                || !tryResolveDevice(rule.TargetUid, out Device scoped))
+            if (m_disposed || !tryResolvePinnedDevice(out Device scoped))
             {
                 return;
             }
@@ -765,6 +763,14 @@ namespace ELM.ViewModel.Sentry
             }
         }
 
+        /// <summary>The device a Device-scoped selected rule targets, which the device list always shows.</summary>
+        private bool tryResolvePinnedDevice(out Device device)
+        {
+            device = null;
+            SentryRule rule = SelectedRule;
+            return rule != null && rule.ScopeKind == SentryScopeKind.Device && tryResolveDevice(rule.TargetUid, out device);
+        }
+
         private bool tryResolveDevice(string uid, out Device device)
         {
             device = null;
@@ -835,15 +841,11 @@ namespace ELM.ViewModel.Sentry
             if (m_registry != null)
             {
                 // If a Device scope wants a UID outside the page, pin it (it doesn't count against the page size).
-                Device pinned = null;
-                SentryRule rule = SelectedRule;
-                if (rule != null && rule.ScopeKind == SentryScopeKind.Device
-                    && tryResolveDevice(rule.TargetUid, out Device scoped))
+                if (tryResolvePinnedDevice(out Device pinned))
                 {
-                    pinned = scoped;
                     // The pinned device goes first and is skipped if the page also returns it, so
                     // it never appears twice.
-                    wanted.Add(scoped);
+                    wanted.Add(pinned);
                 }
 
                 foreach (Device d in m_registry.QueryDevices(DeviceFilter, 0, DeviceMatchCap, out total))
