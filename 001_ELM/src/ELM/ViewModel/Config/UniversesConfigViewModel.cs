@@ -840,6 +840,7 @@ namespace ELM.ViewModel.Config
             foreach (var g in newGroups)
             {
                 g.AvailableNics = m_availableNics;
+                g.AssignableNics = AssignableNics;
                 g.AfterAssign = recomputeNicLoads;
                 g.ConfirmAssign = confirmPageAssign;
             }
