@@ -101,6 +101,9 @@ namespace ELM.ViewModel.Config
                 }
             }
             m_availableNics = nics;
+            // Ticks are synced before the list is announced and the selection is restored, so the
+            // card options already carry the binding's enabled and fallback state.
+            syncTicksFromBinding();
             foreach (var universe in m_universeOutputConfigViewModels)
                 universe.AvailableNics = nics;
             foreach (var g in m_groups)
@@ -115,9 +118,6 @@ namespace ELM.ViewModel.Config
             OnPropertyChanged(nameof(ShowNicAssignment));
             OnPropertyChanged(nameof(ShowSingleNicNote));
             OnPropertyChanged(nameof(SingleNicNote));
-            // Ticks are synced before the selection is restored, so the card options already carry
-            // the binding's enabled and fallback state.
-            syncTicksFromBinding();
 
             // Keep the chosen card when it is still present, else fall back to the first one.
             string keepMac = SelectedAssignNic?.Mac;
@@ -407,6 +407,8 @@ namespace ELM.ViewModel.Config
             OnPropertyChanged(nameof(IsMultiNic));
             OnPropertyChanged(nameof(IsSingleNic));
             OnPropertyChanged(nameof(AdvancedBandHeader));
+            OnPropertyChanged(nameof(AssignableNics));
+            m_groups.ForEach(g => g.AssignableNics = AssignableNics);
         }
 
         int displayedUniverseOf(UniverseConfigViewModel a)
