@@ -63,8 +63,8 @@ namespace ELM.ViewModel.Config
         }
 
         /// <summary>
-        /// Re-reads both delegates and re-raises Name, StatusStr and Opacity, since errors and
-        /// warnings on the status object raise no change of their own.
+        /// Re-reads both delegates and re-raises Name, StatusStr, StatusColor and Opacity, since
+        /// errors and warnings on the status object raise no change of their own.
         /// </summary>
         public void refresh()
         {
@@ -72,6 +72,7 @@ namespace ELM.ViewModel.Config
             IsActive = _isActiveDelegate();
             OnPropertyChanged("Name");
             OnPropertyChanged("StatusStr");
+            OnPropertyChanged("StatusColor");
             OnPropertyChanged("Opacity");
         }
 
