@@ -227,7 +227,7 @@ namespace ELM.ViewModel.Scheduler
         private void trigger_DurationMsChanged(ScheduleTrigger trigger) { OnPropertyChanged("DisplayedDurationMs"); }
         public IMainView MainView => m_mainView;
         public ScheduleTrigger Model => m_trigger;
-        public bool IsEnabled { get => m_trigger.IsEnabled; set => m_trigger.IsEnabled = value; }
+        public bool IsEnabled { get => m_trigger.IsEnabled; set { m_trigger.IsEnabled = value; m_mainView.HasBeenModified = true; } }
         /// <summary>Always allowed</summary>
         public bool CanSetManualDuration => true;
         /// <summary>
