@@ -38,9 +38,16 @@ namespace ELM.Model.Devices
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(ModelDisplay))]
         [NotifyPropertyChangedFor(nameof(ModelIsFallback))]
+        [NotifyPropertyChangedFor(nameof(DisplayLabel))]
         private string _modelName = "";
 
-        [ObservableProperty] private string _label = "";
+        /// <summary>
+        /// Discovery fills Label and ModelName after the device is listed, so both notify
+        /// DisplayLabel.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(DisplayLabel))]
+        private string _label = "";
         /// <summary>
         /// -1 means no universe assigned.
         /// </summary>
