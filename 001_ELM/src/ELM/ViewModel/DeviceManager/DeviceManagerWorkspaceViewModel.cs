@@ -285,6 +285,8 @@ namespace ELM.ViewModel.DeviceManager
             // into the text; e.g. "Imported 4 assignment(s), 1 unmatched (3 matched · 1 missing ·
             // 0 unlisted; table updated)."
             Reconcile();
+            // The import can relabel the selected device.
+            OnPropertyChanged(nameof(SelectedDeviceName));
             AutoConfig?.RegenerateCommand.Execute(null);
             // Invalid lines are still reported when nothing was assigned, e.g. "Nothing imported,
             // 2 unmatched."
@@ -310,6 +312,7 @@ namespace ELM.ViewModel.DeviceManager
             var result = table.ImportFromRows(rows);
             RebuildAssignmentRows();
             Reconcile();
+            OnPropertyChanged(nameof(SelectedDeviceName));
             AutoConfig?.RegenerateCommand.Execute(null);
             var rejected = result.InvalidLines.Count > 0 ? $", {result.InvalidLines.Count} unmatched" : "";
             ReconcileSummary = result.Assigned > 0
