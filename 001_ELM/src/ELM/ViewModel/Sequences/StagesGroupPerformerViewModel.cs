@@ -547,7 +547,9 @@ namespace ELM.ViewModel.Sequences
             OnPropertyChanged(nameof(SequencePlayTime));
             OnPropertyChanged(nameof(TimeOfDay));
             OnPropertyChanged(nameof(StepPlayTime));
+            OnPropertyChanged(nameof(Opacity));
             OnPropertyChanged(nameof(OpacityStr));
+            OnPropertyChanged(nameof(Speed));
             OnPropertyChanged(nameof(SpeedStr));
             OnPropertyChanged(nameof(SequenceName));
             OnPropertyChanged(nameof(ColorFilter));
