@@ -714,14 +714,14 @@ namespace ELM.ViewModel.Sequences
         }
 
         /// <summary>
-        /// These act as radio-button flags. Setting any of them, even to false, selects that
-        /// divider, so bindings should only write true.
+        /// Radio-button flags: the group writes false to the button it unchecks, so only true
+        /// selects a divider; TapTempoDividerChanged then raises all five.
         /// </summary>
-        public bool IsTempoDivider1 { get => m_performer.TapTempoDivider == 1; set => m_performer.TapTempoDivider = 1; }
-        public bool IsTempoDivider2 { get => m_performer.TapTempoDivider == 2; set => m_performer.TapTempoDivider = 2; }
-        public bool IsTempoDivider4 { get => m_performer.TapTempoDivider == 4; set => m_performer.TapTempoDivider = 4; }
-        public bool IsTempoDivider8 { get => m_performer.TapTempoDivider == 8; set => m_performer.TapTempoDivider = 8; }
-        public bool IsTempoDivider16 { get => m_performer.TapTempoDivider == 16; set => m_performer.TapTempoDivider = 16; }
+        public bool IsTempoDivider1 { get => m_performer.TapTempoDivider == 1; set { if (value) m_performer.TapTempoDivider = 1; } }
+        public bool IsTempoDivider2 { get => m_performer.TapTempoDivider == 2; set { if (value) m_performer.TapTempoDivider = 2; } }
+        public bool IsTempoDivider4 { get => m_performer.TapTempoDivider == 4; set { if (value) m_performer.TapTempoDivider = 4; } }
+        public bool IsTempoDivider8 { get => m_performer.TapTempoDivider == 8; set { if (value) m_performer.TapTempoDivider = 8; } }
+        public bool IsTempoDivider16 { get => m_performer.TapTempoDivider == 16; set { if (value) m_performer.TapTempoDivider = 16; } }
 
         private void M_performer_TapTempoDividerChanged(object? sender, int? a)
         {
