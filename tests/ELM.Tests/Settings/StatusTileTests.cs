@@ -8,7 +8,7 @@ namespace ELM.Tests.Settings
     /// <summary>
     /// The status tile's refresh: an error that appears on the status object recolours the dot.
     /// </summary>
-    public class StatusAndScheduleTests
+    public class StatusTileTests
     {
         [Fact]
         public void RefreshRaisesStatusColorWhenAnErrorAppears()
