@@ -114,6 +114,9 @@ namespace ELM.Command
 
                 if (needNotify)
                 {
+                    // The saved state is no longer reachable if it was at or above the changed entry.
+                    if (m_lastSaveCommandSize >= m_commands.Count)
+                        m_lastSaveCommandSize = -1;
                     CanUndoChange?.Invoke();
                     // Any new recorded change discards the redo history.
                     clearRedoCommands();
