@@ -191,7 +191,7 @@ namespace ELM.Command.Stage
                             dmxUniverseDiff = fixture.DMXLastUniverse + 1;
                             dmxAddressDiff = firstAddress;
                         }
-                        else if (m_newConfig.DMXBreakUniverseMode == ELM.View.Stage.NewStripDialog.ViewModel.EDMXBreakUniverseMode.LEDs && m_newConfig.DMXBreakUniverseAfter > 0 && (m_newConfig.NbLeds % m_newConfig.DMXBreakUniverseAfter) == 0)
+                        else if (m_newConfig.DMXBreakUniverseMode == ELM.View.Stage.NewStripDialog.ViewModel.EDMXBreakUniverseMode.LEDs && m_newConfig.DMXBreakUniverseAfter > 0 && (fixture.Geometry.NbLeds % m_newConfig.DMXBreakUniverseAfter) == 0)
                         {
                             dmxUniverseDiff = fixture.DMXLastUniverse + 1;
                             dmxAddressDiff = firstAddress;
@@ -208,11 +208,18 @@ namespace ELM.Command.Stage
                         int dmxStartUniverse = fixture.DMXStartUniverse + dmxStartUniverseDiff;
                         int dmxStartAddress = fixture.DMXStartAddress + dmxStartAddressDiff;
                         // Carries an address shifted past the 512-channel universe into the next
-                        // one. Universe 1 address 600 becomes universe 2 address 88.
-                        if (dmxStartAddress > 511)
+                        // one. Universe 1 address 600 becomes universe 2 address 88. An address
+                        // shifted below 0 is taken from the previous universe the same way.
+                        if (dmxStartAddress > 511 || dmxStartAddress < 0)
                         {
-                            dmxStartUniverse += dmxStartAddress / 512;
-                            dmxStartAddress %= 512;
+                            int universeCarry = (int)Math.Floor(dmxStartAddress / 512.0);
+                            dmxStartUniverse += universeCarry;
+                            dmxStartAddress -= universeCarry * 512;
+                        }
+                        if (dmxStartUniverse < 0)
+                        {
+                            dmxStartUniverse = 0;
+                            dmxStartAddress = 0;
                         }
 
                         if (needActualRepatch)
@@ -535,7 +542,7 @@ namespace ELM.Command.Stage
             }
             // A last sample sitting close to the end point is replaced by it, which avoids a tiny
             // final segment.
-            if ((pointOnPath.Last() - endPoint).Length < distanceBetweenPoints / 2.0)
+            if (pointOnPath.Count > 0 && (pointOnPath.Last() - endPoint).Length < distanceBetweenPoints / 2.0)
                 pointOnPath.RemoveAt(pointOnPath.Count - 1);
             pointOnPath.Add(endPoint);
             return pointOnPath;
