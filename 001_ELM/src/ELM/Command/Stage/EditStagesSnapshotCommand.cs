@@ -115,7 +115,7 @@ namespace ELM.Command.Stage
         {
             EditStagesSnapshotCommand<T> otherCommand = other as EditStagesSnapshotCommand<T>;
             if (otherCommand != null) 
-                m_oldValues = otherCommand.m_oldValues; 
+                m_oldValues = m_stepIds.Select((id) => otherCommand.m_oldValues[Array.IndexOf(otherCommand.m_stepIds, id)]).ToArray(); 
         }
         #endregion
 
