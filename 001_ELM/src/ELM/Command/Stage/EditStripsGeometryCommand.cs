@@ -106,7 +106,10 @@ namespace ELM.Command.Stage
 
 			//Copy Command.
 			//only the original node is required.
-			m_originalConfigNode = command.m_originalConfigNode;
+			XmlNode original = command.m_originalConfigNode;
+			m_originalConfigNode = original.CloneNode(false);
+			foreach (StripFixture fixture in m_fixtures)
+				m_originalConfigNode.AppendChild(original.ChildNodes[command.m_fixtures.IndexOf(fixture)].CloneNode(true));
 		
 		}
 
