@@ -468,7 +468,10 @@ namespace ELM.Command.Stage
             }
 
             if (curGroup.Any())
+            {
+                curGroup.First().IsPoint = gapAppeared;
                 result.Add(curGroup);
+            }
 
             return result;
         }
