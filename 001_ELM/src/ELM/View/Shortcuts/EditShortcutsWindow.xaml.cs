@@ -865,6 +865,9 @@ namespace ELM
                                 OnPropertyChanged(nameof(OS2LTriggerName));
                                 OnPropertyChanged(nameof(OS2LTriggerMsgType));
                                 OnPropertyChanged(nameof(OS2LTriggerMsgName));
+                                OnPropertyChanged(nameof(IsOS2LTriggerMsgNameVisible));
+                                OnPropertyChanged(nameof(IsOS2LTriggerMsgPageVisible));
+                                OnPropertyChanged(nameof(IsOS2LTriggerMsgIdVisible));
                             }
                         }
                     }
