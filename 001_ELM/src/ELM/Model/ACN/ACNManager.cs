@@ -61,14 +61,14 @@ namespace ELM.Model.ACN {
 			ACNServer oldServer = m_curInputServer;
 
 			// Sharing carries the current input offset over to the output server and stops the
-			// separate input server. Otherwise the separate server takes the output server's
+			// separate input server. Otherwise the separate server keeps the current input
 			// offset.
 			if (adapter.Equals(m_outputServer.CurNetworkAdapter)) {
 				m_outputServer.InputUniverseOffset = m_curInputServer.InputUniverseOffset;
 				m_curInputServer = m_outputServer;
 				m_inputServer.stop();
 			} else {
-				m_inputServer.InputUniverseOffset = m_outputServer.InputUniverseOffset;
+				m_inputServer.InputUniverseOffset = m_curInputServer.InputUniverseOffset;
 				m_inputServer.CurNetworkAdapter = adapter;
 				m_curInputServer = m_inputServer;
 			}
