@@ -72,7 +72,7 @@ namespace ELM.Model.Artnet {
                 m_outputServer.DMXInBuffer = m_dmxInBuffer;
             } else {
                 // set the input component on a dedicated server.
-                m_inputServer.InputUniverseOffset = m_outputServer.InputUniverseOffset;
+                m_inputServer.InputUniverseOffset = m_curInputServer.InputUniverseOffset;
                 m_inputServer.CurNetworkAdapter = adapter;
                 m_curInputServer = m_inputServer;
                 m_inputServer.DMXInBuffer = m_dmxInBuffer;
