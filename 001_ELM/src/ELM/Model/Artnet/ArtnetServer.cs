@@ -1423,9 +1423,13 @@ namespace ELM.Model.Artnet
           m_primarySender = null;
           if (m_socket != null)
           {
-            // The error path can call Shutdown on a socket that was never bound. Unlike
-            // closeSocket, any exception thrown here is not caught inside this method.
-            m_socket.Client.Shutdown(SocketShutdown.Both);
+            // The error path can call Shutdown on a socket that was never bound. As in
+            // closeSocket, a Shutdown error is ignored so Close and the null assignment still happen.
+            try
+            {
+              m_socket.Client.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception) { }
             m_socket.Close();
             m_socket = null;
           }
@@ -1599,7 +1603,7 @@ namespace ELM.Model.Artnet
 
       // The long-name check is needed as well as the address check. Other software on this
       // computer answers polls from local IPs too, and its replies must still be processed.
-      if (!longName.StartsWith("PollReply", StringComparison.Ordinal))
+      if (!longName.StartsWith(LONGNAME, StringComparison.Ordinal))
         return false;
 
       string address = endPoint.Address.ToString();
@@ -1883,10 +1887,9 @@ namespace ELM.Model.Artnet
         }
       }
 
-      // Every name read here has the "<LONGNAME> PRIMARY" text removed. The primary check in
-      // onPollReply therefore never matches a name that holds only that pair, and the self check
-      // matches only the names left over.
-      return Encoding.ASCII.GetString(data, offset, endOffset - offset).Replace(LONGNAME + LONGNAME_PRIMARY_TAG, "", StringComparison.Ordinal);
+      // Every name read here is returned as sent, so the primary check and the self check in
+      // onPollReply see the full tagged name.
+      return Encoding.ASCII.GetString(data, offset, endOffset - offset);
     }
 
     /// <summary>
