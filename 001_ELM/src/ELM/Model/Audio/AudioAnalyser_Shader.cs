@@ -259,11 +259,11 @@ namespace ELM.Model.Audio
 
             // Guard against buffers larger than the FFT size.
             int chunkSize = Math.Min(m_fftLength, nbSamples);
-            writeToRingBuffer(samples, chunkSize);
+            writeToRingBuffer(samples, nbSamples - chunkSize, chunkSize);
 
             // Elapsed time is in FFT-frame units, not seconds: a full chunk counts as 1.0, a half
             // chunk as 0.5.
-            double elapsedSeconds = (double)chunkSize / m_fftLength;
+            double elapsedSeconds = (double)nbSamples / m_fftLength;
 
             // The FFT always reads the last fftLength samples, so a short push reuses older
             // samples from the ring.
@@ -277,18 +277,18 @@ namespace ELM.Model.Audio
         // ==================================================================
         //  Ring-buffer helpers
         // ==================================================================
-        private void writeToRingBuffer(float[] data, int size)
+        private void writeToRingBuffer(float[] data, int offset, int size)
         {
             // First copy fills up to the end of the ring; any rest wraps to index 0.
             int n = Math.Min(size, m_ringBuffer.Length - m_ringWriteIndex);
-            Array.Copy(data, 0, m_ringBuffer, m_ringWriteIndex, n);
+            Array.Copy(data, offset, m_ringBuffer, m_ringWriteIndex, n);
             m_ringWriteIndex += n;
 
             if (n < size)
             {
                 // size never exceeds the ring length, so the wrapped copy cannot overrun.
                 int m = Math.Min(m_ringBuffer.Length, size - n);
-                Array.Copy(data, n, m_ringBuffer, 0, m);
+                Array.Copy(data, offset + n, m_ringBuffer, 0, m);
                 m_ringWriteIndex = m;
             }
         }
@@ -551,10 +551,11 @@ namespace ELM.Model.Audio
             int numBands = NbSubBands;
             double fcIncrement = (double)m_sampleRate / m_fftLength;
 
-            // The start bin is capped so that at least 128 bins remain below Nyquist.
-            int finalStartFrequency = Math.Min(
+            // The start bin is capped so that at least 128 bins remain below Nyquist when the FFT
+            // is large enough, and never goes below bin 0.
+            int finalStartFrequency = Math.Max(0, Math.Min(
                 (int)(m_lowerFrequencyHz / fcIncrement) + 1,
-                m_fftLength / 2 - 1 - numBands);
+                m_fftLength / 2 - 1 - numBands));
             int finalEndFrequency = m_upperFrequencyHz;
             int totalFrequencies = (int)Math.Max(numBands, Math.Ceiling(finalEndFrequency / fcIncrement));
             totalFrequencies = Math.Min(m_fftLength / 2 - 1 - finalStartFrequency,
