@@ -677,8 +677,9 @@ namespace ELM.Model.Audio
             // ordinary crossfade requested earlier in the frame.
             m_stage.FadePosition = m_positionFader.evaluate();
 
-            // Auto: reshuffle the media and colour pools at the end of each full beat cycle.
-            if (IsAuto && beatNow && m_beatCounter == 0 && m_beatCounter2 == 0 && m_beatCounter3 == 0)
+            // Auto: reshuffle the media and colour pools at the end of each full beat cycle;
+            // metered modes reshuffle after each metered change.
+            if ((IsAuto && beatNow && m_beatCounter == 0 && m_beatCounter2 == 0 && m_beatCounter3 == 0) || isMeteredChange)
             {
                 m_needToUpdateMedia = true;
             }
@@ -698,10 +699,11 @@ namespace ELM.Model.Audio
                 Color newColor = m_colors[m_curColorIndex];
 
                 Color curColor = m_stage.ColorFilter;
-                // In per-beat mode a repeat of the current colour triggers another step. With the
-                // alternate fold and a pool whose first two colours match, this recursion never
-                // ends.
-                if (isColorChangeEachBeatFx && (curColor == newColor) && m_colors.Count > 1)
+                // In per-beat mode a repeat of the current colour triggers another step, as long
+                // as a different colour can still be reached (only the first two under the
+                // alternate fold).
+                if (isColorChangeEachBeatFx && (curColor == newColor) && m_colors.Count > 1
+                    && (m_alternateColorChangeFx.IsActive ? m_colors.Take(2) : m_colors).Any(c => c != curColor))
                 {
                     selectNewColor(isColorChangeEachBeatFx); // Select a new color to ensure change at each beat
                 }
