@@ -1007,9 +1007,9 @@ public sealed partial class BeatDetector : IBeatDetectorOutput
         if (_dominantBandIndex < BandCount - 1 && _smoothRhythmScores[_dominantBandIndex + 1] >= significanceThreshold)
             searchEnd = _bandBinEnd[_dominantBandIndex + 1];
 
-        // The slot most recently written in ComputeSubBandFlux, which holds this frame's
-        // magnitudes by now.
-        int prevPos = (_magHistoryPos - 1 + MaxFilterWidth) % MaxFilterWidth;
+        // The slot written just before the most recent one in ComputeSubBandFlux, which holds
+        // the previous frame's magnitudes.
+        int prevPos = (_magHistoryPos - 2 + MaxFilterWidth) % MaxFilterWidth;
 
         // Per-bin log-magnitude rise against the previous frame (onset strength),
         // so steady content doesn't pull the centroid. Falls back to raw
