@@ -157,6 +157,7 @@ namespace ELM.Model.Benchmark
             if (targetsAsc.Length == 0) targetsAsc = [30, 44, 60];
 
             Stopwatch budget = new Stopwatch();
+            Dictionary<int, TargetFpsResult> byFps = new Dictionary<int, TargetFpsResult>();
             try
             {
                 using (ShowWorkload show = new ShowWorkload(new ShowWorkload.Options
@@ -178,7 +179,6 @@ namespace ELM.Model.Benchmark
                         RunThreadScalingSweep(result, options, show, poolSize, pixelsPerUnit, ceiling, budget, budgetMs, heap, cancellationToken);
                     }
 
-                    Dictionary<int, TargetFpsResult> byFps = new Dictionary<int, TargetFpsResult>();
                     int floor = 0;
                     // Targets run from highest to lowest frame rate. A lower rate has a longer
                     // period, so the capacity proven at a higher rate becomes the starting floor
@@ -188,6 +188,8 @@ namespace ELM.Model.Benchmark
                     {
                         if (cancellationToken.IsCancellationRequested || budget.ElapsedMilliseconds >= budgetMs) break;
                         show.Fps = fps;
+                        // This placeholder has no stop reason until the ramp replaces it.
+                        byFps[fps] = new TargetFpsResult { TargetFps = fps };
                         using (PacedShow pacedShow = new PacedShow(show, fps, null))
                         {
                             pacedShow.Start();
@@ -219,6 +221,13 @@ namespace ELM.Model.Benchmark
             {
                 // Any failure except running out of memory ends the run with partial results. Only
                 // rows without a stop reason get the error text.
+                if (result.PerTargetFps.Count == 0)
+                {
+                    foreach (int fps in targetsAsc)
+                    {
+                        if (byFps.TryGetValue(fps, out TargetFpsResult row)) result.PerTargetFps.Add(row);
+                    }
+                }
                 foreach (TargetFpsResult pending in result.PerTargetFps)
                 {
                     if (string.IsNullOrEmpty(pending.StopReason)) pending.StopReason = "error: " + ex.Message;
