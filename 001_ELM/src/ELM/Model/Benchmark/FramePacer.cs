@@ -104,8 +104,8 @@ namespace ELM.Model.Benchmark
             try { m_timer.Stop(); } catch { }
             m_end.Set();
             // The join is bounded; a callback stuck longer than five seconds leaves the background
-            // thread running while the events are disposed.
-            if (m_thread.IsAlive) m_thread.Join(5000);
+            // thread running, and the events are then left undisposed so it can still wait on them.
+            if (m_thread.IsAlive && !m_thread.Join(5000)) return;
             m_tick.Dispose();
             m_end.Dispose();
         }
