@@ -27,9 +27,10 @@ namespace ELM.Model.Benchmark
             "#version 330 core\n\n" +
             "uniform sampler2D iSlice;\n" +
             "uniform vec2 iResolution;\n" +
-            "uniform float iAlpha;\n\n" +
+            "uniform float iAlpha;\n" +
+            "out vec4 fragColor;\n\n" +
             "void main(void) {\n" +
-            "    gl_FragColor = vec4(texture(iSlice, gl_FragCoord.xy / iResolution).rgb, iAlpha);\n" +
+            "    fragColor = vec4(texture(iSlice, gl_FragCoord.xy / iResolution).rgb, iAlpha);\n" +
             "}\n";
         public static readonly int[] DEFAULT_BLEND_QUAD_COUNTS = new[] { 2, 8, 16, 24 };
 
