@@ -325,7 +325,7 @@ public class CITPServer:
                 s.SourceName  = stage.Name;
                 s.Width       = (ushort)stage.Width;
                 s.Height      = (ushort)stage.Height;
-                s.LayerNumber = (byte)i;
+                s.LayerNumber = (byte)(i * (m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.basic?1:2)); // odd layers are guardians
             }
 
             foreach (var l in m_layers) 
@@ -625,8 +625,10 @@ public class CITPServer:
         // lock bitmap
         System.Drawing.Imaging.BitmapData bmpData = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, source.PixelFormat );
         // copy to r,g,b arrays
-        byte[]      bmpBytes = new byte[Math.Abs(bmpData.Stride) * bmpData.Height];
-        Marshal.Copy(bmpData.Scan0, bmpBytes, 0, bmpBytes.Length);
+        int         rowBytes = (source.Width * System.Drawing.Image.GetPixelFormatSize(source.PixelFormat) + 7) / 8;
+        byte[]      bmpBytes = new byte[rowBytes * bmpData.Height];
+        for (int y = 0; y < bmpData.Height; ++y)
+            Marshal.Copy(IntPtr.Add(bmpData.Scan0, y * bmpData.Stride), bmpBytes, y * rowBytes, rowBytes);
         // unlock bitmap
         source.UnlockBits(bmpData);
 
