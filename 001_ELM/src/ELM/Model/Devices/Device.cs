@@ -139,9 +139,9 @@ namespace ELM.Model.Devices
             switch (p)
             {
             case RdmParameters.SupportedParameters: return "SUPPORTED_PARAMETERS";
-            case RdmParameters.DeviceInfo: return "DEV_MODEL_DESC";
+            case RdmParameters.DeviceInfo: return "DEVICE_INFO";
             case RdmParameters.SoftwareVersionLabel:   return "SOFTWARE_VERSION_LABEL";
-            case RdmParameters.DmxStartAddress: return "DMX_PERSONALITY_DESCRIPTION";
+            case RdmParameters.DmxStartAddress: return "DMX_START_ADDRESS";
             default: return p.ToString();
             }
         }
