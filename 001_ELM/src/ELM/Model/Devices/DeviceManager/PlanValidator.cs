@@ -230,7 +230,7 @@ namespace ELM.Model.Devices.DeviceManager
 
             // --- network settings want to change → warn -----------------------------------------
             foreach (DevicePlan dp in rows)
-                if (dp.NetworkChanged && dp.Changes.Any(a => a.IsChange && a.PortIndex.HasValue))
+                if (dp.NetworkChanged && dp.Changes.Any(a => a.IsChange && !a.PortIndex.HasValue))
                     MarkDevice(
                         dp,
                         FieldIds.IpAddress,
