@@ -353,7 +353,7 @@ namespace ELM.Model.Devices.DeviceManager
 			if (controller.Protocol != StripFixture.EDMXUniverseType.ArtNet || expected.Count <= 0 || reported.Count <= 0)
 				return new ProjectControllerStatus(controller.MarkedDone && mismatch == null
 					? ProjectControllerState.Ready
-					: ProjectControllerState.Done, gateway, null, false, mismatch);
+					: ProjectControllerState.NeedsSetup, gateway, null, false, mismatch);
 			var reportedSet = new HashSet<int>(reported);
 			List<int> missing = expected.Where(a => !reportedSet.Contains(a)).ToList();
 			// A controller marked done counts as ready even with missing universes or a differing
