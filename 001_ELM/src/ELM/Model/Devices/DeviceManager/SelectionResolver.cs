@@ -169,6 +169,7 @@ public static class SelectionResolver
             bool hit = d.Device.LongName?.IndexOf ( f, StringComparison.OrdinalIgnoreCase ) >= 0
                        || d.Device.Ip?.IndexOf ( f, StringComparison.OrdinalIgnoreCase ) >= 0
                        || (HexOnly ( f ).Length > 0
+                           && f.Replace ( ":", "" ).Replace ( "-", "" ).All ( Uri.IsHexDigit )
                            && HexOnly ( d.Mac ).Contains ( HexOnly ( f ), StringComparison.Ordinal ));
             if ( !hit ) return false;
         }
