@@ -31,6 +31,9 @@ namespace ELM.Model.Devices
         private readonly FastObservableCollection<Device> m_devices = new();
         private readonly FastObservableCollection<Gateway> m_gateways = new();
         private bool m_isMaterialized = true;
+        // Held for the whole hydration; other threads wait on it while m_isMaterializing is set.
+        private readonly object m_materializeLock = new object();
+        private bool m_isMaterializing;
 
         // Deferred compressed blob from persistence until the first access.
         private string m_deferredBlob;
@@ -632,28 +635,43 @@ namespace ELM.Model.Devices
             string blob;
             lock (m_lock)
             {
-                if (m_isMaterialized) return;
-                blob = m_deferredBlob;
-                // The flag is set before Deserialize runs so that registry calls made by the
-                // serializer on this instance return from EnsureMaterialized at once instead of
-                // recursing.
-                m_isMaterialized = true;
-                m_deferredBlob = null;
+                if (m_isMaterialized && !m_isMaterializing) return;
             }
-            if (!String.IsNullOrEmpty(blob))
+            lock (m_materializeLock)
             {
+                lock (m_lock)
+                {
+                    if (m_isMaterialized) return;
+                    blob = m_deferredBlob;
+                    // The flag is set before Deserialize runs so that registry calls made by the
+                    // serializer on this instance return from EnsureMaterialized at once instead of
+                    // recursing.
+                    m_isMaterialized = true;
+                    m_isMaterializing = true;
+                    m_deferredBlob = null;
+                }
                 try
                 {
-                    DeviceRegistrySerializer.Deserialize(blob, this);
+                    if (!String.IsNullOrEmpty(blob))
+                    {
+                        try
+                        {
+                            DeviceRegistrySerializer.Deserialize(blob, this);
+                        }
+                        catch
+                        {
+                            clearSilently();
+                        }
+                    }
+                    // Deserialize goes through the public mutators, which set the dirty flag; clearing it
+                    // here keeps freshly loaded data from counting as unsaved.
+                    MarkClean();
                 }
-                catch
+                finally
                 {
-                    clearSilently();
+                    lock (m_lock) { m_isMaterializing = false; }
                 }
             }
-            // Deserialize goes through the public mutators, which set the dirty flag; clearing it
-            // here keeps freshly loaded data from counting as unsaved.
-            MarkClean();
         }
 
         public void SetDeferredBlob(string compressed, int version, int count)
