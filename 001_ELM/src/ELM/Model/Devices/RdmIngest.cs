@@ -237,8 +237,8 @@ namespace ELM.Model.Devices
 
             DateTime now = DateTime.UtcNow;
 
-            // Devices previously listed on this universe but absent from this
-            // block are reported Missing in the SAME update.
+            // Devices previously listed on this universe but absent from the
+            // reassembled block set are reported Missing in the SAME update.
             int universe = (tod.Net << 8) | tod.Universe;
             // A UID repeated inside one block is applied only once.
             var onWire = new HashSet<RdmUid>();
@@ -259,13 +259,16 @@ namespace ELM.Model.Devices
                 }
             }
 
-            // This compares the block only against the registry's published state, not against the
-            // reassembly buffer used by ProcessTodData. A UID that was already Missing is left
-            // alone, so it is not republished.
+            // Absences are only reported once the whole block set has been reassembled.
+            HashSet<RdmUid>? complete = AcceptTodBlock(gw, universe, tod, onWire, now);
+            if (complete == null) return;
+
+            // This compares the reassembled set against the registry's published state. A UID
+            // that was already Missing is left alone, so it is not republished.
             foreach (Device d in m_registry.DevicesForGateway(gw))
             {
                 if (d == null) continue;
-                if (d.Universe == universe && !onWire.Contains(d.Uid) &&
+                if (d.Universe == universe && !complete.Contains(d.Uid) &&
                     d.Presence != DevicePresence.Missing)
                 {
                     Device m = accFor(d.Uid, acc);
@@ -303,7 +306,7 @@ namespace ELM.Model.Devices
             {
                 pkt = RdmPacket.ReadPacket(new RdmBinaryReader(new MemoryStream(rdm.RdmData)));
             }
-            catch (UnknownRdmPacketException) { return; }
+            catch { return; }
             if (pkt == null || pkt.Header == null) return;
 
             NotifyBroker(pkt, endPoint);
@@ -336,7 +339,7 @@ namespace ELM.Model.Devices
         }
 
         /// <summary>
-        /// Single-packet path. Unlike IngestBatch, absences are only reported after the whole block
+        /// Single-packet path. As in IngestBatch, absences are only reported after the whole block
         /// set has been reassembled.
         /// </summary>
         private void ProcessTodData(ArtTodDataPacket tod, IPEndPoint endPoint)
