@@ -114,15 +114,15 @@ namespace ELM.Model.Devices
         public string GatewayKey => m_gatewayKey;
 
         /// <summary>
-        /// What a duplicate of THIS transaction looks like: the UID, the parameter and the
-        /// caller's sub key, and nothing of the value itself.
+        /// What a duplicate of THIS transaction looks like: the UID, the parameter, the command
+        /// kind and the caller's sub key, and nothing of the value itself.
         /// </summary>
         public string CoalesceKey
         {
             // Two queued reads of the same parameter on the same device collapse into one unless
             // the caller gives them different sub keys. The parameter is written as a decimal
             // number, not its name.
-            get { return m_uid + "/" + ((int) m_pid).ToString(CultureInfo.InvariantCulture) + "/" + m_coalesceSub; }
+            get { return m_uid + "/" + ((int) m_pid).ToString(CultureInfo.InvariantCulture) + (m_isSet ? "/set/" : "/get/") + m_coalesceSub; }
         }
 
         /// <summary>
