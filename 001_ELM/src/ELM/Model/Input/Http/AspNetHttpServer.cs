@@ -990,7 +990,19 @@ namespace ELM.Model.Input.Http
 						catch (Exception e) { throw new APIException(status: 507, message: e.Message); }
 					}
 					else
-						filePath = OptionalStringParam("file", req); // unsafe path, there's no check for absolute or relative path
+					{
+						filePath = OptionalStringParam("file", req); // relative paths are resolved against the project folder
+						if (!string.IsNullOrEmpty(filePath))
+						{
+							if (Console.SystemInfo.ProjectPath == "")
+								throw new APIException(status: 405, message: "Save your project before adding media from the remote control");
+							string projectDir = Path.GetFullPath(Path.GetDirectoryName(Console.SystemInfo.ProjectPath)!).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+							string fullPath = Path.GetFullPath(Path.Combine(projectDir, filePath));
+							if (!fullPath.StartsWith(projectDir, StringComparison.OrdinalIgnoreCase))
+								throw new APIException(status: 403, message: "Media file must be inside the project folder");
+							filePath = fullPath;
+						}
+					}
 
 					if (filePath != null)
 					{
