@@ -222,10 +222,13 @@ namespace ELM.Model.Input
                 IsHTTPInputEnabled = true;
                 // The auth settings are applied after IsHTTPInputEnabled, because enabling creates
                 // a new HTTP manager that would not keep earlier values.
-                m_httpInputManager.IsBasicAuthEnabled = XmlHelpers.getOptionalAttributeAsBool(node, strings.IDS_HTTPInputIsBasicAuthEnabled, false);
-                m_httpInputManager.BasicAuthUserName = XmlHelpers.getOptionalAttributeAsString(node, strings.IDS_HTTPInputUserName, m_httpInputManager.BasicAuthUserName);
-                m_httpInputManager.BasicAuthPassword = XmlHelpers.getOptionalAttributeAsString(node, strings.IDS_HTTPInputPassword, m_httpInputManager.BasicAuthPassword);
-                m_httpInputManager.ReleaseRemoteControlAfterInactivity = XmlHelpers.getOptionalAttributeAsBool(node, strings.IDS_HTTPInputReleaseRemoteControlAfterInactivity, false);
+                if (m_httpInputManager != null)
+                {
+                    m_httpInputManager.IsBasicAuthEnabled = XmlHelpers.getOptionalAttributeAsBool(node, strings.IDS_HTTPInputIsBasicAuthEnabled, false);
+                    m_httpInputManager.BasicAuthUserName = XmlHelpers.getOptionalAttributeAsString(node, strings.IDS_HTTPInputUserName, m_httpInputManager.BasicAuthUserName);
+                    m_httpInputManager.BasicAuthPassword = XmlHelpers.getOptionalAttributeAsString(node, strings.IDS_HTTPInputPassword, m_httpInputManager.BasicAuthPassword);
+                    m_httpInputManager.ReleaseRemoteControlAfterInactivity = XmlHelpers.getOptionalAttributeAsBool(node, strings.IDS_HTTPInputReleaseRemoteControlAfterInactivity, false);
+                }
             }
             else
             {
