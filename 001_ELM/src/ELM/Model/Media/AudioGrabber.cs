@@ -307,8 +307,10 @@ public sealed class AudioGrabber : ISampleGrabberCB, IDisposable
                 Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.cosmetic, ELM.View.Localizer.T("$$$AUDIO PLAYBACK STOPPED", "$$$AUDIO PLAYBACK STOPPED"), e.Exception);
         }
 
-        // Any stop, including device loss, clears the playing flag.
-        m_isPlaying = false;
+        // A stop clears the playing flag unless playback was restarted since. A device loss leaves
+        // the player in the playing state, so it always clears the flag.
+        if (e.Exception != null || m_player.PlaybackState == PlaybackState.Stopped)
+            m_isPlaying = false;
     }
 
 
