@@ -59,13 +59,13 @@ public sealed class BitmapGrabber : ISampleGrabberCB, IDisposable
     public int Width
     {
         get { return m_width; }
-        set { m_width = value; }
+        set { m_width = value; m_stride = BitmapHelpers.Stride(m_width, m_format); Dispose(); }
     }
 
     public int Height
     {
         get { return m_height; }
-        set { m_height = value; }
+        set { m_height = value; Dispose(); }
     }
 
     public void setDefaultBitmap(Bitmap bitmap, bool flipY)
