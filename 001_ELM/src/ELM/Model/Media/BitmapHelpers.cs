@@ -147,12 +147,18 @@ public class BitmapHelpers
     {
         using (var fs = File.OpenRead(path))
         {
-            // The bitmap is returned only after being converted, so it no longer needs the stream
-            // that is closed at the end.
+            // The bitmap is returned only after being converted or copied, so it no longer needs
+            // the stream that is closed at the end.
             Bitmap bitmap = (Bitmap)Bitmap.FromStream(fs);
             if (bitmap.PixelFormat != desiredFormat)
             {
                 Bitmap tbitmap = convertToFormat(bitmap, desiredFormat);
+                bitmap.Dispose();
+                bitmap = tbitmap;
+            }
+            else
+            {
+                Bitmap tbitmap = cloneBitmap(bitmap);
                 bitmap.Dispose();
                 bitmap = tbitmap;
             }
@@ -177,6 +183,12 @@ public class BitmapHelpers
                 bitmap.Dispose();
                 bitmap = tbitmap;
             }
+            else
+            {
+                Bitmap tbitmap = cloneBitmap(bitmap);
+                bitmap.Dispose();
+                bitmap = tbitmap;
+            }
 
             return bitmap;
         }
@@ -192,6 +204,12 @@ public class BitmapHelpers
             if (bitmap.PixelFormat != desiredFormat)
             {
                 Bitmap tbitmap = convertToFormat(bitmap, desiredFormat);
+                bitmap.Dispose();
+                bitmap = tbitmap;
+            }
+            else
+            {
+                Bitmap tbitmap = cloneBitmap((Bitmap)bitmap);
                 bitmap.Dispose();
                 bitmap = tbitmap;
             }
