@@ -71,7 +71,7 @@ namespace ELM.Model.Media
 			RemotelyControllable = new Model.Media.RemotelyControllable(m_configuration);
 			if (config != null)
 			{
-				var remoteConfig = config.getOptionalChild("RemoteControl");
+				var remoteConfig = config.getOptionalChild("DataSource");
 				if (remoteConfig != null)
 				{
 					RemotelyControllable.load(remoteConfig);
@@ -91,8 +91,6 @@ namespace ELM.Model.Media
 				var doc = new XmlDocument();
 				XmlNode configNode = doc.createChild("BitmapSource");
 				m_configuration.save(configNode);
-				// Remote settings are written under "DataSource", while the constructor reads them
-				// from "RemoteControl".
 				RemotelyControllable.save(configNode.createChild("DataSource"));
 				return configNode;
 			}
