@@ -254,6 +254,7 @@ namespace ELM.Model.Media
             BitmapColorAnalyser sourceAnalyser = null;
 
             m_isErrorRecoverable = false;
+            bool failed = false;
             try
             {
                 screenCapture = new Bitmap(m_width, m_height, PixelFormat.Format32bppPArgb);
@@ -277,12 +278,12 @@ namespace ELM.Model.Media
                 {
                     // Given framerate
                     stopwatch.Restart();
-                    // This initial value is always replaced on the next line; without a limiter
-                    // the loop targets 40 fps, that is 1000 / 40 = 25 ms per frame.
+                    // This initial value is always replaced on the next line; the loop targets
+                    // the configured frame rate, capped by the limiter's rate or by 40 fps without one.
                     int sleepTime = 100;
 
-                    int maxFps = m_frameRateLimiter != null ? m_frameRateLimiter.MaxFrameRate : 40;
-                    // A MaxFrameRate of 0 would throw here, which ends the thread through the
+                    int maxFps = Math.Min(m_frameRateLimiter?.MaxFrameRate ?? 40, m_fps);
+                    // A MaxFrameRate or fps of 0 would throw here, which ends the thread through the
                     // catch below.
                     sleepTime = 1000 / maxFps;
 
@@ -321,6 +322,7 @@ namespace ELM.Model.Media
             }
             catch (Exception ex)
             {
+                failed = true;
                 Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.CaptureDeviceFailed, Program.T(38987), ex);
             }
             finally
@@ -332,9 +334,10 @@ namespace ELM.Model.Media
                 if (sourceBitmap != null) sourceBitmap.Dispose();
                 if (screenCapture != null) screenCapture.Dispose();
 
-                // Status is cleared when the loop ends, which also removes an error that the catch
-                // block just set.
-                m_status.clear();
+                // Status is cleared when the loop ends normally; an error that the catch block
+                // just set is kept.
+                if (!failed)
+                    m_status.clear();
             }
         }
 
