@@ -42,6 +42,7 @@ namespace ELM.Model.Media
             catch (Exception ex)
             {
                 m_status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.Resources, "Invalid DMX map format", ex);
+                m_bitmapData = new BitmapData(new Bitmap(1, 1, PixelFormat.Format24bppRgb));
                 return;
             }
             m_bitmapTransformSource = new BitmapTransformSource(config, false);
@@ -97,6 +98,9 @@ namespace ELM.Model.Media
         }
         private void unloadBitmap()
         {
+            // Output gets a placeholder before the bitmap it holds is disposed.
+            if (m_bitmap != null)
+                m_bitmapData.Bitmap = new Bitmap(1, 1, PixelFormat.Format24bppRgb);
             m_bitmap?.Dispose();
             m_bitmap = null;
             m_pixels = null;
