@@ -320,8 +320,9 @@ namespace ELM.Model.Media.GLSL
             catch (Exception e)
             {
                 m_firstData = null;
-                Log.Error("GLSL: Error (loading gsl) '" + shaderNameFromPath(m_shaderPath) + "'", e);
-                m_status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.loading, Localizer.T("Loading", "Loading", shaderNameFromPath(m_shaderPath)), e);
+                var shaderName = m_shaderPath != null ? shaderNameFromPath(m_shaderPath) : m_originalPath;
+                Log.Error("GLSL: Error (loading gsl) '" + shaderName + "'", e);
+                m_status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.loading, Localizer.T("Loading", "Loading", shaderName), e);
             }
         }
 
@@ -430,7 +431,7 @@ namespace ELM.Model.Media.GLSL
         {
             get
             {
-                return shaderNameFromPath(m_shaderPath);
+                return m_shaderPath != null ? shaderNameFromPath(m_shaderPath) : m_originalPath;
             }
         }
 
