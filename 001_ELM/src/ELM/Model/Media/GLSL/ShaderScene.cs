@@ -225,6 +225,10 @@ namespace ELM.Model.Media.GLSL
             vertexBufferArray.Bind(gl);
             texCoordsBufferArray.Bind(gl);
             shaderProgram.Bind(gl);
+            gl.ActiveTexture(OpenGL.GL_TEXTURE1);
+            gl.BindTexture(OpenGL.GL_TEXTURE_2D, glTextureArray[1]);
+            gl.ActiveTexture(OpenGL.GL_TEXTURE0);
+            gl.BindTexture(OpenGL.GL_TEXTURE_2D, glTextureArray[0]);
         }
         /// <summary>Builds the color-mode tail appended to a shader source.</summary>
         internal static string BuildColorModeTail(bool overlay) =>
