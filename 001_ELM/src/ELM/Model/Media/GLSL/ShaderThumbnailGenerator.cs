@@ -113,7 +113,9 @@ public static class ShaderThumbnailGenerator
                 // Shaders that fail to compile or render are skipped and left out of the returned
                 // list.
                 if (jpeg == null) continue;
-                File.WriteAllBytes(Path.Combine(shaderSrcDir, name + ".jpg"), jpeg);
+                try { File.WriteAllBytes(Path.Combine(shaderSrcDir, name + ".jpg"), jpeg); }
+                catch (IOException) { continue; }
+                catch (UnauthorizedAccessException) { continue; }
                 written.Add(name);
             }
         });
