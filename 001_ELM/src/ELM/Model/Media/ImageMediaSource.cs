@@ -93,6 +93,8 @@ namespace ELM.Model.Media
         }
         private void unloadBitmap()
         {
+            if (m_bitmap != null)
+                m_bitmapData.Bitmap = new Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             m_bitmap?.Dispose();
             m_bitmap = null;
         }
