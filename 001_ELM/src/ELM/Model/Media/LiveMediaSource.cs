@@ -113,7 +113,7 @@ namespace ELM.Model.Media
         /// </summary>
         public static string PathForCaptureDevice(VideoCaptureDevice device, out string name)
         {
-            XmlNode root = XmlHelpers.createChild(new XmlDocument(), "capture");
+            XmlNode root = XmlHelpers.createChild(new XmlDocument(), "media");
             XmlHelpers.setChildValue(root, "device", device.Source);
             // Without a chosen resolution, width and height are written as -1; openCaptureDevice
             // turns values of 0 or less into 0.
