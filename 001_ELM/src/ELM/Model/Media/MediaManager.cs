@@ -203,10 +203,10 @@ namespace ELM.Model.Media
 
         private String computeAbsolutePath(String path, Uri baseDirUri)
         {
-            // AbsolutePath drops the scheme and host, so a relative path from another share or
-            // drive resolves against BaseDir only.
+            // LocalPath keeps the drive letter and share host, and a relative path from another
+            // share or drive resolves against BaseDir only.
             Uri filenameUri = new Uri(baseDirUri, path);
-            return Uri.UnescapeDataString(filenameUri.AbsolutePath);
+            return filenameUri.LocalPath;
         }
 
         public bool IsLoading
