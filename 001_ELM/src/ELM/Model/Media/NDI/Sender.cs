@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using NewTek;
 using NewTek.NDI;
 using ELM;
@@ -13,6 +14,8 @@ namespace ELM.Model.Media.NDI
         private NewTek.NDIlib.tally_t _ndiTally;
 
         private IntPtr _sendInstancePtr = IntPtr.Zero;
+
+        private static int _liveSenders;
 
         /// <summary>
         /// Creates an NDI Sender
@@ -74,6 +77,7 @@ namespace ELM.Model.Media.NDI
             // The pointer is checked after the strings are freed, so both paths release them.
             if (_sendInstancePtr == IntPtr.Zero)
                 throw new InvalidOperationException("Failed to create NDI Sender");
+            Interlocked.Increment(ref _liveSenders);
         }
 
         /// <summary>
@@ -172,10 +176,10 @@ namespace ELM.Model.Media.NDI
                 {
                     NDIlib.send_destroy(_sendInstancePtr);
                     this._sendInstancePtr = IntPtr.Zero;
+                    // Tears down the SDK for the whole process once no other Sender is alive.
+                    if (Interlocked.Decrement(ref _liveSenders) == 0)
+                        NDIlib.destroy();
                 }
-                // Tears down the SDK for the whole process, which affects any other Sender still
-                // alive.
-                NDIlib.destroy();
             }
         }
     }
