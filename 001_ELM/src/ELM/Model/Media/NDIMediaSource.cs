@@ -788,6 +788,8 @@ namespace ELM.Model.Media
 
             m_frameBuffer?.Dispose();
             m_frameBuffer = null;
+            m_displayedFrame?.Dispose();
+            m_displayedFrame = null;
 
             if (m_recvInstancePtr != IntPtr.Zero)
             {
@@ -1125,7 +1127,14 @@ namespace ELM.Model.Media
                     {
                         m_bitmapData.Bitmap = newFrame.Bitmap;
                         m_bitmapData.fireDataChange();
-                        frameBuffer.pushInUnusedFrames(newFrame);
+                        // The frame shown until now goes back to the pool. The new one stays out
+                        // of it while it is published.
+                        var previousFrame = m_displayedFrame;
+                        m_displayedFrame = newFrame;
+                        if (previousFrame != null)
+                        {
+                            frameBuffer.pushInUnusedFrames(previousFrame);
+                        }
                     }
                 }
             }
@@ -1247,6 +1256,7 @@ namespace ELM.Model.Media
         private Bitmap m_bgraBitmap;
         private Frame m_frame;
         private FrameBuffer m_frameBuffer;
+        private Frame m_displayedFrame;
         private bool m_isFirstFrame = true;
         private Stopwatch m_frameReceivedStopWatch = new Stopwatch();
         private IntPtr m_recvInstancePtr = IntPtr.Zero;          // The receiver instance
