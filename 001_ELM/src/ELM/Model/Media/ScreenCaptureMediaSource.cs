@@ -240,6 +240,8 @@ namespace ELM.Model.Media
                         Thread.Sleep(frameDurationMS);
                     }
                 }
+                // The status is cleared when the loop ends normally; an error recorded below is kept.
+                m_status.clear();
             }
             catch (Exception ex)
             {
@@ -248,10 +250,9 @@ namespace ELM.Model.Media
             finally
             {
                 g?.Dispose();
+                // Consumers get a placeholder before the capture bitmap is disposed.
+                m_bitmapData.Bitmap = new Bitmap(1, 1);
                 bmp?.Dispose();
-                // The finally block clears the status on every exit, including right after an
-                // error is recorded.
-                m_status.clear();
             }
         }
     }
