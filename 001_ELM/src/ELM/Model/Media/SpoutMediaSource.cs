@@ -239,7 +239,7 @@ public sealed class SpoutMediaSource : MediaSource, IDisposable
     /// </summary>
     public void play()
     {
-        if(m_receiver == null)
+        if(m_receiver == null || m_bitmapData == null)
         {
             return;
         }
