@@ -49,6 +49,7 @@ namespace ELM.Model.Media
 
         private string       m_originalPath;
         private string       m_path;
+        private bool         m_configured;
 
         private void configureFromString(string value)
         {
@@ -138,6 +139,7 @@ namespace ELM.Model.Media
                 }
 
                 // A successful reload clears any earlier creation error.
+                m_configured = true;
                 m_status.clear();
             }
             catch (Exception e)
@@ -622,9 +624,9 @@ namespace ELM.Model.Media
         }
         /// <summary>
         /// The path is rebuilt from the current settings, so edits and remote settings survive a
-        /// save. The original path is returned only while m_firstData is null.
+        /// save. The original path is returned when the stored settings could not be loaded.
         /// </summary>
-        public string             FilePath      { get { return m_firstData != null ? pathForSettings(m_configuration, RemotelyControllable) : m_originalPath; } }
+        public string             FilePath      { get { return m_configured ? pathForSettings(m_configuration, RemotelyControllable) : m_originalPath; } }
         public MediaSourceType    Type          { get { return MediaSourceType.text; } }
         public MediaSourceSubType SubType       { get { return MediaSourceSubType.file; } }
         public SubsystemStatus    Status        { get { return m_status; } }
