@@ -344,8 +344,8 @@ namespace ELM.Model.Media
                 m_source.StartPositionMs = 0;
             }
 
-            // m_lastAudioMuted starts null and is reset by stop(), so the first play() after a
-            // stop always applies the mute state.
+            // m_lastAudioMuted starts null and is reset by stop() and restart(), so the first play()
+            // after either always applies the mute state.
             if (m_lastAudioMuted != AudioMuted)
             {
                 m_lastAudioMuted = AudioMuted;
@@ -393,6 +393,7 @@ namespace ELM.Model.Media
                 // there.
                 m_source.PositionMs = m_source.StartPositionMs;
                 m_audioGrabber?.pause();
+                m_lastAudioMuted = null;
             }
         }
 
