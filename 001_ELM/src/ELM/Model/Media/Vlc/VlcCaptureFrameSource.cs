@@ -116,7 +116,7 @@ namespace ELM.Model.Media.Vlc
             // -1 means "no value to pick; use the device default". Only a
             // real index is forwarded to VLC.
             if (m_videoInputIndex >= 0)
-                m_media.AddOption(":dshow-chroma=" + m_videoInputIndex);
+                m_media.AddOption(":dshow-video-input=" + m_videoInputIndex);
 
             // Low-latency caching for live input; without this, VLC
             // buffers generously and the live signal lags badly.
@@ -236,8 +236,8 @@ namespace ELM.Model.Media.Vlc
             if (m_frameRateLimiter == null || m_frameRateLimiter.MaxFrameRate <= 0)
                 return 0;
 
-            // Capture is a background source: hold it to a third of the previewer's
-            // ceiling, with the interval capped at 10 ms.
+            // The gap is a third of the limiter's frame period, capped at 10 ms, so device jitter
+            // does not drop frames that arrive on time.
             return Math.Min(10, 1000 / (m_frameRateLimiter.MaxFrameRate * 3));
         }
         private void OnRendererFrame(BitmapData renderer)
