@@ -28,6 +28,8 @@ namespace ELM.Model.Media.Vlc
         private const string ChromaRV32 = "RV32";
 
         private readonly object m_bufferLock = new object();
+        // Held from OnLock to OnUnlock; unlike a monitor it may be released on another thread.
+        private readonly SemaphoreSlim m_frameGate = new SemaphoreSlim(1, 1);
         private readonly LibVLC m_libVLC;
         private readonly MediaPlayer m_mediaPlayer;
 
@@ -186,9 +188,8 @@ namespace ELM.Model.Media.Vlc
         private IntPtr OnLock(IntPtr opaque, IntPtr planes)
         {
             // Held from lock until unlock, so the decode write and any resize or free in
-            // ensureBuffer or Dispose never overlap; OnUnlock must run on the same thread to
-            // release it.
-            Monitor.Enter(m_bufferLock);
+            // ensureBuffer or Dispose never overlap; OnUnlock may release it from another thread.
+            m_frameGate.Wait();
             // Hands LibVLC the single plane pointer; with RV32 there is one plane of pitch ×
             // height bytes.
             Marshal.WriteIntPtr(planes, m_frameBuffer);
@@ -197,9 +198,8 @@ namespace ELM.Model.Media.Vlc
 
         private void OnUnlock(IntPtr opaque, IntPtr picture, IntPtr planes)
         {
-            // Releases the monitor taken in OnLock; Monitor.Exit throws if the calling thread does
-            // not hold it.
-            Monitor.Exit(m_bufferLock);
+            // Releases the gate taken in OnLock, whichever thread runs this callback.
+            m_frameGate.Release();
         }
 
         private void OnDisplay(IntPtr opaque, IntPtr picture)
@@ -262,13 +262,21 @@ namespace ELM.Model.Media.Vlc
                 // can be more than pitch × height.
                 if (m_frameBuffer == IntPtr.Zero || requiredBytes > m_bufferBytes)
                 {
-                    if (m_frameBuffer != IntPtr.Zero)
+                    m_frameGate.Wait();
+                    try
                     {
-                        Marshal.FreeHGlobal(m_frameBuffer);
-                    }
+                        if (m_frameBuffer != IntPtr.Zero)
+                        {
+                            Marshal.FreeHGlobal(m_frameBuffer);
+                        }
 
-                    m_frameBuffer = Marshal.AllocHGlobal(requiredBytes);
-                    m_bufferBytes = requiredBytes;
+                        m_frameBuffer = Marshal.AllocHGlobal(requiredBytes);
+                        m_bufferBytes = requiredBytes;
+                    }
+                    finally
+                    {
+                        m_frameGate.Release();
+                    }
                 }
 
                 m_width = width;
@@ -328,15 +336,23 @@ namespace ELM.Model.Media.Vlc
             {
             }
 
-            // Taken last, so a lock callback still holding the monitor finishes its write before
+            // Taken last, so a lock callback still holding the frame gate finishes its write before
             // the memory is released.
             lock (m_bufferLock)
             {
-                if (m_frameBuffer != IntPtr.Zero)
+                m_frameGate.Wait();
+                try
                 {
-                    Marshal.FreeHGlobal(m_frameBuffer);
-                    m_frameBuffer = IntPtr.Zero;
-                    m_bufferBytes = 0;
+                    if (m_frameBuffer != IntPtr.Zero)
+                    {
+                        Marshal.FreeHGlobal(m_frameBuffer);
+                        m_frameBuffer = IntPtr.Zero;
+                        m_bufferBytes = 0;
+                    }
+                }
+                finally
+                {
+                    m_frameGate.Release();
                 }
             }
         }
