@@ -102,7 +102,10 @@ namespace ELM.Model
             int slot = slotOf(strip, create: true);
             // The first Set of a slot in a frame appends it to the visit order. A repeat Set only
             // replaces the strip.
-            if (m_stamp[slot] != m_frame)
+            // A slot removed earlier in this frame is already in the visit order; it is only re-stamped.
+            if (m_stamp[slot] == -m_frame)
+                m_stamp[slot] = m_frame;
+            else if (m_stamp[slot] != m_frame)
             {
                 m_stamp[slot] = m_frame;
                 if (m_orderCount == m_order.Length)
@@ -128,7 +131,7 @@ namespace ELM.Model
         public void Remove(int key)
         {
             if (m_slotOfKey.TryGetValue(key, out int slot) && m_stamp[slot] == m_frame)
-                m_stamp[slot] = 0;   // no live frame is ever 0
+                m_stamp[slot] = -m_frame;   // no live frame is ever negative; marks "removed this frame"
         }
 
         /// <summary>Live entries this frame.</summary>
