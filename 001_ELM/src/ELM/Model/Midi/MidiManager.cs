@@ -207,6 +207,7 @@ namespace ELM.Model.Midi
         public void start()
         {
             // The token lets stop() interrupt the three-second wait instead of waiting it out.
+            m_end = false;
             m_cts = new CancellationTokenSource();
             var token = m_cts.Token;
             // Background, so this thread cannot keep the process alive on exit.
@@ -717,8 +718,11 @@ namespace ELM.Model.Midi
                                 clockId = i;
 
                                 // Attach newly assigned clock to the source device (if known)
-                                source.ClockId = i;
-                                m_clocks[i].setSource(source);
+                                if (source != null)
+                                {
+                                    source.ClockId = i;
+                                    m_clocks[i].setSource(source);
+                                }
                                 break;
                             }
                         }
