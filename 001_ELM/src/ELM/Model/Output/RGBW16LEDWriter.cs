@@ -28,9 +28,9 @@ namespace ELM.Model.Output
                 // Pulls the shared white out of the colour and scales r, g and b down in place.
                 ColorHelpers.RGB2RGBW(ref r, ref g, ref b, out w);
 
-                // Scaling by 65535 maps 1.0 to full output. Values above 1 from gain overflow the
-                // cast.
-                buffers[addresses[i].Universe].setShorts(addresses[i].Address, (ushort)(r * UInt16.MaxValue + 0.5f), (ushort)(g * UInt16.MaxValue + 0.5f), (ushort)(b * UInt16.MaxValue + 0.5f), (ushort)(w * UInt16.MaxValue + 0.5f));
+                // Scaling by 65535 maps 1.0 to full output. Values above 1 from gain are held at
+                // full output.
+                buffers[addresses[i].Universe].setShorts(addresses[i].Address, (ushort)(Math.Clamp(r, 0f, 1f) * UInt16.MaxValue + 0.5f), (ushort)(Math.Clamp(g, 0f, 1f) * UInt16.MaxValue + 0.5f), (ushort)(Math.Clamp(b, 0f, 1f) * UInt16.MaxValue + 0.5f), (ushort)(Math.Clamp(w, 0f, 1f) * UInt16.MaxValue + 0.5f));
             }
         }
     }
