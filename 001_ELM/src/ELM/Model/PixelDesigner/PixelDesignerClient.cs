@@ -172,7 +172,7 @@ namespace ELM.Model.PixelDesigner
 			{
 				// ResponseHeadersRead returns once the headers are in, so the status and
 				// Content-Length can be checked before any of the body is buffered. HttpClient's
-				// Timeout still covers the body read that follows.
+				// Timeout ends with the headers, so the body read below is bounded separately.
 				response = await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,cancellation).ConfigureAwait(false);
 			}
 			catch (TaskCanceledException) when(!cancellation.IsCancellationRequested)
@@ -220,8 +220,10 @@ namespace ELM.Model.PixelDesigner
 				{
 					// The stream read can also fail on the network or time out, and those are
 					// caught below as Unreachable.
-					using var stream = await response.Content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
-					var json = await ReadCappedAsync(stream, MaxResponseBytes,cancellation).ConfigureAwait(false);
+					using var bodyTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+					bodyTimeout.CancelAfter(Timeout);
+					using var stream = await response.Content.ReadAsStreamAsync(bodyTimeout.Token).ConfigureAwait(false);
+					var json = await ReadCappedAsync(stream, MaxResponseBytes,bodyTimeout.Token).ConfigureAwait(false);
 
 					// A null from ReadCappedAsync always means the cap was passed, never an empty
 					// body. An empty body decodes to an empty string and counts as success.
@@ -232,7 +234,7 @@ namespace ELM.Model.PixelDesigner
 				catch (Exception exception) when(
 					exception is IOException
 					|| exception is HttpRequestException
-					|| (exception is TaskCanceledException && !cancellation.IsCancellationRequested))
+					|| (exception is OperationCanceledException && !cancellation.IsCancellationRequested))
 				{
 					// A timeout here is our own, not the operator's — see above.
 					return PixelDesignerFetchResult.Fail(PixelDesignerFetchError.Unreachable);
