@@ -68,10 +68,10 @@ namespace ELM.Model.PixelDesigner
                 return false;
             }
 
-            // The first group is upper-cased, then the whole candidate is checked again against
+            // Both groups are upper-cased, then the whole candidate is checked again against
             // the strict pattern. Only a reference that passes that check is returned.
             string candidate = "LUC-" + m.Groups[1].Value.ToUpperInvariant()
-                + (m.Groups[2].Success ? "-" + m.Groups[2].Value : "");
+                + (m.Groups[2].Success ? "-" + m.Groups[2].Value.ToUpperInvariant() : "");
             if (!IsValidRef(candidate))
             {
                 return false;
