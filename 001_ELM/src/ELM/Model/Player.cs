@@ -115,7 +115,7 @@ namespace ELM.Model
                     ++m_skipsThisSecond;
                     // The warning and log fire only on the first overrun after a non-overrun
                     // frame, because the free CPU figure is zeroed right after.
-                    if (m_freeCpuPercent == 0)
+                    if (m_freeCpuPercent != 0)
                     {
                         // Measured time exceeds the period here, so it is at least 1 ms and the
                         // division is never by zero.
