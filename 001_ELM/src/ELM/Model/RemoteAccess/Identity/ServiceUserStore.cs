@@ -35,6 +35,7 @@ namespace ELM.Model.RemoteAccess.Identity
         private readonly object m_lock = new object();
         private readonly List<ServiceUser> m_users = new List<ServiceUser>();
         private bool m_loaded;
+        private bool m_loadFailed;
 
         public ServiceUserStore(string filePath = null, IServiceSecretProtector protector = null)
         {
@@ -332,6 +333,7 @@ namespace ELM.Model.RemoteAccess.Identity
             // Set before reading, so a failed load is not retried until Reload.
             m_loaded = true;
             m_users.Clear();
+            m_loadFailed = false;
 
             try
             {
@@ -369,12 +371,19 @@ namespace ELM.Model.RemoteAccess.Identity
             {
                 // Any failure partway through leaves an empty list, never a partial one.
                 m_users.Clear();
+                m_loadFailed = true;
                 ELM.Model.Diagnostics.Log.Error("RemoteAccess: user store load failed — starting with no users.", e);
             }
         }
 
         private void SaveLocked()
         {
+            if (m_loadFailed)
+            {
+                ELM.Model.Diagnostics.Log.Warn("RemoteAccess: user store not saved because it could not be loaded.");
+                return;
+            }
+
             try
             {
                 // Creates the parent folder on first save.
