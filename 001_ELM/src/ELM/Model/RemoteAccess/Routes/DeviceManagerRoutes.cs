@@ -143,9 +143,9 @@ namespace ELM.Model.RemoteAccess.Routes
                 var principal = RemoteAccessServer.GetPrincipal(http);
                 var gw = FindGateway(ctx, key);
                 if (gw == null) return Results.NotFound(new { error = Localizer.T("dmMemberMissing") ?? "" });
-                // A request carrying only Ports and no Fields is rejected here as having no
+                // A request carrying neither Fields nor Ports is rejected here as having no
                 // changes.
-                if (body?.Fields == null || body.Fields.Count == 0)
+                if (body == null || ((body.Fields == null || body.Fields.Count == 0) && (body.Ports == null || body.Ports.Count == 0)))
                     return Results.BadRequest(new { error = Localizer.T("dmNoChanges") ?? "" });
                 if (ctx.Manager == null)
                     return Results.Problem(Localizer.T("dmManagerUnavailable") ?? "");
@@ -266,7 +266,7 @@ namespace ELM.Model.RemoteAccess.Routes
         {
             error = null;
             // Only known, managed fields.
-            foreach (var kv in body.Fields!)
+            foreach (var kv in body.Fields ?? new Dictionary<string, string>())
             {
                 // Only keys already present in the parsed live state are accepted, so a request
                 // can change existing managed values but never add new ones.
