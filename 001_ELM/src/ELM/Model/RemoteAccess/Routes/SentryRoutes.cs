@@ -240,6 +240,10 @@ namespace ELM.Model.RemoteAccess.Routes
 			});
 			group.MapPost(awe.jlw(140549), (Delegate)(object)(Func<HttpContext, string, bool?, Task<IResult>>)async delegate(HttpContext http, string uid, bool? on)
 			{
+				if (!RemoteAccessServer.RequireOperator(http, out IResult error))
+				{
+					return error;
+				}
 				RemoteAccessPrincipal principal = RemoteAccessServer.GetPrincipal(http);
 				IResult res;
 				if (!RdmUid.TryParse(uid, out var value))
@@ -263,7 +267,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				return res;
 			});
-			group.MapPost(awe.jlw(142812), (Delegate)(object)(Func<HttpContext, string, CancellationToken, Task<IResult>>)((HttpContext http, string key, CancellationToken ct) => TestGateway(http, ctx, key, ct)));
+			group.MapPost(awe.jlw(142812), (Delegate)(object)(Func<HttpContext, string, CancellationToken, Task<IResult>>)((HttpContext http, string key, CancellationToken ct) => RemoteAccessServer.RequireOperator(http, out var error) ? TestGateway(http, ctx, key, ct) : Task.FromResult(error)));
 			group.MapPost(awe.jlw(142570), (Delegate)(object)(Func<HttpContext, string, DmxAddressRequest, Task<IResult>>)async delegate(HttpContext http, string uid, DmxAddressRequest body)
 			{
 				if (!RemoteAccessServer.RequireOperator(http, out IResult error))
@@ -364,11 +368,11 @@ namespace ELM.Model.RemoteAccess.Routes
 			return new
 			{
 				status = monitoringStatus.ToString(),
-				darkTime = flag,
+				darkTime = !flag,
 				gateways = gateways,
 				devices = devices,
 				capacityNotice = CapacityNotice(ctx, devices),
-				lit = !flag
+				lit = flag
 			};
 		}
 
