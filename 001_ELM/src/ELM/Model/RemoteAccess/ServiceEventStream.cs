@@ -134,6 +134,7 @@ namespace ELM.Model.RemoteAccess
         {
             // Headers must be set before the first body write flushes the response;
             // X-Accel-Buffering asks proxies not to buffer the stream.
+            ctx.Response.ContentType = "text/event-stream";
             ctx.Response.Headers["Cache-Control"] = "no-cache";
             ctx.Response.Headers["X-Accel-Buffering"] = "no";
             ctx.Response.Headers["Connection"] = "keep-alive";
