@@ -130,6 +130,7 @@ namespace ELM.Model.Sentry
             Universe = Universe,
             TargetUid = TargetUid,
             GroupId = GroupId,
+            TargetDisplay = TargetDisplay,
             DebounceSeconds = DebounceSeconds,
             CooldownSeconds = CooldownSeconds,
             Severity = Severity,
