@@ -247,8 +247,8 @@ namespace ELM.Model.Sequences
                     else if (stepId < 0)
                     {
                         // Negative indexes wrap from the end. Example: -1 with 4 steps gives 3.
-                        // With one step, -1 gives 1, so it is clamped to 0.
-                        stepId = stepId % steps.Count + steps.Count;
+                        // With one step, the result is always 0.
+                        stepId = (stepId % steps.Count + steps.Count) % steps.Count;
 
                         if (steps.Count == 1) stepId = 0;
                     }
