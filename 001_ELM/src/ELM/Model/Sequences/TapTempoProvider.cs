@@ -279,7 +279,7 @@ namespace ELM.Model.Sequences
 
                 // Taps are counted over a single run of m_tapWatch. For example, 5 taps spanning
                 // 2000 ms give (5-1)*60000/2000 = 120 BPM, clamped to 20–240.
-                if (lastTapTime > m_tapMinIntervalMs || m_nbTaps >= 2)
+                if (lastTapTime > m_tapMinIntervalMs && m_nbTaps >= 2)
                 {
                     double newBPM = Constants.restrainValue((m_nbTaps - 1) * 60000.0 / lastTapTime, 20.0, 240.0);
 
