@@ -359,7 +359,7 @@ namespace ELM.Model.Simulation
             }
         }
 
-        /// <summary>Decode an ArtRdm Get request's RDM bytes into (targetUid, param, sensorNumber). Only Sensor Value requests read the trailing SensorNumber byte.</summary>
+        /// <summary>Decode an ArtRdm Get request's RDM bytes into (targetUid, param, sensorNumber). Only Sensor Value and Sensor Definition requests read the trailing SensorNumber byte.</summary>
         private static bool TryParseRdmGet(byte[] rdmData, out RdmUid uid, out RdmParameters param, out byte sensorNumber)
         {
             uid = default(RdmUid);
@@ -373,9 +373,8 @@ namespace ELM.Model.Simulation
                 if (h.Command != RdmCommands.GetRequest) return false;
                 uid = RdmInterop.ToRdmUid(h.DestinationId);
                 param = h.ParameterId;
-                // Any other Get parameter reads no body, so sensorNumber stays 0; a
-                // SensorDefinition request therefore always resolves sensor 0.
-                if (param == RdmParameters.SensorValue && r.BaseStream.Position < r.BaseStream.Length)
+                // Any other Get parameter reads no body, so sensorNumber stays 0.
+                if ((param == RdmParameters.SensorValue || param == RdmParameters.SensorDefinition) && r.BaseStream.Position < r.BaseStream.Length)
                     sensorNumber = r.ReadByte();
                 return true;
             }
