@@ -248,6 +248,7 @@ namespace ELM.Model
                 if (BitDepth == value) return;
 
                 m_fixtures.ForEach(a => a.BitDepth = value);
+                updateDMXAddresses();
 
                 UpdateVersionChanged?.Invoke(this);
             }
