@@ -590,6 +590,7 @@ namespace ELM.Model
             foreach (PathFigure pathFigure in flattened.Figures)
             {
                 Point startPoint = pathFigure.StartPoint;
+                Point lastPoint = startPoint;
 
                 foreach (PathSegment segment in pathFigure.Segments)
                 {
@@ -607,6 +608,7 @@ namespace ELM.Model
                                 length += (point - prevPoint).Length;
                                 prevPoint = point;
                             }
+                            lastPoint = prevPoint;
                         }
                     }
                     else
@@ -615,8 +617,13 @@ namespace ELM.Model
                         if (lineSegment != null)
                         {
                             length += (lineSegment.Point - startPoint).Length;
+                            lastPoint = lineSegment.Point;
                         }
                     }
+                }
+                if (pathFigure.IsClosed)
+                {
+                    length += (startPoint - lastPoint).Length;
                 }
             }
 
