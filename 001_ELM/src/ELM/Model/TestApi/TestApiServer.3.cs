@@ -326,10 +326,10 @@ namespace ELM.Model.TestApi
             if(minX>maxX)
                 return null;
             // The +1 counts both end cells. Points spanning X 10..39 give rw=30, and with w=600
-            // each unit becomes 20 pixels.
+            // and no taller span, each unit becomes 20 pixels.
             double rw=Math.Max(1.0,maxX-minX+1),rh=Math.Max(1.0,maxY-minY+1);
             int w=600;
-            double pitch=w/rw;
+            double pitch=w/Math.Max(rw,rh);
             // The height keeps the X scale, so the image keeps the layout's aspect ratio. With
             // rh=15 and pitch 20, h=300; h never drops below 1.
             int h=Math.Max(1,(int)(rh*pitch));
