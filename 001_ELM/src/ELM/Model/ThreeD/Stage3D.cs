@@ -153,7 +153,7 @@ public class Stage3D : IDisposable
         // thread) always sees a complete list.
         var newStages = m_stages.ToList();
         newStages.AddRange(stages);
-        newStages.ForEach(a=>a.ZChanged+=S_ZChanged);
+        stages.ForEach(a=>a.ZChanged+=S_ZChanged);
         m_stages = newStages;
 
         updateStageLayerNumbers();
