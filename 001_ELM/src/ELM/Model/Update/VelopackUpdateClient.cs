@@ -14,6 +14,7 @@ public sealed class VelopackUpdateClient
 {
     private readonly Velopack.UpdateManager _mgr;
     private Velopack.UpdateInfo _pending;
+    private bool _pendingDownloaded;
     private readonly SemaphoreSlim _downloadGate = new(1, 1);
 
     /// <summary>
@@ -74,14 +75,14 @@ public sealed class VelopackUpdateClient
 
     /// <summary>
     /// True if an update was downloaded and needs an explicit user Restart.
-    /// In-session downloads set <c>_pending</c>; after restart we fall back to
+    /// In-session downloads set <c>_pendingDownloaded</c>; after restart we fall back to
     /// <c>UpdatePendingRestart</c> so any apply path can still run.
     /// </summary>
     public bool HasStagedUpdate
     {
         get
         {
-            if (_pending != null)
+            if (_pending != null && _pendingDownloaded)
             {
                 return true;
             }
@@ -138,6 +139,7 @@ public sealed class VelopackUpdateClient
         }
 
         _pending = updateInfo;
+        _pendingDownloaded = false;
 
         // The version comes from the full release, the same one the apply methods later pass
         // along.
@@ -184,6 +186,7 @@ public sealed class VelopackUpdateClient
                 throw;
             }
 
+            _pendingDownloaded = true;
             return true;
         }
         finally
