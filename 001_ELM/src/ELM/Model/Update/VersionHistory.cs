@@ -33,7 +33,7 @@ public sealed record ReleaseNotes(
         /// True only when there is at least one feature, improvement or fix; the summary alone does
         /// not count.
         /// </summary>
-        public bool HasContent => Features.Count > 0 || Improvements.Count > 0 || Fixes.Count > 0;
+        public bool HasContent => Features is { Count: > 0 } || Improvements is { Count: > 0 } || Fixes is { Count: > 0 };
         public bool HasImage => !string.IsNullOrWhiteSpace(Image);
 }
 public sealed record VersionHistoryResponse([property: JsonPropertyName("versions")] IReadOnlyList<VersionHistoryEntry> Versions);
