@@ -17,9 +17,10 @@ namespace ELM.Model.Voxel
             var stages = source.Stages.OrderBy(a => a.Z).ToList();
             var fixtures = new List<VoxelFixture>();
             double spanA = 0, spanB = 0; //max stage width x height (for the bounds box)
-            int sliceIndex = 0;
             foreach (var swz in stages)
             {
+                //stages sharing a Z share one slice
+                int sliceIndex = stages.Where(a => a.Z < swz.Z).Select(a => a.Z).Distinct().Count();
                 spanA = System.Math.Max(spanA, swz.Width);
                 spanB = System.Math.Max(spanB, swz.Height);
                 //lock-guard the live-list read
@@ -35,7 +36,6 @@ namespace ELM.Model.Voxel
                     var world = VoxelSlicer.planeToWorld(point.X, point.Y, swz.Z, axis);
                     fixtures.Add(new VoxelFixture(world, copy, sliceIndex));
                 }
-                sliceIndex++;
             }
             //extent along the stack axis = span between first/last stage Z
             var zs = stages.Select(a => a.Z).Distinct().OrderBy(a => a).ToList();
