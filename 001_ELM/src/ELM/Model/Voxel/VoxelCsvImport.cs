@@ -1090,6 +1090,7 @@ namespace ELM.Model.Voxel
 		private static readonly HashSet<string> KNOWN_COLUMNS = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{
 			COL_X, COL_Y, COL_Z, COL_PROTOCOL, COL_UNIVERSE, COL_ADDRESS, COL_TYPE, COL_BITS,
+			COL_STRIP, COL_ORDER, COL_NAME,
 			Strings.R.Quote_POS1,
 			Strings.R.Quote_POS2,
 			Strings.R.Quote_POS3,
