@@ -21,8 +21,8 @@ public static class VoxelPointCloudImporter
     public static EFormat formatFromExtension(string path)
     {
         string ext = (Path.GetExtension(path) ?? "").ToLowerInvariant();
-        if (ext == "PLY") return EFormat.ply;
-        if (ext == "OBJ") return EFormat.obj;
+        if (ext == ".ply") return EFormat.ply;
+        if (ext == ".obj") return EFormat.obj;
         // Any extension that is not matched is parsed as CSV.
         return EFormat.csv;
     }
