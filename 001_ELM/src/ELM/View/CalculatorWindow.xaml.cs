@@ -36,8 +36,8 @@ namespace ELM.View
             }
 
             m_decimalPlaces = decimalPlaces;
-            // With 2 decimal places this builds "{0:F.##}", and with 0 places "{0:F}".
-            m_numberFormat = "{0:F";
+            // With 2 decimal places this builds "{0:0.##}", and with 0 places "{0:0}".
+            m_numberFormat = "{0:0";
             if (m_decimalPlaces > 0)
             {
                 m_numberFormat += ".";
@@ -324,7 +324,7 @@ namespace ELM.View
 
         private string dToS(decimal data)
         {
-            // Rounds before formatting, e.g. 1.005 with 2 places gives "1" under "{0:F.##}".
+            // Rounds before formatting, e.g. 1.005 with 2 places gives "1" under "{0:0.##}".
             return string.Format(CultureInfo.InvariantCulture, m_numberFormat, Math.Round(data, m_decimalPlaces));
         }
 
