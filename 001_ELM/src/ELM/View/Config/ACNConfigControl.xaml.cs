@@ -60,6 +60,7 @@ namespace ELM.View.Config
             statusControl.DataContext=new StatusMonitorViewModel(m_outputManager.ACNOutputServer.Status,() => true,() => m_outputManager.ACNOutputServer.IsOutputActive);
 
             optimizeFrames.IsOn=m_outputManager.OptimizeACNFrames;
+            sendSync.IsOn=m_outputManager.SendACNSync;
             updateSelectedPriority();
 
             // Handlers are attached only after the initial values are set, so loading the current
@@ -121,6 +122,9 @@ namespace ELM.View.Config
         /// </summary>
         private void SendSync_Click(object sender, RoutedEventArgs e)
         {
+            if(m_isRefreshing)
+                return;
+
             m_outputManager.SendACNSync=sendSync.IsOn;
             m_mainView.HasBeenModified=true;
             if(!m_outputManager.SendACNSync)
