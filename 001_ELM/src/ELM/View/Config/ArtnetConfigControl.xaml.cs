@@ -355,6 +355,7 @@ namespace ELM.View.Config
                 this.ArtnetOutputServer_SendPartialFramesChanged;
 
             m_outputManager.SendArtSyncChanged += this.OutputManager_SendArtSyncChanged;
+            OutputManager_SendArtSyncChanged(m_outputManager);
             m_outputManager.ArtNetAutomaticUnicastChanged += this.OutputManager_ArtNetAutomaticUnicastChanged;
             OutputManager_ArtNetAutomaticUnicastChanged(m_outputManager);
             m_outputManager.AutomaticTakeoverModeChanged += this.M_outputManager_AutomaticTakeoverModeChanged;
