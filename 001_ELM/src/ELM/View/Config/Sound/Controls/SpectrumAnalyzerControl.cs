@@ -630,7 +630,7 @@ public class SpectrumAnalyzerControl : FrameworkElement
 			string dbText = db == 0 ? awe.jlw(33599) : ((int)db).ToString(CultureInfo.InvariantCulture);
 			FormattedText ft = this.MakeText(dbText, DbGridSpacing, LabelTextBrush);
 			double labelX = scaleWidth - ft.Width - 2;
-			double labelY = Math.Clamp(y - ft.Height / 2.0, 0, height - ft.Height);
+			double labelY = Math.Clamp(y - ft.Height / 2.0, 0, Math.Max(0, height - ft.Height));
 			dc.DrawText(ft, new Point(labelX, labelY));
 		}
 	}
