@@ -65,6 +65,7 @@ namespace ELM.View
          m_grid = grid;
          grid.Sorting += grid_Sorting;
          var column = grid.Columns[m_columnIndex];
+         column.SortDirection = null;
          sortOn(column, m_sortDirection);
       }
 
