@@ -255,7 +255,7 @@ namespace ELM.View.Live
             // Shifts by one because entry 0 is not a screen.
             var idx = sentToBox.SelectedIndex - 1;
             System.Windows.Forms.Screen[] allScreens = System.Windows.Forms.Screen.AllScreens;
-            if (idx < 0 || idx > allScreens.Length)
+            if (idx < 0 || idx >= allScreens.Length)
                 return;
             var targetScreen = allScreens[idx];
 
