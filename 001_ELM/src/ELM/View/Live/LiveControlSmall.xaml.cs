@@ -60,7 +60,7 @@ namespace ELM.View.Live
         {
             // A zero width means the control has not been laid out; refreshing it then is
             // pointless.
-            if (!IsVisible || RenderSize.Width == 0)
+            if (!IsVisible || RenderSize.Width == 0 || ViewModel == null)
             {
                 return;
             }
@@ -98,8 +98,8 @@ namespace ELM.View.Live
                 if (ViewModel != null)
                 {
                     ViewModel.refresh();
-                    // The content is created lazily on the first visible or live tick and is never
-                    // re-created afterwards.
+                    // The content is created lazily on the first visible or live tick and is
+                    // re-created after its stage has been disposed.
                     if (m_content == null)
                     {
                         m_content = new LiveControlSmallContent();
@@ -117,10 +117,18 @@ namespace ELM.View.Live
             // another thread.
             Dispatcher.BeginInvoke(((Action)(() =>
             {
-                m_content?.Dispose();
+                if (ViewModel == null || ReferenceEquals(ViewModel.Stage.Model, stage))
+                {
+                    if (m_content != null)
+                    {
+                        m_content.Dispose();
+                        contentBox.Children.Remove(m_content);
+                        m_content = null;
+                    }
 
-                if (ViewModel != null)
-                    ViewModel.Stage.MainView.UITimerFired -= MainView_UITimerFired;
+                    if (ViewModel != null)
+                        ViewModel.Stage.MainView.UITimerFired -= MainView_UITimerFired;
+                }
 
                 stage.OnDisposing -= Model_OnDisposing;
             })));
