@@ -33,6 +33,12 @@ namespace ELM.View.Live
             DataContextChanged += (a, b) =>
             {
                 hookTick();
+                if (m_voxel3D != null)
+                {
+                    voxelHost.Children.Remove(m_voxel3D);
+                    m_voxel3D.Cleanup();
+                    m_voxel3D = null;
+                }
                 buildVoxelView();
             };
         }
@@ -62,7 +68,7 @@ namespace ELM.View.Live
         void buildVoxelView()
         {
             var vm = ViewModel;
-            // Builds at most once per control. Stages that are not 3D, or have no VoxelView, get
+            // Builds at most once per DataContext. Stages that are not 3D, or have no VoxelView, get
             // no volume view.
             if (m_voxel3D != null || vm?.Stage == null || !vm.Stage.Is3D || vm.Stage.VoxelView == null) return;
             m_voxel3D = new VoxelVolumeView(
