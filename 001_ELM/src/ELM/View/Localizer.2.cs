@@ -347,11 +347,11 @@ namespace ELM.View
             xmlFile.setAttribute("source-language", "en");
             xmlFile.setAttribute("target-language", "en-us");
 
-            var xmlTransUnits = xmlFile.createChild("body").createChild("trans-unit");
+            var xmlTransUnits = xmlFile.createChild("body").createChild("group");
             xmlTransUnits.setAttribute("approved", "yes");
 
             // write those items that are not localized yet
-            foreach (var reqIdAndDefaultValue in m_requestedIdsWithDefaults.Where(a => !m_strings.ContainsKey(a.Key)).OrderBy(a => a.Key))
+            foreach (var reqIdAndDefaultValue in m_requestedIdsWithDefaults.Where(a => !m_strings.ContainsKey(a.Key.ToLowerInvariant())).OrderBy(a => a.Key))
             {
                 var xmlTransUnit = xmlTransUnits.createChild("trans-unit");
                 xmlTransUnit.setAttribute("id", reqIdAndDefaultValue.Key);
