@@ -207,6 +207,8 @@ namespace ELM.View.Media
             };
             cpw.Removed += () =>
             {
+                // A new colour is not in the list yet, so removing it just discards it.
+                if (isNew) return;
                 config.Colors.Values = new System.Collections.Generic.List<AnimationColor>(config.Colors.Values.Except<AnimationColor>(new AnimationColor[] { c }));
             };
             cpw.Accepted += (color) =>
