@@ -110,6 +110,8 @@ namespace ELM.View.Media
             }
             catch
             {
+                if (m_viewModel.ComplexAnimations == null)
+                    m_viewModel.ComplexAnimations = new List<ViewModel.ShaderAnimationViewModel>();
             }
 
             Owner = Application.Current.MainWindow;
