@@ -67,7 +67,7 @@ public partial class MediaSelectorControl : UserControl
         // single mode.
         selectAllMenuItem.IsEnabled = deselectAllMenuItem.IsEnabled = invertSelectionMenuItem.IsEnabled = allowMultipleSelections;
         // Restores the last slot remembered by any instance, since m_lastSelectedId is static; the
-        // value is used as a list index, not matched against slot ids.
+        // value is matched against slot ids.
         SelectedSlotId = m_lastSelectedId;
     }
 
@@ -104,8 +104,8 @@ public partial class MediaSelectorControl : UserControl
         }
         set
         {
-            // The value is applied as an index into the list, so -1 clears the selection.
-            mediaList.SelectedIndex = value;
+            // The value is matched against slot ids, so -1 clears the selection.
+            mediaList.SelectedItem = mediaList.Items.Cast<SlotViewModel>().FirstOrDefault(s => s.Slot.Id == value);
             mediaList.ScrollIntoView(mediaList.SelectedItem);
         }
     }
@@ -123,7 +123,8 @@ public partial class MediaSelectorControl : UserControl
             foreach (SlotViewModel m in mediaList.Items.Cast<SlotViewModel>())
                 m.IsSelected = false;
             foreach (int slotId in value)
-                (mediaList.Items[slotId] as SlotViewModel).IsSelected = true;
+                if (mediaList.Items.Cast<SlotViewModel>().FirstOrDefault(s => s.Slot.Id == slotId) is SlotViewModel item)
+                    item.IsSelected = true;
         }
     }
 
