@@ -559,9 +559,10 @@ namespace ELM.View.Sequences
                 m_expendedHeight = Height;
             }
 
-            // Only this handler is unhooked; the view model outlives the window, so keeping it
+            // These handlers are unhooked; the view model outlives the window, so keeping them
             // would leak this window and scroll disposed lists.
             ViewModel.CurSequenceIdChanged -= ViewModel_CurSequenceIdChanged;
+            ViewModel.MakeSureStepIsVisibleRequested -= ViewModel_MakeSureStepIsVisibleRequested;
         }
         void DeleteStepBtn_Click(object sender, RoutedEventArgs a)
         {
