@@ -40,8 +40,8 @@ public partial class ControlPointControl : Canvas
 
     public void setIsLast(bool isLast)
     {
-        // With isLast false the dot falls back to the first-point brush, not the ordinary border.
-        dot.Stroke = FindResource(isLast ? "stripLastPointForeground" : "stripFirstPointForeground") as Brush;
+        // With isLast false this resets the dot to the ordinary control-point border.
+        dot.Stroke = FindResource(isLast ? "stripLastPointForeground" : "stripControlPointBorder") as Brush;
     }
 
     /// <summary>
