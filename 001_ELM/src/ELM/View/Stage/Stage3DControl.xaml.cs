@@ -51,6 +51,8 @@ namespace ELM.View.Stage
 				oldViewModel.StageOrderChanged -= StageViewModel_StageOrderChanged;
 				oldViewModel.AxisChanged -= StageViewModel_AxisChanged;
 				oldViewModel.BoundsChanged -= StageViewModel_BoundsChanged;
+				foreach (var model in oldViewModel.Stage3DModels)
+					viewPort.Children.Remove(model);
 			}
 
 			if (a.NewValue is Stages3DViewModel newViewModel)
