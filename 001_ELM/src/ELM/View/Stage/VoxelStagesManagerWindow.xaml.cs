@@ -55,9 +55,21 @@ namespace ELM.View.Stage
             var dlg = new NewVoxelStageDialog(m_mainView) { Owner = this };
             if (dlg.ShowDialog() != true) { return; }
 
-            // Build runs under the console's evaluate lock. Unlike the workspace's New button, a
-            // DMXFullException here is not caught and escapes the click handler.
-            VoxelStage stage = dlg.Result!.build(m_mainView.Console.EvaluateLock);
+            // Build runs under the console's evaluate lock. As with the workspace's New button, a
+            // DMXFullException here is reported to the user and no stage is registered.
+            VoxelStage stage;
+            try
+            {
+                stage = dlg.Result!.build(m_mainView.Console.EvaluateLock);
+            }
+            catch (ELM.Model.DMXPatcher.DMXFullException ex)
+            {
+                m_mainView.EventHandler.onError(Localizer.errorTitle("New Voxel Stage", "New voxel stage error"),
+                                                Localizer.T("voxel-dmx has run out of DMX space so you cannot add a new voxel stage.",
+                                                            "voxel-dmx has run out of DMX space so you cannot add a new voxel stage.")
+                                                + System.Environment.NewLine + ex.Message);
+                return;
+            }
 
             // Registering adds the stage to VoxelStages, which the workspace view watches to
             // rebuild its tabs.
