@@ -56,11 +56,13 @@ namespace ELM.View
                 }
                 else
                 {
+                    m_firstLEDControl.DataContext = this.ViewModel;
                     m_firstLEDControl.Visibility = Visibility.Visible;
                 }
             }
             else if (m_firstLEDControl != null)
             {
+                m_firstLEDControl.DataContext = this.ViewModel;
                 m_firstLEDControl.Visibility = Visibility.Collapsed;
             }
         }
