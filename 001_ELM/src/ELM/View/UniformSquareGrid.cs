@@ -37,7 +37,7 @@ namespace ELM.View
 
         /// <summary>
         /// For example, a width of 500 with a minimum of 120 gives 4 columns of 125. Ten children
-        /// then need 3 rows, so the panel asks for 125 by 375.
+        /// then need 3 rows, so the panel asks for 500 by 375.
         /// </summary>
         protected override Size MeasureOverride(Size constraint)
         {
@@ -54,7 +54,7 @@ namespace ELM.View
                 child.Measure(childConstraint);
             }
 
-            return new Size(_columnWidth, _rows * _columnWidth);
+            return new Size(_columns * _columnWidth, _rows * _columnWidth);
         }
 
         protected override Size ArrangeOverride(Size arrangeSize)
