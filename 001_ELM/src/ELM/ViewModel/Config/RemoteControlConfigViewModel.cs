@@ -1061,7 +1061,7 @@ namespace ELM.ViewModel.Config
         private (string, bool) formatAddress(int universe, int address)
         {
             return formatAddress(universe, address,
-                m_manager.DMXUniverse + m_manager.NbInputUniverses,
+                Universe + m_manager.NbInputUniverses,
                 m_manager.DMXInputMode == InputManager.EInputMode.ArtNet &&
                     m_manager.MainView.DisplayArtnetHexadecimal);
         }
