@@ -153,15 +153,15 @@ public partial class AutoConfigViewModel : ObservableObject {
     }
 
     /// <summary>Preview-side wording of the node cap: affected rows themselves already show
-    /// Over capacity; the note counts the rows that land out of all active rows.</summary>
+    /// Over capacity; the note counts the rows that won't land out of all active rows.</summary>
     private void UpdateCapacityNote(ValidatedPlan vp) {
         var over = vp.Devices.Count(e => e.Verdict == RowVerdict.OverCapacity);
         if (over > 0) {
             // Active rows are those that would change, warn or hit the cap. For example, 12 active
-            // rows with 3 over capacity reads "9 device(s) won't land ... 12".
+            // rows with 3 over capacity reads "3 device(s) won't land ... 12".
             var active = vp.Devices.Count(e => e.Verdict is RowVerdict.ChangedOk or RowVerdict.Warning or RowVerdict.OverCapacity);
             IsOverNodeCapacity = true;
-            CapacityNote = string.Format(CultureInfo.CurrentCulture, "{0} device(s) won't land under this mapping (over node capacity: {1}, max final Art-Net device count)", active - over, active);
+            CapacityNote = string.Format(CultureInfo.CurrentCulture, "{0} device(s) won't land under this mapping (over node capacity: {1}, max final Art-Net device count)", over, active);
         } else { IsOverNodeCapacity = false; CapacityNote = ""; }
     }
 
