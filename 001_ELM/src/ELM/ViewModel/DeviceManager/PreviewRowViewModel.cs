@@ -36,7 +36,7 @@ namespace ELM.ViewModel.DeviceManager
                 Mac = dp.Device?.Mac ?? "",
                 IpCurrent = dp.CurrentIp ?? "",
                 IpProposed = (dp.Proposed != null && !isReset && !string.IsNullOrEmpty(netSrc))
-                    ? netSrc
+                    ? Dev(dp, "ipAddress")
                     : (dp.Proposed != null && isReset ? "(factory default)" : (dp.CurrentIp ?? "")),
                 IpChanges = dp.Changes.Any(a => a.IsChange && (a.FieldId == "ipAddress" || a.FieldId == "networkSource")),
                 NameProposed = Dev(dp, "deviceName"),
