@@ -356,17 +356,17 @@ namespace ELM.ViewModel.Devices
                 {
                     writer.WriteField("Uid");
                     writer.WriteField("Manufacturer");
-                    writer.WriteField("DeviceTable.Header.Model");
-                    writer.WriteField("Inventory.Export.Header.ModelId");
-                    writer.WriteField("DeviceTable.Header.Label");
-                    writer.WriteField("DeviceTable.Header.Gateway");
-                    writer.WriteField("Inventory.Export.Header.Ip");
-                    writer.WriteField("Inventory.Export.Header.Universe");
-                    writer.WriteField("Inventory.Export.Header.Address");
-                    writer.WriteField("Inventory.Export.Header.Footprint");
-                    writer.WriteField("DeviceTable.Header.Personality");
-                    writer.WriteField("DeviceTable.Header.Presence");
-                    writer.WriteField("Inventory.Export.Header.LastSeen");
+                    writer.WriteField(Localizer.T("DeviceTable.Header.Model", "Model"));
+                    writer.WriteField(Localizer.T("Inventory.Export.Header.ModelId", "Model ID"));
+                    writer.WriteField(Localizer.T("DeviceTable.Header.Label", "Label"));
+                    writer.WriteField(Localizer.T("DeviceTable.Header.Gateway", "Gateway"));
+                    writer.WriteField(Localizer.T("Inventory.Export.Header.Ip", "IP"));
+                    writer.WriteField(Localizer.T("Inventory.Export.Header.Universe", "Universe"));
+                    writer.WriteField(Localizer.T("Inventory.Export.Header.Address", "Address"));
+                    writer.WriteField(Localizer.T("Inventory.Export.Header.Footprint", "Footprint"));
+                    writer.WriteField(Localizer.T("DeviceTable.Header.Personality", "Personality"));
+                    writer.WriteField(Localizer.T("DeviceTable.Header.Presence", "Presence"));
+                    writer.WriteField(Localizer.T("Inventory.Export.Header.LastSeen", "Last Seen"));
                     writer.NextRecord();
                     for (int i = 0; i < rows.Count; i++)
                     {
