@@ -74,11 +74,12 @@ namespace ELM.ViewModel.Live
             {
                 if (isAudioMixEnabled)
                 {
-                    // Enabling twice without a disable in between would add the handler twice, and
-                    // each exclusion change would then notify twice.
+                    // Any AudioMix hooked earlier is unhooked first, so each exclusion change
+                    // notifies once.
+                    if (m_audioMix != null) m_audioMix.ExcludedMediaSlotChanged -= M_robot_ExcludedMediaSlotChanged;
                     m_audioMix = m_stageViewModel!.Model.AudioMix!;
                     m_audioMix.ExcludedMediaSlotChanged += M_robot_ExcludedMediaSlotChanged;
-                    OnPropertyChanged(nameof(IsSelected));
+                    OnPropertyChanged(nameof(IsUsableByAudioMix));
                 }
                 else if (m_audioMix != null)
                 {
@@ -210,19 +211,19 @@ namespace ELM.ViewModel.Live
 
             #region Private
             /// <summary>
-            /// Signature matches MediaSlot.SourceChange. m_source is updated before the
-            /// notifications for Shows3DBadge and the audio-mix properties, because those read
-            /// m_source. The notifications above it read m_slot directly.
+            /// Signature matches MediaSlot.SourceChange. m_source is updated before all the
+            /// notifications, because Empty, AddMediaHint, Shows3DBadge and the audio-mix
+            /// properties read m_source.
             /// </summary>
             private void slot_SourceChange(MediaSlot slot, MediaSlot.ESourceChangeReason reason)
             {
+                m_source = slot.Source;
                 OnPropertyChanged(nameof(Name));
                 OnPropertyChanged(nameof(Empty));
                 OnPropertyChanged(nameof(AddMediaHint));
                 OnPropertyChanged(nameof(HasConfiguration));
                 OnPropertyChanged(nameof(Configuration));
                 OnPropertyChanged(nameof(Is3DEffect));
-                m_source = slot.Source;
                 OnPropertyChanged(nameof(Shows3DBadge));
                 // Stage is null during construction, and IsUsableByAudioMixVisible would throw
                 // without a stage.
@@ -276,7 +277,7 @@ namespace ELM.ViewModel.Live
         #region Life cycle
         /// <summary>
         /// Subscribes to stage and main-view events, and Cleanup must undo each one. The
-        /// layer-stack lambda is not removed by Cleanup.
+        /// layer-stack handler is removed by Cleanup too.
         /// </summary>
         public LiveViewModel(StageViewModel stageViewModel, MediaManager mediaManager, IMainView mainView)
         {
@@ -320,7 +321,11 @@ namespace ELM.ViewModel.Live
             PreviewWidthMedium = W;
 
             // Layers (EffectLayer tree lives on the Stage model)
-            stageViewModel.Model.LayersChanged += _ => rebuildLayers();
+            stageViewModel.Model.LayersChanged += Model_LayersChanged;
+            rebuildLayers();
+        }
+        private void Model_LayersChanged(ELM.Model.Stage stage)
+        {
             rebuildLayers();
         }
         public event Action<LiveViewModel>? PreviewModeChanged;
@@ -340,6 +345,7 @@ namespace ELM.ViewModel.Live
             m_stageViewModel.Media2MatrixChanged -= StageViewModel_Media2MatrixChanged;
             m_stageViewModel.MainView.LivePreviewSquareSizeChanged -= MainView_LivePreviewSquareSizeChanged;
             m_stageViewModel.MainView.LiveShowControlsInPreviewChanged -= MainView_LiveShowControlsInPreviewChanged;
+            m_stageViewModel.Model.LayersChanged -= Model_LayersChanged;
         }
 
         #endregion
