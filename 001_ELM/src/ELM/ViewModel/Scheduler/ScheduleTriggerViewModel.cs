@@ -211,6 +211,7 @@ namespace ELM.ViewModel.Scheduler
             // Stopped first so the clock and its trigger subscriptions are released along with the
             // rest.
             stopClock();
+            t.IsEnabledChanged         -= Trigger_IsEnabledChanged;
             t.StartTimeChanged         -= trigger_StartTimeChanged;
             t.ActiveDaysChanged        -= trigger_ActiveDaysChanged;
             t.DurationMsChanged        -= trigger_DurationMsChanged;
@@ -389,9 +390,9 @@ namespace ELM.ViewModel.Scheduler
         public static string formatStartTime(ScheduleTrigger trigger)
         {
             if (formatDays(trigger) == UNSCHEDULED) return "";
-            // A zero offset from midnight is shown as the fixed text "18:00".
+            // A zero offset from midnight is shown as midnight.
             if (trigger.StartTimeRelative.TotalMilliseconds == 0 && trigger.StartTimeRelativeMode == ScheduleTrigger.EStartTimeRelativeMode.Midnight)
-                return "18:00";
+                return DateTime.Today.ToLongTimeString();
             string result = "";
             if (trigger.StartTimeRelativeMode == ScheduleTrigger.EStartTimeRelativeMode.Sunrise) result = "▲";
             if (trigger.StartTimeRelativeMode == ScheduleTrigger.EStartTimeRelativeMode.Sunset) result = "▼";
