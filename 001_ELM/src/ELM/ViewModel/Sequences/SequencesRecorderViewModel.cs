@@ -95,15 +95,15 @@ namespace ELM.ViewModel.Sequences
                 m_isRecorderVisible = value;
                 if (m_isRecorderVisible)
                 {
+                    // The scheduler state is saved so that hiding the recorder can restore it;
+                    // outside blind mode scheduling is paused while editing.
+                    m_wasSchedulerActive = m_mainView.Console.SequenceManager.IsSchedulerActive;
                     // If any performer is already playing, recording starts in blind mode so the
                     // live output is not taken over.
                     if (m_sequenceManagerViewModel.Groups.Any(a => a.Performer.IsActive))
                     {
                         BlindMode = true;
                     }
-                    // The scheduler state is saved so that hiding the recorder can restore it;
-                    // outside blind mode scheduling is paused while editing.
-                    m_wasSchedulerActive = m_mainView.Console.SequenceManager.IsSchedulerActive;
                     if (!BlindMode)
                     {
                         m_mainView.Console.SequenceManager.IsSchedulerActive = false;
@@ -351,6 +351,7 @@ namespace ELM.ViewModel.Sequences
             OnPropertyChanged(nameof(CurSequence));
 
             m_curSequenceId = seqId;
+            OnPropertyChanged(nameof(CurSequence));
             OnPropertyChanged(nameof(CurSequenceId));
         }
 
@@ -461,7 +462,7 @@ namespace ELM.ViewModel.Sequences
         {
             // Playing requires both the local request and the performer's auto-go, since auto-go
             // can be turned off elsewhere.
-            get => m_isPlayingSequence && Group.Performer.AutoGo;
+            get => m_isPlayingSequence && (Group?.Performer.AutoGo ?? false);
             set
             {
                 if (IsPlayingSequence == value)
