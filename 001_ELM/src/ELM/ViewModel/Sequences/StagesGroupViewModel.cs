@@ -140,7 +140,7 @@ namespace ELM.ViewModel.Sequences
                         status += Localizer.T("PLAYBACK_SCHEDULER_RUNNING", "Автозапуск воспроизведения") + ViewConstants.STATUS_COMMA;
                 }
                 if (sequencePlayer.IsPlaying && seq != null)
-                    status += $"Секвенция: {seq.Id + 1}{ViewConstants.STATUS_COMMA}{seq.Name}{ViewConstants.STATUS_COMMA}{sequencePlayer.CurStepId + 1}; Кадр: {seq.Steps.Count}{ViewConstants.STATUS_COMMA}";
+                    status += $"Секвенция: {seq.Id + 1}{ViewConstants.STATUS_COMMA}{seq.Name}{ViewConstants.STATUS_COMMA}Кадр: {sequencePlayer.CurStepId + 1}/{seq.Steps.Count}{ViewConstants.STATUS_COMMA}";
                 // An empty status means none of the conditions above held, so the idle text is
                 // shown instead.
                 if (status == "")
