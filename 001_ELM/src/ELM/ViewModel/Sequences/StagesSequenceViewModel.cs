@@ -147,15 +147,14 @@ namespace ELM.ViewModel.Sequences
         }
 
         /// <summary>
-        /// Walks the model's step count and indexes Steps with it, so Steps must hold at least as
-        /// many items as Model.Steps; a shorter view list throws.
+        /// Walks the view list and sets each step's Id to its index in Steps.
         /// </summary>
         void updateStepsIds()
         {
             int snapshotid = 0;
-            foreach (var snapshot in Model.Steps)
+            foreach (var step in Steps)
             {
-                Steps[snapshotid].Id = snapshotid;
+                step.Id = snapshotid;
                 snapshotid++;
             }
 
