@@ -501,6 +501,8 @@ namespace ELM.ViewModel.Stage
                b.setFontSize(fontSize);
             }
 
+            updateStagesTransform();
+
             BoundsChanged?.Invoke(this, a);
 
             OnPropertyChanged(nameof(MaxZ));
