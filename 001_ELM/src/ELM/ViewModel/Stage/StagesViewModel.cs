@@ -352,7 +352,7 @@ namespace ELM.ViewModel.Stage {
 		public void copyStageToClipboard(StageViewModel stage) {
 			XmlNode xmlStage = new XmlDocument().createChild("stage");
 			stage.Model.save(xmlStage, "");
-			System.Windows.Forms.Clipboard.SetData(DataFormats.Text,
+			System.Windows.Forms.Clipboard.SetData(CLIPBOARD_STAGE_CONTENT_TAG,
 				xmlStage.OuterXml);
 		}
 
@@ -519,6 +519,8 @@ namespace ELM.ViewModel.Stage {
 				delegate {
 					OnPropertyChanged(nameof(AreMultipleStagesVisible));
 					OnPropertyChanged(nameof(HasOnlyOneStageVisible));
+					OnPropertyChanged(nameof(IsLiveInstructionVisible));
+					OnPropertyChanged(nameof(IsSequencesInstructionVisible));
 					fireStageHiddenEvents();
 				});
 		}
