@@ -395,7 +395,8 @@ namespace ELM.View.Stage
         {
             // Before layout, the container has no size to fit the preview to, so the bitmap is
             // left unchanged.
-            if(container.RenderSize.Width == 0 || container.RenderSize.Height == 0)
+            var renderSize = Dispatcher.Invoke(() => container.RenderSize);
+            if(renderSize.Width == 0 || renderSize.Height == 0)
             {
                 return;
             }
@@ -404,8 +405,8 @@ namespace ELM.View.Stage
             var ratio = (double)stage.Width / stage.Height;
             // The preview is capped at 800 px per side and at the container size minus 4. It is
             // never larger than the stage in LEDs.
-            var maxWidth = Math.Min(800, container.RenderSize.Width - 4);
-            var maxHeight = Math.Min(800, container.RenderSize.Height - 4);
+            var maxWidth = Math.Min(800, renderSize.Width - 4);
+            var maxHeight = Math.Min(800, renderSize.Height - 4);
             var desiredWidth = Math.Min(maxWidth, stage.Width);
             // This keeps the stage's aspect ratio. Example: a 1000x250 stage in a large container
             // gives 800x200, plus 4 for the borders, so 804x204.
