@@ -87,7 +87,14 @@ namespace LE2.Model.Sound
 				m_waveIn.RecordingStopped +=
 					new EventHandler<StoppedEventArgs>(
 						m_waveIn_RecordingStopped );
-				m_waveIn.StartRecording();
+				try { m_waveIn.StartRecording(); }
+				catch
+				{
+					m_waveIn = null;
+					try { capture.Dispose(); }
+					catch { }
+					throw;
+				}
 				Status.clearError();
 			}
 			catch ( Exception ex )
