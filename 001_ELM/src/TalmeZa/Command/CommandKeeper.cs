@@ -65,6 +65,7 @@ namespace TalmeZa.Command
                     if (command.execute())
                     {
                         lastInfo.command = command;
+                        if (m_commands.Count == m_lastSaveCommandSize) m_lastSaveCommandSize = -1;
                         executed = true;
                     }
                 }
@@ -74,10 +75,11 @@ namespace TalmeZa.Command
                     ci.command = command;
                     ci.context = ctx;
                     m_commands.Push(ci);
+                    if (CanUndoChange != null) CanUndoChange();
                     executed = true;
                 }
-                // Any executed command makes the redo history invalid. CanUndoChange is not raised
-                // here, so listeners must poll CanUndo after execute.
+                // Any executed command makes the redo history invalid. CanUndoChange is raised
+                // when a new entry is pushed onto the undo stack.
                 if (executed)
                     clearRedoCommands();
             }
