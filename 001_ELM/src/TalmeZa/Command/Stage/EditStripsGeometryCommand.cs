@@ -30,7 +30,12 @@ namespace TalmeZa.Command.Stage
 		/// </summary>
 		public void merge(EditStripsGeometryCommand command)
 		{
-			m_originalConfigNode = command.m_originalConfigNode;
+			// The other list may hold the same fixtures in another order, so its snapshot is
+			// reordered to this list's order, in which loadConfigNode applies it.
+			XmlNode original = command.m_originalConfigNode;
+			m_originalConfigNode = original.CloneNode(false);
+			foreach (StripFixture fixture in m_fixtures)
+				m_originalConfigNode.AppendChild(original.ChildNodes[command.m_fixtures.IndexOf(fixture)].CloneNode(true));
 		}
 
 		public void snapshot()
