@@ -94,10 +94,9 @@ namespace TalmeZa.Model.ACN
 
         public void savePreferences(XmlNode node)
         {
-            // Throws if no adapter has been set yet, because CurNetworkAdapter is dereferenced
-            // without a null check.
-            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter.mac);
-            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter.ip);
+            // If no adapter has been set yet, the preferred adapter values are written instead.
+            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter != null ? CurNetworkAdapter.mac : m_preferredNetworkAdapterMAC);
+            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter != null ? CurNetworkAdapter.ip : m_preferredNetworkAdapterIP);
             XmlHelpers.setChildValue(node, "outputUniverseOffset", m_outputUniverseOffset);
             XmlHelpers.setChildValue(node, "inputUniverseOffset", m_inputUniverseOffset);
             saveOutputUniverses(XmlHelpers.createChild(node, "universes"));
@@ -285,9 +284,14 @@ namespace TalmeZa.Model.ACN
                     return;
                 // Drops the universes at the old offset before the offset changes, then joins at
                 // the new one. Otherwise the old multicast groups would stay joined.
-                internalUnsubscribeToAllInputUniverses();
-                m_inputUniverseOffset = value;
-                internalSubscribeToAllInputUniverses();
+                lock (m_streamerLock)
+                {
+                    if (m_streamerSocket != null)
+                        internalUnsubscribeToAllInputUniverses();
+                    m_inputUniverseOffset = value;
+                    if (m_streamerSocket != null)
+                        internalSubscribeToAllInputUniverses();
+                }
             }
         }
 
