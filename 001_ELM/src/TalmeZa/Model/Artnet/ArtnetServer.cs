@@ -177,8 +177,8 @@ namespace TalmeZa.Model.Artnet
         {
             XmlHelpers.setChildValue(node, "inputUniverseOffset", InputUniverseOffset);
             XmlHelpers.setChildValue(node, "outputSubnet", OutputSubnet);
-            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter.mac);
-            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter.ip);
+            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter != null ? CurNetworkAdapter.mac : m_preferredNetworkAdapterMAC);
+            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter != null ? CurNetworkAdapter.ip : m_preferredNetworkAdapterIP);
             XmlHelpers.setChildValue(node, "port", Port);
 
             if (m_manualNodes.Count > 0)
@@ -1397,20 +1397,20 @@ namespace TalmeZa.Model.Artnet
 
             ArtnetServerNode node = null;
             string key = keyForNode(ip, longName, bindIndex);
-            // Lookup is done outside the lock; only the insert is locked.
-            if (m_serverNodes.ContainsKey(key))
+            // Lookup and insert are done under the same lock.
+            lock (m_lockObject)
             {
-                node = m_serverNodes[key];
-            }
-            else
-            {
-                node = new ArtnetServerNode();
-                node.ip = ip;
-                node.longName = longName;
-                node.bindIndex = bindIndex;
-
-                lock (m_lockObject)
+                if (m_serverNodes.ContainsKey(key))
                 {
+                    node = m_serverNodes[key];
+                }
+                else
+                {
+                    node = new ArtnetServerNode();
+                    node.ip = ip;
+                    node.longName = longName;
+                    node.bindIndex = bindIndex;
+
                     m_serverNodes.Add(key, node);
                 }
             }
