@@ -40,7 +40,7 @@ namespace TalmeZa.Model.Media
                 this.channelCount = this.WaveFormat.Channels;
                 soundTouch.SetChannels(channelCount);
                 // read the requested duration at a time
-                sourceReadBuffer = new float[(WaveFormat.SampleRate * channelCount * readDurationMilliseconds) / 1000];
+                sourceReadBuffer = new float[(WaveFormat.SampleRate * readDurationMilliseconds) / 1000 * channelCount];
                 // allow up to 10x stretch, need a huge buffer
                 soundTouchReadBuffer = new float[sourceReadBuffer.Length * 10];
             }
