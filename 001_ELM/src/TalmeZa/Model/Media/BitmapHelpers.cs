@@ -14,6 +14,10 @@ namespace TalmeZa.Model.Media
         [DllImport("Kernel32.dll", EntryPoint = "RtlMoveMemory")]
         private static extern void CopyMemory(IntPtr Destination, IntPtr Source, int Length);
 
+        [DllImport("gdi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
         /// Converts a bitmap into a BitmapSource. It can then be assigned to a WPF Image.
         /// </summary>
@@ -26,23 +30,30 @@ namespace TalmeZa.Model.Media
             int w = width;
             int h = Math.Max(1, (int)(w / ratio));
 
-            // GetHbitmap makes a GDI handle that this method does not release.
-            BitmapSource bmpSrc = Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, new Int32Rect(0, 0, bitmap.Width, bitmap.Height), BitmapSizeOptions.FromWidthAndHeight(w, h));
-            bmpSrc.Freeze();        // CreateBitmapSourceFromHBitmap Doesn't force a copy until destination memory is changed. WPF pre-loading manager can crash if we destroy the Bitmap before it's done (infinite wait). That's only a problem if we're loading a lot of preview at the same time. forcing a copy fix this pb.
-            return bmpSrc;
+            // GetHbitmap makes a GDI handle that is released once the copy is made.
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                BitmapSource bmpSrc = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, new Int32Rect(0, 0, bitmap.Width, bitmap.Height), BitmapSizeOptions.FromWidthAndHeight(w, h));
+                bmpSrc.Freeze();        // CreateBitmapSourceFromHBitmap Doesn't force a copy until destination memory is changed. WPF pre-loading manager can crash if we destroy the Bitmap before it's done (infinite wait). That's only a problem if we're loading a lot of preview at the same time. forcing a copy fix this pb.
+                return bmpSrc;
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
 
         /// <summary>
         /// Loads a bitmap from a file in an transparently discarding original linked image resources.
         /// </summary>
         /// <param name="path">The file path</param>
-        /// <param name="desiredFormat">The desired format. If the image is already in that format, no other processing is done.</param>
+        /// <param name="desiredFormat">The desired format. If the image is already in that format, its pixels are copied unconverted.</param>
         /// <returns>The bitmap.</returns>
         public static Bitmap fromFile(string path, PixelFormat desiredFormat = PixelFormat.Format24bppRgb)
         {
             // Going through a stream and redrawing into a new bitmap detaches the result from the
-            // file; when no conversion happens, the returned bitmap still comes from the stream,
-            // which closes here.
+            // file; when no conversion happens, the raw pixels are copied into a new bitmap.
             using (var fileStream = File.OpenRead(path))
             {
                 Bitmap loadedBitmap = (Bitmap)Image.FromStream(fileStream);
@@ -51,6 +62,14 @@ namespace TalmeZa.Model.Media
                     Bitmap scaledBitmap = convertToFormat(loadedBitmap, desiredFormat);
                     loadedBitmap.Dispose();
                     loadedBitmap = scaledBitmap;
+                }
+                else
+                {
+                    Bitmap copiedBitmap = cloneBitmap(loadedBitmap);
+                    if ((desiredFormat & PixelFormat.Indexed) != 0)
+                        copiedBitmap.Palette = loadedBitmap.Palette;
+                    loadedBitmap.Dispose();
+                    loadedBitmap = copiedBitmap;
                 }
                 return loadedBitmap;
             }
