@@ -550,16 +550,17 @@ namespace TalmeZa.Model.Media
             if (filt.EnumPins(out pEnum) == 0)
             {
                 pEnum.Reset();
+                bool found = false;
 
                 while (pEnum.Next(1, pins, f) == 0)
                 {
                     PinInfo pInfo = getPinInfo(pins[0]);
                     // An empty name accepts any output pin; otherwise the pin name must match
                     // ignoring case.
-                    if (pInfo.dir == PinDirection.Output && (name == string.Empty || string.Compare(name, pInfo.name, true) == 0)) break;
+                    if (pInfo.dir == PinDirection.Output && (name == string.Empty || string.Compare(name, pInfo.name, true) == 0)) { found = true; break; }
                 }
 
-                if (getPinInfo(pins[0]).dir != PinDirection.Output)
+                if (!found)
                     return null;
             }
             return pins[0];
