@@ -44,8 +44,10 @@ namespace TalmeZa.Model.Media
             {
                 // The wait is capped at 5 seconds so the frame loop cannot hang. On timeout,
                 // workers may still be running.
-                WaitHandle.WaitAll(this.m_currentlyExecutingDoneHandles, 5000);
-                this.m_currentlyExecutingDoneHandles = new WaitHandle[0];
+                if (WaitHandle.WaitAll(this.m_currentlyExecutingDoneHandles, 5000))
+                {
+                    this.m_currentlyExecutingDoneHandles = new WaitHandle[0];
+                }
             }
         }
 
@@ -55,6 +57,11 @@ namespace TalmeZa.Model.Media
             {
                 // Lists are rewritten while the workers are idle. Callers must call
                 // waitUntilTransformsFinished before the next evaluateAsync.
+                if (this.m_currentlyExecutingDoneHandles.Length > 0)
+                {
+                    WaitHandle.WaitAll(this.m_currentlyExecutingDoneHandles);
+                    this.m_currentlyExecutingDoneHandles = new WaitHandle[0];
+                }
                 foreach (var threadViewBoxes in this.m_threadMediaZones)
                 {
                     threadViewBoxes.Clear();
