@@ -24,10 +24,13 @@ namespace TalmeZa.Model.Scheduler {
         {
             // -1 marks an item with no media and is skipped on load.
             XmlHelpers.setAttribute(node, "mediaId", Media!=null?Media.Id:-1);
-            // This reads the watcher even when no media was ever set, so saving requires Media to
-            // have been assigned.
-            XmlHelpers.setAttribute(node, "playCount", m_playWatcher.PlayCount);
-            XmlHelpers.setAttribute(node, "playTime", m_playWatcher.MaxPlayTimeMs);
+            // The watcher exists only once media has been assigned, so its settings are written
+            // only then.
+            if (m_playWatcher != null)
+            {
+                XmlHelpers.setAttribute(node, "playCount", m_playWatcher.PlayCount);
+                XmlHelpers.setAttribute(node, "playTime", m_playWatcher.MaxPlayTimeMs);
+            }
             XmlHelpers.setAttribute(node, "redFilter", (int)ColorFilter.R);
             XmlHelpers.setAttribute(node, "greenFilter", (int)ColorFilter.G);
             XmlHelpers.setAttribute(node, "blueFilter", (int)ColorFilter.B);
@@ -38,10 +41,13 @@ namespace TalmeZa.Model.Scheduler {
             int id = XmlHelpers.getMandatoryAttributeAsInt(node, "mediaId");
             if(id != -1)
                 Media = manager.getSlot(id);
-            // The watcher is created by the Media setter above, so an id of -1 leaves it null when
-            // these settings are applied.
-            m_playWatcher.PlayCount = XmlHelpers.getMandatoryAttributeAsInt(node, "playCount");
-            m_playWatcher.MaxPlayTimeMs = XmlHelpers.getMandatoryAttributeAsInt(node, "playTime");
+            // The watcher is created by the Media setter above, so an id of -1 can leave it null;
+            // its settings are applied only when it exists.
+            if (m_playWatcher != null)
+            {
+                m_playWatcher.PlayCount = XmlHelpers.getMandatoryAttributeAsInt(node, "playCount");
+                m_playWatcher.MaxPlayTimeMs = XmlHelpers.getMandatoryAttributeAsInt(node, "playTime");
+            }
             // Color is a struct, so the copy is edited and assigned back once, raising
             // ColorFilterChanged a single time. Alpha is kept from the current value.
             Color color = ColorFilter;
