@@ -256,10 +256,10 @@ namespace TalmeZa.Model
 							m_strips[mapped.Key] = mapped;
 
 							// Copy bg in front of the strip
-							if (mode != EMergeMode.overwrite)
+							if (mode != EMergeMode.overwrite || mapped.AnyUnmappedPoints)
 							{
-								// Overwrite is excluded here because its pixels already hold the
-								// layer values.
+								// Overwrite without unmapped points is excluded here because its
+								// pixels already hold the layer values.
 								for (int i = 0; i < current.Pixels.Length && i < mapped.Pixels.Length; ++i)
 								{
 									mapped.Pixels[i] = current.Pixels[i];
