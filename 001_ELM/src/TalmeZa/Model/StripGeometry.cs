@@ -376,8 +376,8 @@ namespace TalmeZa.Model {
         }
         
         /// <summary>
-        /// This is the sum of segment lengths over the flattened path. Each polyline is measured
-        /// from its own first point.
+        /// This is the sum of segment lengths over the flattened path. Each segment is measured
+        /// from the end of the previous one, starting at the figure start point.
         /// </summary>
         public double computeLength()
         {
@@ -393,18 +393,20 @@ namespace TalmeZa.Model {
                         var pls = seg as PolyLineSegment;
                         if (pls.Points.Count > 0)
                         {
-                            Point lpp = pls.Points.First();
+                            Point lpp = lastp;
                             foreach (var pp in pls.Points)
                             {
                                 len += (pp - lpp).Length;
                                 lpp = pp;
                             }
+                            lastp = lpp;
                         }
                     }
                     else if (seg is LineSegment)
                     {
                         var ls = seg as LineSegment;
                         len += (ls.Point - lastp).Length;
+                        lastp = ls.Point;
                     }
                 }
             }
