@@ -167,6 +167,7 @@ namespace TalmeZa.View.Config
             // Sets the partial-frames toggle from the server before its change event is
             // subscribed.
             ArtnetOutputServer_SendPartialFramesChanged(m_outputManager.ArtnetOutputServer);
+            OutputManager_SendArtSyncChanged(m_outputManager);
             networkControl.AdapterChange += new NetworkSelectorControl.AdapterChangeHandler(networkControl_AdapterChange);
             m_outputManager.ArtnetOutputServer.SendPartialFramesChanged += new ArtnetServer.SendPartialFramesChangedHandler(ArtnetOutputServer_SendPartialFramesChanged);
             m_outputManager.SendArtSyncChanged += OutputManager_SendArtSyncChanged;
