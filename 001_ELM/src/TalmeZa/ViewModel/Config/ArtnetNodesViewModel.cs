@@ -196,17 +196,21 @@ namespace TalmeZa.ViewModel.Config
 
         private void m_server_ArtnetNodeChange(ArtnetServer.ArtnetServerNode node)
         {
-            // A connected node already listed is refreshed; an unlisted one is added, which can
-            // duplicate an add still queued for the UI thread.
+            // A connected node already listed is refreshed; an unlisted one is added. The lookup
+            // runs on the UI thread, after any add already queued there.
             if (node.isConnected)
             {
-                ArtnetNodeViewModel item = m_nodes.FirstOrDefault(n => n.Model == node);
-                if (item != null)
+                DispatcherHelper.CheckBeginInvokeOnUI(
+                () =>
                 {
-                    item.onUpdated();
-                    return;
-                }
-                addNode(node);
+                    ArtnetNodeViewModel item = m_nodes.FirstOrDefault(n => n.Model == node);
+                    if (item != null)
+                    {
+                        item.onUpdated();
+                        return;
+                    }
+                    addNode(node);
+                });
             }
             else
             {
