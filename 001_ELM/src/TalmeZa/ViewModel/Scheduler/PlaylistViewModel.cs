@@ -166,7 +166,7 @@ namespace TalmeZa.ViewModel.Scheduler
 				// Unchecking needs no separate modified flag because the model change raises
 				// ManualDurationMsChanged and the handler sets it.
 				if (value == true)
-					m_playlist.ManualDurationMs = 0;
+					updateManualDuration(0, m_manualDurationTimeUnit);
 				else
 					updateManualDuration(m_manualDuration, m_manualDurationTimeUnit);
 				RaisePropertyChanged("AutoDuration"); 
@@ -311,8 +311,8 @@ namespace TalmeZa.ViewModel.Scheduler
 
 		public void deletItem(PlaylistItemViewModel item)
 		{
-			m_items.Remove(item);
 			m_playlist.removeItem(item.Model);
+			m_items.Remove(item);
 		}
 
 		public void copyItems(List<PlaylistItemViewModel> items)
