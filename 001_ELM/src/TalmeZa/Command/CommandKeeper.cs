@@ -75,6 +75,7 @@ namespace TalmeZa.Command
                     ci.command = command;
                     ci.context = ctx;
                     m_commands.Push(ci);
+                    if (m_lastSaveCommandSize >= m_commands.Count) m_lastSaveCommandSize = -1;
                     if (CanUndoChange != null) CanUndoChange();
                     executed = true;
                 }
