@@ -678,7 +678,7 @@ public sealed partial class StageMerger
 
         // A longer incoming strip replaced the slot's output: copy the merged
         // prefix back into it.
-        if (mapped.Pixels.Length > existing.Pixels.Length && mode != EMergeMode.overwrite)
+        if (mapped.Pixels.Length > existing.Pixels.Length && (mode != EMergeMode.overwrite || mapped.AnyUnmappedPoints))
         {
             int limit = System.Math.Min(existing.Pixels.Length, mapped.Pixels.Length);
             for (int i = 0; i < limit; i++)
