@@ -111,8 +111,23 @@ namespace TalmeZa.Command.Stage
                     }
                     else
                     {
-                        strip.DMXStartUniverse += spaceUniverse;
-                        strip.DMXStartAddress += spaceAddress;
+                        int dmxStartUniverse = strip.DMXStartUniverse + spaceUniverse;
+                        int dmxStartAddress = strip.DMXStartAddress + spaceAddress;
+                        // An address shifted below 0 is taken from the previous universe; below
+                        // universe 0 the strip starts at universe 0, address 0.
+                        if (dmxStartAddress < 0)
+                        {
+                            int universeCarry = (int)Math.Floor(dmxStartAddress / 512.0);
+                            dmxStartUniverse += universeCarry;
+                            dmxStartAddress -= universeCarry * 512;
+                        }
+                        if (dmxStartUniverse < 0)
+                        {
+                            dmxStartUniverse = 0;
+                            dmxStartAddress = 0;
+                        }
+                        strip.DMXStartUniverse = dmxStartUniverse;
+                        strip.DMXStartAddress = dmxStartAddress;
                     }
                     stripnum++;
                 }
