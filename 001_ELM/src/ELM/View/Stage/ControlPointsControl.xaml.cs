@@ -163,8 +163,8 @@ public partial class ControlPointsControl : Canvas
         {
             return;
         }
-        // A loop marker needs more than two points; with two or fewer the last point keeps the
-        // first-point brush.
+        // A loop marker needs more than two points; with two or fewer the last point gets the
+        // ordinary border.
         m_controlPoints.Last().setIsLast(ViewModel.Loop && m_controlPoints.Count > 2);
     }
 
