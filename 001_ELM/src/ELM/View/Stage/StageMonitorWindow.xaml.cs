@@ -111,7 +111,8 @@ namespace ELM.View.Stage
 
         private void updateBitmapIfRenderSizeChanged()
         {
-            if (container.RenderSize.Width == 0 || container.RenderSize.Height == 0)
+            var renderSize = Dispatcher.Invoke(() => container.RenderSize);
+            if (renderSize.Width == 0 || renderSize.Height == 0)
             {
                 return;
             }
@@ -120,8 +121,8 @@ namespace ELM.View.Stage
             // container size minus the border. The height is then fitted to the stage aspect. For
             // example, a 100x50 stage in a wide container gives 500x250 plus 4, which is 504x254.
             double stageAspect = m_stage.Width / (double)m_stage.Height;
-            double maxWidth = Math.Min(1600, container.RenderSize.Width - 4);
-            double maxHeight = Math.Min(1600, container.RenderSize.Height - 4);
+            double maxWidth = Math.Min(1600, renderSize.Width - 4);
+            double maxHeight = Math.Min(1600, renderSize.Height - 4);
             double previewWidth = Math.Min(maxWidth, m_stage.Width * 5);
             double previewHeight = previewWidth / stageAspect;
 
