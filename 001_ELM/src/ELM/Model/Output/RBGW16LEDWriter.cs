@@ -28,7 +28,7 @@ namespace ELM.Model.Output
                 ColorHelpers.RGB2RGBW(ref r, ref g, ref b, out w);
 
                 // Blue is written before green. White comes last.
-                buffers[addresses[i].Universe].setShorts(addresses[i].Address, (ushort)(r * UInt16.MaxValue + 0.5f), (ushort)(b * UInt16.MaxValue + 0.5f), (ushort)(g * UInt16.MaxValue + 0.5f), (ushort)(w * UInt16.MaxValue + 0.5f));
+                buffers[addresses[i].Universe].setShorts(addresses[i].Address, (ushort)(Math.Clamp(r, 0f, 1f) * UInt16.MaxValue + 0.5f), (ushort)(Math.Clamp(b, 0f, 1f) * UInt16.MaxValue + 0.5f), (ushort)(Math.Clamp(g, 0f, 1f) * UInt16.MaxValue + 0.5f), (ushort)(Math.Clamp(w, 0f, 1f) * UInt16.MaxValue + 0.5f));
             }
         }
     }
