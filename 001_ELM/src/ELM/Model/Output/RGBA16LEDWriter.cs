@@ -29,7 +29,7 @@ namespace ELM.Model.Output
                 ColorHelpers.RGB2RGBA( ref r, ref g, ref b, out a );
 
                 // 1.0 maps to 65535. The 0.5 rounds each channel to nearest.
-                buffers[addresses[i].Universe].setShorts( addresses[i].Address, (ushort)( r * UInt16.MaxValue + 0.5f ), (ushort)( g * UInt16.MaxValue + 0.5f ), (ushort)( b * UInt16.MaxValue + 0.5f ), (ushort)( a * UInt16.MaxValue + 0.5f ) );
+                buffers[addresses[i].Universe].setShorts( addresses[i].Address, (ushort)( Math.Clamp(r, 0f, 1f) * UInt16.MaxValue + 0.5f ), (ushort)( Math.Clamp(g, 0f, 1f) * UInt16.MaxValue + 0.5f ), (ushort)( Math.Clamp(b, 0f, 1f) * UInt16.MaxValue + 0.5f ), (ushort)( Math.Clamp(a, 0f, 1f) * UInt16.MaxValue + 0.5f ) );
             }
         }
     }
