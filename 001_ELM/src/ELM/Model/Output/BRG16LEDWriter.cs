@@ -22,7 +22,7 @@ namespace ELM.Model.Output
             {
                 RGB p = pixels[i];
                 // Blue, then red, then green. Each gain stays with its own colour.
-                buffers[addresses[i].Universe].setShorts( addresses[i].Address, (ushort)( p.B * blueMult + 0.5f ), (ushort)( p.R * redMult + 0.5f ), (ushort)( p.G * greenMult + 0.5f ) );
+                buffers[addresses[i].Universe].setShorts( addresses[i].Address, (ushort)Math.Min( p.B * blueMult + 0.5f, UInt16.MaxValue ), (ushort)Math.Min( p.R * redMult + 0.5f, UInt16.MaxValue ), (ushort)Math.Min( p.G * greenMult + 0.5f, UInt16.MaxValue ) );
             }
         }
     }
