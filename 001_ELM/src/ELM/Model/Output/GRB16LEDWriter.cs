@@ -22,7 +22,7 @@ namespace ELM.Model.Output
             {
                 RGB p = pixels[i];
                 // Green is passed first and red second. The gains still follow their own colours.
-                buffers[addresses[i].Universe].setShorts( addresses[i].Address, (ushort)( p.G * greenMult + 0.5f ), (ushort)( p.R * redMult + 0.5f ), (ushort)( p.B * blueMult + 0.5f ) );
+                buffers[addresses[i].Universe].setShorts( addresses[i].Address, (ushort)Math.Min( p.G * greenMult + 0.5f, UInt16.MaxValue ), (ushort)Math.Min( p.R * redMult + 0.5f, UInt16.MaxValue ), (ushort)Math.Min( p.B * blueMult + 0.5f, UInt16.MaxValue ) );
             }
         }
     }
