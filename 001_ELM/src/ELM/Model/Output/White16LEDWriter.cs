@@ -26,9 +26,9 @@ namespace ELM.Model.Output
             for( int i = 0; i < addresses.Length; i++ )
             {
                 RGB p = pixels[i];
-                // Adding 0.5 before the cast rounds to nearest. A gain above 1 can push the sum
-                // past 65535 before the cast.
-                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)(p.R * redMult + p.G * greenMult + p.B * blueMult + 0.5f));
+                // Adding 0.5 before the cast rounds to nearest. A sum that a gain above 1 pushes
+                // past 65535 is held at 65535.
+                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)Math.Min(p.R * redMult + p.G * greenMult + p.B * blueMult + 0.5f, UInt16.MaxValue));
             }
         }
     }
