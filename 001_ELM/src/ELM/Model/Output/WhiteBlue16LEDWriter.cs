@@ -20,7 +20,7 @@ namespace ELM.Model.Output
             {
                 RGB p = pixels[i];
                 // Only blue and its gain reach the channel. Adding 0.5 rounds to nearest.
-                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)(p.B * blueMult + 0.5f));
+                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)Math.Min(p.B * blueMult + 0.5f, UInt16.MaxValue));
             }
         }
     }
