@@ -19,9 +19,9 @@ namespace ELM.Model.Output
             for( int i = 0; i < addresses.Length; i++ )
             {
                 RGB p = pixels[i];
-                // Only green and its gain reach the channel. Gains above 1 can exceed 65535 before
-                // the cast.
-                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)(p.G * greenMult + 0.5f));
+                // Only green and its gain reach the channel. Values that gains above 1 push past
+                // 65535 are held at 65535.
+                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)Math.Min(p.G * greenMult + 0.5f, UInt16.MaxValue));
             }
         }
     }
