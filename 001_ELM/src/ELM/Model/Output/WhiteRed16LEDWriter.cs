@@ -20,7 +20,7 @@ namespace ELM.Model.Output
             {
                 RGB p = pixels[i];
                 // Green, blue and their gains are ignored here. The 0.5 rounds to nearest.
-                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)(p.R * redMult + 0.5f));
+                buffers[addresses[i].Universe].setShort(addresses[i].Address, (ushort)Math.Min(p.R * redMult + 0.5f, UInt16.MaxValue));
             }
         }
     }
