@@ -149,7 +149,7 @@ namespace ELM.Model
             {
                 for (int i = 0; i < Pixels.Length; i++)
                 {
-                    Pixels[i].mult(redMult, greenMult, blueMult);
+                    Pixels[i].mult(Math.Min(redMult, 1f), Math.Min(greenMult, 1f), Math.Min(blueMult, 1f));
                 }
             }
             // Resetting even when the pass is skipped stops multipliers from compounding into the
