@@ -70,8 +70,8 @@ public sealed class AudioGrabber : ISampleGrabberCB, IDisposable
 
 		m_volumeProvider = new VolumeSampleProvider(m_bufferedWaveProvider.ToSampleProvider());
 
-		// 35 ms source chunks, e.g. 44100 Hz stereo gives 44100 x 2 x 35 / 1000 = 3087 floats per
-		// chunk.
+		// 35 ms source chunks, e.g. 44100 Hz stereo gives 44100 x 35 / 1000 = 1543 frames, 3086 floats
+		// per chunk.
 		m_variSpeedProvider = new VarispeedSampleProvider(m_volumeProvider, 35);
 
 		// initialize playing environment
@@ -356,7 +356,7 @@ public sealed class AudioGrabber : ISampleGrabberCB, IDisposable
 			soundTouch.SetChannels(channelCount);
 			// Sized for pitchMs of interleaved samples. The SoundTouch output buffer is ten times
 			// that size.
-			sourceReadBuffer = new float[(long)sourceProvider.WaveFormat.SampleRate * channelCount * pitchMs / 1000];
+			sourceReadBuffer = new float[(long)sourceProvider.WaveFormat.SampleRate * pitchMs / 1000 * channelCount];
 			soundTouchReadBuffer = new float[sourceReadBuffer.Length * 10];
 		}
 
