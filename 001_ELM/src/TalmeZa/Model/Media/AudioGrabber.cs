@@ -415,7 +415,9 @@ namespace TalmeZa.Model.Media
                     this.Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.AudioError, "Audio stopped", e.Exception);
                 }
             }
-            m_isPlaying = false;
+            // A late stop event must not clear the flag of a playback restarted since.
+            if (e.Exception != null || m_player.PlaybackState == PlaybackState.Stopped)
+                m_isPlaying = false;
         }
 
         public bool IsErrorRecoverable
