@@ -543,13 +543,16 @@ namespace ELM.Model.Media
 				epins.Reset();
 				// Takes the first output pin whose name matches, or the first output pin of any
 				// name when name is empty.
+				bool found = false;
 				while (epins.Next(1, ipins, num) == 0) {
 					PinInfo info = getPinInfo(ipins[0]);
-					if (info.dir == PinDirection.Output && (name == "" || string.Equals(name, info.name, StringComparison.OrdinalIgnoreCase)))
+					if (info.dir == PinDirection.Output && (name == "" || string.Equals(name, info.name, StringComparison.OrdinalIgnoreCase))) {
+						found = true;
 						break;
+					}
 				}
 
-				if (getPinInfo(ipins[0]).dir != PinDirection.Output)
+				if (!found)
 					return null;
 			}
 			return ipins[0];
