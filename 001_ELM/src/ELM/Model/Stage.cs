@@ -329,7 +329,7 @@ namespace ELM.Model
                 if (backgroundPath != string.Empty && baseDir != "")
                 {
                     Uri src = new Uri(new Uri(baseDir), backgroundPath);
-                    backgroundPath = Uri.UnescapeDataString(src.AbsolutePath);
+                    backgroundPath = src.LocalPath;
                 }
             }
             catch { }
