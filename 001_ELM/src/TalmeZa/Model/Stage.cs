@@ -219,7 +219,7 @@ namespace TalmeZa.Model
 				if (backgroundPath != string.Empty && baseDir != "")
 				{
 					var uri = new Uri(new Uri(baseDir), backgroundPath);
-					backgroundPath = Uri.UnescapeDataString(uri.AbsolutePath);
+					backgroundPath = uri.LocalPath;
 				}
 			}
 			catch
