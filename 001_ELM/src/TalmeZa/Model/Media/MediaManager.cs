@@ -220,7 +220,7 @@ namespace TalmeZa.Model.Media
                     var sourceFile = new Uri(projectDir, path);
                     // Resolves the stored path against the project folder, reversing what saveSlot
                     // does.
-                    filePath = Uri.UnescapeDataString(sourceFile.AbsolutePath);
+                    filePath = sourceFile.LocalPath;
                     name = Path.GetFileName(filePath);
                 }
             }
