@@ -77,5 +77,18 @@ namespace ELM.Tests.Stage
 
             Assert.False(keeper.IsModified);
         }
+
+        [Fact]
+        public void ANewCommandAfterUndoingBelowTheSavedDepthLeavesTheDocumentModified()
+        {
+            var keeper = new CommandKeeper();
+            keeper.execute(new CountingCommand());
+            keeper.IsModified = false;
+            keeper.undo();
+
+            keeper.execute(new CountingCommand());
+
+            Assert.True(keeper.IsModified);
+        }
     }
 }
