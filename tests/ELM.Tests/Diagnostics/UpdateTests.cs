@@ -31,6 +31,13 @@ namespace ELM.Tests.Diagnostics
         }
 
         [Fact]
+        public void ReleaseNotesWithOnlyASummaryHaveNoContent()
+        {
+            VersionHistoryResponse feed = UpdateFeed.Parse(@"{""versions"":[{""version"":""26.1213.2"",""releaseNotes"":{""summary"":""s""}}]}");
+            Assert.False(feed.Versions[0].ReleaseNotes.HasContent);
+        }
+
+        [Fact]
         public async Task TheCheckAgainstAFeedOnThisMachineSaysUpToDateForTheSameVersionAndOffersANewerOne()
         {
             int port = LoopbackPort.Free();
