@@ -49,6 +49,16 @@ namespace ELM.Tests.Output
         }
 
         [Fact]
+        public void SixteenBitWhiteWriterHoldsAGainAboveOneAtFullOutput()
+        {
+            UniverseBuffer[] buffers = twoUniverses();
+
+            new RGBW16LEDWriter().write(buffers, new[] { new DMXAddress(0, 0) }, new[] { new RGB(255, 0, 0) }, 1.2f, 1f, 1f);
+
+            Assert.Equal(new byte[] { 0xFF, 0xFF }, buffers[0].Buffer[1..3]);
+        }
+
+        [Fact]
         public void WhiteWritersSendTheSharedWhiteInItsChannel()
         {
             UniverseBuffer[] buffers = twoUniverses();
