@@ -60,5 +60,31 @@ namespace ELM.Tests.Media
             Assert.NotNull(engine.Beat);
             Assert.InRange(engine.Beat!.TempoBpm, bpm - 2, bpm + 2);
         }
+
+        [Fact]
+        public void ShaderAnalyserTakesEventsShorterThan512Samples()
+        {
+            // 480 samples per event give a 256-sample FFT, fewer bins than there are sub-bands.
+            var analyser = new ShaderAudioAnalyser(48000, 480);
+            var samples = new float[480];
+            for (int i = 0; i < samples.Length; i++)
+                samples[i] = (float)Math.Sin(2 * Math.PI * 1000 * i / 48000.0);
+
+            Assert.Null(Record.Exception(() => analyser.PushSamples(samples, samples.Length)));
+        }
+
+        [Fact]
+        public void ShaderAnalyserAnalysesTheNewestSamplesOfALongEvent()
+        {
+            // 1000 samples per event give a 512-sample FFT; only samples after the first 512 carry sound.
+            var analyser = new ShaderAudioAnalyser(48000, 1000);
+            var samples = new float[1000];
+            for (int i = 512; i < samples.Length; i++)
+                samples[i] = (float)Math.Sin(2 * Math.PI * 1000 * i / 48000.0);
+
+            analyser.PushSamples(samples, samples.Length);
+
+            Assert.True(analyser.Snapshot.Rms > 0);
+        }
     }
 }
