@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using ELM.Model.Devices;
 using ELM.Model.Devices.DeviceManager;
@@ -94,6 +95,21 @@ namespace ELM.Tests.Devices
             NodeCapacityGate.Apply(plan, 2);
 
             Assert.Equal(new[] { RowVerdict.Ready, RowVerdict.Ready, RowVerdict.OverCapacity }, plan.Devices.Select(d => d.Verdict));
+        }
+
+        [Fact]
+        public void NewAddressOnANetworkFieldAsksForConfirmation()
+        {
+            // A profile whose address field restarts the device's network when it changes.
+            DeviceConfigSchema schema = Schema();
+            schema.Field(FieldIds.IpAddress).Network = true;
+            SelectedDevice unit = Unit(1, "Left", "10.0.0.201");
+            Plan plan = PlanBuilder.Build(AutoIp(1), [unit], new Dictionary<string, DeviceConfigState> { [unit.Mac] = new DeviceConfigState(schema) });
+            IpMath.TryToUInt("10.0.0.0", out uint net);
+
+            ValidatedPlan validated = PlanValidator.Validate(plan, [], [new IpSubnet(net, 0xFFFFFF00u)]);
+
+            Assert.Equal(RowVerdict.Warning, validated.Devices[0].Verdict);
         }
     }
 }
