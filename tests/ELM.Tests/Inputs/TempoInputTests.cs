@@ -27,6 +27,19 @@ namespace ELM.Tests.Inputs
         }
 
         [Fact]
+        public void ADoubleTapLeavesTheTempo()
+        {
+            using var tempo = new MasterTempo();
+            tempo.setManager(new MidiManager(), new OS2LManager());
+
+            // The second tap comes well within the 500 ms minimum span of a tap series.
+            tempo.Tap();
+            tempo.Tap();
+
+            Assert.Equal(MasterTempo.DefaultBpm, tempo.BPM);
+        }
+
+        [Fact]
         public void MidiClockDrivesTheMasterTempo()
         {
             var midi = new MidiManager();
