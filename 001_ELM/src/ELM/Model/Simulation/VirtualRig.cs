@@ -1,112 +1,188 @@
 using System;
 using System.Collections.Generic;
+
 using ELM.Model.Devices;
 
 namespace ELM.Model.Simulation
 {
-    /// <summary>Mutable sensor on a virtual device. Override wins over the factory Value at response time.</summary>
-    public sealed class VirtualSensor
+    public sealed class VirtualRig
     {
-        public byte Number { get; set; }
-        public byte Type { get; set; }
-        public byte Unit { get; set; }
-        /// <summary>Initial/factory sensor value; the base value when Override is null.</summary>
-        public short Value { get; set; }
-        public short Min { get; set; }
-        public short Max { get; set; }
-        public short NormalMin { get; set; }
-        public short NormalMax { get; set; }
-        public string Name { get; set; } = "";
-        /// <summary>Optional override; when non-null, EffectiveValue returns this instead of Value.</summary>
-        public short? Override { get; set; }
-
-        /// <summary>The value a real device would report right now: Override wins, else base Value.</summary>
-        public short EffectiveValue { get { return Override.HasValue ? Override.Value : Value; } }
-    }
-
-    /// <summary>One virtual device — the UID plus its full emulated descriptor set.</summary>
-    public sealed class VirtualDevice
-    {
-        public VirtualDevice(RdmUid uid) { Uid = uid; }
-
+        // ESTA manufacturer id used for every simulated gateway and device.
+        const ushort ESTA_SHORT = 0x7FF0;
+        public bool ReplyLossActive { get; set; }
+        public static VirtualRig Build(int gatewayCount, int portsPerGateway, int devicesPerPort)
+        {
+            // Forwards to the options overload with null, so this always takes the legacy path
+            // with three fixed sensors per device.
+            return Build(
+                gatewayCount,
+                portsPerGateway,
+                devicesPerPort,
+                null);
+        }
+        // Build with explicit options. Null options give the legacy build: identity defaults + 3 sensors per device.
+        public static VirtualRig Build(int gatewayCount, int portsPerGateway, int devicesPerPort, RigBuildOptions options)
+        {
+            // Negative counts are treated as zero, so a bad argument yields an empty rig and never
+            // throws.
+            if (gatewayCount < 0)
+            {
+                gatewayCount = 0;
+            }
+            if (portsPerGateway < 0)
+            {
+                portsPerGateway = 0;
+            }
+            if (devicesPerPort < 0)
+            {
+                devicesPerPort = 0;
+            }
+            VirtualRig rig = new VirtualRig();
+            // Universe numbers run across the whole rig, not per gateway; the port stores only the
+            // low 8 bits, so the 257th port wraps back to universe 0.
+            int universe = 0;
+            // Device serials start at 1 within the fixed ESTA short UID and then increase sequentially across the rig.
+            uint serial = 1;
+            // With options present but no model name, the same default model name is still used.
+            string modelName = options == null ? "ELM-VD100" : options.ModelName ?? "ELM-VD100";
+            // A non-null options object supplies ModelId as given, even when it is zero; only the
+            // legacy build forces 1.
+            ushort modelId = options != null ? options.ModelId : (ushort)1;
+            string manufacturerLabel = options == null ? "" : (options.ManufacturerLabel ?? "");
+            bool legacyBuild = options == null;
+            // Options with no sensor list fall back to the three defaults; an explicitly empty
+            // list gives devices with no sensors.
+            IReadOnlyList<VirtualSensorDescriptor> sensorCatalog = legacyBuild ? null : (options.Sensors ?? VirtualSensorCatalog.Defaults);
+            for (int g = 0; g < gatewayCount; g++)
+            {
+                // Gateway addresses and bind indexes start at 1; past 255 gateways the last octet
+                // exceeds 255 and the byte bind index wraps.
+                VirtualGateway gw = new VirtualGateway
+                {
+                    Ip = "10.66.0." + (g + 1),
+                    LongName = "ELM-Gateway-" + g,
+                    ShortName = "ELM-GW" + g,
+                    BindIndex = (byte)(g + 1),
+                    EstaCode = ESTA_SHORT,
+                    Oem = ESTA_SHORT,
+                    FirmwareVersion = "1.9.4.12",
+                    Online = true
+                };
+                for (int p = 0; p < portsPerGateway; p++)
+                {
+                    VirtualPort port = new VirtualPort
+                    {
+                        Index = p + 1,
+                        Net = 0,
+                        Universe = universe & 255
+                    };
+                    universe++;
+                    for (int d = 0; d < devicesPerPort; d++)
+                    {
+                        uint uid = serial++;
+                        // Each device takes a 3-channel footprint packed back to back, e.g. d = 2
+                        // gives address 7; from d = 171 on every device is clamped to 512.
+                        int dmx = 1 + (d * 3);
+                        if (dmx > 512)
+                        {
+                            dmx = 512;
+                        }
+                        VirtualDevice dev = new VirtualDevice(new RdmUid(ESTA_SHORT, uid))
+                        {
+                            Label = "Virtual-Device-" + uid,
+                            ManufacturerLabel = manufacturerLabel,
+                            ModelName = modelName,
+                            ModelId = modelId,
+                            DmxAddress = dmx,
+                            Footprint = 3,
+                            Personality = 1,
+                            PersonalityCount = 1,
+                            Online = true
+                        };
+                        if (legacyBuild)
+                        {
+                            // The legacy build keeps its hard-coded sensor set rather than reading
+                            // the catalog.
+                            SeedSensors(dev);
+                        }
+                        else if (sensorCatalog != null && sensorCatalog.Count > 0)
+                        {
+                            SeedSensorsFrom(dev, sensorCatalog);
+                        }
+                        port.Devices.Add(dev);
+                    }
+                    gw.Ports.Add(port);
+                }
+                rig.Gateways.Add(gw);
+            }
+            return rig;
+        }
+        private static void SeedSensorsFrom(VirtualDevice device, IReadOnlyList<VirtualSensorDescriptor> chosen)
+        {
+            // Sensor numbers follow list order from 0, so more than 256 descriptors would wrap the
+            // byte number.
+            for (int i = 0; i < chosen.Count; i++)
+            {
+                VirtualSensorDescriptor descriptor = chosen[i];
+                device.Sensors.Add(new VirtualSensor
+                {
+                    Number = (byte)i,
+                    Name = descriptor.Name,
+                    Type = descriptor.Type,
+                    Unit = descriptor.Unit,
+                    Value = descriptor.Nominal,
+                    Min = descriptor.Min,
+                    Max = descriptor.Max,
+                    NormalMin = descriptor.NormalMin,
+                    NormalMax = descriptor.NormalMax
+                });
+            }
+        }
+        public List<VirtualGateway> Gateways { get; } = new List<VirtualGateway>();
         /// <summary>
-        /// The UID is fixed at construction; the lookups find a device by comparing this value.
+        /// Recounted on every read by walking all ports, so the result reflects any later edits to
+        /// the lists.
         /// </summary>
-        public RdmUid Uid { get; }
-        public string Label { get; set; } = "";
-        /// <summary>RDM 0x0081 manufacturer label (distinct from MODEL_DESCRIPTION).</summary>
-        public string ManufacturerLabel { get; set; } = "";
-        /// <summary>RDM 0x0080 model description. Empty means no description response is sent during a sweep.</summary>
-        public string ModelName { get; set; } = "";
-        /// <summary>RDM 0x00C0 SoftwareVersionLabel.</summary>
-        public string SoftwareVersionLabel { get; set; } = "";
-        /// <summary>Model id, emitted as DeviceInfo's DeviceModelId.</summary>
-        public ushort ModelId { get; set; }
+        public int DeviceCount
+        {
+            get
+            {
+                int c = 0;
+                for (int g = 0; g < Gateways.Count; g++)
+                {
+                    VirtualGateway gw = Gateways[g];
+                    for (int p = 0; p < gw.Ports.Count; p++)
+                    {
+                        c += gw.Ports[p].Devices.Count;
+                    }
+                }
+                return c;
+            }
+        }
+        public TimeSpan ReplyLatency { get; set; } = TimeSpan.Zero;
         /// <summary>
-        /// The DMX address is cast to short and the personality values to byte when sent, so values
-        /// beyond those types wrap.
+        /// Mirrors the first three catalog entries in values, though names differ from the catalog.
         /// </summary>
-        public int DmxAddress { get; set; } = 1;
-        public int Footprint { get; set; } = 3;
-        public int Personality { get; set; } = 1;
-        public int PersonalityCount { get; set; } = 1;
-        public bool Online { get; set; } = true;
-        /// <summary>RDM IDENTIFY_DEVICE state echo. Set when the controller writes the param.</summary>
-        public bool Identifying { get; set; }
-        public List<VirtualSensor> Sensors { get; } = new List<VirtualSensor>();
-    }
-
-    /// <summary>One DMX port on a gateway; each is its own Art-Net universe with its own UID set.</summary>
-    public sealed class VirtualPort
-    {
-        /// <summary>
-        /// Index is sent as the ToD Port byte, and Net and Universe are truncated to a byte in
-        /// every packet.
-        /// </summary>
-        public int Index { get; set; }
-        public int Net { get; set; }
-        public int Universe { get; set; }
-        public List<VirtualDevice> Devices { get; } = new List<VirtualDevice>();
-    }
-
-    /// <summary>One virtual Art-Net node. Key matches the gateway registry key so diagnostics flow through unchanged.</summary>
-    public sealed class VirtualGateway
-    {
-        /// <summary>
-        /// Ip serves as the gateway's identity for injection endpoints, batching and request
-        /// matching, so it must be unique within a rig.
-        /// </summary>
-        public string Ip { get; set; } = "";
-        public string ShortName { get; set; } = "";
-        public string LongName { get; set; } = "";
-        /// <summary>
-        /// BuildPollReply does not read this property and always sends its own fixed EstaCode
-        /// value.
-        /// </summary>
-        public ushort EstaCode { get; set; }
-        public int Oem { get; set; }
-        /// <summary>PollReply BindIndex (1-based) echoed back in the emulated PollReply.</summary>
-        public byte BindIndex { get; set; } = 1;
-        /// <summary>Firmware version string of the emulated node.</summary>
-        public string FirmwareVersion { get; set; } = "";
-        public bool Online { get; set; } = true;
-        public List<VirtualPort> Ports { get; } = new List<VirtualPort>();
-
-        /// <summary>Gateway registry key — the same the real discovery pipeline produces (Gateway.MakeKey).</summary>
-        public string Key { get { return Devices.Gateway.MakeKey(Ip, LongName); } }
-    }
-
-    /// <summary>
-    /// Optional inputs for building a configured virtual rig.
-    /// </summary>
-    public sealed class RigBuildOptions
-    {
-        public IReadOnlyList<VirtualSensorDescriptor> Sensors { get; set; }
-        /// <summary>Manufacturer label emitted by each device.</summary>
-        public string ManufacturerLabel { get; set; }
-        /// <summary>Model description emitted by each device.</summary>
-        public string ModelName { get; set; }
-        /// <summary>E1.20 manufacturer-scoped model ID; emitted into DeviceInfo.DeviceModelId.</summary>
-        public ushort ModelId { get; set; }
+        static void SeedSensors(VirtualDevice device)
+        {
+            device.Sensors.Add(new VirtualSensor
+            {
+                Number = 0, Name = "Temp", Type = (byte)Acn.Rdm.Packets.Sensors.SensorDefinition.SensorTypes.Temperature,
+                Unit = (byte)Acn.Rdm.Packets.Sensors.SensorDefinition.SensorUnit.Centigrade,
+                Value = 25, Min = 0, Max = 100, NormalMin = 15, NormalMax = 45
+            });
+            device.Sensors.Add(new VirtualSensor
+            {
+                Number = 1, Name = "Voltage", Type = (byte)Acn.Rdm.Packets.Sensors.SensorDefinition.SensorTypes.Voltage,
+                Unit = (byte)Acn.Rdm.Packets.Sensors.SensorDefinition.SensorUnit.VoltsDC,
+                Value = 230, Min = 0, Max = 300, NormalMin = 210, NormalMax = 250
+            });
+            device.Sensors.Add(new VirtualSensor
+            {
+                Number = 2, Name = "Current", Type = (byte)Acn.Rdm.Packets.Sensors.SensorDefinition.SensorTypes.Current,
+                Unit = (byte)Acn.Rdm.Packets.Sensors.SensorDefinition.SensorUnit.AmpereDC,
+                Value = 2, Min = 0, Max = 50, NormalMin = 0, NormalMax = 10
+            });
+        }
     }
 }
