@@ -94,7 +94,7 @@ namespace ELM.View.Stage
 
 		public static async Task<bool> importAsync(IMainView view, ElmImportLink request, PixelDesignerImportTarget target)
 		{
-			bool flag;
+			bool imported;
 			if (request == null)
 			{
 				throw new ArgumentNullException("request");
@@ -102,53 +102,42 @@ namespace ELM.View.Stage
 			PixelDesignerFetchResult pixelDesignerFetchResult = await PixelDesignerClient.CreateDefault().FetchAsync(request);
 			if (!pixelDesignerFetchResult.IsSuccess)
 			{
-				string title = PixelDesignerImportFlow.ErrorTitle;
-				PixelDesignerFetchError error = pixelDesignerFetchResult.Error;
-				view.EventHandler.onError(title, request.DesignRef + " — " + PixelDesignerImportFlow.describe(error));
-				flag = false;
+				view.EventHandler.onError(PixelDesignerImportFlow.ErrorTitle, request.DesignRef + " — " + PixelDesignerImportFlow.describe(pixelDesignerFetchResult.Error));
+				imported = false;
 			}
 			else
 			{
-				string json = pixelDesignerFetchResult.Json;
-				string designRef = request.DesignRef;
-				PixelDesignerImportTarget pixelDesignerImportTarget = target;
-				flag = await PixelDesignerImportFlow.importJsonAsync(view, json, designRef, pixelDesignerImportTarget);
+				imported = await PixelDesignerImportFlow.importJsonAsync(view, pixelDesignerFetchResult.Json, request.DesignRef, target);
 			}
-			return flag;
+			return imported;
 		}
 
 		private static async Task<bool> importJsonAsync(IMainView view, string json, string expectedRef, PixelDesignerImportTarget target)
 		{
-			bool flag;
+			bool imported;
 			PixelDesignerReadResult readResult = PixelDesignerReader.Read(json);
 			if (!readResult.IsValid)
 			{
-				string title = PixelDesignerImportFlow.ErrorTitle;
-				IEnumerable<string> errors = readResult.Errors;
-				view.EventHandler.onError(title, string.Join(Environment.NewLine, errors));
-				flag = false;
+				view.EventHandler.onError(PixelDesignerImportFlow.ErrorTitle, string.Join(Environment.NewLine, readResult.Errors));
+				imported = false;
 			}
 			else if (readResult.Design.Ref != expectedRef)
 			{
-				ApplicationEventHandler eventHandler = view.EventHandler;
-				string errorTitle = PixelDesignerImportFlow.ErrorTitle;
-				eventHandler.onError(errorTitle, $"requested {expectedRef}, but the response is for {readResult.Design.Ref}.");
-				flag = false;
+				view.EventHandler.onError(PixelDesignerImportFlow.ErrorTitle, $"requested {expectedRef}, but the response is for {readResult.Design.Ref}.");
+				imported = false;
 			}
 			else
 			{
-				ACNServer aCNOutputServer = view.Console.OutputManager.ACNOutputServer;
+				ACNServer sacnServer = view.Console.OutputManager.ACNOutputServer;
 				// The base number for sACN universes, shared by the layout and the in-use check so
 				// both show the same numbers. For example an output offset of 1 and a display
 				// offset of 0 makes buffer index 4 appear as universe 5.
-				int num = aCNOutputServer.OutputUniverseOffset + aCNOutputServer.FirstUniverseDisplayOffset;
-				PixelDesignerLayout pixelDesignerLayout = PixelDesignerLayout.Build(readResult.Design, num);
+				int sacnUniverseBase = sacnServer.OutputUniverseOffset + sacnServer.FirstUniverseDisplayOffset;
+				PixelDesignerLayout pixelDesignerLayout = PixelDesignerLayout.Build(readResult.Design, sacnUniverseBase);
 				if (!pixelDesignerLayout.IsValid)
 				{
-					string title2 = PixelDesignerImportFlow.ErrorTitle;
-					IEnumerable<string> errors2 = pixelDesignerLayout.Errors;
-					view.EventHandler.onError(title2, string.Join(Environment.NewLine, errors2));
-					flag = false;
+					view.EventHandler.onError(PixelDesignerImportFlow.ErrorTitle, string.Join(Environment.NewLine, pixelDesignerLayout.Errors));
+					imported = false;
 				}
 				else
 				{
@@ -174,20 +163,20 @@ namespace ELM.View.Stage
 					// A show counts as empty only when it has neither a stage view nor a voxel
 					// stage. An empty show skips the overwrite check and is offered a plain build
 					// prompt instead of append or new show.
-					bool flag2 = !view.StagesViewModel.Stages.Any<StageViewModel>() && !view.Console.VoxelStages.Any<VoxelStage>();
+					bool showIsEmpty = !view.StagesViewModel.Stages.Any<StageViewModel>() && !view.Console.VoxelStages.Any<VoxelStage>();
 					// The overwrite warning only applies when appending to a show that already has
 					// something in it. A new show starts empty, so there is nothing to overwrite.
-					if (target == PixelDesignerImportTarget.Ask && !flag2)
+					if (target == PixelDesignerImportTarget.Ask && !showIsEmpty)
 					{
-						string text = PixelDesignerImportFlow.universesAlreadyInUse(view, pixelDesignerLayout, num);
-						if (text != null)
+						string inUseList = PixelDesignerImportFlow.universesAlreadyInUse(view, pixelDesignerLayout, sacnUniverseBase);
+						if (inUseList != null)
 						{
-							stringBuilder.Append("\n").Append(Localizer.T("LID_UniversesAlreadyInUse", "These universes already carry data and would be overwritten: {0}", new object[] { text }));
+							stringBuilder.Append("\n").Append(Localizer.T("LID_UniversesAlreadyInUse", "These universes already carry data and would be overwritten: {0}", new object[] { inUseList }));
 						}
 					}
-					foreach (string text2 in pixelDesignerLayout.Warnings)
+					foreach (string warning in pixelDesignerLayout.Warnings)
 					{
-						stringBuilder.Append("\n").Append(text2);
+						stringBuilder.Append("\n").Append(warning);
 					}
 					if (target == PixelDesignerImportTarget.NewShow)
 					{
@@ -203,7 +192,7 @@ namespace ELM.View.Stage
 							return false;
 						}
 					}
-					else if (flag2)
+					else if (showIsEmpty)
 					{
 						if (!(await view.showConfirmMessage("No stage yet — build one?", PixelDesignerImportFlow.Title, stringBuilder.ToString(), Localizer.T("LID_BuildStageAndImport", "Build stage && import"))))
 						{
@@ -233,7 +222,7 @@ namespace ELM.View.Stage
 						ImportPixelDesignerCommand importPixelDesignerCommand = new ImportPixelDesignerCommand(view, pixelDesignerLayout);
 						if (!importPixelDesignerCommand.execute())
 						{
-							flag = false;
+							imported = false;
 						}
 						else if (importPixelDesignerCommand.ProjectControllers.Count == 0)
 						{
@@ -244,22 +233,22 @@ namespace ELM.View.Stage
 								readResult.Design.Ref,
 								") was imported."
 							}));
-							flag = true;
+							imported = true;
 						}
 						else
 						{
 							await PixelDesignerImportFlow.showImportResultAsync(view, readResult.Design, pixelDesignerLayout, importPixelDesignerCommand, num3);
-							flag = true;
+							imported = true;
 						}
 					}
 					catch (Exception ex)
 					{
 						view.EventHandler.onError(PixelDesignerImportFlow.ErrorTitle, ex);
-						flag = false;
+						imported = false;
 					}
 				}
 			}
-			return flag;
+			return imported;
 		}
 
 		private static async Task showImportResultAsync(IMainView view, PixelDesignerValidatedDesign design, PixelDesignerLayout layout, ImportPixelDesignerCommand command, long maxUniverses)
@@ -351,7 +340,7 @@ namespace ELM.View.Stage
 		/// </summary>
 		private static string universesAlreadyInUse(IMainView view, PixelDesignerLayout layout, int acnOffset)
 		{
-			List<string> list = new List<string>();
+			List<string> parts = new List<string>();
 			foreach (EDMXUniverseType protocol in (from i in layout.Universes
 				select i.Item1).Distinct<EDMXUniverseType>().OrderBy((EDMXUniverseType j) => j))
 			{
@@ -360,30 +349,28 @@ namespace ELM.View.Stage
 				// Art-Net universes are numbered from zero in the buffer array, so only sACN gets
 				// the display offset added; indexes past the end of the buffer array or with no
 				// buffer count as free.
-				List<int> list2 = (from i in layout.Universes
+				List<int> inUse = (from i in layout.Universes
 					where i.Item1 == protocol && i.Item2 < buffers.Length && buffers[i.Item2] != null && buffers[i.Item2].IsInUse
 					select i.Item2 + offset).OrderBy((int k) => k).ToList<int>();
-				if (list2.Count != 0)
+				if (inUse.Count != 0)
 				{
-					string text;
+					string numbers;
 					// No more than eight universe numbers are listed per protocol. With 11 in use
 					// the text reads "1, 2, …, 8 +3 more".
-					if (list2.Count > 8)
+					if (inUse.Count > 8)
 					{
-						string text2 = string.Join(", ", list2.Take(8));
-						text = text2 + $" +{list2.Count - 8} more";
+						numbers = string.Join(", ", inUse.Take(8)) + $" +{inUse.Count - 8} more";
 					}
 					else
 					{
-						text = string.Join(", ", list2);
+						numbers = string.Join(", ", inUse);
 					}
-					string text3 = text;
-					list.Add(((protocol == EDMXUniverseType.sACN) ? "sACN " : "Art-Net ") + "#" + text3);
+					parts.Add(((protocol == EDMXUniverseType.sACN) ? "sACN " : "Art-Net ") + "#" + numbers);
 				}
 			}
-			if (list.Count != 0)
+			if (parts.Count != 0)
 			{
-				return string.Join("; ", list);
+				return string.Join("; ", parts);
 			}
 			// Null means no conflicts, and the caller adds a warning only for a non-null result.
 			return null;
