@@ -198,10 +198,10 @@ namespace ELM.View
 		/// </summary>
 		private static object coerceValue(DependencyObject d, object value)
 		{
-			NumericEntryControl obj = d as NumericEntryControl;
-			if (obj != null)
+			NumericEntryControl control = d as NumericEntryControl;
+			if (control != null)
 			{
-				return obj.coerceValue((decimal)value);
+				return control.coerceValue((decimal)value);
 			}
 			return null;
 		}
@@ -261,27 +261,27 @@ namespace ELM.View
 		private void updateValueFromText()
 		{
 			decimal result = default(decimal);
-			bool flag = false;
+			bool corrected = false;
 			if (m_hexDisplay && long.TryParse(_textbox.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long hex))
 			{
 				result = hex;
 			}
 			else if (!decimal.TryParse(_textbox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out result))
 			{
-				flag = true;
+				corrected = true;
 				result = _previousValue;
 			}
-			if (!flag)
+			if (!corrected)
 			{
 				if (result > MaxValue)
 				{
 					result = MaxValue;
-					flag = true;
+					corrected = true;
 				}
 				else if (result < MinValue)
 				{
 					result = MinValue;
-					flag = true;
+					corrected = true;
 				}
 			}
 			m_isTextChanged = false;
@@ -322,59 +322,59 @@ namespace ELM.View
 
 		private static void onMaxValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			NumericEntryControl e2 = d as NumericEntryControl;
-			decimal num = (decimal)e.NewValue;
+			NumericEntryControl control = d as NumericEntryControl;
+			decimal newMax = (decimal)e.NewValue;
 			// The bound Value is pushed inside the new limit only when the control is enabled and
 			// AdjustValueOnMinMaxChanged is set. Otherwise it may stay outside the range until it
 			// is next coerced.
-			if (e2.Value > num && e2.IsEnabled && e2.AdjustValueOnMinMaxChanged)
+			if (control.Value > newMax && control.IsEnabled && control.AdjustValueOnMinMaxChanged)
 			{
-				e2.SetCurrentValue(ValueProperty, num);
+				control.SetCurrentValue(ValueProperty, newMax);
 			}
 		}
 
 		private static void onMinValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			NumericEntryControl e2 = d as NumericEntryControl;
-			decimal num = (decimal)e.NewValue;
-			if (e2.Value < num && e2.IsEnabled && e2.AdjustValueOnMinMaxChanged)
+			NumericEntryControl control = d as NumericEntryControl;
+			decimal newMin = (decimal)e.NewValue;
+			if (control.Value < newMin && control.IsEnabled && control.AdjustValueOnMinMaxChanged)
 			{
-				e2.SetCurrentValue(ValueProperty, num);
+				control.SetCurrentValue(ValueProperty, newMin);
 			}
 		}
 
 		private static void onDecimalPlacesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			NumericEntryControl numericBoxControl = d as NumericEntryControl;
-			int num = (int)e.NewValue;
-			if (num < 0)
+			NumericEntryControl control = d as NumericEntryControl;
+			int decimalPlaces = (int)e.NewValue;
+			if (decimalPlaces < 0)
 			{
-				num = 0;
+				decimalPlaces = 0;
 			}
-			// With a negative DecimalPlaces, num is raised to 0, so the divisor is 1 and the
+			// With a negative DecimalPlaces, decimalPlaces is raised to 0, so the divisor is 1 and the
 			// values are whole numbers.
-			decimal formatDivisor = (decimal)Math.Pow(10.0, num);
-			if (num == 0)
+			decimal formatDivisor = (decimal)Math.Pow(10.0, decimalPlaces);
+			if (decimalPlaces == 0)
 			{
 				formatDivisor = decimal.One;
 			}
-			numericBoxControl._formatDivisor = formatDivisor;
-			string num2 = "#0";
-			if (num == 0)
+			control._formatDivisor = formatDivisor;
+			string format = "#0";
+			if (decimalPlaces == 0)
 			{
-				num2 = "0";
+				format = "0";
 			}
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < decimalPlaces; i++)
 			{
-				num2 += "0";
+				format += "0";
 			}
-			num2 += ".##";
-			numericBoxControl._formatString = num2;
-			if (numericBoxControl.AdjustValueOnMinMaxChanged)
+			format += ".##";
+			control._formatString = format;
+			if (control.AdjustValueOnMinMaxChanged)
 			{
 				// The displayed text and Value are reformatted to the new precision only when
 				// AdjustValueOnMinMaxChanged is set.
-				numericBoxControl.updateValue(numericBoxControl.Value);
+				control.updateValue(control.Value);
 			}
 		}
 
@@ -398,7 +398,7 @@ namespace ELM.View
 
 		private bool IsNumericInput(string text)
 		{
-			int num = 0;
+			int dotCount = 0;
 			foreach (char c in text)
 			{
 				// A minus character accepts the whole input chunk at once, and the characters
@@ -413,12 +413,12 @@ namespace ELM.View
 				}
 				if (c == '.')
 				{
-					num++;
+					dotCount++;
 				}
 			}
 			// Within one input chunk, a second dot is rejected, and so is any dot when there are
 			// no decimal places.
-			if (num > 1 || (num > 0 && DecimalPlaces == 0))
+			if (dotCount > 1 || (dotCount > 0 && DecimalPlaces == 0))
 			{
 				return false;
 			}
