@@ -109,46 +109,46 @@ namespace ELM.View.Stage
 			}
 			// Largest bounds side; zero or negative falls back to 1 so radius and axis sizes stay
 			// positive.
-			double num = Math.Max(bounds.SizeX, Math.Max(bounds.SizeY, bounds.SizeZ));
-			if (num <= 0.0)
+			double extent = Math.Max(bounds.SizeX, Math.Max(bounds.SizeY, bounds.SizeZ));
+			if (extent <= 0.0)
 			{
-				num = 1.0;
+				extent = 1.0;
 			}
 			// Marker scales with the scene but never below 0.5, e.g. extent 110 gives radius 2.
-			m_dotRadius = Math.Max(0.5, num / 55.0);
-			buildAxes(bounds, num);
+			m_dotRadius = Math.Max(0.5, extent / 55.0);
+			buildAxes(bounds, extent);
 			m_path = new List<Point3D>();
 			m_stripOf = new List<int>();
 			m_labels = ((labels != null) ? new List<string>(labels) : null);
 			// Segment budget for drawn lines: once spent, or after 4000 strips, later strips are
 			// still added to the path but no longer drawn.
-			int num2 = 150000;
+			int segmentBudget = 150000;
 			for (int i = 0; i < strips.Count; i++)
 			{
-				IReadOnlyList<Point3D> readOnlyList = strips[i];
-				for (int j = 0; j < readOnlyList.Count; j++)
+				IReadOnlyList<Point3D> strip = strips[i];
+				for (int j = 0; j < strip.Count; j++)
 				{
-					m_path.Add(readOnlyList[j]);
+					m_path.Add(strip[j]);
 					m_stripOf.Add(i);
 				}
 				// A strip needs at least two points to form a segment; single points only join the
 				// path.
-				if (i < 4000 && num2 > 0 && readOnlyList.Count >= 2)
+				if (i < 4000 && segmentBudget > 0 && strip.Count >= 2)
 				{
 					// Each pair of points is one separate segment, so n points need (n-1)*2
 					// entries, e.g. 5 points give 8.
-					Point3DCollection point3DCollection = new Point3DCollection((readOnlyList.Count - 1) * 2);
-					for (int k = 0; k + 1 < readOnlyList.Count; k++)
+					Point3DCollection segments = new Point3DCollection((strip.Count - 1) * 2);
+					for (int k = 0; k + 1 < strip.Count; k++)
 					{
-						point3DCollection.Add(readOnlyList[k]);
-						point3DCollection.Add(readOnlyList[k + 1]);
+						segments.Add(strip[k]);
+						segments.Add(strip[k + 1]);
 					}
-					num2 -= readOnlyList.Count - 1;
+					segmentBudget -= strip.Count - 1;
 					m_wiring.Add(new LinesVisual3D
 					{
 						Color = stripColor(i),
 						Thickness = 1.4,
-						Points = point3DCollection
+						Points = segments
 					});
 				}
 			}
@@ -220,7 +220,7 @@ namespace ELM.View.Stage
 			m_progress += a;
 			// Wraps both ways so stepping past either end loops, e.g. progress 3 with delta -5 on
 			// 10 points becomes 8.
-			while (m_progress >= (double)count)
+			while (m_progress >= count)
 			{
 				m_progress -= count;
 			}
@@ -244,21 +244,21 @@ namespace ELM.View.Stage
 				this.CurrentChanged?.Invoke(-1, 0, -1, null);
 				return;
 			}
-			int num = (int)m_progress;
+			int index = (int)m_progress;
 			// Labels may be shorter than the path; missing entries give a null label.
-			string text = ((m_labels != null && num < m_labels.Count) ? m_labels[num] : null);
-			this.CurrentChanged?.Invoke(num, m_path.Count, m_stripOf[num], text);
+			string label = ((m_labels != null && index < m_labels.Count) ? m_labels[index] : null);
+			this.CurrentChanged?.Invoke(index, m_path.Count, m_stripOf[index], label);
 		}
 
 		private void buildAxes(Rect3D b, double extent)
 		{
 			// Axes reach 15% past the largest side and start at the bounds' minimum corner.
-			double num = extent * 1.15;
-			double num2 = Math.Max(0.4, extent / 90.0);
-			Point3D point3D = new Point3D(b.X, b.Y, b.Z);
-			addAxis(point3D, new Point3D(point3D.X + num, point3D.Y, point3D.Z), Colors.Tomato, "X", num2);
-			addAxis(point3D, new Point3D(point3D.X, point3D.Y + num, point3D.Z), Colors.LimeGreen, "Y", num2);
-			addAxis(point3D, new Point3D(point3D.X, point3D.Y, point3D.Z + num), Colors.DodgerBlue, "Z", num2);
+			double axisLength = extent * 1.15;
+			double diameter = Math.Max(0.4, extent / 90.0);
+			Point3D origin = new Point3D(b.X, b.Y, b.Z);
+			addAxis(origin, new Point3D(origin.X + axisLength, origin.Y, origin.Z), Colors.Tomato, "X", diameter);
+			addAxis(origin, new Point3D(origin.X, origin.Y + axisLength, origin.Z), Colors.LimeGreen, "Y", diameter);
+			addAxis(origin, new Point3D(origin.X, origin.Y, origin.Z + axisLength), Colors.DodgerBlue, "Z", diameter);
 		}
 
 		private void addAxis(Point3D from, Point3D to, Color color, string label, double dia)
@@ -270,7 +270,6 @@ namespace ELM.View.Stage
 				Diameter = dia,
 				Fill = new SolidColorBrush(color)
 			};
-			ArrowVisual3D arrowVisual3D2 = arrowVisual3D;
 			BillboardTextVisual3D billboardTextVisual3D = new BillboardTextVisual3D
 			{
 				Position = to,
@@ -278,11 +277,10 @@ namespace ELM.View.Stage
 				Foreground = new SolidColorBrush(color),
 				FontSize = 14.0
 			};
-			BillboardTextVisual3D billboardTextVisual3D2 = billboardTextVisual3D;
-			m_axes.Add(arrowVisual3D2);
-			m_axes.Add(billboardTextVisual3D2);
-			m_viewport.Children.Add(arrowVisual3D2);
-			m_viewport.Children.Add(billboardTextVisual3D2);
+			m_axes.Add(arrowVisual3D);
+			m_axes.Add(billboardTextVisual3D);
+			m_viewport.Children.Add(arrowVisual3D);
+			m_viewport.Children.Add(billboardTextVisual3D);
 		}
 
 		private void addAll(List<Visual3D> a)
@@ -315,13 +313,13 @@ namespace ELM.View.Stage
 		{
 			// Standard HSV to RGB: hue sector 0-5 and fractional position within it pick which
 			// channel rises or falls.
-			int num = (int)(a / 60.0) % 6;
-			double num2 = a / 60.0 - Math.Floor(a / 60.0);
+			int sector = (int)(a / 60.0) % 6;
+			double fraction = a / 60.0 - Math.Floor(a / 60.0);
 			byte b2 = (byte)(c * 255.0);
 			byte b3 = (byte)(c * (1.0 - b) * 255.0);
-			byte b4 = (byte)(c * (1.0 - num2 * b) * 255.0);
-			byte b5 = (byte)(c * (1.0 - (1.0 - num2) * b) * 255.0);
-			switch (num)
+			byte b4 = (byte)(c * (1.0 - fraction * b) * 255.0);
+			byte b5 = (byte)(c * (1.0 - (1.0 - fraction) * b) * 255.0);
+			switch (sector)
 			{
 			case 0:
 				return Color.FromRgb(b2, b5, b3);
