@@ -26,39 +26,39 @@ public static class VoxelTestPattern
 		{
 			return result;
 		}
-		EVoxelAxis eVoxelAxis = pattern switch
+		EVoxelAxis sweepAxis = pattern switch
 		{
 			EVoxelTestPattern.SweepX => EVoxelAxis.x, 
 			EVoxelTestPattern.SweepY => EVoxelAxis.y, 
 			_ => EVoxelAxis.z, 
 		};
 		phase01 = clamp01(phase01);
-		if (eVoxelAxis == axis)
+		if (sweepAxis == axis)
 		{
 			// The phase picks one slice: 0.5 of 10 slices gives slice 5; phase 1.0 would give 10,
 			// so it is held at the last slice.
-			int num = (int)(phase01 * sliceCount);
-			if (num >= sliceCount)
+			int litSlice = (int)(phase01 * sliceCount);
+			if (litSlice >= sliceCount)
 			{
-				num = sliceCount - 1;
+				litSlice = sliceCount - 1;
 			}
-			return (sliceIndex == num) ? result : Rect.Empty;
+			return (sliceIndex == litSlice) ? result : Rect.Empty;
 		}
 		// Chooses which slice axis the band moves along: the X column when the sweep axis maps to
 		// slice width, otherwise the Y row.
-		bool flag = eVoxelAxis == ((axis == EVoxelAxis.x) ? EVoxelAxis.z : EVoxelAxis.x);
-		int num2 = (flag ? sliceW : sliceH);
-		double num3 = phase01 * (double)num2;
+		bool alongWidth = sweepAxis == ((axis == EVoxelAxis.x) ? EVoxelAxis.z : EVoxelAxis.x);
+		int span = (alongWidth ? sliceW : sliceH);
+		double center = phase01 * span;
 		// The band is at least 2 pixels wide. Example: height 100 at 0.12 gives a half-width of 6,
 		// so at phase 0.5 the band is rows 44 to 56.
-		double num4 = System.Math.Max(1.0, bandFraction * (double)num2 * 0.5);
-		double num5 = num3 - num4;
-		double num6 = 2.0 * num4;
-		if (!flag)
+		double halfWidth = System.Math.Max(1.0, bandFraction * span * 0.5);
+		double start = center - halfWidth;
+		double width = 2.0 * halfWidth;
+		if (!alongWidth)
 		{
-			return new Rect(0.0, num5, sliceW + 1, num6);
+			return new Rect(0.0, start, sliceW + 1, width);
 		}
-		return new Rect(num5, 0.0, num6, sliceH + 1);
+		return new Rect(start, 0.0, width, sliceH + 1);
 	}
 
 	private static double clamp01(double a)
