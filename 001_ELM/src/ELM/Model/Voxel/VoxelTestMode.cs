@@ -127,35 +127,35 @@ public sealed class VoxelTestMode
 		}
 		// Phase in [0,1): with a 3000 ms period, 4500 ms after the start gives 1500/3000 = 0.5.
 		// DurationMs is never below 300, so the modulo never divides by zero.
-		double num = (double)((timeMs - m_startMs) % (long)m_durationMs) / m_durationMs;
+		double phase = (double)((timeMs - m_startMs) % (long)m_durationMs) / m_durationMs;
 		EVoxelAxis axis = stage.Axis;
 		Rect3D bounds = stage.Bounds;
 		int count = sliceStages.Count;
-		bool flag = isPerFixture(m_pattern);
+		bool perFixture = isPerFixture(m_pattern);
 		VoxelSlicer.depthRange(bounds, axis, out var min, out var max);
 		// Only the chase needs the address range, so other patterns skip the fixture scan.
-		int num2 = ((m_pattern != EVoxelTestPattern.Chase) ? 0 : chaseRange(stage));
+		int range = ((m_pattern != EVoxelTestPattern.Chase) ? 0 : chaseRange(stage));
 		for (int i = 0; i < count; i++)
 		{
-			Stage stage2 = sliceStages[i];
-			if (flag)
+			Stage slice = sliceStages[i];
+			if (perFixture)
 			{
 				double depth = VoxelSlicer.sliceDepth(i, min, max, count);
-				stage2.TestingColorProvider = makeProvider(m_pattern, axis, bounds, depth, num, num2);
+				slice.TestingColorProvider = makeProvider(m_pattern, axis, bounds, depth, phase, range);
 			}
 			else
 			{
 				// Clears any provider left by a per-fixture pattern, so the manual rect and colour
 				// take effect.
-				stage2.TestingColorProvider = null;
-				Rect rect = VoxelTestPattern.litRegion(m_pattern, axis, bounds, count, i, stage2.Width, stage2.Height, num, BAND_FRACTION);
-				stage2.TestingColorMode = Stage.ETestingColorMode.oneColor;
-				stage2.TestingColor = Color;
-				stage2.TestingColorIntensity = 1.0;
-				stage2.TestingRectMode = Stage.ETestingRectMode.manual;
-				stage2.TestingRect = rect;
+				slice.TestingColorProvider = null;
+				Rect rect = VoxelTestPattern.litRegion(m_pattern, axis, bounds, count, i, slice.Width, slice.Height, phase, BAND_FRACTION);
+				slice.TestingColorMode = Stage.ETestingColorMode.oneColor;
+				slice.TestingColor = Color;
+				slice.TestingColorIntensity = 1.0;
+				slice.TestingRectMode = Stage.ETestingRectMode.manual;
+				slice.TestingRect = rect;
 			}
-			stage2.IsInTestingMode = true;
+			slice.IsInTestingMode = true;
 		}
 		m_active = true;
 	}
@@ -201,10 +201,10 @@ public sealed class VoxelTestMode
 			RGB dot = VoxelTestColors.rgb(Color.R, Color.G, Color.B);
 			return delegate(MappedString strip, int a)
 			{
-				DMXAddress dMXAddress = strip.DMXAddresses[a];
+				DMXAddress address = strip.DMXAddresses[a];
 				// Global address is universe*512 + address, e.g. universe 2, address 10 gives
 				// 1034; the literal 5 is the CHASE_WINDOW width on each side.
-				return VoxelTestColors.chaseLit(dMXAddress.Universe * 512 + dMXAddress.Address, phase, range, 5) ? dot : default(RGB);
+				return VoxelTestColors.chaseLit(address.Universe * 512 + address.Address, phase, range, 5) ? dot : default(RGB);
 			};
 		}
 		default:
@@ -218,9 +218,9 @@ public sealed class VoxelTestMode
 			RGB lit = VoxelTestColors.rgb(255, 255, 255);
 			return delegate(MappedString strip, int a)
 			{
-				DMXAddress dMXAddress2 = strip.DMXAddresses[a];
-				int num = DMXPatcher.nbChannelsFor(strip.LEDType, strip.BitDepth);
-				return !locateMatches(dMXAddress2.Universe, dMXAddress2.Address, num, tu, ta) ? default(RGB) : lit;
+				DMXAddress address = strip.DMXAddresses[a];
+				int channels = DMXPatcher.nbChannelsFor(strip.LEDType, strip.BitDepth);
+				return !locateMatches(address.Universe, address.Address, channels, tu, ta) ? default(RGB) : lit;
 			};
 		}
 		}
@@ -235,16 +235,16 @@ public sealed class VoxelTestMode
 			return m_chaseRange;
 		}
 		// Starts at 1 so an empty fixture list still gives a non-zero range.
-		int num = 1;
+		int range = 1;
 		foreach (VoxelFixture fixture in stage.Fixtures)
 		{
-			int num2 = fixture.Authoring.DMXStartUniverse * 512 + fixture.Authoring.DMXStartAddress;
-			if (num2 > num)
+			int globalAddress = fixture.Authoring.DMXStartUniverse * 512 + fixture.Authoring.DMXStartAddress;
+			if (globalAddress > range)
 			{
-				num = num2;
+				range = globalAddress;
 			}
 		}
-		m_chaseRange = num;
+		m_chaseRange = range;
 		return m_chaseRange;
 	}
 }
