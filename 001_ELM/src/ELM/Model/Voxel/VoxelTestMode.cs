@@ -203,8 +203,8 @@ public sealed class VoxelTestMode
 			{
 				DMXAddress address = strip.DMXAddresses[a];
 				// Global address is universe*512 + address, e.g. universe 2, address 10 gives
-				// 1034; the literal 5 is the CHASE_WINDOW width on each side.
-				return VoxelTestColors.chaseLit(address.Universe * 512 + address.Address, phase, range, 5) ? dot : default(RGB);
+				// 1034; CHASE_WINDOW is the width on each side.
+				return VoxelTestColors.chaseLit(address.Universe * NB_CHANNELS_PER_UNIVERSE + address.Address, phase, range, CHASE_WINDOW) ? dot : default(RGB);
 			};
 		}
 		default:
@@ -238,7 +238,7 @@ public sealed class VoxelTestMode
 		int range = 1;
 		foreach (VoxelFixture fixture in stage.Fixtures)
 		{
-			int globalAddress = fixture.Authoring.DMXStartUniverse * 512 + fixture.Authoring.DMXStartAddress;
+			int globalAddress = fixture.Authoring.DMXStartUniverse * NB_CHANNELS_PER_UNIVERSE + fixture.Authoring.DMXStartAddress;
 			if (globalAddress > range)
 			{
 				range = globalAddress;
