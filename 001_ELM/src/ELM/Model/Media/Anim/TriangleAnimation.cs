@@ -38,19 +38,19 @@ namespace ELM.Model.Media.Anim
             // This uses the same 0..1..0 sine pulse as the rectangle, so pos 0 gives an empty
             // triangle.
             pos = (System.Math.Sin((pos - 0.25) * 2 * System.Math.PI) + 1) / 2;
-            int num = s.width / 2;
-            int num2 = s.height / 2;
+            int cx = s.width / 2;
+            int cy = s.height / 2;
             // The half-size follows the larger side, so at full pulse the triangle extends past
             // the frame.
-            int num3 = (int)System.Math.Ceiling((double)System.Math.Max(s.width, s.height) * pos);
+            int half = (int)System.Math.Ceiling(System.Math.Max(s.width, s.height) * pos);
 
             s.brush.Color = s.configuration.Colors.ValueAt(0).GDIColor;
 
             s.graphics.FillPolygon(s.brush, new System.Drawing.Point[]
             {
-                new System.Drawing.Point(num - num3, num2 + num3),
-                new System.Drawing.Point(num, num2 - num3),
-                new System.Drawing.Point(num + num3, num2 + num3)
+                new System.Drawing.Point(cx - half, cy + half),
+                new System.Drawing.Point(cx, cy - half),
+                new System.Drawing.Point(cx + half, cy + half)
             });
 
         }
