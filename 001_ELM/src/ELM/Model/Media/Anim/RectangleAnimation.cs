@@ -40,16 +40,16 @@ namespace ELM.Model.Media.Anim
             // This maps pos 0..1 onto a smooth 0..1..0 pulse that starts at 0: at pos 0 it gives
             // sin(-π/2) = -1, so 0; at pos 0.5 it gives 1.
             pos = (Math.Sin((pos - 0.25) * 2 * Math.PI) + 1) / 2;
-            int num = s.width / 2;
-            int num2 = s.height / 2;
+            int cx = s.width / 2;
+            int cy = s.height / 2;
             // Half-extents are scaled from the centre, so the rectangle grows symmetrically.
             // Ceiling keeps a 1-pixel rectangle for any pos above zero.
-            int num3 = (int)Math.Ceiling((double)(s.width / 2) * pos);
-            int num4 = (int)Math.Ceiling((double)(s.height / 2) * pos);
+            int halfW = (int)Math.Ceiling((s.width / 2) * pos);
+            int halfH = (int)Math.Ceiling((s.height / 2) * pos);
 
             s.brush.Color = s.configuration.Colors.ValueAt(0).GDIColor;
 
-            s.graphics.FillRectangle(s.brush, num - num3, num2 - num4, num3 * 2, num4 * 2);
+            s.graphics.FillRectangle(s.brush, cx - halfW, cy - halfH, halfW * 2, halfH * 2);
         }
     }
 }
