@@ -550,21 +550,21 @@ namespace ELM.Command.Stage
 
         private static double computeCurveError(ELM.Model.StripGeometry geometry1, ELM.Model.StripGeometry geometry2)
         {
-            int num = 0;
-            double num1 = 0.0;
-            for (double index = 0.0; index < 1.0; index += 0.01)
+            int samples = 0;
+            double sum = 0.0;
+            for (double fraction = 0.0; fraction < 1.0; fraction += 0.01)
             {
                 Point point1;
                 Point tangent1;
-                geometry1.PathGeometry.GetPointAtFractionLength(index, out point1, out tangent1);
+                geometry1.PathGeometry.GetPointAtFractionLength(fraction, out point1, out tangent1);
                 Point point2;
                 Point tangent2;
-                geometry2.PathGeometry.GetPointAtFractionLength(index, out point2, out tangent2);
-                num1 += (point1 - point2).Length;
-                ++num;
+                geometry2.PathGeometry.GetPointAtFractionLength(fraction, out point2, out tangent2);
+                sum += (point1 - point2).Length;
+                ++samples;
             }
             // Squared sum of distances over 100 samples, divided by the count.
-            return num1 * num1 / num;
+            return sum * sum / samples;
         }
 
         private static Point findNearestControlPoint(Point point, List<Point> points, out double distance)
