@@ -42,7 +42,7 @@ public sealed class FilterInfoCollection : IEnumerable<FilterInfo>, IEnumerable
 
 	private void Collect(Guid category)
 	{
-		object obj = null;
+		object deviceEnumerator = null;
 		IEnumMoniker enumMoniker = null;
 		try
 		{
@@ -52,19 +52,19 @@ public sealed class FilterInfoCollection : IEnumerable<FilterInfo>, IEnumerable
 			{
 				return;
 			}
-			obj = Activator.CreateInstance(typeFromCLSID);
+			deviceEnumerator = Activator.CreateInstance(typeFromCLSID);
 			// CreateClassEnumerator returns a success code other than zero (with a null
 			// enumerator) when the category has no devices, so both checks are needed.
-			if (((ICreateDevEnum)obj).CreateClassEnumerator(category, out enumMoniker, CDef.None) != 0 || enumMoniker == null)
+			if (((ICreateDevEnum)deviceEnumerator).CreateClassEnumerator(category, out enumMoniker, CDef.None) != 0 || enumMoniker == null)
 			{
 				return;
 			}
-			IMoniker[] array = new IMoniker[1];
+			IMoniker[] monikers = new IMoniker[1];
 			// Next returns zero only when it filled the requested one slot; any other code ends
 			// the loop.
-			while (enumMoniker.Next(1, array, IntPtr.Zero) == 0)
+			while (enumMoniker.Next(1, monikers, IntPtr.Zero) == 0)
 			{
-				IMoniker monikerObj = array[0];
+				IMoniker monikerObj = monikers[0];
 				try
 				{
 					// Devices without a display name are skipped because the moniker string is the
@@ -86,7 +86,7 @@ public sealed class FilterInfoCollection : IEnumerable<FilterInfo>, IEnumerable
 					}
 					// Clears the slot so a released moniker is never released twice if Next fails
 					// on the following pass.
-					array[0] = null;
+					monikers[0] = null;
 				}
 			}
 		}
@@ -99,9 +99,9 @@ public sealed class FilterInfoCollection : IEnumerable<FilterInfo>, IEnumerable
 			{
 				Marshal.ReleaseComObject(enumMoniker);
 			}
-			if (obj != null)
+			if (deviceEnumerator != null)
 			{
-				Marshal.ReleaseComObject(obj);
+				Marshal.ReleaseComObject(deviceEnumerator);
 			}
 		}
 	}
