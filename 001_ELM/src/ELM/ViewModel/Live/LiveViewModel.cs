@@ -149,7 +149,7 @@ namespace ELM.ViewModel.Live
 
             public bool Is3DEffect
             {
-                get { return m_slot.Source is GLSLMediaSource gLSLMediaSource && gLSLMediaSource.IsVolume; }
+                get { return m_slot.Source is GLSLMediaSource glsl && glsl.IsVolume; }
             }
 
             public bool Shows3DBadge
