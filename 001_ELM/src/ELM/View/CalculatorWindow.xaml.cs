@@ -199,7 +199,7 @@ namespace ELM.View
             if(m_op != "")
             {
                 m_waitingForFirstNum = false;
-                hanleNumFor(num, ref m_rightNum);
+                handleNumFor(num, ref m_rightNum);
             }
             else
             {
@@ -210,13 +210,13 @@ namespace ELM.View
                     m_waitingForFirstNum = false;
                     m_leftNum = "";
                 }
-                hanleNumFor(num, ref m_leftNum);
+                handleNumFor(num, ref m_leftNum);
             }
 
             updateDisplay();
         }
 
-        private void hanleNumFor(string num, ref string s)
+        private void handleNumFor(string num, ref string s)
         {
             if (num == "\b")
             {
