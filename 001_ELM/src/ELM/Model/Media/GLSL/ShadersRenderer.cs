@@ -121,7 +121,7 @@ public class ShadersRenderer : IDisposable
         }
     }
 
-    // Loop-owned scene-cache cleanup (WPF thread must not touch SharpGL: #7).
+    // Loop-owned scene-cache cleanup (WPF thread must not touch SharpGL).
     void disposeQueued()
     {
         lock (m_settingsLock)
@@ -155,7 +155,7 @@ public class ShadersRenderer : IDisposable
         {
             m_bitmap?.Dispose();
             foreach (var b in m_planeBitmaps) b.Dispose();
-            // Scene textures/VAO are deleted on the render-loop thread only (#7):
+            // Scene textures/VAO are deleted on the render-loop thread only:
             // free bindings elsewhere leak textures and demand this context here.
             foreach (var scene in m_shaders.Values) scene.Dispose();
             // Failures during teardown are swallowed: the context may already be lost, and the
