@@ -43,8 +43,8 @@ namespace ELM.Model.Midi
         /// Indexed [channel, number]: 16 channels by 128 note or controller numbers. Values are the
         /// last intensity received.
         /// </summary>
-        readonly byte[,] m_controls = new byte[16, 128];
-        readonly byte[,] m_notes = new byte[16, 128];
+        readonly byte[,] m_controls = new byte[NB_CHANNELS, NB_NOTES];
+        readonly byte[,] m_notes = new byte[NB_CHANNELS, NB_NOTES];
         readonly int[] m_latestChannelNoteIndex = new int[16];
         readonly ChannelInfo[] m_inputChannelInfos = new ChannelInfo[16];
         readonly ChannelInfo[] m_outputChannelInfos = new ChannelInfo[16];
