@@ -67,8 +67,8 @@ namespace ELM.Model.Audio
             }
         }
 
-        private readonly SubBand[] m_subBands = new SubBand[128];
-        private readonly byte[] m_fftBytes = new byte[128];
+        private readonly SubBand[] m_subBands = new SubBand[NbSubBands];
+        private readonly byte[] m_fftBytes = new byte[NbSubBands];
 
         private readonly double m_subBandAveragerUp;
         private readonly double m_subBandAveragerDown;
