@@ -260,7 +260,7 @@ public class BitmapColorAnalyser : IDisposable
 
         // The hue kept from the last frame is the starting candidate; a colour with zero
         // saturation is treated as the white slot.
-        var prevHueValue = color.Saturation != 0 ? (int)color.Hue : 360;
+        var prevHueValue = color.Saturation != 0 ? (int)color.Hue : WHITE_HUE_INDEX;
         var currentHue = prevHueValue;
 
         var currentHueValue = m_hueCount[currentHue];
@@ -352,9 +352,9 @@ public class BitmapColorAnalyser : IDisposable
     {
         // Intensity is in 0.15..0.9 here only for mid greys, so one white pixel adds between 1 and
         // 10 to the count.
-        hueCount[360] += (int)(WHITE_HUE_INC * (intensity + 0.1));
-        m_hueNbPixels[360]++;
-        m_intensityForHues[360] += intensity;
+        hueCount[WHITE_HUE_INDEX] += (int)(WHITE_HUE_INC * (intensity + 0.1));
+        m_hueNbPixels[WHITE_HUE_INDEX]++;
+        m_intensityForHues[WHITE_HUE_INDEX] += intensity;
 
         if (hueCount[WHITE_HUE_INDEX] > maxHueValue)
         {
