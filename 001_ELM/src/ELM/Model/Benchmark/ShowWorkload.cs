@@ -27,10 +27,10 @@ namespace ELM.Model.Benchmark
             public IReadOnlyList<string> GlslShaders;
             // How many distinct sources to build; 0 gives every stage and layer its own.
             public int DistinctEffects;
-            public int Stages = 16;
-            public int LayersPerStage = 2;
-            public int StageWidth = 800;
-            public int StageHeight = 600;
+            public int Stages = DEFAULT_STAGES;
+            public int LayersPerStage = DEFAULT_LAYERS_PER_STAGE;
+            public int StageWidth = STAGE_WIDTH;
+            public int StageHeight = STAGE_HEIGHT;
             public int Fps = 30;
             public int Workers = Math.Max(1, Environment.ProcessorCount - 1);
             // Read the merged pixels back on every merged frame, as an open preview does.
