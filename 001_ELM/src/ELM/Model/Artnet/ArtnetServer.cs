@@ -167,7 +167,7 @@ namespace ELM.Model.Artnet
       public string shortName = "";
       public string longName = "";
       public string ip = "";
-      public int port = 6454;
+      public int port = DEFAULT_ARTNET_PORT;
       public ArtNetServerStyle style = ArtNetServerStyle.ARTNET_SERVER;
       public string report = "";
       public int[] universes = new int[256];        // The network joined by ports

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using ELM.Model.Artnet;
 using ELM.Model.Output.Transport;
 
 namespace ELM.Model.Benchmark;
@@ -237,7 +238,7 @@ public static class CombinedBenchmark
     public class Options
     {
         public NetworkBenchmark.BenchmarkMode Mode;
-        public int Port = 6454;
+        public int Port = ArtnetServer.DEFAULT_ARTNET_PORT;
         public int WarmupFrames = 15;
         public int MeasureFrames = 45;
         /// <summary>

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using ELM.Model.Diagnostics;
+using ELM.Model.Artnet;
 using ELM.Model.Output.Transport;
 
 namespace ELM.Model.Benchmark
@@ -56,7 +57,7 @@ namespace ELM.Model.Benchmark
             // Milliseconds each NIC is ramped for.
             public int MaxDurationMsPerNic = 2000;
             // UDP port to send to — Art-Net's standard 6454 by default.
-            public int Port = 6454;
+            public int Port = ArtnetServer.DEFAULT_ARTNET_PORT;
             // Stop ramping once a NIC reaches this target. null = let it saturate naturally.
             public int? TargetPpsCeiling = null;
             // IPs of NICs to benchmark. When null or empty, all active NICs with an IPv4 address are used.

@@ -1724,7 +1724,7 @@ namespace ELM.Model.Devices
             }
 
             // All gateway traffic goes to the Art-Net UDP port 6454.
-            return new IPEndPoint(address, 6454);
+            return new IPEndPoint(address, ArtnetServer.DEFAULT_ARTNET_PORT);
         }
 
         // Test seam: discovery leg plus device reads, without the suspension hooks.

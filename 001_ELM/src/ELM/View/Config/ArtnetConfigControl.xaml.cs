@@ -436,7 +436,7 @@ namespace ELM.View.Config
             control.PreferredMAC = server.PreferredNetworkAdapterMAC;
             control.PreferredIP = server.PreferredNetworkAdapterIP;
             // 6454 is passed to the selector as its default port.
-            control.DefaultPort = 6454;
+            control.DefaultPort = ArtnetServer.DEFAULT_ARTNET_PORT;
             control.Port = server.Port;
             control.Adapter = server.CurNetworkAdapter;
 

@@ -191,7 +191,7 @@ namespace ELM.View.Config
             control.AdapterLabelVisible = false;
             control.PreferredMAC = server.PreferredNetworkAdapterMAC;
             control.PreferredIP = server.PreferredNetworkAdapterIP;
-            control.DefaultPort = 6454;
+            control.DefaultPort = ArtnetServer.DEFAULT_ARTNET_PORT;
             control.Port = server.Port;
             control.Adapter = server.CurNetworkAdapter;
             // init comes last, so the control starts with the preferred adapter, the port and the
