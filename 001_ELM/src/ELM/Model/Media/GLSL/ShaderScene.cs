@@ -596,7 +596,7 @@ namespace ELM.Model.Media.GLSL
                 }
                 text.Append(ELM.Model.Media.GLSL.Isf.IsfShaderParser.BuildUniformDecls(isf));
             }
-            else if (source.Contains(ELM.Model.Media.GLSL.Isf.IsfConstants.SsfgIsfHeaderOpen, StringComparison.Ordinal))
+            else if (source.Contains(ELM.Model.Media.GLSL.Isf.IsfConstants.IsfHeaderOpen, StringComparison.Ordinal))
             {
                 Log.Warn(fileName + ": the ISF header is not read; the shader compiles without its inputs.");
             }

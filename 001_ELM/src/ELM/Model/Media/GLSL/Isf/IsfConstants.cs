@@ -7,25 +7,25 @@ namespace ELM.Model.Media.GLSL.Isf;
 public static class IsfConstants
 {
     /// <summary>The header is the first /*{ ... }*/ comment; the parser skips only the "/*".</summary>
-    public const string SsfgIsfHeaderOpen = "/*{";
-    public const string SsfgIsfHeaderClose = "*/";
-    public const string SsfgIsfLogProcessedSeconds = "ISF header is not valid JSON: ";
+    public const string IsfHeaderOpen = "/*{";
+    public const string IsfHeaderClose = "*/";
+    public const string IsfLogProcessedSeconds = "ISF header is not valid JSON: ";
 
-    public const string SsfgIsfFloatType = IsfInputType.Float;
-    public const string SsfgIsfLongType = IsfInputType.Long;
-    public const string SsfgIsfColorType = IsfInputType.Color;
-    public const string SsfgIsfPoint2DType = IsfInputType.Point2D;
-    public const string SsfgIsfBoolType = IsfInputType.Bool;
-    public const string SsfgIsfEventType = IsfInputType.Event;
-    public const string SsfgIsfVec2 = "vec2";
-    public const string SsfgIsfVec3 = "vec3";
+    public const string IsfFloatType = IsfInputType.Float;
+    public const string IsfLongType = IsfInputType.Long;
+    public const string IsfColorType = IsfInputType.Color;
+    public const string IsfPoint2DType = IsfInputType.Point2D;
+    public const string IsfBoolType = IsfInputType.Bool;
+    public const string IsfEventType = IsfInputType.Event;
+    public const string IsfVec2 = "vec2";
+    public const string IsfVec3 = "vec3";
 
-    public const string SsfgIsfUniformsDecl = "uniform ";
-    public const string SsfgIsfUniformsDeclEnd = ";\n";
+    public const string IsfUniformsDecl = "uniform ";
+    public const string IsfUniformsDeclEnd = ";\n";
 
-    public const string SsfgIsfParamX = "X";
-    public const string SsfgIsfParamY = "Y";
-    public const string SsfgIsfParamR = "R";
-    public const string SsfgIsfParamG = "G";
-    public const string SsfgIsfParamB = "B";
+    public const string IsfParamX = "X";
+    public const string IsfParamY = "Y";
+    public const string IsfParamR = "R";
+    public const string IsfParamG = "G";
+    public const string IsfParamB = "B";
 }

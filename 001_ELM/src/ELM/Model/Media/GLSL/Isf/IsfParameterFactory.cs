@@ -27,7 +27,7 @@ public static class IsfParameterFactory
 
             switch (input.TYPE)
             {
-                case IsfConstants.SsfgIsfFloatType:
+                case IsfConstants.IsfFloatType:
                 {
                     // Missing bounds default to 0..1, and a missing DEFAULT falls back to MIN, so
                     // a bare float input starts at 0.
@@ -46,7 +46,7 @@ public static class IsfParameterFactory
                     list.Add(new IsfFloatParameter(input.NAME, prop));
                     break;
                 }
-                case IsfConstants.SsfgIsfLongType:
+                case IsfConstants.IsfLongType:
                 {
                     // Values are read as double and truncated by the int cast, so a MIN of 2.9
                     // becomes 2; a missing DEFAULT takes the already truncated min.
@@ -65,7 +65,7 @@ public static class IsfParameterFactory
                     list.Add(new IsfIntParameter(input.NAME, prop));
                     break;
                 }
-                case IsfConstants.SsfgIsfPoint2DType:
+                case IsfConstants.IsfPoint2DType:
                 {
                     var min = IsfShaderParser.ToDoubleArray(input.MIN);
                     var max = IsfShaderParser.ToDoubleArray(input.MAX);
@@ -73,25 +73,25 @@ public static class IsfParameterFactory
                     // Each axis is its own 0..1 slider with 0.5 as default unless the header gives
                     // that component; a scalar or one-element array only sets X and leaves Y at
                     // its fallback.
-                    var x = MakeDouble(IsfConstants.SsfgIsfParamX,
+                    var x = MakeDouble(IsfConstants.IsfParamX,
                         Comp(min, 0, 0), Comp(max, 0, 1), Comp(def, 0, 0.5));
-                    var y = MakeDouble(IsfConstants.SsfgIsfParamY,
+                    var y = MakeDouble(IsfConstants.IsfParamY,
                         Comp(min, 1, 0), Comp(max, 1, 1), Comp(def, 1, 0.5));
                     list.Add(new IsfPoint2DParameter(input.NAME, new LocalizedString(label), x, y));
                     break;
                 }
-                case IsfConstants.SsfgIsfColorType:
+                case IsfConstants.IsfColorType:
                 {
                     var def = IsfShaderParser.ToDoubleArray(input.DEFAULT);
                     // Colour channels are always bounded 0..1 regardless of header MIN/MAX, and a
                     // missing component defaults to 1, so no DEFAULT gives white.
-                    var r = MakeDouble(IsfConstants.SsfgIsfParamR, 0, 1, Comp(def, 0, 1));
-                    var g = MakeDouble(IsfConstants.SsfgIsfParamG, 0, 1, Comp(def, 1, 1));
-                    var b = MakeDouble(IsfConstants.SsfgIsfParamB, 0, 1, Comp(def, 2, 1));
+                    var r = MakeDouble(IsfConstants.IsfParamR, 0, 1, Comp(def, 0, 1));
+                    var g = MakeDouble(IsfConstants.IsfParamG, 0, 1, Comp(def, 1, 1));
+                    var b = MakeDouble(IsfConstants.IsfParamB, 0, 1, Comp(def, 2, 1));
                     list.Add(new IsfColorParameter(input.NAME, new LocalizedString(label), r, g, b));
                     break;
                 }
-                case IsfConstants.SsfgIsfBoolType:
+                case IsfConstants.IsfBoolType:
                 {
                     var v = IsfShaderParser.ToDouble(input.DEFAULT, 0) != 0;
                     var prop = new BoolProperty
@@ -103,7 +103,7 @@ public static class IsfParameterFactory
                     list.Add(new IsfBoolParameter(input.NAME, prop));
                     break;
                 }
-                case IsfConstants.SsfgIsfEventType:
+                case IsfConstants.IsfEventType:
                 {
                     // Events always start false and ignore DEFAULT.
                     var prop = new BoolProperty

@@ -23,11 +23,11 @@ public static class IsfShaderParser
         parameters = new IsfParameters();
         if (string.IsNullOrEmpty(source)) return false;
 
-        int open = source.IndexOf(IsfConstants.SsfgIsfHeaderOpen, StringComparison.Ordinal);
+        int open = source.IndexOf(IsfConstants.IsfHeaderOpen, StringComparison.Ordinal);
         if (open < 0) return false;
         // The search starts after the opening marker, taking the marker as two characters, so the
         // closing marker cannot overlap it.
-        int close = source.IndexOf(IsfConstants.SsfgIsfHeaderClose, open + 2, StringComparison.Ordinal);
+        int close = source.IndexOf(IsfConstants.IsfHeaderClose, open + 2, StringComparison.Ordinal);
         if (close < 0) return false;
 
         // Takes only the text between the markers; a block that is not a JSON object is rejected
@@ -45,7 +45,7 @@ public static class IsfShaderParser
         catch (JsonException ex)
         {
             // Only JsonException is caught; malformed JSON returns false with empty parameters.
-            Log.Warn(IsfConstants.SsfgIsfLogProcessedSeconds + ex.Message);
+            Log.Warn(IsfConstants.IsfLogProcessedSeconds + ex.Message);
             parameters = new IsfParameters();
             return false;
         }
@@ -60,7 +60,7 @@ public static class IsfShaderParser
             string glsl = GlslType( input.TYPE );
             // Types with no GLSL mapping are skipped, matching the factory, which also skips them.
             if ( glsl == null ) continue;
-            sb.Append( IsfConstants.SsfgIsfUniformsDecl ).Append( glsl ).Append( ' ' ).Append( input.NAME ).Append( IsfConstants.SsfgIsfUniformsDeclEnd );
+            sb.Append( IsfConstants.IsfUniformsDecl ).Append( glsl ).Append( ' ' ).Append( input.NAME ).Append( IsfConstants.IsfUniformsDeclEnd );
         }
         return sb.ToString();
     }
@@ -88,10 +88,10 @@ public static class IsfShaderParser
         // Null becomes an empty string, so callers always get a non-null result.
         if (string.IsNullOrEmpty(source)) return source ?? string.Empty;
 
-        int open = source.IndexOf(IsfConstants.SsfgIsfHeaderOpen, StringComparison.Ordinal);
+        int open = source.IndexOf(IsfConstants.IsfHeaderOpen, StringComparison.Ordinal);
         if (open < 0) return source; // inget ISF-block: orörd källa
 
-        int close = source.IndexOf(IsfConstants.SsfgIsfHeaderClose, open + 2, StringComparison.Ordinal);
+        int close = source.IndexOf(IsfConstants.IsfHeaderClose, open + 2, StringComparison.Ordinal);
         if (close < 0) return source;
 
         // Everything before the opening marker is dropped along with the header, and the result
@@ -102,12 +102,12 @@ public static class IsfShaderParser
     /// <summary>ISF-typ → GLSL-typ (okända → null).</summary>
     public static string GlslType(string isfType) => isfType switch
     {
-        IsfConstants.SsfgIsfFloatType => IsfConstants.SsfgIsfFloatType,
-        IsfConstants.SsfgIsfLongType => "int",
-        IsfConstants.SsfgIsfPoint2DType => IsfConstants.SsfgIsfVec2,
-        IsfConstants.SsfgIsfColorType => "vec4",
-        IsfConstants.SsfgIsfBoolType => IsfConstants.SsfgIsfBoolType,
-        IsfConstants.SsfgIsfEventType => IsfConstants.SsfgIsfBoolType,
+        IsfConstants.IsfFloatType => IsfConstants.IsfFloatType,
+        IsfConstants.IsfLongType => "int",
+        IsfConstants.IsfPoint2DType => IsfConstants.IsfVec2,
+        IsfConstants.IsfColorType => "vec4",
+        IsfConstants.IsfBoolType => IsfConstants.IsfBoolType,
+        IsfConstants.IsfEventType => IsfConstants.IsfBoolType,
         _ => null
     };
 
