@@ -9,7 +9,7 @@ public static class IsfConstants
     /// <summary>The header is the first /*{ ... }*/ comment; the parser skips only the "/*".</summary>
     public const string IsfHeaderOpen = "/*{";
     public const string IsfHeaderClose = "*/";
-    public const string IsfLogProcessedSeconds = "ISF header is not valid JSON: ";
+    public const string IsfHeaderNotJsonMessage = "ISF header is not valid JSON: ";
 
     public const string IsfFloatType = IsfInputType.Float;
     public const string IsfLongType = IsfInputType.Long;

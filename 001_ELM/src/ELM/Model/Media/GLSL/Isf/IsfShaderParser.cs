@@ -45,7 +45,7 @@ public static class IsfShaderParser
         catch (JsonException ex)
         {
             // Only JsonException is caught; malformed JSON returns false with empty parameters.
-            Log.Warn(IsfConstants.IsfLogProcessedSeconds + ex.Message);
+            Log.Warn(IsfConstants.IsfHeaderNotJsonMessage + ex.Message);
             parameters = new IsfParameters();
             return false;
         }
