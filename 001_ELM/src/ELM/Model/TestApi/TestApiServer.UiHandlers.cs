@@ -641,7 +641,7 @@ namespace ELM.Model.TestApi
         private sealed record fo<T1, T2>(T1 keys, T2 windows);
 
         // The request state the handlers above hand to the UI thread; where a /test/* endpoint
-        // (TestApiServer.5.cs) does the same work, its method does it.
+        // (TestApiServer.TestEndpoints.cs) does the same work, its method does it.
 
         /// <summary>Drops every strip of the stage; null when there is no such stage.</summary>
         private sealed class aex
