@@ -15,7 +15,7 @@ namespace ELM.Model.TestApi
             var result=InvokeOnUi(state.gim);
             if(result==null)
             {
-                WriteJson(context,400,new ef<string,int>(global::awe.jlw(180245),state.stageIndex));
+                WriteJson(context,400,new StageBodyErrorReply<string,int>(global::awe.jlw(180245),state.stageIndex));
                 return;
             }
             WriteJson(context,200,result);
@@ -45,7 +45,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new bj<string>(error));
                 return;
             }
-            WriteJson(context,200,new el<bool,string,double>(true,state.name,state.value));
+            WriteJson(context,200,new NumberParamReply<bool,string,double>(true,state.name,state.value));
         }
         void HandleDevicesGroupBy(HttpListenerContext context)
         {
@@ -65,7 +65,7 @@ namespace ELM.Model.TestApi
             {
                 var registry=m_viewModel.Console?.DeviceRegistry;
                 if(registry==null)
-                    return new cu<bool,string>(false,global::awe.jlw(499771));
+                    return new OkErrorReply<bool,string>(false,global::awe.jlw(499771));
                 List<Gateway> gateways;
                 List<Device> devices;
                 // The registry's gateway and device lists are copied out here, and only the
@@ -74,8 +74,8 @@ namespace ELM.Model.TestApi
                 // LastSeenUtc equal to default(DateTime) means the gateway was never seen, and it
                 // is sent as null. Items are ordered by IP with ordinal comparison, so the order
                 // does not depend on culture.
-                var items=gateways.Select(gateway=>new en<string,string,string,string,bool,bool?,string,string>(gateway.Key,gateway.Ip,gateway.DisplayLabel,gateway.Presence.ToString(),gateway.IsOnline,gateway.RespondsToPing,gateway.PresenceText,(gateway.LastSeenUtc==default(DateTime))?null:gateway.LastSeenUtc.ToString(global::awe.jlw(503141)))).OrderBy(item=>item.ip,StringComparer.Ordinal).ToList();
-                return new eo<bool,int,List<en<string,string,string,string,bool,bool?,string,string>>>(true,items.Count,items);
+                var items=gateways.Select(gateway=>new GatewayItem<string,string,string,string,bool,bool?,string,string>(gateway.Key,gateway.Ip,gateway.DisplayLabel,gateway.Presence.ToString(),gateway.IsOnline,gateway.RespondsToPing,gateway.PresenceText,(gateway.LastSeenUtc==default(DateTime))?null:gateway.LastSeenUtc.ToString(global::awe.jlw(503141)))).OrderBy(item=>item.ip,StringComparer.Ordinal).ToList();
+                return new GatewaysReply<bool,int,List<GatewayItem<string,string,string,string,bool,bool?,string,string>>>(true,items.Count,items);
             });
             WriteJson(context,200,result);
         }
@@ -91,7 +91,7 @@ namespace ELM.Model.TestApi
             });
             // 503 means no RDM poll service exists yet; a discovery was only forced when ok is
             // true.
-            WriteJson(context,ok?200:503,new bi<bool>(ok));
+            WriteJson(context,ok?200:503,new OkReply<bool>(ok));
         }
         void HandleLayersList(HttpListenerContext context)
         {
@@ -104,7 +104,7 @@ namespace ELM.Model.TestApi
             var result=InvokeOnUi(state.gis);
             if(result==null)
             {
-                WriteJson(context,400,new et<string,int>(global::awe.jlw(178016),state.stageIndex));
+                WriteJson(context,400,new StageQueryErrorReply<string,int>(global::awe.jlw(178016),state.stageIndex));
                 return;
             }
             WriteJson(context,200,result);
@@ -118,7 +118,7 @@ namespace ELM.Model.TestApi
             var png=InvokeOnUi(state.giu);
             if(png==null)
             {
-                WriteJson(context,404,new et<string,int>(global::awe.jlw(177992),state.stageIndex));
+                WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(177992),state.stageIndex));
                 return;
             }
             WriteBytes(context,200,global::awe.jlw(177971),png);
@@ -133,7 +133,7 @@ namespace ELM.Model.TestApi
             var result=InvokeOnUi(state.giw);
             if(result==null)
             {
-                WriteJson(context,400,new ef<string,int>(global::awe.jlw(178084),state.stageIndex));
+                WriteJson(context,400,new StageBodyErrorReply<string,int>(global::awe.jlw(178084),state.stageIndex));
                 return;
             }
             WriteJson(context,200,result);
@@ -148,7 +148,7 @@ namespace ELM.Model.TestApi
             var result=InvokeOnUi(state.giy);
             if(result==null)
             {
-                WriteJson(context,400,new ef<string,int>(global::awe.jlw(177810),state.stageIndex));
+                WriteJson(context,400,new StageBodyErrorReply<string,int>(global::awe.jlw(177810),state.stageIndex));
                 return;
             }
             WriteJson(context,200,result);
@@ -185,7 +185,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new bj<string>(error));
                 return;
             }
-            WriteJson(context,200,new bi<bool>(true));
+            WriteJson(context,200,new OkReply<bool>(true));
         }
         void HandleLiveSelectMedia(HttpListenerContext context)
         {
@@ -203,7 +203,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new bj<string>(err));
                 return;
             }
-            WriteJson(context,200,new bi<bool>(true));
+            WriteJson(context,200,new OkReply<bool>(true));
         }
         void HandleLiveSelection(HttpListenerContext context)
         {
@@ -214,7 +214,7 @@ namespace ELM.Model.TestApi
             var result=InvokeOnUi(state.gje);
             if(result==null)
             {
-                WriteJson(context,400,new et<string,int>(global::awe.jlw(180137),state.stageIndex));
+                WriteJson(context,400,new StageQueryErrorReply<string,int>(global::awe.jlw(180137),state.stageIndex));
                 return;
             }
             WriteJson(context,200,result);
@@ -233,7 +233,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new bj<string>(err));
                 return;
             }
-            WriteJson(context,200,new ey<bool,int>(true,state.keep));
+            WriteJson(context,200,new SoloReply<bool,int>(true,state.keep));
         }
         void HandleLivePreviewMode(HttpListenerContext context)
         {
@@ -253,7 +253,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new bj<string>(err));
                 return;
             }
-            WriteJson(context,200,new ez<bool,string>(true,state.mode));
+            WriteJson(context,200,new PreviewModeReply<bool,string>(true,state.mode));
         }
         void HandleLiveLayerBitmap(HttpListenerContext context)
         {
@@ -264,7 +264,7 @@ namespace ELM.Model.TestApi
             var png=InvokeOnUi(state.gjk);
             if(png==null)
             {
-                WriteJson(context,404,new et<string,int>(global::awe.jlw(255728),state.stageIndex));
+                WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(255728),state.stageIndex));
                 return;
             }
             WriteBytes(context,200,global::awe.jlw(255679),png);
@@ -278,7 +278,7 @@ namespace ELM.Model.TestApi
             var png=InvokeOnUi(state.gjm);
             if(png==null)
             {
-                WriteJson(context,404,new et<string,int>(global::awe.jlw(255469),state.stageIndex));
+                WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(255469),state.stageIndex));
                 return;
             }
             WriteBytes(context,200,global::awe.jlw(255444),png);
@@ -372,7 +372,7 @@ namespace ELM.Model.TestApi
             var result=InvokeOnUi(state.gjn);
             if(result==null)
             {
-                WriteJson(context,404,new fb<string,string>(global::awe.jlw(234797),state.automationId));
+                WriteJson(context,404,new AutomationIdErrorReply<string,string>(global::awe.jlw(234797),state.automationId));
                 return;
             }
             WriteJson(context,200,result);
@@ -388,7 +388,7 @@ namespace ELM.Model.TestApi
             var png=InvokeOnUi(state.gjo);
             if(png==null)
             {
-                WriteJson(context,404,new fb<string,string>(global::awe.jlw(234936),state.automationId));
+                WriteJson(context,404,new AutomationIdErrorReply<string,string>(global::awe.jlw(234936),state.automationId));
                 return;
             }
             WriteBytes(context,200,global::awe.jlw(294841),png);
@@ -405,7 +405,7 @@ namespace ELM.Model.TestApi
             var png=InvokeOnUi(state.gjq);
             if(png==null)
             {
-                WriteJson(context,404,new et<string,int>(global::awe.jlw(294055),state.stageIndex));
+                WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(294055),state.stageIndex));
                 return;
             }
             WriteBytes(context,200,global::awe.jlw(294027),png);
@@ -445,7 +445,7 @@ namespace ELM.Model.TestApi
             var count=InvokeOnUi(()=>m_viewModel.StagesViewModel?.Stages?.Count??0);
             if(stageIndex>=count)
             {
-                WriteJson(context,400,new fd<string,int,int>(global::awe.jlw(303601),stageIndex,count));
+                WriteJson(context,400,new StageRangeErrorReply<string,int,int>(global::awe.jlw(303601),stageIndex,count));
                 return;
             }
             var png=InvokeOnUi(()=>
@@ -464,7 +464,7 @@ namespace ELM.Model.TestApi
             });
             if(png==null)
             {
-                WriteJson(context,404,new fe<string,int,string>(global::awe.jlw(303522),stageIndex,file));
+                WriteJson(context,404,new StageShotErrorReply<string,int,string>(global::awe.jlw(303522),stageIndex,file));
                 return;
             }
             WriteBytes(context,200,global::awe.jlw(303210),png);
@@ -488,16 +488,16 @@ namespace ELM.Model.TestApi
             }
             catch(Exception ex)
             {
-                WriteJson(context,400,new da<string,string>(global::awe.jlw(303358),ex.Message));
+                WriteJson(context,400,new ErrorMessageReply<string,string>(global::awe.jlw(303358),ex.Message));
                 return;
             }
             bool ok=InvokeOnUi(state.gjs);
             if(!ok)
             {
-                WriteJson(context,400,new ff<string,string,string[]>(global::awe.jlw(360293),state.mode,new[]{global::awe.jlw(360261),global::awe.jlw(360279),global::awe.jlw(360212),global::awe.jlw(360036),global::awe.jlw(360015),global::awe.jlw(359946),global::awe.jlw(358935),global::awe.jlw(359138),global::awe.jlw(359124)}));
+                WriteJson(context,400,new ModeErrorReply<string,string,string[]>(global::awe.jlw(360293),state.mode,new[]{global::awe.jlw(360261),global::awe.jlw(360279),global::awe.jlw(360212),global::awe.jlw(360036),global::awe.jlw(360015),global::awe.jlw(359946),global::awe.jlw(358935),global::awe.jlw(359138),global::awe.jlw(359124)}));
                 return;
             }
-            WriteJson(context,200,new fg<string>(state.mode));
+            WriteJson(context,200,new ModeReply<string>(state.mode));
         }
         void HandleSetLocale(HttpListenerContext context)
         {
@@ -512,7 +512,7 @@ namespace ELM.Model.TestApi
             }
             catch(Exception ex)
             {
-                WriteJson(context,400,new da<string,string>(global::awe.jlw(344915),ex.Message));
+                WriteJson(context,400,new ErrorMessageReply<string,string>(global::awe.jlw(344915),ex.Message));
                 return;
             }
             state.localizer=View.Localizer.Instance;
@@ -521,11 +521,11 @@ namespace ELM.Model.TestApi
             // trimmed and not case-folded.
             if(Array.IndexOf(locales,state.locale)<0)
             {
-                WriteJson(context,400,new fh<string,string,string[]>(global::awe.jlw(344879),state.locale,locales));
+                WriteJson(context,400,new LocaleErrorReply<string,string,string[]>(global::awe.jlw(344879),state.locale,locales));
                 return;
             }
             var roots=InvokeOnUi(state.gjt);
-            WriteJson(context,200,new fi<string,string[]>(roots,locales));
+            WriteJson(context,200,new LocaleReply<string,string[]>(roots,locales));
         }
         void HandleSelectTab(HttpListenerContext context)
         {
@@ -560,10 +560,10 @@ namespace ELM.Model.TestApi
             var err=InvokeOnUi(state.gjv);
             if(err!=null)
             {
-                WriteJson(context,400,new fj<string,string,int,int?>(err,state.automationId,state.index,state.hasNested?new int?(state.nestedIndex):default(int?)));
+                WriteJson(context,400,new TabErrorReply<string,string,int,int?>(err,state.automationId,state.index,state.hasNested?new int?(state.nestedIndex):default(int?)));
                 return;
             }
-            WriteJson(context,200,new fk<string,int,int?>(state.automationId,state.index,state.hasNested?new int?(state.nestedIndex):default(int?)));
+            WriteJson(context,200,new TabReply<string,int,int?>(state.automationId,state.index,state.hasNested?new int?(state.nestedIndex):default(int?)));
         }
         static TabControl FindNestedTabControl(TabControl outer,int index)
         {
@@ -596,49 +596,49 @@ namespace ELM.Model.TestApi
             }
             catch(Exception ex)
             {
-                WriteJson(context,400,new da<string,string>(global::awe.jlw(371265),ex.Message));
+                WriteJson(context,400,new ErrorMessageReply<string,string>(global::awe.jlw(371265),ex.Message));
                 return;
             }
             var err=InvokeOnUi(state.gjx);
             if(err!=null)
             {
-                WriteJson(context,400,new fl<string,int>(err,state.index));
+                WriteJson(context,400,new StageSelectErrorReply<string,int>(err,state.index));
                 return;
             }
-            WriteJson(context,200,new fm<int>(state.index));
+            WriteJson(context,200,new StageSelectReply<int>(state.index));
         }
         void HandleListWindows(HttpListenerContext context)
         {
             var keys=new List<string>(TestWindowFactory.Keys);
             // Keys are sorted without regard to case; the entries keep the factory's own order.
             keys.Sort(StringComparer.OrdinalIgnoreCase);
-            var entries=TestWindowFactory.Entries.Select(entry=>new fn<string,string,bool,bool>(entry.Name,entry.Tier,entry.GoldenEligible,entry.TolerateErrors)).ToList();
-            WriteJson(context,200,new fo<List<string>,List<fn<string,string,bool,bool>>>(keys,entries));
+            var entries=TestWindowFactory.Entries.Select(entry=>new WindowEntry<string,string,bool,bool>(entry.Name,entry.Tier,entry.GoldenEligible,entry.TolerateErrors)).ToList();
+            WriteJson(context,200,new WindowsReply<List<string>,List<WindowEntry<string,string,bool,bool>>>(keys,entries));
         }
         // The reply bodies the handlers above answer with, named by what each carries.
-        private sealed record bi<T1>(T1 ok);
-        private sealed record cu<T1, T2>(T1 ok, T2 error);
-        private sealed record da<T1, T2>(T1 error, T2 message);
-        private sealed record ef<T1, T2>(T1 error, T2 stageIndex);
-        private sealed record el<T1, T2, T3>(T1 ok, T2 name, T3 value);
-        private sealed record en<T1, T2, T3, T4, T5, T6, T7, T8>(T1 key, T2 ip, T3 label, T4 presence, T5 online, T6 respondsToPing, T7 presenceText, T8 lastSeenUtc);
-        private sealed record eo<T1, T2, T3>(T1 ok, T2 count, T3 gateways);
-        private sealed record et<T1, T2>(T1 error, T2 stageIndex);
-        private sealed record ey<T1, T2>(T1 ok, T2 keep);
-        private sealed record ez<T1, T2>(T1 ok, T2 mode);
-        private sealed record fb<T1, T2>(T1 error, T2 automationId);
-        private sealed record fd<T1, T2, T3>(T1 error, T2 stageIndex, T3 count);
-        private sealed record fe<T1, T2, T3>(T1 error, T2 stageIndex, T3 file);
-        private sealed record ff<T1, T2, T3>(T1 error, T2 mode, T3 modes);
-        private sealed record fg<T1>(T1 mode);
-        private sealed record fh<T1, T2, T3>(T1 error, T2 locale, T3 locales);
-        private sealed record fi<T1, T2>(T1 locale, T2 locales);
-        private sealed record fj<T1, T2, T3, T4>(T1 error, T2 automationId, T3 index, T4 nested);
-        private sealed record fk<T1, T2, T3>(T1 automationId, T2 index, T3 nested);
-        private sealed record fl<T1, T2>(T1 error, T2 index);
-        private sealed record fm<T1>(T1 index);
-        private sealed record fn<T1, T2, T3, T4>(T1 name, T2 tier, T3 goldenEligible, T4 tolerateErrors);
-        private sealed record fo<T1, T2>(T1 keys, T2 windows);
+        private sealed record OkReply<T1>(T1 ok);
+        private sealed record OkErrorReply<T1, T2>(T1 ok, T2 error);
+        private sealed record ErrorMessageReply<T1, T2>(T1 error, T2 message);
+        private sealed record StageBodyErrorReply<T1, T2>(T1 error, T2 stageIndex);
+        private sealed record NumberParamReply<T1, T2, T3>(T1 ok, T2 name, T3 value);
+        private sealed record GatewayItem<T1, T2, T3, T4, T5, T6, T7, T8>(T1 key, T2 ip, T3 label, T4 presence, T5 online, T6 respondsToPing, T7 presenceText, T8 lastSeenUtc);
+        private sealed record GatewaysReply<T1, T2, T3>(T1 ok, T2 count, T3 gateways);
+        private sealed record StageQueryErrorReply<T1, T2>(T1 error, T2 stageIndex);
+        private sealed record SoloReply<T1, T2>(T1 ok, T2 keep);
+        private sealed record PreviewModeReply<T1, T2>(T1 ok, T2 mode);
+        private sealed record AutomationIdErrorReply<T1, T2>(T1 error, T2 automationId);
+        private sealed record StageRangeErrorReply<T1, T2, T3>(T1 error, T2 stageIndex, T3 count);
+        private sealed record StageShotErrorReply<T1, T2, T3>(T1 error, T2 stageIndex, T3 file);
+        private sealed record ModeErrorReply<T1, T2, T3>(T1 error, T2 mode, T3 modes);
+        private sealed record ModeReply<T1>(T1 mode);
+        private sealed record LocaleErrorReply<T1, T2, T3>(T1 error, T2 locale, T3 locales);
+        private sealed record LocaleReply<T1, T2>(T1 locale, T2 locales);
+        private sealed record TabErrorReply<T1, T2, T3, T4>(T1 error, T2 automationId, T3 index, T4 nested);
+        private sealed record TabReply<T1, T2, T3>(T1 automationId, T2 index, T3 nested);
+        private sealed record StageSelectErrorReply<T1, T2>(T1 error, T2 index);
+        private sealed record StageSelectReply<T1>(T1 index);
+        private sealed record WindowEntry<T1, T2, T3, T4>(T1 name, T2 tier, T3 goldenEligible, T4 tolerateErrors);
+        private sealed record WindowsReply<T1, T2>(T1 keys, T2 windows);
 
         // The request state the handlers above hand to the UI thread; where a /test/* endpoint
         // (TestApiServer.TestEndpoints.cs) does the same work, its method does it.
