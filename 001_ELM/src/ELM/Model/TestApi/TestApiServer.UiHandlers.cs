@@ -5,14 +5,14 @@ namespace ELM.Model.TestApi
     {
         void HandleStageDeleteFixtures(HttpListenerContext context)
         {
-            var state=new aex{gil=this};
+            var state=new ClearStripsRequest{server=this};
             var json=ReadJsonBody(context);
             int key=126452;
             key+=53774;
             // A missing stage index becomes -1, which the UI-side lookup is left to reject; a null
             // result means it did.
             state.stageIndex=json[global::awe.jlw(key)]?.Value<int>()??-1;
-            var result=InvokeOnUi(state.gim);
+            var result=InvokeOnUi(state.Run);
             if(result==null)
             {
                 WriteJson(context,400,new StageBodyErrorReply<string,int>(global::awe.jlw(180245),state.stageIndex));
@@ -22,7 +22,7 @@ namespace ELM.Model.TestApi
         }
         void HandleMediaSetNumberParam(HttpListenerContext context)
         {
-            var state=new aey{gin=this};
+            var state=new SetNumberParamRequest{server=this};
             var json=ReadJsonBody(context);
             int key=132723;
             key+=47719;
@@ -39,7 +39,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new bj<string>(global::awe.jlw(184166)));
                 return;
             }
-            var error=InvokeOnUi(state.gio);
+            var error=InvokeOnUi(state.Run);
             if(error!=null)
             {
                 WriteJson(context,400,new bj<string>(error));
@@ -49,14 +49,14 @@ namespace ELM.Model.TestApi
         }
         void HandleDevicesGroupBy(HttpListenerContext context)
         {
-            var state=new aez{gip=this};
+            var state=new DevicesGroupingRequest{server=this};
             JObject json=null;
             // A missing or malformed body is ignored, and the default grouping mode below is used.
             try{json=ReadJsonBody(context);}catch{}
             // json is null when reading failed, so the null-conditional gives the default mode
             // instead of throwing.
             state.mode=(string)json?[global::awe.jlw(183239)]??global::awe.jlw(183207);
-            var result=InvokeOnUi(state.giq);
+            var result=InvokeOnUi(state.Run);
             WriteJson(context,200,result);
         }
         void HandleDevicesGateways(HttpListenerContext context)
@@ -95,13 +95,13 @@ namespace ELM.Model.TestApi
         }
         void HandleLayersList(HttpListenerContext context)
         {
-            var state=new afa{gir=this};
+            var state=new StageLayersRequest{server=this};
             int key=225052;
             key-=42622;
             // If the query value is missing or not a number, TryParse leaves stageIndex at 0, so
             // the first stage is used.
             int.TryParse(context.Request.QueryString[global::awe.jlw(key)],out state.stageIndex);
-            var result=InvokeOnUi(state.gis);
+            var result=InvokeOnUi(state.Run);
             if(result==null)
             {
                 WriteJson(context,400,new StageQueryErrorReply<string,int>(global::awe.jlw(178016),state.stageIndex));
@@ -111,11 +111,11 @@ namespace ELM.Model.TestApi
         }
         void HandleLayersRender(HttpListenerContext context)
         {
-            var state=new afb{git=this};
+            var state=new StageLedsPngRequest{server=this};
             int key=129240;
             key+=48744;
             int.TryParse(context.Request.QueryString[global::awe.jlw(key)],out state.stageIndex);
-            var png=InvokeOnUi(state.giu);
+            var png=InvokeOnUi(state.Run);
             if(png==null)
             {
                 WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(177992),state.stageIndex));
@@ -125,12 +125,12 @@ namespace ELM.Model.TestApi
         }
         void HandleLayersSave(HttpListenerContext context)
         {
-            var state=new afc{giv=this};
+            var state=new CompositeStageRequest{server=this};
             var json=ReadJsonBody(context);
             int key=125433;
             key+=52681;
             state.stageIndex=json[global::awe.jlw(key)]?.Value<int>()??-1;
-            var result=InvokeOnUi(state.giw);
+            var result=InvokeOnUi(state.Run);
             if(result==null)
             {
                 WriteJson(context,400,new StageBodyErrorReply<string,int>(global::awe.jlw(178084),state.stageIndex));
@@ -140,12 +140,12 @@ namespace ELM.Model.TestApi
         }
         void HandleLayersFlatten(HttpListenerContext context)
         {
-            var state=new afd{gix=this};
+            var state=new FlattenStageRequest{server=this};
             var json=ReadJsonBody(context);
             int key=128915;
             key+=48785;
             state.stageIndex=json[global::awe.jlw(key)]?.Value<int>()??-1;
-            var result=InvokeOnUi(state.giy);
+            var result=InvokeOnUi(state.Run);
             if(result==null)
             {
                 WriteJson(context,400,new StageBodyErrorReply<string,int>(global::awe.jlw(177810),state.stageIndex));
@@ -171,7 +171,7 @@ namespace ELM.Model.TestApi
         }
         void HandleLiveSelectLayer(HttpListenerContext context)
         {
-            var state=new afe{giz=this};
+            var state=new SelectLiveLayerRequest{server=this};
             var json=ReadJsonBody(context);
             int key=126835;
             key+=50578;
@@ -179,7 +179,7 @@ namespace ELM.Model.TestApi
             key=133359;
             key+=44078;
             state.layerIndex=json[global::awe.jlw(key)]?.Value<int>()??-1;
-            var error=InvokeOnUi(state.gja);
+            var error=InvokeOnUi(state.Run);
             if(error!=null)
             {
                 WriteJson(context,400,new bj<string>(error));
@@ -189,7 +189,7 @@ namespace ELM.Model.TestApi
         }
         void HandleLiveSelectMedia(HttpListenerContext context)
         {
-            var state=new aff{gjb=this};
+            var state=new SelectLiveMediaRequest{server=this};
             var req=ReadJsonBody(context);
             int n=119852;
             n+=56450;
@@ -197,7 +197,7 @@ namespace ELM.Model.TestApi
             n=124376;
             n+=51885;
             state.slotId=req[global::awe.jlw(n)]?.Value<int>()??-1;
-            var err=InvokeOnUi(state.gjc);
+            var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
                 WriteJson(context,400,new bj<string>(err));
@@ -207,11 +207,11 @@ namespace ELM.Model.TestApi
         }
         void HandleLiveSelection(HttpListenerContext context)
         {
-            var state=new afg{gjd=this};
+            var state=new LiveSelectionRequest{server=this};
             int key=128186;
             key+=52018;
             int.TryParse(context.Request.QueryString[global::awe.jlw(key)],out state.stageIndex);
-            var result=InvokeOnUi(state.gje);
+            var result=InvokeOnUi(state.Run);
             if(result==null)
             {
                 WriteJson(context,400,new StageQueryErrorReply<string,int>(global::awe.jlw(180137),state.stageIndex));
@@ -221,13 +221,13 @@ namespace ELM.Model.TestApi
         }
         void HandleStagesSolo(HttpListenerContext context)
         {
-            var state=new afh{gjf=this};
+            var state=new SoloStageRequest{server=this};
             var req=ReadJsonBody(context);
             int n=136599;
             n+=43524;
             // A missing keep value becomes 0 and is passed on as it is.
             state.keep=req[global::awe.jlw(n)]?.Value<int>()??0;
-            var err=InvokeOnUi(state.gjg);
+            var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
                 WriteJson(context,400,new bj<string>(err));
@@ -237,7 +237,7 @@ namespace ELM.Model.TestApi
         }
         void HandleLivePreviewMode(HttpListenerContext context)
         {
-            var state=new afi{gjh=this};
+            var state=new PreviewModeRequest{server=this};
             var req=ReadJsonBody(context);
             int n=121631;
             n+=58174;
@@ -247,7 +247,7 @@ namespace ELM.Model.TestApi
             // The mode is trimmed and lower-cased before the UI-side check, so the echoed mode is
             // in that same normalised form.
             state.mode=((string)req[global::awe.jlw(n)]??global::awe.jlw(178480)).Trim().ToLowerInvariant();
-            var err=InvokeOnUi(state.gji);
+            var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
                 WriteJson(context,400,new bj<string>(err));
@@ -257,11 +257,11 @@ namespace ELM.Model.TestApi
         }
         void HandleLiveLayerBitmap(HttpListenerContext context)
         {
-            var state=new afj{gjj=this};
+            var state=new LayerBitmapRequest{server=this};
             int key=128404;
             key+=50055;
             int.TryParse(context.Request.QueryString[global::awe.jlw(key)],out state.stageIndex);
-            var png=InvokeOnUi(state.gjk);
+            var png=InvokeOnUi(state.Run);
             if(png==null)
             {
                 WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(255728),state.stageIndex));
@@ -271,11 +271,11 @@ namespace ELM.Model.TestApi
         }
         void HandleLiveOutputBitmap(HttpListenerContext context)
         {
-            var state=new afk{gjl=this};
+            var state=new OutputBitmapRequest{server=this};
             int key=196225;
             key+=59013;
             int.TryParse(context.Request.QueryString[global::awe.jlw(key)],out state.stageIndex);
-            var png=InvokeOnUi(state.gjm);
+            var png=InvokeOnUi(state.Run);
             if(png==null)
             {
                 WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(255469),state.stageIndex));
@@ -368,8 +368,8 @@ namespace ELM.Model.TestApi
         }
         void HandleElementBounds(HttpListenerContext context)
         {
-            var state=new afl{automationId=context.Request.QueryString[global::awe.jlw(257195)]};
-            var result=InvokeOnUi(state.gjn);
+            var state=new ElementBoundsRequest{automationId=context.Request.QueryString[global::awe.jlw(257195)]};
+            var result=InvokeOnUi(state.Run);
             if(result==null)
             {
                 WriteJson(context,404,new AutomationIdErrorReply<string,string>(global::awe.jlw(234797),state.automationId));
@@ -379,13 +379,13 @@ namespace ELM.Model.TestApi
         }
         void HandleScreenshotControl(HttpListenerContext context)
         {
-            var state=new afm{automationId=context.Request.QueryString[global::awe.jlw(234773)]};
+            var state=new ControlShotRequest{automationId=context.Request.QueryString[global::awe.jlw(234773)]};
             if(string.IsNullOrEmpty(state.automationId))
             {
                 WriteJson(context,400,new bj<string>(global::awe.jlw(234965)));
                 return;
             }
-            var png=InvokeOnUi(state.gjo);
+            var png=InvokeOnUi(state.Run);
             if(png==null)
             {
                 WriteJson(context,404,new AutomationIdErrorReply<string,string>(global::awe.jlw(234936),state.automationId));
@@ -395,14 +395,14 @@ namespace ELM.Model.TestApi
         }
         void HandleScreenshotStageMonitor(HttpListenerContext context)
         {
-            var state=new afn{gjp=this};
+            var state=new StageMonitorShotRequest{server=this};
             int key=235325;
             key+=58824;
             int.TryParse(context.Request.QueryString[global::awe.jlw(key)],out state.stageIndex);
             key=250272;
             key+=43875;
             state.close=context.Request.QueryString[global::awe.jlw(key)]==global::awe.jlw(294369);
-            var png=InvokeOnUi(state.gjq);
+            var png=InvokeOnUi(state.Run);
             if(png==null)
             {
                 WriteJson(context,404,new StageQueryErrorReply<string,int>(global::awe.jlw(294055),state.stageIndex));
@@ -471,7 +471,7 @@ namespace ELM.Model.TestApi
         }
         void HandleSetMode(HttpListenerContext context)
         {
-            var state=new afo{gjr=this};
+            var state=new SwitchModeRequest{server=this};
             string body;
             // The body is read by hand rather than through ReadJsonBody so that a parse failure
             // can be reported with the parser's own message.
@@ -491,7 +491,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new ErrorMessageReply<string,string>(global::awe.jlw(303358),ex.Message));
                 return;
             }
-            bool ok=InvokeOnUi(state.gjs);
+            bool ok=InvokeOnUi(state.Run);
             if(!ok)
             {
                 WriteJson(context,400,new ModeErrorReply<string,string,string[]>(global::awe.jlw(360293),state.mode,new[]{global::awe.jlw(360261),global::awe.jlw(360279),global::awe.jlw(360212),global::awe.jlw(360036),global::awe.jlw(360015),global::awe.jlw(359946),global::awe.jlw(358935),global::awe.jlw(359138),global::awe.jlw(359124)}));
@@ -501,7 +501,7 @@ namespace ELM.Model.TestApi
         }
         void HandleSetLocale(HttpListenerContext context)
         {
-            var state=new afp();
+            var state=new SetLocaleRequest();
             string body;
             using(var s=new StreamReader(context.Request.InputStream,context.Request.ContentEncoding??Encoding.UTF8))
                 body=s.ReadToEnd();
@@ -524,12 +524,12 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new LocaleErrorReply<string,string,string[]>(global::awe.jlw(344879),state.locale,locales));
                 return;
             }
-            var roots=InvokeOnUi(state.gjt);
+            var roots=InvokeOnUi(state.Run);
             WriteJson(context,200,new LocaleReply<string,string[]>(roots,locales));
         }
         void HandleSelectTab(HttpListenerContext context)
         {
-            var state=new afq{gju=this};
+            var state=new SelectTabRequest{server=this};
             int key=323375;
             key+=59091;
             state.automationId=context.Request.QueryString[global::awe.jlw(key)];
@@ -557,7 +557,7 @@ namespace ELM.Model.TestApi
                     return;
                 }
             }
-            var err=InvokeOnUi(state.gjv);
+            var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
                 WriteJson(context,400,new TabErrorReply<string,string,int,int?>(err,state.automationId,state.index,state.hasNested?new int?(state.nestedIndex):default(int?)));
@@ -581,7 +581,7 @@ namespace ELM.Model.TestApi
         }
         void HandleSelectStage(HttpListenerContext context)
         {
-            var state=new afr{gjw=this};
+            var state=new SelectStageRequest{server=this};
             string body;
             using(var s=new StreamReader(context.Request.InputStream,context.Request.ContentEncoding??Encoding.UTF8))
                 body=s.ReadToEnd();
@@ -599,7 +599,7 @@ namespace ELM.Model.TestApi
                 WriteJson(context,400,new ErrorMessageReply<string,string>(global::awe.jlw(371265),ex.Message));
                 return;
             }
-            var err=InvokeOnUi(state.gjx);
+            var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
                 WriteJson(context,400,new StageSelectErrorReply<string,int>(err,state.index));
@@ -644,28 +644,28 @@ namespace ELM.Model.TestApi
         // (TestApiServer.TestEndpoints.cs) does the same work, its method does it.
 
         /// <summary>Drops every strip of the stage; null when there is no such stage.</summary>
-        private sealed class aex
+        private sealed class ClearStripsRequest
         {
-            public TestApiServer gil;
+            public TestApiServer server;
             public int stageIndex;
 
-            public object gim()
+            public object Run()
             {
-                return gil.ClearStrips(stageIndex);
+                return server.ClearStrips(stageIndex);
             }
         }
 
         /// <summary>Sets one remote-controllable parameter of a slot's media; the error text or null.</summary>
-        private sealed class aey
+        private sealed class SetNumberParamRequest
         {
-            public TestApiServer gin;
+            public TestApiServer server;
             public int slotId;
             public string name;
             public double value;
 
-            public string gio()
+            public string Run()
             {
-                var mm = gin.m_viewModel.Console?.MediaManager;
+                var mm = server.m_viewModel.Console?.MediaManager;
                 if (mm == null)
                     return "no MediaManager";
                 if (slotId < 0 || slotId >= mm.NbSlots)
@@ -679,169 +679,169 @@ namespace ELM.Model.TestApi
         }
 
         /// <summary>Sets the grouping of the device inventory.</summary>
-        private sealed class aez
+        private sealed class DevicesGroupingRequest
         {
-            public TestApiServer gip;
+            public TestApiServer server;
             public string mode;
 
-            public object giq()
+            public object Run()
             {
-                return gip.SetDevicesGrouping(mode);
+                return server.SetDevicesGrouping(mode);
             }
         }
 
         /// <summary>The stage's extra layers and its Media 1 slot; null when there is no such stage.</summary>
-        private sealed class afa
+        private sealed class StageLayersRequest
         {
-            public TestApiServer gir;
+            public TestApiServer server;
             public int stageIndex;
 
-            public object gis()
+            public object Run()
             {
-                return gir.StageLayersOf(stageIndex);
+                return server.StageLayersOf(stageIndex);
             }
         }
 
         /// <summary>The stage's LEDs as PNG.</summary>
-        private sealed class afb
+        private sealed class StageLedsPngRequest
         {
-            public TestApiServer git;
+            public TestApiServer server;
             public int stageIndex;
 
-            public byte[] giu()
+            public byte[] Run()
             {
-                return RenderStageLeds(git.StageModelAt(stageIndex));
+                return RenderStageLeds(server.StageModelAt(stageIndex));
             }
         }
 
         /// <summary>Builds the stage's composite source and evaluates it once; null when there is no such stage.</summary>
-        private sealed class afc
+        private sealed class CompositeStageRequest
         {
-            public TestApiServer giv;
+            public TestApiServer server;
             public int stageIndex;
 
-            public object giw()
+            public object Run()
             {
-                return giv.CompositeStage(stageIndex);
+                return server.CompositeStage(stageIndex);
             }
         }
 
         /// <summary>Flattens the stage's media and extra layers into one composite source on the next empty slot.</summary>
-        private sealed class afd
+        private sealed class FlattenStageRequest
         {
-            public TestApiServer gix;
+            public TestApiServer server;
             public int stageIndex;
 
-            public object giy()
+            public object Run()
             {
-                return gix.FlattenStage(stageIndex);
+                return server.FlattenStage(stageIndex);
             }
         }
 
         /// <summary>Selects the live preview layer (-1 = the Media 1 base); the error text or null.</summary>
-        private sealed class afe
+        private sealed class SelectLiveLayerRequest
         {
-            public TestApiServer giz;
+            public TestApiServer server;
             public int stageIndex;
             public int layerIndex;
 
-            public string gja()
+            public string Run()
             {
-                return giz.SelectLiveLayer(stageIndex, layerIndex);
+                return server.SelectLiveLayer(stageIndex, layerIndex);
             }
         }
 
         /// <summary>Puts the slot on the stage's Media 1; the error text or null.</summary>
-        private sealed class aff
+        private sealed class SelectLiveMediaRequest
         {
-            public TestApiServer gjb;
+            public TestApiServer server;
             public int stageIndex;
             public int slotId;
 
-            public string gjc()
+            public string Run()
             {
-                return gjb.SelectLiveMedia(stageIndex, slotId);
+                return server.SelectLiveMedia(stageIndex, slotId);
             }
         }
 
         /// <summary>The live selection of the stage; null when it has no live view model.</summary>
-        private sealed class afg
+        private sealed class LiveSelectionRequest
         {
-            public TestApiServer gjd;
+            public TestApiServer server;
             public int stageIndex;
 
-            public object gje()
+            public object Run()
             {
-                return gjd.LiveSelectionOf(stageIndex);
+                return server.LiveSelectionOf(stageIndex);
             }
         }
 
         /// <summary>Hides every stage but the one kept; the error text or null.</summary>
-        private sealed class afh
+        private sealed class SoloStageRequest
         {
-            public TestApiServer gjf;
+            public TestApiServer server;
             public int keep;
 
-            public string gjg()
+            public string Run()
             {
-                return gjf.SoloStage(keep);
+                return server.SoloStage(keep);
             }
         }
 
         /// <summary>Sets the live preview mode (layer, output, anything else media); the error text or null.</summary>
-        private sealed class afi
+        private sealed class PreviewModeRequest
         {
-            public TestApiServer gjh;
+            public TestApiServer server;
             public int stageIndex;
             public string mode;
 
-            public string gji()
+            public string Run()
             {
-                return gjh.SetPreviewMode(stageIndex, mode);
+                return server.SetPreviewMode(stageIndex, mode);
             }
         }
 
         /// <summary>The active layer's bitmap as PNG after 5 preview ticks.</summary>
-        private sealed class afj
+        private sealed class LayerBitmapRequest
         {
-            public TestApiServer gjj;
+            public TestApiServer server;
             public int stageIndex;
 
-            public byte[] gjk()
+            public byte[] Run()
             {
-                return gjj.LayerBitmapPng(stageIndex);
+                return server.LayerBitmapPng(stageIndex);
             }
         }
 
         /// <summary>The stage's final output as PNG after 6 preview ticks.</summary>
-        private sealed class afk
+        private sealed class OutputBitmapRequest
         {
-            public TestApiServer gjl;
+            public TestApiServer server;
             public int stageIndex;
 
-            public byte[] gjm()
+            public byte[] Run()
             {
-                return gjl.OutputBitmapPng(stageIndex);
+                return server.OutputBitmapPng(stageIndex);
             }
         }
 
         /// <summary>The element's rect in window coordinates and its visibility; null when not found.</summary>
-        private sealed class afl
+        private sealed class ElementBoundsRequest
         {
             public string automationId;
 
-            public object gjn()
+            public object Run()
             {
                 return ElementBounds(automationId);
             }
         }
 
         /// <summary>The element rendered as PNG; null when not found.</summary>
-        private sealed class afm
+        private sealed class ControlShotRequest
         {
             public string automationId;
 
-            public byte[] gjo()
+            public byte[] Run()
             {
                 Visual target = FindByAutomationId(Application.Current.MainWindow, automationId);
                 return target == null ? null : RenderToPng(target);
@@ -849,37 +849,37 @@ namespace ELM.Model.TestApi
         }
 
         /// <summary>The stage's monitor window rendered as PNG, closed after when asked.</summary>
-        private sealed class afn
+        private sealed class StageMonitorShotRequest
         {
-            public TestApiServer gjp;
+            public TestApiServer server;
             public int stageIndex;
             public bool close;
 
-            public byte[] gjq()
+            public byte[] Run()
             {
-                return gjp.StageMonitorPng(stageIndex, close);
+                return server.StageMonitorPng(stageIndex, close);
             }
         }
 
         /// <summary>Switches the main window's mode; false for a mode it does not have.</summary>
-        private sealed class afo
+        private sealed class SwitchModeRequest
         {
-            public TestApiServer gjr;
+            public TestApiServer server;
             public string mode;
 
-            public bool gjs()
+            public bool Run()
             {
-                return gjr.SwitchMode(mode);
+                return server.SwitchMode(mode);
             }
         }
 
         /// <summary>Sets the locale live; the locale then in force.</summary>
-        private sealed class afp
+        private sealed class SetLocaleRequest
         {
             public string locale;
             public View.Localizer localizer;
 
-            public string gjt()
+            public string Run()
             {
                 localizer.Locale = locale;
                 return localizer.Locale;
@@ -887,15 +887,15 @@ namespace ELM.Model.TestApi
         }
 
         /// <summary>Selects a tab (and a tab of the TabControl inside it); the error text or null.</summary>
-        private sealed class afq
+        private sealed class SelectTabRequest
         {
-            public TestApiServer gju;
+            public TestApiServer server;
             public string automationId;
             public int index;
             public bool hasNested;
             public int nestedIndex;
 
-            public string gjv()
+            public string Run()
             {
                 if (!(FindByAutomationId(Application.Current.MainWindow, automationId) is TabControl tabs))
                     return "no TabControl " + automationId;
@@ -916,14 +916,14 @@ namespace ELM.Model.TestApi
         }
 
         /// <summary>Makes the stage the main window's current one; the error text or null.</summary>
-        private sealed class afr
+        private sealed class SelectStageRequest
         {
-            public TestApiServer gjw;
+            public TestApiServer server;
             public int index;
 
-            public string gjx()
+            public string Run()
             {
-                var svms = gjw.m_viewModel.StagesViewModel?.Stages;
+                var svms = server.m_viewModel.StagesViewModel?.Stages;
                 if (svms == null || index < 0 || index >= svms.Count)
                     return "no such stage";
                 svms[index].MainView.CurStage = svms[index];
