@@ -36,13 +36,13 @@ namespace ELM.Model.TestApi
             state.value=json[global::awe.jlw(key)]?.Value<double>()??0;
             if(string.IsNullOrEmpty(state.name))
             {
-                WriteJson(context,400,new bj<string>(global::awe.jlw(184166)));
+                WriteJson(context,400,new ErrorReply<string>(global::awe.jlw(184166)));
                 return;
             }
             var error=InvokeOnUi(state.Run);
             if(error!=null)
             {
-                WriteJson(context,400,new bj<string>(error));
+                WriteJson(context,400,new ErrorReply<string>(error));
                 return;
             }
             WriteJson(context,200,new NumberParamReply<bool,string,double>(true,state.name,state.value));
@@ -182,7 +182,7 @@ namespace ELM.Model.TestApi
             var error=InvokeOnUi(state.Run);
             if(error!=null)
             {
-                WriteJson(context,400,new bj<string>(error));
+                WriteJson(context,400,new ErrorReply<string>(error));
                 return;
             }
             WriteJson(context,200,new OkReply<bool>(true));
@@ -200,7 +200,7 @@ namespace ELM.Model.TestApi
             var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
-                WriteJson(context,400,new bj<string>(err));
+                WriteJson(context,400,new ErrorReply<string>(err));
                 return;
             }
             WriteJson(context,200,new OkReply<bool>(true));
@@ -230,7 +230,7 @@ namespace ELM.Model.TestApi
             var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
-                WriteJson(context,400,new bj<string>(err));
+                WriteJson(context,400,new ErrorReply<string>(err));
                 return;
             }
             WriteJson(context,200,new SoloReply<bool,int>(true,state.keep));
@@ -250,7 +250,7 @@ namespace ELM.Model.TestApi
             var err=InvokeOnUi(state.Run);
             if(err!=null)
             {
-                WriteJson(context,400,new bj<string>(err));
+                WriteJson(context,400,new ErrorReply<string>(err));
                 return;
             }
             WriteJson(context,200,new PreviewModeReply<bool,string>(true,state.mode));
@@ -382,7 +382,7 @@ namespace ELM.Model.TestApi
             var state=new ControlShotRequest{automationId=context.Request.QueryString[global::awe.jlw(234773)]};
             if(string.IsNullOrEmpty(state.automationId))
             {
-                WriteJson(context,400,new bj<string>(global::awe.jlw(234965)));
+                WriteJson(context,400,new ErrorReply<string>(global::awe.jlw(234965)));
                 return;
             }
             var png=InvokeOnUi(state.Run);
@@ -424,7 +424,7 @@ namespace ELM.Model.TestApi
             });
             if(png==null)
             {
-                WriteJson(context,503,new bj<string>(global::awe.jlw(293684)));
+                WriteJson(context,503,new ErrorReply<string>(global::awe.jlw(293684)));
                 return;
             }
             WriteBytes(context,200,global::awe.jlw(293640),png);
@@ -437,7 +437,7 @@ namespace ELM.Model.TestApi
             // before the UI thread is touched.
             if(!int.TryParse(idxStr,NumberStyles.Integer,CultureInfo.InvariantCulture,out int stageIndex)||stageIndex<0)
             {
-                WriteJson(context,400,new bj<string>(global::awe.jlw(311399)));
+                WriteJson(context,400,new ErrorReply<string>(global::awe.jlw(311399)));
                 return;
             }
             // The stage count is read on the UI thread. Stages that are null count as 0, so every
@@ -535,13 +535,13 @@ namespace ELM.Model.TestApi
             state.automationId=context.Request.QueryString[global::awe.jlw(key)];
             if(string.IsNullOrEmpty(state.automationId))
             {
-                WriteJson(context,400,new bj<string>(global::awe.jlw(382706)));
+                WriteJson(context,400,new ErrorReply<string>(global::awe.jlw(382706)));
                 return;
             }
             // Tab indices are parsed with the invariant culture and have to be 0 or more.
             if(!int.TryParse(context.Request.QueryString[global::awe.jlw(381726)],NumberStyles.Integer,CultureInfo.InvariantCulture,out state.index)||state.index<0)
             {
-                WriteJson(context,400,new bj<string>(global::awe.jlw(381924)));
+                WriteJson(context,400,new ErrorReply<string>(global::awe.jlw(381924)));
                 return;
             }
             string nestedStr=context.Request.QueryString[global::awe.jlw(381898)];
@@ -553,7 +553,7 @@ namespace ELM.Model.TestApi
             {
                 if(!int.TryParse(nestedStr,NumberStyles.Integer,CultureInfo.InvariantCulture,out state.nestedIndex)||state.nestedIndex<0)
                 {
-                    WriteJson(context,400,new bj<string>(global::awe.jlw(381835)));
+                    WriteJson(context,400,new ErrorReply<string>(global::awe.jlw(381835)));
                     return;
                 }
             }

@@ -97,10 +97,10 @@ namespace ELM.Model.RemoteAccess.Routes
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148986)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148986)));
 				}
 				Device device;
-				return (ctx.Registry != null && ctx.Registry.TryGetDevice(value, out device) && device != null) ? Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DeviceDto>(ServiceReadModel.ToDto(device, includeSensors: true)) : Microsoft.AspNetCore.Http.Results.NotFound<bj<string>>(new bj<string>(awe.jlw(148946)));
+				return (ctx.Registry != null && ctx.Registry.TryGetDevice(value, out device) && device != null) ? Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DeviceDto>(ServiceReadModel.ToDto(device, includeSensors: true)) : Microsoft.AspNetCore.Http.Results.NotFound<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148946)));
 			});
 			group.MapGet(awe.jlw(143669), (Delegate)(object)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.GatewayDto>>(ServiceReadModel.QueryGateways(ctx.Registry))));
 			group.MapGet(awe.jlw(143623), (Delegate)(object)(Func<string, IResult>)((string key) => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.DeviceDto>>(ServiceReadModel.QueryDevicesForGateway(ctx.Registry, key))));
@@ -164,11 +164,11 @@ namespace ELM.Model.RemoteAccess.Routes
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148695)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148695)));
 				}
 				if (sensor < 0 || sensor > 255)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148657)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148657)));
 				}
 				if (ctx.History == null)
 				{
@@ -202,11 +202,11 @@ namespace ELM.Model.RemoteAccess.Routes
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(147986)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(147986)));
 				}
 				if (sensor < 0 || sensor > 255)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148221)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148221)));
 				}
 				if (ctx.History == null)
 				{
@@ -248,7 +248,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				IResult res;
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					res = Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(145162)));
+					res = Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(145162)));
 				}
 				else if (ctx.Control == null)
 				{
@@ -263,7 +263,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					{
 						ok = true,
 						identify = isOn
-					}) : Microsoft.AspNetCore.Http.Results.Json<bj<string>>(new bj<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
+					}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
 				}
 				return res;
 			});
@@ -277,7 +277,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				RemoteAccessPrincipal principal = RemoteAccessServer.GetPrincipal(http);
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(144363)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(144363)));
 				}
 				if (ctx.Control == null)
 				{
@@ -285,11 +285,11 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				if (body == null)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(146945)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(146945)));
 				}
 				if (body.Address < 1 || body.Address > 32767)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(147180)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(147180)));
 				}
 				RdmControlResult rdmControlResult = await ctx.Control.SetDmxAddressAsync(value, (short)body.Address).ConfigureAwait(continueOnCapturedContext: false);
 				ctx.Audit?.Write(principal, awe.jlw(147149), uid, awe.jlw(147122) + body.Address.ToString(CultureInfo.InvariantCulture), rdmControlResult.Outcome.ToString());
@@ -297,14 +297,14 @@ namespace ELM.Model.RemoteAccess.Routes
 				{
 					ok = true,
 					address = body.Address
-				}) : Microsoft.AspNetCore.Http.Results.Json<bj<string>>(new bj<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
+				}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
 			});
 			group.MapPost(awe.jlw(142452), (Delegate)(object)(Func<HttpContext, string, IResult>)delegate(HttpContext http, string uid)
 			{
 				ELM.Model.RemoteAccess.RemoteAccessPrincipal principal = RemoteAccessServer.GetPrincipal(http);
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(147733)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(147733)));
 				}
 				if (ctx.Poll == null)
 				{
@@ -317,7 +317,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				{
 					ctx.Audit?.Write(principal, awe.jlw(147668), uid, num ? awe.jlw(151459) : awe.jlw(151507), awe.jlw(151486));
 					http.Response.Headers[awe.jlw(151444)] = ((int)Math.Ceiling(remaining.TotalSeconds)).ToString(CultureInfo.InvariantCulture);
-					return Microsoft.AspNetCore.Http.Results.Json<cj<string, int, bool>>(new cj<string, int, bool>(num ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), num), (System.Text.Json.JsonSerializerOptions)null, (string)null, 429);
+					return Microsoft.AspNetCore.Http.Results.Json<ThrottledReply<string, int, bool>>(new ThrottledReply<string, int, bool>(num ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), num), (System.Text.Json.JsonSerializerOptions)null, (string)null, 429);
 				}
 				ctx.Poll.RefreshDevice(value);
 				ctx.Audit?.Write(principal, awe.jlw(151059), uid, num ? awe.jlw(151459) : null, awe.jlw(151277));
@@ -408,11 +408,11 @@ namespace ELM.Model.RemoteAccess.Routes
 			if (SafeIsContentActive(ctx))
 			{
 				ctx.Audit?.Write(principal, awe.jlw(151214), "", awe.jlw(151002), awe.jlw(149910));
-				return Microsoft.AspNetCore.Http.Results.Json<cl<string, bool>>(new cl<string, bool>(awe.jlw(149918), true), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409);
+				return Microsoft.AspNetCore.Http.Results.Json<BusyReply<string, bool>>(new BusyReply<string, bool>(awe.jlw(149918), true), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409);
 			}
 			ctx.Poll.ForceDiscoverNow();
 			ctx.Audit?.Write(principal, awe.jlw(149523), "", null, awe.jlw(149702));
-			return Microsoft.AspNetCore.Http.Results.Ok<bi<bool>>(new bi<bool>(true));
+			return Microsoft.AspNetCore.Http.Results.Ok<OkReply<bool>>(new OkReply<bool>(true));
 		}
 
 		private static async Task<IResult> TestGateway(HttpContext http, SentryRoutesContext ctx, string key, CancellationToken ct)
@@ -425,18 +425,18 @@ namespace ELM.Model.RemoteAccess.Routes
 			Gateway g = FindGateway(ctx, key);
 			if (g == null)
 			{
-				return Microsoft.AspNetCore.Http.Results.NotFound<bj<string>>(new bj<string>(awe.jlw(144499)));
+				return Microsoft.AspNetCore.Http.Results.NotFound<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(144499)));
 			}
 			try
 			{
 				await ctx.IdentifyGateway(g.Ip, ct).ConfigureAwait(continueOnCapturedContext: false);
 				ctx.Audit?.Write(p, awe.jlw(144460), key, null, awe.jlw(144464));
-				return Microsoft.AspNetCore.Http.Results.Ok<bi<bool>>(new bi<bool>(true));
+				return Microsoft.AspNetCore.Http.Results.Ok<OkReply<bool>>(new OkReply<bool>(true));
 			}
 			catch (Exception ex)
 			{
 				ctx.Audit?.Write(p, awe.jlw(144460), key, ex.Message, awe.jlw(144439));
-				return Microsoft.AspNetCore.Http.Results.Json<bj<string>>(new bj<string>(ex.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 502);
+				return Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(ex.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 502);
 			}
 		}
 
@@ -445,7 +445,7 @@ namespace ELM.Model.RemoteAccess.Routes
 			ELM.Model.RemoteAccess.RemoteAccessPrincipal p = RemoteAccessServer.GetPrincipal(http);
 			ctx.Alerts?.Acknowledge(id, p?.UserName);
 			ctx.Audit?.Write(p, awe.jlw(149677), id, null, awe.jlw(145272));
-			return Microsoft.AspNetCore.Http.Results.Ok<bi<bool>>(new bi<bool>(true));
+			return Microsoft.AspNetCore.Http.Results.Ok<OkReply<bool>>(new OkReply<bool>(true));
 		}
 	}
 }

@@ -3,9 +3,9 @@ namespace ELM.Model
     /// <summary>
     /// The one-field success body the portal routes and the test API answer with: <c>{ "ok": value }</c>.
     /// </summary>
-    internal sealed class bi<T>
+    internal sealed class OkReply<T>
     {
-        public bi(T ok)
+        public OkReply(T ok)
         {
             this.ok = ok;
         }

@@ -3,9 +3,9 @@ namespace ELM.Model
     /// <summary>
     /// The one-field error body the portal routes and the test API answer with: <c>{ "error": text }</c>.
     /// </summary>
-    internal sealed class bj<T>
+    internal sealed class ErrorReply<T>
     {
-        public bj(T error)
+        public ErrorReply(T error)
         {
             this.error = error;
         }

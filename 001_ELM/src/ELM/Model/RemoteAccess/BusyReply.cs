@@ -3,9 +3,9 @@ namespace ELM.Model
     /// <summary>
     /// The body of a portal request refused while content is live: <c>{ "error": text, "busy": flag }</c>.
     /// </summary>
-    internal sealed class cl<T1, T2>
+    internal sealed class BusyReply<T1, T2>
     {
-        public cl(T1 error, T2 busy)
+        public BusyReply(T1 error, T2 busy)
         {
             this.error = error;
             this.busy = busy;

@@ -4,9 +4,9 @@ namespace ELM.Model
     /// The body of a throttled portal request: the error, the seconds until a retry is let through and
     /// whether content is live.
     /// </summary>
-    internal sealed class cj<T1, T2, T3>
+    internal sealed class ThrottledReply<T1, T2, T3>
     {
-        public cj(T1 error, T2 retryAfter, T3 busy)
+        public ThrottledReply(T1 error, T2 retryAfter, T3 busy)
         {
             this.error = error;
             this.retryAfter = retryAfter;
