@@ -212,8 +212,8 @@ namespace ELM.Model.RemoteAccess.Routes
 				{
 					return Microsoft.AspNetCore.Http.Results.Problem(awe.jlw(148158), (string)null, (int?)null, (string)null, (string)null, (IEnumerable<KeyValuePair<string, object>>)null);
 				}
-				bool num = body?.Pinned ?? true;
-				if (num)
+				bool pinned = body?.Pinned ?? true;
+				if (pinned)
 				{
 					ctx.History.Pin(value, (byte)sensor);
 				}
@@ -224,7 +224,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				return Microsoft.AspNetCore.Http.Results.Ok((object)new
 				{
 					ok = true,
-					pinned = num
+					pinned = pinned
 				});
 			});
 			group.MapGet(awe.jlw(146203), (Delegate)(object)(Func<HttpContext, CancellationToken, Task>)async delegate(HttpContext http, CancellationToken ct)
@@ -310,21 +310,21 @@ namespace ELM.Model.RemoteAccess.Routes
 				{
 					return Microsoft.AspNetCore.Http.Results.Problem(awe.jlw(147692), (string)null, (int?)null, (string)null, (string)null, (IEnumerable<KeyValuePair<string, object>>)null);
 				}
-				bool num = SafeIsContentActive(ctx);
-				TimeSpan timeSpan = (num ? LitRefreshCooldown : DarkRefreshCooldown);
+				bool contentActive = SafeIsContentActive(ctx);
+				TimeSpan cooldown = (contentActive ? LitRefreshCooldown : DarkRefreshCooldown);
 				TimeSpan remaining;
-				if (!throttle.TryAcquire(uid, timeSpan, out remaining))
+				if (!throttle.TryAcquire(uid, cooldown, out remaining))
 				{
-					ctx.Audit?.Write(principal, awe.jlw(147668), uid, num ? awe.jlw(151459) : awe.jlw(151507), awe.jlw(151486));
+					ctx.Audit?.Write(principal, awe.jlw(147668), uid, contentActive ? awe.jlw(151459) : awe.jlw(151507), awe.jlw(151486));
 					http.Response.Headers[awe.jlw(151444)] = ((int)Math.Ceiling(remaining.TotalSeconds)).ToString(CultureInfo.InvariantCulture);
-					return Microsoft.AspNetCore.Http.Results.Json<ThrottledReply<string, int, bool>>(new ThrottledReply<string, int, bool>(num ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), num), (System.Text.Json.JsonSerializerOptions)null, (string)null, 429);
+					return Microsoft.AspNetCore.Http.Results.Json<ThrottledReply<string, int, bool>>(new ThrottledReply<string, int, bool>(contentActive ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), contentActive), (System.Text.Json.JsonSerializerOptions)null, (string)null, 429);
 				}
 				ctx.Poll.RefreshDevice(value);
-				ctx.Audit?.Write(principal, awe.jlw(151059), uid, num ? awe.jlw(151459) : null, awe.jlw(151277));
+				ctx.Audit?.Write(principal, awe.jlw(151059), uid, contentActive ? awe.jlw(151459) : null, awe.jlw(151277));
 				return Microsoft.AspNetCore.Http.Results.Ok((object)new
 				{
 					ok = true,
-					busy = num
+					busy = contentActive
 				});
 			});
 			group.MapPost(awe.jlw(142358), (Delegate)(object)(IResult (HttpContext http) => !RemoteAccessServer.RequireOperator(http, out var error) ? error : RunMonitoringCycle(http, ctx)));
@@ -362,17 +362,17 @@ namespace ELM.Model.RemoteAccess.Routes
 		private static object BuildStatus(SentryRoutesContext ctx)
 		{
 			MonitoringStatus monitoringStatus = ctx.Poll?.Status ?? MonitoringStatus.Disabled;
-			bool flag = SafeIsContentActive(ctx);
+			bool contentActive = SafeIsContentActive(ctx);
 			int gateways = ctx.Registry?.GatewaySnapshot()?.Count ?? 0;
 			int devices = ctx.Registry?.CountDevices(null) ?? 0;
 			return new
 			{
 				status = monitoringStatus.ToString(),
-				darkTime = !flag,
+				darkTime = !contentActive,
 				gateways = gateways,
 				devices = devices,
 				capacityNotice = CapacityNotice(ctx, devices),
-				lit = flag
+				lit = contentActive
 			};
 		}
 
