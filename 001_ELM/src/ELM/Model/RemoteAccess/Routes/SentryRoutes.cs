@@ -87,13 +87,13 @@ namespace ELM.Model.RemoteAccess.Routes
 				throw new ArgumentNullException("ctx");
 			}
 			RefreshThrottle throttle = new RefreshThrottle();
-			group.MapGet(awe.jlw(143691), (Delegate)(object)(Func<HttpContext, string, int?, int?, IResult>)delegate(HttpContext http, string filter, int? offset, int? limit)
+			group.MapGet(awe.jlw(143691), (Delegate)(Func<HttpContext, string, int?, int?, IResult>)delegate(HttpContext http, string filter, int? offset, int? limit)
 			{
 				ServiceReadModel.DevicePageDto devicePageDto = ServiceReadModel.QueryDevicePage(ctx.Registry, filter, offset.GetValueOrDefault(), limit.GetValueOrDefault(50));
 				devicePageDto.CapacityNotice = CapacityNotice(ctx, devicePageDto.Total);
 				return Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DevicePageDto>(devicePageDto);
 			});
-			group.MapGet(awe.jlw(143705), (Delegate)(object)(Func<string, IResult>)delegate(string uid)
+			group.MapGet(awe.jlw(143705), (Delegate)(Func<string, IResult>)delegate(string uid)
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
@@ -102,10 +102,10 @@ namespace ELM.Model.RemoteAccess.Routes
 				Device device;
 				return (ctx.Registry != null && ctx.Registry.TryGetDevice(value, out device) && device != null) ? Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DeviceDto>(ServiceReadModel.ToDto(device, includeSensors: true)) : Microsoft.AspNetCore.Http.Results.NotFound<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148946)));
 			});
-			group.MapGet(awe.jlw(143669), (Delegate)(object)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.GatewayDto>>(ServiceReadModel.QueryGateways(ctx.Registry))));
-			group.MapGet(awe.jlw(143623), (Delegate)(object)(Func<string, IResult>)((string key) => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.DeviceDto>>(ServiceReadModel.QueryDevicesForGateway(ctx.Registry, key))));
-			group.MapGet(awe.jlw(143647), (Delegate)(object)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok(BuildStatus(ctx))));
-			group.MapGet(awe.jlw(143863), (Delegate)(object)(Func<IResult>)delegate
+			group.MapGet(awe.jlw(143669), (Delegate)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.GatewayDto>>(ServiceReadModel.QueryGateways(ctx.Registry))));
+			group.MapGet(awe.jlw(143623), (Delegate)(Func<string, IResult>)((string key) => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.DeviceDto>>(ServiceReadModel.QueryDevicesForGateway(ctx.Registry, key))));
+			group.MapGet(awe.jlw(143647), (Delegate)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok(BuildStatus(ctx))));
+			group.MapGet(awe.jlw(143863), (Delegate)(Func<IResult>)delegate
 			{
 				IReadOnlyList<SentryRule> readOnlyList = ctx.Rules?.Rules;
 				List<object> list = new List<object>();
@@ -129,7 +129,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				return Microsoft.AspNetCore.Http.Results.Ok<List<object>>(list);
 			});
-			group.MapGet(awe.jlw(143820), (Delegate)(object)(Func<int?, int?, IResult>)delegate(int? hours, int? limit)
+			group.MapGet(awe.jlw(143820), (Delegate)(Func<int?, int?, IResult>)delegate(int? hours, int? limit)
 			{
 				if (ctx.Alerts == null)
 				{
@@ -160,7 +160,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				return Microsoft.AspNetCore.Http.Results.Ok<List<object>>(list);
 			});
-			group.MapGet(awe.jlw(146298), (Delegate)(object)(Func<string, int, int?, int?, IResult>)delegate(string uid, int sensor, int? hours, int? points)
+			group.MapGet(awe.jlw(146298), (Delegate)(Func<string, int, int?, int?, IResult>)delegate(string uid, int sensor, int? hours, int? points)
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
@@ -198,7 +198,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					samples = list
 				});
 			});
-			group.MapPost(awe.jlw(146227), (Delegate)(object)(Func<HttpContext, string, int, PinRequest, IResult>)delegate(HttpContext http, string uid, int sensor, PinRequest body)
+			group.MapPost(awe.jlw(146227), (Delegate)(Func<HttpContext, string, int, PinRequest, IResult>)delegate(HttpContext http, string uid, int sensor, PinRequest body)
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
@@ -227,7 +227,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					pinned = pinned
 				});
 			});
-			group.MapGet(awe.jlw(146203), (Delegate)(object)(Func<HttpContext, CancellationToken, Task>)async delegate(HttpContext http, CancellationToken ct)
+			group.MapGet(awe.jlw(146203), (Delegate)(Func<HttpContext, CancellationToken, Task>)async delegate(HttpContext http, CancellationToken ct)
 			{
 				if (ctx.Events == null)
 				{
@@ -238,7 +238,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					await ctx.Events.StreamAsync(http, ct).ConfigureAwait(continueOnCapturedContext: false);
 				}
 			});
-			group.MapPost(awe.jlw(140549), (Delegate)(object)(Func<HttpContext, string, bool?, Task<IResult>>)async delegate(HttpContext http, string uid, bool? on)
+			group.MapPost(awe.jlw(140549), (Delegate)(Func<HttpContext, string, bool?, Task<IResult>>)async delegate(HttpContext http, string uid, bool? on)
 			{
 				if (!RemoteAccessServer.RequireOperator(http, out IResult error))
 				{
@@ -267,8 +267,8 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				return res;
 			});
-			group.MapPost(awe.jlw(142812), (Delegate)(object)(Func<HttpContext, string, CancellationToken, Task<IResult>>)((HttpContext http, string key, CancellationToken ct) => RemoteAccessServer.RequireOperator(http, out var error) ? TestGateway(http, ctx, key, ct) : Task.FromResult(error)));
-			group.MapPost(awe.jlw(142570), (Delegate)(object)(Func<HttpContext, string, DmxAddressRequest, Task<IResult>>)async delegate(HttpContext http, string uid, DmxAddressRequest body)
+			group.MapPost(awe.jlw(142812), (Delegate)(Func<HttpContext, string, CancellationToken, Task<IResult>>)((HttpContext http, string key, CancellationToken ct) => RemoteAccessServer.RequireOperator(http, out var error) ? TestGateway(http, ctx, key, ct) : Task.FromResult(error)));
+			group.MapPost(awe.jlw(142570), (Delegate)(Func<HttpContext, string, DmxAddressRequest, Task<IResult>>)async delegate(HttpContext http, string uid, DmxAddressRequest body)
 			{
 				if (!RemoteAccessServer.RequireOperator(http, out IResult error))
 				{
@@ -299,7 +299,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					address = body.Address
 				}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
 			});
-			group.MapPost(awe.jlw(142452), (Delegate)(object)(Func<HttpContext, string, IResult>)delegate(HttpContext http, string uid)
+			group.MapPost(awe.jlw(142452), (Delegate)(Func<HttpContext, string, IResult>)delegate(HttpContext http, string uid)
 			{
 				ELM.Model.RemoteAccess.RemoteAccessPrincipal principal = RemoteAccessServer.GetPrincipal(http);
 				if (!RdmUid.TryParse(uid, out var value))
@@ -327,8 +327,8 @@ namespace ELM.Model.RemoteAccess.Routes
 					busy = contentActive
 				});
 			});
-			group.MapPost(awe.jlw(142358), (Delegate)(object)(IResult (HttpContext http) => !RemoteAccessServer.RequireOperator(http, out var error) ? error : RunMonitoringCycle(http, ctx)));
-			group.MapPost(awe.jlw(142482), (Delegate)(object)(IResult (HttpContext http, string id) => RemoteAccessServer.RequireOperator(http, out var error) ? AcknowledgeAlert(http, ctx, id) : error));
+			group.MapPost(awe.jlw(142358), (Delegate)(IResult (HttpContext http) => !RemoteAccessServer.RequireOperator(http, out var error) ? error : RunMonitoringCycle(http, ctx)));
+			group.MapPost(awe.jlw(142482), (Delegate)(IResult (HttpContext http, string id) => RemoteAccessServer.RequireOperator(http, out var error) ? AcknowledgeAlert(http, ctx, id) : error));
 		}
 
 		private static Gateway FindGateway(SentryRoutesContext ctx, string key)
