@@ -263,7 +263,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					{
 						ok = true,
 						identify = isOn
-					}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
+					}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, null, 409));
 				}
 				return res;
 			});
@@ -297,7 +297,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				{
 					ok = true,
 					address = body.Address
-				}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
+				}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, null, 409));
 			});
 			group.MapPost(awe.jlw(142452), (Delegate)(Func<HttpContext, string, IResult>)delegate(HttpContext http, string uid)
 			{
@@ -317,7 +317,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				{
 					ctx.Audit?.Write(principal, awe.jlw(147668), uid, contentActive ? awe.jlw(151459) : awe.jlw(151507), awe.jlw(151486));
 					http.Response.Headers[awe.jlw(151444)] = ((int)Math.Ceiling(remaining.TotalSeconds)).ToString(CultureInfo.InvariantCulture);
-					return Microsoft.AspNetCore.Http.Results.Json<ThrottledReply<string, int, bool>>(new ThrottledReply<string, int, bool>(contentActive ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), contentActive), (System.Text.Json.JsonSerializerOptions)null, (string)null, 429);
+					return Microsoft.AspNetCore.Http.Results.Json<ThrottledReply<string, int, bool>>(new ThrottledReply<string, int, bool>(contentActive ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), contentActive), (System.Text.Json.JsonSerializerOptions)null, null, 429);
 				}
 				ctx.Poll.RefreshDevice(value);
 				ctx.Audit?.Write(principal, awe.jlw(151059), uid, contentActive ? awe.jlw(151459) : null, awe.jlw(151277));
@@ -408,7 +408,7 @@ namespace ELM.Model.RemoteAccess.Routes
 			if (SafeIsContentActive(ctx))
 			{
 				ctx.Audit?.Write(principal, awe.jlw(151214), "", awe.jlw(151002), awe.jlw(149910));
-				return Microsoft.AspNetCore.Http.Results.Json<BusyReply<string, bool>>(new BusyReply<string, bool>(awe.jlw(149918), true), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409);
+				return Microsoft.AspNetCore.Http.Results.Json<BusyReply<string, bool>>(new BusyReply<string, bool>(awe.jlw(149918), true), (System.Text.Json.JsonSerializerOptions)null, null, 409);
 			}
 			ctx.Poll.ForceDiscoverNow();
 			ctx.Audit?.Write(principal, awe.jlw(149523), "", null, awe.jlw(149702));
@@ -436,7 +436,7 @@ namespace ELM.Model.RemoteAccess.Routes
 			catch (Exception ex)
 			{
 				ctx.Audit?.Write(p, awe.jlw(144460), key, ex.Message, awe.jlw(144439));
-				return Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(ex.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 502);
+				return Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(ex.Message), (System.Text.Json.JsonSerializerOptions)null, null, 502);
 			}
 		}
 
