@@ -87,25 +87,25 @@ namespace ELM.Model.RemoteAccess.Routes
 				throw new ArgumentNullException("ctx");
 			}
 			RefreshThrottle throttle = new RefreshThrottle();
-			group.MapGet(awe.jlw(143691), (Delegate)(object)(Func<HttpContext, string, int?, int?, IResult>)delegate(HttpContext http, string filter, int? offset, int? limit)
+			group.MapGet(awe.jlw(143691), (Delegate)(Func<HttpContext, string, int?, int?, IResult>)delegate(HttpContext http, string filter, int? offset, int? limit)
 			{
 				ServiceReadModel.DevicePageDto devicePageDto = ServiceReadModel.QueryDevicePage(ctx.Registry, filter, offset.GetValueOrDefault(), limit.GetValueOrDefault(50));
 				devicePageDto.CapacityNotice = CapacityNotice(ctx, devicePageDto.Total);
 				return Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DevicePageDto>(devicePageDto);
 			});
-			group.MapGet(awe.jlw(143705), (Delegate)(object)(Func<string, IResult>)delegate(string uid)
+			group.MapGet(awe.jlw(143705), (Delegate)(Func<string, IResult>)delegate(string uid)
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148986)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148986)));
 				}
 				Device device;
-				return (ctx.Registry != null && ctx.Registry.TryGetDevice(value, out device) && device != null) ? Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DeviceDto>(ServiceReadModel.ToDto(device, includeSensors: true)) : Microsoft.AspNetCore.Http.Results.NotFound<bj<string>>(new bj<string>(awe.jlw(148946)));
+				return (ctx.Registry != null && ctx.Registry.TryGetDevice(value, out device) && device != null) ? Microsoft.AspNetCore.Http.Results.Ok<ServiceReadModel.DeviceDto>(ServiceReadModel.ToDto(device, includeSensors: true)) : Microsoft.AspNetCore.Http.Results.NotFound<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148946)));
 			});
-			group.MapGet(awe.jlw(143669), (Delegate)(object)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.GatewayDto>>(ServiceReadModel.QueryGateways(ctx.Registry))));
-			group.MapGet(awe.jlw(143623), (Delegate)(object)(Func<string, IResult>)((string key) => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.DeviceDto>>(ServiceReadModel.QueryDevicesForGateway(ctx.Registry, key))));
-			group.MapGet(awe.jlw(143647), (Delegate)(object)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok(BuildStatus(ctx))));
-			group.MapGet(awe.jlw(143863), (Delegate)(object)(Func<IResult>)delegate
+			group.MapGet(awe.jlw(143669), (Delegate)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.GatewayDto>>(ServiceReadModel.QueryGateways(ctx.Registry))));
+			group.MapGet(awe.jlw(143623), (Delegate)(Func<string, IResult>)((string key) => Microsoft.AspNetCore.Http.Results.Ok<List<ServiceReadModel.DeviceDto>>(ServiceReadModel.QueryDevicesForGateway(ctx.Registry, key))));
+			group.MapGet(awe.jlw(143647), (Delegate)(Func<IResult>)(() => Microsoft.AspNetCore.Http.Results.Ok(BuildStatus(ctx))));
+			group.MapGet(awe.jlw(143863), (Delegate)(Func<IResult>)delegate
 			{
 				IReadOnlyList<SentryRule> readOnlyList = ctx.Rules?.Rules;
 				List<object> list = new List<object>();
@@ -129,7 +129,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				return Microsoft.AspNetCore.Http.Results.Ok<List<object>>(list);
 			});
-			group.MapGet(awe.jlw(143820), (Delegate)(object)(Func<int?, int?, IResult>)delegate(int? hours, int? limit)
+			group.MapGet(awe.jlw(143820), (Delegate)(Func<int?, int?, IResult>)delegate(int? hours, int? limit)
 			{
 				if (ctx.Alerts == null)
 				{
@@ -160,15 +160,15 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				return Microsoft.AspNetCore.Http.Results.Ok<List<object>>(list);
 			});
-			group.MapGet(awe.jlw(146298), (Delegate)(object)(Func<string, int, int?, int?, IResult>)delegate(string uid, int sensor, int? hours, int? points)
+			group.MapGet(awe.jlw(146298), (Delegate)(Func<string, int, int?, int?, IResult>)delegate(string uid, int sensor, int? hours, int? points)
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148695)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148695)));
 				}
 				if (sensor < 0 || sensor > 255)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148657)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148657)));
 				}
 				if (ctx.History == null)
 				{
@@ -198,22 +198,22 @@ namespace ELM.Model.RemoteAccess.Routes
 					samples = list
 				});
 			});
-			group.MapPost(awe.jlw(146227), (Delegate)(object)(Func<HttpContext, string, int, PinRequest, IResult>)delegate(HttpContext http, string uid, int sensor, PinRequest body)
+			group.MapPost(awe.jlw(146227), (Delegate)(Func<HttpContext, string, int, PinRequest, IResult>)delegate(HttpContext http, string uid, int sensor, PinRequest body)
 			{
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(147986)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(147986)));
 				}
 				if (sensor < 0 || sensor > 255)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(148221)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(148221)));
 				}
 				if (ctx.History == null)
 				{
 					return Microsoft.AspNetCore.Http.Results.Problem(awe.jlw(148158), (string)null, (int?)null, (string)null, (string)null, (IEnumerable<KeyValuePair<string, object>>)null);
 				}
-				bool num = body?.Pinned ?? true;
-				if (num)
+				bool pinned = body?.Pinned ?? true;
+				if (pinned)
 				{
 					ctx.History.Pin(value, (byte)sensor);
 				}
@@ -224,10 +224,10 @@ namespace ELM.Model.RemoteAccess.Routes
 				return Microsoft.AspNetCore.Http.Results.Ok((object)new
 				{
 					ok = true,
-					pinned = num
+					pinned = pinned
 				});
 			});
-			group.MapGet(awe.jlw(146203), (Delegate)(object)(Func<HttpContext, CancellationToken, Task>)async delegate(HttpContext http, CancellationToken ct)
+			group.MapGet(awe.jlw(146203), (Delegate)(Func<HttpContext, CancellationToken, Task>)async delegate(HttpContext http, CancellationToken ct)
 			{
 				if (ctx.Events == null)
 				{
@@ -238,7 +238,7 @@ namespace ELM.Model.RemoteAccess.Routes
 					await ctx.Events.StreamAsync(http, ct).ConfigureAwait(continueOnCapturedContext: false);
 				}
 			});
-			group.MapPost(awe.jlw(140549), (Delegate)(object)(Func<HttpContext, string, bool?, Task<IResult>>)async delegate(HttpContext http, string uid, bool? on)
+			group.MapPost(awe.jlw(140549), (Delegate)(Func<HttpContext, string, bool?, Task<IResult>>)async delegate(HttpContext http, string uid, bool? on)
 			{
 				if (!RemoteAccessServer.RequireOperator(http, out IResult error))
 				{
@@ -248,7 +248,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				IResult res;
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					res = Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(145162)));
+					res = Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(145162)));
 				}
 				else if (ctx.Control == null)
 				{
@@ -263,12 +263,12 @@ namespace ELM.Model.RemoteAccess.Routes
 					{
 						ok = true,
 						identify = isOn
-					}) : Microsoft.AspNetCore.Http.Results.Json<bj<string>>(new bj<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
+					}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, null, 409));
 				}
 				return res;
 			});
-			group.MapPost(awe.jlw(142812), (Delegate)(object)(Func<HttpContext, string, CancellationToken, Task<IResult>>)((HttpContext http, string key, CancellationToken ct) => RemoteAccessServer.RequireOperator(http, out var error) ? TestGateway(http, ctx, key, ct) : Task.FromResult(error)));
-			group.MapPost(awe.jlw(142570), (Delegate)(object)(Func<HttpContext, string, DmxAddressRequest, Task<IResult>>)async delegate(HttpContext http, string uid, DmxAddressRequest body)
+			group.MapPost(awe.jlw(142812), (Delegate)(Func<HttpContext, string, CancellationToken, Task<IResult>>)((HttpContext http, string key, CancellationToken ct) => RemoteAccessServer.RequireOperator(http, out var error) ? TestGateway(http, ctx, key, ct) : Task.FromResult(error)));
+			group.MapPost(awe.jlw(142570), (Delegate)(Func<HttpContext, string, DmxAddressRequest, Task<IResult>>)async delegate(HttpContext http, string uid, DmxAddressRequest body)
 			{
 				if (!RemoteAccessServer.RequireOperator(http, out IResult error))
 				{
@@ -277,7 +277,7 @@ namespace ELM.Model.RemoteAccess.Routes
 				RemoteAccessPrincipal principal = RemoteAccessServer.GetPrincipal(http);
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(144363)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(144363)));
 				}
 				if (ctx.Control == null)
 				{
@@ -285,11 +285,11 @@ namespace ELM.Model.RemoteAccess.Routes
 				}
 				if (body == null)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(146945)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(146945)));
 				}
 				if (body.Address < 1 || body.Address > 32767)
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(147180)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(147180)));
 				}
 				RdmControlResult rdmControlResult = await ctx.Control.SetDmxAddressAsync(value, (short)body.Address).ConfigureAwait(continueOnCapturedContext: false);
 				ctx.Audit?.Write(principal, awe.jlw(147149), uid, awe.jlw(147122) + body.Address.ToString(CultureInfo.InvariantCulture), rdmControlResult.Outcome.ToString());
@@ -297,38 +297,38 @@ namespace ELM.Model.RemoteAccess.Routes
 				{
 					ok = true,
 					address = body.Address
-				}) : Microsoft.AspNetCore.Http.Results.Json<bj<string>>(new bj<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409));
+				}) : Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(rdmControlResult.Message), (System.Text.Json.JsonSerializerOptions)null, null, 409));
 			});
-			group.MapPost(awe.jlw(142452), (Delegate)(object)(Func<HttpContext, string, IResult>)delegate(HttpContext http, string uid)
+			group.MapPost(awe.jlw(142452), (Delegate)(Func<HttpContext, string, IResult>)delegate(HttpContext http, string uid)
 			{
 				ELM.Model.RemoteAccess.RemoteAccessPrincipal principal = RemoteAccessServer.GetPrincipal(http);
 				if (!RdmUid.TryParse(uid, out var value))
 				{
-					return Microsoft.AspNetCore.Http.Results.BadRequest<bj<string>>(new bj<string>(awe.jlw(147733)));
+					return Microsoft.AspNetCore.Http.Results.BadRequest<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(147733)));
 				}
 				if (ctx.Poll == null)
 				{
 					return Microsoft.AspNetCore.Http.Results.Problem(awe.jlw(147692), (string)null, (int?)null, (string)null, (string)null, (IEnumerable<KeyValuePair<string, object>>)null);
 				}
-				bool num = SafeIsContentActive(ctx);
-				TimeSpan timeSpan = (num ? LitRefreshCooldown : DarkRefreshCooldown);
+				bool contentActive = SafeIsContentActive(ctx);
+				TimeSpan cooldown = (contentActive ? LitRefreshCooldown : DarkRefreshCooldown);
 				TimeSpan remaining;
-				if (!throttle.TryAcquire(uid, timeSpan, out remaining))
+				if (!throttle.TryAcquire(uid, cooldown, out remaining))
 				{
-					ctx.Audit?.Write(principal, awe.jlw(147668), uid, num ? awe.jlw(151459) : awe.jlw(151507), awe.jlw(151486));
+					ctx.Audit?.Write(principal, awe.jlw(147668), uid, contentActive ? awe.jlw(151459) : awe.jlw(151507), awe.jlw(151486));
 					http.Response.Headers[awe.jlw(151444)] = ((int)Math.Ceiling(remaining.TotalSeconds)).ToString(CultureInfo.InvariantCulture);
-					return Microsoft.AspNetCore.Http.Results.Json<cj<string, int, bool>>(new cj<string, int, bool>(num ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), num), (System.Text.Json.JsonSerializerOptions)null, (string)null, 429);
+					return Microsoft.AspNetCore.Http.Results.Json<ThrottledReply<string, int, bool>>(new ThrottledReply<string, int, bool>(contentActive ? awe.jlw(151105) : awe.jlw(151138), (int)Math.Ceiling(remaining.TotalSeconds), contentActive), (System.Text.Json.JsonSerializerOptions)null, null, 429);
 				}
 				ctx.Poll.RefreshDevice(value);
-				ctx.Audit?.Write(principal, awe.jlw(151059), uid, num ? awe.jlw(151459) : null, awe.jlw(151277));
+				ctx.Audit?.Write(principal, awe.jlw(151059), uid, contentActive ? awe.jlw(151459) : null, awe.jlw(151277));
 				return Microsoft.AspNetCore.Http.Results.Ok((object)new
 				{
 					ok = true,
-					busy = num
+					busy = contentActive
 				});
 			});
-			group.MapPost(awe.jlw(142358), (Delegate)(object)(IResult (HttpContext http) => !RemoteAccessServer.RequireOperator(http, out var error) ? error : RunMonitoringCycle(http, ctx)));
-			group.MapPost(awe.jlw(142482), (Delegate)(object)(IResult (HttpContext http, string id) => RemoteAccessServer.RequireOperator(http, out var error) ? AcknowledgeAlert(http, ctx, id) : error));
+			group.MapPost(awe.jlw(142358), (Delegate)(IResult (HttpContext http) => !RemoteAccessServer.RequireOperator(http, out var error) ? error : RunMonitoringCycle(http, ctx)));
+			group.MapPost(awe.jlw(142482), (Delegate)(IResult (HttpContext http, string id) => RemoteAccessServer.RequireOperator(http, out var error) ? AcknowledgeAlert(http, ctx, id) : error));
 		}
 
 		private static Gateway FindGateway(SentryRoutesContext ctx, string key)
@@ -362,17 +362,17 @@ namespace ELM.Model.RemoteAccess.Routes
 		private static object BuildStatus(SentryRoutesContext ctx)
 		{
 			MonitoringStatus monitoringStatus = ctx.Poll?.Status ?? MonitoringStatus.Disabled;
-			bool flag = SafeIsContentActive(ctx);
+			bool contentActive = SafeIsContentActive(ctx);
 			int gateways = ctx.Registry?.GatewaySnapshot()?.Count ?? 0;
 			int devices = ctx.Registry?.CountDevices(null) ?? 0;
 			return new
 			{
 				status = monitoringStatus.ToString(),
-				darkTime = !flag,
+				darkTime = !contentActive,
 				gateways = gateways,
 				devices = devices,
 				capacityNotice = CapacityNotice(ctx, devices),
-				lit = flag
+				lit = contentActive
 			};
 		}
 
@@ -408,11 +408,11 @@ namespace ELM.Model.RemoteAccess.Routes
 			if (SafeIsContentActive(ctx))
 			{
 				ctx.Audit?.Write(principal, awe.jlw(151214), "", awe.jlw(151002), awe.jlw(149910));
-				return Microsoft.AspNetCore.Http.Results.Json<cl<string, bool>>(new cl<string, bool>(awe.jlw(149918), true), (System.Text.Json.JsonSerializerOptions)null, (string)null, 409);
+				return Microsoft.AspNetCore.Http.Results.Json<BusyReply<string, bool>>(new BusyReply<string, bool>(awe.jlw(149918), true), (System.Text.Json.JsonSerializerOptions)null, null, 409);
 			}
 			ctx.Poll.ForceDiscoverNow();
 			ctx.Audit?.Write(principal, awe.jlw(149523), "", null, awe.jlw(149702));
-			return Microsoft.AspNetCore.Http.Results.Ok<bi<bool>>(new bi<bool>(true));
+			return Microsoft.AspNetCore.Http.Results.Ok<OkReply<bool>>(new OkReply<bool>(true));
 		}
 
 		private static async Task<IResult> TestGateway(HttpContext http, SentryRoutesContext ctx, string key, CancellationToken ct)
@@ -425,18 +425,18 @@ namespace ELM.Model.RemoteAccess.Routes
 			Gateway g = FindGateway(ctx, key);
 			if (g == null)
 			{
-				return Microsoft.AspNetCore.Http.Results.NotFound<bj<string>>(new bj<string>(awe.jlw(144499)));
+				return Microsoft.AspNetCore.Http.Results.NotFound<ErrorReply<string>>(new ErrorReply<string>(awe.jlw(144499)));
 			}
 			try
 			{
 				await ctx.IdentifyGateway(g.Ip, ct).ConfigureAwait(continueOnCapturedContext: false);
 				ctx.Audit?.Write(p, awe.jlw(144460), key, null, awe.jlw(144464));
-				return Microsoft.AspNetCore.Http.Results.Ok<bi<bool>>(new bi<bool>(true));
+				return Microsoft.AspNetCore.Http.Results.Ok<OkReply<bool>>(new OkReply<bool>(true));
 			}
 			catch (Exception ex)
 			{
 				ctx.Audit?.Write(p, awe.jlw(144460), key, ex.Message, awe.jlw(144439));
-				return Microsoft.AspNetCore.Http.Results.Json<bj<string>>(new bj<string>(ex.Message), (System.Text.Json.JsonSerializerOptions)null, (string)null, 502);
+				return Microsoft.AspNetCore.Http.Results.Json<ErrorReply<string>>(new ErrorReply<string>(ex.Message), (System.Text.Json.JsonSerializerOptions)null, null, 502);
 			}
 		}
 
@@ -445,7 +445,7 @@ namespace ELM.Model.RemoteAccess.Routes
 			ELM.Model.RemoteAccess.RemoteAccessPrincipal p = RemoteAccessServer.GetPrincipal(http);
 			ctx.Alerts?.Acknowledge(id, p?.UserName);
 			ctx.Audit?.Write(p, awe.jlw(149677), id, null, awe.jlw(145272));
-			return Microsoft.AspNetCore.Http.Results.Ok<bi<bool>>(new bi<bool>(true));
+			return Microsoft.AspNetCore.Http.Results.Ok<OkReply<bool>>(new OkReply<bool>(true));
 		}
 	}
 }
