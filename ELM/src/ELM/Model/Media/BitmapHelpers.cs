@@ -150,18 +150,9 @@ public class BitmapHelpers
             // The bitmap is returned only after being converted or copied, so it no longer needs
             // the stream that is closed at the end.
             Bitmap bitmap = (Bitmap)Bitmap.FromStream(fs);
-            if (bitmap.PixelFormat != desiredFormat)
-            {
-                Bitmap tbitmap = convertToFormat(bitmap, desiredFormat);
-                bitmap.Dispose();
-                bitmap = tbitmap;
-            }
-            else
-            {
-                Bitmap tbitmap = cloneBitmap(bitmap);
-                bitmap.Dispose();
-                bitmap = tbitmap;
-            }
+            Bitmap tbitmap = bitmap.PixelFormat != desiredFormat ? convertToFormat(bitmap, desiredFormat) : cloneBitmap(bitmap);
+            bitmap.Dispose();
+            bitmap = tbitmap;
 
             return bitmap;
         }
@@ -177,18 +168,9 @@ public class BitmapHelpers
         using (var fs = new MemoryStream(bytes))
         {
             Bitmap bitmap = (Bitmap)Bitmap.FromStream(fs);
-            if (bitmap.PixelFormat != desiredFormat)
-            {
-                Bitmap tbitmap = convertToFormat(bitmap, desiredFormat);
-                bitmap.Dispose();
-                bitmap = tbitmap;
-            }
-            else
-            {
-                Bitmap tbitmap = cloneBitmap(bitmap);
-                bitmap.Dispose();
-                bitmap = tbitmap;
-            }
+            Bitmap tbitmap = bitmap.PixelFormat != desiredFormat ? convertToFormat(bitmap, desiredFormat) : cloneBitmap(bitmap);
+            bitmap.Dispose();
+            bitmap = tbitmap;
 
             return bitmap;
         }
@@ -201,18 +183,9 @@ public class BitmapHelpers
             Image bitmap = Image.FromStream(fs);
             // Rotates in place before conversion so the returned bitmap has its pixels upright.
             orientImageFromMetaData(bitmap);
-            if (bitmap.PixelFormat != desiredFormat)
-            {
-                Bitmap tbitmap = convertToFormat(bitmap, desiredFormat);
-                bitmap.Dispose();
-                bitmap = tbitmap;
-            }
-            else
-            {
-                Bitmap tbitmap = cloneBitmap((Bitmap)bitmap);
-                bitmap.Dispose();
-                bitmap = tbitmap;
-            }
+            Bitmap tbitmap = bitmap.PixelFormat != desiredFormat ? convertToFormat(bitmap, desiredFormat) : cloneBitmap((Bitmap)bitmap);
+            bitmap.Dispose();
+            bitmap = tbitmap;
 
             return (Bitmap)bitmap;
         }
