@@ -325,7 +325,6 @@ public class CITPServer:
                 s.SourceName  = stage.Name;
                 s.Width       = (ushort)stage.Width;
                 s.Height      = (ushort)stage.Height;
-                s.LayerNumber = (byte)(i * (m_console.InputManager.DMXControlMode == InputManager.EDMXControlMode.basic?1:2)); // odd layers are guardians
             }
 
             foreach (var l in m_layers) 
