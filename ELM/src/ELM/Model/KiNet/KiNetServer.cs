@@ -101,9 +101,9 @@ namespace ELM.Model.KiNet
             {
                 try
                 {
-                    // A null or unchanged adapter leaves the running socket alone; only a new
-                    // adapter restarts the network.
-                    if (value == null || m_networkAdapter == value)
+                    // A null adapter, or the one whose socket is open, leaves the running socket
+                    // alone; a new adapter, or the same one after stop, restarts the network.
+                    if (value == null || (m_socket != null && m_networkAdapter == value))
                         return;
                     m_networkAdapter = value;
                     restartNetwork();
@@ -130,8 +130,8 @@ namespace ELM.Model.KiNet
                 }
                 else
                 {
-                    // A disconnected adapter leaves the server stopped with this error until a new
-                    // adapter is set.
+                    // A disconnected adapter leaves the server stopped with this error until an
+                    // adapter is set again.
                     Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.subsystemAll, "Network adapter " + m_networkAdapter.ip + " is disconnected.", "");
                 }
             }
