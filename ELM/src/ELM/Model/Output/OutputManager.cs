@@ -549,8 +549,9 @@ namespace ELM.Model.Output
       foreach(UniverseOutputConfig c in config)
       {
         // Everything is reset to inherit first, so universes absent from the file lose any earlier
-        // explicit address. Ids at or beyond the list size are ignored.
+        // explicit address and port. Ids at or beyond the list size are ignored.
         c.SameAsPrecendent = true;
+        c.Port = UniverseOutputConfig.DEFAULT_PORT;
         c.NicName = null;
       }
 
