@@ -507,7 +507,14 @@ namespace ELM.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
+                        // Shutdown throws on this never connected socket; Close still runs.
+                        try
+                        {
+                            m_socket.Client.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                        }
                         m_socket.Close();
                         m_socket = null;
                     }
