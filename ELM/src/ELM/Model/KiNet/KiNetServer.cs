@@ -167,8 +167,15 @@ namespace ELM.Model.KiNet
                     if (m_socket != null)
                     {
                         // Errors from shutdown or close are swallowed, so stop always goes on to
-                        // clear the socket.
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
+                        // clear the socket. Shutdown throws on this never connected socket; Close
+                        // still runs.
+                        try
+                        {
+                            m_socket.Client.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                        }
                         m_socket.Close();
                     }
                 }
