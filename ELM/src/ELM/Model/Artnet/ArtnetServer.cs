@@ -998,9 +998,9 @@ namespace ELM.Model.Artnet
             // Shutdown may throw on an unconnected UDP socket. Errors are ignored so Close and the
             // null assignment still happen.
             m_socket.Client.Shutdown(SocketShutdown.Both);
-            m_socket.Close();
           }
           catch (Exception) { }
+          m_socket.Close();
           m_socket = null;
         }
       }
