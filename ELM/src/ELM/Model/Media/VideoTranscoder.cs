@@ -126,7 +126,7 @@ public class VideoTranscoder
 
     public Thread transcode(TranscodeOptions o)
     {
-        string commandLine = "-loglevel warning -y -i \"{0}\"";
+        string commandLine = "-loglevel info -y -i \"{0}\"";
 
         // VIDEO FILTERS
         var filters = new List<string>();
