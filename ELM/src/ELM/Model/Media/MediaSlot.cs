@@ -186,7 +186,7 @@ namespace ELM.Model.Media
                     }
                 }
                 // Signal image updated
-                ThumbnailChange?.Invoke(this, m_customThumbnail);
+                ThumbnailChange?.Invoke(this, Thumbnail);
             }
   
 
