@@ -1151,7 +1151,7 @@ namespace ELM.ViewModel.Config
                 get
                 {
                     if (m_displayHexadecimal)
-                        return String.Format(CultureInfo.CurrentCulture, "({0})", m_model.Universe + m_universeOffset);
+                        return String.Format(CultureInfo.CurrentCulture, "({0:X})", m_model.Universe + m_universeOffset);
                     else
                         return String.Format(CultureInfo.CurrentCulture, "{0}", m_model.Universe + m_universeOffset + m_displayOffset);
                 }
