@@ -187,6 +187,8 @@ namespace ELM.View.Config
         previousParam = paramViewModel;
       }
       m_updatingSelectedParamItems = false;
+      // The guard kept ParamViewModel_PropertyChanged from marking the show, so it is marked here.
+      m_mainView.HasBeenModified = true;
       updateAllAddressErrors();
       // Column 3 is the address column, so the rows end up in the order they were assigned.
       m_dataGridSort.sort(3, ListSortDirection.Ascending);
@@ -209,6 +211,7 @@ namespace ELM.View.Config
       foreach (var param in offsetParams)
       {
         param.Address += offset;
+        m_mainView.HasBeenModified = true;
       }
       m_updatingSelectedParamItems = false;
       // Resets the offset to 0 so pressing the button twice does not shift again by accident.
