@@ -240,7 +240,9 @@ namespace ELM.View.Config
 			autoLoadMode.Visibility = ViewConstants.visibilityToBool(autoLoadBox.IsOn);
 			autoLoadMode.ItemsSource = new ERunAtStartupMode[] { ERunAtStartupMode.normal, ERunAtStartupMode.minimized, ERunAtStartupMode.live };
 			autoLoadMode.SelectedItem = mainView.RunAtStartupMode;
+			m_isUpdatingSettings = true;
 			lockStagesBox.IsOn = m_mainView.Console.IsStagesAccessRestricted;
+			m_isUpdatingSettings = false;
 			// Subscribed only after ItemsSource and SelectedItem are set, so the initial selection
 			// doesn't write RunAtStartupMode back to the main view.
 			autoLoadMode.SelectionChanged += AutoLoadMode_SelectionChanged;
