@@ -359,16 +359,18 @@ namespace ELM.View
 				formatDivisor = decimal.One;
 			}
 			control._formatDivisor = formatDivisor;
-			string format = "#0";
+			// The composite format gives fixed decimals: with 2 places it is {0:#0.00}, so 1.5
+			// shows as 1.50; with none it is {0:0}.
+			string format = "{0:#0.";
 			if (decimalPlaces == 0)
 			{
-				format = "0";
+				format = "{0:0";
 			}
 			for (int i = 0; i < decimalPlaces; i++)
 			{
 				format += "0";
 			}
-			format += ".##";
+			format += "}";
 			control._formatString = format;
 			if (control.AdjustValueOnMinMaxChanged)
 			{
