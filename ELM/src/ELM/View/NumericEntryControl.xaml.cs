@@ -41,6 +41,26 @@ namespace ELM.View
 		private decimal m_dragStartValue;
 
 		private bool m_isEditing;
+
+		/// <summary>
+		/// Loads the XAML, which sets _textbox to this box, gives the default DecimalPlaces its format
+		/// (a default value raises no change) and wires the handlers below to the box's own events.
+		/// </summary>
+		public NumericEntryControl()
+		{
+			InitializeComponent();
+			onDecimalPlacesChanged(this, new DependencyPropertyChangedEventArgs(DecimapPlacesProperty, 0, DecimalPlaces));
+			TextChanged += _textbox_TextChanged;
+			GotFocus += _textbox_GotFocus;
+			LostFocus += _textbox_LostFocus;
+			PreviewTextInput += _textbox_PreviewTextInput;
+			PreviewKeyDown += _textbox_PreviewKeyDown;
+			PreviewMouseRightButtonDown += _textbox_PreviewMouseRightButtonDown;
+			PreviewMouseRightButtonUp += _textbox_PreviewMouseRightButtonUp;
+			PreviewMouseMove += _textbox_PreviewMouseMove;
+			MouseWheel += NumericEntryControl_MouseWheel;
+		}
+
 		public bool EatEnterKey { get; set; }
 
 		/// <summary>
