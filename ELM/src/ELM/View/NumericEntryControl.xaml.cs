@@ -429,7 +429,8 @@ namespace ELM.View
 				{
 					return true;
 				}
-				if (!char.IsDigit(c) && c != '.')
+				// In hexadecimal display the letters A to F are digits too.
+				if (!char.IsDigit(c) && c != '.' && !(m_hexDisplay && Uri.IsHexDigit(c)))
 				{
 					return false;
 				}
