@@ -41,6 +41,26 @@ namespace ELM.View
 		private decimal m_dragStartValue;
 
 		private bool m_isEditing;
+
+		/// <summary>
+		/// Loads the XAML, which sets _textbox to this box, gives the default DecimalPlaces its format
+		/// (a default value raises no change) and wires the handlers below to the box's own events.
+		/// </summary>
+		public NumericEntryControl()
+		{
+			InitializeComponent();
+			onDecimalPlacesChanged(this, new DependencyPropertyChangedEventArgs(DecimapPlacesProperty, 0, DecimalPlaces));
+			TextChanged += _textbox_TextChanged;
+			GotFocus += _textbox_GotFocus;
+			LostFocus += _textbox_LostFocus;
+			PreviewTextInput += _textbox_PreviewTextInput;
+			PreviewKeyDown += _textbox_PreviewKeyDown;
+			PreviewMouseRightButtonDown += _textbox_PreviewMouseRightButtonDown;
+			PreviewMouseRightButtonUp += _textbox_PreviewMouseRightButtonUp;
+			PreviewMouseMove += _textbox_PreviewMouseMove;
+			MouseWheel += NumericEntryControl_MouseWheel;
+		}
+
 		public bool EatEnterKey { get; set; }
 
 		/// <summary>
@@ -359,16 +379,18 @@ namespace ELM.View
 				formatDivisor = decimal.One;
 			}
 			control._formatDivisor = formatDivisor;
-			string format = "#0";
+			// The composite format gives fixed decimals: with 2 places it is {0:#0.00}, so 1.5
+			// shows as 1.50; with none it is {0:0}.
+			string format = "{0:#0.";
 			if (decimalPlaces == 0)
 			{
-				format = "0";
+				format = "{0:0";
 			}
 			for (int i = 0; i < decimalPlaces; i++)
 			{
 				format += "0";
 			}
-			format += ".##";
+			format += "}";
 			control._formatString = format;
 			if (control.AdjustValueOnMinMaxChanged)
 			{
@@ -407,7 +429,8 @@ namespace ELM.View
 				{
 					return true;
 				}
-				if (!char.IsDigit(c) && c != '.')
+				// In hexadecimal display the letters A to F are digits too.
+				if (!char.IsDigit(c) && c != '.' && !(m_hexDisplay && Uri.IsHexDigit(c)))
 				{
 					return false;
 				}
