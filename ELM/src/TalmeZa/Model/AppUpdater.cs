@@ -218,7 +218,7 @@ namespace TalmeZa.Model
         #endregion
 
         // updates are here
-        public const String UPDATEURL = "http://updates.example/app/elm/";
+        public const String UPDATEURL = "https://updates.example/app/elm/";
 
         private Thread m_checkForUpdateThread;
         private ApplicationEventHandler m_eventHandler;
